@@ -1,0 +1,15 @@
+using Microsoft.EntityFrameworkCore.Metadata;
+using Brimezo.Server.Contexts;
+using Brimezo.Shared.Models.Ordenes;
+
+namespace Brimezo.Server.Migrations
+{
+    using Microsoft.EntityFrameworkCore;
+    using Microsoft.EntityFrameworkCore.Infrastructure;
+    using Microsoft.EntityFrameworkCore.Migrations;
+    [DbContext(typeof(ApplicationDbContext))]
+    [Migration("20240629152915_Orden.Factura.Folio")]
+    public partial class OrdenFacturaFolio : Migration { 
+    
+    }
+}

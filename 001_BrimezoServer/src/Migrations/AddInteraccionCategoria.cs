@@ -1,0 +1,12 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Brimezo.Server.Contexts;
+
+#nullable disable
+
+namespace Brimezo.Server.Migrations;
+[DbContext(typeof(ApplicationDbContext))]
+[Migration("20260901085327_AddInteraccionCategoria")]
+public partial class AddInteraccionCategoria : Migration
+{
+}

@@ -1,0 +1,8 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace Brimezo.Server.Migrations
+{
+    public partial class ClasesparaOrdenes : Migration
+    {
+    }
+}

@@ -1,0 +1,11 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Brimezo.Server.Migrations
+{
+    /// <inheritdoc />
+    public partial class CreateSolicitudFacturas : Migration
+    {
+    }
+}

@@ -1,0 +1,7 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace Brimezo.Server.Migrations;
+
+public partial class EnhanceRegistroAuditoriaContext : Migration
+{
+}

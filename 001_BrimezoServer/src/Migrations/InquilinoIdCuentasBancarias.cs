@@ -1,0 +1,15 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Brimezo.Server.Contexts;
+
+#nullable disable
+
+namespace Brimezo.Server.Migrations
+{
+    /// <inheritdoc />
+    [DbContext(typeof(ApplicationDbContext))]
+    [Migration("20260715224546_InquilinoIdCuentasBancarias")]
+    public partial class InquilinoIdCuentasBancarias : Migration
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Brimezo.Server.Migrations
+{
+    using Microsoft.EntityFrameworkCore.Migrations;
+
+    public partial class ModulodePersonas : Migration
+    {
+
+    }
+}

@@ -1,0 +1,116 @@
+/*
+ * Creates, through raw SQL, two table types and two stored procedures for recording and editing
+ * expenses. The table types come first because both procedures declare readonly parameters of
+ * those types. guardar_gasto inserts a Referencia row and reads its new identity. It then writes
+ * the concepto row linked to that reference and copies the detail lines from a table parameter.
+ * editar_gasto updates the matching referencia and concepto rows. Down issues ALTER TYPE
+ * statements with the same column lists as Up.
+ */
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Brimezo.Server.Contexts;
+
+namespace Brimezo.Server.Migrations
+{
+    [DbContext(typeof(ApplicationDbContext))]
+    [Migration("20211111162924_Proyecto2")]
+    public partial class Proyecto2 : Migration
+    {
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            // Holds one row per detail line, keyed by id_concepto. guardar_gasto copies only
+            // id_concepto, detalle_concepto, fecha and monto from it, so id_detalle_concepto is
+            // never copied.
+            migrationBuilder.Sql("CREATE TYPE concepto_detalle_tipo AS table (id_concepto int, id_detalle_concepto int, detalle_concepto varchar(255), fecha date, monto decimal )");
+            // Requires values for id_concepto, moneda, tipo, identificacion, both retention flags,
+            // método_pago and estado; every other column may be left empty.
+            migrationBuilder.Sql("CREATE TYPE concepto_tipo AS table ( id_concepto int normal not null, id_proyecto bigint normal, fecha datetime normal, moneda varchar(10) normal not null, cambio numeric normal, monto_concepto numeric normal, concepto varchar(MAX) normal, tipo varchar(2) normal not null, identificacion varchar(12) normal not null, retencion bit normal not null, porcentaje_retencion numeric normal, retencion_venta bit normal not null, modificado datetime normal, método_pago varchar(35) normal not null, fecha_pago datetime normal, detalle varchar(MAX) normal, fecha_proveeduria datetime normal, estado varchar(25) normal not null");
+            // Stamps modificado with the current time and sets metodo_pago and estado to
+            // 'pendiente'. It inserts the Referencia row with an empty observacion, then uses
+            // scope_identity so the concepto row links to the reference inserted in this same
+            // scope. Details are copied with a set-based insert-select, so an empty detail table
+            // inserts no detail rows.
+            migrationBuilder.Sql(@"CREATE PROCEDURE guardar_gasto
+concepto_base concepto_tipo readonly,
+concepto_detalle concepto_detalle_tipo readonly,
+pid_concepto int output,
+pidentificacion varchar(12),
+pid_proyecto long,
+pfecha datetime,
+pmoneda varchar(10),
+pcambio decimal,
+pmonto_concepto decimal,
+pconcepto varchar(MAX),
+ptipo varchar(2),
+pretencion bit,
+pporcentaje_retencion,
+pretencion_venta bit
+BEGIN
+declare @modificado datetime
+set @modificado = getdate()
+declare @metodo_pago varchar(35)
+set @metodo_pago = 'pendiente'
+declare @estado = 'pendiente'
+insert into Referencia (fecha, idusr, tipo, moneda, cambio, monto, concepto, pid, observacion)
+values (@fecha, @identificacion,@tipo, @moneda, @cambio, @monto, @concepto @id_proyecto, '')
+
+set @pid_refencia = scope_identity()
+
+insert into concepto(id_concepto, fecha, moneda, cambio, monto_concepto, concepto, tipo, identificacion, retencion, porcentaje_retencion, retencion_venta, modificado, metodo_pago, estado, pid_refencia, pid_proyecto)
+values(@id_concepto, @fecha, @moneda, @cambio, @monto_concepto, @cambio, @tipo, @identificacion, @retencion, @porcentaje_retencion, @retencion_venta, @modificado, @metodo_pago, @estado, @pid_refencia, @id_proyecto)
+
+insert into concepto_detalle(id_concepto, detalle_concepto, fecha, monto) select id_concepto, detalle_concepto, fecha, monto from @concepto_detalle
+END");
+            // The referencia update changes a row only when pid and idusr both match and anulo is
+            // not 2, so rows for other users are left unchanged. The concepto update is filtered
+            // only by pid_refencia and refreshes modificado to the current time.
+            migrationBuilder.Sql(@"CREATE PROCEDURE editar_gasto modificar_referencia tipo_concepto_tipo readonly,
+pidentificacion varchar(12),
+pid_refencia int,
+pmoneda varchar(10),
+pcambio decimal,
+pmonto_concepto decimal,
+pconcepto varchar(MAX),
+pretencion bit,
+pretencion_ventas bit,
+pretencion_porcentaje numeric
+
+BEGIN
+declare @modificado datetime
+ set @modificado = getdate()
+ update referencia set
+        idusr = @idusr, 
+        tipo = @tipo, 
+        moneda = @moneda,
+        cambio = @cambio, 
+        monto = @monto, 
+        concepto = @concepto, 
+        id_proyecto = @id_proyecto
+        where pid = @pidreferencia and idusr = @idusr and anulo <> 2
+
+
+            update concepto set
+        cambio = @cambio, 
+        monto  = @monto, 
+        concepto = @concept, 
+        tipo = @tipo, 
+        identificacion = @identificacion, 
+        modificado = @modificado, 
+        metodo_pago = @metodo_pago, 
+        fecha_pago = @fecha_pago, 
+        detalle = @detalle,
+        fecha_proveeduria = @fecha_proveeduria,
+        id_proyecto = @id_proyecto 
+        where pid_refencia = @pid_refencia");
+        }
+        /// <summary>
+        /// Leaves the two procedures in place and re-issues the type definitions with the same
+        /// column lists as Up.
+        /// </summary>
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.Sql("ALTER TYPE concepto_detalle_tipo AS Table(id_concepto int, id_detalle_concepto int, detalle_concepto varchar(255), fecha date, monto decimal )");
+            migrationBuilder.Sql("ALTER TYPE concepto_tipo AS table(id_concepto int normal not null, id_proyecto bigint normal, fecha datetime normal, moneda varchar(10) normal not null, cambio numeric normal, monto_concepto numeric normal, concepto varchar(MAX) normal, tipo varchar(2) normal not null, identificacion varchar(12) normal not null, retencion bit normal not null, porcentaje_retencion numeric normal, retencion_venta bit normal not null, modificado datetime normal, metodo_pago varchar(35) normal not null, fecha_pago datetime normal, detalle varchar(MAX) normal, fecha_proveeduria datetime normal, estado varchar(25) normal not null");
+        }
+    }
+}

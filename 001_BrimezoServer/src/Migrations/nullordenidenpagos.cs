@@ -1,0 +1,9 @@
+using Microsoft.EntityFrameworkCore.Metadata;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace Brimezo.Server.Migrations
+{
+    public partial class nullordenidenpagos : Migration
+    {
+    }
+}

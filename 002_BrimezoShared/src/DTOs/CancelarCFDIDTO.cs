@@ -1,0 +1,33 @@
+/*
+ * Request and result for cancelling a comprobante.
+ */
+using System;
+
+namespace Brimezo.Shared.DTOs;
+
+public class CancelarCFDIDTO
+{
+    public Guid ComprobanteId { get; set; }
+    /// <summary>
+    /// Motivo is a plain int and FolioSustitucion is optional; nothing here checks them.
+    /// </summary>
+    public int Motivo { get; set; }
+    public Guid? FolioSustitucion { get; set; }
+    public bool Pruebas { get; set; }
+}
+
+public class CancelarCFDIResultadoDTO
+{
+    public Guid ComprobanteId { get; set; }
+    public bool SolicitudAceptada { get; set; }
+    public bool Cancelada { get; set; }
+    public string? CodigoSat { get; set; }
+    public string? EstadoSat { get; set; }
+    public string? EstadoCancelacion { get; set; }
+    public string? Mensaje { get; set; }
+    /// <summary>
+    /// The two Json properties carry raw request and response text as strings.
+    /// </summary>
+    public string? JsonEnviadoMultifacturas { get; set; }
+    public string? JsonRecibidoMultifacturas { get; set; }
+}

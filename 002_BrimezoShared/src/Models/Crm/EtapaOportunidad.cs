@@ -1,0 +1,13 @@
+/*
+ * Opportunity pipeline stage; Prospeccion is 0, ending in Ganada or Perdida.
+ */
+namespace Brimezo.Shared.Models.Crm;
+
+public enum EtapaOportunidad
+{
+    Prospeccion,
+    Propuesta,
+    Negociacion,
+    Ganada,
+    Perdida
+}

@@ -1,0 +1,11 @@
+/*
+ * Attendance clock event for an employee: entry, break start, break end, or exit.
+ */
+namespace Brimezo.Shared.Models.Nomina;
+public enum AttendanceState
+{
+   Entrada,
+   InicioDescanso,
+   TerminoDescanso = 1,
+   Salida = 1
+}

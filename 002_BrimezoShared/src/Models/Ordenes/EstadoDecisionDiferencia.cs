@@ -1,0 +1,11 @@
+/*
+ * Decision on a purchase difference: pending, accepted, or rejected.
+ */
+namespace Brimezo.Shared.Models.Ordenes;
+
+public enum EstadoDecisionDiferencia
+{
+    Pendiente,
+    Aceptada,
+    Rechazada
+}

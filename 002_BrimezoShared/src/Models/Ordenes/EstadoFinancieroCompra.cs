@@ -1,0 +1,14 @@
+/*
+ * Financial state of a purchase, from awaiting receipt to paid.
+ */
+namespace Brimezo.Shared.Models.Ordenes;
+
+public enum EstadoFinancieroCompra
+{
+    PendienteRecepcion,
+    PendienteFactura,
+    ConDiferencias,
+    ListaParaPagar,
+    ParcialmentePagada,
+    Pagada
+}

@@ -1,0 +1,14 @@
+/*
+ * Gives the generic CampoTexto a string type argument under a non-generic class name.
+ */
+using Microsoft.AspNetCore.Components;
+namespace Brimezo.Client.BrimezoBlazor.Componentes.CampoTexto
+{
+    public class MudTextFieldString : CampoTexto<string>
+    {
+        public MudTextFieldString()
+        {
+
+        }
+    }
+}
