@@ -23,7 +23,7 @@ namespace BravoTro.Installation;
 /// that re-reads an installed package needs it. channel defaults to Dev and also decides whether
 /// ValidateServerUri accepts plain HTTP on loopback.
 /// </summary>
-public sealed class ComponentInstaller(string rootDirectory, HttpClient httpClient, RSA? catalogTrustKey = null, ReleaseChannel channel = ReleaseChannel.Dev)
+public sealed class ComponentInstaller(string rootDirectory, HttpClient httpClient, RSA? catalogTrustKey = null, ReleaseChannel channel = ReleaseChannel.Development)
 {
     /// <summary>
     /// Shared options for the inventory, package.json and catalog.json, so the files written here
@@ -124,7 +124,7 @@ public sealed class ComponentInstaller(string rootDirectory, HttpClient httpClie
                     // An existing server record must belong to the same tenant. If it is already
                     // Installed with the same package hash, its files are re-verified and the old
                     // record is kept, skipping restaging. A different hash is refused. A record
-                    // still in NeedsSetup falls through and is staged again.
+                    // still in RequiresProvisioning falls through and is staged again.
                     if (item.Component == Component.RestaurantServer && inventory.TryGetValue(item.Component, out var existingServer))
                     {
                         if (existingServer.TenantId != plan.TenantId) throw new InvalidOperationException("An existing restaurant server belongs to a different company. Preserve its data and use a reviewed migration.");
@@ -201,7 +201,7 @@ public sealed class ComponentInstaller(string rootDirectory, HttpClient httpClie
         string partial = final + "." + Guid.NewGuid().ToString("N") + ".partial";
         try
         {
-            await using (var output = new FileStream(partial, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+            using (var output = new FileStream(partial, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             {
                 // The bundle file name comes from the catalog entry and is combined with the full
                 // path of the chosen directory.
@@ -209,7 +209,7 @@ public sealed class ComponentInstaller(string rootDirectory, HttpClient httpClie
                 if (localPath is not null && File.Exists(localPath))
                 {
                     SafePackages.EnsureNoReparsePoints(localPath);
-                    await using var source = new FileStream(localPath, FileMode.Open, FileAccess.Read, FileShare.Read);
+                    using var source = new FileStream(localPath, FileMode.Open, FileAccess.Read, FileShare.Read);
                     await CopyBoundedAsync(source, output, package, progress, ct);
                 }
                 else
@@ -225,7 +225,7 @@ public sealed class ComponentInstaller(string rootDirectory, HttpClient httpClie
                     // HTTPS. A declared Content-Length must equal the catalog length. A response
                     // without a length passes here, and CopyBoundedAsync enforces the size.
                     if (response.RequestMessage?.RequestUri?.Scheme != Uri.UriSchemeHttps || response.Content.Headers.ContentLength is long length && length != package.Length) throw new InvalidDataException("Unexpected download URL or length.");
-                    await using var source = await response.Content.ReadAsStreamAsync(ct);
+                    using var source = await response.Content.ReadAsStreamAsync(ct);
                     await CopyBoundedAsync(source, output, package, progress, ct);
                 }
                 // Flushed before the stream closes so verification below reads the complete file.
@@ -269,7 +269,7 @@ public sealed class ComponentInstaller(string rootDirectory, HttpClient httpClie
         Directory.CreateDirectory(stage); SafePackages.EnsureNoReparsePoints(stage); SafePackages.EnsureNoReparsePoints(directory);
         try
         {
-            await using var file = new FileStream(archivePath, FileMode.Open, FileAccess.Read, FileShare.Read);
+            using var file = new FileStream(archivePath, FileMode.Open, FileAccess.Read, FileShare.Read);
             // Re-hash the exact open handle used for ZIP extraction/copy, closing the replace-after-verify gap.
             if (!string.Equals(Convert.ToHexString(await SHA256.HashDataAsync(file, ct)), package.Sha256, StringComparison.OrdinalIgnoreCase))
                 throw new CryptographicException("The staged package changed before installation.");
@@ -281,7 +281,7 @@ public sealed class ComponentInstaller(string rootDirectory, HttpClient httpClie
             // file under the support executable name, so the entry-point check below passes only
             // for the Support component.
             if (package.Format == PackageFormat.Zip) SafePackages.ExtractZip(file, stage, 4L * 1024 * 1024 * 1024);
-            else await using (var target = new FileStream(Path.Combine(stage, "BrimezoSoporte.exe"), FileMode.CreateNew, FileAccess.Write)) await file.CopyToAsync(target, ct);
+            else using (var target = new FileStream(Path.Combine(stage, "BrimezoSoporte.exe"), FileMode.CreateNew, FileAccess.Write)) await file.CopyToAsync(target, ct);
             string entry = EntryPoint(package.Component);
             if (!File.Exists(Path.Combine(stage, entry))) throw new InvalidDataException($"Package is missing {entry}.");
             // The server package must also carry its server assembly and the setup SQL script, not
@@ -301,10 +301,10 @@ public sealed class ComponentInstaller(string rootDirectory, HttpClient httpClie
                 Directory.Delete(stage, true);
             }
             else Directory.Move(stage, directory);
-            // The server is recorded as NeedsSetup. LaunchAsync and GetRestaurantLaunchUri refuse
+            // The server is recorded as RequiresProvisioning. LaunchAsync and GetRestaurantLaunchUri refuse
             // that state until ProvisionRestaurantServerAsync marks it Installed.
             bool informational = package.Component == Component.RestaurantServer;
-            return new(package.Component, package.Version, directory, Path.Combine(directory, entry), informational ? InstallationState.NeedsSetup : InstallationState.Installed,
+            return new(package.Component, package.Version, directory, Path.Combine(directory, entry), informational ? InstallationState.RequiresProvisioning : InstallationState.Installed,
                 informational ? "Paquete verificado. Preparar el servidor comprueba dependencias, crea bases nuevas y registra el servicio; aún no está instalado." :
                 package.Component == Component.PrintAgent ? "Agente instalado; abrir y vincular con esta empresa y el servidor elegido." : "Soporte instalado; sólo se abre cuando se solicita.",
                 DateTimeOffset.UtcNow, package.Sha256, options.PrintServerUri?.AbsoluteUri, RestaurantUrl: options.RestaurantBaseUri?.AbsoluteUri,
@@ -352,7 +352,7 @@ public sealed class ComponentInstaller(string rootDirectory, HttpClient httpClie
     {
         cancellationToken.ThrowIfCancellationRequested();
         var installed = GetInventory().SingleOrDefault(x => x.Component == component) ?? throw new InvalidOperationException("Component is not installed.");
-        // The record's own message becomes the exception text, so a NeedsSetup server reports what
+        // The record's own message becomes the exception text, so a RequiresProvisioning server reports what
         // still has to be done.
         if (installed.State != InstallationState.Installed) throw new InvalidOperationException(installed.Message);
         if (component is Component.RestaurantServer or Component.RestaurantWorkstation)
@@ -449,7 +449,7 @@ public sealed class ComponentInstaller(string rootDirectory, HttpClient httpClie
             string entry = Path.Combine(directory, EntryPoint(package.Component)); SafePackages.EnsureNoReparsePoints(entry);
             // For an executable package the package hash is the hash of the file itself, so the
             // installed entry point is compared directly against it.
-            await using (var entryStream = File.OpenRead(entry))
+            using (var entryStream = File.OpenRead(entry))
                 if (!CryptographicOperations.FixedTimeEquals(await SHA256.HashDataAsync(entryStream, ct).ConfigureAwait(false), Convert.FromHexString(package.Sha256)))
                     throw new CryptographicException("Installed executable does not match the verified package.");
             // File-system entries include subdirectories, so any folder or unexpected name at the
@@ -472,8 +472,8 @@ public sealed class ComponentInstaller(string rootDirectory, HttpClient httpClie
             string relative = entry.FullName.Replace('\\', '/'); expected.Add(relative);
             string target = Path.Combine(directory, relative);
             SafePackages.EnsureNoReparsePoints(target);
-            await using var actual = File.OpenRead(target);
-            await using var source = entry.Open();
+            using var actual = File.OpenRead(target);
+            using var source = entry.Open();
             byte[] actualHash = await SHA256.HashDataAsync(actual, ct).ConfigureAwait(false);
             byte[] expectedHash = await SHA256.HashDataAsync(source, ct).ConfigureAwait(false);
             // Both length and hash must match. The length is read after hashing, so it is the full
@@ -493,7 +493,7 @@ public sealed class ComponentInstaller(string rootDirectory, HttpClient httpClie
     }
     public static Uri ValidateServerUri(Uri uri, ReleaseChannel channel = ReleaseChannel.Production)
     {
-        if (!uri.IsAbsoluteUri || (uri.Scheme != Uri.UriSchemeHttps && (channel != ReleaseChannel.Dev || uri.Scheme != Uri.UriSchemeHttp || !uri.IsLoopback)) || !string.IsNullOrEmpty(uri.UserInfo) || !string.IsNullOrEmpty(uri.Query) ||
+        if (!uri.IsAbsoluteUri || (uri.Scheme != Uri.UriSchemeHttps && (channel != ReleaseChannel.Development || uri.Scheme != Uri.UriSchemeHttp || !uri.IsLoopback)) || !string.IsNullOrEmpty(uri.UserInfo) || !string.IsNullOrEmpty(uri.Query) ||
             !string.IsNullOrEmpty(uri.Fragment) || uri.AbsolutePath is not ("/" or "/restaurante-local/index.html")) throw new InvalidDataException("Use an HTTPS server address without credentials, query or fragment.");
         return uri;
     }
@@ -622,7 +622,7 @@ public sealed class ComponentInstaller(string rootDirectory, HttpClient httpClie
         // the server role. Its tenant name must match the caller's exactly and be at most 200
         // characters.
         if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException("Restaurant service provisioning requires Windows.");
-        if (policy.ExpiresAt <= DateTimeOffset.UtcNow || policy.Channel != ReleaseChannel.Dev || !policy.Enables(Module.RestaurantoPos) || !policy.Allows(DeviceRole.RestaurantServer))
+        if (policy.ExpiresAt <= DateTimeOffset.UtcNow || policy.Channel != ReleaseChannel.Development || !policy.Enables(Module.RestaurantOperations) || !policy.Allows(DeviceRole.RestaurantServer))
             throw new InvalidOperationException("Refresh an authorized restaurant-server policy before provisioning.");
         if (string.IsNullOrWhiteSpace(policy.TenantName) || tenantName != policy.TenantName || tenantName.Length > 200)
             throw new InvalidOperationException("The signed policy must identify the restaurant company by name.");
@@ -660,7 +660,7 @@ public sealed class ComponentInstaller(string rootDirectory, HttpClient httpClie
         progress?.Report(new(Component.RestaurantServer, "Provisioning", 0));
         using var process = Process.Start(start) ?? throw new InvalidOperationException("Could not start restaurant provisioning.");
         await process.WaitForExitAsync();
-        // A nonzero exit leaves the inventory as it was, with the server still in NeedsSetup.
+        // A nonzero exit leaves the inventory as it was, with the server still in RequiresProvisioning.
         if (process.ExitCode != 0) throw new InvalidOperationException("Restaurant provisioning did not complete. Existing files and databases were preserved; review the administrator window and protected setup log before retrying.");
         RestaurantTrustReceipt? receipt = null;
         // For HTTPS the server must have written a trust receipt for this tenant and the same

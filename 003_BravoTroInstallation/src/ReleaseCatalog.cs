@@ -46,9 +46,9 @@ public static partial class ReleaseCatalogVerifier {
         foreach (var package in catalog.Packages) {
             if (!Enum.IsDefined(package.Component) || !Enum.IsDefined(package.Format) || package.Component == Component.Core || package.Version is null || !SafeName().IsMatch(package.Version) || package.Version is "." or ".." || package.FileName is null || !SafeName().IsMatch(package.FileName) || package.FileName is "." or ".." || package.Length <= 0 || package.Length > 4L*1024*1024*1024 || package.Sha256 is null || !Sha256Pattern().IsMatch(package.Sha256)) throw new InvalidDataException("Invalid component package metadata.");
             if (!Uri.TryCreate(package.Url, UriKind.Absolute, out var uri) || uri.Scheme != Uri.UriSchemeHttps || !string.IsNullOrEmpty(uri.UserInfo) || !string.IsNullOrEmpty(uri.Fragment)) throw new InvalidDataException("Release downloads require HTTPS URLs without embedded credentials.");
-            if ((package.Format == PackageFormat.Executable) != (package.Component == Component.Srv)) throw new InvalidDataException("Unsupported component package format.");
+            if ((package.Format == PackageFormat.Executable) != (package.Component == Component.Support)) throw new InvalidDataException("Unsupported component package format.");
             if (package.UnsignedPilot) {
-                if (catalog.Channel != ReleaseChannel.Dev || package.PublisherThumbprint is not null) throw new InvalidDataException("Unsigned pilot packages are allowed only in Dev.");
+                if (catalog.Channel != ReleaseChannel.Development || package.PublisherThumbprint is not null) throw new InvalidDataException("Unsigned pilot packages are allowed only in Dev.");
             } else if (package.PublisherThumbprint is null || !Regex.IsMatch(package.PublisherThumbprint, "^[A-Fa-f0-9]{40}$")) throw new InvalidDataException("A pinned Authenticode publisher is required.");
         }
         return new VerifiedReleaseCatalog(catalog, envelope);

@@ -6,10 +6,10 @@ using System.Text.Json.Serialization;
 
 namespace BravoTro.Core;
 
-public enum DeviceRole { Office, RestaurantServer, Cashier, Kitchen, Waiter }
-public enum ReleaseChannel { Dev, Beta, Production }
-public enum Module { Restaurant, Printing, Support }
-public enum PairingStatus { Pending, Paired, Expired }
+public enum DeviceRole { Office, RestaurantServer, Cashier, Kitchen, Waiter, Support }
+public enum ReleaseChannel { Development, Beta, Production }
+public enum Module { RestaurantOperations, Printing, RemoteSupport }
+public enum PairingStatus { Pending, Approved, Completed }
 
 public static class EnrollmentProtocol
 {

@@ -155,7 +155,7 @@ public sealed class VerifiedDevicePolicy
                 || !string.IsNullOrEmpty(restaurantUri.UserInfo)
                 || !string.IsNullOrEmpty(restaurantUri.Fragment)
                 || restaurantUri.Scheme != Uri.UriSchemeHttps
-                    && (policy.Channel != ReleaseChannel.Dev || restaurantUri.Scheme != Uri.UriSchemeHttp || !restaurantUri.IsLoopback))
+                    && (policy.Channel != ReleaseChannel.Development || restaurantUri.Scheme != Uri.UriSchemeHttp || !restaurantUri.IsLoopback))
                 throw new InvalidDataException("Restaurant address must use HTTPS (Dev permits loopback HTTP).");
         }
         // The fingerprint and its expiry must be given together or left out together. Either one

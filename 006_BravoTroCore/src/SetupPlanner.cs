@@ -15,7 +15,8 @@ public enum Component
     RestaurantServer,
     RestaurantWorkstation,
     PrintAgent,
-    Support
+    Support,
+    Core
 }
 
 public enum StartBehavior
@@ -68,7 +69,7 @@ public static class SetupPlanner
         }
         // Every role except Office needs the Restaurant module, so a Cashier selection with
         // Restaurant disabled throws here.
-        if (selection.Role != DeviceRole.Office && !policy.Enables(Module.Restaurant))
+        if (selection.Role != DeviceRole.Office && !policy.Enables(Module.RestaurantOperations))
         {
             throw new InvalidOperationException("Restaurant is not enabled for this company.");
         }
@@ -100,7 +101,7 @@ public static class SetupPlanner
             notes.Add("Pair the printer agent separately with this same company and intended server; Windows user session required.");
         }
 
-        if (policy.Enables(Module.Support))
+        if (policy.Enables(Module.RemoteSupport))
         {
             components.Add(new(Component.Support, StartBehavior.UserRequest, false));
         }

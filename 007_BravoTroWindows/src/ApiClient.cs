@@ -97,7 +97,7 @@ internal sealed class ApiClient : IDisposable
         // on the loop's check.
         if (response.Content.Headers.ContentLength is > MaxResponseBytes)
             throw new InvalidDataException("La respuesta de Brimezo excede el tamaño permitido.");
-        await using var source = await response.Content.ReadAsStreamAsync(ct);
+        using var source = await response.Content.ReadAsStreamAsync(ct);
         using var buffer = new MemoryStream();
         byte[] chunk = new byte[8192];
         int read;

@@ -228,7 +228,7 @@ internal sealed class MainWindow : Form
         cancel.Click += (_, _) => { operation?.Cancel(); cancel.Enabled = false; connection.Text = "Cancelando de forma segura…"; };
         // The restaurant component is chosen by the current role: the Server role opens the
         // server, and every other role opens access.
-        openRestaurant.Click += async (_, _) => await RunAsync(ct => LaunchAsync(config.Role == DeviceRole.Server ? Component.RestaurantServer : Component.RestaurantAccess, ct));
+        openRestaurant.Click += async (_, _) => await RunAsync(ct => LaunchAsync(config.Role == DeviceRole.RestaurantServer ? Component.RestaurantServer : Component.RestaurantWorkstation, ct));
         openPrint.Click += async (_, _) => await RunAsync(ct => LaunchAsync(Component.PrintAgent, ct));
         support.Click += async (_, _) => await RunAsync(ct => LaunchAsync(Component.Support, ct));
     }
@@ -299,7 +299,7 @@ internal sealed class MainWindow : Form
         // Flags the install as unsigned when any planned component other than restaurant access is
         // marked unsigned in the catalog; the flag changes the dialog text and is passed to the
         // installer.
-        var unsigned = plan.Components.Any(item => item.Component != Component.RestaurantAccess && catalog.Get(item.Component).UnsignedPilot);
+        var unsigned = plan.Components.Any(item => item.Component != Component.RestaurantWorkstation && catalog.Get(item.Component).UnsignedPilot);
         var names = string.Join("\n", plan.Components.Select(item => "• " + ComponentName(item.Component)));
         // Declining the dialog returns quietly and installs nothing.
         if (MessageBox.Show(this, "Se instalarán los componentes autorizados para este equipo:\n\n" + names + (unsigned ? "\n\nEste piloto de Dev contiene componentes sin firma de editor. Se comprobará su catálogo firmado y SHA-256 antes de instalarlos." : "") + "\n\nLos datos y las instalaciones existentes se conservarán. ¿Continuar?", "Instalar BravoTro", MessageBoxButtons.OKCancel, MessageBoxIcon.Information) != DialogResult.OK) return;
@@ -454,7 +454,7 @@ internal sealed class MainWindow : Form
         // An unreadable inventory is treated as empty and logged, so rendering still finishes.
         try { inventory = installer.GetInventory(); }
         catch (Exception exception) { inventory = []; Log("No se pudo leer el estado de los componentes: " + FriendlyError.Describe(exception)); }
-        var restaurant = config.Role == DeviceRole.Server ? Component.RestaurantServer : Component.RestaurantAccess;
+        var restaurant = config.Role == DeviceRole.RestaurantServer ? Component.RestaurantServer : Component.RestaurantWorkstation;
         // Restaurant operations belong to every role except Office; printing only when the flag is
         // explicitly true.
         RenderModule(Module.RestaurantOperations, restaurant, restaurantState, openRestaurant, inventory, config.IsPaired && config.Role is not DeviceRole.Office);
@@ -463,7 +463,7 @@ internal sealed class MainWindow : Form
         var server = inventory.FirstOrDefault(item => item.Component == Component.RestaurantServer && item.TenantId == config.TenantId);
         // The prepare button appears only on a Server device with a server entry for this tenant,
         // and only when the policy enables restaurant operations.
-        provision.Visible = server is not null && config.Role == DeviceRole.Server && lastPolicy?.Enables(Module.RestaurantOperations) == true;
+        provision.Visible = server is not null && config.Role == DeviceRole.RestaurantServer && lastPolicy?.Enables(Module.RestaurantOperations) == true;
         provision.Text = server?.State == InstallationState.Installed ? "Verificar" : "Preparar";
         provision.Enabled = operation is null;
         // The open button is hidden only while the server still needs preparation; with no server
@@ -505,7 +505,7 @@ internal sealed class MainWindow : Form
         {
             ct.ThrowIfCancellationRequested();
             connection.Text = "Verificando " + ComponentName(component) + "…";
-            if (component is Component.RestaurantServer or Component.RestaurantAccess)
+            if (component is Component.RestaurantServer or Component.RestaurantWorkstation)
             {
                 // Opening the restaurant window requires a verified policy, which is passed into
                 // the window.
@@ -569,7 +569,7 @@ internal sealed class MainWindow : Form
     private static string RoleName(DeviceRole role) => role switch
     {
         DeviceRole.Office => "Oficina",
-        DeviceRole.Server => "Servidor de restaurante",
+        DeviceRole.RestaurantServer => "Servidor de restaurante",
         DeviceRole.Cashier => "Caja",
         DeviceRole.Kitchen => "Cocina",
         DeviceRole.Waiter => "Mesero",
@@ -579,7 +579,7 @@ internal sealed class MainWindow : Form
     private static string ComponentName(Component component) => component switch
     {
         Component.RestaurantServer => "Servidor de restaurante",
-        Component.RestaurantAccess => "Acceso al restaurante",
+        Component.RestaurantWorkstation => "Acceso al restaurante",
         Component.PrintAgent => "Agente de impresión",
         Component.Support => "BrimezoSoporte",
         _ => "Componente"

@@ -120,7 +120,7 @@ internal sealed class ClienteServidor : IDisposable
         // 401 and 429 are checked first, so each surfaces with its own exception or message before
         // the generic status check.
         if (r.StatusCode == HttpStatusCode.Unauthorized) throw new AgenteNoAutorizadoException();
-        if (r.StatusCode == HttpStatusCode.TooManyRequests)
+        if (r.StatusCode == (HttpStatusCode)429)
             throw new HttpRequestException("El servidor pidió esperar (demasiadas solicitudes).");
         r.EnsureSuccessStatusCode();
     }
