@@ -21,6 +21,12 @@ public class AuditoriaPagosRespuestaDTO
     public int FacturasSobrepagadas { get; set; }
 
     public List<PagoFacturaAuditoriaDTO> Pagos { get; set; } = new();
+
+    // Campos que llena la auditoría de pagos por factura.
+    public List<PagoFacturaAuditoriaDTO> Filas { get; set; } = new();
+    public int TotalFacturasRevisadas { get; set; }
+    public int TotalSinFacturaLigada { get; set; }
+    public int TotalConAlertas { get; set; }
 }
 
 public class PagoFacturaAuditoriaDTO
@@ -42,6 +48,24 @@ public class PagoFacturaAuditoriaDTO
     public List<Guid> DuplicadoCon { get; set; } = new();
     public List<string> Alertas { get; set; } = new();
     public List<PagoFacturaAuditoriaDetalleDTO> Facturas { get; set; } = new();
+
+    // Campos que llena la auditoría de pagos por factura.
+    public string GrupoCobro { get; set; } = string.Empty;
+    public Guid? ClienteId { get; set; }
+    public Brimezo.Shared.Models.Ordenes.ModalidaddePago Modalidad { get; set; }
+    public decimal ImportePagadoTotal { get; set; }
+    public string FirmaFacturasPago { get; set; } = string.Empty;
+    public Guid? OrdenId { get; set; }
+    public Guid? FacturaOrdenId { get; set; }
+    public Guid FacturaId { get; set; }
+    public string SerieFolio { get; set; } = string.Empty;
+    public string UUID { get; set; } = string.Empty;
+    public DateTime? FechaCreacionFactura { get; set; }
+    public decimal TotalFactura { get; set; }
+    public decimal? PendienteActual { get; set; }
+    public string FirmaFactura { get; set; } = string.Empty;
+    public string Estatus { get; set; } = string.Empty;
+    public List<PagoAuditoriaDTO> Pagos { get; set; } = new();
 }
 
 public class PagoFacturaAuditoriaDetalleDTO
@@ -66,4 +90,16 @@ public class PagoFacturaAuditoriaDetalleDTO
     public bool CoincideConRep { get; set; }
     public bool Sobrepagada { get; set; }
     public bool CfdiDisponible { get; set; }
+}
+
+/// <summary>Otro pago aplicado a la misma factura, con la observación que lo marca.</summary>
+public class PagoAuditoriaDTO
+{
+    public Guid PagoId { get; set; }
+    public string GrupoCobro { get; set; } = string.Empty;
+    public DateTime? FechaPago { get; set; }
+    public Brimezo.Shared.Models.Ordenes.ModalidaddePago Modalidad { get; set; }
+    public decimal ImportePagado { get; set; }
+    public string Observacion { get; set; } = string.Empty;
+    public List<string> Alertas { get; set; } = new();
 }

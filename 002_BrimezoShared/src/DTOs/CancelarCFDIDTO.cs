@@ -14,6 +14,11 @@ public class CancelarCFDIDTO
     public int Motivo { get; set; }
     public Guid? FolioSustitucion { get; set; }
     public bool Pruebas { get; set; }
+
+    // Campos que usan los controladores del servidor.
+    public Guid FacturaId { get; set; }
+    public string? MotivoCancelacion { get; set; }
+    public bool PreferirSatAutoritativo { get; set; }
 }
 
 public class CancelarCFDIResultadoDTO
@@ -30,4 +35,11 @@ public class CancelarCFDIResultadoDTO
     /// </summary>
     public string? JsonEnviadoMultifacturas { get; set; }
     public string? JsonRecibidoMultifacturas { get; set; }
+
+    // Campos que usan los controladores del servidor.
+    public bool Exito { get; set; }
+    public Guid Uuid { get; set; }
+    public string? MotivoCancelacion { get; set; }
+    public DateTime? FechaCancelacion { get; set; }
+    public bool Vencida { get; set; }
 }

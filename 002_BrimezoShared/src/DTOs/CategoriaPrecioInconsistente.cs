@@ -1,5 +1,6 @@
 /*
- * Six category codes; their values are 0 through 5 in declaration order.
+ * Six category codes; their values are 0 through 5 in declaration order. The server's price report
+ * names the same six codes by what each one means; those names stand below as aliases.
  */
 namespace Brimezo.Shared.DTOs;
 
@@ -10,5 +11,12 @@ public enum CategoriaPrecioInconsistente
     B,
     C,
     D,
-    E
+    E,
+
+    WithTaxCeroSinConfiguracion = A1,
+    WithTaxCeroConConfiguracion = A2,
+    SinMenorQueCon = B,
+    ConNoCoincideSGC = C,
+    ConMayorQueSin = D,
+    UnitWithTaxLeakLegacy = E
 }

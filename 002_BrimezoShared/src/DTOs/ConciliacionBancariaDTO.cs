@@ -119,6 +119,10 @@ public class ImportacionResumenDTO
     public int ComplementosTimbrados { get; set; }
     public int ComplementosPendientes { get; set; }
     public int PolizasPendientes { get; set; }
+
+    // Campos que usan los controladores del servidor.
+    public decimal? SaldoInicial { get; set; }
+    public decimal? SaldoFinal { get; set; }
 }
 
 public class GenerarPolizasDTO
@@ -135,6 +139,13 @@ public class GenerarPolizasResultadoDTO
     public int Generadas { get; set; }
     public int Omitidas { get; set; }
     public List<string> Avisos { get; set; } = new();
+
+    // Campos que usan los controladores del servidor.
+    public int Encabezados { get; set; }
+    public int Movimientos { get; set; }
+    public int Depositos { get; set; }
+    public int Retiros { get; set; }
+    public int Omitidos { get; set; }
 }
 
 public class ReglaClasificacionDTO
@@ -153,6 +164,9 @@ public class ReglaClasificacionDTO
     public string? Motivo { get; set; }
     public bool Activa { get; set; }
     public int Prioridad { get; set; }
+
+    // Campos que usan los controladores del servidor.
+    public string? CuentaContable { get; set; }
 }
 
 public class GuardarReglaClasificacionDTO
@@ -196,4 +210,8 @@ public class ResumenClasificacionDTO
     public string? CuentaNombre { get; set; }
     public int Movimientos { get; set; }
     public decimal Total { get; set; }
+
+    // Campos que usan los controladores del servidor.
+    public Guid? UsoCFDIId { get; set; }
+    public string? Etiqueta { get; set; }
 }

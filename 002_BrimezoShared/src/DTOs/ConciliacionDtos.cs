@@ -7,7 +7,10 @@ public enum ConfianzaSugerencia
 {
     Baja,
     Media,
-    Alta
+    Alta,
+
+    // Usados por el servidor y las pantallas.
+    Ninguna
 }
 
 public enum TipoSugerenciaConciliacion
@@ -15,5 +18,18 @@ public enum TipoSugerenciaConciliacion
     Ninguna,
     ConfirmarPagoExistente,
     CrearPago,
-    Clasificar
+    Clasificar,
+
+    // Usados por el servidor y las pantallas.
+    DocumentosPendientes,
+    PagosMultiples,
+    Manual,
+
+    // Otros nombres de los mismos valores.
+    PagoCapturado = ConfirmarPagoExistente,
+    PagoExistente = ConfirmarPagoExistente,
+    UnPago = ConfirmarPagoExistente,
+    ReglaIngresoManual = Clasificar,
+    Regla = Clasificar,
+    SinSugerencia = Ninguna
 }

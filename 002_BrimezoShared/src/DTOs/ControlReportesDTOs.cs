@@ -35,6 +35,10 @@ namespace Brimezo.Shared.DTOs
     {
         public List<ResumenClasificacionDTO> PorCuentaContable { get; set; } = new();
         public List<ResumenClientePagoDTO> PorCliente { get; set; } = new();
+
+        // Campos que usan los controladores del servidor.
+        public List<ResumenClasificacionDTO> Clasificacion { get; set; } = new();
+        public List<ResumenClientePagoDTO> Clientes { get; set; } = new();
     }
 
     /// <summary>
@@ -193,6 +197,15 @@ public class ConfiguracionConciliacionCompraDTO
         public decimal PrecioUnitario { get; set; }
         public decimal ImporteImpuestos { get; set; }
         public decimal Total { get; set; }
+
+        // Campos que usan los controladores del servidor.
+        public string ConceptoSAT { get; set; } = string.Empty;
+        public string UnidadSAT { get; set; } = string.Empty;
+        public decimal ValorUnitario { get; set; }
+        public decimal Importe { get; set; }
+        public decimal Descuento { get; set; }
+        public Guid? CuentaContableSugeridaId { get; set; }
+        public Guid? CCOSugeridoId { get; set; }
     }
 
     /// <summary>
@@ -368,6 +381,15 @@ public class ConfiguracionConciliacionCompraDTO
         public decimal Importe { get; set; }
         public string? Referencia { get; set; }
         public string? Comentario { get; set; }
+
+        // Campos que usan los controladores del servidor.
+        public decimal Monto { get; set; }
+        public DateTime? FechaPago { get; set; }
+        public Guid? BancoId { get; set; }
+        public string? CuentaBancoCodigo { get; set; }
+        public string? NumeroComprobante { get; set; }
+        public string? Notes { get; set; }
+        public string? Detalle { get; set; }
     }
 
     /// <summary>
@@ -419,6 +441,11 @@ public class ConfiguracionConciliacionCompraDTO
         public string? Codigo { get; set; }
         public decimal Disponible { get; set; }
         public Brimezo.Shared.Models.Inventario.TipoTracking Tipo { get; set; }
+
+        // Campos que usan los controladores del servidor.
+        public string? Lote { get; set; }
+        public Guid? AlmacenId { get; set; }
+        public decimal DisponibleDevolucion { get; set; }
     }
 
     /// <summary>
@@ -506,6 +533,10 @@ public class ConfiguracionConciliacionCompraDTO
         public decimal AdeudoContable { get; set; }
         public decimal Diferencia { get; set; }
         public string Causa { get; set; } = null!;
+
+        // Campos que usan los controladores del servidor.
+        public decimal ClientesCargo { get; set; }
+        public string? Flags { get; set; }
     }
 
     /// <summary>
@@ -520,6 +551,16 @@ public class ConfiguracionConciliacionCompraDTO
         public decimal SaldoAnticipos { get; set; }
         public decimal AdeudoContable { get; set; }
         public List<MovimientoContableOrdenDTO> Movimientos { get; set; } = new();
+
+        // Campos que usan los controladores del servidor.
+        public Guid OrdenId { get; set; }
+        public decimal TotalFacturado { get; set; }
+        public decimal TotalPagado { get; set; }
+        public decimal Saldo { get; set; }
+        public decimal IvaGeneradoFactura { get; set; }
+        public decimal IvaCausadoAlCobrar { get; set; }
+        public decimal RetIsrAlPagar { get; set; }
+        public List<PagoOrdenDTO> Pagos { get; set; } = new();
     }
 
     /// <summary>
@@ -549,6 +590,9 @@ public class ConfiguracionConciliacionCompraDTO
         public decimal AdeudoCalculadoTotal { get; set; }
         public decimal AdeudoContableTotal { get; set; }
         public List<VerificadorFilaDTO> Filas { get; set; } = new();
+
+        // Campos que usan los controladores del servidor.
+        public int Ordenes { get; set; }
     }
 
 
@@ -560,10 +604,9 @@ public class ConfiguracionConciliacionCompraDTO
         public int FolioOrden { get; set; }
 
         // Cliente del prospecto
-        public Shared.Models.ClienteModel.ClienteProveedor ClienteProveedor { get; set; } = null!;
+        public Shared.Models.ClienteModel.ClienteProveedor ClienteProveedor { get; set; }
         /// <summary>
-        /// Name and email travel as flat strings beside the full ClienteProveedor object, which is
-        /// initialized with null! and stays null until assigned.
+        /// Name and email travel as flat strings beside the customer-or-supplier kind.
         /// </summary>
         public string? ClienteNombre { get; set; }
         public string? ClienteEmail { get; set; }

@@ -19,21 +19,31 @@ public enum ShippingCarrier
     FedEx,
     DHL,
     USPS,
-    Other
+    Other,
+
+    // Otros nombres de los mismos valores.
+    Desconocida = Unknown
 }
 
 public enum ShippingLabelKind
 {
     Unknown,
     ForwarderIntake,
-    CarrierOriginal
+    CarrierOriginal,
+
+    // Otros nombres de los mismos valores.
+    Desconocido = Unknown
 }
 
 public enum VerificacionPaquete
 {
     PendienteRevision,
     Verificado,
-    CorregidoAMano
+    CorregidoAMano,
+
+    // Otros nombres de los mismos valores.
+    SinVerificar = PendienteRevision,
+    Pendiente = PendienteRevision
 }
 
 public enum TipoArchivoEmbarque
@@ -41,5 +51,11 @@ public enum TipoArchivoEmbarque
     Guia,
     Etiqueta,
     Evidencia,
-    Otro
+    Otro,
+
+    // Otros nombres de los mismos valores.
+    GuiaMadre = Guia,
+    GuiaPrincipal = Guia,
+    GuiaPdf = Guia,
+    EtiquetaPaquete = Etiqueta
 }

@@ -35,6 +35,14 @@ public class CrearRecepcionDTO
     public Guid? ReciboImportacionPaqueteId { get; set; }
     public Guid? OrdenCompraId { get; set; }
     public List<CrearRecepcionLineaDTO> Lineas { get; set; } = new();
+
+    // Campos que usan los controladores del servidor.
+    public Guid? ClienteProveedorId { get; set; }
+    public Guid? UsuarioId { get; set; }
+    public string? Comentario { get; set; }
+    public string? ReceptorUsuarioId { get; set; }
+    public string? AutorizadorUsuarioId { get; set; }
+    public Guid? AlmacenId { get; set; }
 }
 
 public class CrearRecepcionLineaDTO
@@ -49,6 +57,16 @@ public class CrearRecepcionLineaDTO
     public TipoTracking? TipoTracking { get; set; }
     public string? Codigo { get; set; }
     public DateTime? FechaCaducidad { get; set; }
+
+    // Campos que usan los controladores del servidor.
+    public int LineaIndex { get; set; }
+    public Guid? CodigoSecuenciaId { get; set; }
+    public Guid? LoteId { get; set; }
+    public Guid? LoteSerialId { get; set; }
+    public string? CodigoLoteSerie { get; set; }
+    public Guid? UnidadMedidaOrigenId { get; set; }
+    public List<string>? Series { get; set; }
+    public decimal PrecioCosto { get; set; }
 }
 
 public class RecepcionResumenDTO
@@ -69,6 +87,27 @@ public class RecepcionResumenDTO
     public string? ContenedorNombre { get; set; }
     public string? AlmacenNombre { get; set; }
     public bool Cancelada { get; set; }
+
+    // Campos que usan los controladores del servidor.
+    public Guid TransaccionArticuloId { get; set; }
+    public string? ConsecutivoCompuesto { get; set; }
+    public Guid? AlmacenId { get; set; }
+    public Guid? ProveedorClienteId { get; set; }
+    public decimal CantidadTotal { get; set; }
+    public decimal CantidadRecibida { get; set; }
+    public string? Comentarios { get; set; }
+    public string? Contenido { get; set; }
+    public string? Estado { get; set; }
+    public string? EstadoGeneral { get; set; }
+    public string? NumeroControl { get; set; }
+    public string? NumeroControlInterno { get; set; }
+    public string? NumeroFactura { get; set; }
+    public string? OrdenCompra { get; set; }
+    public string? ReferenciaEntrada { get; set; }
+    public string? Responsable { get; set; }
+    public string? TelefonoResponsable { get; set; }
+    public string? BookingOCEmpresa { get; set; }
+    public DateTime? UltimaActualizacion { get; set; }
 }
 
 public class RecepcionDetalleDTO
@@ -88,6 +127,10 @@ public class RecepcionDetalleDTO
     public string? Comentarios { get; set; }
     public bool Cancelada { get; set; }
     public List<RecepcionLineaDetalleDTO> Lineas { get; set; } = new();
+
+    // Campos que usan los controladores del servidor.
+    public int CantidadLineas { get; set; }
+    public decimal CantidadTotal { get; set; }
 }
 
 public class RecepcionLineaDetalleDTO
@@ -270,6 +313,10 @@ public class LoteSerialResumenDTO
     public Guid? ContenedorId { get; set; }
     public string? ContenedorNombre { get; set; }
     public decimal Cantidad { get; set; }
+
+    // Campos que usan los controladores del servidor.
+    public Guid? UbicacionId { get; set; }
+    public decimal CantidadDisponible { get; set; }
 }
 
 /// <summary>

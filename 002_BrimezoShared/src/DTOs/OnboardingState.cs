@@ -7,5 +7,8 @@ public enum OnboardingState
 {
     Pending = 0,
     Partial = 1,
-    Done = 2
+    Done = 2,
+
+    // Otros nombres de los mismos valores.
+    InProgress = Partial
 }

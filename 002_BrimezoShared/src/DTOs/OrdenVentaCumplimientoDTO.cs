@@ -79,6 +79,10 @@ public class LineaPendienteEnvioOrdenDTO
     /// to CantidadDisponibleParaEnvio.
     /// </summary>
     public decimal CantidadAEnviar { get; set; }
+
+    // Campos que usan los controladores del servidor.
+    public decimal Precio { get; set; }
+    public decimal PrecioFinal { get; set; }
 }
 
 public class PreparacionEnvioOrdenDTO
@@ -93,6 +97,10 @@ public class EmbarcarOrdenResultadoDTO
     public EstadoCumplimientoOrden EstadoCumplimiento { get; set; }
     public bool EsParcial { get; set; }
     public decimal CantidadPendiente { get; set; }
+
+    // Campos que usan los controladores del servidor.
+    public Guid OrdenId { get; set; }
+    public int MovimientosGenerados { get; set; }
 }
 
 public class EnvioOrdenResumenDTO
@@ -125,6 +133,11 @@ public class EnvioOrdenLineaResumenDTO
 public class IncidenciaOrdenDTO
 {
     public string Descripcion { get; set; }
+
+    // Campos que usan los controladores del servidor.
+    public Guid? EnvioOrdenId { get; set; }
+    public string? Notas { get; set; }
+    public List<Guid>? ReservaOrdenIds { get; set; }
 }
 
 public class EventoOrdenDTO

@@ -92,5 +92,12 @@ namespace Brimezo.Shared.DTOs
         public int Month { get; set; }
         public decimal TotalAmount { get; set; }
         public int PaymentCount { get; set; }
+
+        // Campos que usan los controladores del servidor.
+        public int Mes { get; set; }
+        public string? MesNombre { get; set; }
+        public decimal TotalGenerado { get; set; }
+        public decimal TotalPagado { get; set; }
+        public decimal Pendiente { get; set; }
     }
 }

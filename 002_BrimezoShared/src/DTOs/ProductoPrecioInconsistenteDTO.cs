@@ -10,6 +10,7 @@ namespace Brimezo.Shared.DTOs
 {
     // Clasificación de un producto según la consistencia entre su precio base (sin impuestos)
     // y su precio con impuestos.
+#if false // built copy: DTOs/CategoriaPrecioInconsistente.cs (the client uses its short members)
     public enum CategoriaPrecioInconsistente
     {
         A1_Consistente,
@@ -19,6 +20,7 @@ namespace Brimezo.Shared.DTOs
         D_FueraDePatron,
         E_Combinado
     }
+#endif
 
     // Un producto con precio base inconsistente con su precio con impuestos.
     public class ProductoPrecioInconsistenteDTO

@@ -16,7 +16,14 @@ public enum EstadoLineaComanda
     Preparando,
     Lista,
     Entregada,
-    Cancelada
+    Cancelada,
+
+    // Otros nombres de los mismos estados.
+    EnPreparacion = Preparando,
+    Listo = Lista,
+    Servida = Entregada,
+    Entregado = Entregada,
+    Cancelado = Cancelada
 }
 
 public static class RolesRestaurante

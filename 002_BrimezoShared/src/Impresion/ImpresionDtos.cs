@@ -8,7 +8,10 @@ namespace Brimezo.Shared.Impresion;
 public enum FormatoImpresion
 {
     Pdf = 0,
-    Raw = 1
+    Raw = 1,
+
+    // Otros nombres de los mismos valores.
+    Texto = Pdf
 }
 
 /// <summary>Estado del trabajo dentro de la cola de impresión.</summary>
@@ -18,7 +21,14 @@ public enum EstadoTrabajoImpresion
     Enviado = 1,
     Impreso = 2,
     Error = 3,
-    Cancelado = 4
+    Cancelado = 4,
+
+    // Usados por el servidor y las pantallas.
+    Tomado,
+
+    // Otros nombres de los mismos valores.
+    Imprimiendo = Tomado,
+    Fallido = Error
 }
 
 /// <summary>Estado de vinculación de una estación de impresión.</summary>
@@ -26,5 +36,9 @@ public enum EstadoVinculacion
 {
     Pendiente = 0,
     Vinculado = 1,
-    Expirado = 2
+    Expirado = 2,
+
+    // Otros nombres de los mismos valores.
+    Expirada = Expirado,
+    Autorizada = Vinculado
 }

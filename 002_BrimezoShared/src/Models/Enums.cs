@@ -28,5 +28,9 @@ public enum TamañoImagen
     x320,
     x640,
     x800,
-    original
+    original,
+
+    // Otros nombres de los mismos valores.
+    Pequeño = thumb,
+    Original = original
 }

@@ -12,7 +12,11 @@ public enum CFDIMaintenanceKind
     RebuildMetadata = 1,
     BackfillPagoLinks = 2,
     DetectIntegrityIssues = 3,
-    ConsultSatCancelStatus = 4
+    ConsultSatCancelStatus = 4,
+    ReconstruirMetadata = RebuildMetadata,
+    DetectIntegrity = DetectIntegrityIssues,
+    ConsultSatStatus = ConsultSatCancelStatus,
+    ConsultarEstatusSAT = ConsultSatCancelStatus
 }
 
 public enum CFDIMaintenanceState
@@ -20,5 +24,6 @@ public enum CFDIMaintenanceState
     Queued = 0,
     Processing = 1,
     Succeeded = 2,
-    Failed = 3
+    Failed = 3,
+    Running = Processing
 }

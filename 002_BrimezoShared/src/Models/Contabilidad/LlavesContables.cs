@@ -17,6 +17,10 @@ public static class LlavesContables
     public const string OrdenPedidosAcreedora = "OrdenPedidosAcreedora";
     public const string CajaOtrosMedios = "CajaOtrosMedios";
     public const string AperturaResultados = "AperturaResultados";
+    public const string RetensionIsrId = "RetencionIsr";
+    // Nombres con que el estado de cuenta de la orden pide las mismas llaves.
+    public const string CuentaClienteId = Clientes;
+    public const string IvaPendienteId = IVANoCobrado;
 
     /// <summary>
     /// Builds the key from the enum member's name text, so a member named X gives Modalidad:X, and

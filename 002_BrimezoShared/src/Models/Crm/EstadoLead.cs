@@ -9,5 +9,8 @@ public enum EstadoLead
     Contactado,
     Calificado,
     Convertido,
-    Descartado
+    Descartado,
+
+    // Otros nombres de los mismos valores.
+    NoInteresado = Descartado
 }

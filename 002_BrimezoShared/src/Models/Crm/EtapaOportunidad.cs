@@ -9,5 +9,13 @@ public enum EtapaOportunidad
     Propuesta,
     Negociacion,
     Ganada,
-    Perdida
+    Perdida,
+
+    // Usados por el servidor y las pantallas.
+    Contactado,
+
+    // Otros nombres de los mismos valores.
+    CerradaGanada = Ganada,
+    CerradaPerdida = Perdida,
+    Prospecto = Prospeccion
 }

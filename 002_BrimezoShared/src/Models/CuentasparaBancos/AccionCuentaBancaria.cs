@@ -13,5 +13,14 @@ public enum AccionCuentaBancaria
     Actualizada,
     EstadoCambiado,
     PredeterminadaCambiada,
-    CorteConciliacionRegistrado
+    CorteConciliacionRegistrado,
+    Alta = Creada,
+    Creacion = Creada,
+    Edicion = Actualizada,
+    Actualizacion = Actualizada,
+    CambioEstado = EstadoCambiado,
+    CambioPredeterminada = PredeterminadaCambiada,
+    PredeterminadaActualizada = PredeterminadaCambiada,
+    CorteRegistrado = CorteConciliacionRegistrado,
+    Conciliacion = CorteConciliacionRegistrado
 }

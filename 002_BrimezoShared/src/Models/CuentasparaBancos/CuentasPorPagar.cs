@@ -5,7 +5,6 @@
  */
 using Newtonsoft.Json;
 using Brimezo.Shared.Models.ClienteModel;
-using Brimezo.Shared.Models.Finanzas;
 using Brimezo.Shared.Models.Nomina;
 using Brimezo.Shared.Models.Ordenes;
 using System;
@@ -57,7 +56,7 @@ namespace Brimezo.Shared.Models.CuentasparaBancos
             Anticipo += importe;
             Saldo_Proveedor -= importe;
             // Only a balance of exactly zero counts as paid.
-            Estado = Saldo_Proveedor == 0m ? EstadoFinancieroCompra.Pagada : EstadoFinancieroCompra.Parcial;
+            Estado = Saldo_Proveedor == 0m ? EstadoFinancieroCompra.Pagada : EstadoFinancieroCompra.ParcialmentePagada;
 
             if (Estado == EstadoFinancieroCompra.Pagada)
                 FechaLiquidacion = fecha;

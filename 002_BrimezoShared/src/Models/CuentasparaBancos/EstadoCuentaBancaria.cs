@@ -15,5 +15,6 @@ public enum EstadoCuentaBancaria
     /// <summary>Bloqueada temporalmente. No acepta nuevas transacciones.</summary>
     Congelada,
     /// <summary>Cerrada permanentemente. No admite reactivación.</summary>
-    Cerrada
+    Cerrada,
+    Activo = Activa
 }

@@ -7,6 +7,8 @@ namespace Brimezo.Shared.Models.CuentasparaBancos
     {
         Titulo,
         Mayor,
-        Auxiliar
+        Auxiliar,
+        Principal = Titulo,
+        Alias = Auxiliar
     }
 }

@@ -12,5 +12,9 @@ public enum PropositoCuentaBancaria
     PagosProveedores,
     Nomina,
     Impuestos,
-    Ahorro
+    Ahorro,
+    Operacion = OperacionGeneral,
+    General = OperacionGeneral,
+    EntradasYSalidas = OperacionGeneral,
+    Pagos = PagosProveedores
 }

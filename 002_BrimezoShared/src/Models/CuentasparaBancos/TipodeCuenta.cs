@@ -6,6 +6,7 @@ namespace Brimezo.Shared.Models.CuentasparaBancos
     public enum TipodeCuenta
     {
         Balance,
-        Resultados
+        Resultados,
+        PerteneceABanco = Balance
     }
 }

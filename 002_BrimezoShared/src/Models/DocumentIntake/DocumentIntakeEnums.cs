@@ -9,7 +9,11 @@ public enum DocumentIntakeStatus
     Queued,
     Processing,
     Completed,
-    Failed
+    Failed,
+
+    // Otros nombres de los mismos valores.
+    Received = Queued,
+    Classified = Completed
 }
 
 public enum DocumentIntakeType
@@ -32,5 +36,18 @@ public enum DocumentIntakeType
 
     DeliveryOrPackingSlip,
 
-    OtherDocument
+    OtherDocument,
+
+    // Usados por el servidor y las pantallas.
+    NonInvoiceTicket,
+
+    // Otros nombres de los mismos valores.
+    Invoice = InvoiceCfdi,
+    FuelInvoice = FuelCfdi,
+    PendingFuelInvoice = FuelTicketPendingInvoice,
+    FuelNonInvoice = FuelTicketPendingInvoice,
+    PendingInvoice = PurchaseTicketPendingInvoice,
+    PaymentReceipt = PaymentProof,
+    DeliveryNote = DeliveryOrPackingSlip,
+    Other = OtherDocument
 }

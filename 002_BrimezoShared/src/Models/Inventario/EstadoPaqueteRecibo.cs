@@ -9,4 +9,6 @@ public enum EstadoPaqueteRecibo
     Identificado,
     Procesado,
     Rechazado,
+    Abierto = Pendiente,
+    CompletoParcial = Identificado
 }

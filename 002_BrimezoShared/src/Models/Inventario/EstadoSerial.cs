@@ -8,5 +8,9 @@ public enum EstadoSerial
     Disponible,
     Reservado,
     Vendido,
-    Bajacontable
+    Bajacontable,
+    EnStock = Disponible,
+    EN_STOCK = Disponible,
+    Consumido = Vendido,
+    Dañado = Bajacontable
 }

@@ -11,5 +11,13 @@ public enum TipoTracking
 
     Serial,
 
-    LoteYSerial
+    LoteYSerial,
+    Ninguno = None,
+    SIN_SEGUIMIENTO = None,
+    SIN_TRACKING = None,
+    Serie = Serial,
+    SERIE = Serial,
+    SERIE_COMPLETO = Serial,
+    Ambos = LoteYSerial,
+    LoteYSerie = LoteYSerial
 }

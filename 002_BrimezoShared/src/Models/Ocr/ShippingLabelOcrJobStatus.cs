@@ -8,5 +8,13 @@ public enum ShippingLabelOcrJobStatus
     Queued,
     Processing,
     Succeeded,
-    Failed
+    Failed,
+
+    // Otros nombres de los mismos estados.
+    Pending = Queued,
+    Procesando = Processing,
+    Completed = Succeeded,
+    Completado = Succeeded,
+    Error = Failed,
+    Fallido = Failed
 }

@@ -19,5 +19,6 @@ public enum DireccionInteraccion
 {
     Entrante,
     Saliente,
-    Interna
+    Interna,
+    Entrada = Entrante
 }

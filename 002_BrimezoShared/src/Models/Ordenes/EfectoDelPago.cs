@@ -6,6 +6,13 @@ namespace Brimezo.Shared.Models.Ordenes
     public enum EfectoDelPago
     {
         debe,
-        haber
+        haber,
+        Ingreso = debe,
+        Cobro = debe,
+        Entrada = debe,
+        CP = debe,
+        AFavor = debe,
+        Egreso = haber,
+        Salida = haber
     }
 }

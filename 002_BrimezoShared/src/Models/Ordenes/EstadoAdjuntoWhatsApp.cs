@@ -15,5 +15,13 @@ public enum EstadoAdjuntoWhatsApp
     Pendiente,
     Descargando,
     Disponible,
-    Error
+    Error,
+    Reintentando,
+    PendienteDescarga = Pendiente,
+    Procesando = Descargando,
+    Descargado = Disponible,
+    Completado = Disponible,
+    Falla = Error,
+    Fallo = Error,
+    FalloDefinitivo = Error
 }

@@ -13,5 +13,19 @@ public enum EstadoCompraOrden
     Recibida,
     Incidencia,
     Cancelada,
-    NoRequiereRecepcion
+    NoRequiereRecepcion,
+    RecepcionConciliada,
+    cerrada,
+    Borrador = NoIniciada,
+    Pendiente = NoIniciada,
+    SinRecepcion = NoIniciada,
+    Confirmada = ConfirmadaProveedor,
+    Aceptada = ConfirmadaProveedor,
+    RecepcionParcial = ParcialmenteRecibida,
+    recibidaParcial = ParcialmenteRecibida,
+    RecibidaCompleta = Recibida,
+    recibida = Recibida,
+    cancelada = Cancelada,
+    NoAplica = NoRequiereRecepcion,
+    ConciliadaPorPrecio = RecepcionConciliada
 }

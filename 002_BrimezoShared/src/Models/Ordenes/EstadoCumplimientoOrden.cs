@@ -19,5 +19,26 @@ public enum EstadoCumplimientoOrden
     NoRequiereEnvio,
     Cancelada,
     /// <summary>Entrega parcial contractual (ej. se entregó 1 de 3 computadoras; se crearía un nuevo documento de "1 computadora" y quedaría pendiente la entrega del resto).</summary>
-    ParcialmenteEnviada
+    ParcialmenteEnviada,
+    Cerrada,
+    Pendiente = NoIniciada,
+    Borrador = NoIniciada,
+    Nueva = NoIniciada,
+    PorAtender = NoIniciada,
+    ConFaltantes = PendienteReserva,
+    Aceptada = PendienteReserva,
+    Autorizada = PendienteReserva,
+    VigenciaProrrogada = Reservada,
+    LiberadaSurtido = Reservada,
+    SurtidaParcial = EnSurtido,
+    Empaque = Empacada,
+    EnPreparacionEnvio = Empacada,
+    Embarcada = Enviada,
+    EnTransito = Enviada,
+    EnvioParcial = ParcialmenteEnviada,
+    Embarque_Parcial = ParcialmenteEnviada,
+    EntregadaParcial = ParcialmenteEnviada,
+    EntregadaTotal = Entregada,
+    EntregadaAlCliente = Entregada,
+    SinEnvio = NoRequiereEnvio
 }

@@ -7,5 +7,7 @@ public enum EstadoDecisionDiferencia
 {
     Pendiente,
     Aceptada,
-    Rechazada
+    Rechazada,
+    Aprobada = Aceptada,
+    Resuelta = Aceptada
 }

@@ -9,5 +9,7 @@ public enum EstadoEnvioOrden
     EnTransito,
     Entregado,
     Incidencia,
-    Cancelado
+    Cancelado,
+    Embarcado = EnTransito,
+    Enviado = EnTransito
 }

@@ -9,5 +9,12 @@ public enum EstadoFacturaProveedor
     EnConciliacion,
     Aprobada,
     Rechazada,
-    Pagada
+    Pagada,
+    Anulada,
+    Cancelada = Anulada,
+    ConDiferencias = EnConciliacion,
+    PorPagar = Aprobada,
+    Confirmada = Aprobada,
+    Contabilizada = Aprobada,
+    Cerrada = Pagada
 }

@@ -9,5 +9,6 @@ public enum EstadoOrdenTrabajo
     EnProceso,
     Terminada,
     Cerrada,
-    Cancelada
+    Cancelada,
+    Solicitado = Pendiente
 }

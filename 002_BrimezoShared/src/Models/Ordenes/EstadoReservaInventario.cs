@@ -7,5 +7,7 @@ public enum EstadoReservaInventario
 {
     Activa,
     Consumida,
-    Liberada
+    Liberada,
+    Reservada = Activa,
+    Reservado = Activa
 }

@@ -14,6 +14,10 @@ namespace Brimezo.Shared.Models.Ordenes
         OrdenDeCompra,
         //Cotizaciones
         CotizacionVenta,
-        CotizacionCompra
+        CotizacionCompra,
+        CompraEntregaCliente,
+        Orden = OrdenDeVenta,
+        Cotizacion = CotizacionVenta,
+        Compra = OrdenDeCompra
     }
 }

@@ -15,6 +15,7 @@ namespace Brimezo.Shared.Models.Ordenes
         MonederoElectronico,
         NotadeCredito,
         Bonificacion,
-        NotaSobrelaVenta
+        NotaSobrelaVenta,
+        Otro
     }
 }

@@ -68,7 +68,7 @@ namespace Brimezo.Shared.Models.Ordenes
                         return Estado.Aceptada;
                 else
                 {
-                    if (Cliente.ClienteProveedor == TipoPersonasContactos.Cliente)
+                    if (Cliente.ClienteProveedor == ClienteProveedor.Cliente)
                         return Estado.Enviada;
                     else
                         return Estado.Recibida;
@@ -178,6 +178,13 @@ namespace Brimezo.Shared.Models.Ordenes
 
         [NotMapped]
         public List<string>? FoliosFacturas { get; set; }
+        [NotMapped]
+        public List<string>? FoliosFacturasCanceladas { get; set; }
+        [NotMapped]
+        public List<string>? FoliosFacturasPrueba { get; set; }
+        public DateTime? FechaAceptada { get; set; }
+        public string? ComentariosComprador { get; set; }
+        public bool ServicioAutomatico { get; set; }
         public Guid? EmpleadoId { get; set; }
 
         public Guid? OportunidadId { get; set; }
@@ -206,7 +213,7 @@ namespace Brimezo.Shared.Models.Ordenes
                 if (Cliente == null)
                     return ModalidaddeEstado.CotizacionVenta;
 
-                if (Cliente.ClienteProveedor == TipoPersonasContactos.Cliente)
+                if (Cliente.ClienteProveedor == ClienteProveedor.Cliente)
                 {
                     if (Aceptada)
                         return ModalidaddeEstado.OrdenDeVenta;

@@ -16,5 +16,13 @@ public enum OrigenPoliza
     Apertura,
     GastoFactura,
     GastoPago,
-    GastoPeriodo
+    GastoPeriodo,
+    InteresPago,
+    Respaldo,
+    Conciliacion = ConciliacionBancaria,
+    Reversa = Reverso,
+    Devengo = DevengoFactura,
+    FacturadeProveedores = GastoFactura,
+    PagoCXP = GastoPago,
+    Cobranza = PagoCliente
 }

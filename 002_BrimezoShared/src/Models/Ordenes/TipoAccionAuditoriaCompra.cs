@@ -15,5 +15,16 @@ public enum TipoAccionAuditoriaCompra
     CuentaPorPagarGenerada,
     PagoRegistrado,
     DevolucionProveedorRegistrada,
-    IncidenciaRegistrada
+    IncidenciaRegistrada,
+    CambioEstadoFinanciero,
+    RecalculoConciliacion = ConciliacionCalculada,
+    AprobarConciliacion = ConciliacionAprobada,
+    Aprobacion = ConciliacionAprobada,
+    Rechazo = ConciliacionRechazada,
+    GenerarCuentaPorPagar = CuentaPorPagarGenerada,
+    RegistrarPago = PagoRegistrado,
+    DevolucionProveedor = DevolucionProveedorRegistrada,
+    Devolucion = DevolucionProveedorRegistrada,
+    DecisionAceptada = DiferenciaAceptada,
+    DecisionRechazada = DiferenciaRechazada
 }

@@ -11,5 +11,8 @@ public enum TipoDiferenciaCompra
     DiferenciaPrecio,
     DiferenciaImpuesto,
     DiferenciaMonto,
-    Danio
+    Danio,
+    DiferenciaCantidad,
+    Devolucion,
+    Manual
 }

@@ -15,5 +15,11 @@ public enum TipoEventoCompraOrden
     Cancelada,
     RegresadaACotizacion,
     OrdenHistoricaIncorporada,
-    DevolucionProveedor
+    DevolucionProveedor,
+    DevolucionSinAjuste,
+    EmisionOrden = OrdenEmitida,
+    ConfirmacionProveedor = ConfirmadaProveedor,
+    EnTransitoProveedor = MarcadaEnTransito,
+    HistoricoIngresado = OrdenHistoricaIncorporada,
+    CompraRegresadaCotizacion = RegresadaACotizacion
 }

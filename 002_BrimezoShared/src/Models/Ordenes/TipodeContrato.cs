@@ -1,5 +1,6 @@
 /*
- * Contract type: payroll, service, or credit.
+ * Contract type: payroll, service, credit, or a customer contract paid in monthly payments or in
+ * instalments.
  */
 namespace Brimezo.Shared.Models.Ordenes
 {
@@ -7,6 +8,8 @@ namespace Brimezo.Shared.Models.Ordenes
     {
         Nomina,
         Servicio,
-        Crédito
+        Credito,
+        Mensualidad,
+        Parcialidades
     }
 }

@@ -7,5 +7,11 @@ public enum EstadoPendiente
 {
     Pendiente,
     EnCurso,
-    Hecha
+    Hecha,
+
+    // Otros nombres de los mismos valores.
+    Terminado = Hecha,
+    Completado = Hecha,
+    Pagado = Hecha,
+    Abierto = Pendiente
 }

@@ -10,5 +10,8 @@ public enum FrecuenciaServicio
 {
     Mensual,
     Anual,
-    PorFactura
+    PorFactura,
+
+    // Otros nombres de los mismos valores.
+    SoloPorCFDI = PorFactura
 }

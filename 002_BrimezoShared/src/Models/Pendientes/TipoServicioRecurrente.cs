@@ -12,5 +12,9 @@ public enum TipoServicioRecurrente
     Internet,
     Renta,
     Software,
-    Servidor
+    Servidor,
+
+    // Otros nombres de los mismos valores.
+    Telefonia = LineaCelular,
+    Servidores = Servidor
 }

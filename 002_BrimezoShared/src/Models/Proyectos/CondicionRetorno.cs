@@ -9,5 +9,10 @@ public enum CondicionRetorno
 {
     Buena,
     [Display(Name = "Dañada")]Dañada,
-    Perdida
+    Perdida,
+
+    // Otros nombres de los mismos valores.
+    Bueno = Buena,
+    Reparable = Dañada,
+    Robado = Perdida
 }

@@ -8,5 +8,9 @@ public enum EstadoHerramienta
     Disponible,
     EnUso,
     Mantenimiento,
-    Baja
+    Baja,
+
+    // Otros nombres de los mismos valores.
+    EnReparacion = Mantenimiento,
+    EnTransito = EnUso
 }

@@ -14,5 +14,15 @@ public enum EstadoTarea
     EnProceso,
     Bloqueada,
     Completada,
-    Cancelada
+    Cancelada,
+
+    // Usados por el servidor y las pantallas.
+    EnEspera,
+    Lista,
+
+    // Otros nombres de los mismos valores.
+    NoAsignada = Nueva,
+    Asignado = Asignada,
+    Pendiente = Nueva,
+    Terminado = Completada
 }

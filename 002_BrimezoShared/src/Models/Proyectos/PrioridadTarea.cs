@@ -8,5 +8,8 @@ public enum PrioridadTarea
     Baja=-1,
     Normal= 0,
     Alta = 1,
-    Urgente=2
+    Urgente=2,
+
+    // Otros nombres de los mismos valores.
+    Media = Normal
 }

@@ -8,7 +8,6 @@
  * classes carries an InquilinoId.
  */
 using Brimezo.Shared.Models.ClienteModel;
-using Brimezo.Shared.Models.Compras;
 using Brimezo.Shared.Models.Nomina;
 using System;
 using System.Collections.Generic;

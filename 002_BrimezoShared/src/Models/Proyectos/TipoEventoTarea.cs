@@ -10,5 +10,9 @@ public enum TipoEventoTarea
     Reasignacion,
     CambioEstado,
     Progreso,
-    Comentario
+    Comentario,
+
+    // Otros nombres de los mismos valores.
+    CambioProgreso = Progreso,
+    ComentarioAgregado = Comentario
 }

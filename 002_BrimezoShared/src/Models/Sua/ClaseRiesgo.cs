@@ -6,5 +6,12 @@ public enum ClaseRiesgo
     II = 2,
     III = 3,
     IV = 4,
-    V = 5
+    V = 5,
+
+    // Los mismos valores con el nombre completo de la clase.
+    ClaseI = I,
+    ClaseII = II,
+    ClaseIII = III,
+    ClaseIV = IV,
+    ClaseV = V,
 }

@@ -7,5 +7,10 @@ public enum EstadoPeriodoSua
 {
     Abierto,
     Calculado,
-    Pagado
+    Pagado,
+
+    // Otros nombres de los mismos estados.
+    Capturado = Abierto,
+    Borrador = Abierto,
+    PagadoVenceFechado = Pagado,
 }

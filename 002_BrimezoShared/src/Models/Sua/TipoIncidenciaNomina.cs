@@ -8,5 +8,9 @@ public enum TipoIncidenciaNomina
     HorasExtra = 1,
     Incapacidad = 2,
     Falta = 3,
-    Vacaciones = 4
+    Vacaciones = 4,
+
+    // Otros nombres de los mismos tipos.
+    Ausentismo = Falta,
+    IncapacidadPatron = Incapacidad,
 }

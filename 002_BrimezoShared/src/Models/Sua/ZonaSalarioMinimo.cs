@@ -6,5 +6,9 @@ namespace Brimezo.Shared.Models.Sua;
 public enum ZonaSalarioMinimo
 {
     General,
-    Frontera
+    Frontera,
+
+    // Otros nombres con que las pantallas y el timbrado llaman a la zona fronteriza.
+    FronteraNorte = Frontera,
+    Zona03Frontera = Frontera,
 }

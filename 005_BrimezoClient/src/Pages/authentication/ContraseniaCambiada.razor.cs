@@ -15,7 +15,6 @@ using Brimezo.Client.BrimezoBlazor.Componentes.Imagen;
 using Brimezo.Client.BrimezoBlazor.Componentes.Tipografia;
 using Brimezo.Client.BrimezoBlazor.Enum;
 using Brimezo.Client.Repositorios;
-using Brimezo.Client.BrimezoBlazor.Interfaces;
 using Brimezo.Client.Shared.templateautenticacion;
 using Brimezo.Shared.DTOs;
 

@@ -34,7 +34,7 @@ namespace Brimezo.Client.Pages.authentication
             // TemplateSesion is the outermost component, and everything else reaches it as
             // ChildContent. Each nested lambda gets its own builder (__builder2 to __builder6) and
             // renders exactly one level of child content.
-            __builder.OpenComponent<global::Brimezo.Client.Shared.authentication.TemplateSesion>(0);
+            __builder.OpenComponent<global::Brimezo.Client.Pages.authentication.TemplateSesion>(0);
             __builder.AddAttribute(1, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
                 __builder2.OpenComponent<global::Brimezo.Client.BrimezoBlazor.Componentes.Card.Card>(2);
                 __builder2.AddComponentParameter(3, "Style", "background-color:#fff;");
@@ -300,7 +300,7 @@ namespace __Blazor.Brimezo.Client.Pages.authentication.OlvidoContraseña
         {
         // All five parameters must be added while the component frame is open, which is why
         // CloseComponent comes last.
-        __builder.OpenComponent<global::Brimezo.Client.BrimezoBlazor.Componentes.Input.InputText<TValue>>(seq);
+        __builder.OpenComponent<global::Brimezo.Client.BrimezoBlazor.Componentes.Input.CampoTexto<TValue>>(seq);
         __builder.AddComponentParameter(__seq0, "InputType", InputType);
         __builder.AddComponentParameter(__seq1, "Label", Label);
         __builder.AddComponentParameter(__seq2, "ValueExpression", ValueExpression);

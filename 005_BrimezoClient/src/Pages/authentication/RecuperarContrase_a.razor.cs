@@ -34,7 +34,7 @@ namespace Brimezo.Client.Pages.authentication
         /// </summary>
         protected override void BuildRenderTree(global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
         {
-            __builder.OpenComponent<global::Brimezo.Client.Shared.authentication.TemplateSesion>(0);
+            __builder.OpenComponent<global::Brimezo.Client.Pages.authentication.TemplateSesion>(0);
             __builder.AddAttribute(1, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
                 __builder2.OpenComponent<global::Brimezo.Client.BrimezoBlazor.Componentes.Card.Card>(2);
                 __builder2.AddComponentParameter(3, "Style", "background-color:#fff;");
@@ -435,7 +435,7 @@ namespace __Blazor.Brimezo.Client.Pages.authentication.RecuperarContraseña
         /// </summary>
         public static void CreateCampoTexto_0<TValue>(global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder, int seq, int __seq0, global::System.String Id, int __seq1, global::System.String Label, int __seq2, global::Brimezo.Client.BrimezoBlazor.Enum.InputType InputType, int __seq3, global::Brimezo.Client.BrimezoBlazor.Enum.Adornment Adornment, int __seq4, global::System.String AdornmentIcon, int __seq5, global::Microsoft.AspNetCore.Components.EventCallback<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs> OnAdornmentClick, int __seq6, global::System.Linq.Expressions.Expression<global::System.Func<TValue>> ValueExpression, int __seq7, TValue Value, int __seq8, global::Microsoft.AspNetCore.Components.EventCallback<TValue> ValueChanged)
         {
-        __builder.OpenComponent<global::Brimezo.Client.BrimezoBlazor.Componentes.Input.InputText<TValue>>(seq);
+        __builder.OpenComponent<global::Brimezo.Client.BrimezoBlazor.Componentes.Input.CampoTexto<TValue>>(seq);
         __builder.AddComponentParameter(__seq0, "Id", Id);
         __builder.AddComponentParameter(__seq1, "Label", Label);
         __builder.AddComponentParameter(__seq2, "InputType", InputType);
@@ -453,7 +453,7 @@ namespace __Blazor.Brimezo.Client.Pages.authentication.RecuperarContraseña
         /// </summary>
         public static void CreateCampoTexto_1<TValue>(global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder, int seq, int __seq0, global::System.String Id, int __seq1, global::System.String Label, int __seq2, global::Brimezo.Client.BrimezoBlazor.Enum.InputType InputType, int __seq3, global::Brimezo.Client.BrimezoBlazor.Enum.Adornment Adornment, int __seq4, global::System.String AdornmentIcon, int __seq5, global::Microsoft.AspNetCore.Components.EventCallback<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs> OnAdornmentClick, int __seq6, global::System.Linq.Expressions.Expression<global::System.Func<TValue>> ValueExpression, int __seq7, TValue Value, int __seq8, global::Microsoft.AspNetCore.Components.EventCallback<TValue> ValueChanged)
         {
-        __builder.OpenComponent<global::Brimezo.Client.BrimezoBlazor.Componentes.Input.InputText<TValue>>(seq);
+        __builder.OpenComponent<global::Brimezo.Client.BrimezoBlazor.Componentes.Input.CampoTexto<TValue>>(seq);
         __builder.AddComponentParameter(__seq0, "Id", Id);
         __builder.AddComponentParameter(__seq1, "Label", Label);
         __builder.AddComponentParameter(__seq2, "InputType", InputType);

@@ -61,23 +61,23 @@ namespace Brimezo.Client.Pages.carrito
         [Parameter]
         public RenderFragment ChildContent { get; set; } = null!;
 
-        public Shared.Models.ConfigProducto.Carrito Carrito { get; set; } = null!;
+        public Brimezo.Shared.Models.ConfigProducto.Carrito Carrito { get; set; } = null!;
 
         /// <summary>
         /// Not created here. A consumer must assign it before GuardarOrden, EditarCotizacion or the
         /// copy methods. A successful load in CargarDetalleOrden replaces it with the server copy.
         /// </summary>
-        public Shared.Models.Ordenes.Orden Orden { get; set; } = null!;
+        public Brimezo.Shared.Models.Ordenes.Orden Orden { get; set; } = null!;
 
-        public Shared.Models.Ordenes.CarritoContrato CarritoContrato { get; set; } = null!;
+        public Brimezo.Shared.Models.Ordenes.CarritoContrato CarritoContrato { get; set; } = null!;
 
         /// <summary>
         /// Follows the same rule as Orden: a consumer sets it before GuardarOrdenContrato, and
         /// CargarDetalleOrdenContrato replaces it.
         /// </summary>
-        public Shared.Models.Ordenes.OrdenParaContrato OrdenParaContrato { get; set; } = null!;
+        public Brimezo.Shared.Models.Ordenes.OrdenParaContrato OrdenParaContrato { get; set; } = null!;
 
-        public Shared.Models.ClienteModel.Cliente ClienteSeleccionado { get; set; } = null!;
+        public Brimezo.Shared.Models.ClienteModel.Cliente ClienteSeleccionado { get; set; } = null!;
 
         public bool EsSuscripcion { get; set; } = false;
 
@@ -106,7 +106,7 @@ namespace Brimezo.Client.Pages.carrito
             {
                 CarritoContrato = new()
                 {
-                    Parcialidades = new List<Shared.Models.Ordenes.ParcialidadesCarrito>(),
+                    Parcialidades = new List<Brimezo.Shared.Models.Ordenes.ParcialidadesCarrito>(),
                     TiempoDeVidaEnSegundos = 100,
                     UltimoAcceso = DateTime.Now,
                     ImporteparaAjustar = 0.00M,
@@ -225,7 +225,7 @@ namespace Brimezo.Client.Pages.carrito
         /// </summary>
         private async Task CargarDetalleOrden(Guid Id)
         {
-            var httpResponse = await repositorio.Get<Shared.Models.Ordenes.Orden>($"api/Orden/{Id}");
+            var httpResponse = await repositorio.Get<Brimezo.Shared.Models.Ordenes.Orden>($"api/Orden/{Id}");
 
             if (httpResponse.Error)
             {
@@ -280,7 +280,7 @@ namespace Brimezo.Client.Pages.carrito
         /// </summary>
         private async Task CargarDetalleOrdenContrato(Guid Id)
         {
-            var httpResponse = await repositorio.Get<Shared.Models.Ordenes.OrdenParaContrato>($"api/Contrato/OrdenContratoDetalle/{Id}");
+            var httpResponse = await repositorio.Get<Brimezo.Shared.Models.Ordenes.OrdenParaContrato>($"api/Contrato/OrdenContratoDetalle/{Id}");
 
             if (httpResponse.Error)
             {

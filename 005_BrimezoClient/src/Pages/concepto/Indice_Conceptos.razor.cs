@@ -260,7 +260,7 @@ namespace Brimezo.Client.Pages.concepto
                         foreach (var item in System.Enum.GetValues(typeof(TipoDeConcepto)))
                         {
                             opciones.OpenComponent<DesplegableItem<string>>(101);
-                            opciones.AddComponentParameter(102, "Value", item.ToString());
+                            opciones.AddComponentParameter(102, "Item", item.ToString());
                             opciones.AddComponentParameter(103, "ChildContent", (RenderFragment<string>)(context => texto => texto.AddContent(104, item)));
                             opciones.CloseComponent();
                         }

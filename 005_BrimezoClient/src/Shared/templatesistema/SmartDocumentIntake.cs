@@ -104,7 +104,7 @@ public class SmartDocumentIntake : ComponentBase, IDisposable
     private Guid? _justCreated;
 
     /// <summary>
-    /// Requests still in Received or Processing, recomputed from Dashboard on every access; empty
+    /// Requests still in Queued or Processing, recomputed from Dashboard on every access; empty
     /// when Dashboard or its list is null.
     /// </summary>
     private IEnumerable<DocumentIntakeItemDTO> ActiveRequests =>
@@ -215,8 +215,8 @@ public class SmartDocumentIntake : ComponentBase, IDisposable
                 builder.CloseElement();
                 builder.CloseElement();
 
-                // Each card shows one of three bodies: progress for Received or Processing, type
-                // and link for Classified, and otherwise the error message, which covers Failed
+                // Each card shows one of three bodies: progress for Queued or Processing, type
+                // and link for Completed, and otherwise the error message, which covers Failed
                 // and any other status.
                 if (IsActive(request))
                 {
@@ -238,7 +238,7 @@ public class SmartDocumentIntake : ComponentBase, IDisposable
                     builder.AddContent(63, "%");
                     builder.CloseElement();
                 }
-                else if (request.Status == DocumentIntakeStatus.Classified)
+                else if (request.Status == DocumentIntakeStatus.Completed)
                 {
                     builder.OpenElement(64, "div");
                     builder.AddAttribute(65, "class", "mt-2");
@@ -394,9 +394,9 @@ public class SmartDocumentIntake : ComponentBase, IDisposable
 
     private static bool IsActive(DocumentIntakeItemDTO request)
     {
-        // Received and Processing count as active; this decides both the progress body and the
+        // Queued and Processing count as active; this decides both the progress body and the
         // active badge count.
-        return request.Status == DocumentIntakeStatus.Received
+        return request.Status == DocumentIntakeStatus.Queued
             || request.Status == DocumentIntakeStatus.Processing;
     }
 
@@ -405,18 +405,18 @@ public class SmartDocumentIntake : ComponentBase, IDisposable
     /// </summary>
     private static string StatusText(DocumentIntakeStatus status) => status switch
     {
-        DocumentIntakeStatus.Received => "En cola",
+        DocumentIntakeStatus.Queued => "En cola",
         DocumentIntakeStatus.Processing => "Analizando",
-        DocumentIntakeStatus.Classified => "Lista",
+        DocumentIntakeStatus.Completed => "Lista",
         DocumentIntakeStatus.Failed => "Error",
         _ => status.ToString()
     };
 
     private static string StatusClass(DocumentIntakeStatus status) => status switch
     {
-        DocumentIntakeStatus.Received => "badge-soft-warning",
+        DocumentIntakeStatus.Queued => "badge-soft-warning",
         DocumentIntakeStatus.Processing => "badge-soft-primary",
-        DocumentIntakeStatus.Classified => "badge-soft-success",
+        DocumentIntakeStatus.Completed => "badge-soft-success",
         DocumentIntakeStatus.Failed => "badge-soft-danger",
         _ => "badge-soft-secondary"
     };
@@ -426,29 +426,29 @@ public class SmartDocumentIntake : ComponentBase, IDisposable
     /// </summary>
     private static string TypeText(DocumentIntakeType type) => type switch
     {
-        DocumentIntakeType.Invoice => "Factura / CFDI",
-        DocumentIntakeType.PendingFuelInvoice => "Gasolina por facturar",
-        DocumentIntakeType.FuelInvoice => "CFDI de gasolina",
-        DocumentIntakeType.PendingInvoice => "Ticket por facturar",
+        DocumentIntakeType.InvoiceCfdi => "Factura / CFDI",
+        DocumentIntakeType.FuelTicketPendingInvoice => "Gasolina por facturar",
+        DocumentIntakeType.FuelCfdi => "CFDI de gasolina",
+        DocumentIntakeType.PurchaseTicketPendingInvoice => "Ticket por facturar",
         DocumentIntakeType.ExpenseReceipt => "Comprobante de gasto",
-        DocumentIntakeType.PaymentReceipt => "Comprobante de pago",
+        DocumentIntakeType.PaymentProof => "Comprobante de pago",
         DocumentIntakeType.ShippingLabel => "Etiqueta de envío",
-        DocumentIntakeType.DeliveryNote => "Remisión / entrega",
-        DocumentIntakeType.Other => "Otro documento",
+        DocumentIntakeType.DeliveryOrPackingSlip => "Remisión / entrega",
+        DocumentIntakeType.OtherDocument => "Otro documento",
         _ => "Sin clasificar"
     };
 
     /// <summary>
-    /// Other, ShippingLabel and DeliveryNote have no arm and take the primary style.
+    /// OtherDocument, ShippingLabel and DeliveryOrPackingSlip have no arm and take the primary style.
     /// </summary>
     private static string TypeClass(DocumentIntakeType type) => type switch
     {
-        DocumentIntakeType.PendingFuelInvoice => "badge-soft-warning",
-        DocumentIntakeType.PendingInvoice => "badge-soft-warning",
-        DocumentIntakeType.FuelInvoice => "badge-soft-success",
-        DocumentIntakeType.Invoice => "badge-soft-success",
+        DocumentIntakeType.FuelTicketPendingInvoice => "badge-soft-warning",
+        DocumentIntakeType.PurchaseTicketPendingInvoice => "badge-soft-warning",
+        DocumentIntakeType.FuelCfdi => "badge-soft-success",
+        DocumentIntakeType.InvoiceCfdi => "badge-soft-success",
         DocumentIntakeType.ExpenseReceipt => "badge-soft-info",
-        DocumentIntakeType.PaymentReceipt => "badge-soft-info",
+        DocumentIntakeType.PaymentProof => "badge-soft-info",
         DocumentIntakeType.Unknown => "badge-soft-secondary",
         _ => "badge-soft-primary"
     };

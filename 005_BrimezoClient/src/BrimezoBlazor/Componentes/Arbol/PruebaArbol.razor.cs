@@ -29,7 +29,7 @@ namespace Brimezo.Client.BrimezoBlazor.Componentes.Arbol
     }
 
     [Route("/arbol")]
-    public partial class PruebaArbolList : ComponentBase
+    public partial class PruebaArbol : ComponentBase
     {
         public Team? NodoSeleccionado { get; set; }
 

@@ -28,7 +28,7 @@ public class CampoTextoDosLineas : ComponentBase
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        builder.OpenComponent<CampoTexto<string>>(0);
+        builder.OpenComponent<Input.CampoTexto<string>>(0);
         builder.AddAttribute(1, "id", Id);
         builder.AddAttribute(2, "Placeholder", PlaceholderPrimerRenglon);
         builder.AddAttribute(3, "Disabled", Disabled);
@@ -37,7 +37,7 @@ public class CampoTextoDosLineas : ComponentBase
         builder.AddAttribute(6, "ValueChanged", EventCallback.Factory.Create<string?>(this, CambioPrimerRenglon));
         builder.CloseComponent();
         builder.AddMarkupContent(7, "\n\n");
-        builder.OpenComponent<CampoTexto<string>>(8);
+        builder.OpenComponent<Input.CampoTexto<string>>(8);
         builder.AddAttribute(9, "id", SegundoId);
         builder.AddAttribute(10, "Class", "mt-1");
         builder.AddAttribute(11, "Placeholder", PlaceholderSegundoRenglon);

@@ -4,7 +4,7 @@
 using Microsoft.AspNetCore.Components;
 namespace Brimezo.Client.BrimezoBlazor.Componentes.CampoTexto
 {
-    public class MudTextFieldString : CampoTexto<string>
+    public class MudTextFieldString : Input.CampoTexto<string>
     {
         public MudTextFieldString()
         {

@@ -16,7 +16,7 @@ using Brimezo.Client.BrimezoBlazor.Utilities;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 
-namespace Brimezo.Client.BrimezoBlazor.Componentes.CasillaVerificacion
+namespace Brimezo.Client.BrimezoBlazor.Componentes.Input
 {
     /// <summary>
     /// Este input puede tener un valor nulo si se activa como <see cref="TriState"/>

@@ -11,7 +11,7 @@ using Brimezo.Client.BrimezoBlazor.Base;
 using Brimezo.Client.BrimezoBlazor.Utilities;
 using Microsoft.AspNetCore.Components;
 
-namespace Brimezo.Client.BrimezoBlazor.Componentes.InputFecha
+namespace Brimezo.Client.BrimezoBlazor.Componentes.Input
 {
     public partial class InputFecha<TValue> : ComponentBase
     {

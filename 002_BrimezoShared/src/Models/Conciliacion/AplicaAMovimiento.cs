@@ -1,0 +1,11 @@
+/*
+ * Which statement lines a classification rule applies to: deposits, withdrawals or both.
+ */
+namespace Brimezo.Shared.Models.Conciliacion;
+
+public enum AplicaAMovimiento
+{
+    Ambos,
+    Depositos,
+    Retiros
+}

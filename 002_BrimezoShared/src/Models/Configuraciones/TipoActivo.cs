@@ -1,0 +1,24 @@
+/*
+ * Kind of file a tenant stores as an InquilinoAsset: the CSD certificate and private key used to
+ * sign CFDI, the main logo and the logo printed on tickets.
+ */
+namespace Brimezo.Shared.Models.Configuraciones;
+
+public enum TipoActivo
+{
+    CertificadoCsd,
+    LlavePrivadaCsd,
+    Logotipo,
+    LogoTicket,
+    CertificadoCer = CertificadoCsd,
+    Certificado = CertificadoCsd,
+    Cer = CertificadoCsd,
+    CertificadoSat = CertificadoCsd,
+    LlavePrivadaKey = LlavePrivadaCsd,
+    Key = LlavePrivadaCsd,
+    Cve = LlavePrivadaCsd,
+    LlavePrivadaSat = LlavePrivadaCsd,
+    LogoPrincipal = Logotipo,
+    Logo = Logotipo,
+    Fot = Logotipo
+}

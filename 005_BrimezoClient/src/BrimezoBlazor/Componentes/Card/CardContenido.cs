@@ -1,0 +1,33 @@
+/*
+ * The body of a Card: its child content inside one div.
+ */
+using System.Collections.Generic;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
+using Brimezo.Client.BrimezoBlazor.Base;
+using Brimezo.Client.BrimezoBlazor.Utilities;
+
+namespace Brimezo.Client.BrimezoBlazor.Componentes.Card
+{
+    /// <summary>
+    /// Contenido de la tarjeta <see cref="Card"/>.
+    /// </summary>
+    public class CardContenido : ProComponentBase
+    {
+        protected string Classname => new CssBuilder("pro-card-content")
+                                          .AddClass(Class)
+                                       .Build();
+
+        [Parameter] public RenderFragment ChildContent { get; set; }
+
+        protected override void BuildRenderTree(RenderTreeBuilder builder)
+        {
+            builder.OpenElement(0, "div");
+            builder.AddMultipleAttributes(1, (IEnumerable<KeyValuePair<string, object>>)UserAttributes);
+            builder.AddAttribute(2, "class", Classname);
+            builder.AddAttribute(3, "style", Style);
+            builder.AddContent(4, ChildContent);
+            builder.CloseElement();
+        }
+    }
+}
