@@ -5,6 +5,7 @@ using iTextSharp.text;
 using iTextSharp.text.pdf;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.DataProtection;
 using Microsoft.AspNetCore.ResponseCompression;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.HttpOverrides;
@@ -300,7 +301,7 @@ namespace Brimezo.Server
                 services.AddHostedService<OcrNodeCoordinator>();
             }
             services.AddTransient<FacturacionJob>();
-            services.AddScoped<IAjustesdelSistema, AjustesdelSistemaService>();
+            services.AddScoped<IAjustesdelSistema, AjustesdelSistema>();
             // Servicio de inventario: una fuente unica para calcular existencias y
             // registrar entradas, salidas, ajustes y traspasos (Kardex).
             services.AddScoped<IInventarioService, InventarioService>();

@@ -19,7 +19,6 @@ using Brimezo.Shared.Models.Auditoria;
 using Brimezo.Shared.Models.ClienteModel;
 using Brimezo.Shared.Models.Errores;
 using Brimezo.Shared.Models.Configuraciones;
-using Brimezo.Shared.Models.Empresa;
 
 namespace Brimezo.Server.Contexts;
 

@@ -2,12 +2,9 @@
  * Sets up the Identity-backed EF Core context, capturing the optional request accessor, the
  * optional logger and an auditing flag when it is built.
  */
-using Brimezo.Shared.Models.Auth;
-using Brimezo.Shared.Extensions;
 using Microsoft.AspNetCore.Http;
 using Brimezo.Shared.Models.Auditoria;
 using Brimezo.Shared.Models;
-using Brimezo.Server.Security;
 using Microsoft.AspNetCore.Identity.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;

@@ -5,7 +5,6 @@
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Identity.EntityFrameworkCore;
 using Brimezo.Shared.Models.Configuraciones;
-using Brimezo.Shared.Models.Empresa;
 using System;
 
 namespace Brimezo.Server.Contexts

@@ -79,7 +79,7 @@ public class ArchivosRepositorio
     /// Returns the id of a saved file record, or Guid.Empty when the 3.3 collection ends up with no
     /// invoice for this UUID.
     /// </summary>
-    public Guid UploadXML(MemoryStream ms, Guid InquilinoId, string comentario, byte[]? logoBytes = null)
+    public Guid UploadXML(MemoryStream ms, Guid InquilinoId, string comentario = "", byte[]? logoBytes = null)
     {
         ms.Position = 0;
         string cadena = string.Empty;

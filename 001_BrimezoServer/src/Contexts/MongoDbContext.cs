@@ -9,7 +9,6 @@ using MongoDB.Bson.Serialization;
 using MongoDB.Driver;
 using Brimezo.Server.Helpers;
 using Brimezo.Server.Models.Ocr;
-using Brimezo.Shared.Context;
 using Brimezo.Shared.Models;
 using Brimezo.Shared.Models.CFDI4;
 

@@ -206,7 +206,7 @@ namespace Brimezo.Server.Controllers
             // Clientes row whose ClienteId equals the tenant id, then the user's own Cliente.
             var rfcConfigurado = await context.Conceptos
                 .AsNoTracking()
-                .Where(x => x.InquilinoId == inquilinoId && (int)x.Tipo == (int)Enumerables.TipoConcepto.RfcEmpresa)
+                .Where(x => x.InquilinoId == inquilinoId && x.Tipo == TipoDeConcepto.RFC_EMISOR)
                 .Select(x => x.Valor)
                 .FirstOrDefaultAsync(HttpContext.RequestAborted);
 

@@ -26,7 +26,6 @@ using Brimezo.Shared.Helpers;
 using Brimezo.Shared.Models;
 using Brimezo.Shared.Models.Configuraciones;
 using Brimezo.Shared.Models.ClienteModel;
-using Brimezo.Shared.Models.SATModel;
 using System.IO;
 
 
@@ -236,7 +235,7 @@ namespace Brimezo.Server.Controllers
                 // empty when the company has no settings rows.
                 ajusteglobal = context.ConfiguracionAjustes
                 .Include(x => x.Concepto)
-                .Where(x=>x.Concepto.Jerarquia == TipoDeNivelAjuste.Global).ToList();
+                .Where(x=>x.Concepto.Jerarquia == Jerarquia.Global).ToList();
             }
             var RequiereFactura = _ajustesdelSistema.ObtenerAjustesGlobalesBoolRequiereFactura(ajusteglobal);
 

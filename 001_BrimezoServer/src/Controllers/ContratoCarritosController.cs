@@ -6,8 +6,8 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
-using Brimezo.Server.SignalR;
 using Brimezo.Shared.Models;
+using Brimezo.Shared.Models.Ordenes;
 
 namespace Brimezo.Server.Controllers
 {
@@ -16,7 +16,7 @@ namespace Brimezo.Server.Controllers
     public class ContratoCarritosController : ControllerBase
     {
         [HttpPut("/api/ContratoCarritos")]
-        public async Task<IActionResult> ModificarAsync(ContratoCarrito contrato)
+        public async Task<IActionResult> ModificarAsync(CarritoContrato contrato)
         {
             // Always answers 200 OK without reading, validating or storing the received cart line.
             return Ok();

@@ -77,7 +77,7 @@ public class CorreoController : ControllerBase
             }
 
         }
-        var client = new RestClient("https://api.mailgun.net/v3");
+        var client = new RestClient(_configuration["Mailgun:BaseUrl"] ?? "https://api.mailgun.net/v3");
         client.Authenticator =
             new HttpBasicAuthenticator("api",
                                       MailgunConfiguration.ApiKey(_configuration));
@@ -94,7 +94,7 @@ public class CorreoController : ControllerBase
         request.AddFile("attachment", xml, zip);
         request.AddFile("attachment", archivo, nombreimagen);
 
-        request.Method = Method.Post;
+        request.Method = Method.POST;
         IRestResponse response = client.Execute(request);
 
         correo.Fecha_envio = DateTime.Now;
@@ -127,7 +127,7 @@ public class CorreoController : ControllerBase
         var queryable = context.Correos.Where(x => x.InquilinoId == usercontodo.Inquilino.InquilinoId).AsQueryable();
         await HttpContext.InsertarParametrosPaginacionEnRespuesta(queryable, paginacion.CantidadRegistros);
         var listado = await queryable.Paginar(paginacion).ToListAsync();
-        var client = new RestClient("https://api.mailgun.net/v3");
+        var client = new RestClient(_configuration["Mailgun:BaseUrl"] ?? "https://api.mailgun.net/v3");
         client.Authenticator =
             new HttpBasicAuthenticator("api",
                                       MailgunConfiguration.ApiKey(_configuration));
@@ -143,7 +143,7 @@ public class CorreoController : ControllerBase
                 string IdMessage = JObject.Parse(item.Recepcion_mensajes)["id"].ToString();
                 IdMessage = IdMessage.Trim(new[] { '<', '>' });
                 request.AddParameter("message-id", IdMessage);
-                request.Method = Method.Get;
+                request.Method = Method.GET;
                 IRestResponse response = client.Execute(request);
                 var content = response.Content;
                 eventResponse resultado = JsonConvert.DeserializeObject<eventResponse>(content);

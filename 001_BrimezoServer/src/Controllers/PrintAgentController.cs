@@ -94,7 +94,7 @@ namespace Brimezo.Server.Controllers {
             // check failed.
             if (solicitud == null
                 || solicitud.ClaveSondeoHash != SecretosAgente.Hash(request.ClaveSondeo)) {
-                return new ReclamoVinculacionResponse { Estado = EstadoVinculacion.Expirada };
+                return new ReclamoVinculacionResponse { Estado = EstadoVinculacion.Expirado };
             }
 
             // Both fields must be set before the token is delivered. Deleting the request right
@@ -108,7 +108,7 @@ namespace Brimezo.Server.Controllers {
                     .Where(x => x.InquilinoId == agente.InquilinoId)
                     .Select(x => x.TituloEmpresa).FirstOrDefaultAsync();
                 ReclamoVinculacionResponse respuesta = new() {
-                    Estado = EstadoVinculacion.Autorizada,
+                    Estado = EstadoVinculacion.Vinculado,
                     AgenteId = agente.Id,
                     Token = solicitud.TokenPorEntregar,
                     NombreAgente = agente.Nombre,
@@ -124,7 +124,7 @@ namespace Brimezo.Server.Controllers {
             // before that.
             return new ReclamoVinculacionResponse {
                 Estado = solicitud.ExpiraUtc < DateTime.UtcNow
-                    ? EstadoVinculacion.Expirada
+                    ? EstadoVinculacion.Expirado
                     : EstadoVinculacion.Pendiente,
             };
         }
@@ -193,7 +193,7 @@ namespace Brimezo.Server.Controllers {
             // Content is served only while the job belongs to this agent and is still in Taken
             // state. Any other job, or one with null content, answers 404.
             var datos = await db.TrabajosImpresion.AsNoTracking()
-                .Where(x => x.Id == id && x.AgenteId == agente.Id && x.Estado == EstadoTrabajoImpresion.Tomado)
+                .Where(x => x.Id == id && x.AgenteId == agente.Id && x.Estado == EstadoTrabajoImpresion.Enviado)
                 .Select(x => new { x.Contenido, x.Formato }).FirstOrDefaultAsync();
             if (datos?.Contenido == null) {
                 return NotFound();

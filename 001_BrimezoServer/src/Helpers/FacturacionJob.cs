@@ -276,7 +276,8 @@ namespace Brimezo.Server.Helpers
                 string usoCfdi = string.IsNullOrWhiteSpace(solicitud.UsoCfdi)
                     ? Brimezo.Shared.Models.ClienteModel.PoliticaFacturacionCliente.ResolverUsoCfdi(
                         orden.Cliente.ModalidadFacturacion,
-                        usoCfdiDefault)
+                        usoCfdiDefault,
+                        solicitud.UsoCfdi)
                     : solicitud.UsoCfdi.Trim().ToUpperInvariant();
                 await AgregarLog(solicitud, $"Uso CFDI seleccionado: {usoCfdi}");
                 var regimenReceptorDefault = _context.ConfiguracionAjustes

@@ -5,7 +5,6 @@
  */
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
-using Microsoft.EntityFrameworkCore.Migrations.Builders;
 using Microsoft.EntityFrameworkCore.Migrations.Operations.Builders;
 using System;
 using Brimezo.Server.Contexts;

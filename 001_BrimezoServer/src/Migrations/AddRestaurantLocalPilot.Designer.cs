@@ -5,7 +5,6 @@ using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 using Brimezo.Server.Contexts;
-using Brimezo.Server.Models.Tenants;
 using Brimezo.Shared;
 
 #nullable enable

@@ -3,8 +3,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
-using Drasanex.Shared.Class;
-using Drasanex.Shared.Interface;
 using Brimezo.Server.Contexts;
 
 #nullable disable

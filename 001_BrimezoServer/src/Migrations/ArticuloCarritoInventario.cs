@@ -9,8 +9,6 @@ namespace Brimezo.Server.Migrations {
     using Microsoft.EntityFrameworkCore.Migrations;
     using Brimezo.Server.Contexts;
     
-    [Microsoft.EntityFrameworkCore.Infrastructure.DbContextAttribute(typeof(Brimezo.Server.Contexts.ApplicationDbContext))]
-    [Microsoft.EntityFrameworkCore.Migrations.MigrationAttribute("20260517182707_ArticuloCarritoInventario")]
     public partial class ArticuloCarritoInventario : Microsoft.EntityFrameworkCore.Migrations.Migration {
         /// <summary>
         /// Entity Framework Core creates migrations by reflection, which needs this parameterless

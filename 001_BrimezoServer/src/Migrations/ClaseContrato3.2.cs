@@ -9,8 +9,6 @@ using Brimezo.Server.Contexts;
 
 namespace Brimezo.Server.Migrations
 {
-    [DbContext(typeof(ApplicationDbContext))]
-    [Migration("20211007185323_ClaseContrato3")]
     public partial class ClaseContrato3 : Migration
     {
         /// <summary>

@@ -6,8 +6,6 @@ using System;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using Brimezo.Server.Helpers.Repository;
-using Brimezo.Shared.Entidades;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
 
@@ -20,7 +18,7 @@ namespace Brimezo.Server.Reportes
         {
             AddPageNumber(writer, document);
         }
-        readonly Font _pageNumberFont = new Font(Font.FontFamily.COURIER, 8, Font.NORMAL, BaseColor.Black);
+        readonly Font _pageNumberFont = new Font(Font.COURIER, 8, Font.NORMAL, BaseColor.Black);
         public void AddPageNumber(PdfWriter writer, Document document)
         {
             PdfPTable footerTbl = new PdfPTable(1);

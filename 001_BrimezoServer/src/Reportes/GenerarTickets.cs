@@ -458,7 +458,7 @@ namespace Brimezo.Server.Reportes
                 foreach (var Comprobante in Comp)
                 {
                     //Generamos codigo de barras
-                    Barcode code39 = new Barcode();
+                    BarcodeLib.Barcode code39 = new BarcodeLib.Barcode();
                     // IncludeLabel prints the encoded text under the bars.
                     code39.IncludeLabel = true;
                     // Renders a CODE128 barcode of a fixed value, the same for every order, as

@@ -12,7 +12,6 @@ using iTextSharp.text.pdf;
 using Brimezo.Server.Contexts;
 using Brimezo.Server.Services.Assets;
 using Brimezo.Shared.Models.Configuraciones;
-using Brimezo.Shared.Models.Internal;
 using Brimezo.Shared.Models.Ordenes;
 using System.IO;
 using System.Linq;

@@ -288,6 +288,11 @@ public class ConfiguracionConciliacionCompraDTO
         public decimal Saldo { get; set; }
         public EstadoFinancieroCompra Estado { get; set; }
         public List<PagoProveedorResumenDTO> Pagos { get; set; } = new();
+
+        // Campos que usan los controladores del servidor.
+        public Guid? ProveedorClienteId { get; set; }
+        public decimal ImporteOriginal { get; set; }
+        public DateTime? FechaEmision { get; set; }
     }
 
     /// <summary>

@@ -145,6 +145,9 @@ public class RecepcionLineaDetalleDTO
     /// </summary>
     public Guid? LoteSerialId { get; set; }
     public string? LoteSerialCodigo { get; set; }
+
+    // El detalle de la recepción también muestra el código del producto.
+    public string? ProductoCodigo { get; set; }
 }
 
 public class ExistenciaProductoDTO

@@ -141,6 +141,22 @@ namespace Brimezo.Shared.DTOs
         public Guid Id { get; set; }
         public string? Nombre { get; set; }
         public string? Clave { get; set; }
+
+        // El servicio de cobro arma cada opción con su constructor.
+        /// <summary>Texto corto que se guarda con el cobro (el nombre de la caja o de la forma de pago).</summary>
+        public string? Descripcion { get; set; }
+        /// <summary>En cuentas, la caja de efectivo local; en formas de pago, la clave 28.</summary>
+        public bool Marca { get; set; }
+
+        public OpcionCobroDTO() { }
+
+        public OpcionCobroDTO(Guid id, string? nombre, string? descripcion, bool marca)
+        {
+            Id = id;
+            Nombre = nombre;
+            Descripcion = descripcion;
+            Marca = marca;
+        }
     }
 
     public class OpcionesCobroRestauranteDTO
@@ -148,6 +164,10 @@ namespace Brimezo.Shared.DTOs
         public List<OpcionCobroDTO> Clientes { get; set; } = new();
         public List<OpcionCobroDTO> Cuentas { get; set; } = new();
         public List<OpcionCobroDTO> Formas { get; set; } = new();
+
+        // Las cuentas en MXN activas y las formas de pago admitidas, como las llena el servicio de cobro.
+        public List<OpcionCobroDTO> CuentasBancarias { get; set; } = new();
+        public List<OpcionCobroDTO> FormasdePago { get; set; } = new();
     }
 
     /// <summary>Cobro ya cerrado, consultable para impresión.</summary>

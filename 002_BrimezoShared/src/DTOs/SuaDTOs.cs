@@ -50,7 +50,7 @@ public class EmpleadoSuaDTO
     public string? Registro { get; set; }
     public string? Puesto { get; set; }
     public string? DepartamentoNombre { get; set; }
-    public string? Sexo { get; set; }
+    public Brimezo.Shared.Models.Sexo? Sexo { get; set; }
     public string? NombresIMSS { get; set; }
     public string? PrimerApellido { get; set; }
     public string? SegundoApellido { get; set; }

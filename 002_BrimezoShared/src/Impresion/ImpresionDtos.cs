@@ -8,10 +8,7 @@ namespace Brimezo.Shared.Impresion;
 public enum FormatoImpresion
 {
     Pdf = 0,
-    Raw = 1,
-
-    // Otros nombres de los mismos valores.
-    Texto = Pdf
+    Raw = 1
 }
 
 /// <summary>Estado del trabajo dentro de la cola de impresión.</summary>
@@ -21,14 +18,7 @@ public enum EstadoTrabajoImpresion
     Enviado = 1,
     Impreso = 2,
     Error = 3,
-    Cancelado = 4,
-
-    // Usados por el servidor y las pantallas.
-    Tomado,
-
-    // Otros nombres de los mismos valores.
-    Imprimiendo = Tomado,
-    Fallido = Error
+    Cancelado = 4
 }
 
 /// <summary>Estado de vinculación de una estación de impresión.</summary>
@@ -36,9 +26,5 @@ public enum EstadoVinculacion
 {
     Pendiente = 0,
     Vinculado = 1,
-    Expirado = 2,
-
-    // Otros nombres de los mismos valores.
-    Expirada = Expirado,
-    Autorizada = Vinculado
+    Expirado = 2
 }

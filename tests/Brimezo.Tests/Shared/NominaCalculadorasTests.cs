@@ -155,4 +155,17 @@ public class NominaCalculadorasTests
         p.Faltantes.Add("RFC del receptor");
         Assert.False(p.PuedeTimbrar);
     }
+
+    [Fact]
+    public void Calendario_alinea_los_periodos_con_el_ancla_hacia_atras_y_solo_maneja_semanal_y_catorcenal()
+    {
+        var periodos = CalendarioNomina.GenerarPeriodos(new DateTime(2025, 6, 2), CalendarioNomina.DiasDeClaveSat("02"),
+            new DateTime(2025, 5, 20), new DateTime(2025, 6, 10));
+
+        Assert.Equal(4, periodos.Count);
+        Assert.Equal((new DateTime(2025, 5, 19), new DateTime(2025, 5, 25)), periodos[0]);
+        Assert.Equal(new DateTime(2025, 6, 9), periodos[3].Inicio);
+        Assert.Equal(14, CalendarioNomina.DiasDeClaveSat("03"));
+        Assert.Equal(0, CalendarioNomina.DiasDeClaveSat("04"));
+    }
 }

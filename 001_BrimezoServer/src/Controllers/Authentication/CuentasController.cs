@@ -219,7 +219,7 @@ namespace Brimezo.Server.Controllers.Authentication
             var emailToken = await _userManager.GenerateEmailConfirmationTokenAsync(user);
             var urlDeConfirmacion = $"https://{Request.Host.Value}/api/Cuentas/VerifyEmailAsync?userId={HttpUtility.UrlEncode(userIdentity!.Id)}&emailToken={HttpUtility.UrlEncode(emailToken)}";
 
-            var client = new RestClient("https://api.mailgun.net/v3");
+            var client = new RestClient(_configuration["Mailgun:BaseUrl"] ?? "https://api.mailgun.net/v3");
             client.Authenticator = new HttpBasicAuthenticator("api", MailgunConfiguration.ApiKey(_configuration));
             var request = new RestRequest();
             request.AddParameter("domain", "mg.mail.example", ParameterType.UrlSegment);
@@ -271,7 +271,7 @@ namespace Brimezo.Server.Controllers.Authentication
                 var token = await _userManager.GeneratePasswordResetTokenAsync(usuario);
                 var urlDeConfirmacion = $"https://{Request.Host.Value}/api/Cuentas/VerifyResetPassAsync?email={HttpUtility.UrlEncode(usuario.Email)}&token={HttpUtility.UrlEncode(token)}";
 
-                var client = new RestClient("https://api.mailgun.net/v3");
+                var client = new RestClient(_configuration["Mailgun:BaseUrl"] ?? "https://api.mailgun.net/v3");
                 client.Authenticator = new HttpBasicAuthenticator("api", MailgunConfiguration.ApiKey(_configuration));
                 var request = new RestRequest();
                 request.AddParameter("domain", "mg.mail.example", ParameterType.UrlSegment);

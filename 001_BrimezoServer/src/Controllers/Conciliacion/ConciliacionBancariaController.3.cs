@@ -13,12 +13,10 @@ using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Brimezo.Server.Contexts;
-using Brimezo.Server.Polizas;
 using Brimezo.Shared.DTOs;
 using Brimezo.Shared.Conciliacion;
 using Brimezo.Shared.Models.Conciliacion;
 using Brimezo.Shared.Models.CuentasparaBancos;
-using Brimezo.Shared.Models.Facturacion;
 using Brimezo.Shared.Models.Ordenes;
 using System.Security.Cryptography;
 using System.Text;
@@ -124,6 +122,8 @@ public partial class ConciliacionBancariaController : ControllerBase
         return resultado;
     }
 
+    // Copia repetida: se compila GenerarPolizas de ConciliacionBancariaController.4.cs
+#if false
     // ==========================================================
     // Centro de trabajo — Generar pólizas
     // ==========================================================
@@ -250,6 +250,7 @@ public partial class ConciliacionBancariaController : ControllerBase
             return BadRequest("No hay movimientos clasificados listos para convertir en póliza");
         return resultado;
     }
+#endif
 
     // ==========================================================
     // Centro de trabajo — Resumen simple de clasificación y pagos

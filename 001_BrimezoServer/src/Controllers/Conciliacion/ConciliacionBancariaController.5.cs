@@ -12,7 +12,6 @@ using Microsoft.AspNetCore.DataProtection;
 using Brimezo.Shared.Models.Conciliacion;
 using Brimezo.Shared.Models.Ordenes;
 using Brimezo.Shared.DTOs;
-using Brimezo.Shared.Misc;
 using MongoDB.Driver;
 
 namespace Brimezo.Server.Controllers.Conciliacion;

@@ -9,7 +9,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Brimezo.Shared.DTOs;
 
-using Brimezo.Shared.DTOs.Conciliacion;
 using Brimezo.Shared.Models.Conciliacion;
 
 

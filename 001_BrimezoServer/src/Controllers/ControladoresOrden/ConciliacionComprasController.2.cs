@@ -184,7 +184,7 @@ public partial class ConciliacionComprasController : ControllerBase
             .Include(x => x.Carrito).ThenInclude(x => x.Articulos).ThenInclude(x => x.Producto)
             .Where(x => x.OrdenId == ordenId
                 && x.InquilinoId == inquilinoId
-                && x.Cliente.ClienteProveedor == TipoClienteProveedor.Proveedor);
+                && x.Cliente.ClienteProveedor == ClienteProveedor.Proveedor);
 
         if (!tracking) query = query.AsNoTracking();
         return await query.FirstOrDefaultAsync();

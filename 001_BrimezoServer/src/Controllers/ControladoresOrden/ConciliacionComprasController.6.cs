@@ -7,9 +7,6 @@ using Microsoft.EntityFrameworkCore.Storage;
 using Brimezo.Shared.DTOs;
 using Brimezo.Shared.Models.CuentasparaBancos;
 using Brimezo.Shared.Models.Ordenes;
-using Brimezo.Shared.Sesion;
-using Brimezo.Server.Data;
-using Brimezo.Server.Helper;
 using Brimezo.Server.Services;
 using Microsoft.Extensions.Configuration;
 

@@ -1,7 +1,5 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
-using Brimezo.Server.Data;
-using Brimezo.Server.Services.Aplicacion;
 using Brimezo.Shared.DTOs;
 using Brimezo.Shared.Models;
 using Brimezo.Shared.Models.Ordenes;

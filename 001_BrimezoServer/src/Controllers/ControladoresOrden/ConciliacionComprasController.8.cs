@@ -11,7 +11,6 @@ using System.ComponentModel.DataAnnotations;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using Brimezo.Server.Extensions;
 using Brimezo.Server.Services.Inventario;
 using Brimezo.Shared.DTOs;
 using Brimezo.Shared.Models.ConfigProducto;

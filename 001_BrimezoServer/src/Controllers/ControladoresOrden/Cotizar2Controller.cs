@@ -20,8 +20,6 @@ using Brimezo.Server.Contexts;
 using Brimezo.Server.Hubs;
 using Brimezo.Server.Reportes;
 using Brimezo.Server.Services.Assets;
-using Brimezo.Server.Servicios;
-using Brimezo.Server.services;
 using Brimezo.Server.Services;
 using Brimezo.Shared.DTOs;
 using Brimezo.Shared.Models;
@@ -30,8 +28,6 @@ using Brimezo.Shared.Models.ConfigProducto;
 using Brimezo.Shared.Models.Configuraciones;
 using Brimezo.Shared.Models.Correos;
 using Brimezo.Shared.Models.CuentasparaBancos;
-using Brimezo.Shared.Models.Documentacion;
-using Brimezo.Shared.Models.Guias;
 using Brimezo.Shared.Models.Inventario;
 using Brimezo.Shared.Models.Ordenes;
 using Brimezo.Shared.Models.Sat;
@@ -456,7 +452,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             var bytesDeArchivo = report.Report(orden);
 
             // Envío con Mailgun
-            var client = new RestClient("https://api.mailgun.net/v3");
+            var client = new RestClient(_configuration["Mailgun:BaseUrl"]);
 
             // A missing key returns 503 before any request is sent.
             var apiKey = _configuration["Mailgun:ApiKey"];

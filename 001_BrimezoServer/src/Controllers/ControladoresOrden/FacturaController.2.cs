@@ -13,13 +13,9 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Brimezo.Server.Contexts;
 using Brimezo.Server.Services.Facturacion;
-using Brimezo.Server.Services.HttpClient;
-using Brimezo.Server.Services.Mongo;
 using Brimezo.Shared.DTOs;
 using Brimezo.Shared.Models.CFDI;
-using Brimezo.Shared.Models.Counters;
 using Brimezo.Shared.Models.Configuraciones;
-using Brimezo.Shared.Models.Conexiones;
 using Brimezo.Shared.Models.Ordenes;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -30,7 +26,6 @@ using System.Net.Mail;
 using Microsoft.AspNetCore.Identity;
 using Brimezo.Server.Models;
 using Brimezo.Server.Objects.CFDI;
-using Brimezo.Shared.Objects.CFDI;
 
 namespace Brimezo.Server.Controllers.ControladoresOrden
 {
@@ -43,6 +38,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
         /// when the invoice was already cancelled or is now confirmed.
         /// </summary>
         [HttpPost("cancelar-cfdi")]
+        [HttpPut("CancelarCFDI")]
         public async Task<ActionResult<CancelarCFDIResultadoDTO>> CancelarCFDI([FromBody] CancelarCFDIDTO dto)
         {
             if (dto is null || dto.ComprobanteId == Guid.Empty)
@@ -111,7 +107,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
 
             var conceptoRfcEmisor = context.Conceptos
                 .Where(x => x.InquilinoId == usercontodo.Inquilino.InquilinoId
-                            && (int)x.Tipo == (int)ConceptoTipo.RFCEmisor)
+                            && (int)x.Tipo == (int)TipoDeConcepto.RFC_EMISOR)
                 .FirstOrDefault();
             if (conceptoRfcEmisor is null)
                 return BadRequest("Falta configurar el RFC del emisor del inquilino (Concepto RFC_EMISOR).");
@@ -125,7 +121,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             // returned is listed in the 409 message.
             if (string.Equals(metadata.TipoDeComprobante, "I", StringComparison.OrdinalIgnoreCase))
             {
-                var complementosVigentes = await ObtenerComplementosPagoVigentes(metadata.ComprobanteId);
+                var complementosVigentes = await ObtenerPagosIdDeFacturaUUID(metadata.ComprobanteId);
                 if (complementosVigentes.Count > 0)
                     return Conflict("El CFDI tiene complementos de pago vigentes (" +
                         string.Join(", ", complementosVigentes) +
@@ -172,7 +168,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
 
             var conceptoDir = context.Conceptos
                 .Where(x => x.InquilinoId == usercontodo.Inquilino.InquilinoId
-                            && (int)x.Tipo == (int)ConceptoTipo.Directorio)
+                            && (int)x.Tipo == (int)TipoDeConcepto.DIR)
                 .FirstOrDefault();
 
             // The certificate and key bytes come from the tenant asset store. The private key

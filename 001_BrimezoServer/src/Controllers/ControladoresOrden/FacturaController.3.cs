@@ -16,9 +16,7 @@ using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Brimezo.Server.Contexts;
-using Brimezo.Server.Contexts.Mongo;
 using Brimezo.Server.Services.Facturacion;
-using Brimezo.Shared.Models.Actualizacion;
 using Brimezo.Shared.Models.CFDI;
 using Brimezo.Shared.Models.CFDI4;
 using Brimezo.Shared.Models.ClienteModel;
@@ -38,6 +36,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
     public partial class FacturaController: ControllerBase
     {
         [HttpPost("crearComplementoPago")]
+        [HttpPost("FacturarPago")]
         public async Task<ActionResult<Guid>> CrearFacturaComplementoPago([FromBody] Factura factura)
         {
             if (factura == null || factura.OrdenId == Guid.Empty)

@@ -6,11 +6,11 @@
  * given, a chain of checks must all pass; otherwise a live order with an existing non-test invoice
  * is rejected. The request is saved as pending before the job is queued with its identifier.
  */
+using Hangfire;
 using Brimezo.Server.Contexts;
 using Brimezo.Server.Helpers;
 using Brimezo.Shared.Models.CFDI;
 using Brimezo.Shared.Models.ClienteModel;
-using Brimezo.Shared.Models.Conceptos;
 using Brimezo.Shared.Models.Configuraciones;
 using Brimezo.Shared.Models.Ordenes;
 using Microsoft.AspNetCore.Identity;
@@ -32,6 +32,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
         /// <response code="404">No existe la orden indicada.</response>
         /// <response code="409">La orden ya está facturada o tiene un proceso en curso.</response>
         [HttpPost("FacturacionManual")]
+        [HttpPost("SolicitarFacturacion")]
         public async Task<ActionResult<Guid>> Facturacion([FromBody] SolicitudFacturaRequest request)
         {
             // A missing user returns 400, not 401, asking the caller to sign in again.
@@ -72,9 +73,9 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             }
 
             // If Cliente is null, the null-conditional yields null, which is not
-            // ETipoPersona.Cliente, so the order is rejected here; this is what makes the later
+            // ClienteProveedor.Cliente, so the order is rejected here; this is what makes the later
             // Cliente! dereference hold.
-            if (!orden.Aceptada || orden.Cancelada || orden.Cliente?.ClienteProveedor != ETipoPersona.Cliente)
+            if (!orden.Aceptada || orden.Cancelada || orden.Cliente?.ClienteProveedor != ClienteProveedor.Cliente)
             {
                 return BadRequest("Solo se pueden facturar órdenes de venta vigentes.");
             }
@@ -86,7 +87,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 .Include(x => x.Concepto)
                 .Where(x => x.ConfiguraciondelSistema.InquilinoId == inquilinoId.Value
                     && x.ConfiguraciondelSistema.ClienteId == orden.ClienteId
-                    && x.TipoConcepto == (int)EConceptoConfiguracion.UsoCFDI)
+                    && x.TipoConcepto == TipoDeConcepto.UsoCFDI)
                 .Select(x => x.Concepto.Valor)
                 .FirstOrDefaultAsync();
 
@@ -150,7 +151,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
 
                 // Any active payment complement blocks the replacement, and their identifiers are
                 // joined into the conflict message.
-                var complementosVigentes = await ObtenerComplementosPagoVigentes(sustituyeId);
+                var complementosVigentes = await ObtenerPagosIdDeFacturaUUID(sustituyeId);
 
                 if (complementosVigentes.Count > 0)
                 {
@@ -162,7 +163,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 // mismatched issuer RFC.
                 var rfcEmisor = await context.Conceptos
                     .AsNoTracking()
-                    .Where(x => x.InquilinoId == inquilinoId.Value && x.Tipo == (int)EConceptoConfiguracion.RFC_Inquilino)
+                    .Where(x => x.InquilinoId == inquilinoId.Value && x.Tipo == TipoDeConcepto.RFC_EMISOR)
                     .Select(x => x.Valor)
                     .FirstOrDefaultAsync();
 
@@ -248,7 +249,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             // one order never has two requests in flight.
             var solicitudActiva = await context.SolicitudFacturas
                 .AnyAsync(x => x.OrdenId == request.OrdenId &&
-                (x.Estatus == (int)EstadoFacturacion.Procesando || x.Estatus == (int)EstadoFacturacion.Pendiente));
+                (x.Estatus == EstadoFacturacion.Procesando || x.Estatus == EstadoFacturacion.Pendiente));
 
             if (solicitudActiva)
             {

@@ -20,13 +20,8 @@ using Microsoft.EntityFrameworkCore;
 using MongoDB.Driver;
 using Newtonsoft.Json;
 using Brimezo.Server.Contexts;
-using Brimezo.Shared.Models.Authentication;
-using Brimezo.Shared.Models.Catalogos;
-using Brimezo.Shared.Models.Clientes;
 using Brimezo.Shared.Models.Configuraciones;
-using Brimezo.Shared.Models.Documentos;
 using Brimezo.Shared.Models.Ordenes;
-using Brimezo.Shared.Models.Productos;
 using SkiaSharp;
 using z =iTextSharp.text;
 using IText = iTextSharp.text;
@@ -50,6 +45,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
         }
 
         [HttpPost("ReemitirCFDI")]
+        [HttpPost("SolicitarReemision")]
         public async Task<ActionResult<Guid>> SolicitudReemisionCFDI([FromBody] SolicitudReemisionCFDIRequest request)
         {
             // Rejects a missing body or empty UUID before any database query runs.
@@ -74,13 +70,13 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 return BadRequest("El CFDI no fue emitido por esta empresa.");
             // The order stored on the metadata wins, and the FacturaOrden link is consulted only
             // when it is empty.
-            var ordenId = cfdi.OrdenVentaId;
+            var ordenId = cfdi.OrdenVentaId ?? Guid.Empty;
             if (ordenId == Guid.Empty)
                 ordenId = await context.FacturaOrden.AsNoTracking().Where(x => x.FacturaId == request.ComprobanteId).Select(x => x.OrdenId).FirstOrDefaultAsync();
             if (ordenId == Guid.Empty)
                 return BadRequest("El CFDI no está vinculado a una orden de venta y no se puede reemitir automáticamente.");
             // The response from SolicitarFacturacion, success or error, is returned unchanged.
-            return await SolicitarFacturacion(new SolicitudFacturaRequest { OrdenId = ordenId, SustituyeComprobanteId = cfdi.ComprobanteId });
+            return await Facturacion(new SolicitudFacturaRequest { OrdenId = ordenId, SustituyeComprobanteId = cfdi.ComprobanteId });
         }
     }
 }

@@ -20,23 +20,18 @@ using Hangfire;
 using Brimezo.Shared;
 using Brimezo.Shared.Models;
 using Brimezo.Shared.Models.Ordenes;
-using Brimezo.Shared.Models.Catalogos;
 using Brimezo.Shared.Models.Configuraciones;
 using Brimezo.Server.Contexts;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
 using Brimezo.Shared.Models.CFDI4;
-using Brimezo.Shared.Models.CFDI4.Complemento.Pagos;
 using Brimezo.Shared.Models.CFDI33;
-using Brimezo.Shared.Models.CFDI.Complemento.Pagos;
 using Brimezo.Server.Objects;
 using Brimezo.Server.Objects.CFDI;
 using System.Globalization;
-using Brimezo.Server.Objects.Finkok;
 using Brimezo.Shared.Models.Contabilidad;
 using Brimezo.Server.Services.Facturacion;
 using Brimezo.Server.Services.Assets;
-using Brimezo.Server.Services.Mensajeria;
 using Brimezo.Server.Services.Contabilidad;
 using Microsoft.Extensions.Logging;
 using System.Net.Http.Json;
@@ -47,8 +42,6 @@ using Microsoft.AspNetCore.Http.Connections;
 using MongoDB.Driver;
 using System.Net.Mail;
 using Microsoft.AspNetCore.RateLimiting;
-using Brimezo.Shared.Enums;
-using Brimezo.Shared.Enums.CFDI;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 
@@ -128,6 +121,8 @@ public partial class FacturaController : ControllerBase
         };
     }
 
+    // Copia repetida: se compila Facturacion de FacturaController.5.cs
+#if false
     [HttpPost("SolicitarFacturacion")]
     [Authorize(AuthenticationSchemes = "Bearer", Roles = "admin")]
     public async Task<ActionResult<Guid>> SolicitarFacturacion(
@@ -169,7 +164,10 @@ public partial class FacturaController : ControllerBase
 
         return Ok(factura.FacturaId);
     }
+#endif
 
+    // Copia repetida: se compila SolicitudReemisionCFDI de FacturaController.6.cs
+#if false
     [HttpPost("SolicitarReemision")]
     [Authorize(AuthenticationSchemes = "Bearer", Roles = "admin")]
     public async Task<ActionResult<Guid>> SolicitarReemision(
@@ -215,6 +213,7 @@ public partial class FacturaController : ControllerBase
 
         return Ok(factura.FacturaId);
     }
+#endif
 
     [HttpPost]
     public async Task<ActionResult<Guid>> Post(Factura factura)
@@ -223,6 +222,8 @@ public partial class FacturaController : ControllerBase
         return BadRequest("Endpoint legacy de facturacion directa deshabilitado; use api/Factura/SolicitarFacturacion.");
     }
 
+    // Copia repetida: se compila CrearFacturaComplementoPago de FacturaController.3.cs
+#if false
     [HttpPost]
     [Route("FacturarPago/")]
     [Authorize(AuthenticationSchemes = "Bearer", Roles = "admin")]
@@ -291,6 +292,7 @@ public partial class FacturaController : ControllerBase
         await context.SaveChangesAsync();
         return Ok(factura.FacturaId);
     }
+#endif
 
     private Concepto GetRequiredConcepto(Guid inquilinoId, TipoDeConcepto tipo)
     {
@@ -340,7 +342,7 @@ public partial class FacturaController : ControllerBase
         throw new InvalidOperationException($"Datos del emisor no configurados para el inquilino {inquilinoId}");
     }
 
-    private string ObtenerLugarExpedicion(Guid inquilinoId, string fallback)
+    private string ObtenerLugarExpedicion(Guid inquilinoId, string fallback = null)
     {
         var lugar = GetConceptoValue(inquilinoId, TipoDeConcepto.CFDILugarExpedicion);
         if (!string.IsNullOrWhiteSpace(lugar))
@@ -378,6 +380,8 @@ public partial class FacturaController : ControllerBase
         return BadRequest("Endpoint legacy de nomina pendiente de migrar a APIREST.");
     }
 
+    // Copia repetida: se compila CancelarCFDI de FacturaController.2.cs
+#if false
     [Authorize(AuthenticationSchemes = "Bearer", Roles = "admin")]
     [HttpPut("CancelarCFDI")]
     public async Task<ActionResult<CancelarCFDIResultadoDTO>> CancelarCFDI(
@@ -638,6 +642,7 @@ public partial class FacturaController : ControllerBase
             FechaCancelacion = result.FechaCancelacion
         });
     }
+#endif
 
     // --- Helpers privados ---
 
@@ -924,6 +929,8 @@ public partial class FacturaController : ControllerBase
             && !string.Equals(metadata.EstadoCancelacion, "Vigente", StringComparison.OrdinalIgnoreCase);
     }
 
+    // Copia repetida: se compila ObtenerPagosIdDeFacturaUUID de FacturaController.4.cs
+#if false
     private async Task<List<Guid>> ObtenerComplementosPagoVigentes(Guid facturaId)
     {
         const int tipoIngreso = (int)TipoDocumentoCFDI.INGRESO;
@@ -960,6 +967,7 @@ public partial class FacturaController : ControllerBase
             .Distinct()
             .ToList();
     }
+#endif
 
     private static string DescripcionCodigoSat(string? codigo)
     {

@@ -33,7 +33,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             if (user == null) { return BadRequest("Sesión inválida, favor de iniciar sesión de nuevo"); }
             // The projection yields a nullable id, so a user whose Inquilino navigation is empty
             // produces null here instead of throwing.
-            var inquilinoId = await context.Users.Where(x => x.Id == user.Id).Select(x => x.Inquilino.InquilinoId).FirstOrDefaultAsync();
+            var inquilinoId = await context.Users.Where(x => x.Id == user.Id).Select(x => (Guid?)x.Inquilino.InquilinoId).FirstOrDefaultAsync();
             if (!inquilinoId.HasValue) { return BadRequest("Este usuario no pertenece a ninguna Empresa"); }
             // ListaDePagos and Carrito are each included twice because a ThenInclude chain follows
             // only one path. The second Include starts a sibling branch: DetalledePagos next to
@@ -83,7 +83,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
         {
             var user = await _userManager.GetUserAsync(HttpContext.User);
             if (user == null) { return BadRequest("Sesión inválida, favor de iniciar sesión de nuevo"); }
-            var inquilinoId = await context.Users.Where(x => x.Id == user.Id).Select(x => x.Inquilino.InquilinoId).FirstOrDefaultAsync();
+            var inquilinoId = await context.Users.Where(x => x.Id == user.Id).Select(x => (Guid?)x.Inquilino.InquilinoId).FirstOrDefaultAsync();
             if (!inquilinoId.HasValue) { return BadRequest("Este usuario no pertenece a ninguna Empresa"); }
             // This lookup is not filtered by company. The tenant restriction is applied later, by
             // the order query.

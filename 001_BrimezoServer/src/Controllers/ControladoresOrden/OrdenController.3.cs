@@ -125,6 +125,8 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
 
 
 
+        // Copia repetida: se compila Put de OrdenController.9.cs
+#if false
         /// <summary>
         /// Actualiza únicamente cotizaciones sin ningún pago, conservando el mismo OrdenId.
         /// </summary>
@@ -348,6 +350,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
 
             return Ok();
         }
+#endif
 
         [Route($"FiltrarParaDetalles/{{id}}")]
         [HttpGet]
@@ -534,7 +537,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 if (metodoPagoReferenciaCambio)
                 {
                     // Cargar la entidad actual del método de pago
-                    registroActual.MetododePago = await context.MetodosDePago
+                    registroActual.MetododePago = await context.MetodosdePago
                 .FirstOrDefaultAsync(m => m.MetododePagoId == orden.MetododePagoId);
 
                     // Si querés forzar la actualización de la referencia desde el DTO
@@ -944,5 +947,9 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             await SincronizarOrdenContabilidad(orden.InquilinoId, orden.OrdenId);
             return Ok();
         }
+
+        // Un nodo del grafo desadjuntado sin llave es nuevo: se inserta.
+        private static EntityState ObtenerEstadoParaGrafoDesadjuntado(Microsoft.EntityFrameworkCore.ChangeTracking.EntityEntry entry)
+            => EntityState.Added;
     }
 }

@@ -24,16 +24,10 @@ using MongoDB.Driver;
 using Org.BouncyCastle.Asn1.X500;
 using Brimezo.Server.Contexts;
 using Brimezo.Server.Hubs;
-using Brimezo.Server.Servicios;
-using Brimezo.Shared.Funciones;
 using Brimezo.Shared.DTOs;
 using Brimezo.Shared.Models.CFDI4;
 using Brimezo.Shared.Models.Configuraciones;
 using Brimezo.Shared.Models.ConfigProducto;
-using Brimezo.Shared.Models.Usuario;
-using Stripe.V2;
-using Brimezo.Server.Metricas;
-using Brimezo.Shared.ConfigProducto;
 using Serilog.Parsing;
 using Hangfire;
 using Brimezo.Shared.Models.CFDI;
@@ -41,12 +35,9 @@ using Brimezo.Shared.Models.Ordenes;
 using SkiaSharp;
 using Org.BouncyCastle.Ocsp;
 using Org.BouncyCastle.Tls;
-using MongoDB.Driver.Linq;
 using MongoDB.Bson;
-using ExcelDataReader.Log;
 using QRCoder;
 using static Brimezo.Shared.Impuestos.CalculadoraImpuestos;
-using Nito.AsyncEx;
 
 
 namespace Brimezo.Server.Controllers.ControladoresOrden

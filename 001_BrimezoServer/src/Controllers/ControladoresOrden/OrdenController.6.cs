@@ -10,55 +10,25 @@
  */
 using System.Security.Claims;
 using Brimezo.Server.Contexts;
-using Brimezo.Server.Controllers.MVC.Addendas;
-using Brimezo.Server.Controllers.MVC.Facturas;
-using Brimezo.Server.FuncionesCFDIMongo;
 using Hangfire;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using Brimezo.Server.FuncionesCFDI;
-using Brimezo.Server.FuncionesCFDI.UsoDeLibreriaTimbrado;
-using Brimezo.Server.Modules.Timbrado;
-using Brimezo.Server.Modules.Timbrado.Modified;
-using Brimezo.Server.Modules.Timbrado.Modified.copiaC.Impresion;
-using Brimezo.Server.Modules.Timbrado.Modified.Impresion;
 using Brimezo.Server.Services.Inventario;
-using Brimezo.Shared.Filters;
-using Brimezo.Shared.Models.Antiguos;
 using Brimezo.Shared.Models;
-using Brimezo.Shared.Models.Productos;
-using Brimezo.Shared.Models.Impuestos;
 using Brimezo.Shared.Models.Impresion;
-using Brimezo.Shared.Models.Facturas; 
-using Brimezo.Shared.Models.FormasPago;
-using Brimezo.Shared.Models.Documentos;
-using Brimezo.Shared.Models.Configuracion;
 using Brimezo.Shared.DTOs;
 using Brimezo.Shared.Models.ClienteModel;
-using Brimezo.Shared.Models.Almacenes;
-using Brimezo.Shared.Models.CuentasBancarias;
-using Brimezo.Shared.Models.Divisas;
-using Brimezo.Shared.Models.Usuarios;
 using Brimezo.Shared.Models.Contabilidad;
-using Brimezo.Server.Estatus;
-using Brimezo.Server.Interfaces;
 using Brimezo.Shared.Models.Ordenes;
-using Brimezo.Shared.Models.SeguimientoCFDI;
 using Brimezo.Shared.Models.Inventario;
-using Brimezo.Shared.Models.Documento;
-using Brimezo.Shared.Models.ProductosCuenta;
 
 
 namespace Brimezo.Server.Controllers.ControladoresOrden
 {
-    [Route("api/[controller]")]
-    [ApiController]
    
-    [Authorize(AuthenticationSchemes = JwtBearerDefaults.AuthenticationScheme,
-               Roles = "admin")]
     public partial class OrdenController : Controller
     {
         #region CancelarOrden
@@ -69,7 +39,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
         {
             // The signed-in user only supplies the Id; usercontodo loads the user with its
             // Inquilino, and that InquilinoId scopes every order lookup below.
-            var user = await userManager.GetUserAsync(User);
+            var user = await _userManager.GetUserAsync(User);
             var usercontodo = await context.Users.Include(x => x.Inquilino).FirstOrDefaultAsync(x => x.Id == user.Id);
             Guid? ordenASincronizar = null;
 
@@ -158,7 +128,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 // The reversal runs only when a non-cancelled type-1 movement exists for the
                 // order; with none, ReversarVentaOrden is skipped.
                 var yaReversada = await context.TransaccionArticulos
-                    .AnyAsync(x => x.OrdenId == orden.OrdenId && x.TipoDeOperacion == 1 && !x.Cancelada);
+                    .AnyAsync(x => x.OrdenId == orden.OrdenId && (int)x.TipoDeOperacion == 1 && !x.Cancelada);
                 if (yaReversada)
                     await inventario.ReversarVentaOrden(orden.OrdenId, user.Id);
             }
@@ -216,6 +186,8 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
 
         #region RegresarACotizacion
 
+        // Copia repetida: se compila PutRegresarACotizacion de OrdenController.3.cs (la ruta que llama el cliente)
+#if false
         // Regresa una venta Confirmada o Pickeando a Cotización: libera lo reservado y revierte
         // el despacho que ya se aplicó sobre transaccionarticulos. Solo ventas.
         [HttpPost("RegresarACotizacion")]
@@ -449,6 +421,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             return NoContent();
         }
         }
+#endif
         #endregion
     }
 }

@@ -15,20 +15,14 @@ using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
-using Brimezo.Server.Controllers.Web.CartaPorte;
 using Brimezo.Server.Models;
-using Brimezo.Server.Models.Configuraciones;
-using Brimezo.Server.Models.Email;
-using Brimezo.Server.Repository;
 using Brimezo.Server.Services;
 using Brimezo.Server.Services.Inventario;
 using Brimezo.Shared;
-using Brimezo.Shared.Constantes;
-using Brimezo.Shared.Dtos;
+using Brimezo.Shared.DTOs;
 using Brimezo.Shared.Models.ClienteModel;
 using Brimezo.Shared.Models.Inventario;
 using Brimezo.Shared.Models.Ordenes;
-using Brimezo.Shared.Models.Ordenes.Dto;
 
 namespace Brimezo.Server.Controllers.ControladoresOrden
 {
@@ -45,8 +39,11 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
         [ProducesResponseType(StatusCodes.Status204NoContent)]
         [ProducesResponseType(StatusCodes.Status400BadRequest)]
         [ProducesResponseType(StatusCodes.Status404NotFound)]
-        public async Task<ActionResult> RegresarCotizacion(RegresarOrdenCompraRequest dto)
+        public async Task<ActionResult> RegresarCotizacion(RegresarACotizacionDTO dto)
         {
+            var user = await _userManager.GetUserAsync(User);
+            var usercontodo = await context.Users.Include(x => x.Inquilino).FirstOrDefaultAsync(x => x.Id == user.Id);
+            Guid? ordenASincronizar = null;
             // Transaccion unica del backend para no dejar eventos o inventario a medias
             // si falla alguna parte del cambio.
             using var txRegreso = await context.Database.BeginTransactionAsync();
@@ -97,7 +94,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 // non-cancelled entradaArticulos rows block.
                 bool tieneRecepcionAlmacen = esCotizacionCompra && await context.TransaccionArticulos.AnyAsync(x =>
                     x.OrdenId == orden.OrdenId &&
-                    x.TipoDeOperacion == (int)TipoTransaInv.entradaArticulos &&
+                    x.TipoDeOperacion == TipoDeOperacion.RecepcionPorFactura &&
                     !x.Cancelada);
                 if (tieneRecepcionAlmacen)
                 {
@@ -167,7 +164,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                     // Revierte ventas entregadas manualmente para devolver stock e inventario por lote.
                     bool tieneVentaEntregada = await context.TransaccionArticulos.AnyAsync(x =>
                         x.OrdenId == orden.OrdenId &&
-                        x.TipoDeOperacion == (int)TipoTransaInv.salidaArticulos &&
+                        x.TipoDeOperacion == TipoDeOperacion.Venta &&
                         !x.Cancelada);
                     // The reversal is called only when at least one non-cancelled salidaArticulos
                     // row exists, so orders with no manual delivery skip it.

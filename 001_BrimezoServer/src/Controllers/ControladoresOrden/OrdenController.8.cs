@@ -10,11 +10,8 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Hosting;
 using Brimezo.Server;
-using Brimezo.Shared.Models.AutoGenerar;
 using Brimezo.Shared.Models.Ordenes;
 using Brimezo.Shared.Models.CFDI;
-using Brimezo.Shared.Models.Productos;
-using Brimezo.Shared.Models.V1Resposes;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using Brimezo.Shared;
@@ -24,6 +21,8 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
 {
     public partial class OrdenController : Controller
     {
+		// Copia repetida de la ruta GET api/Orden/{id}: se compila Get de OrdenController.2.cs
+#if false
 		[HttpGet("{ClienteId}")]
 		public async Task<ActionResult<List<Orden>>> ObtenerOrdenesPorCarrito(Guid ClienteId)
 		{
@@ -64,6 +63,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
 
 			return ordenescarrito;
 		}
+#endif
 
 		private async Task PopularFoliosFacturasAsync(List<Orden> ordenes)
 		{

@@ -1,16 +1,12 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using Brimezo.Server.Service;
 using Brimezo.Shared.Models;
 using Brimezo.Shared.Models.ClienteModel;
 using Brimezo.Shared.Models.Configuraciones;
 using Brimezo.Shared.Models.ConfigProducto;
-using Brimezo.Shared.Models.HubSpot;
 using Brimezo.Shared.Models.Ordenes;
-using Brimezo.Shared.Models.Recibos;
 using Brimezo.Shared.Models.Sat;
-using Brimezo.Shared.Models.Sat.Pagos;
 using System.Text.Json;
 namespace Brimezo.Server.Controllers.ControladoresOrden;
 

@@ -13,16 +13,12 @@ using Brimezo.Server.Services.Inventario;
 using Brimezo.Server.Services.Reportes;
 using Brimezo.Server.Services.Folios;
 using Microsoft.Extensions.Caching.Memory;
-using Brimezo.Shared.Constantes;
 using Brimezo.Shared.DTOs;
 using Brimezo.Shared.Models.ConfigProducto;
 using Brimezo.Shared.Impuestos;
 using Brimezo.Shared.Models.Configuraciones;
-using Brimezo.Shared.Models.Datadicional;
 using Brimezo.Shared.Models.Crm;
 using Brimezo.Shared.Models.Ordenes;
-using Brimezo.Shared.Extensiones;
-using static Brimezo.Shared.Extensiones.Helpers;
 
 namespace Brimezo.Server.Controllers.ControladoresOrden
 {
@@ -289,10 +285,12 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 .Include(x => x.ListaDePagos).Include(x => x.MetododePago).Where(x => x.InquilinoId == usercontodo!.Inquilino!.InquilinoId).AsQueryable();
             await HttpContext.InsertarParametrosPaginacionEnRespuesta(queryable, paginacion.CantidadRegistros);
             var ordenes = await queryable.OrderByDescending(x => x.FolioCotizacion).Paginar(paginacion).ToListAsync();
-            await CargarFoliosFacturas(ordenes);
+            await PopularFoliosFacturasAsync(ordenes);
             return ordenes;
         }
 
+        // Copia repetida: se compila PopularFoliosFacturasAsync de OrdenController.8.cs
+#if false
         private async Task CargarFoliosFacturas(List<Orden> ordenes)
         {
             var coleccion = mongo.GetFacturas();
@@ -306,5 +304,6 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 orden.FoliosFacturasPrueba = prueba.Select(x => $"{x.Serie}{x.Folio}").OrderBy(x => x).ToList();
             }
         }
+#endif
     }
 }

@@ -24,11 +24,10 @@ using System.Linq.Expressions;
 
 namespace Brimezo.Server.Controllers.ControladoresOrden
 {
-    [ApiController]
-    [Route("api/Orden/{ordenId:guid}/workflow")]
-    [Authorize(AuthenticationSchemes = "Bearer", Roles = "admin")]
     public partial class OrdenWorkflowController : ControllerBase
     {
+        // Copia repetida: se compila Aceptar de OrdenWorkflowController.cs
+#if false
         /// <summary>
         /// Saves twice inside the same transaction: first the accepted order, then the state that
         /// follows from the reservation. Both saves commit together at the end, or neither does.
@@ -102,6 +101,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 };
             });
         }
+#endif
 
         /// <summary>
         /// Applies only to accepted, non-cancelled orders in Aceptada, Reservada or
@@ -126,7 +126,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 // Any other state, including Autorizada or Cerrada, is rejected here.
                 if (orden.EstadoCumplimiento is not (EstadoCumplimientoOrden.Aceptada or EstadoCumplimientoOrden.Reservada or EstadoCumplimientoOrden.LiberadaSurtido)) return BadRequest("La orden ya avanzó al proceso de surtido.");
                 // Compatibilidad con órdenes históricas: si ya existía salida de inventario pero aún tenían el estado simplificado, se incorporan al workflow sin duplicar inventario.
-                var movimientoExistente = await context.TransaccionArticulos.AnyAsync(x => x.OrdenId == ordenId && x.TipoDeOperacion == TipoOperacionInventario.Salida && !x.Cancelada);
+                var movimientoExistente = await context.TransaccionArticulos.AnyAsync(x => x.OrdenId == ordenId && x.TipoDeOperacion == TipoDeOperacion.Venta && !x.Cancelada);
                 // Only orders still in Aceptada that already have a non-cancelled exit movement go
                 // straight to Cerrada. This path skips ReservarInventarioDesdeOrden and
                 // ValidarTransicion.

@@ -10,7 +10,6 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Brimezo.Server.Services;
-using Brimezo.Server.Services.Utilitarios;
 using Brimezo.Shared.DTOs;
 using Brimezo.Shared.Models.ClienteModel;
 using Brimezo.Shared.Models.Inventario;
@@ -22,9 +21,6 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
     /// Controlador de acciones manuales del empleado sobre una orden ya
     /// cerrada — preparar el embarque (cuánta mercancía se puede mandar).
     /// </summary>
-    [ApiController]
-    [Route("api/Orden/{ordenId:guid}/workflow")]
-    [Authorize(AuthenticationSchemes = "Bearer", Roles = "admin")]
     public partial class OrdenWorkflowController : ControllerBase
     {
         /// <summary>
@@ -41,8 +37,8 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             // If the session lookup returns an error message, the request stops here with a 400
             // carrying that message.
             var sesion = await this.ObtenerSesion();
-            if (sesion.mensajeError != null)
-                return BadRequest(sesion.mensajeError);
+            if (sesion.error != null)
+                return BadRequest(sesion.error);
 
             // Filtering by InquilinoId as well as the id means an order that belongs to another
             // tenant returns 404, just like an order that does not exist.
@@ -56,7 +52,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 return NotFound();
 
             // An order with no customer loaded is rejected the same way as a supplier order.
-            if (orden.Cliente == null || orden.Cliente.ClienteProveedor != ClienteTypeID.Cliente)
+            if (orden.Cliente == null || orden.Cliente.ClienteProveedor != ClienteProveedor.Cliente)
                 return BadRequest("Las órdenes de proveedores no generan embarques de venta.");
 
             EstadoCumplimientoOrden[] estadosEmbarcables =
@@ -72,7 +68,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             // Several reservations on one cart line are summed, so reservations of 2 and 3 give 5.
             // Lines with no active reservation have no key and later count as 0.
             var reservadas = await this.context.ReservasInventarioOrden.AsNoTracking()
-                .Where(x => x.OrdenId == ordenId && x.Estado == (int)EstadoReservaInventarioOrden.Activa)
+                .Where(x => x.OrdenId == ordenId && x.Estado == EstadoReservaInventario.Activa)
                 .GroupBy(x => x.ArticuloCarritoId)
                 .Select(x => new { ArticuloCarritoId = x.Key, Cantidad = x.Sum(r => r.Cantidad) })
                 .ToDictionaryAsync(x => x.ArticuloCarritoId, x => x.Cantidad);

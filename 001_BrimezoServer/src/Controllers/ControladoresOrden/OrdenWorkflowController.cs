@@ -17,6 +17,7 @@ using Brimezo.Server.Services.Folios;
 using Brimezo.Server.Services.Inventario;
 using Brimezo.Shared.DTOs;
 using Brimezo.Shared.Models;
+using Brimezo.Shared.Models.ClienteModel;
 using Brimezo.Shared.Models.ConfigProducto;
 using Brimezo.Shared.Models.Ordenes;
 using Brimezo.Server.Helpers;
@@ -914,6 +915,32 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 nuevoEstado == EstadoCumplimientoOrden.EntregadaTotal
                     ? $"Entrega total confirmada ({referencia})."
                     : $"Entrega parcial confirmada ({referencia}).");
+        }
+
+        /// <summary>
+        /// Solo agrega el evento al contexto; lo escribe el siguiente SaveChangesAsync del llamador,
+        /// dentro de su transacción. La empresa se toma de la orden.
+        /// </summary>
+        private void AgregarEvento(
+            Orden orden,
+            string? usuarioId,
+            TipoEventoOrden tipo,
+            EstadoCumplimientoOrden anterior,
+            EstadoCumplimientoOrden nuevo,
+            string? comentario)
+        {
+            context.EventosOrden.Add(new EventoOrden
+            {
+                EventoOrdenId = Guid.NewGuid(),
+                InquilinoId = orden.InquilinoId,
+                OrdenId = orden.OrdenId,
+                Tipo = tipo,
+                EstadoAnterior = anterior,
+                EstadoNuevo = nuevo,
+                Fecha = DateTime.Now,
+                UsuarioId = usuarioId,
+                Comentario = comentario
+            });
         }
 
         /// <summary>

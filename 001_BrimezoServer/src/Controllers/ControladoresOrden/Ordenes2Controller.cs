@@ -99,7 +99,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
 
                     Total = x.Carrito.Articulos.Sum(a => (decimal?)((a.PrecioSinImpuestos * a.Cantidad) + (a.ImporteImpuestos ?? ((a.PrecioConImpuestos - a.PrecioSinImpuestos) * a.Cantidad)))) ?? 0,
 
-                    Pagado = x.ListaDePagos.Where(d => d.OrdenId == x.OrdenId).Sum(d => d.ImportePagado) ?? 0,
+                    Pagado = x.ListaDePagos.Where(d => d.OrdenId == x.OrdenId).Sum(d => (decimal?)d.ImportePagado) ?? 0,
 
                     Cancelada = x.Cancelada,
                     Conciliada = x.Conciliada,

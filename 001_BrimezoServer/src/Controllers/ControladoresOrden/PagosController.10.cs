@@ -16,7 +16,6 @@ using MongoDB.Driver;
 using Brimezo.Server.Contexts;
 using Brimezo.Server.Hubs;
 using Brimezo.Server.Services;
-using Brimezo.Server.Services.ServiceOrdenes;
 using Brimezo.Shared.DTOs;
 using Brimezo.Shared.Models.CFDI4;
 using Brimezo.Shared.Models.ClienteModel;
@@ -83,7 +82,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             var busquedaNormalizada = buscar?.Trim();
 
             var comprobantesMongo = db.XML4
-                .Find(x => x.Emisor.Rfc == contextoEmpresa.Rfc)
+                .Find(x => x.Emisor.Rfc == contextoEmpresa.RfcEmpresa)
                 .ToList();
 
             var facturasSinRelacion = new List<FacturaSinRelacionPagoDTO>();

@@ -19,7 +19,6 @@ using Brimezo.Shared.DTOs;
 using Brimezo.Shared.Models.ClienteModel;
 using Brimezo.Shared.Models.Configuraciones;
 using Brimezo.Shared.Models.Inventario;
-using Brimezo.Shared.Models.Productos;
 
 namespace Brimezo.Server.Controllers.ControladoresOrden
 {

@@ -12,9 +12,8 @@
 using Hangfire;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using Brimezo.Server.BackgroundJobs;
 using Brimezo.Server.Contexts;
-using Brimezo.Server.Controllers.Base;
+using Brimezo.Server.Helpers;
 using Brimezo.Server.Services.Contabilidad;
 using Brimezo.Shared.DTOs;
 using Brimezo.Shared.Models.Ordenes;
@@ -176,14 +175,14 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             }
 
             if (fechaInicio.HasValue)
-                query = query.Where(f => f.FechaPago.Date >= fechaInicio.Value.Date);
+                query = query.Where(f => f.FechaPago.Value.Date >= fechaInicio.Value.Date);
 
             if (fechaFin.HasValue)
-                query = query.Where(f => f.FechaPago.Date <= fechaFin.Value.Date);
+                query = query.Where(f => f.FechaPago.Value.Date <= fechaFin.Value.Date);
 
             // InsertPaginationParams gets the fully filtered query before Paginar cuts out the
             // page, so both work on the same filters.
-            await PageHelper.InsertPaginationParams(HttpContext, query, paginacion.RegistrosPorPagina);
+            await HttpContext.InsertarParametrosPaginacionEnRespuesta(query, paginacion.CantidadRegistros);
             return await query.Paginar(paginacion).ToListAsync();
         }
 
@@ -246,6 +245,8 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             return NoContent();
         }
 
+        // Copia repetida: se compila GetPagosMensuales de PagosController.11.cs
+#if false
         [HttpGet("resumen-mensual")]
         public async Task<ActionResult<List<PagosMensualesDTO>>> GetResumenMensual(
             [FromQuery] Guid? clienteId = null,
@@ -316,7 +317,10 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
 
             return resumen;
         }
+#endif
 
+        // Copia repetida: se compila ObtenerAuditoriaPagos de PagosController.9.cs, con sus ayudantes
+#if false
         [HttpGet("auditoria-facturas")]
         public async Task<ActionResult<AuditoriaPagosRespuestaDTO>> GetAuditoriaFacturas(
             [FromQuery] DateTime? fechaInicio = null,
@@ -709,5 +713,6 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 fila.Alertas.Add(alerta);
             }
         }
+#endif
     }
 }

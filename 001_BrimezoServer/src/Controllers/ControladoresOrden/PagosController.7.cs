@@ -8,9 +8,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.EntityFrameworkCore;
 using Brimezo.Server.Contexts;
-using Brimezo.Server.SignalR;
 using Brimezo.Shared.DTOs;
-using Brimezo.Shared.Extensions;
 using Brimezo.Shared.Models.CFDI;
 using Brimezo.Shared.Models.Ordenes;
 using System.Security.Claims;
@@ -19,7 +17,10 @@ namespace Brimezo.Server.Controllers.ControladoresOrden;
 
 public partial class PagosController : ControllerBase
 {
+    // Copia repetida: se compila el campo context de PagosController.cs
+#if false
     private readonly ApplicationDbContext context;
+#endif
 
     /// <summary>
     /// The comparison is exact and case-sensitive, so callers must pass an already normalized

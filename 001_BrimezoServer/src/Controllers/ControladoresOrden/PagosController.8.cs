@@ -64,7 +64,7 @@ public partial class PagosController : ControllerBase
         // falls back to 0 when nothing matches.
         decimal sumaTotalImporte = await queryable
             .SelectMany(x => x.DetalledePagos)
-            .SumAsync(d => d.ImportePagado) ?? 0m;
+            .SumAsync(d => d.ImportePagado);
 
         // Invariant culture keeps '.' as the decimal separator whatever the server's locale.
         HttpContext.Response.Headers["totalImporte"] = sumaTotalImporte.ToString(System.Globalization.CultureInfo.InvariantCulture);

@@ -20,7 +20,6 @@ using Brimezo.Shared.Models.CFDI;
 using Brimezo.Shared.Models.CFDI4;
 using Brimezo.Shared.Models.CuentasparaBancos;
 using Brimezo.Shared.Models.Ordenes;
-using Brimezo.Shared.Models.PagoMovimiento;
 using Brimezo.Shared.Models.Sat;
 
 namespace Brimezo.Server.Controllers.ControladoresOrden
@@ -33,13 +32,14 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
         /// below.
         /// </summary>
         [HttpGet("auditoria")]
+        [HttpGet("auditoria-facturas")]
         public async Task<ActionResult<AuditoriaPagosRespuestaDTO>> ObtenerAuditoriaPagos([FromQuery] DateTime? fechaInicio, [FromQuery] DateTime? fechaFin)
         {
             // If tenant resolution yields an error message, the request stops here: 401 when it is
             // flagged unauthorized, otherwise 400.
             var ctx = await ObtenerInquilinoActualAsync();
-            if (!string.IsNullOrWhiteSpace(ctx.MensajeError))
-                return ctx.EsNoAutorizado ? Unauthorized(ctx.MensajeError) : BadRequest(ctx.MensajeError);
+            if (!string.IsNullOrWhiteSpace(ctx.Error))
+                return ctx.EsAutorizacion ? Unauthorized(ctx.Error) : BadRequest(ctx.Error);
 
             // The start date defaults to the first day of the current month and the end date to
             // today. The .Date call drops any time part, so a start of 14:30 becomes midnight.
@@ -63,7 +63,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             // the response.
             var pagos = await context.Pagos
                 .AsNoTracking()
-                .Where(p => p.Cliente.InquilinoId == ctx.InquilinoId && p.EfectoDelPago == Brimezo.Shared.Models.Ordenes.EfectoPago.CP)
+                .Where(p => p.Cliente.InquilinoId == ctx.InquilinoId && p.EfectoDelPago == Brimezo.Shared.Models.Ordenes.EfectoDelPago.CP)
                 .Where(p => p.FechaPago != null && p.FechaPago.Value >= desde && p.FechaPago.Value < hastaExclusivo)
                 .Include(p => p.Cliente)
                 .Include(p => p.FormadePago)
@@ -123,7 +123,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 : await context.DetallePago
                     .AsNoTracking()
                     .Where(d => d.Pago.Cliente.InquilinoId == ctx.InquilinoId)
-                    .Where(d => d.Pago.EfectoDelPago == Brimezo.Shared.Models.Ordenes.EfectoPago.CP)
+                    .Where(d => d.Pago.EfectoDelPago == Brimezo.Shared.Models.Ordenes.EfectoDelPago.CP)
                     .Where(d =>
                         (d.FacturaOrdenId.HasValue && facturaIds.Contains(d.FacturaOrden!.FacturaId)) ||
                         (d.FacturaOrdenId == null && d.OrdenId != null && d.Orden!.FacturaId != null && facturaIds.Contains(d.Orden.FacturaId.Value)))

@@ -17,7 +17,6 @@ using Microsoft.EntityFrameworkCore;
 using MongoDB.Bson;
 using MongoDB.Driver;
 using Brimezo.Server.Contexts;
-using Brimezo.Server.Models.Catalogos;
 using Brimezo.Server.Services.Contabilidad;
 using Brimezo.Server.Services.Folios;
 using Brimezo.Shared.DTOs;
@@ -117,7 +116,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
         /// Loads the user with its company to get the company id; when the session or company is
         /// missing it returns Guid.Empty plus a message for the caller to send back.
         /// </summary>
-        private async Task<(Guid inquilinoId, bool hasAccess, string message)> ObtenerInquilinoActualAsync()
+        private async Task<(Guid InquilinoId, bool EsAutorizacion, string Error)> ObtenerInquilinoActualAsync()
         {
             var user = await _userManager.GetUserAsync(HttpContext.User);
             if (user == null)
@@ -142,7 +141,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
         /// client or else from the company's first RFC concept. A blank result stops with a
         /// message, and a found value is returned trimmed.
         /// </summary>
-        private async Task<(ApplicationUser user, Guid inquilinoId, string rfcEmisor, bool hasAccess, string message)> ObtenerContextoEmpresaAsync()
+        private async Task<(ApplicationUser User, Guid InquilinoId, string RfcEmpresa, bool EsAutorizacion, string Error)> ObtenerContextoEmpresaAsync()
         {
             var user = await _userManager.GetUserAsync(HttpContext.User);
             if (user == null)

@@ -144,7 +144,7 @@ namespace Brimezo.Server.Controllers.Crm
             // zero.
             dto.MontoCobrado = await context.DetallePago.AsNoTracking()
                 .Where(d => d.OrdenId != null && ordenesAceptadasIds.Contains(d.OrdenId.Value))
-                .SumAsync(d => d.ImportePagado) ?? 0;
+                .SumAsync(d => (decimal?)d.ImportePagado) ?? 0;
 
             // Example: sold 232 and collected 100 leaves 132. The subtraction is not clamped, so
             // payments larger than the sold amount give a negative balance.

@@ -17,27 +17,31 @@ using Brimezo.Server.Helpers;
 using AutoMapper;
 using Brimezo.Server.Services.Inventario;
 using Brimezo.Shared.DTOs;
+using Brimezo.Shared.Models.ClienteModel;
 using Brimezo.Shared.Models.ConfigProducto;
 using Brimezo.Shared.Models.Inventario;
 using Brimezo.Shared.Models.Ordenes;
 
 namespace Brimezo.Server.Controllers.Inventario;
 
-[ApiController]
-[Route("api/[controller]")]
-[Authorize(AuthenticationSchemes = "Bearer", Roles = "admin")]
 public partial class InventarioController : ControllerBase
 {
+    // Copia repetida: se compila el campo context de InventarioController.cs
+#if false
     /// <summary>
     /// Database context read for ownership checks and handed to TransaccionResiliente; new
     /// LoteSerial rows are added to it before AplicarTransaccion is called.
     /// </summary>
     private readonly ApplicationDbContext context;
+#endif
+    // Copia repetida: se compila el campo inventario de InventarioController.cs
+#if false
     /// <summary>
     /// Stock service that applies transactions, sale movements and recalculation; this controller
     /// only validates and assembles input for it.
     /// </summary>
     private readonly IInventarioService inventario;
+#endif
 
     /// <summary>
     /// Records a manual adjustment in one container and returns the new transaction id. Checks that

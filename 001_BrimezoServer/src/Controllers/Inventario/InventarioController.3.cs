@@ -332,7 +332,7 @@ namespace Brimezo.Server.Controllers.Inventario
             {
                 // Besides the company id, the caller's Email from the resolved context is also
                 // passed to the service.
-                var r = await inventario.AplicarOrdenesPendientes(ctx.InquilinoId, ctx.Email);
+                var r = await inventario.AplicarOrdenesPendientes(ctx.InquilinoId, ctx.usuarioId);
                 return r;
             }
             catch (Exception ex)

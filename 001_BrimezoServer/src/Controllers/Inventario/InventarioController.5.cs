@@ -14,26 +14,17 @@ using Microsoft.AspNetCore.Mvc.Rendering;
 using Microsoft.AspNetCore.Mvc.ViewFeatures;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
-using Brimezo.Server.Attributes;
 using Brimezo.Server.Contexts;
-using Brimezo.Server.Infrastructure.Helpers;
-using Brimezo.Server.Utils;
-using Brimezo.Server.Infrastructure.Services;
 using Brimezo.Server.Services.Inventario;
 using Brimezo.Shared.DTOs;
 using Brimezo.Shared.Models;
 using Brimezo.Shared.Models.ClienteModel;
 using Brimezo.Shared.Models.Inventario;
-using Brimezo.Shared.Models.LogisticaModel;
 using Brimezo.Shared.Models.Ordenes;
-using Brimezo.Shared.Models.Brimezo;
 using System;
 
 namespace Brimezo.Server.Controllers.Inventario
 {
-    [ApiController]
-    [Route("api/[controller]")]
-    [Authorize(AuthenticationSchemes = "Bearer", Roles = "admin")]
     public partial class InventarioController : ControllerBase
     {
 

@@ -47,7 +47,7 @@ public partial class InventarioController : ControllerBase
     /// A non-null error is the only failure signal. On failure inquilinoId is Guid.Empty, and
     /// sessionInvalid picks 401 (true) over 400 (false).
     /// </summary>
-    private async Task<(Guid inquilinoId, string? usuarioId, bool sessionInvalid, string? error)> ObtenerInquilinoActualAsync()
+    private async Task<(Guid InquilinoId, string? usuarioId, bool IsForbidden, string? Error)> ObtenerInquilinoActualAsync()
     {
         var user = await _userManager.GetUserAsync(HttpContext.User);
         if (user is null)
@@ -73,16 +73,16 @@ public partial class InventarioController : ControllerBase
     public async Task<ActionResult<List<ExistenciaProductoDTO>>> GetExistencias([FromQuery] Guid productoId, [FromQuery] Guid? almacenId = null)
     {
         var ctxt = await ObtenerInquilinoActualAsync();
-        if (!string.IsNullOrWhiteSpace(ctxt.error))
+        if (!string.IsNullOrWhiteSpace(ctxt.Error))
         {
-            return ctxt.sessionInvalid ? Unauthorized(ctxt.error) : BadRequest(ctxt.error);
+            return ctxt.IsForbidden ? Unauthorized(ctxt.Error) : BadRequest(ctxt.Error);
         }
 
         // When almacenId is null the second Where matches every row. Otherwise it keeps only
         // containers in that warehouse, still limited to the current company's stock rows.
         var existencias = await context.StockProductos.AsNoTracking()
             .Include(x => x.Contenedor).ThenInclude(c => c.Almacen)
-            .Where(x => x.ProductoId == productoId && x.InquilinoId == ctxt.inquilinoId)
+            .Where(x => x.ProductoId == productoId && x.InquilinoId == ctxt.InquilinoId)
             .Where(x => !almacenId.HasValue || x.Contenedor.AlmacenId == almacenId.Value)
             .Select(x => new ExistenciaProductoDTO
             {
@@ -106,9 +106,9 @@ public partial class InventarioController : ControllerBase
     public async Task<ActionResult<List<SugerenciaLoteSerial>>> GetLotesFIFO([FromQuery] Guid productoId, [FromQuery] decimal cantidad, [FromQuery] Guid? contenedorId = null)
     {
         var ctxt = await ObtenerInquilinoActualAsync();
-        if (!string.IsNullOrWhiteSpace(ctxt.error))
+        if (!string.IsNullOrWhiteSpace(ctxt.Error))
         {
-            return ctxt.sessionInvalid ? Unauthorized(ctxt.error) : BadRequest(ctxt.error);
+            return ctxt.IsForbidden ? Unauthorized(ctxt.Error) : BadRequest(ctxt.Error);
         }
 
         // The result is returned unchanged, and cantidad is not checked here, so zero or negative
@@ -129,9 +129,9 @@ public partial class InventarioController : ControllerBase
         [FromQuery] int top = 200)
     {
         var ctxt = await ObtenerInquilinoActualAsync();
-        if (!string.IsNullOrWhiteSpace(ctxt.error))
+        if (!string.IsNullOrWhiteSpace(ctxt.Error))
         {
-            return ctxt.sessionInvalid ? Unauthorized(ctxt.error) : BadRequest(ctxt.error);
+            return ctxt.IsForbidden ? Unauthorized(ctxt.Error) : BadRequest(ctxt.Error);
         }
 
         // Detail lines are limited to the company through the parent transaction's InquilinoId.
@@ -140,7 +140,7 @@ public partial class InventarioController : ControllerBase
             .Include(d => d.TransaccionArticulos).ThenInclude(t => t.ContenedorDestino)
             .Include(d => d.TransaccionArticulos).ThenInclude(t => t.Orden)
             .Include(d => d.LoteSerial)
-            .Where(d => d.ProductoId == productoId && d.TransaccionArticulos.InquilinoId == ctxt.inquilinoId);
+            .Where(d => d.ProductoId == productoId && d.TransaccionArticulos.InquilinoId == ctxt.InquilinoId);
 
         if (contenedorId.HasValue)
         {
@@ -233,9 +233,9 @@ public partial class InventarioController : ControllerBase
         }
 
         var ctxt = await ObtenerInquilinoActualAsync();
-        if (!string.IsNullOrWhiteSpace(ctxt.error))
+        if (!string.IsNullOrWhiteSpace(ctxt.Error))
         {
-            return ctxt.sessionInvalid ? Unauthorized(ctxt.error) : BadRequest(ctxt.error);
+            return ctxt.IsForbidden ? Unauthorized(ctxt.Error) : BadRequest(ctxt.Error);
         }
 
         // The callback gets the transaction as tx. Every early BadRequest returns without calling
@@ -247,7 +247,7 @@ public partial class InventarioController : ControllerBase
             // container whose warehouse belongs to another company.
             var contenedores = await context.Contenedores.AsNoTracking().Include(c => c.Almacen)
                 .Where(c => c.ContenedorId == dto.ContenedorOrigenId || c.ContenedorId == dto.ContenedorDestinoId).ToListAsync();
-            if (contenedores.Count != 2 || contenedores.Any(c => c.Almacen.InquilinoId != ctxt.inquilinoId))
+            if (contenedores.Count != 2 || contenedores.Any(c => c.Almacen.InquilinoId != ctxt.InquilinoId))
                 return BadRequest("Los contenedores no pertenecen a la empresa actual");
 
             // First cannot miss here, because the count check proved both ids were found.
@@ -256,7 +256,7 @@ public partial class InventarioController : ControllerBase
 
             // A null result means some line's product is outside the current company. Otherwise
             // the result is handed to each line's validation.
-            var tipos = await ProductosTrackingAsync(ctxt.inquilinoId, dto.Lineas);
+            var tipos = await ProductosTrackingAsync(ctxt.InquilinoId, dto.Lineas);
             if (tipos is null) return BadRequest("Algún producto seleccionado no pertenece a la empresa actual");
 
             // The client's date defaults to server local time when omitted, and the client's
@@ -300,7 +300,7 @@ public partial class InventarioController : ControllerBase
 
             // Commit comes only after AplicarTransaccion returns. If that call throws, CommitAsync
             // is never reached.
-            await inventario.AplicarTransaccion(transaccion, ctxt.inquilinoId, ctxt.usuarioId);
+            await inventario.AplicarTransaccion(transaccion, ctxt.InquilinoId, ctxt.usuarioId);
             await tx.CommitAsync();
             // The Guid converts implicitly to ActionResult<Guid>, so a successful transfer answers
             // 200 with the new transaction id.

@@ -99,7 +99,7 @@ namespace Brimezo.Server.Controllers.Onboarding
 
             // The same table filtered on ClienteProveedor 1; rows with any other value count
             // toward neither step.
-            var proveedoresCount = await context.Clientes.CountAsync(c => c.InquilinoId == inquilinoId && c.ClienteProveedor == 1);
+            var proveedoresCount = await context.Clientes.CountAsync(c => c.InquilinoId == inquilinoId && (int)c.ClienteProveedor == 1);
             items.Add(NewItem("base.proveedor", "Datos base", "Al menos un proveedor",
                 "Necesario para recibir mercancía con factura.",
                 "fas fa-truck",

@@ -52,7 +52,7 @@ public class GastosController(GastosService gastos, ApplicationDbContext db, Use
  }
 
  [HttpGet("catalogos")]public Task<ActionResult<GastosCatalogosDTO>> Catalogos()=>Ejecutar((t,_)=>gastos.Catalogos(t));
- [HttpGet("mes/{anio:int}/{mes:int}")]public Task<ActionResult<GastosMesDTO>> Mes(int anio,int mes)=>Ejecutar((t,_)=>gastos.Mes(t,anio,mes));
+ [HttpGet("mes/{anio:int}/{mes:int}")]public Task<ActionResult<GastosMesDTO>> Mes(int anio,int mes)=>Ejecutar((t,_)=>gastos.ObtenerMesAsync(t,anio,mes));
  [HttpPost("servicios")]public Task<ActionResult<Guid>> Servicio(GastoServicioDTO dto)=>Ejecutar((t,_)=>gastos.GuardarServicio(t,dto));
  [HttpPost("facturas")]public Task<ActionResult<Guid>> Factura(GuardarGastoFacturaDTO dto)=>Ejecutar((t,u)=>gastos.RegistrarFactura(t,u,dto));
  [HttpGet("facturas/{id:guid}/{anio:int}/{mes:int}")]public Task<ActionResult<GastoFacturaDTO>> Detalle(Guid id,int anio,int mes)=>Ejecutar((t,_)=>gastos.Detalle(t,id,anio,mes));
@@ -76,5 +76,5 @@ public class GastosController(GastosService gastos, ApplicationDbContext db, Use
  =>Ejecutar((t,_)=>gastos.VistaPoliza(t,id,clave));
  [HttpPost("facturas/{id:guid}/poliza")]public Task<ActionResult<Guid>> Contabilizar(Guid id,[FromQuery]string clave)=>Ejecutar((t,u)=>gastos.Contabilizar(t,u,id,clave));
  [HttpGet("nomina/{anio:int}/{mes:int}")]public Task<ActionResult<List<GastoNominaDTO>>> Nomina(int anio,int mes)=>Ejecutar((t,_)=>gastos.Nomina(t,anio,mes));
- [HttpPost("nomina/asignacion")]public Task<ActionResult<Guid>> NominaAsignacion(GastoNominaAsignacion dto)=>Ejecutar((t,_)=>gastos.AsignarNomina(t,dto));
+ [HttpPost("nomina/asignacion")]public Task<ActionResult<Guid>> NominaAsignacion(GastoNominaAsignacion dto)=>Ejecutar((t,_)=>gastos.GuardarNominaAsync(t,dto));
 }

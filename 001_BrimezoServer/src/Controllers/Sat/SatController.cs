@@ -14,7 +14,6 @@ using Brimezo.Shared.Models.Sat;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.SignalR;
 using Brimezo.Shared.Models.Nomina;
-using Brimezo.Shared.Traslados;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -38,11 +38,14 @@ public partial class SuaController : ControllerBase
         "Noviembre", "Diciembre",
     };
 
+    // Copia repetida: se compila el campo context de SuaController.cs
+#if false
     /// <summary>
     /// Shared by every action. Tracked changes reach the database only when an action calls
     /// SaveChangesAsync.
     /// </summary>
     private readonly ApplicationDbContext context;
+#endif
     
     #region Incidencias de nómina
 

@@ -15,23 +15,15 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
-using Brimezo.Server.Data;
-using Brimezo.Server.Services.Infrastructure;
-using Brimezo.Server.Services.Nomina;
 using Brimezo.Server.Services.Sua;
 using Brimezo.Shared.DTOs;
-using Brimezo.Shared.Models.Configuracion;
 using Brimezo.Shared.Models.Nomina;
 using Brimezo.Shared.Models.Sua;
 using Hangfire;
-using Brimezo.Server.Services.Auditoria;
 using Brimezo.Shared.Models.Auditoria;
 
 namespace Brimezo.Server.Controllers.Sua
 {
-    [ApiController]
-    [Route("api/[controller]")]
-    [Authorize(AuthenticationSchemes = "Bearer", Roles = "admin")]
     public partial class SuaController : ControllerBase
     {
         public async Task<ActionResult> AsignarRegistroPatronal(AsignarRegistroPatronalDTO dto)

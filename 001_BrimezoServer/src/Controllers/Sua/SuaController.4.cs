@@ -9,8 +9,6 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using Brimezo.Server.Data;
-using Brimezo.Server.Services.Inquilino;
 using Brimezo.Shared.DTOs;
 using Brimezo.Shared.Models.Nomina;
 using Brimezo.Shared.Models.Sua;

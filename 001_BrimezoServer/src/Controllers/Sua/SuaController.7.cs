@@ -15,15 +15,9 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using MongoDB.Bson;
 using MongoDB.Driver;
-using Brimezo.Server.AccesoDatos;
-using Brimezo.Server.Data;
 using Brimezo.Server.Services;
-using Brimezo.Server.Utils;
-using Brimezo.Shared.Constantes;
 using Brimezo.Shared.DTOs;
-using Brimezo.Shared.Models.Organizacion;
 using Brimezo.Shared.Models.Sua;
-using Brimezo.Shared.Pagination;
 
 namespace Brimezo.Server.Controllers.Sua;
 

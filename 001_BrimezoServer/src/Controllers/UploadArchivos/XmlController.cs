@@ -30,7 +30,6 @@ using Brimezo.Shared.Models.ConfigProducto;
 using Brimezo.Shared.Models.Configuraciones;
 using Brimezo.Shared.Models.Ordenes;
 using Brimezo.Shared.Models.Sat;
-using SW.Tools.Helpers;
 
 namespace Brimezo.Server.Controllers.UploadArchivos
 {
@@ -721,7 +720,7 @@ namespace Brimezo.Server.Controllers.UploadArchivos
 
                 foreach (var factura in comprobantes)
                 {
-                    var xml = Serializer.SerializeDocumentToXml(factura);
+                    var xml = SerializerCfdi40.SerializeDocument(factura);
                     if (string.IsNullOrWhiteSpace(xml))
                     {
                         continue;

@@ -10,7 +10,6 @@ using Microsoft.EntityFrameworkCore;
 using Brimezo.Server.Contexts;
 using Brimezo.Shared.Models.CFDI;
 using Brimezo.Shared.Models.CFDI4;
-using Brimezo.Shared.Models.Ventas;
 
 namespace Brimezo.Server.Objects.CFDI
 {

@@ -177,16 +177,16 @@ namespace Brimezo.Server.Objects.CFDI
                 .Take(registros_por_pagina)
                 .ToListAsync();
 
-            // Paginas rounds up, so 25 matching rows at 10 per page give 3 pages. Registros
+            // TotalPaginas rounds up, so 25 matching rows at 10 per page give 3 pages. RegistrosPorPagina
             // carries the requested page size, not the number of rows returned, and the rows are
-            // boxed into an object list.
+            // returned as they are.
             var response = new PaginadorGenerico<CFDImetadata>
             {
                 TotalRegistros = totalRegistros,
-                Paginas = (int)Math.Ceiling(totalRegistros / (double)registros_por_pagina),
-                Pagina = pagina,
-                Registros = registros_por_pagina,
-                ListaDinamica = registros.Cast<object>().ToList()
+                TotalPaginas = (int)Math.Ceiling(totalRegistros / (double)registros_por_pagina),
+                PaginaActual = pagina,
+                RegistrosPorPagina = registros_por_pagina,
+                Resultado = registros
             };
 
             return Ok(response);

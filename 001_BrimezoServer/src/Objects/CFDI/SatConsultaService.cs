@@ -28,10 +28,13 @@ namespace Brimezo.Server.Objects.CFDI
         private const string SoapAction = "http://tempuri.org/IConsultaCFDIService/Consulta";
 
         private readonly HttpClient _http;
+        private readonly string _endpoint;
 
-        public SatConsultaService(HttpClient http)
+        public SatConsultaService(HttpClient http, IConfiguration configuration)
         {
             _http = http;
+            // Sat:ConsultaCfdiUrl apunta el servicio a otro host (p. ej. el sustituto local).
+            _endpoint = configuration["Sat:ConsultaCfdiUrl"] ?? EndpointUrl;
         }
 
         public async Task<SatConsultaResult> ConsultarAsync(
@@ -63,7 +66,7 @@ namespace Brimezo.Server.Objects.CFDI
                 content.Headers.Remove("Content-Type");
                 content.Headers.TryAddWithoutValidation("Content-Type", "text/xml; charset=utf-8");
 
-                using var request = new HttpRequestMessage(HttpMethod.Post, EndpointUrl)
+                using var request = new HttpRequestMessage(HttpMethod.Post, _endpoint)
                 {
                     Content = content
                 };

@@ -139,7 +139,7 @@ namespace Brimezo.Server.Services.Contabilidad
             var vigentes = await context.PolizaContable
                 .Include(x => x.Movimientos).ThenInclude(pm => pm.MovimientoPoliza)
                 .Where(x => x.InquilinoId == inquilinoId && x.ReversadaPorPolizaId == null
-                    && x.Origen == OrigenPoliza.Cobranza
+                    && x.Origen == OrigenPoliza.PagoCliente
                     && x.OrigenId == pagoId)
                 .ToListAsync();
 

@@ -9,7 +9,6 @@ using System.Net.Http;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Extensions.Options;
-using Brimezo.Server.Options;
 
 namespace Brimezo.Server.Services.Facturacion;
 

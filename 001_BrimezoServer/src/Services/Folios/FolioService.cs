@@ -10,6 +10,7 @@ using Microsoft.Data.SqlClient;
 using Brimezo.Server.Contexts;
 using Brimezo.Shared.Models.Configuraciones;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
 
 namespace Brimezo.Server.Services.Folios
 {

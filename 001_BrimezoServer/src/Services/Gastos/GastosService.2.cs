@@ -337,7 +337,7 @@ public partial class GastosService
         }
         if (cuenta != null)
         {
-            var existe = await db.CuentasContables.AnyAsync(x => x.InquilinoId == tenant && x.CuentasContablesId == cuenta && x.NiveldeCuenta == NivelCuenta.Auxiliar);
+            var existe = await db.CuentasContables.AnyAsync(x => x.InquilinoId == tenant && x.CuentasContablesId == cuenta && x.NiveldeCuenta == NiveldeCuenta.Auxiliar);
             Exigir(existe, "Selecciona una cuenta auxiliar del inquilino.");
         }
     }
@@ -347,7 +347,7 @@ public partial class GastosService
     /// </summary>
     private async Task Proveedor(Guid tenant, Guid id)
     {
-        var existe = await db.Clientes.AnyAsync(x => x.InquilinoId == tenant && x.ClienteId == id && x.ClienteProveedor == TipoClienteProveedor.Proveedor);
+        var existe = await db.Clientes.AnyAsync(x => x.InquilinoId == tenant && x.ClienteId == id && x.ClienteProveedor == ClienteProveedor.Proveedor);
         Exigir(existe, "Proveedor no válido para este inquilino.");
     }
 }

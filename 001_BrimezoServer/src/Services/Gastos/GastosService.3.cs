@@ -9,7 +9,6 @@ using Microsoft.EntityFrameworkCore;
 using Brimezo.Server.Contexts;
 using Brimezo.Server.Services.Inventario;
 using Brimezo.Shared.DTOs;
-using Brimezo.Shared.Models.Auth;
 using Brimezo.Shared.Models.CajaChica;
 using Brimezo.Shared.Models.ClienteModel;
 using Brimezo.Shared.Models.CuentasparaBancos;
@@ -18,7 +17,6 @@ using Brimezo.Shared.Models.Inventario;
 using Brimezo.Shared.Models.Nomina;
 using Brimezo.Shared.Models.Ordenes;
 using Brimezo.Shared.Models.Pendientes;
-using Brimezo.Shared.Models.Sistema;
 
 namespace Brimezo.Server.Services.Gastos;
 
@@ -33,11 +31,11 @@ public partial class GastosService
     /// </summary>
     public async Task<GastosCatalogosDTO> Catalogos(Guid tenant) => new()
     {
-        Proveedores = await db.Clientes.AsNoTracking().Where(x => x.InquilinoId == tenant && x.ClienteProveedor == TipoCliente.Proveedor).OrderBy(x => x.Nombre).Select(x => new GastoOpcionDTO { Id = x.ClienteId, Nombre = x.Nombre }).ToListAsync(),
+        Proveedores = await db.Clientes.AsNoTracking().Where(x => x.InquilinoId == tenant && x.ClienteProveedor == ClienteProveedor.Proveedor).OrderBy(x => x.Nombre).Select(x => new GastoOpcionDTO { Id = x.ClienteId, Nombre = x.Nombre }).ToListAsync(),
         Sucursales = await db.Sucursales.AsNoTracking().Where(x => x.InquilinoId == tenant).OrderBy(x => x.Nombre).Select(x => new GastoOpcionDTO { Id = x.SucursalId, Nombre = x.Nombre }).ToListAsync(),
         Centros = await db.CentrosCostos.AsNoTracking().Where(x => x.InquilinoId == tenant && x.Activo).OrderBy(x => x.Nombre).Select(x => new GastoOpcionDTO { Id = x.CentroCostosId, Nombre = x.Nombre }).ToListAsync(),
         Almacenes = await db.Almacenes.AsNoTracking().Where(x => x.InquilinoId == tenant).OrderBy(x => x.Nombre).Select(x => new GastoOpcionDTO { Id = x.AlmacenId, Nombre = x.Nombre, PadreId = x.SucursalId }).ToListAsync(),
-        Cuentas = await db.CuentasContables.AsNoTracking().Where(x => x.InquilinoId == tenant && x.NiveldeCuenta == NivelCuenta.MayorOTitulo).OrderBy(x => x.Numero).Select(x => new GastoOpcionDTO { Id = x.CuentasContablesId, Nombre = x.Numero + " · " + x.Nombre }).ToListAsync(),
+        Cuentas = await db.CuentasContables.AsNoTracking().Where(x => x.InquilinoId == tenant && x.NiveldeCuenta != NiveldeCuenta.Auxiliar).OrderBy(x => x.Numero).Select(x => new GastoOpcionDTO { Id = x.CuentasContablesId, Nombre = x.Numero + " · " + x.Nombre }).ToListAsync(),
         Empleados = await db.Empleados.AsNoTracking().Where(x => x.InquilinoId == tenant).OrderBy(x => x.Nombre).Select(x => new GastoOpcionDTO { Id = x.EmpleadoId, Nombre = x.Nombre + " " + x.Ap_Paterno }).ToListAsync(),
         Configuracion = await db.ConfiguracionesGastos.AsNoTracking().FirstOrDefaultAsync(x => x.InquilinoId == tenant) ?? new()
     };
@@ -87,7 +85,7 @@ public partial class GastosService
     public async Task<GastoFacturaDTO> Detalle(Guid tenant, Guid id, int anio, int mes)
     {
         // An unknown id or a foreign tenant's id yields zero rows and fails the count check.
-        var rows = await Detalles(tenant, [id], anio, mes);
+        var rows = await ObtenerGastosAsync(tenant, [id], anio, mes);
         Exigir(rows.Count == 1, "Factura de gasto no encontrada.");
         return rows[0];
     }

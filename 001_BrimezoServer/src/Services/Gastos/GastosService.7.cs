@@ -11,8 +11,6 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
-using Brimezo.Server.Data;
-using Brimezo.Shared.Contexts;
 using Brimezo.Shared.DTOs;
 using Brimezo.Shared.Gastos;
 using Brimezo.Shared.Models.Gastos;
@@ -96,7 +94,7 @@ public partial class GastosService
                 Anulada = g.Anulada,
                 MotivoAnulacion = g.MotivoAnulacion,
                 Notas = g.Notas,
-                DevengadoMes = g.Anulada ? 0m : (g.DistribuirPorPeriodo ? g.Distribuciones.Sum(d => CalculoGastos.ImporteMes(d.Importe, g.PeriodoDesde, g.PeriodoHasta, anio, mes)) : (f.FechaEmision.Year == anio && f.FechaEmision.Month == mes ? f.Total : 0m)),
+                DevengadoMes = g.Anulada ? 0m : (g.DistribuirPorPeriodo ? g.Distribuciones.Sum(d => CalculoGastos.Devengo(d.Importe, g.PeriodoDesde, g.PeriodoHasta, anio, mes)) : (f.FechaEmision.Year == anio && f.FechaEmision.Month == mes ? f.Total : 0m)),
                 Contabilizada = polGasto.Any(x => !x.Clave.StartsWith("reversa:")),
                 Distribuciones = g.Distribuciones.OrderBy(x => x.GastoDistribucionId).Select(x => new GastoDistribucionDTO { Concepto = x.Concepto, Importe = x.Importe, CuentaContableId = x.CuentaContableId, SucursalId = x.SucursalId, CentroCostosId = x.CentroCostosId, AlmacenId = x.AlmacenId }).ToList(),
                 Pagos = pagosGasto.Select(x => new GastoPagoDTO { PagoProveedorId = x.PagoProveedorId, IdempotencyKey = x.Pago.IdempotencyKey, Monto = x.Pago.Importe, Fecha = x.Pago.Fecha, Referencia = x.Pago.Referencia, Medio = x.Medio, CuentaSalidaId = x.CuentaSalidaId, TipoCambioMxn = x.TipoCambioMxn, FuenteTipoCambio = x.FuenteTipoCambio, Anulado = x.Anulado, MotivoAnulacion = x.MotivoAnulacion }).ToList(),

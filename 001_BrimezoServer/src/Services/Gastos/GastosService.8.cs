@@ -102,7 +102,7 @@ namespace Brimezo.Server.Services.Gastos
                 .Select(x => x.FacturaProveedorId)
                 .ToListAsync();
 
-            resultado.Facturas = await Detalles(tenant, idsFacturas, anio, mes);
+            resultado.Facturas = await ObtenerGastosAsync(tenant, idsFacturas, anio, mes);
             // Non-cancelled invoices come first because false sorts before true, then those with
             // an open balance before settled ones, then by earliest due date.
             resultado.Facturas = resultado.Facturas.OrderBy(x => x.Anulada)

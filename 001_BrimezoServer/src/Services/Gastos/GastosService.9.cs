@@ -14,7 +14,7 @@ namespace Brimezo.Server.Services.Gastos
 {
     public partial class GastosService
     {
-        public async Task ActualizarPendiente(Guid tenant, GastoFactura gasto)
+        public async Task SincronizarPendiente(Guid tenant, GastoFactura gasto)
         {
             if (gasto.ServicioRecurrenteId == null)
                 return;

@@ -171,10 +171,10 @@ namespace Brimezo.Server.Services.Gastos
                 vista.Concepto = $"Devengo {periodo:yyyy-MM} · {g.Factura.Folio}";
                 AgregarDistribucion(vista, g, tc, periodo);
                 // The credit equals the month's summed debits, so this entry balances by
-                // construction. CuentaFactura receives the configured prepaid account.
+                // construction. Contrapartida receives the configured prepaid account.
                 vista.Lineas.Add(new GastoLineaPolizaDTO
                 {
-                    CuentaId = await CuentaFactura(tenant, id, true, c.CuentaAnticipadosId),
+                    CuentaId = await Contrapartida(tenant, id, true, c.CuentaAnticipadosId),
                     Abono = vista.Lineas.Sum(x => x.Cargo),
                     Concepto = "Aplicación del servicio"
                 });
@@ -206,7 +206,7 @@ namespace Brimezo.Server.Services.Gastos
                 vista.Concepto = "Pago · " + g.Factura.Folio + " · " + pago.Pago.Referencia;
                 vista.Lineas.Add(new GastoLineaPolizaDTO
                 {
-                    CuentaId = await CuentaFactura(tenant, id, false, c.CuentaProveedoresId),
+                    CuentaId = await Contrapartida(tenant, id, false, c.CuentaProveedoresId),
                     Cargo = cargo,
                     Concepto = "Liquidación a proveedor"
                 });

@@ -13,6 +13,8 @@ public class AplicarTransaccionResult
     public Guid TransaccionArticulosId { get; set; }
     public int Folio { get; set; }
     public List<AdvertenciaStock> AdvertenciasStock { get; set; } = new();
+    public bool Exito => AdvertenciasStock.Count == 0;
+    public string Mensaje => string.Join("; ", AdvertenciasStock.Select(a => a.Mensaje));
 }
 
 public class AdvertenciaStock

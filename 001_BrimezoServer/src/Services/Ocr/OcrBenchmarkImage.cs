@@ -27,9 +27,8 @@ public static class OcrBenchmarkImage
         void Texto(string texto, float x, float y, float tam, bool negrita = false)
         {
             using var pintura = new SKPaint { Color = SKColors.Black, IsAntialias = true };
-            pintura.Typeface = negrita ? tipografiaNegrita : tipografia;
-            pintura.TextSize = tam;
-            canvas.DrawText(texto, x, y, pintura);
+            using var fuente = new SKFont(negrita ? tipografiaNegrita : tipografia, tam);
+            canvas.DrawText(texto, x, y, fuente, pintura);
         }
         using var pintura = new SKPaint { Color = SKColors.Black, IsAntialias = true };
 

@@ -81,7 +81,7 @@ namespace Brimezo.Server.Services.Ocr
             var scale = (double)maxEdge / longest;
             var width = Math.Max(1, (int)Math.Round(bitmap.Width * scale));
             var height = Math.Max(1, (int)Math.Round(bitmap.Height * scale));
-            using var resized = bitmap.Resize(new SKImageInfo(width, height), SKFilterQuality.Medium)
+            using var resized = bitmap.Resize(new SKImageInfo(width, height), new SKSamplingOptions(SKFilterMode.Linear, SKMipmapMode.Linear))
                 ?? throw new InvalidOperationException("No se pudo reducir la imagen.");
             using var snapshot = SKImage.FromBitmap(resized);
             // Output is always JPEG at quality 88, whatever the input format was.

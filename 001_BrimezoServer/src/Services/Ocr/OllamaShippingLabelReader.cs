@@ -128,7 +128,7 @@ public class OllamaShippingLabelReader : IShippingLabelReader
         var ancho = Math.Max(1, (int)Math.Round(original.Width * escala));
         var alto = Math.Max(1, (int)Math.Round(original.Height * escala));
 
-        using var reescalada = original.Resize(new SKImageInfo(ancho, alto), SKFilterQuality.Medium);
+        using var reescalada = original.Resize(new SKImageInfo(ancho, alto), new SKSamplingOptions(SKFilterMode.Linear, SKMipmapMode.Linear));
         if (reescalada is null) return image;
         using var imagen = SKImage.FromBitmap(reescalada);
         // A resized image is always re-encoded as JPEG at quality 85, whatever format it arrived

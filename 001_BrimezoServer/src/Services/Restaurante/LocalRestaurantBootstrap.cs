@@ -26,6 +26,9 @@ public static class LocalRestaurantBootstrap
     public static readonly Guid CashBankId = new("75f081cc-9b1e-4ccf-902c-bf4c4b73c750");
     public const string CashName = "Caja efectivo local (sin institución bancaria)";
 
+    /// <summary>Nombre corto para mostrar: la caja local se muestra como "Efectivo".</summary>
+    public static string NombreCaja(string nombreCuenta) => nombreCuenta == CashName ? "Efectivo" : nombreCuenta;
+
     public static async Task RunAsync(ApplicationDbContext db, Microsoft.Extensions.Configuration.IConfiguration config)
     {
         LocalRestaurantPolicy.Validate(config);

@@ -52,7 +52,7 @@ public class RestauranteImpresionService(ApplicationDbContext db, RestauranteTic
             // A job already stored under this operation id is treated as a retry. The request's
             // values go to ConfirmarReintento instead of queueing a second job.
             var existing = await db.TrabajosImpresion.AsNoTracking().SingleOrDefaultAsync(x => x.Id == request.OperacionId, ct);
-            if (existing != null) return State(ColaImpresion.ConfirmarReintento(existing, tenant, request.AgenteId, request.Impresora, FormatoImpresion.Texto, document, 1, user));
+            if (existing != null) return State(ColaImpresion.ConfirmarReintento(existing, tenant, request.AgenteId, request.Impresora, FormatoImpresion.Pdf, document, 1, user));
             // The agent must be active and belong to this tenant; otherwise the caller gets 404.
             var agent = await db.AgentesImpresion.AsNoTracking().SingleOrDefaultAsync(x => x.Id == request.AgenteId && x.InquilinoId == tenant && x.Activo, ct) ?? throw new RestauranteException("El equipo de impresión no está disponible para esta empresa.", 404);
             // The trimmed requested name must exactly match a stored printer name, compared
@@ -65,7 +65,7 @@ public class RestauranteImpresionService(ApplicationDbContext db, RestauranteTic
             ct.ThrowIfCancellationRequested();
             // The operation id is passed along so a later retry finds this job through the lookup
             // above.
-            return State(await queue.EncolarAsync(tenant, request.AgenteId, request.Impresora, FormatoImpresion.Texto, document, content, 1, user, request.OperacionId));
+            return State(await queue.EncolarAsync(tenant, request.AgenteId, request.Impresora, FormatoImpresion.Pdf, document, content, 1, user, request.OperacionId));
         }
         catch (ErrorColaImpresion error) { throw new RestauranteException(error.Message, error.Status); }
     }
@@ -92,7 +92,7 @@ public class RestauranteImpresionService(ApplicationDbContext db, RestauranteTic
     }
 
     /// <summary>
-    /// SpecifyKind marks stored times as UTC so clients read them as UTC. The Fallido message
+    /// SpecifyKind marks stored times as UTC so clients read them as UTC. The Error message
     /// embeds the job's error text.
     /// </summary>
     private static EstadoImpresionRestauranteDTO State(TrabajoImpresion job) => new()
@@ -104,9 +104,9 @@ public class RestauranteImpresionService(ApplicationDbContext db, RestauranteTic
         Mensaje = job.Estado switch
         {
             EstadoTrabajoImpresion.Pendiente => "Ticket en cola. Se entregará cuando el agente se conecte al servidor local.",
-            EstadoTrabajoImpresion.Tomado => "Ticket entregado al agente. Esperando confirmación; no se reenviará automáticamente.",
-            EstadoTrabajoImpresion.Enviado => "El agente confirmó el envío a la impresora. Comprueba la salida del ticket antes de solicitar otra copia.",
-            EstadoTrabajoImpresion.Fallido => "La impresión requiere revisión. " + job.Error + " No se reimprimirá automáticamente.",
+            EstadoTrabajoImpresion.Enviado => "Ticket entregado al agente. Esperando confirmación; no se reenviará automáticamente.",
+            EstadoTrabajoImpresion.Impreso => "El agente confirmó el envío a la impresora. Comprueba la salida del ticket antes de solicitar otra copia.",
+            EstadoTrabajoImpresion.Error => "La impresión requiere revisión. " + job.Error + " No se reimprimirá automáticamente.",
             _ => "El trabajo se canceló o venció. Revisa la impresora antes de solicitar una copia.",
         },
     };

@@ -35,7 +35,7 @@ public class RestauranteService(ApplicationDbContext db)
             .Where(x => x.InquilinoId == tenant).Select(x => x.TituloEmpresa)
             .SingleOrDefaultAsync(ct);
         var logo = await db.InquilinoAssets.AsNoTracking()
-            .Where(x => x.InquilinoId == tenant && x.Tipo == AssetTipo.Logo)
+            .Where(x => x.InquilinoId == tenant && x.Tipo == TipoActivo.Logotipo)
             .Select(x => x.Content).SingleOrDefaultAsync(ct);
         string? imagen = null;
         // A logo that is missing, empty or larger than 10 * 1024 * 1024 = 10,485,760 bytes gets no

@@ -150,6 +150,9 @@ namespace Brimezo.Shared.Models.Configuraciones;
        MatrizdeUtilidadesprecio,
        Especialidades,
        Nivel,
-       Especialidad
+       Especialidad,
+       OrdenCompletada,
+       OrdenAceptada,
+       Pago
        
     }

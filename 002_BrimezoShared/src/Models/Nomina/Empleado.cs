@@ -7,6 +7,7 @@
  * instance, never null.
  */
 using Brimezo.Shared.Models.Nomina;
+using Brimezo.Shared.Models.Sua;
 using System.ComponentModel.DataAnnotations;
 
 namespace Brimezo.Shared.Models.Nomina
@@ -56,10 +57,6 @@ namespace Brimezo.Shared.Models.Nomina
         public virtual Shared.Models.CuentasparaBancos.Bancos Bancos { get; set; }
         public virtual Shared.Models.CuentasparaBancos.CuentasBancarias CuentasBancarias { get; set; }
         public virtual Turnos Turnos { get; set; }
-        /// <summary>
-        /// RegistroPatronalId has no matching navigation property in this class, unlike the other
-        /// keys around it.
-        /// </summary>
         public Guid? ImssId { get; set; }
         public Guid? RegistroPatronalId { get; set; }
         public Guid? FrecuenciaPagoId { get; set; }
@@ -72,6 +69,20 @@ namespace Brimezo.Shared.Models.Nomina
         public virtual List<Direccion> Direccion { get; set; } = new List<Direccion>();
         public virtual List<DepartamentoEmpleado> DepartamentosAsignados { get; set; } = new List<DepartamentoEmpleado>();
         public virtual List<EmpleadoPuestos> EmpleadoPuestos { get; set; } = new List<EmpleadoPuestos>();
+
+        // Datos del trabajador ante el IMSS que usa el módulo SUA.
+        public string? Alias { get; set; }
+        public string? Registro { get; set; }
+        public string? Puesto { get; set; }
+        public Sexo? Sexo { get; set; }
+        public string? NombresIMSS { get; set; }
+        public string? CausaBaja { get; set; }
+        public bool ConIncapacidad { get; set; }
+        public bool EsTrabajadorCampo { get; set; }
+        public ZonaSalarioMinimo ZonaSalarioMinimo { get; set; }
+        public Guid? DepartamentoId { get; set; }
+        public virtual Departamento? Departamento { get; set; }
+        public virtual RegistroPatronal? RegistroPatronal { get; set; }
 
     }
 }

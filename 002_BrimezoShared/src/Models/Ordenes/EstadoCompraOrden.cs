@@ -15,7 +15,8 @@ public enum EstadoCompraOrden
     Cancelada,
     NoRequiereRecepcion,
     RecepcionConciliada,
-    cerrada,
+    Cerrada,
+    OrdenDevolucion,
     Borrador = NoIniciada,
     Pendiente = NoIniciada,
     SinRecepcion = NoIniciada,
@@ -27,5 +28,9 @@ public enum EstadoCompraOrden
     recibida = Recibida,
     cancelada = Cancelada,
     NoAplica = NoRequiereRecepcion,
-    ConciliadaPorPrecio = RecepcionConciliada
+    ConciliadaPorPrecio = RecepcionConciliada,
+    cerrada = Cerrada,
+    OrdenAnulada = Cancelada,
+    Disponible = NoIniciada,
+    Cotizada = NoIniciada
 }

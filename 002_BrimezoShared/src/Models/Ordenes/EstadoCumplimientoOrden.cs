@@ -40,5 +40,18 @@ public enum EstadoCumplimientoOrden
     EntregadaParcial = ParcialmenteEnviada,
     EntregadaTotal = Entregada,
     EntregadaAlCliente = Entregada,
-    SinEnvio = NoRequiereEnvio
+    SinEnvio = NoRequiereEnvio,
+    Cotizada = NoIniciada,
+    Pick = EnSurtido,
+    ConteoEnProceso = EnSurtido,
+    DiferenciaPickEquipo = Incidencia,
+    PorEmpaquetar = Surtida,
+    Empaquetando = Empacada,
+    AEtiquetar = Empacada,
+    DiferenciaEmpaque = Incidencia,
+    Parcial = ParcialmenteEnviada,
+    Completa = Entregada,
+    Conciliada = Cerrada,
+    Facturada = Cerrada,
+    CerradaAtadaRetiroCebraMural = Cerrada
 }

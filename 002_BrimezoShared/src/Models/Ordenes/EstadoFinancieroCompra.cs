@@ -12,7 +12,7 @@ public enum EstadoFinancieroCompra
     ParcialmentePagada,
     Pagada,
     Cancelada,
-    noAplica,
+    NoAplica,
     Devuelto,
     Pendiente = PendienteRecepcion,
     pendiente = PendienteRecepcion,
@@ -33,5 +33,6 @@ public enum EstadoFinancieroCompra
     Parcial = ParcialmentePagada,
     PorPagarParcial = ParcialmentePagada,
     Cerrada = Pagada,
-    DevolucionSinAjuste = Devuelto
+    DevolucionSinAjuste = Devuelto,
+    noAplica = NoAplica
 }

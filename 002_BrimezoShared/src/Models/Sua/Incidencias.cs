@@ -131,7 +131,7 @@ public class IncidenciaNomina
     public DateTime? FechaAplicacion { get; set; }
 
     /// <summary>Parte exenta que se aplicó al valuar esta incidencia.</summary>
-    public decimal ExencionAplicada { get; set; }
+    public decimal? ExencionAplicada { get; set; }
     public DateTime FechaCreacion { get; set; }
     public string CreadoPorUserId { get; set; }
 

@@ -31,6 +31,8 @@ public class RegistroPatronal
     public string? CreadoPorUserId { get; set; }
 
     public virtual List<Empleado> Empleados { get; set; } = new List<Empleado>();
+
+    public virtual List<PrimaRiesgoTrabajo> PrimasRiesgoTrabajo { get; set; } = new List<PrimaRiesgoTrabajo>();
 }
 
 /// <summary>Prima de riesgo de trabajo de un registro patronal para un año.</summary>

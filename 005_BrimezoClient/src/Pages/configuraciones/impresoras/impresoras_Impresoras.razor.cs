@@ -682,7 +682,7 @@ namespace Brimezo.Client.Pages.configuraciones.impresoras
         private static string TextoEstado(EstadoTrabajoImpresion estado) => estado switch
         {
             EstadoTrabajoImpresion.Pendiente => "En espera",
-            EstadoTrabajoImpresion.Imprimiendo => "Imprimiendo",
+            EstadoTrabajoImpresion.Enviado => "Imprimiendo",
             EstadoTrabajoImpresion.Impreso => "Impreso",
             EstadoTrabajoImpresion.Error => "Error",
             _ => "Cancelado"
