@@ -48,6 +48,6 @@ case "${1:-}" in
   servidor)
     servicios
     dotnet build 001_BrimezoServer -v q -nologo -clp:ErrorsOnly
-    cd 001_BrimezoServer && exec dotnet bin/Debug/net10.0/Brimezo.Server.dll ;;
+    cd 001_BrimezoServer && ASPNETCORE_ENVIRONMENT="${ASPNETCORE_ENVIRONMENT:-Development}" exec dotnet bin/Debug/net10.0/Brimezo.Server.dll ;;
   *) echo "usage: $0 servicios|servidor" >&2; exit 2 ;;
 esac

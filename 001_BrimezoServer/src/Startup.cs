@@ -216,6 +216,7 @@ namespace Brimezo.Server
             services.AddSingleton<ConexionesAgentes>();
             services.AddScoped<INotificadorAgentes, NotificadorAgentesSignalR>();
             services.AddScoped<ColaImpresion>();
+            services.AddSingleton<Brimezo.Server.Services.BravoTro.FirmaPoliticasBravoTro>();
 
             services.AddRateLimiter(options =>
             {

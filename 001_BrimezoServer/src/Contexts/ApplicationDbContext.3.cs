@@ -176,6 +176,7 @@ namespace Brimezo.Server.Contexts
         public DbSet<CupondeDevolucion> CupondeDevolucion { get; set; }
         public DbSet<FacturaOrden> FacturaOrden { get; set; }
         public DbSet<SolicitudFactura> SolicitudFacturas { get; set; }
+        public DbSet<Brimezo.Shared.Models.CFDI.Factura> Facturas { get; set; }
         //Contabilidad
 
 

@@ -90,6 +90,9 @@ namespace Brimezo.Server.Contexts
                 BsonSerializer.RegisterSerializer(
                     typeof(ComprobanteComplemento[]),
                     new ComplementoArraySerializer());
+                // Guids without their own attribute keep the representation the 2.x driver wrote
+                // by default (the 3.x driver has none and refuses to serialize them).
+                BsonSerializer.RegisterSerializer(new MongoDB.Bson.Serialization.Serializers.GuidSerializer(MongoDB.Bson.GuidRepresentation.CSharpLegacy));
 
                 _serializersRegistered = true;
             }

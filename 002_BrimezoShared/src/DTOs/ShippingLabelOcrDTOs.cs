@@ -46,7 +46,7 @@ namespace Brimezo.Shared.DTOs
         public string? Model { get; set; }
         public string? OllamaVersion { get; set; }
         public string? QueueName { get; set; }
-        public DateTime LastHeartbeatUtc { get; set; }
+        public DateTime? LastHeartbeatUtc { get; set; }
         public double? BenchmarkSeconds { get; set; }
         public double? BenchmarkTokensPerSecond { get; set; }
         public DateTime? BenchmarkAtUtc { get; set; }

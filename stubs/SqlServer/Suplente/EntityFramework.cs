@@ -6,6 +6,7 @@
  */
 using System.Data.Common;
 using System.Linq.Expressions;
+using System.Text.RegularExpressions;
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Diagnostics;
@@ -116,11 +117,14 @@ internal sealed class ConvencionesSqlServer(ProviderConventionSetBuilderDependen
 /// <summary>
 /// Index filters written in T-SQL ([Col] IS NULL, [Flag] = 1) and SQL Server column types
 /// (nvarchar(max)) become PostgreSQL; every column's name is noted with whether it is a bit.
+/// String columns are citext: they compare, sort, group and stay unique ignoring case, as under
+/// SQL Server's default collation (and EF's parameters for them take that type).
 /// </summary>
 internal sealed class ConvencionTSql : IModelFinalizingConvention
 {
     public void ProcessModelFinalizing(IConventionModelBuilder modelBuilder, IConventionContext<IConventionModelBuilder> context)
     {
+        modelBuilder.HasPostgresExtension("citext");
         foreach (var entidad in modelBuilder.Metadata.GetEntityTypes())
         {
             var booleanas = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -131,7 +135,10 @@ internal sealed class ConvencionTSql : IModelFinalizingConvention
                 if (esBooleana) booleanas.UnionWith([propiedad.Name, columna]);
                 TSql.RegistrarColumna(columna, esBooleana);
                 var tipo = propiedad.GetColumnType();
-                if (tipo != null && TSql.TraducirTipo(tipo) != tipo) propiedad.SetColumnType(TSql.TraducirTipo(tipo));
+                if ((propiedad.GetValueConverter()?.ProviderClrType ?? propiedad.ClrType) == typeof(string) && !entidad.IsMappedToJson()
+                    && (tipo == null || Regex.IsMatch(tipo, @"^(n?varchar|text)\b", RegexOptions.IgnoreCase)))
+                    propiedad.SetColumnType("citext");
+                else if (tipo != null && TSql.TraducirTipo(tipo) != tipo) propiedad.SetColumnType(TSql.TraducirTipo(tipo));
             }
             foreach (var indice in entidad.GetDeclaredIndexes())
             {

@@ -2,8 +2,11 @@
  * Stand-in for SQL Server migrations: the project's migrations are written for SQL Server and do not
  * build the schema, so Database.Migrate() creates the schema from the current model (tables that
  * already exist, such as the Serilog sink's Logs, are left as they are), gives rowversion columns
- * their database-maintained value, and records every migration of the assembly as applied.
+ * their database-maintained value, and records every migration of the assembly as applied. On that
+ * first creation it then writes the data the migrations write (InsertData/UpdateData/DeleteData and
+ * the data statements of Sql), in migration order, as a SQL Server that ran them would hold it.
  */
+using System.Text.RegularExpressions;
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Diagnostics;
@@ -12,6 +15,9 @@ using Microsoft.EntityFrameworkCore.Metadata;
 using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.EntityFrameworkCore.Migrations.Operations;
 using Microsoft.EntityFrameworkCore.Storage;
+using Microsoft.Extensions.Logging;
+using Npgsql;
+using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
 using Npgsql.EntityFrameworkCore.PostgreSQL.Migrations.Internal;
 
 namespace SqlServer.Stub;
@@ -25,6 +31,8 @@ internal sealed class MigradorDesdeModelo : NpgsqlMigrator
     private readonly IRelationalConnection conexion;
     private readonly IMigrationsModelDiffer diferencias;
     private readonly IDesignTimeModel modeloDiseno;
+    private readonly IDiagnosticsLogger<DbLoggerCategory.Migrations> registro;
+    private readonly string proveedor;
 
     public MigradorDesdeModelo(IMigrationsAssembly migrationsAssembly, IHistoryRepository historyRepository, IDatabaseCreator databaseCreator,
         IMigrationsSqlGenerator migrationsSqlGenerator, IRawSqlCommandBuilder rawSqlCommandBuilder, IMigrationCommandExecutor migrationCommandExecutor,
@@ -43,6 +51,8 @@ internal sealed class MigradorDesdeModelo : NpgsqlMigrator
         conexion = connection;
         diferencias = migrationsModelDiffer;
         modeloDiseno = designTimeModel;
+        registro = logger;
+        proveedor = databaseProvider.Name;
     }
 
     public override Task MigrateAsync(string targetMigration, CancellationToken cancellationToken = default)
@@ -63,7 +73,11 @@ internal sealed class MigradorDesdeModelo : NpgsqlMigrator
             {
                 historial.CreateIfNotExists();
                 var aplicadas = historial.GetAppliedMigrations().Select(r => r.MigrationId).ToHashSet();
-                if (aplicadas.Count == 0) CrearEsquema(sql);
+                if (aplicadas.Count == 0)
+                {
+                    CrearEsquema(sql);
+                    AplicarDatos(sql);
+                }
                 foreach (var id in ensamblado.Migrations.Keys.Where(id => !aplicadas.Contains(id)))
                     Ejecutar(sql, historial.GetInsertScript(new HistoryRow(id, ProductInfo.GetVersion())));
             }
@@ -100,6 +114,8 @@ internal sealed class MigradorDesdeModelo : NpgsqlMigrator
             })
             .ToList();
         ejecutor.ExecuteNonQuery(generador.Generate(operaciones, modelo, MigrationsSqlGenerationOptions.Default), conexion);
+        // The citext extension's type is new to the connection's type catalogue.
+        sql.Interno.ReloadTypes();
 
         // rowversion: a database-wide counter stamped on every insert and update, as SQL Server does.
         foreach (var entidad in modelo.GetEntityTypes())
@@ -121,6 +137,151 @@ internal sealed class MigradorDesdeModelo : NpgsqlMigrator
             }
         }
     }
+
+    /// <summary>
+    /// The data the migrations write (InsertData, UpdateData, DeleteData and the data statements of Sql),
+    /// in migration order, on the schema just created from the model. Each migration names tables and
+    /// columns as SQL Server does; they meet the model's lower-case names. An operation on a table or
+    /// column the model no longer has is skipped, as the later migration that dropped it would have undone it.
+    /// </summary>
+    private void AplicarDatos(SqlConnection sql)
+    {
+        var modelo = modeloDiseno.Model;
+        var tablas = modelo.GetRelationalModel().Tables.ToDictionary(t => t.Name, StringComparer.OrdinalIgnoreCase);
+        // A column added with a default keeps it in SQL Server (a DEFAULT constraint): rows inserted later without it take it.
+        var defectos = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+        var insertadas = new HashSet<ITable>();
+        foreach (var (id, tipo) in ensamblado.Migrations)
+        {
+            IReadOnlyList<MigrationOperation> operaciones;
+            try { operaciones = ensamblado.CreateMigration(tipo, proveedor).UpOperations; }
+            catch (Exception e) { Aviso(id, "no se leyeron sus operaciones: " + e.Message); continue; }
+            foreach (var operacion in operaciones)
+            {
+                MigrationOperation datos;
+                ITable tabla = null;
+                IColumn[] columnas = null, llaves = null;
+                switch (operacion)
+                {
+                    case AddColumnOperation a when a.DefaultValue != null:
+                        defectos[a.Table + "." + a.Name] = a.DefaultValue;
+                        continue;
+                    case SqlOperation s:
+                        EjecutarSqlDeDatos(sql, id, s.Sql);
+                        continue;
+                    case InsertDataOperation o when Tabla(id, o.Table, out tabla) && Columnas(id, tabla, o.Columns, out columnas):
+                        var faltantes = tabla.Columns.Where(c => !columnas.Contains(c) && RequiereValor(tabla, c)).ToArray();
+                        var valores = Valores(columnas, o.Values);
+                        var filas = new object[valores.GetLength(0), columnas.Length + faltantes.Length];
+                        for (var f = 0; f < filas.GetLength(0); f++)
+                        {
+                            for (var k = 0; k < columnas.Length; k++) filas[f, k] = valores[f, k];
+                            for (var k = 0; k < faltantes.Length; k++)
+                                filas[f, columnas.Length + k] = Valor(faltantes[k], defectos.TryGetValue(o.Table + "." + faltantes[k].Name, out var d)
+                                    ? d
+                                    : faltantes[k].ProviderClrType == typeof(string) ? "" : Activator.CreateInstance(faltantes[k].ProviderClrType));
+                        }
+                        datos = new InsertDataOperation { Table = tabla.Name, Columns = columnas.Concat(faltantes).Select(c => c.Name).ToArray(), Values = filas };
+                        insertadas.Add(tabla);
+                        break;
+                    case UpdateDataOperation o when Tabla(id, o.Table, out tabla) && Columnas(id, tabla, o.KeyColumns, out llaves) && Columnas(id, tabla, o.Columns, out columnas):
+                        datos = new UpdateDataOperation
+                        {
+                            Table = tabla.Name, KeyColumns = llaves.Select(c => c.Name).ToArray(), KeyValues = Valores(llaves, o.KeyValues),
+                            Columns = columnas.Select(c => c.Name).ToArray(), Values = Valores(columnas, o.Values)
+                        };
+                        break;
+                    case DeleteDataOperation o when Tabla(id, o.Table, out tabla) && Columnas(id, tabla, o.KeyColumns, out llaves):
+                        datos = new DeleteDataOperation { Table = tabla.Name, KeyColumns = llaves.Select(c => c.Name).ToArray(), KeyValues = Valores(llaves, o.KeyValues) };
+                        break;
+                    default:
+                        continue;
+                }
+                try
+                {
+                    foreach (var comando in generador.Generate([datos], modelo)) Ejecutar(sql, comando.CommandText);
+                }
+                catch (Exception e) { Aviso(id, $"{operacion.GetType().Name} en {tabla.Name} falló: {e.Message}"); }
+            }
+        }
+
+        // Keys given explicitly leave the identity behind them, as SET IDENTITY_INSERT does not in SQL Server.
+        foreach (var tabla in insertadas)
+        foreach (var columna in tabla.Columns.Where(c => EsIdentidad(tabla, c)))
+            Ejecutar(sql, $"SELECT setval(pg_get_serial_sequence('\"{tabla.Name}\"', '{columna.Name}'), max(\"{columna.Name}\")) FROM \"{tabla.Name}\" HAVING max(\"{columna.Name}\") IS NOT NULL");
+
+        bool Tabla(string id, string nombre, out ITable tabla)
+        {
+            if (tablas.TryGetValue(nombre, out tabla)) return true;
+            Aviso(id, $"se omite un dato de {nombre}: el modelo ya no tiene la tabla");
+            return false;
+        }
+    }
+
+    private bool Columnas(string id, ITable tabla, string[] nombres, out IColumn[] columnas)
+    {
+        var encontradas = nombres.Select(n => tabla.Columns.FirstOrDefault(c => string.Equals(c.Name, n, StringComparison.OrdinalIgnoreCase))).ToArray();
+        columnas = encontradas;
+        var faltan = nombres.Where((n, k) => encontradas[k] == null).ToList();
+        if (faltan.Count == 0) return true;
+        Aviso(id, $"se omite un dato de {tabla.Name}: el modelo ya no tiene {string.Join(", ", faltan)}");
+        return false;
+    }
+
+    // A NOT NULL column with nothing to fill it: no default, no computed value, no identity, no rowversion.
+    private static bool RequiereValor(ITable tabla, IColumn c) =>
+        !c.IsNullable && c.DefaultValue == null && c.DefaultValueSql == null && c.ComputedColumnSql == null && !EsIdentidad(tabla, c)
+        && !c.PropertyMappings.Any(m => m.Property.IsConcurrencyToken && m.Property.ValueGenerated == ValueGenerated.OnAddOrUpdate)
+        && (c.ProviderClrType.IsValueType || c.ProviderClrType == typeof(string));
+
+    private static bool EsIdentidad(ITable tabla, IColumn c) => c.PropertyMappings.Any(m =>
+        m.Property.GetValueGenerationStrategy(StoreObjectIdentifier.Table(tabla.Name, tabla.Schema))
+            is NpgsqlValueGenerationStrategy.IdentityByDefaultColumn or NpgsqlValueGenerationStrategy.IdentityAlwaysColumn or NpgsqlValueGenerationStrategy.SerialColumn);
+
+    private static object[,] Valores(IColumn[] columnas, object[,] valores)
+    {
+        var resultado = new object[valores.GetLength(0), valores.GetLength(1)];
+        for (var f = 0; f < valores.GetLength(0); f++)
+        for (var k = 0; k < valores.GetLength(1); k++)
+            resultado[f, k] = Valor(columnas[k], valores[f, k]);
+        return resultado;
+    }
+
+    // SQL Server converts a migration's value to the column's type (1 to bit, a string to uniqueidentifier).
+    private static object Valor(IColumn columna, object valor)
+    {
+        var tipo = Nullable.GetUnderlyingType(columna.ProviderClrType) ?? columna.ProviderClrType;
+        if (valor == null || valor is DBNull || tipo.IsInstanceOfType(valor)) return valor;
+        if (tipo == typeof(Guid)) return Guid.Parse(valor.ToString()!);
+        if (valor is Enum) valor = Convert.ChangeType(valor, Enum.GetUnderlyingType(valor.GetType()));
+        return Convert.ChangeType(valor, tipo, System.Globalization.CultureInfo.InvariantCulture);
+    }
+
+    private static readonly Regex sentenciaDeDatos = new(@"^[\s;]*(?:WITH\b.*?\)\s*|IF\s+(?:NOT\s+)?EXISTS\s*\(.*?\)\s*)?(?:INSERT|UPDATE|DELETE|MERGE)\b",
+        RegexOptions.IgnoreCase | RegexOptions.Singleline);
+
+    private static readonly Regex definicion = new(@"\b(?:CREATE|ALTER|DROP|TRUNCATE|EXEC|EXECUTE|sp_rename)\b", RegexOptions.IgnoreCase);
+
+    /// <summary>A migration's Sql: data statements run translated; DDL is left out, the model already made the schema.</summary>
+    private void EjecutarSqlDeDatos(SqlConnection sql, string id, string texto)
+    {
+        if (!sentenciaDeDatos.IsMatch(texto) || definicion.IsMatch(texto)) return;
+        try
+        {
+            using var cmd = sql.CreateCommand();
+            cmd.CommandText = texto;
+            cmd.ExecuteNonQuery();
+        }
+        catch (Exception e) when ((e as PostgresException ?? e.InnerException as PostgresException) is { } p)
+        {
+            Aviso(id, p.SqlState is PostgresErrorCodes.UndefinedTable or PostgresErrorCodes.UndefinedColumn
+                ? "se omite una sentencia de datos: el modelo ya no tiene " + p.MessageText
+                : "una sentencia de datos falló: " + p.MessageText + Environment.NewLine + texto.Trim());
+        }
+    }
+
+    private void Aviso(string id, string texto) => registro.Logger.LogWarning("Migración {Migracion}: {Texto}", id, texto);
+
 
     private static void Ejecutar(SqlConnection sql, string texto)
     {

@@ -10,6 +10,7 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Brimezo.Shared.DTOs;
+using Brimezo.Shared.Models.ClienteModel;
 using Brimezo.Shared.Models.Ordenes;
 using Brimezo.Shared.Models.Inventario;
 
@@ -22,7 +23,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             Guid ordenId,
             [FromBody] EmbarcarOrdenDTO dto)
         {
-            var sesion = ObtenerSesion();
+            var sesion = await ObtenerSesion();
             // An early return disposes this transaction without committing it, so nothing written
             // before that point is kept.
             await using var tx = await context.Database.BeginTransactionAsync();
@@ -68,7 +69,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                     .Include(x => x.DetalleDeTransaccionArticulos)
                     .Where(x => x.OrdenId == ordenId
                         && x.EnvioOrdenId == null
-                        && x.TipoDeOperacion == TipoDeOperacionArticulos.Salida
+                        && x.TipoDeOperacion == TipoDeOperacion.Venta
                         && !x.Cancelada)
                     .ToListAsync();
             // The reservation branch leaves this null. The empty list lets the later code loop

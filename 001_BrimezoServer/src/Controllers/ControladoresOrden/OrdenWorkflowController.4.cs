@@ -26,8 +26,6 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
 {
     public partial class OrdenWorkflowController : ControllerBase
     {
-        // Copia repetida: se compila Aceptar de OrdenWorkflowController.cs
-#if false
         /// <summary>
         /// Saves twice inside the same transaction: first the accepted order, then the state that
         /// follows from the reservation. Both saves commit together at the end, or neither does.
@@ -43,7 +41,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             // The transaction is opened inside the delegate so that a retry from the execution
             // strategy replays the whole unit, reads included.
             var strategy = context.Database.CreateExecutionStrategy();
-            return await strategy.ExecuteAsync(async () =>
+            return await strategy.ExecuteAsync<ActionResult<AceptarOrdenResultadoDTO>>(async () =>
             {
                 await using var tx = await context.Database.BeginTransactionAsync();
 
@@ -101,7 +99,6 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 };
             });
         }
-#endif
 
         /// <summary>
         /// Applies only to accepted, non-cancelled orders in Aceptada, Reservada or
@@ -115,7 +112,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             if (sesion == null) return Unauthorized();
 
             var strategy = context.Database.CreateExecutionStrategy();
-            return await strategy.ExecuteAsync(async () =>
+            return await strategy.ExecuteAsync<ActionResult<AceptarOrdenResultadoDTO>>(async () =>
             {
                 await using var tx = await context.Database.BeginTransactionAsync();
                 var orden = await context.Ordenes.Include(x => x.Cliente)

@@ -28,7 +28,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
         /// embarcar: <c>Cantidad</c> − reservas activas (aún no enviadas) − envíos ya
         /// registrados. Fundamenta que un embarque no se cuente dos veces.
         /// </summary>
-        [HttpGet("preparar-envio")]
+        [HttpGet("preparacion-envio")]
         [ProducesResponseType(typeof(PreparacionEnvioOrdenDTO), 200)]
         [ProducesResponseType(400)]
         [ProducesResponseType(404)]
@@ -77,7 +77,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             // are still in progress.
             var enviadas = await this.context.EnviosOrdenLineas.AsNoTracking()
                 .Where(x => x.EnvioOrden.OrdenId == ordenId
-                    && x.EnvioOrden.Estado != (int)EstadoEnvioOrden.Cancelado)
+                    && x.EnvioOrden.Estado != EstadoEnvioOrden.Cancelado)
                 .GroupBy(x => x.ArticuloCarritoId)
                 .Select(x => new { ArticuloCarritoId = x.Key, Cantidad = x.Sum(r => r.Cantidad) })
                 .ToDictionaryAsync(x => x.ArticuloCarritoId, x => x.Cantidad);
@@ -107,9 +107,8 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 .Where(x => x.Producto != null && !x.Producto.Es_Servicio)
                 .Select(x =>
                 {
-                    // Ordered 10, reserved 3, shipped 4 and no older sales leaves 3 pending. If
-                    // more was shipped than ordered, the result is negative and the line is
-                    // filtered out below.
+                    // Shipped and shippable (reserved, or sold before shipments existed) go out
+                    // separately; the DTO derives what is pending and what can ship now.
                     var disponible = x.Cantidad
                         - (reservadas.TryGetValue(x.ArticuloCarritoId, out var reservadaActiva) ? reservadaActiva : 0)
                         - (enviadas.TryGetValue(x.ArticuloCarritoId, out var enviada) ? enviada : 0)
@@ -118,11 +117,12 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                     {
                         ArticuloCarritoId = x.ArticuloCarritoId,
                         ProductoId = x.ProductoId,
-                        ProductoNombre = x.Producto?.Nombre_producto ?? x.Nombre_Articulo,
-                        Precio = x.Precio,
-                        PrecioFinal = x.PrecioFinal,
+                        ProductoNombre = x.Producto?.Nombre ?? x.Especificacion,
+                        Precio = x.PrecioSinImpuestos,
+                        PrecioFinal = x.PrecioConImpuestos,
                         CantidadOrdenada = x.Cantidad,
-                        CantidadPendiente = disponible
+                        CantidadEnviada = enviada,
+                        CantidadReservada = reservadaActiva + vendidaLegada
                     };
                 })
                 .Where(x => x.CantidadPendiente > 0)

@@ -62,6 +62,8 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             this.polizas = polizas;
         }
 
+        // Copia repetida: se compila Aceptar de OrdenWorkflowController.4.cs
+#if false
         /// <summary>
         /// Moves a draft order to Aceptada inside one Serializable transaction. It checks items and
         /// credit, reserves stock, assigns a number if the order has none and sets payment status,
@@ -195,6 +197,9 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             return resultado;
         }
 
+#endif
+        // Copia repetida: se compila Aceptar de OrdenWorkflowController.4.cs (Reservar repite sus reglas y su estado final)
+#if false
         /// <summary>
         /// Follows the same checks and changes as Aceptar and also ends in Aceptada with an
         /// OrdenAceptada event, but returns without an accounting step.
@@ -292,6 +297,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             return resultado;
         }
 
+#endif
         /// <summary>
         /// Picking start, picking done and packing are single-step transitions with no stock
         /// change. CambiarEstado resolves the session, checks the move against the current state
@@ -299,7 +305,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
         /// </summary>
         [HttpPost("iniciar-surtido")]
         public Task<ActionResult> IniciarSurtido(Guid ordenId) =>
-            CambiarEstado(ordenId, EstadoCumplimientoOrden.EnSurtido, TipoEventoOrden.SurtidoIniciado,
+            AplicarCambioEstado(ordenId, EstadoCumplimientoOrden.EnSurtido, TipoEventoOrden.SurtidoIniciado,
                 "Surtido iniciado.");
 
         /// <summary>
@@ -307,7 +313,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
         /// </summary>
         [HttpPost("marcar-surtida")]
         public Task<ActionResult> MarcarSurtida(Guid ordenId) =>
-            CambiarEstado(ordenId, EstadoCumplimientoOrden.Surtida, TipoEventoOrden.OrdenSurtida,
+            AplicarCambioEstado(ordenId, EstadoCumplimientoOrden.Surtida, TipoEventoOrden.OrdenSurtida,
                 "Orden surtida.");
 
         /// <summary>
@@ -315,9 +321,11 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
         /// </summary>
         [HttpPost("marcar-empacada")]
         public Task<ActionResult> MarcarEmpacada(Guid ordenId) =>
-            CambiarEstado(ordenId, EstadoCumplimientoOrden.Empacada, TipoEventoOrden.OrdenEmpacada,
+            AplicarCambioEstado(ordenId, EstadoCumplimientoOrden.Empacada, TipoEventoOrden.OrdenEmpacada,
                 "Empaque y control de calidad terminados.");
 
+        // Copia repetida: se compila ObtenerPreparacionEnvio de OrdenWorkflowController.6.cs
+#if false
         /// <summary>
         /// Lists the order's reservations that are still Reservado. The ReservaOrdenId values
         /// returned are the ones Embarcar accepts in its ReservaOrdenIds.
@@ -359,6 +367,9 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             };
         }
 
+#endif
+        // Copia repetida: se compila Embarcar de OrdenWorkflowController.2.cs
+#if false
         /// <summary>
         /// Creates one shipment from the selected reservations. Each chosen reservation is marked
         /// Embarcado, the shipped quantity is added to the matching order line, stock is discounted
@@ -519,6 +530,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             return resultado;
         }
 
+#endif
         /// <summary>
         /// Returns the order's shipments newest first, after confirming the order belongs to the
         /// tenant and to a customer.
@@ -593,7 +605,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 {
                     var orden = await context.Ordenes
                         .Include(x => x.Cliente!)
-                        .Include(x => x.Items)
+                        .Include(x => x.Carrito).ThenInclude(x => x.Articulos)
                         .FirstOrDefaultAsync(x => x.OrdenId == ordenId
                             && x.InquilinoId == inquilinoId
                             && x.Cliente!.ClienteProveedor == ClienteProveedor.Cliente);
@@ -633,8 +645,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                         $"Envío {envio.EnvioOrdenId}");
 
                     return Ok();
-                },
-                verificarExterno: true);
+                });
 
             return resultado;
         }
@@ -657,7 +668,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 {
                     var orden = await context.Ordenes
                         .Include(x => x.Cliente!)
-                        .Include(x => x.Items)
+                        .Include(x => x.Carrito).ThenInclude(x => x.Articulos)
                         .FirstOrDefaultAsync(x => x.OrdenId == ordenId
                             && x.InquilinoId == inquilinoId
                             && x.Cliente!.ClienteProveedor == ClienteProveedor.Cliente);
@@ -690,12 +701,13 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                         $"Entrega total final");
 
                     return Ok();
-                },
-                verificarExterno: true);
+                });
 
             return resultado;
         }
 
+        // Copia repetida: se compila ReportarIncidencia de OrdenWorkflowController.5.cs
+#if false
         /// <summary>
         /// Marks one shipment as Incidencia and optionally releases the listed reservations that
         /// had shipped. The order moves to Incidencia when any listed id matches one of its
@@ -773,6 +785,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             return resultado;
         }
 
+#endif
         /// <summary>
         /// Returns the order's event history newest first, projected in the query so only the DTO
         /// fields are read.
@@ -808,6 +821,8 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             return eventos;
         }
 
+        // Copia repetida: se compila AplicarCambioEstado de OrdenWorkflowController.5.cs
+#if false
         /// <summary>
         /// Single-step transition shared by the workflow actions. It resolves the session, loads
         /// the order with its reservations and passes the move to FlujoOrden.ValidarTransicion. It
@@ -854,6 +869,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             return Ok();
         }
 
+#endif
         /// <summary>
         /// Chooses the order state after deliveries from three database checks. The ids just
         /// delivered are excluded from the shipment checks, so they don't count as outstanding
@@ -866,7 +882,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             string referencia)
         {
             var quedanReservas = await context.ReservasInventarioOrden.AnyAsync(
-                x => x.OrdenId == orden.OrdenId && x.Estado == EstadoReservaOrden.Reservado);
+                x => x.OrdenId == orden.OrdenId && x.Estado == EstadoReservaInventario.Reservado);
 
             var quedanEnviosConIncidencia = await context.EnviosOrden.AnyAsync(
                 x => x.OrdenId == orden.OrdenId

@@ -249,11 +249,11 @@ public partial class InventarioController : ControllerBase
         var ids = lineas.Select(l => l.ProductoId).Distinct().ToList();
         var tracking = await context.Productos.AsNoTracking()
             .Where(p => p.InquilinoId == inquilinoId && ids.Contains(p.ProductoId))
-            .Select(p => new { p.ProductoId, p.TipoTracking })
+            .Select(p => new { p.ProductoId, p.TrackingMode })
             .ToListAsync();
         return tracking.Count != ids.Count
             ? null
-            : tracking.ToDictionary(p => p.ProductoId, p => p.TipoTracking);
+            : tracking.ToDictionary(p => p.ProductoId, p => p.TrackingMode);
     }
 
     private static string? ValidarLineaSalida(
@@ -404,18 +404,21 @@ public partial class InventarioController : ControllerBase
             var productoIds = dto.Lineas.Select(l => l.ProductoId).Distinct().ToList();
             var tracking = await context.Productos.AsNoTracking()
                 .Where(p => p.InquilinoId == inquilinoId && productoIds.Contains(p.ProductoId))
-                .Select(p => new { p.ProductoId, p.TipoTracking })
+                .Select(p => new { p.ProductoId, p.TrackingMode })
                 .ToListAsync();
             if (tracking.Count != productoIds.Count)
             {
                 return BadRequest("Algún producto seleccionado no pertenece a la empresa actual");
             }
-            var trackingPorProducto = tracking.ToDictionary(p => p.ProductoId, p => p.TipoTracking);
+            var trackingPorProducto = tracking.ToDictionary(p => p.ProductoId, p => p.TrackingMode);
 
+            // ParametrosConfig no está en el modelo y modoServicio no se usa más abajo.
+#if false
             var modoServicio = await context.ParametrosConfig.AsNoTracking()
                 .Where(p => p.InquilinoId == inquilinoId)
                 .Select(p => (bool?)p.ModoServicio)
                 .FirstOrDefaultAsync() == true;
+#endif
 
             var transaccion = new TransaccionArticulos
             {
@@ -522,6 +525,8 @@ public partial class InventarioController : ControllerBase
     /// Filtering on both id and tenant means another tenant's transaction answers 404 exactly like
     /// a missing one.
     /// </summary>
+    // Copia repetida: se compila ObtenerRecepcion de InventarioController.7.cs
+#if false
     [HttpGet("recepciones/{id:guid}")]
     public async Task<ActionResult<RecepcionDetalleDTO>> GetRecepcion(Guid id)
     {
@@ -561,4 +566,5 @@ public partial class InventarioController : ControllerBase
             }).ToList() ?? []
         };
     }
+#endif
 }

@@ -147,7 +147,7 @@ namespace Brimezo.Server.Controllers.Inventario
                 // Ordered quantity per product, leaving out services and cart lines whose product
                 // did not load; several cart lines for one product are summed, for example 4 + 6
                 // gives 10.
-                var cantidadesOrdenadas = (ordenCompra.Carrito?.Articulos ?? new())
+                var cantidadesOrdenadas = (ordenCompra.Carrito?.Articulos ?? new List<Brimezo.Shared.Models.ConfigProducto.ArticuloCarrito>())
                     .Where(x => x.Producto != null && !x.Producto.Es_Servicio)
                     .GroupBy(x => x.ProductoId)
                     .ToDictionary(x => x.Key, x => x.Sum(a => (decimal)a.Cantidad));
@@ -333,7 +333,7 @@ namespace Brimezo.Server.Controllers.Inventario
                     .FirstAsync(x => x.OrdenId == ordenCompraId
                         && x.InquilinoId == ctxt.Item1);
 
-                var cantidadesOrdenadas = (ordenCompra.Carrito?.Articulos ?? new())
+                var cantidadesOrdenadas = (ordenCompra.Carrito?.Articulos ?? new List<Brimezo.Shared.Models.ConfigProducto.ArticuloCarrito>())
                     .Where(x => x.Producto != null && !x.Producto.Es_Servicio)
                     .GroupBy(x => x.ProductoId)
                     .ToDictionary(x => x.Key, x => x.Sum(a => (decimal)a.Cantidad));

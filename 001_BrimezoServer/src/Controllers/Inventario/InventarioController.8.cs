@@ -13,16 +13,16 @@ using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using Brimezo.Shared.DTOs;
 using Brimezo.Shared.Models;
-using Brimezo.Shared.Models.Articulo;
 using Brimezo.Shared.Models.ClienteModel;
 using Brimezo.Shared.Models.ConfigProducto;
 using Brimezo.Shared.Models.Inventario;
 using SkiaSharp;
-using LineaSurtidoDTO = Brimezo.Shared.DTOs.LineaSurtidoDTO;
 
 namespace Brimezo.Server.Controllers.Inventario;
 public partial class InventarioController : ControllerBase
 {
+    // Copia repetida: se compila GetRecepciones de InventarioController.2.cs
+#if false
     [HttpGet("recepciones")]
     public async Task<ActionResult<List<RecepcionResumenDTO>>> ObtenerRecepciones([FromQuery] int top = 100)
     {
@@ -102,6 +102,7 @@ public partial class InventarioController : ControllerBase
             };
         }).ToList();
     }
+#endif
     /// <summary>
     /// Maps each product id in the lines to its tracking mode. Callers get null instead of a
     /// partial map.

@@ -496,9 +496,9 @@ public class ReciboImportacionController : ControllerBase
             .Where(x => x.InquilinoId == ctxt.inquilinoId &&
                         x.Aceptada &&
                         !x.Cancelada &&
-                        x.EstadoCompra != EstadoOrdenCompra.Cerrada &&
-                        x.EstadoCompra != EstadoOrdenCompra.OrdenAnulada &&
-                        x.EstadoCompra != EstadoOrdenCompra.OrdenDevolucion &&
+                        x.EstadoCompra != EstadoCompraOrden.Cerrada &&
+                        x.EstadoCompra != EstadoCompraOrden.OrdenAnulada &&
+                        x.EstadoCompra != EstadoCompraOrden.OrdenDevolucion &&
                         x.Cliente.ClienteProveedor == ClienteProveedor.Proveedores);
 
         if (proveedorId.HasValue)
@@ -586,9 +586,9 @@ public class ReciboImportacionController : ControllerBase
         {
             var conteo = await context.Ordenes.CountAsync(o => ordenIds.Contains(o.OrdenId) && o.InquilinoId == inquilinoId
                 && o.Aceptada && !o.Cancelada
-                && o.EstadoCompra != EstadoOrdenCompra.Cerrada
-                && o.EstadoCompra != EstadoOrdenCompra.OrdenAnulada
-                && o.EstadoCompra != EstadoOrdenCompra.OrdenDevolucion
+                && o.EstadoCompra != EstadoCompraOrden.Cerrada
+                && o.EstadoCompra != EstadoCompraOrden.OrdenAnulada
+                && o.EstadoCompra != EstadoCompraOrden.OrdenDevolucion
                 && o.Cliente.ClienteProveedor == ClienteProveedor.Proveedores);
             if (conteo != ordenIds.Count)
             {

@@ -910,7 +910,7 @@ public class NominaTimbradoController : ControllerBase
             Curp = Primero(guardada?.Curp, empleado.Curp, Attr(receptorNomina, "Curp")),
             NumSeguridadSocial = Primero(guardada?.NumSeguridadSocial, empleado.Nss, Attr(receptorNomina, "NumSeguridadSocial")),
             UsoCfdi = Primero(guardada?.UsoCfdi, Attr(receptor, "UsoCFDI"), "CN01"),
-            DomicilioFiscalCp = Primero(guardada?.DomicilioFiscalCp, empleado.CodigoPostal is > 0 ? empleado.CodigoPostal.Value.ToString("00000") : null, Attr(receptor, "DomicilioFiscalReceptor")),
+            DomicilioFiscalCp = Primero(guardada?.DomicilioFiscalCp, int.TryParse(empleado.CodigoPostal, out var cp) && cp > 0 ? cp.ToString("00000") : null, Attr(receptor, "DomicilioFiscalReceptor")),
             RegimenFiscalReceptor = Primero(guardada?.RegimenFiscalReceptor, empleado.RegimenFiscal, Attr(receptor, "RegimenFiscalReceptor"), "605"),
             ClaveEntFed = Primero(guardada?.ClaveEntFed, Attr(receptorNomina, "ClaveEntFed")),
             Puesto = Primero(guardada?.Puesto, tipoPuesto, Attr(receptorNomina, "Puesto")),
@@ -2177,7 +2177,7 @@ public class NominaTimbradoController : ControllerBase
         public string? RegimenFiscal { get; set; }
         public string? Banco { get; set; }
         public string? Cuenta { get; set; }
-        public int? CodigoPostal { get; set; }
+        public string? CodigoPostal { get; set; }
         public int? PuestoNumero { get; set; }
     }
 

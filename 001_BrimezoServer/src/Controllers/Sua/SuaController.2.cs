@@ -49,6 +49,8 @@ public partial class SuaController : ControllerBase
     
     #region Incidencias de nómina
 
+    // Copia repetida: se compila ObtenerIncidencias de SuaController.5.cs (misma ruta).
+#if false
     /// <summary>Lista las incidencias del inquilino; filtra por registro patronal/empleado/rango de fechas.</summary>
     [HttpGet("incidencias")]
     public async Task<ActionResult<List<IncidenciaNominaDTO>>> GetIncidencias(
@@ -105,6 +107,8 @@ public partial class SuaController : ControllerBase
             .ToListAsync();
         return lista;
     }
+
+#endif
 
     /// <summary>Crea o actualiza una incidencia. Una incidencia ya ligada a un recibo timbrado no se edita.</summary>
     [HttpPost("incidencias")]

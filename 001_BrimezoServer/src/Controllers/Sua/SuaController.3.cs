@@ -61,7 +61,7 @@ namespace Brimezo.Server.Controllers.Sua
             {
                 await context.Imss
                     .Where(i => i.ImssId == emp.ImssId.Value)
-                    .ExecuteUpdateAsync(s => s.SetProperty(i => i.SalarioDiarioIntegrado, dto.SalarioDiarioIntegrado.Value));
+                    .ExecuteUpdateAsync(s => s.SetProperty(i => i.Salario_Integrado, dto.SalarioDiarioIntegrado.Value));
             }
 
             return NoContent();

@@ -18,7 +18,7 @@ namespace Brimezo.Server.Controllers.Sua
 {
     public partial class SuaController : ControllerBase
     {
-        [HttpPost("calcular/{id:guid}")]
+        [HttpPost("periodos/{id:guid}/calcular")]
         public async Task<ActionResult<PeriodoSuaDetalleDTO>> Calcular(Guid id)
         {
             var (inquilinoId, _) = await InquilinoActualAsync();

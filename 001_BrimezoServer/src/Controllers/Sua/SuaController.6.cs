@@ -19,7 +19,7 @@ namespace Brimezo.Server.Controllers.Sua
 {
     public partial class SuaController : ControllerBase
     {
-        [HttpGet("FaltantesNomina")]
+        [HttpGet("nomina-faltantes")]
         public async Task<ActionResult<NominaFaltantesConsultaDTO>> ConsultarFaltantesNomina(
             [FromQuery] Guid registroPatronalId,
             [FromQuery] string periodicidad,

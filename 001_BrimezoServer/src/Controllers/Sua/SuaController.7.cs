@@ -23,7 +23,7 @@ namespace Brimezo.Server.Controllers.Sua;
 
 public partial class SuaController : ControllerBase
 {
-    private async Task<ValoresVigentesDTO> ObtenerValoresVigentes(DateTime fecha)
+    private async Task<ValoresVigentesDTO> ValoresEnFecha(DateTime fecha)
     {
         // With no range covering the date, this yields the default of Valor's type rather than
         // failing.

@@ -17,7 +17,7 @@ public partial class SuaController
     // ─────────────────────────────────────────────
     // PARTE TRABAJADOR (Consulta por Registro Patronal)
     // ─────────────────────────────────────────────
-    [HttpGet("consulta/parte-trabajador/{registroPatronalId:guid}")]
+    [HttpGet("parte-trabajador")]
     public async Task<ActionResult<ParteTrabajadorConsultaDTO>> ObtenerParteTrabajador(
         Guid registroPatronalId,
         [FromQuery] int dias = 0)

@@ -179,25 +179,25 @@ namespace Brimezo.Server.Controllers.Sua {
 					EmpleadoId = x.EmpleadoId,
 					Nombre = x.Nombre,
 					Alias = x.Alias,
-					NumeroTrabajador = x.NumeroTrabajador,
+					NumeroTrabajador = x.Num_Empleado.ToString(),
 					Registro = x.Registro,
 					Puesto = x.Puesto,
 					DepartamentoNombre = x.Departamento != null ? x.Departamento.Nombre : null,
 					Sexo = x.Sexo,
 					NombresIMSS = x.NombresIMSS,
-					PrimerApellido = x.PrimerApellido,
-					SegundoApellido = x.SegundoApellido,
-					Curp = x.Curp,
-					FechaNacimiento = x.FechaNacimiento,
-					FechaAlta = x.FechaAlta,
-					FechaBaja = x.FechaBaja,
+					PrimerApellido = x.Ap_Paterno,
+					SegundoApellido = x.Ap_Materno,
+					Curp = x.DatosImss != null ? x.DatosImss.Curp : null,
+					FechaNacimiento = x.Fecha_Nacimiento,
+					FechaAlta = x.Fecha_Alta,
+					FechaBaja = x.Fecha_Baja,
 					CausaBaja = x.CausaBaja,
 					ConIncapacidad = x.ConIncapacidad,
 					EsTrabajadorCampo = x.EsTrabajadorCampo,
 					ZonaSalarioMinimo = x.ZonaSalarioMinimo,
 					RegistroPatronalId = x.RegistroPatronalId,
 					RegistroPatronalNombre = x.RegistroPatronal != null ? x.RegistroPatronal.Registro : null,
-					SalarioDiarioIntegrado = x.SalarioDiarioIntegrado,
+					SalarioDiarioIntegrado = x.DatosImss != null ? x.DatosImss.Salario_Integrado : 0,
 					Activo = x.Activo
 				})
 				.ToListAsync();
@@ -327,6 +327,8 @@ namespace Brimezo.Server.Controllers.Sua {
 			return periodo.PeriodoSuaId;
 		}
 
+		// Copia repetida: se compila Calcular de SuaController.4.cs (misma ruta).
+#if false
 		[HttpPost("periodos/{id}/calcular")]
 		public async Task<ActionResult<PeriodoSuaDetalleDTO>> CalcularPeriodo(Guid id) {
 			var (inquilinoId, _) = await InquilinoActualAsync();
@@ -344,6 +346,8 @@ namespace Brimezo.Server.Controllers.Sua {
 			// unlike in GetPeriodo, which maps a missing detail to 404.
 			return (await ArmarDetalle(id, inquilinoId))!;
 		}
+
+#endif
 
 		[HttpGet("periodos/{id}")]
 		public async Task<ActionResult<PeriodoSuaDetalleDTO>> GetPeriodo(Guid id) {
@@ -387,6 +391,8 @@ namespace Brimezo.Server.Controllers.Sua {
 
 		#region Consultas IMSS
 
+		// Copia repetida: se compila ObtenerParteTrabajador de SuaController.ConsultaParteTrabajador.cs (misma ruta).
+#if false
 		[HttpGet("parte-trabajador")]
 		public async Task<ActionResult<ParteTrabajadorConsultaDTO>> GetParteTrabajador(
 			[FromQuery] Guid registroPatronalId,
@@ -488,6 +494,8 @@ namespace Brimezo.Server.Controllers.Sua {
 			return resultado;
 		}
 
+#endif
+
 		#endregion
 
 		#region Valores (UMA y SMG según fecha)
@@ -505,6 +513,8 @@ namespace Brimezo.Server.Controllers.Sua {
 
 	#region Nómina — auditoría y faltantes
 
+		// Copia repetida: se compila ConsultarFaltantesNomina de SuaController.6.cs (misma ruta).
+#if false
 		[HttpGet("nomina-faltantes")]
 		public async Task<ActionResult<NominaFaltantesConsultaDTO>> GetNominaFaltantes(
 			[FromQuery] Guid registroPatronalId,
@@ -640,6 +650,8 @@ namespace Brimezo.Server.Controllers.Sua {
 			await context.SaveChangesAsync();
 			return resultado;
 		}
+
+#endif
 
 	#endregion
 	}

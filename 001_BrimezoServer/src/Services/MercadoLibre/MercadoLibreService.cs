@@ -118,7 +118,7 @@ namespace Brimezo.Server.Services.MercadoLibre
             return new MercadoLibreAuthorizationDTO
             {
                 Url = QueryHelpers.AddQueryString(
-                    "https://auth.mercadolibre.com.mx/authorization",
+                    options.AuthorizationUrl,
                     parameters)
             };
         }

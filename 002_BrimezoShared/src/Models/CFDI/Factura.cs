@@ -28,6 +28,7 @@ namespace Brimezo.Shared.Models.CFDI
         public bool ComplementoPago { get; set; }
         public EstadoFacturacion Estatus { get; set; }
         public string? Comentarios { get; set; }
+        public bool Pagada { get; set; }
 
         public Cliente? Cliente { get; set; }
         public Cliente? Receptor { get; set; }

@@ -4,11 +4,13 @@
  * program reads are mapped. Unlike 4.0, the complement is one element holding the fiscal stamp.
  */
 using System.Xml.Serialization;
+using MongoDB.Bson.Serialization.Attributes;
 
 namespace Brimezo.Shared.Models.CFDI33
 {
     [XmlRoot("Comprobante", Namespace = "http://www.sat.gob.mx/cfd/3", IsNullable = false)]
     [XmlType(AnonymousType = true, Namespace = "http://www.sat.gob.mx/cfd/3")]
+    [BsonIgnoreExtraElements]
     public class Comprobante
     {
         [XmlAttribute] public string Version { get; set; } = "3.3";

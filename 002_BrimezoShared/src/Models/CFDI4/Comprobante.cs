@@ -5,11 +5,13 @@
  * and the complements (fiscal stamp and payments 2.0).
  */
 using System.Xml.Serialization;
+using MongoDB.Bson.Serialization.Attributes;
 
 namespace Brimezo.Shared.Models.CFDI4
 {
     [XmlRoot("Comprobante", Namespace = "http://www.sat.gob.mx/cfd/4", IsNullable = false)]
     [XmlType(AnonymousType = true, Namespace = "http://www.sat.gob.mx/cfd/4")]
+    [BsonIgnoreExtraElements]
     public class Comprobante
     {
         [XmlAttribute] public string Version { get; set; } = "4.0";

@@ -9,6 +9,7 @@ namespace Brimezo.Shared.Models.ClienteModel
         SiempreFacturar,
         PreguntarUsoCfdi,
         NotaDeVenta,
+        Pagada,
         SiempreFactura = SiempreFacturar,
         RequiereFactura = SiempreFacturar,
         PreguntarG01G03 = PreguntarUsoCfdi,

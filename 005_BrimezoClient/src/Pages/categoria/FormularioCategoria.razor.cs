@@ -10,7 +10,7 @@ using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Rendering;
 using Brimezo.Client.BrimezoBlazor.Componentes.Boton;
 using Brimezo.Client.BrimezoBlazor.Componentes.Card;
-using Brimezo.Client.BrimezoBlazor.Componentes.Formulario;
+using Brimezo.Client.BrimezoBlazor.Componentes.Input;
 using Brimezo.Client.BrimezoBlazor.Componentes.Tipografia;
 using Brimezo.Shared.Models.ConfigProducto;
 using ButtonType = Brimezo.Client.BrimezoBlazor.Enum.ButtonType;

@@ -160,7 +160,7 @@ namespace Brimezo.Client.Pages.cliente
 
             // Chooses the header labels. Records flagged Cliente show "Cliente" and their billing
             // mode; any other record shows "Proveedor".
-            var esCliente = detalles.Cliente.ClienteProveedor == Shared.Models.ClienteModel.ClienteProveedor.Cliente;
+            var esCliente = detalles.Cliente.ClienteProveedor == Brimezo.Shared.Models.ClienteModel.ClienteProveedor.Cliente;
 
             // Header card with the name on the left and, hidden on extra-small screens, the record
             // type with an icon.
@@ -985,7 +985,7 @@ namespace Brimezo.Client.Pages.cliente
             ClienteEdicion.Contacto = actualizacion.Contacto ?? ClienteEdicion.Contacto ?? new List<Contacto>();
             // The form is told whether this is a customer or a supplier from the loaded copy, not
             // from the displayed record.
-            ClienteEdicionEsCliente = ClienteEdicion.ClienteProveedor == Shared.Models.ClienteModel.ClienteProveedor.Cliente;
+            ClienteEdicionEsCliente = ClienteEdicion.ClienteProveedor == Brimezo.Shared.Models.ClienteModel.ClienteProveedor.Cliente;
             CargandoEdicionCliente = false;
         }
 

@@ -9,7 +9,6 @@
  * into Cliente. For an existing client, the import also saves the régimen and the document right
  * away.
  */
-using ChartJs.Blazor.ChartJS.Common;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Rendering;
@@ -1007,19 +1006,19 @@ namespace Brimezo.Client.Pages.cliente
 
             if (direccionCsf.NumeroExterior.HasValue)
             {
-                direccion.Num_ext = direccionCsf.NumeroExterior.Value;
+                direccion.Num_ext = direccionCsf.NumeroExterior.Value.ToString();
             }
 
             if (direccionCsf.NumeroInterior.HasValue)
             {
-                direccion.Num_int = direccionCsf.NumeroInterior.Value;
+                direccion.Num_int = direccionCsf.NumeroInterior.Value.ToString();
             }
 
             SetIfValue(value => direccion.Colonia = value, direccionCsf.Colonia);
 
             if (direccionCsf.CodigoPostal.HasValue)
             {
-                direccion.Codigo_postal = direccionCsf.CodigoPostal.Value;
+                direccion.Codigo_postal = direccionCsf.CodigoPostal.Value.ToString();
             }
 
             SetIfValue(value => direccion.Ciudad = value, FirstValue(direccionCsf.Localidad, direccionCsf.Municipio));

@@ -24,7 +24,6 @@ using Brimezo.Client.BrimezoBlazor.Componentes.Tipografia;
 using Brimezo.Client.Repositorios;
 using Brimezo.Shared.DTOs;
 using Brimezo.Shared.Models.Configuraciones;
-using Syncfusion.Blazor.Grids;
 using static Brimezo.Client.BrimezoBlazor.Componentes.Card.CardCabeceraAcciones;
 
 namespace Brimezo.Client.Pages.concepto

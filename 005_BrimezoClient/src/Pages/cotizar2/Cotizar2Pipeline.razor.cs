@@ -17,6 +17,7 @@ using Brimezo.Client.Helpers;
 using Brimezo.Client.BrimezoBlazor.Componentes.BarraProgresiva;
 using Brimezo.Client.BrimezoBlazor.Componentes.Boton;
 using Brimezo.Client.BrimezoBlazor.Componentes.Card;
+using Brimezo.Client.BrimezoBlazor.Componentes.Switch;
 using Brimezo.Client.BrimezoBlazor.Componentes.Chips;
 using Brimezo.Client.BrimezoBlazor.Componentes.Desplegable;
 using Brimezo.Client.BrimezoBlazor.Componentes.Icono;
@@ -395,7 +396,7 @@ namespace Brimezo.Client.Pages.cotizar2
         /// </summary>
         private async Task AceptarCotizacion(CotizacionPipelineDTO cot)
         {
-            var esCompra = cot.ClienteProveedor == ClienteModel.ClienteProveedor.Proveedor;
+            var esCompra = cot.ClienteProveedor == Brimezo.Shared.Models.ClienteModel.ClienteProveedor.Proveedor;
             var mensaje = esCompra
                 ? $"¿Desea emitir la cotización #{cot.FolioCotizacion} como orden de compra?"
                 : $"¿Desea aceptar la cotización #{cot.FolioCotizacion} y convertirla en orden?";
@@ -928,7 +929,7 @@ namespace Brimezo.Client.Pages.cotizar2
 
             foreach (var cot in tarjetas)
             {
-                var esCompra = cot.ClienteProveedor == ClienteModel.ClienteProveedor.Proveedor;
+                var esCompra = cot.ClienteProveedor == Brimezo.Shared.Models.ClienteModel.ClienteProveedor.Proveedor;
                 var abierta = !cot.Aceptada && !cot.Cancelada;
 
                 builder.OpenElement(0, "div");

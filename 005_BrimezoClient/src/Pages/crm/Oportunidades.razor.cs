@@ -19,6 +19,7 @@ using Brimezo.Client.Helpers;
 using Brimezo.Client.BrimezoBlazor.Componentes.BarraProgresiva;
 using Brimezo.Client.BrimezoBlazor.Componentes.Boton;
 using Brimezo.Client.BrimezoBlazor.Componentes.Card;
+using Brimezo.Client.BrimezoBlazor.Componentes.Switch;
 using Brimezo.Client.BrimezoBlazor.Componentes.Chips;
 using Brimezo.Client.BrimezoBlazor.Componentes.Desplegable;
 using Brimezo.Client.BrimezoBlazor.Componentes.Icono;

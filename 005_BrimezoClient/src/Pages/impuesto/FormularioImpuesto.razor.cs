@@ -381,3 +381,131 @@ namespace Brimezo.Client.Pages.impuesto
         [Microsoft.AspNetCore.Components.Parameter] public Microsoft.AspNetCore.Components.EventCallback OnValidSubmit { get; set; }
     }
 }
+
+namespace __Blazor.Brimezo.Client.Pages.impuesto.FormularioImpuesto
+{
+    /// <summary>
+    /// The generic helpers the form's render code calls to open each generic field with its type
+    /// inferred from the bound value (the markup names no type argument).
+    /// </summary>
+    internal static class TypeInference
+    {
+        public static void CreateCampoTexto_0<TValue>(global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder, int seq, int __seq0, global::System.String Id, int __seq1, global::System.String Label, int __seq2, global::Brimezo.Client.BrimezoBlazor.Enum.InputType InputType, int __seqE, global::System.Linq.Expressions.Expression<global::System.Func<TValue>> ValueExpression, int __seqV, TValue Value, int __seqC, global::Microsoft.AspNetCore.Components.EventCallback<TValue> ValueChanged)
+        {
+        __builder.OpenComponent<global::Brimezo.Client.BrimezoBlazor.Componentes.Input.CampoTexto<TValue>>(seq);
+        __builder.AddComponentParameter(__seq0, "Id", Id);
+        __builder.AddComponentParameter(__seq1, "Label", Label);
+        __builder.AddComponentParameter(__seq2, "InputType", InputType);
+        __builder.AddComponentParameter(__seqE, "ValueExpression", ValueExpression);
+        __builder.AddComponentParameter(__seqV, "Value", Value);
+        __builder.AddComponentParameter(__seqC, "ValueChanged", ValueChanged);
+        __builder.CloseComponent();
+        }
+        public static void CreateCampoTexto_1<TValue>(global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder, int seq, int __seq0, global::System.String Id, int __seq1, global::System.String Label, int __seqE, global::System.Linq.Expressions.Expression<global::System.Func<TValue>> ValueExpression, int __seqV, TValue Value, int __seqC, global::Microsoft.AspNetCore.Components.EventCallback<TValue> ValueChanged)
+        {
+        __builder.OpenComponent<global::Brimezo.Client.BrimezoBlazor.Componentes.Input.CampoTexto<TValue>>(seq);
+        __builder.AddComponentParameter(__seq0, "Id", Id);
+        __builder.AddComponentParameter(__seq1, "Label", Label);
+        __builder.AddComponentParameter(__seqE, "ValueExpression", ValueExpression);
+        __builder.AddComponentParameter(__seqV, "Value", Value);
+        __builder.AddComponentParameter(__seqC, "ValueChanged", ValueChanged);
+        __builder.CloseComponent();
+        }
+        public static void CreateInputNumber_2<TValue>(global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder, int seq, int __seq0, global::System.Object id, int __seq1, global::System.Object __arg1, int __seq2, TValue Value, int __seq3, global::Microsoft.AspNetCore.Components.EventCallback<TValue> ValueChanged, int __seq4, global::System.Linq.Expressions.Expression<global::System.Func<TValue>> ValueExpression)
+        {
+        __builder.OpenComponent<global::Microsoft.AspNetCore.Components.Forms.InputNumber<TValue>>(seq);
+        __builder.AddComponentParameter(__seq0, "id", id);
+        __builder.AddComponentParameter(__seq1, "class", __arg1);
+        __builder.AddComponentParameter(__seq2, "Value", Value);
+        __builder.AddComponentParameter(__seq3, "ValueChanged", ValueChanged);
+        __builder.AddComponentParameter(__seq4, "ValueExpression", ValueExpression);
+        __builder.CloseComponent();
+        }
+        public static void CreateValidationMessage_3<TValue>(global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder, int seq, int __seq0, global::System.Linq.Expressions.Expression<global::System.Func<TValue>> For)
+        {
+        __builder.OpenComponent<global::Microsoft.AspNetCore.Components.Forms.ValidationMessage<TValue>>(seq);
+        __builder.AddComponentParameter(__seq0, "For", For);
+        __builder.CloseComponent();
+        }
+        public static void CreateInputNumber_4<TValue>(global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder, int seq, int __seq0, global::System.Object id, int __seq1, global::System.Object __arg1, int __seq2, TValue Value, int __seq3, global::Microsoft.AspNetCore.Components.EventCallback<TValue> ValueChanged, int __seq4, global::System.Linq.Expressions.Expression<global::System.Func<TValue>> ValueExpression)
+        {
+        __builder.OpenComponent<global::Microsoft.AspNetCore.Components.Forms.InputNumber<TValue>>(seq);
+        __builder.AddComponentParameter(__seq0, "id", id);
+        __builder.AddComponentParameter(__seq1, "class", __arg1);
+        __builder.AddComponentParameter(__seq2, "Value", Value);
+        __builder.AddComponentParameter(__seq3, "ValueChanged", ValueChanged);
+        __builder.AddComponentParameter(__seq4, "ValueExpression", ValueExpression);
+        __builder.CloseComponent();
+        }
+        public static void CreateValidationMessage_5<TValue>(global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder, int seq, int __seq0, global::System.Linq.Expressions.Expression<global::System.Func<TValue>> For)
+        {
+        __builder.OpenComponent<global::Microsoft.AspNetCore.Components.Forms.ValidationMessage<TValue>>(seq);
+        __builder.AddComponentParameter(__seq0, "For", For);
+        __builder.CloseComponent();
+        }
+        public static void CreateInputNumber_6<TValue>(global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder, int seq, int __seq0, global::System.Object id, int __seq1, global::System.Object __arg1, int __seq2, TValue Value, int __seq3, global::Microsoft.AspNetCore.Components.EventCallback<TValue> ValueChanged, int __seq4, global::System.Linq.Expressions.Expression<global::System.Func<TValue>> ValueExpression)
+        {
+        __builder.OpenComponent<global::Microsoft.AspNetCore.Components.Forms.InputNumber<TValue>>(seq);
+        __builder.AddComponentParameter(__seq0, "id", id);
+        __builder.AddComponentParameter(__seq1, "class", __arg1);
+        __builder.AddComponentParameter(__seq2, "Value", Value);
+        __builder.AddComponentParameter(__seq3, "ValueChanged", ValueChanged);
+        __builder.AddComponentParameter(__seq4, "ValueExpression", ValueExpression);
+        __builder.CloseComponent();
+        }
+        public static void CreateValidationMessage_7<TValue>(global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder, int seq, int __seq0, global::System.Linq.Expressions.Expression<global::System.Func<TValue>> For)
+        {
+        __builder.OpenComponent<global::Microsoft.AspNetCore.Components.Forms.ValidationMessage<TValue>>(seq);
+        __builder.AddComponentParameter(__seq0, "For", For);
+        __builder.CloseComponent();
+        }
+        public static void CreateSelectorEnum_8<TEnum>(global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder, int seq, int __seq0, TEnum Value, int __seq1, global::Microsoft.AspNetCore.Components.EventCallback<TEnum> ValueChanged, int __seq2, global::System.Linq.Expressions.Expression<global::System.Func<TEnum>> ValueExpression) where TEnum : struct, global::System.Enum
+        {
+        __builder.OpenComponent<global::Brimezo.Client.BrimezoBlazor.Componentes.Input.SelectorEnum<TEnum>>(seq);
+        __builder.AddComponentParameter(__seq0, "Value", Value);
+        __builder.AddComponentParameter(__seq1, "ValueChanged", ValueChanged);
+        __builder.AddComponentParameter(__seq2, "ValueExpression", ValueExpression);
+        __builder.CloseComponent();
+        }
+        public static void CreateSelectorEnum_9<TEnum>(global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder, int seq, int __seq0, TEnum Value, int __seq1, global::Microsoft.AspNetCore.Components.EventCallback<TEnum> ValueChanged, int __seq2, global::System.Linq.Expressions.Expression<global::System.Func<TEnum>> ValueExpression) where TEnum : struct, global::System.Enum
+        {
+        __builder.OpenComponent<global::Brimezo.Client.BrimezoBlazor.Componentes.Input.SelectorEnum<TEnum>>(seq);
+        __builder.AddComponentParameter(__seq0, "Value", Value);
+        __builder.AddComponentParameter(__seq1, "ValueChanged", ValueChanged);
+        __builder.AddComponentParameter(__seq2, "ValueExpression", ValueExpression);
+        __builder.CloseComponent();
+        }
+        public static void CreateSelectorEnum_10<TEnum>(global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder, int seq, int __seq0, TEnum Value, int __seq1, global::Microsoft.AspNetCore.Components.EventCallback<TEnum> ValueChanged, int __seq2, global::System.Linq.Expressions.Expression<global::System.Func<TEnum>> ValueExpression) where TEnum : struct, global::System.Enum
+        {
+        __builder.OpenComponent<global::Brimezo.Client.BrimezoBlazor.Componentes.Input.SelectorEnum<TEnum>>(seq);
+        __builder.AddComponentParameter(__seq0, "Value", Value);
+        __builder.AddComponentParameter(__seq1, "ValueChanged", ValueChanged);
+        __builder.AddComponentParameter(__seq2, "ValueExpression", ValueExpression);
+        __builder.CloseComponent();
+        }
+        public static void CreateCasillaVerificacion_11<T>(global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder, int seq, int __seq0, global::System.String Label, int __seq1, T Value, int __seq2, global::Microsoft.AspNetCore.Components.EventCallback<T> ValueChanged)
+        {
+        __builder.OpenComponent<global::Brimezo.Client.BrimezoBlazor.Componentes.Input.CasillaVerificacion<T>>(seq);
+        __builder.AddComponentParameter(__seq0, "Label", Label);
+        __builder.AddComponentParameter(__seq1, "Value", Value);
+        __builder.AddComponentParameter(__seq2, "ValueChanged", ValueChanged);
+        __builder.CloseComponent();
+        }
+        public static void CreateCasillaVerificacion_12<T>(global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder, int seq, int __seq0, global::System.String Label, int __seq1, T Value, int __seq2, global::Microsoft.AspNetCore.Components.EventCallback<T> ValueChanged)
+        {
+        __builder.OpenComponent<global::Brimezo.Client.BrimezoBlazor.Componentes.Input.CasillaVerificacion<T>>(seq);
+        __builder.AddComponentParameter(__seq0, "Label", Label);
+        __builder.AddComponentParameter(__seq1, "Value", Value);
+        __builder.AddComponentParameter(__seq2, "ValueChanged", ValueChanged);
+        __builder.CloseComponent();
+        }
+        public static void CreateCasillaVerificacion_13<T>(global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder, int seq, int __seq0, global::System.String Label, int __seq1, T Value, int __seq2, global::Microsoft.AspNetCore.Components.EventCallback<T> ValueChanged)
+        {
+        __builder.OpenComponent<global::Brimezo.Client.BrimezoBlazor.Componentes.Input.CasillaVerificacion<T>>(seq);
+        __builder.AddComponentParameter(__seq0, "Label", Label);
+        __builder.AddComponentParameter(__seq1, "Value", Value);
+        __builder.AddComponentParameter(__seq2, "ValueChanged", ValueChanged);
+        __builder.CloseComponent();
+        }
+    }
+}

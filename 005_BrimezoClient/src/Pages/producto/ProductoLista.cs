@@ -286,7 +286,7 @@ namespace Brimezo.Client.Pages.producto
             await ObtenerCategorias();
 
             var url = navigationManager.Uri;
-            var queryStrings = NavigationManagerExtensions.ObtenerQueryStrings(navigationManager, url);
+            var queryStrings = Helpers.NavigationManagerExtensions.ObtenerQueryStrings(navigationManager, url);
 
             // With no query strings the search runs with an empty string, asking the API for its
             // unfiltered first page.

@@ -34,5 +34,5 @@ public partial class CrearSucursal
     [Inject] private IMostrarMensaje mostrarMensajes { get; set; } = null!;
     [Inject] private NavigationManager navigationManager {  get; set; } = null!;
     [Inject] private IRepositorio repositorio { get; set; } = null!;
-    private Shared.Models.Nomina.Sucursal Sucursal { get; set; } = new Shared.Models.Nomina.Sucursal();
+    private Brimezo.Shared.Models.Nomina.Sucursal Sucursal { get; set; } = new Brimezo.Shared.Models.Nomina.Sucursal();
 }

@@ -45,7 +45,7 @@ namespace Brimezo.Client.Pages.sucursal
         /// Null until the API call succeeds, and BuildRenderTree uses that null as its loading
         /// flag.
         /// </summary>
-        public Shared.Models.Nomina.Sucursal Sucursal { get; set; }
+        public Brimezo.Shared.Models.Nomina.Sucursal Sucursal { get; set; }
         /// <summary>
         /// Prefixed to every main contact's mobile number in the messaging link; with 52 and a
         /// Num_Celular of "5512345678" the link ends in phone=525512345678.

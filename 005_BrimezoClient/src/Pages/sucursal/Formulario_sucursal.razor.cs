@@ -19,18 +19,16 @@ using Brimezo.Client.BrimezoBlazor.Componentes.Chips;
 using Brimezo.Client.BrimezoBlazor.Componentes.Input;
 using Brimezo.Client.BrimezoBlazor.Componentes.Modal;
 using Brimezo.Client.BrimezoBlazor.Componentes.ModalContent;
-using Brimezo.Client.BrimezoBlazor.Componentes.RadioBoton;
 using Brimezo.Client.BrimezoBlazor.Componentes.SelectorMultiple;
 using Brimezo.Client.BrimezoBlazor.Componentes.Tabla;
 using Brimezo.Client.BrimezoBlazor.Componentes.Toast;
 using Brimezo.Client.BrimezoBlazor.Enum;
-using Brimezo.Client.BrimezoBlazor.Estilo;
 
 using static Brimezo.Client.BrimezoBlazor.Componentes.Card.CardCabeceraAcciones;
 
 namespace Brimezo.Client.Pages.sucursal;
 [Route("/formulario-sucursal")]
-public partial class Formulario_sucursal
+public partial class Formulario_sucursal : ComponentBase
 {
     [Inject]
     private ToastService toastService { get; set; }

@@ -15,6 +15,7 @@ using Brimezo.Client.Pages.carrito;
 using Brimezo.Client.Repositorios;
 using Brimezo.Shared.Models.Configuraciones;
 using Brimezo.Shared.Models.ConfigProducto;
+using Brimezo.Shared.Models.Sat;
 
 namespace Brimezo.Client.Pages.producto.ProductoComponentes
 {
