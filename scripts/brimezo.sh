@@ -23,7 +23,7 @@ servicios() {
       mkdir -p "$DATA/pg"; chown postgres "$DATA/pg"; chmod 700 "$DATA/pg"
       su postgres -c "$PG/initdb -D '$DATA/pg' -U postgres -A trust -E UTF8 --locale=C.UTF-8" >/dev/null
     fi
-    su postgres -c "$PG/pg_ctl -D '$DATA/pg' -l '$DATA/pg/server.log' -o '-k /tmp -h 127.0.0.1 -p 5432' -w start" >/dev/null
+    su postgres -c "$PG/pg_ctl -D '$DATA/pg' -l '$DATA/pg/server.log' -o '-k $DATA/pg -h 127.0.0.1 -p 5432' -w start" >/dev/null
   fi
   for p in stubs/MongoServer stubs/ServiciosExternos; do
     [ -f "$p/bin/Debug/net10.0/$(basename "$p").dll" ] || dotnet build "$p" -v q -nologo >/dev/null
