@@ -1,8 +1,9 @@
 /*
  * Stand-in for the SQL Server EF Core provider's behaviour, built on the Npgsql provider's services:
  * the context's connection is a SqlConnection; raw SQL (ExecuteSql*, FromSql/SqlQuery) and the
- * model's index filters and column types are T-SQL translated to PostgreSQL; unique violations on
- * SaveChanges come out as SqlException 2601/2627.
+ * model's index filters and column types are T-SQL translated to PostgreSQL; string columns compare
+ * ignoring case (citext), as under SQL Server's default collation; unique violations on SaveChanges
+ * come out as SqlException 2601/2627.
  */
 using System.Data.Common;
 using System.Linq.Expressions;
@@ -15,6 +16,7 @@ using Microsoft.EntityFrameworkCore.Metadata;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using Microsoft.EntityFrameworkCore.Metadata.Conventions;
 using Microsoft.EntityFrameworkCore.Metadata.Conventions.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.EntityFrameworkCore.Query;
 using Microsoft.EntityFrameworkCore.Query.SqlExpressions;
 using Microsoft.EntityFrameworkCore.Storage;
@@ -127,6 +129,10 @@ internal sealed class ConvencionTSql : IModelFinalizingConvention
         modelBuilder.HasPostgresExtension("citext");
         foreach (var entidad in modelBuilder.Metadata.GetEntityTypes())
         {
+            // Tables named explicitly (Identity's AspNetUsers...) are lower case too, so unquoted T-SQL meets them;
+            // EF's history table keeps the name EF's own statements give it.
+            if (entidad.GetTableName() is { } tabla && tabla != tabla.ToLowerInvariant() && tabla != HistoryRepository.DefaultTableName)
+                entidad.SetTableName(tabla.ToLowerInvariant());
             var booleanas = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var propiedad in entidad.GetProperties())
             {

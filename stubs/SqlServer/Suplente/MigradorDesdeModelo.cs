@@ -71,6 +71,26 @@ internal sealed class MigradorDesdeModelo : NpgsqlMigrator
             Ejecutar(sql, "SELECT pg_advisory_lock(hashtext('__EFMigrationsHistory'))");
             try
             {
+                // String columns are citext (ConvencionTSql), the history's too; its type is new to the connection's catalogue.
+                Ejecutar(sql, "CREATE EXTENSION IF NOT EXISTS citext");
+                sql.Interno.ReloadTypes();
+                // A string column compared with a text value (the parameters of raw SQL and SqlCommand) ignores case too.
+                Ejecutar(sql, """
+                    DO $o$ BEGIN
+                    IF to_regoperator('=(citext,text)') IS NULL THEN
+                        CREATE FUNCTION citext_eq_text(citext, text) RETURNS boolean LANGUAGE sql IMMUTABLE STRICT AS 'SELECT $1 = $2::citext';
+                        CREATE FUNCTION citext_ne_text(citext, text) RETURNS boolean LANGUAGE sql IMMUTABLE STRICT AS 'SELECT $1 <> $2::citext';
+                        CREATE FUNCTION text_eq_citext(text, citext) RETURNS boolean LANGUAGE sql IMMUTABLE STRICT AS 'SELECT $1::citext = $2';
+                        CREATE FUNCTION text_ne_citext(text, citext) RETURNS boolean LANGUAGE sql IMMUTABLE STRICT AS 'SELECT $1::citext <> $2';
+                        CREATE OPERATOR = (LEFTARG = citext, RIGHTARG = text, FUNCTION = citext_eq_text, COMMUTATOR = =, NEGATOR = <>, RESTRICT = eqsel, JOIN = eqjoinsel);
+                        CREATE OPERATOR <> (LEFTARG = citext, RIGHTARG = text, FUNCTION = citext_ne_text, COMMUTATOR = <>, NEGATOR = =, RESTRICT = neqsel, JOIN = neqjoinsel);
+                        CREATE OPERATOR = (LEFTARG = text, RIGHTARG = citext, FUNCTION = text_eq_citext, COMMUTATOR = =, NEGATOR = <>, RESTRICT = eqsel, JOIN = eqjoinsel);
+                        CREATE OPERATOR <> (LEFTARG = text, RIGHTARG = citext, FUNCTION = text_ne_citext, COMMUTATOR = <>, NEGATOR = =, RESTRICT = neqsel, JOIN = neqjoinsel);
+                    END IF;
+                    END $o$
+                    """);
+                // SQL Server converts a string to uniqueidentifier where one is expected (the migrations' seed statements rely on it).
+                Ejecutar(sql, "DO $c$ BEGIN CREATE CAST (text AS uuid) WITH INOUT AS IMPLICIT; EXCEPTION WHEN duplicate_object THEN NULL; END $c$");
                 historial.CreateIfNotExists();
                 var aplicadas = historial.GetAppliedMigrations().Select(r => r.MigrationId).ToHashSet();
                 if (aplicadas.Count == 0)
@@ -114,8 +134,6 @@ internal sealed class MigradorDesdeModelo : NpgsqlMigrator
             })
             .ToList();
         ejecutor.ExecuteNonQuery(generador.Generate(operaciones, modelo, MigrationsSqlGenerationOptions.Default), conexion);
-        // The citext extension's type is new to the connection's type catalogue.
-        sql.Interno.ReloadTypes();
 
         // rowversion: a database-wide counter stamped on every insert and update, as SQL Server does.
         foreach (var entidad in modelo.GetEntityTypes())
@@ -181,9 +199,21 @@ internal sealed class MigradorDesdeModelo : NpgsqlMigrator
                                     ? d
                                     : faltantes[k].ProviderClrType == typeof(string) ? "" : Activator.CreateInstance(faltantes[k].ProviderClrType));
                         }
-                        datos = new InsertDataOperation { Table = tabla.Name, Columns = columnas.Concat(faltantes).Select(c => c.Name).ToArray(), Values = filas };
+                        // Row by row: a row the model's own seed data already wrote stays as it is.
+                        for (var f = 0; f < filas.GetLength(0); f++)
+                        {
+                            var fila = new object[1, filas.GetLength(1)];
+                            for (var k = 0; k < filas.GetLength(1); k++) fila[0, k] = filas[f, k];
+                            try
+                            {
+                                foreach (var comando in generador.Generate([new InsertDataOperation { Table = tabla.Name, Columns = columnas.Concat(faltantes).Select(c => c.Name).ToArray(), Values = fila }], modelo))
+                                    Ejecutar(sql, comando.CommandText);
+                            }
+                            catch (SqlException e) when (e.Number is 2601 or 2627) { }
+                            catch (Exception e) { Aviso(id, $"InsertData en {tabla.Name} falló: {e.Message}"); }
+                        }
                         insertadas.Add(tabla);
-                        break;
+                        continue;
                     case UpdateDataOperation o when Tabla(id, o.Table, out tabla) && Columnas(id, tabla, o.KeyColumns, out llaves) && Columnas(id, tabla, o.Columns, out columnas):
                         datos = new UpdateDataOperation
                         {

@@ -1,8 +1,8 @@
 /*
  * Stand-in for SQL Server's T-SQL dialect: rewrites the T-SQL forms that Brimezo sends (raw SQL
- * through EF, SqlCommand texts, index filters of the model) into PostgreSQL, so the product's SQL
- * stays as written. Identifiers are left unquoted: PostgreSQL folds them to lower case, which is
- * how the stand-in names the schema (lower-case naming convention).
+ * through EF, SqlCommand texts, index filters of the model, the data statements of its migrations)
+ * into PostgreSQL, so the product's SQL stays as written. Identifiers are left unquoted: PostgreSQL
+ * folds them to lower case, which is how the stand-in names the schema (lower-case naming convention).
  */
 using System.Collections.Concurrent;
 using System.Text;
@@ -57,6 +57,7 @@ internal static class TSql
                 : esBooleana(nombre);
             return booleana ? $"{m.Groups[1].Value} {m.Groups[3].Value} {(m.Groups[4].Value == "1" ? "TRUE" : "FALSE")}" : m.Value;
         }, Opciones);
+        s = ValoresBit(s, esBooleana);
         s = CteActualizable(s);
         s = Sentencias(s);
 
@@ -64,6 +65,31 @@ internal static class TSql
 
         string Desenmascarar(string texto) =>
             Regex.Replace(texto, "\uE000(\\d+)\uE001", m => literales[int.Parse(m.Groups[1].Value)]);
+    }
+
+    // INSERT (cols) VALUES (...), (...): a 0/1 given to a bit column is FALSE/TRUE.
+    private static string ValoresBit(string s, Func<string, bool> esBooleana)
+    {
+        foreach (Match m in Regex.Matches(s, @"\bINSERT\s+(?:INTO\s+\w+\s*)?\((?<cols>[^()]*)\)\s*VALUES\s*(?=\()", Opciones).Reverse())
+        {
+            var columnas = m.Groups["cols"].Value.Split(',').Select(c => c.Trim()).ToList();
+            var sb = new StringBuilder(s[..(m.Index + m.Length)]);
+            var i = m.Index + m.Length;
+            while (i < s.Length && s[i] == '(' && Cierre(s, i) is var fin and > 0)
+            {
+                var valores = Argumentos(s[(i + 1)..fin]);
+                for (var k = 0; k < valores.Count && k < columnas.Count; k++)
+                    if (valores[k].Trim() is "0" or "1" && esBooleana(columnas[k])) valores[k] = valores[k].Trim() == "1" ? " TRUE" : " FALSE";
+                sb.Append('(').Append(string.Join(",", valores)).Append(')');
+                i = fin + 1;
+                var siguiente = Regex.Match(s[i..], @"^\s*,\s*(?=\()");
+                if (!siguiente.Success) break;
+                sb.Append(siguiente.Value);
+                i += siguiente.Length;
+            }
+            s = sb.Append(s, i, s.Length - i).ToString();
+        }
+        return s;
     }
 
     /// <summary>Column types named in the model (HasColumnType).</summary>
@@ -74,6 +100,7 @@ internal static class TSql
     private static readonly Dictionary<string, Func<List<string>, string>> funciones = new(StringComparer.OrdinalIgnoreCase)
     {
         ["GETUTCDATE"] = a => "(now() AT TIME ZONE 'utc')",
+        ["NEWID"] = a => "gen_random_uuid()",
         ["CONVERT"] = a => $"CAST({a[1]} AS {a[0]})",
         ["TRY_CAST"] = a =>
         {
@@ -189,6 +216,15 @@ internal static class TSql
                 return "";
             }, Opciones);
             t = Regex.Replace(t, @"^(\s*INSERT)\s+(?!INTO\b)(?=\w)", "$1 INTO ", Opciones);
+            // IF [NOT] EXISTS (query) INSERT INTO t (cols) VALUES (vals) -> INSERT INTO t (cols) SELECT vals WHERE [NOT] EXISTS (query)
+            t = Regex.Replace(t, @"^\s*IF\s+(?<no>NOT\s+)?EXISTS\s*(?<q>\(.*\))\s*(?<ins>INSERT\s+INTO\s+\w+\s*\([^)]*\))\s*VALUES\s*\((?<vals>.*)\)\s*$",
+                m => $"{m.Groups["ins"].Value} SELECT {m.Groups["vals"].Value} WHERE {m.Groups["no"].Value}EXISTS {m.Groups["q"].Value}", Opciones);
+            // UPDATE a SET ... FROM T a JOIN U u ON c WHERE w -> UPDATE T AS a SET ... FROM U u WHERE c AND w; DELETE a FROM ... likewise with USING.
+            t = Regex.Replace(t, @"^(?<pre>\s*(?:WITH\b.*?\)\s*)?)(?<verbo>UPDATE|DELETE)\s+(?<a>\w+)\s+(?:SET\s+(?<set>.+?)\s+)?FROM\s+(?<t>\w+)\s+(?:AS\s+)?\k<a>\s+(?:INNER\s+)?JOIN\s+(?<u>\w+\s+(?:AS\s+)?\w+)\s+ON\s+(?<on>.+?)(?:\s+WHERE\s+(?<w>.+?))?\s*$",
+                m => m.Groups["verbo"].Value.Equals("UPDATE", StringComparison.OrdinalIgnoreCase)
+                    ? $"{m.Groups["pre"].Value}UPDATE {m.Groups["t"].Value} AS {m.Groups["a"].Value} SET {m.Groups["set"].Value} FROM {m.Groups["u"].Value} WHERE ({m.Groups["on"].Value}){(m.Groups["w"].Success ? $" AND ({m.Groups["w"].Value})" : "")}"
+                    : $"{m.Groups["pre"].Value}DELETE FROM {m.Groups["t"].Value} AS {m.Groups["a"].Value} USING {m.Groups["u"].Value} WHERE ({m.Groups["on"].Value}){(m.Groups["w"].Success ? $" AND ({m.Groups["w"].Value})" : "")}",
+                Opciones);
             if (limite != null || bloqueo || retorno != null)
                 t = t.TrimEnd() + (limite != null ? " LIMIT " + limite : "") + (bloqueo ? " FOR UPDATE" : "") + (retorno != null ? " RETURNING " + retorno : "");
             sentencias[k] = t;

@@ -14,6 +14,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using System.Text.Json.Serialization.Metadata;
 using BravoTro.Core;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
@@ -32,7 +33,11 @@ namespace Brimezo.Server.Controllers.BravoTro;
 public class BravoTroController : ControllerBase
 {
     private static readonly SystemTextJsonOutputFormatter FormatoEquipo = new(
-        new JsonSerializerOptions(JsonSerializerDefaults.Web) { Converters = { new JsonStringEnumConverter() } });
+        new JsonSerializerOptions(JsonSerializerDefaults.Web)
+        {
+            Converters = { new JsonStringEnumConverter() },
+            TypeInfoResolver = new DefaultJsonTypeInfoResolver(),
+        });
     /// <summary>El equipo acepta códigos que venzan dentro de la siguiente hora.</summary>
     private static readonly TimeSpan VigenciaCodigo = TimeSpan.FromMinutes(10);
     private static readonly TimeSpan VigenciaPolitica = TimeSpan.FromDays(7);

@@ -295,7 +295,7 @@ namespace Brimezo.Server.Controllers.Conciliacion
                 .ThenBy(x => x.FechaCreacion)
                 .ToListAsync();
 
-            // The account label joins IdBanco and the account name, and it is null for rules that
+            // The account label joins the account number and name, and it is null for rules that
             // have no account.
             return reglas.Select(x => new ReglaClasificacionDTO
             {
@@ -305,7 +305,7 @@ namespace Brimezo.Server.Controllers.Conciliacion
                 Accion = x.Accion,
                 CuentaContableId = x.CuentaContableId,
                 CuentaContable = x.CuentaContable != null
-                    ? $"{x.CuentaContable.IdBanco} — {x.CuentaContable.NombreCuentaContable}"
+                    ? $"{x.CuentaContable.Numero} — {x.CuentaContable.Nombre}"
                     : null,
                 Motivo = x.Motivo,
                 Activa = x.Activa,

@@ -286,17 +286,14 @@ public partial class ConciliacionBancariaController : ControllerBase
             .OrderByDescending(x => Math.Abs(x.Total))
             .ToList();
 
-        // Pairs payments with lines of this import by tenant and hash, keeping only payments with
-        // a customer. A line matched by several payments is counted once per payment.
+        // Pairs payments with the lines of this import they are linked to (the line's PagoId).
         var clientesBanco = await (
             from pago in context.Pagos.AsNoTracking()
             join mov in context.MovimientosBancarios.AsNoTracking()
-                on new { pago.InquilinoId, pago.HashMovimiento }
-                equals new { mov.InquilinoId, HashMovimiento = mov.Hash }
-            where pago.InquilinoId == inquilinoId
+                on (Guid?)pago.PagoId equals mov.PagoId
+            where mov.InquilinoId == inquilinoId
                   && mov.ImportacionEstadoCuentaId == importacionId
-                  && pago.ClienteId != null
-            select new { mov.Deposito, ClienteId = pago.ClienteId!.Value, pago.ClienteNombre }
+            select new { mov.Deposito, pago.ClienteId, ClienteNombre = pago.Cliente.Nombre }
         ).ToListAsync();
 
         // Grouping uses both id and name, so one customer stored under two names yields two rows.

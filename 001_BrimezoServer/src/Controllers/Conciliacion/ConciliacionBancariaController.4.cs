@@ -40,7 +40,7 @@ namespace Brimezo.Server.Controllers.Conciliacion
             var consulta = context.MovimientosBancarios
                 .Where(x => x.InquilinoId == inquilinoId
                     && x.ImportacionEstadoCuentaId == dto.ImportacionEstadoCuentaId
-                    && x.Estado == EstadoMovimiento.Resuelto
+                    && x.Estado == EstadoMovimientoBancario.Clasificado
                     && x.CuentaContableId != null
                     && x.PolizaContableId == null);
 

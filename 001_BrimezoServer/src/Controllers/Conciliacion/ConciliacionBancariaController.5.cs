@@ -26,11 +26,11 @@ public partial class ConciliacionBancariaController : ControllerBase
         var (user, inquilinoId, error) = await ObtenerUsuarioEInquilinoAsync();
         if (error != null) return BadRequest(error);
 
-        // 1. Movimientos listos (Estado 1) vinculados a un Pago generado de esta importación
+        // 1. Movimientos listos (Conciliado) vinculados a un Pago generado de esta importación
         var movimientosCompletados = await context.MovimientosBancarios.AsNoTracking()
             .Where(x => x.InquilinoId == inquilinoId &&
                         x.ImportacionEstadoCuentaId == importacionId &&
-                        x.Estado == 1 &&
+                        x.Estado == EstadoMovimientoBancario.Conciliado &&
                         x.PagoId != null)
             .Select(x => new {
                 PagoId = x.Pago.PagoId,

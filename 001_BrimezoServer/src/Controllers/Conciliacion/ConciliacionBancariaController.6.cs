@@ -55,41 +55,41 @@ namespace Brimezo.Server.Controllers.Conciliacion
                     PeriodoFin = x.PeriodoFin,
 
                     TotalMovimientos = x.Movimientos.Count(),
-                    DepositosPendientes = x.Movimientos.Count(m => m.Estado == Brimezo.Shared.Models.Conciliacion.EstadoConciliacion.Pendiente && m.Deposito != null),
-                    Conciliados = x.Movimientos.Count(m => m.Estado == Brimezo.Shared.Models.Conciliacion.EstadoConciliacion.Conciliado),
-                    Ignorados = x.Movimientos.Count(m => m.Estado == Brimezo.Shared.Models.Conciliacion.EstadoConciliacion.Ignorado),
-                    Clasificados = x.Movimientos.Count(m => m.Estado == Brimezo.Shared.Models.Conciliacion.EstadoConciliacion.Clasificado),
-                    Pendientes = x.Movimientos.Count(m => m.Estado == Brimezo.Shared.Models.Conciliacion.EstadoConciliacion.Pendiente),
+                    DepositosPendientes = x.Movimientos.Count(m => m.Estado == Brimezo.Shared.Models.Conciliacion.EstadoMovimientoBancario.Pendiente && m.Deposito != null),
+                    Conciliados = x.Movimientos.Count(m => m.Estado == Brimezo.Shared.Models.Conciliacion.EstadoMovimientoBancario.Conciliado),
+                    Ignorados = x.Movimientos.Count(m => m.Estado == Brimezo.Shared.Models.Conciliacion.EstadoMovimientoBancario.Ignorado),
+                    Clasificados = x.Movimientos.Count(m => m.Estado == Brimezo.Shared.Models.Conciliacion.EstadoMovimientoBancario.Clasificado),
+                    Pendientes = x.Movimientos.Count(m => m.Estado == Brimezo.Shared.Models.Conciliacion.EstadoMovimientoBancario.Pendiente),
 
                     // ── Montos financieros ──────────────────
                     SumaDepositos = x.Movimientos.Sum(m => m.Deposito ?? 0),
                     SumaRetiros = x.Movimientos.Sum(m => m.Retiro ?? 0),
                     DepositosConciliadosMonto = x.Movimientos
-                        .Where(m => m.Estado == Brimezo.Shared.Models.Conciliacion.EstadoConciliacion.Conciliado)
+                        .Where(m => m.Estado == Brimezo.Shared.Models.Conciliacion.EstadoMovimientoBancario.Conciliado)
                         .Sum(m => m.Deposito ?? 0),
                     DepositosClasificadosMonto = x.Movimientos
-                        .Where(m => m.Estado == Brimezo.Shared.Models.Conciliacion.EstadoConciliacion.Clasificado)
+                        .Where(m => m.Estado == Brimezo.Shared.Models.Conciliacion.EstadoMovimientoBancario.Clasificado)
                         .Sum(m => m.Deposito ?? 0),
                     DepositosIgnoradosMonto = x.Movimientos
-                        .Where(m => m.Estado == Brimezo.Shared.Models.Conciliacion.EstadoConciliacion.Ignorado)
+                        .Where(m => m.Estado == Brimezo.Shared.Models.Conciliacion.EstadoMovimientoBancario.Ignorado)
                         .Sum(m => m.Deposito ?? 0),
                     DepositosPendientesMonto = x.Movimientos
-                        .Where(m => m.Estado == Brimezo.Shared.Models.Conciliacion.EstadoConciliacion.Pendiente)
+                        .Where(m => m.Estado == Brimezo.Shared.Models.Conciliacion.EstadoMovimientoBancario.Pendiente)
                         .Sum(m => m.Deposito ?? 0),
 
                     // ── Complementos ─────────────────────────
                     ComplementosTimbrados = x.Movimientos
-                        .Count(m => m.Estado == Brimezo.Shared.Models.Conciliacion.EstadoConciliacion.Conciliado &&
+                        .Count(m => m.Estado == Brimezo.Shared.Models.Conciliacion.EstadoMovimientoBancario.Conciliado &&
                                     m.PagoId != null &&
                                     m.Pago.FolioFiscal != null),
                     ComplementosPendientes = x.Movimientos
-                        .Count(m => m.Estado == Brimezo.Shared.Models.Conciliacion.EstadoConciliacion.Conciliado &&
+                        .Count(m => m.Estado == Brimezo.Shared.Models.Conciliacion.EstadoMovimientoBancario.Conciliado &&
                                     m.PagoId != null &&
                                     m.Pago.FolioFiscal == null),
 
                     // ── Pólizas ─────────────────────────────
                     PolizasPendientes = x.Movimientos
-                        .Count(m => m.Estado == Brimezo.Shared.Models.Conciliacion.EstadoConciliacion.Clasificado &&
+                        .Count(m => m.Estado == Brimezo.Shared.Models.Conciliacion.EstadoMovimientoBancario.Clasificado &&
                                     m.CuentaContableId != null &&
                                     m.PolizaContableId == null)
                 })

@@ -283,6 +283,8 @@ namespace Brimezo.Server.Controllers.Conciliacion
             return resultado;
         }
 
+        // Copia repetida: se compila ObtenerUltimasImportaciones de ConciliacionBancariaController.6.cs
+#if false
         /// <summary>
         /// Lista las importaciones (estados de cuenta) de la empresa en sesión,
         /// de la más reciente a la más antigua.
@@ -318,6 +320,7 @@ namespace Brimezo.Server.Controllers.Conciliacion
 
             return lista;
         }
+#endif
 
         /// <summary>
         /// Lista los movimientos de una importación junto con el pago o la

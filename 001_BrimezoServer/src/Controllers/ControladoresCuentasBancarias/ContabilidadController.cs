@@ -5,7 +5,7 @@
  * the batch and checker actions also require ValidarListoAsync to pass. The batch actions page
  * over a fixed ordering and return the total so the client can keep calling until done. Statement
  * and checker both map account keys to the tenant's assigned account ids and add up Cargo and
- * Abono per account from PolizasDetalle.
+ * Abono per account from the lines of the posted journal entries (PolizaconMovimiento).
  */
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Identity;
@@ -27,7 +27,7 @@ namespace Brimezo.Server.Controllers.ControladoresCuentasBancarias;
 
 /// <summary>
 /// Contabilidad automática desde órdenes. La póliza se materializa en las tablas
-/// Polizas/PolizasDetalle.
+/// PolizaContable/MovimientoPoliza.
 /// </summary>
 [ApiController]
 [Route("api/[controller]")]
@@ -155,7 +155,7 @@ public class ContabilidadController : ControllerBase
 
         // Only payments whose effect is Cobro are taken, and the tenant is matched through the
         // payment's client.
-        var cobros = context.Pagos.Where(x => x.Cliente.InquilinoId == inquilinoId && x.EfectoDelPago == EfectoPago.Cobro);
+        var cobros = context.Pagos.Where(x => x.Cliente.InquilinoId == inquilinoId && x.EfectoDelPago == EfectoDelPago.Cobro);
         var resultado = new SincronizacionLoteResultadoDTO
         {
             Saltar = saltar,
@@ -214,18 +214,18 @@ public class ContabilidadController : ControllerBase
         if (cuentaClientes == Guid.Empty)
             return Ok(new EstadoCuentaOrdenDTO { OrdenId = ordenId });
 
-        var lineas = await context.PolizasDetalle
-            .Where(x => x.InquilinoId == inquilinoId && x.OrdenId == ordenId)
+        var lineas = await context.PolizaconMovimiento
+            .Where(x => x.MovimientoPoliza.InquilinoId == inquilinoId && x.MovimientoPoliza.OrdenId == ordenId)
             .Select(x => new
             {
-                x.Fecha,
-                PolizaTipo = (int?)x.PolizaTipo ?? 0,
-                x.Origen,
-                x.Concepto,
-                x.CuentasContablesId,
-                x.Cargo,
-                x.LlaveLiquidacion,
-                x.Abono,
+                x.PolizaContable.Fecha,
+                PolizaTipo = (int?)x.PolizaContable.Tipodepoliza ?? 0,
+                x.PolizaContable.Origen,
+                x.MovimientoPoliza.Concepto,
+                x.MovimientoPoliza.CuentasContablesId,
+                x.MovimientoPoliza.Cargo,
+                LlaveLiquidacion = x.MovimientoPoliza.Referencia,
+                x.MovimientoPoliza.Abono,
             }).ToListAsync();
 
         var facturado = 0m;
@@ -245,7 +245,7 @@ public class ContabilidadController : ControllerBase
                 var esFactura = linea.Cargo > 0;
                 var fila = new PagoOrdenDTO
                 {
-                    TipoPoliza = (TipoPoliza)linea.PolizaTipo,
+                    TipoPoliza = (Tipodepoliza)linea.PolizaTipo,
                     Origen = linea.Origen,
                     Concepto = linea.Concepto,
                     Fecha = linea.Fecha,
@@ -328,7 +328,7 @@ public class ContabilidadController : ControllerBase
             .ToListAsync();
         // Totals are grouped in the database per order and account, so only one row per pair
         // reaches memory; lines with no OrdenId are excluded.
-        var filas = await context.PolizasDetalle
+        var filas = await context.PolizaconMovimiento.Select(x => x.MovimientoPoliza)
             .Where(x => x.InquilinoId == inquilinoId && x.OrdenId != null)
             .GroupBy(x => new { x.OrdenId, x.CuentasContablesId })
             .Select(x => new { x.Key.OrdenId, x.Key.CuentasContablesId, Cargo = x.Sum(v => v.Cargo), Abono = x.Sum(v => v.Abono) })

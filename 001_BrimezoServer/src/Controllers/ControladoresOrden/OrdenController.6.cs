@@ -75,13 +75,13 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             // Guarda de proceso: una venta que ya inició su proceso de almacén ya movió inventario;
             // cancelarla desde aquí dejaría ese movimiento colgado y el stock descuadrado.
             if (!esCompra && (
-                orden.EstadoCumplimiento == EstadoCumplimientoOrden.Pick
-             || orden.EstadoCumplimiento == EstadoCumplimientoOrden.ConteoEnProceso
-             || orden.EstadoCumplimiento == EstadoCumplimientoOrden.DiferenciaPickEquipo
-             || orden.EstadoCumplimiento == EstadoCumplimientoOrden.PorEmpaquetar
-             || orden.EstadoCumplimiento == EstadoCumplimientoOrden.Empaquetando
-             || orden.EstadoCumplimiento == EstadoCumplimientoOrden.AEtiquetar
-             || orden.EstadoCumplimiento == EstadoCumplimientoOrden.DiferenciaEmpaque))
+                orden.EstadoCumplimiento == EstadoCumplimientoOrden.EnSurtido
+             || orden.EstadoCumplimiento == EstadoCumplimientoOrden.EnSurtido
+             || orden.EstadoCumplimiento == EstadoCumplimientoOrden.Incidencia
+             || orden.EstadoCumplimiento == EstadoCumplimientoOrden.Surtida
+             || orden.EstadoCumplimiento == EstadoCumplimientoOrden.Empacada
+             || orden.EstadoCumplimiento == EstadoCumplimientoOrden.Empacada
+             || orden.EstadoCumplimiento == EstadoCumplimientoOrden.Incidencia))
             {
                 // Nothing has been written yet, so this early return leaves the database untouched
                 // and the transaction is disposed uncommitted.

@@ -84,7 +84,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 // En ventas todavia no hay surtido; en compras, el mismo requerimiento aun puede estar por autorizar,
                 // enviar o recibirse totalmente antes de que exista evidencia de almacen o factura.
                 bool yaProcesoCompraSurtido = !esCotizacionCompra && orden.EstadoCumplimiento is
-                    EstadoCumplimientoOrden.Autorizada or EstadoCumplimientoOrden.Enviada or EstadoCumplimientoOrden.Parcial or EstadoCumplimientoOrden.Completa or EstadoCumplimientoOrden.Conciliada or EstadoCumplimientoOrden.Facturada;
+                    EstadoCumplimientoOrden.Autorizada or EstadoCumplimientoOrden.Enviada or EstadoCumplimientoOrden.ParcialmenteEnviada or EstadoCumplimientoOrden.Entregada or EstadoCumplimientoOrden.Cerrada;
                 if (yaProcesoCompraSurtido)
                 {
                     return BadRequest("La orden ya inició el proceso de almacén y no puede regresar a cotización.");

@@ -58,7 +58,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             EstadoCumplimientoOrden[] estadosEmbarcables =
             [
                 EstadoCumplimientoOrden.EntregadaAlCliente,
-                EstadoCumplimientoOrden.CerradaAtadaRetiroCebraMural
+                EstadoCumplimientoOrden.Cerrada
             ];
             // Only EntregadaAlCliente and CerradaAtadaRetiroCebraMural pass, and every other state
             // returns 400.

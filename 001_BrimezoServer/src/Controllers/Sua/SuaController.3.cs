@@ -26,6 +26,7 @@ namespace Brimezo.Server.Controllers.Sua
 {
     public partial class SuaController : ControllerBase
     {
+        [HttpPost("empleados/asignar")]
         public async Task<ActionResult> AsignarRegistroPatronal(AsignarRegistroPatronalDTO dto)
         {
             // The tenant id returned here scopes every query and update below.

@@ -203,6 +203,8 @@ namespace Brimezo.Server.Controllers.Sua {
 				.ToListAsync();
 		}
 
+		// Copia repetida: se compila AsignarRegistroPatronal de SuaController.3.cs (misma ruta).
+#if false
 		[HttpPost("empleados/asignar")]
 		public async Task<ActionResult> AsignarRegistro(AsignarRegistroPatronalDTO dto) {
 			var (inquilinoId, _) = await InquilinoActualAsync();
@@ -227,6 +229,7 @@ namespace Brimezo.Server.Controllers.Sua {
 
 			return Ok(new { actualizados = empleados.Count });
 		}
+#endif
 
 		#endregion
 

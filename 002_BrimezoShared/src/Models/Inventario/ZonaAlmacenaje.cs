@@ -8,5 +8,6 @@ public enum ZonaAlmacenaje
     General,
     Especial,
     Alimentos,
-    Quimicos
+    Quimicos,
+    ConfirmarRecibo
 }

@@ -29,6 +29,7 @@ namespace Brimezo.Shared.Models.Ordenes
         public bool Liquidado { get; set; }
         public DateTime? Fecha_Liquidacion { get; set; }
         public string? QuienloRealizo { get; set; }
+        public Guid PdfId { get; set; }
         public bool Ajuste_CuadrarCantidades { get; set; }
         public string? ComentariosdeAjuste { get; set; }
         public Guid? ClienteId { get; set; }

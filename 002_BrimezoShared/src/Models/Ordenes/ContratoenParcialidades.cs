@@ -29,6 +29,8 @@ namespace Brimezo.Shared.Models.Ordenes
         public decimal IVA { get; set; }
         public bool Ajuste_CuadrarCantidades { get; set; }
         public string? ComentariosdeAjuste { get; set; }
+        public decimal Descuento { get; set; }
+        public Guid? ArchivoId { get; set; }
 
         public virtual Contrato? Contrato { get; set; }
     }

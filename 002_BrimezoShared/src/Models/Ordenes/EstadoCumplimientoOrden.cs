@@ -20,7 +20,7 @@ public enum EstadoCumplimientoOrden
     Cancelada,
     /// <summary>Entrega parcial contractual (ej. se entregó 1 de 3 computadoras; se crearía un nuevo documento de "1 computadora" y quedaría pendiente la entrega del resto).</summary>
     ParcialmenteEnviada,
-    Cerrada,
+    Cerrada = NoRequiereEnvio,
     Pendiente = NoIniciada,
     Borrador = NoIniciada,
     Nueva = NoIniciada,
@@ -41,17 +41,5 @@ public enum EstadoCumplimientoOrden
     EntregadaTotal = Entregada,
     EntregadaAlCliente = Entregada,
     SinEnvio = NoRequiereEnvio,
-    Cotizada = NoIniciada,
-    Pick = EnSurtido,
-    ConteoEnProceso = EnSurtido,
-    DiferenciaPickEquipo = Incidencia,
-    PorEmpaquetar = Surtida,
-    Empaquetando = Empacada,
-    AEtiquetar = Empacada,
-    DiferenciaEmpaque = Incidencia,
-    Parcial = ParcialmenteEnviada,
-    Completa = Entregada,
-    Conciliada = Cerrada,
-    Facturada = Cerrada,
-    CerradaAtadaRetiroCebraMural = Cerrada
+    Cotizada = NoIniciada
 }

@@ -16,6 +16,8 @@ namespace Brimezo.Shared.Models.Ordenes
         NotadeCredito,
         Bonificacion,
         NotaSobrelaVenta,
-        Otro
+        Otro,
+        Pago,
+        Credito
     }
 }
