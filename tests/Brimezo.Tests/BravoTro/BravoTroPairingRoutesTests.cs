@@ -1,19 +1,11 @@
-using System.IdentityModel.Tokens.Jwt;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
-using System.Security.Claims;
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using BravoTro.Core;
-using Brimezo.Server.Contexts;
-using Brimezo.Shared.Models.Configuraciones;
 using Brimezo.Tests.Server;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.IdentityModel.Tokens;
 
 namespace Brimezo.Tests.BravoTro;
 
@@ -36,7 +28,7 @@ public class BravoTroPairingRoutesTests(ServidorFixture servidor)
         var reclamo = new PairingClaimRequest(inicio.PairingId, inicio.PollSecret);
         Assert.Equal(PairingStatus.Pending, (await Reclamar(http, reclamo)).Status);
 
-        var (empresa, token) = await AdministradorAsync();
+        var (empresa, token) = await servidor.AdministradorAsync();
         var admin = servidor.CreateClient();
         admin.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
         var aprobado = await admin.PostAsJsonAsync("api/bravotro/pairing/approve",
@@ -64,22 +56,5 @@ public class BravoTroPairingRoutesTests(ServidorFixture servidor)
     {
         Assert.True(respuesta.IsSuccessStatusCode, await respuesta.Content.ReadAsStringAsync());
         return (await respuesta.Content.ReadFromJsonAsync<T>(Json))!;
-    }
-
-    /// <summary>A company with an active user, and a bearer token for that user with the admin role.</summary>
-    private async Task<(Guid Empresa, string Token)> AdministradorAsync()
-    {
-        using var alcance = servidor.Services.CreateScope();
-        var db = alcance.ServiceProvider.GetRequiredService<ApplicationDbContext>();
-        var inquilino = new Inquilino { InquilinoId = Guid.NewGuid(), TituloEmpresa = "Restaurante de pruebas" };
-        string id = Guid.NewGuid().ToString();
-        db.Users.Add(new ApplicationUser { Id = id, UserName = id, Email = id + "@pruebas.test", Nombre = "Admin", EsActivo = true, Inquilino = inquilino });
-        await db.SaveChangesAsync();
-        var llave = alcance.ServiceProvider.GetRequiredService<IConfiguration>()["jwt:key"]!;
-        string token = new JwtSecurityTokenHandler().WriteToken(new JwtSecurityToken(
-            claims: [new Claim(ClaimTypes.NameIdentifier, id), new Claim(ClaimTypes.Role, "admin")],
-            expires: DateTime.UtcNow.AddMinutes(10),
-            signingCredentials: new SigningCredentials(new SymmetricSecurityKey(Encoding.UTF8.GetBytes(llave)), SecurityAlgorithms.HmacSha256)));
-        return (inquilino.InquilinoId, token);
     }
 }

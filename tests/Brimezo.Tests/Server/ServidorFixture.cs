@@ -1,6 +1,13 @@
+using System.IdentityModel.Tokens.Jwt;
+using System.Security.Claims;
+using System.Text;
 using Brimezo.Server;
+using Brimezo.Server.Contexts;
+using Brimezo.Shared.Models.Configuraciones;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.IdentityModel.Tokens;
 
 namespace Brimezo.Tests.Server;
 
@@ -25,7 +32,25 @@ public sealed class ServidorFixture : WebApplicationFactory<Startup>
             ["ConnectionStrings:SqlConnection"] = Base,
             ["ConnectionStrings:Hangfire"] = Base,
             ["Serilog:DefaultConnection"] = Base,
+            ["Logging:LogLevel:Default"] = "Warning",
         }));
+
+    /// <summary>A company with an active user, and a bearer token for that user with the admin role.</summary>
+    public async Task<(Guid Empresa, string Token)> AdministradorAsync()
+    {
+        using var alcance = Services.CreateScope();
+        var db = alcance.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+        var inquilino = new Inquilino { InquilinoId = Guid.NewGuid(), TituloEmpresa = "Restaurante de pruebas" };
+        string id = Guid.NewGuid().ToString();
+        db.Users.Add(new ApplicationUser { Id = id, UserName = id, Email = id + "@pruebas.test", Nombre = "Admin", EsActivo = true, Inquilino = inquilino });
+        await db.SaveChangesAsync();
+        var llave = alcance.ServiceProvider.GetRequiredService<IConfiguration>()["jwt:key"]!;
+        string token = new JwtSecurityTokenHandler().WriteToken(new JwtSecurityToken(
+            claims: [new Claim(ClaimTypes.NameIdentifier, id), new Claim(ClaimTypes.Role, "admin")],
+            expires: DateTime.UtcNow.AddMinutes(10),
+            signingCredentials: new SigningCredentials(new SymmetricSecurityKey(Encoding.UTF8.GetBytes(llave)), SecurityAlgorithms.HmacSha256)));
+        return (inquilino.InquilinoId, token);
+    }
 }
 
 [CollectionDefinition(Nombre)]
