@@ -141,18 +141,18 @@ public class MonthlyReportController : ControllerBase
         }
 
         var inquilinoId = dbUser.Inquilino.InquilinoId;
-        // Only the Rfc and TituloEmpresa configuration rows for this tenant are fetched. When
+        // Only the RFC_EMISOR and NOMBRE_EMISOR configuration rows for this tenant are fetched. When
         // several exist, FirstOrDefault below takes the first one returned.
         var configuracionEmpresa = await _context.Conceptos
             .AsNoTracking()
             .Where(x => x.InquilinoId == inquilinoId &&
-                        ((TipoDeConcepto)x.Tipo == TipoDeConcepto.Rfc ||
-                         (TipoDeConcepto)x.Tipo == TipoDeConcepto.TituloEmpresa))
+                        ((TipoDeConcepto)x.Tipo == TipoDeConcepto.RFC_EMISOR ||
+                         (TipoDeConcepto)x.Tipo == TipoDeConcepto.NOMBRE_EMISOR))
             .Select(x => new { x.Tipo, x.Valor })
             .ToListAsync();
 
-        var companyRfc = configuracionEmpresa.FirstOrDefault(x => x.Tipo == TipoDeConcepto.Rfc)?.Valor;
-        var companyName = configuracionEmpresa.FirstOrDefault(x => x.Tipo == TipoDeConcepto.TituloEmpresa)?.Valor;
+        var companyRfc = configuracionEmpresa.FirstOrDefault(x => x.Tipo == TipoDeConcepto.RFC_EMISOR)?.Valor;
+        var companyName = configuracionEmpresa.FirstOrDefault(x => x.Tipo == TipoDeConcepto.NOMBRE_EMISOR)?.Valor;
 
         // The user's own Cliente supplies the RFC only when that Cliente belongs to the same
         // tenant, so another tenant's RFC can never be used for matching.

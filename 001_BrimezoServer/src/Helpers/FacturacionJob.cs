@@ -213,7 +213,7 @@ namespace Brimezo.Server.Helpers
                 // 6. Cargar folio del sistema
                 string serie = solicitud.Pruebas ? FacturaOrdenPruebaComentario : "A";
                 var concepto = await _context.Conceptos
-                    .Where(x => x.InquilinoId == usercontodo.Inquilino.InquilinoId && x.Tipo == TipoDeConcepto.ULTIMO_FOLIO_FACTURAS_TIMBRADAS)
+                    .Where(x => x.InquilinoId == usercontodo.Inquilino.InquilinoId && x.Tipo == TipoDeConcepto.FolioFacturas)
                     .FirstOrDefaultAsync();
                 if (concepto == null)
                 {
@@ -235,7 +235,7 @@ namespace Brimezo.Server.Helpers
                 await AgregarLog(solicitud, "Verificando certificados del emisor (CER/KEY)...");
                 var cerBase64 = await _assetStore.GetBase64Async(usercontodo.Inquilino.InquilinoId, TipoActivo.Cer);
                 var cveBase64 = await _assetStore.GetBase64Async(usercontodo.Inquilino.InquilinoId, TipoActivo.Cve);
-                var certificadoPass = GetConcepto(usercontodo.Inquilino.InquilinoId, TipoDeConcepto.DIRECTORIO_CONFIG);
+                var certificadoPass = GetConcepto(usercontodo.Inquilino.InquilinoId, TipoDeConcepto.DIR);
 
                 if (cerBase64 == null || cveBase64 == null || certificadoPass == null)
                 {
@@ -269,7 +269,7 @@ namespace Brimezo.Server.Helpers
                 await AgregarLog(solicitud, $"Verificando datos fiscales del receptor (cliente: {orden.Cliente.Rfc})...");
                 var usoCfdiDefault = _context.ConfiguracionAjustes
                     .Include(x => x.Concepto)
-                    .Where(x => x.ConfiguraciondelSistema.InquilinoId == usercontodo.Inquilino.InquilinoId && x.ConfiguraciondelSistema.ClienteId == orden.Cliente.ClienteId && x.TipoConcepto == TipoDeConcepto.USO_CFDI)
+                    .Where(x => x.ConfiguraciondelSistema.InquilinoId == usercontodo.Inquilino.InquilinoId && x.ConfiguraciondelSistema.ClienteId == orden.Cliente.ClienteId && x.TipoConcepto == TipoDeConcepto.UsoCFDI)
                     .Select(x => x.Concepto.Valor).FirstOrDefault();
                 if (orden.Cliente.ModalidadFacturacion == ModalidadFacturacionCliente.NotaDeVenta)
                     throw new InvalidOperationException("El cliente cambió a nota de venta antes de timbrar; la solicitud fue detenida.");
@@ -282,7 +282,7 @@ namespace Brimezo.Server.Helpers
                 await AgregarLog(solicitud, $"Uso CFDI seleccionado: {usoCfdi}");
                 var regimenReceptorDefault = _context.ConfiguracionAjustes
                     .Include(x => x.Concepto)
-                    .Where(x => x.ConfiguraciondelSistema.ClienteId == orden.Cliente.ClienteId && x.TipoConcepto == TipoDeConcepto.RECEPTOR_REGIMEN_FISCAL)
+                    .Where(x => x.ConfiguraciondelSistema.ClienteId == orden.Cliente.ClienteId && x.TipoConcepto == TipoDeConcepto.RegimenFiscal)
                     .First().Concepto.Valor;
                 var domicilio = _context.Direcciones
                     .Where(x => x.Cliente.ClienteId == orden.Cliente.ClienteId && x.Dir_Fiscal == true).First();
@@ -434,11 +434,11 @@ namespace Brimezo.Server.Helpers
                 }
                 string formaPago = _context.ConfiguracionAjustes
                     .Include(x => x.Concepto)
-                    .Where(x => x.ConfiguraciondelSistema.ClienteId == orden.Cliente.ClienteId && x.TipoConcepto == TipoDeConcepto.FORMA_PAGO)
+                    .Where(x => x.ConfiguraciondelSistema.ClienteId == orden.Cliente.ClienteId && x.TipoConcepto == TipoDeConcepto.FormaPago)
                     .First().Concepto.Valor;
                 string metodoPago = _context.ConfiguracionAjustes
                     .Include(x => x.Concepto)
-                    .Where(x => x.ConfiguraciondelSistema.ClienteId == orden.Cliente.ClienteId && x.TipoConcepto == TipoDeConcepto.METODO_PAGO)
+                    .Where(x => x.ConfiguraciondelSistema.ClienteId == orden.Cliente.ClienteId && x.TipoConcepto == TipoDeConcepto.MetodoPago)
                     .First().Concepto.Valor;
                 var timbradoObj = new Dictionary<string, object>
                 {

@@ -99,12 +99,12 @@ namespace Brimezo.Server.Controllers.Conciliacion
                     continue;
                 }
 
-                var numeroPoliza = await folios.SiguienteDesdeConceptoAsync(inquilinoId, TipoDeConcepto.Polizas);
+                var numeroPoliza = await folios.SiguienteDesdeConceptoAsync(inquilinoId, TipoDeConcepto.FolioPoliza);
                 if (!numeroPoliza.HasValue)
                     return BadRequest("No está configurado el folio de pólizas (Conceptos)");
 
-                var numeroCargo = await folios.SiguienteDesdeConceptoAsync(inquilinoId, TipoDeConcepto.MovimientosPolizas);
-                var numeroAbono = await folios.SiguienteDesdeConceptoAsync(inquilinoId, TipoDeConcepto.MovimientosPolizas);
+                var numeroCargo = await folios.SiguienteDesdeConceptoAsync(inquilinoId, TipoDeConcepto.NumerodeMovimientoPoliza);
+                var numeroAbono = await folios.SiguienteDesdeConceptoAsync(inquilinoId, TipoDeConcepto.NumerodeMovimientoPoliza);
                 if (!numeroCargo.HasValue || !numeroAbono.HasValue)
                     return BadRequest("No está configurado el número de movimiento de pólizas (Conceptos)");
 

@@ -207,7 +207,7 @@ namespace Brimezo.Server.Controllers.ControladoresCuentasBancarias
             // stored either.
             if (error != null) return BadRequest(error);
 
-            error = await SembrarFolioAsync(inq, TipoDeConcepto.FolioMovimientoPoliza, "Número de movimiento de póliza",
+            error = await SembrarFolioAsync(inq, TipoDeConcepto.NumerodeMovimientoPoliza, "Número de movimiento de póliza",
                 await context.MovimientoPoliza.Where(x => x.InquilinoId == inq).MaxAsync(x => (int?)x.NumeroMoviemiento) ?? 0);
             if (error != null) return BadRequest(error);
 

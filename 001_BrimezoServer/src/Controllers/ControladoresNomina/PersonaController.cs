@@ -79,7 +79,7 @@ namespace Brimezo.Server.Controllers.ControladoresNomina
                 return BadRequest("El usuario seleccionado ya está vinculado a otro empleado");
             }
 
-            var num_empleado = context.Conceptos.Where(x => x.InquilinoId == empleado.InquilinoId && x.Tipo == TipoDeConcepto.EMPLEADO).FirstOrDefault();
+            var num_empleado = context.Conceptos.Where(x => x.InquilinoId == empleado.InquilinoId && x.Tipo == TipoDeConcepto.NumeracionEmpleado).FirstOrDefault();
             empleado.Num_Empleado = int.Parse(num_empleado.Valor);
 
             num_empleado.Valor = (empleado.Num_Empleado + 1).ToString();

@@ -17,7 +17,7 @@ using Brimezo.Server.Contexts;
 using Brimezo.Server.Helpers;
 using Brimezo.Server.Services.Inventario;
 using Brimezo.Shared.DTOs;
-using Brimezo.Shared.Models.Inventarios;
+using Brimezo.Shared.Models.Inventario;
 using Brimezo.Shared.Models.Ordenes;
 using System.Data;
 using System.Text.Json;

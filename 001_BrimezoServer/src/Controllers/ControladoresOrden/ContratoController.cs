@@ -441,7 +441,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             var usercontodo = userconinquilino;
             contrato.InquilinoId = usercontodo.Inquilino.InquilinoId;
 
-            var TieneFolio = await folios.SiguienteDesdeConceptoAsync(contrato.InquilinoId, TipoDeConcepto.Contratos);
+            var TieneFolio = await folios.SiguienteDesdeConceptoAsync(contrato.InquilinoId, TipoDeConcepto.FolioContrato);
             if (TieneFolio == null)
             {
                 return BadRequest("No está configurado el folio de contratos (Conceptos)");

@@ -135,21 +135,21 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 return BadRequest($"Falta {string.Join(" y ", faltantes)} del emisor. Subelo en Configuraciones > Inquilino Assets para el inquilino {inquilinoId}.");
             }
 
-            // The password comes from the tenant's CSDPassword concept and travels together with
+            // The password comes from the tenant's DIR concept and travels together with
             // the certificate and key.
             var conf_p = new Dictionary<string, object>
             {
                 { "cer", cer },
                 { "key", key },
-                { "pass", GetRequiredConcepto(inquilinoId, TipoDeConcepto.CSDPassword).Valor }
+                { "pass", GetRequiredConcepto(inquilinoId, TipoDeConcepto.DIR).Valor }
                 };
 
-            // First throws when the customer has no RegimenFiscalCliente setting or no address
+            // First throws when the customer has no RegimenFiscal setting or no address
             // flagged as fiscal. Both are therefore required setup and surface as an exception
             // rather than a 400.
             var regimenFiscalReceptor = context.ConfiguracionAjustes.Include(x => x.Concepto)
                 .Where(x => x.ConfiguraciondelSistema.ClienteId == factura.Cliente.ClienteId)
-                .First(x => x.TipoConcepto == TipoDeConcepto.RegimenFiscalCliente).Concepto.Valor;
+                .First(x => x.TipoConcepto == TipoDeConcepto.RegimenFiscal).Concepto.Valor;
             var direccion = context.Direcciones.Where(x => x.Cliente.ClienteId == factura.Cliente.ClienteId)
                 .First(x => x.Dir_Fiscal == true);
 

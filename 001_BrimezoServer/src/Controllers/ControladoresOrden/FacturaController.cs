@@ -315,9 +315,9 @@ public partial class FacturaController : ControllerBase
 
     private (string Rfc, string Nombre, string RegimenFiscal) ObtenerEmisor(Guid inquilinoId)
     {
-        var rfc = GetConceptoValue(inquilinoId, TipoDeConcepto.Rfc);
-        var nombre = GetConceptoValue(inquilinoId, TipoDeConcepto.Nombre);
-        var regimen = GetConceptoValue(inquilinoId, TipoDeConcepto.RegimenFiscalClave);
+        var rfc = GetConceptoValue(inquilinoId, TipoDeConcepto.RFC_EMISOR);
+        var nombre = GetConceptoValue(inquilinoId, TipoDeConcepto.NOMBRE_EMISOR);
+        var regimen = GetConceptoValue(inquilinoId, TipoDeConcepto.REGIMEN_EMISOR);
 
         if (!string.IsNullOrWhiteSpace(rfc) && !string.IsNullOrWhiteSpace(nombre) && !string.IsNullOrWhiteSpace(regimen))
         {
@@ -344,7 +344,7 @@ public partial class FacturaController : ControllerBase
 
     private string ObtenerLugarExpedicion(Guid inquilinoId, string fallback = null)
     {
-        var lugar = GetConceptoValue(inquilinoId, TipoDeConcepto.CFDILugarExpedicion);
+        var lugar = GetConceptoValue(inquilinoId, TipoDeConcepto.LugarExpedicion);
         if (!string.IsNullOrWhiteSpace(lugar))
         {
             return lugar;

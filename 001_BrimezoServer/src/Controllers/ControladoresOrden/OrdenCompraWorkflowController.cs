@@ -88,7 +88,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 if (orden.Cancelada) return BadRequest("La cotización está cancelada.");
                 // Stops an already issued order from drawing a second folio.
                 if (orden.Aceptada) return BadRequest("La orden de compra ya fue emitida.");
-                var folio = await folios.SiguienteDesdeConceptoAsync(sesion.InquilinoId, TipoDeConcepto.Orden);
+                var folio = await folios.SiguienteDesdeConceptoAsync(sesion.InquilinoId, TipoDeConcepto.FolioOrdenes);
                 if (folio is null) return BadRequest("No está configurado el folio de órdenes (Conceptos).");
 
                 // True when at least one cart line has a product that is not a service, that is,

@@ -551,7 +551,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                     }
                     if (orden.FolioCotizacion == 0)
                     {
-                        var siguiente = await folios.SiguienteDesdeConceptoAsync(orden.InquilinoId, TipoDeConcepto.COTIZACION);
+                        var siguiente = await folios.SiguienteDesdeConceptoAsync(orden.InquilinoId, TipoDeConcepto.FolioCotizaciones);
                         if (siguiente == null)
                             return BadRequest("No está configurado el folio de cotizaciones (Conceptos)");
 
@@ -616,7 +616,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 }
                 if (orden.FolioCotizacion == 0)
                 {
-                    var siguiente = await folios.SiguienteDesdeConceptoAsync(orden.InquilinoId, TipoDeConcepto.COTIZACION);
+                    var siguiente = await folios.SiguienteDesdeConceptoAsync(orden.InquilinoId, TipoDeConcepto.FolioCotizaciones);
                     if (siguiente == null)
                         return BadRequest("No está configurado el folio de cotizaciones (Conceptos)");
 
@@ -704,7 +704,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             orden.CreadoPorId = user.Id;
 
             // Siguiente folio observando Conceptos del SAT
-            var siguiente = await folios.SiguienteDesdeConceptoAsync(orden.InquilinoId, TipoDeConcepto.COTIZACION);
+            var siguiente = await folios.SiguienteDesdeConceptoAsync(orden.InquilinoId, TipoDeConcepto.FolioCotizaciones);
             if (siguiente == null)
             {
                 return BadRequest("No está configurado el folio de cotizaciones (Conceptos)");

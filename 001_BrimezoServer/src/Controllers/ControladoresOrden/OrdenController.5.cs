@@ -43,7 +43,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
 
             orden.CreadoPorId = user.Id;
             //secuencias de ordenes
-            int? sec1 = await folios.SiguienteDesdeConceptoAsync(orden.InquilinoId, TipoDeConcepto.OrdenSalidaCotizacion);
+            int? sec1 = await folios.SiguienteDesdeConceptoAsync(orden.InquilinoId, TipoDeConcepto.FolioCotizaciones);
             if (sec1 == null)
             {
                 return BadRequest("No está configurado el folio de cotizaciones (Conceptos)");

@@ -81,7 +81,7 @@ public partial class OrdenController : Controller
         if (errorConfiguracion != null)
             return BadRequest(errorConfiguracion);
 
-        int? folio = await folios.SiguienteDesdeConceptoAsync(orden.InquilinoId, TipoDeConcepto.OrdenDeVenta);
+        int? folio = await folios.SiguienteDesdeConceptoAsync(orden.InquilinoId, TipoDeConcepto.FolioOrdenes);
         if (folio == null)
             return BadRequest("No está configurado el folio de órdenes (Conceptos)");
 

@@ -93,7 +93,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             orden.Envios = new List<EnvioOrden>();
             orden.Eventos = new List<EventoOrden>();
             orden.EventosCompra = new List<EventoCompraOrden>();
-            var folio = await folios.SiguienteDesdeConceptoAsync(orden.InquilinoId, TipoDeConcepto.NumerosdeCotizacion);
+            var folio = await folios.SiguienteDesdeConceptoAsync(orden.InquilinoId, TipoDeConcepto.FolioCotizaciones);
             if (folio is null) { return BadRequest("No está configurado el folio de cotizaciones (Conceptos)"); }
             orden.FolioCotizacion = folio.Value;
             

@@ -57,7 +57,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 if (orden.Aceptada) return BadRequest("La cotización ya fue aceptada.");
                 var configError = await polizas.ErrorDeConfiguracionAsync(sesion.Value.Inquilino);
                 if (configError != null) return BadRequest(configError);
-                var folio = await folios.SiguienteDesdeConceptoAsync(sesion.Value.Inquilino, TipoDeConcepto.Orden);
+                var folio = await folios.SiguienteDesdeConceptoAsync(sesion.Value.Inquilino, TipoDeConcepto.FolioOrdenes);
                 if (!folio.HasValue) return BadRequest("No está configurado el folio de órdenes (Conceptos).");
 
                 // Captured before it is overwritten with Autorizada, so the transition check and

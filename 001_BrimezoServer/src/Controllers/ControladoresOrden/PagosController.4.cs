@@ -169,8 +169,8 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             if (errorPagoPoliza != null)
                 return BadRequest(errorPagoPoliza);
 
-            // A null folio means that no folio is configured for the PagoADeudas concept.
-            int? folio = await folios.SiguienteDesdeConceptoAsync(inquilinoId, TipoDeConcepto.PagoADeudas);
+            // A null folio means that no folio is configured for the FolioPagos concept.
+            int? folio = await folios.SiguienteDesdeConceptoAsync(inquilinoId, TipoDeConcepto.FolioPagos);
             if (!folio.HasValue)
                 return BadRequest("No está configurado el folio de pagos");
 

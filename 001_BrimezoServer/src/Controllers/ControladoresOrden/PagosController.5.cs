@@ -168,7 +168,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             if (errorPoliza is not null)
                 return BadRequest(errorPoliza);
 
-            var siguienteFolio = await folios.SiguienteDesdeConceptoAsync(usercontodo.Inquilino.InquilinoId, TipoDeConcepto.Pagos);
+            var siguienteFolio = await folios.SiguienteDesdeConceptoAsync(usercontodo.Inquilino.InquilinoId, TipoDeConcepto.FolioPagos);
             if (siguienteFolio is null)
                 return BadRequest("No está configurado el folio de pagos");
 

@@ -168,7 +168,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 // with several RFC concepts the one picked is not fixed.
                 rfcEmisor = await context.Conceptos
                     .AsNoTracking()
-                    .Where(x => x.InquilinoId == inquilinoId && x.Tipo == TipoDeConcepto.RFC)
+                    .Where(x => x.InquilinoId == inquilinoId && x.Tipo == TipoDeConcepto.RFC_EMISOR)
                     .Select(x => x.Valor)
                     .FirstOrDefaultAsync();
             }

@@ -70,7 +70,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             }
 
             // Si no hay configuración en Conceptos, manda error
-            var folioPoliza = await folios.SiguienteDesdeConceptoAsync(poliza.InquilinoId, TipoDeConcepto.PolizaContable);
+            var folioPoliza = await folios.SiguienteDesdeConceptoAsync(poliza.InquilinoId, TipoDeConcepto.FolioPoliza);
             if (!folioPoliza.HasValue)
                 return BadRequest("No está configurado el folio de pólizas (Conceptos)");
             
@@ -236,7 +236,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             movimiento.InquilinoId = usercontodo.Inquilino.InquilinoId;
             
             // Si no hay folio válido, error (BadRequest)
-            var folioMov = await folios.SiguienteDesdeConceptoAsync(movimiento.InquilinoId, TipoDeConcepto.MovimientoporPoliza);
+            var folioMov = await folios.SiguienteDesdeConceptoAsync(movimiento.InquilinoId, TipoDeConcepto.NumerodeMovimientoPoliza);
             if (!folioMov.HasValue)
                 return BadRequest("No está configurado el número de movimiento de póliza (Conceptos)");
             

@@ -580,12 +580,12 @@ namespace Brimezo.Server.Controllers.ControladoresProducto
                 .Distinct()
                 .ToList();
 
-            // Only concepts of this tenant whose type is ListaPrecio are loaded, keyed by
+            // Only concepts of this tenant whose type is ListadoPrecios are loaded, keyed by
             // ConceptoId.
             var conceptosPrecio = await context.Conceptos
                 .Where(x => conceptoIds.Contains(x.ConceptoId))
                 .Where(x => x.InquilinoId == inquilinoId)
-                .Where(x => x.Tipo == TipoDeConcepto.ListaPrecio)
+                .Where(x => x.Tipo == TipoDeConcepto.ListadoPrecios)
                 .ToDictionaryAsync(x => x.ConceptoId);
 
             // A count mismatch means some id is unknown, belongs to another tenant, or is not a

@@ -377,7 +377,7 @@ public class NominaTimbradoController : ControllerBase
         var cer = await assets.GetBase64Async(inquilinoId, TipoActivo.CertificadoCsd);
         var key = await assets.GetBase64Async(inquilinoId, TipoActivo.LlavePrivadaCsd);
         // The key password is a tenant concept value, not an asset; all three must be present.
-        var password = ValorConcepto(inquilinoId, TipoDeConcepto.PasswordCsd);
+        var password = ValorConcepto(inquilinoId, TipoDeConcepto.DIR);
 
         if (string.IsNullOrWhiteSpace(cer) || string.IsNullOrWhiteSpace(key) || string.IsNullOrWhiteSpace(password))
         {
@@ -657,8 +657,8 @@ public class NominaTimbradoController : ControllerBase
 
         var datos = new PDF_ReporteNomina.Datos
         {
-            EmpresaNombre = Def(ValorConcepto(inquilinoId, TipoDeConcepto.CfdiRazonSocialGeneral), rp.RazonSocial),
-            EmpresaRfc = Def(ValorConcepto(inquilinoId, TipoDeConcepto.CfdiRfcPorDefectoGeneral), rp.Rfc),
+            EmpresaNombre = Def(ValorConcepto(inquilinoId, TipoDeConcepto.NOMBRE_EMISOR), rp.RazonSocial),
+            EmpresaRfc = Def(ValorConcepto(inquilinoId, TipoDeConcepto.RFC_EMISOR), rp.Rfc),
             RegistroPatronal = rp.Registro,
             Desde = desde.Date,
             Hasta = hasta.Date,
@@ -1613,7 +1613,7 @@ public class NominaTimbradoController : ControllerBase
             preparacion.Faltantes.Add("llave KEY del emisor");
         }
 
-        if (string.IsNullOrWhiteSpace(ValorConcepto(inquilinoId, TipoDeConcepto.PasswordCsd)))
+        if (string.IsNullOrWhiteSpace(ValorConcepto(inquilinoId, TipoDeConcepto.DIR)))
         {
             preparacion.Faltantes.Add("contraseña del CSD");
         }
@@ -1624,10 +1624,10 @@ public class NominaTimbradoController : ControllerBase
         // Datos del emisor desde los conceptos configurados del inquilino.
         var datos = new DatosEmisor
         {
-            Rfc = ValorConcepto(inquilinoId, TipoDeConcepto.CfdiRfcPorDefectoGeneral),
-            Nombre = ValorConcepto(inquilinoId, TipoDeConcepto.CfdiRazonSocialGeneral),
-            Regimen = ValorConcepto(inquilinoId, TipoDeConcepto.CfdiCodigoRegimenFiscalPredeterminado),
-            LugarExpedicion = ValorConcepto(inquilinoId, TipoDeConcepto.CfdiCodigoPostalPredeterminado),
+            Rfc = ValorConcepto(inquilinoId, TipoDeConcepto.RFC_EMISOR),
+            Nombre = ValorConcepto(inquilinoId, TipoDeConcepto.NOMBRE_EMISOR),
+            Regimen = ValorConcepto(inquilinoId, TipoDeConcepto.REGIMEN_EMISOR),
+            LugarExpedicion = ValorConcepto(inquilinoId, TipoDeConcepto.LugarExpedicion),
         };
 
         // Respaldo: completar con los datos del emisor del último recibo timbrado.

@@ -606,12 +606,12 @@ namespace Brimezo.Server.Controllers.UploadArchivos
 
             orden.EstadoCumplimiento = EstadoCumplimientoOrden.PorAtender;
 
-            var folioCotizacion = await _folios.SiguienteDesdeConceptoAsync(orden.InquilinoId, TipoDeConcepto.Cotizaciones);
+            var folioCotizacion = await _folios.SiguienteDesdeConceptoAsync(orden.InquilinoId, TipoDeConcepto.FolioCotizaciones);
             if (folioCotizacion == null)
                 return BadRequest("No está configurado el folio de cotizaciones (Conceptos)");
             orden.FolioCotizacion = folioCotizacion.Value;
 
-            var folioOrden = await _folios.SiguienteDesdeConceptoAsync(orden.InquilinoId, TipoDeConcepto.Ordenes);
+            var folioOrden = await _folios.SiguienteDesdeConceptoAsync(orden.InquilinoId, TipoDeConcepto.FolioOrdenes);
             if (folioOrden == null)
                 return BadRequest("No está configurado el folio de órdenes (Conceptos)");
             orden.FolioOrden = folioOrden.Value;

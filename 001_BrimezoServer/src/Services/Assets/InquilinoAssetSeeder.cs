@@ -73,7 +73,7 @@ public class InquilinoAssetSeeder : IHostedService
         // Certificate and private-key settings for every tenant are loaded in one query. Valor
         // holds the file path to import.
         var conceptos = await context.Conceptos
-            .Where(x => x.Tipo == TipoDeConcepto.CertificadoSat || x.Tipo == TipoDeConcepto.LlavePrivadaSat)
+            .Where(x => x.Tipo == TipoDeConcepto.CERT_DIR || x.Tipo == TipoDeConcepto.KEY_DIR)
             .ToListAsync(ct);
 
         foreach (var concepto in conceptos)
@@ -81,9 +81,9 @@ public class InquilinoAssetSeeder : IHostedService
             if (string.IsNullOrWhiteSpace(concepto.Valor))
                 continue;
 
-            // Maps the setting type to the matching asset type. Any row that is not CertificadoSat
-            // must be LlavePrivadaSat, because of the filter above.
-            var tipo = concepto.Tipo == TipoDeConcepto.CertificadoSat
+            // Maps the setting type to the matching asset type. Any row that is not CERT_DIR
+            // must be KEY_DIR, because of the filter above.
+            var tipo = concepto.Tipo == TipoDeConcepto.CERT_DIR
                 ? TipoActivo.CertificadoSat
                 : TipoActivo.LlavePrivadaSat;
 

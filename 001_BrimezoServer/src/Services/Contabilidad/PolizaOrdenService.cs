@@ -284,7 +284,7 @@ namespace Brimezo.Server.Services.Contabilidad
             // One policy folio is taken for each entry, and then one movement folio for each line
             // in the loop below. An entry with three lines therefore uses one policy folio and
             // three movement folios.
-            var folioPoliza = await folios.SiguienteDesdeConceptoAsync(inquilinoId, TipoDeConcepto.FoliodelaPoliza);
+            var folioPoliza = await folios.SiguienteDesdeConceptoAsync(inquilinoId, TipoDeConcepto.FolioPoliza);
 
             // Throws before anything is added to the context. A later failure inside the loop
             // leaves the lines already added pending in the context.
@@ -315,7 +315,7 @@ namespace Brimezo.Server.Services.Contabilidad
 
             foreach (var linea in objetivo.Lineas)
             {
-                var folioMovimiento = await folios.SiguienteDesdeConceptoAsync(inquilinoId, TipoDeConcepto.FoliodelMovimiento);
+                var folioMovimiento = await folios.SiguienteDesdeConceptoAsync(inquilinoId, TipoDeConcepto.NumerodeMovimientoPoliza);
 
                 if (folioMovimiento == null)
                 {

@@ -281,7 +281,7 @@ namespace Brimezo.Server.Services.Gastos
         {
             // Each entry consumes one entry number, and each line consumes one movement number. A
             // missing folio setting aborts the posting.
-            var folio = await folios.SiguienteDesdeConceptoAsync(tenant, TipoDeConcepto.polizasContables);
+            var folio = await folios.SiguienteDesdeConceptoAsync(tenant, TipoDeConcepto.FolioPoliza);
             Exigir(folio.HasValue, "Configura el folio de pólizas en ajustes.");
             // Payments are typed Egreso and all other entries Diario. Total1 and Total2 are the
             // debit and credit sums, which VistaPoliza has already made equal.
@@ -296,7 +296,7 @@ namespace Brimezo.Server.Services.Gastos
             };
             foreach (var l in vista.Lineas)
             {
-                var mf = await folios.SiguienteDesdeConceptoAsync(tenant, TipoDeConcepto.movimientosPolizas);
+                var mf = await folios.SiguienteDesdeConceptoAsync(tenant, TipoDeConcepto.NumerodeMovimientoPoliza);
                 Exigir(mf.HasValue, "Configura el folio de movimientos en ajustes.");
                 // Referencia stores the event key, and GastoFacturaId stores the invoice, which
                 // links each movement back to its origin.

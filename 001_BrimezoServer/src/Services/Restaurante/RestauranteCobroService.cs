@@ -105,15 +105,15 @@ public class RestauranteCobroService(ApplicationDbContext db, IFolioService foli
                 var carrito = new Carrito { CarritoId = Guid.NewGuid(), Articulos = articulos, UltimoAcceso = DateTime.Now }; if (carrito.Total != total) throw new RestauranteException("El total de la venta no coincide con el servicio; revisa su desglose.", 409);
                 var ahora = DateTime.Now;
                 // The order is created already accepted and delivered. Its quote folio comes from
-                // the OrdenCompletada concept and its order folio from OrdenAceptada.
-                var orden = new Orden { OrdenId = Guid.NewGuid(), InquilinoId = tenant, ClienteId = r.ClienteId, Carrito = carrito, MetododePagoId = metodo.MetododePagoId, CreadoPorId = user, FechaCreacion = ahora, FechaModificacion = ahora, FechaCotizacion = ahora, FechaOrden = ahora, FechaAutorizacion = ahora, FechaEntrega = ahora.Date, FechaEntregaReal = ahora, Aceptada = true, EstadoCumplimiento = EstadoCumplimientoOrden.Entregada, Comentario = $"Restaurante · {cuenta.Mesa.Nombre} · servicio {cuenta.Id}", FolioCotizacion = await Folio(tenant, Shared.Models.Configuraciones.TipoDeConcepto.OrdenCompletada) };
+                // the FolioCotizaciones concept and its order folio from FolioOrdenes.
+                var orden = new Orden { OrdenId = Guid.NewGuid(), InquilinoId = tenant, ClienteId = r.ClienteId, Carrito = carrito, MetododePagoId = metodo.MetododePagoId, CreadoPorId = user, FechaCreacion = ahora, FechaModificacion = ahora, FechaCotizacion = ahora, FechaOrden = ahora, FechaAutorizacion = ahora, FechaEntrega = ahora.Date, FechaEntregaReal = ahora, Aceptada = true, EstadoCumplimiento = EstadoCumplimientoOrden.Entregada, Comentario = $"Restaurante · {cuenta.Mesa.Nombre} · servicio {cuenta.Id}", FolioCotizacion = await Folio(tenant, Shared.Models.Configuraciones.TipoDeConcepto.FolioCotizaciones) };
                 
-                orden.FolioOrden = await Folio(tenant, Shared.Models.Configuraciones.TipoDeConcepto.OrdenAceptada);
+                orden.FolioOrden = await Folio(tenant, Shared.Models.Configuraciones.TipoDeConcepto.FolioOrdenes);
                 // Adding the payment also brings in the order and cart through DetalledePagos,
                 // because EF Core adds untracked entities reachable from an added one. The cash
                 // box stores a null bank, and other claves map to Otro.
                 var pago = new Pago { 
-                    PagoId = Guid.NewGuid(), ClienteId = r.ClienteId, FechaPago = ahora, FolioPago = await Folio(tenant, Shared.Models.Configuraciones.TipoDeConcepto.Pago), 
+                    PagoId = Guid.NewGuid(), ClienteId = r.ClienteId, FechaPago = ahora, FolioPago = await Folio(tenant, Shared.Models.Configuraciones.TipoDeConcepto.FolioPagos), 
                     CuentasBancariasId = destino.CuentasBancariasId, BancosId = destino.BancosId == LocalRestaurantBootstrap.CashBankId ? null : destino.BancosId, MonedaId = destino.MonedaId, 
                     FormadePagoId = forma.FormadePagoId, EfectoDelPago = EfectoDelPago.Ingreso, ModalidaddePago = forma.ClaveFormaPago switch { "01" => ModalidaddePago.Efectivo, "03" => ModalidaddePago.Transferencia, "04" => ModalidaddePago.TarjetaCredito, _ => ModalidaddePago.Otro }, 
                     Comentarios = orden.Comentario + (r.Referencia.Length == 0 ? "" : " · Ref: " + r.Referencia), 

@@ -21,7 +21,6 @@ using Brimezo.Client.BrimezoBlazor.Componentes.SubirArchivo;
 using Brimezo.Client.BrimezoBlazor.Enum;
 using Brimezo.Client.Repositorios;
 using Brimezo.Shared.DTOs;
-using Brimezo.Shared.DTOs.Reporte;
 using Brimezo.Shared.Models;
 using Brimezo.Shared.Models.CFDI4;
 using Brimezo.Shared.Models.ClienteModel;
@@ -155,7 +154,7 @@ public partial class CuentasXCobrar
         {
             this.paginaActual = response.Response.PaginaActual;
             this.paginasTotales = response.Response.TotalPaginas;
-            this.Comprobantes40 = response.Response.Resultado;
+            this.Comprobantes40 = response.Response.Resultado?.ToList();
         }
         else
             this.Comprobantes40 = new List<Comprobante>();
@@ -213,7 +212,7 @@ public partial class CuentasXCobrar
             var comprobantes = resultado.Response.Resultado;
             this.paginaActual = resultado.Response.PaginaActual;
             this.paginasTotales = resultado.Response.TotalPaginas;
-            this.Comprobantes40 = comprobantes;
+            this.Comprobantes40 = comprobantes?.ToList();
         }
     }
     /// <summary>
@@ -236,7 +235,7 @@ public partial class CuentasXCobrar
         var comprobantes = resultado.Response.Resultado;
         this.paginaActual = resultado.Response.PaginaActual;
         this.paginasTotales = resultado.Response.TotalPaginas;
-        this.Comprobantes40 = comprobantes;
+        this.Comprobantes40 = comprobantes?.ToList();
     }
     /// <summary>
     /// First step of the order chain: load the invoice, then GenerarOrden, then

@@ -7,7 +7,6 @@ using Microsoft.AspNetCore.Components;
 using Brimezo.Client.Helpers;
 using Brimezo.Client.BrimezoBlazor.Componentes.Card;
 using Brimezo.Client.BrimezoBlazor.Componentes.Enlace;
-using Brimezo.Client.BrimezoBlazor.Componentes.FormElement.Elementos.Rangos.DateRangePicker;
 using Brimezo.Client.BrimezoBlazor.Componentes.Icono;
 using Brimezo.Client.BrimezoBlazor.Componentes.Imagen;
 using Brimezo.Client.BrimezoBlazor.Componentes.Tipografia;

@@ -27,8 +27,6 @@ using Brimezo.Client.BrimezoBlazor.Componentes.Input;
 using Brimezo.Client.BrimezoBlazor.Componentes.Lista;
 using Brimezo.Client.BrimezoBlazor.Componentes.Tipografia;
 using Brimezo.Client.BrimezoBlazor.Enum;
-using Brimezo.Client.BrimezoBlazor.Helpers;
-using Brimezo.Client.BrimezoBlazor.Modales.Direccion;
 using Brimezo.Client.Repositorios;
 using Brimezo.Shared.Models;
 using Brimezo.Shared.Models.ConfigProducto;

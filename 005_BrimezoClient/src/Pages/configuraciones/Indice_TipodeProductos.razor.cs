@@ -25,6 +25,7 @@ using Brimezo.Client.BrimezoBlazor.Componentes.Boton;
 using Brimezo.Client.BrimezoBlazor.Componentes.Enlace;
 using Brimezo.Client.BrimezoBlazor.Componentes.Icono;
 using Brimezo.Client.BrimezoBlazor.Componentes.Paginador;
+using Brimezo.Client.BrimezoBlazor.Componentes.Tabla;
 using Brimezo.Client.BrimezoBlazor.Enum;
 using Brimezo.Shared.Models.Configuraciones;
 using Humanizer;

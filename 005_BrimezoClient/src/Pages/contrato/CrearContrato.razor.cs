@@ -11,7 +11,7 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Repositorios;
-using Shared.Models.Ordenes;
+using Brimezo.Shared.Models.Ordenes;
 
 [Authorize(Roles = "admin")]
 [Route("/crear-contratos")]

@@ -27,7 +27,6 @@ using Brimezo.Client.BrimezoBlazor.Componentes.Tipografia;
 using Brimezo.Client.BrimezoBlazor.Enum;
 using Brimezo.Client.Repositorios;
 using Brimezo.Client.Services;
-using Brimezo.Client.Services.ModalService;
 using Brimezo.Shared.Models.ClienteModel;
 using Brimezo.Shared.Models.Ordenes;
 using System;

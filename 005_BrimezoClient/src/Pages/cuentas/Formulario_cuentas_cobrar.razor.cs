@@ -21,7 +21,6 @@ using Brimezo.Client.Helpers;
 using Brimezo.Client.BrimezoBlazor.Componentes.BarraProgresiva;
 using Brimezo.Client.BrimezoBlazor.Componentes.Input;
 using Brimezo.Client.Repositorios;
-using Brimezo.Shared.Models.Catalogos;
 using Brimezo.Shared.Models.ClienteModel;
 using Brimezo.Shared.Models.CuentasparaBancos;
 using Brimezo.Shared.Models.Ordenes;

@@ -11,7 +11,7 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Brimezo.Client.Helpers;
 using Brimezo.Client.Repositorios;
 using Brimezo.Shared.Models.Correos;
-using static Brimezo.Client.BrimezoBlazor.Enum;
+using Brimezo.Client.BrimezoBlazor.Enum;
 
 namespace Brimezo.Client.Pages.email
 {
@@ -48,7 +48,7 @@ namespace Brimezo.Client.Pages.email
             var http = await repositorio.Post<Correo>($"api/Correo", Correo);
             if (http.Error)
             {
-                await mostrarMensajes.MostrarMensajeError(await http.GetBody(), redireccion: null);
+                await mostrarMensajes.MostrarMensajeError(await http.GetBody());
             }
             else
             {

@@ -15,7 +15,7 @@ using Brimezo.Client.Repositorios;
 using Brimezo.Shared.DTOs;
 using Brimezo.Shared.Models.Correos;
 using System.Net;
-using static Brimezo.Client.BrimezoBlazor.Enum;
+using Brimezo.Client.BrimezoBlazor.Enum;
 using Componentes = Brimezo.Client.BrimezoBlazor.Componentes;
 
 namespace Brimezo.Client.Pages.email
@@ -220,7 +220,7 @@ namespace Brimezo.Client.Pages.email
                 }
                 else
                 {
-                    await mostrarMensajes.MostrarMensajeError(await http.GetBody(), redireccion: null);
+                    await mostrarMensajes.MostrarMensajeError(await http.GetBody());
                 }
             }
             else

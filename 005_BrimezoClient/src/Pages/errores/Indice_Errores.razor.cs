@@ -14,7 +14,7 @@ using Brimezo.Client.Helpers;
 using Brimezo.Client.Repositorios;
 using Brimezo.Client.Shared;
 using Brimezo.Shared.Models.Errores;
-using static Brimezo.Client.BrimezoBlazor.Enum;
+using Brimezo.Client.BrimezoBlazor.Enum;
 using Componentes = Brimezo.Client.BrimezoBlazor.Componentes;
 
 namespace Brimezo.Client.Pages.errores

@@ -11,7 +11,6 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Components;
 using Brimezo.Client.Helpers;
 using Brimezo.Client.Pages.carrito;
-using Brimezo.Client.Pages.Ventas;
 using Brimezo.Client.Repositorios;
 using Brimezo.Shared.Models.CFDI4;
 using Brimezo.Shared.Models.Ordenes;

@@ -27,7 +27,6 @@ using Brimezo.Client.BrimezoBlazor.Componentes.Modal;
 using Brimezo.Client.BrimezoBlazor.Componentes.ModalContent;
 using Brimezo.Client.BrimezoBlazor.Componentes.Paginador;
 using Brimezo.Client.BrimezoBlazor.Componentes.SubirArchivo;
-using Brimezo.Client.BrimezoBlazor.Componentes.Tags.TagForm;
 using Brimezo.Client.BrimezoBlazor.Componentes.Tipografia;
 using Brimezo.Client.BrimezoBlazor.Enum;
 using Brimezo.Client.Repositorios;
@@ -62,7 +61,7 @@ namespace Brimezo.Client.Pages.facturas
         /// Metadata rows for the second card; TablaFacturas renders an empty table body while this
         /// is null.
         /// </summary>
-        public List<Shared.Models.CFDI.CFDImetadata> Facturas;
+        public List<Brimezo.Shared.Models.CFDI.CFDImetadata> Facturas;
         [Parameter] public bool Filtro { get; set; }
         [Parameter] public int PaginaURL { get; set; }
         /// <summary>

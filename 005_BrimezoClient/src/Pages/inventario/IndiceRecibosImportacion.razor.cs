@@ -17,6 +17,7 @@ using Brimezo.Client.BrimezoBlazor.Componentes.CampoTexto;
 using Brimezo.Client.BrimezoBlazor.Componentes.Card;
 using Brimezo.Client.BrimezoBlazor.Componentes.Chips;
 using Brimezo.Client.BrimezoBlazor.Componentes.Icono;
+using Brimezo.Client.BrimezoBlazor.Componentes.Input;
 using Brimezo.Client.BrimezoBlazor.Componentes.Tipografia;
 using Brimezo.Client.BrimezoBlazor.Enum;
 using Brimezo.Client.Repositorios;

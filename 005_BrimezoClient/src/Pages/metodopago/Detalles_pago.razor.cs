@@ -60,7 +60,7 @@ namespace Brimezo.Client.Pages.metodopago
         /// Tries each source in order: FacturaOrden's id, then the order's folio, then the order's
         /// FacturaId, and finally "Sin factura".
         /// </summary>
-        private static string ObtenerFactura(Shared.Models.Ordenes.DetallePago detalle)
+        private static string ObtenerFactura(Brimezo.Shared.Models.Ordenes.DetallePago detalle)
             => detalle.FacturaOrden?.FacturaId.ToString()
                ?? detalle.Orden?.FacturaFolio
                ?? detalle.Orden?.FacturaId?.ToString()
@@ -70,7 +70,7 @@ namespace Brimezo.Client.Pages.metodopago
         /// A stored document total takes priority over the order total; "-" is shown when neither
         /// exists.
         /// </summary>
-        private static string ObtenerTotalDocumento(Shared.Models.Ordenes.DetallePago detalle)
+        private static string ObtenerTotalDocumento(Brimezo.Shared.Models.Ordenes.DetallePago detalle)
         {
             if (detalle.TotalDocumento.HasValue)
             {

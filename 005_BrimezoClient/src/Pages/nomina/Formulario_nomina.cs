@@ -9,7 +9,6 @@
  */
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
-using Brimezo.Client.Data;
 using NEvaldas.Blazor.Select2;
 
 namespace Brimezo.Client.Pages.nomina

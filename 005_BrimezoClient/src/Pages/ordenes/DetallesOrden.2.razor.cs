@@ -50,18 +50,29 @@ namespace Brimezo.Client.Pages.ordenes
         /// order has been reloaded from the API.
         /// </summary>
         string respaldoHabile;
+        // Repeat of the copy built in DetallesOrden.razor.cs.
+#if false
         /// <summary>
         /// DireccionParte1 and DireccionParte2 are scratch text rewritten by AgregarDireccion
         /// during each render. The first joins street, '#' plus exterior number, and neighbourhood.
         /// The second joins postal code, city and state, all separated by commas.
         /// </summary>
         string DireccionParte1;
+#endif
+        // Repeat of the copy built in DetallesOrden.razor.cs.
+#if false
         string DireccionParte2;
+#endif
+        // Repeat of the copy built in DetallesOrden.razor.cs.
+#if false
         /// <summary>
         /// When true, and the order's contract list is not null, RenderDetalleOrden adds the
         /// contracts card. showModalVerContratos sets it.
         /// </summary>
         bool Ver_Contratos = false;
+#endif
+        // Repeat of the copy built in DetallesOrden.3.razor.cs.
+#if false
         /// <summary>
         /// Close handler passed to the conciliation modal. It only hides the modal, so
         /// ContratosSeleccionados, SubTotal and Total are still there when the modal is opened
@@ -71,26 +82,36 @@ namespace Brimezo.Client.Pages.ordenes
         {
             Vermodalconciliacion=false;
         }
+#endif
+        // Repeat of the copy built in DetallesOrden.razor.cs.
+#if false
         /// <summary>
         /// Visibility flag of the CFDI-use modal drawn by RenderModalUsoCfdi.
         /// </summary>
         bool VerModalUsoCfdi = false;
+#endif
         /// <summary>
         /// Set by ConfirmarUsoCfdi just before it calls Facturar, so that the blank-usage check in
         /// Facturar lets the call through. Facturar clears it again once it is past that check.
         /// </summary>
         bool confirmarUsoCfdi = false;
+        // Repeat of the copy built in DetallesOrden.4.razor.cs.
+#if false
         /// <summary>
         /// Bound to the select in the CFDI-use modal, whose only options are G03 and G01. G03 is
         /// the starting value, and ShowModalUsoCfdi puts G03 back every time the modal opens.
         /// </summary>
         string UsoCfdiSeleccionado = "G03";
+#endif
 
+        // Repeat of the copy built in DetallesOrden.razor.cs.
+#if false
         /// <summary>
         /// Invoices found for this order. It stays null until the first-render request succeeds,
         /// and while it is null the invoices card shows a placeholder text instead of a table.
         /// </summary>
         List<Brimezo.Shared.Models.CFDI4.Comprobante> Facturas;
+#endif
 
         /// <summary>
         /// Resets the selection to G03 and shows the modal. The method awaits nothing, so it
@@ -103,6 +124,8 @@ namespace Brimezo.Client.Pages.ordenes
             StateHasChanged();
         }
 
+        // Repeat of the copy built in DetallesOrden.3.razor.cs.
+#if false
         /// <summary>
         /// Close callback for the CFDI-use modal. The bool coming from ModalContent is ignored, and
         /// the selection is left as it was until ShowModalUsoCfdi resets it.
@@ -113,7 +136,10 @@ namespace Brimezo.Client.Pages.ordenes
             StateHasChanged();
             return Task.CompletedTask;
         }
+#endif
 
+        // Repeat of the copy built in DetallesOrden.3.razor.cs.
+#if false
         /// <summary>
         /// OK handler of the CFDI-use modal. The confirmation flag is raised first so Facturar
         /// skips the prompt even when the usage is blank. Loading is cleared before the call, and
@@ -129,6 +155,7 @@ namespace Brimezo.Client.Pages.ordenes
             confirmarUsoCfdi = false;
             StateHasChanged();
         }
+#endif
 
         /// <summary>
         /// Handler of the Facturar menu option. It invoices with whatever usage is currently
@@ -140,27 +167,41 @@ namespace Brimezo.Client.Pages.ordenes
             return Facturar(UsoCfdiSeleccionado);
         }
 
+        // Repeat of the copy built in DetallesOrden.razor.cs.
+#if false
         /// <summary>
         /// Visibility flag of the contract conciliation modal. ConciliarContrato opens it, and
         /// closeModalConciliacion, CrearConciliacion and GuardarContratosSeleccionados hide it.
         /// </summary>
         bool Vermodalconciliacion = false;
+#endif
+        // Repeat of the copy built in DetallesOrden.4.razor.cs.
+#if false
         /// <summary>
         /// Whole contract catalogue, loaded on the first render from api/contratos/List and passed
         /// as Data to the Select2 picker in the conciliation modal.
         /// </summary>
         List<Contrato> ListaContratos = new List<Contrato>();
+#endif
+        // Repeat of the copy built in DetallesOrden.4.razor.cs.
+#if false
         /// <summary>
         /// Contracts picked in the conciliation modal, each wrapped as a ContratoOrden tied to the
         /// current order. CalcularTotal sums them and GuardarContratosSeleccionados writes them
         /// into the cart.
         /// </summary>
         List<ContratoOrden>ContratosSeleccionados= new List<ContratoOrden>();
+#endif
+        // Repeat of the copy built in DetallesOrden.3.razor.cs.
+#if false
         /// <summary>
         /// Current value of the Select2 picker. AgregarContratos copies it into the selection and
         /// then replaces it with a new Contrato so the picker starts over.
         /// </summary>
         Contrato ContratoSeleccionado=new Contrato();
+#endif
+        // Repeat of the copy built in DetallesOrden.3.razor.cs.
+#if false
         /// <summary>
         /// Calls actualizarprovedor, then opens the conciliation modal on every device type except
         /// Celular. On a phone the call leaves the modal closed.
@@ -173,8 +214,11 @@ namespace Brimezo.Client.Pages.ordenes
                 Vermodalconciliacion = true;
             }
         }
+#endif
 
 
+        // Repeat of the copy built in DetallesOrden.4.razor.cs.
+#if false
         private async Task CrearConciliacion()
         {
             
@@ -186,7 +230,10 @@ namespace Brimezo.Client.Pages.ordenes
             // if the component renders again before the page changes.
             navigationManager.NavigateTo(url);;
         }
+#endif
 
+        // Repeat of the copy built in DetallesOrden.3.razor.cs.
+#if false
         /// <summary>
         /// Appends the picked contract to the selection, recomputes the totals and then clears the
         /// picker. Nothing checks for repeats, so a contract added twice appears twice and its
@@ -205,7 +252,10 @@ namespace Brimezo.Client.Pages.ordenes
             await CalcularTotal();
             ContratoSeleccionado = new Contrato();
         }
+#endif
 
+        // Repeat of the copy built in DetallesOrden.4.razor.cs.
+#if false
         /// <summary>
         /// Removes the exact ContratoOrden instance drawn in the table row, matched by reference,
         /// then rebuilds the totals from what is left.
@@ -215,6 +265,7 @@ namespace Brimezo.Client.Pages.ordenes
             ContratosSeleccionados.Remove(contrato);
             await CalcularTotal();
         }
+#endif
 
         /// <summary>
         /// Sets SubTotal to the sum of each selected contract's Importe and Total to SubTotal plus
@@ -282,19 +333,30 @@ namespace Brimezo.Client.Pages.ordenes
             StateHasChanged();
         }
 
+        // Repeat of the copy built in DetallesOrden.razor.cs.
+#if false
         // Retasar impuestos (re-congelado) de una orden abierta.
         private bool VerModalRetasar;
+#endif
+        // Repeat of the copy built in DetallesOrden.razor.cs.
+#if false
         /// <summary>
         /// True while AplicarRetasar is waiting for the server. It disables the apply button and
         /// puts a spinner in front of its label.
         /// </summary>
         private bool Retasando;
+#endif
+        // Repeat of the copy built in DetallesOrden.razor.cs.
+#if false
         /// <summary>
         /// Result of the re-freeze endpoint. Null means the preview has not arrived yet, and the
         /// modal body then shows only the 'Calculando vista previa...' text.
         /// </summary>
         private Brimezo.Shared.DTOs.RecongelarImpuestosResultadoDTO RetasarPreview;
+#endif
 
+        // Repeat of the copy built in DetallesOrden.3.razor.cs.
+#if false
         /// <summary>
         /// Shows the modal before the request so the loading text appears at once. It then asks for
         /// a preview with aplicar=false and renders again. A failed request propagates out of this
@@ -308,7 +370,10 @@ namespace Brimezo.Client.Pages.ordenes
                 $"api/Ordenes/recongelarImpuestos/{ProveedorEstado.Orden.OrdenId}?aplicar=false");
             StateHasChanged();
         }
+#endif
 
+        // Repeat of the copy built in DetallesOrden.3.razor.cs.
+#if false
         /// <summary>
         /// The preview is cleared as well, so the next opening shows the loading text until new
         /// numbers arrive, instead of figures from an earlier order state.
@@ -319,7 +384,10 @@ namespace Brimezo.Client.Pages.ordenes
             RetasarPreview = null;
             StateHasChanged();
         }
+#endif
 
+        // Repeat of the copy built in DetallesOrden.3.razor.cs.
+#if false
         /// <summary>
         /// Calls the same endpoint with aplicar=true and then reloads the order, so its totals and
         /// per-day cost reflect the new taxes. Any exception from either step is reported in one
@@ -344,8 +412,12 @@ namespace Brimezo.Client.Pages.ordenes
             CerrarModalRetasar();
             StateHasChanged();
         }
+#endif
 
+        // Repeat of the copy built in DetallesOrden.4.razor.cs.
+#if false
         List<Contrato> ListaContratosdelaOrden= new List<Contrato>();
+#endif
         /// <summary>
         /// Loading happens here rather than in an initialisation method, so the page first renders
         /// with whatever ProveedorEstado.Orden already holds, and that order's id drives every
@@ -749,6 +821,8 @@ namespace Brimezo.Client.Pages.ordenes
 
 
 
+        // Repeat of the copy built in DetallesOrden.3.razor.cs.
+#if false
         /// <summary>
         /// Shows the loading state and moves to the payment page for the given order. The page is
         /// replaced, so Loading is not reset here.
@@ -761,7 +835,10 @@ namespace Brimezo.Client.Pages.ordenes
             string url = $"pagos/{OrdenId}";
             navigationManager.NavigateTo(url);
         }
+#endif
 
+        // Repeat of the copy built in DetallesOrden.3.razor.cs.
+#if false
         /// <summary>
         /// Asks for confirmation in a question dialog. BindSweetAlertAction hands the dialog result
         /// to CopiarCotizacionAsync, which ignores anything other than a confirmation.
@@ -779,6 +856,7 @@ namespace Brimezo.Client.Pages.ordenes
             })
             .BindSweetAlertAction(CopiarCotizacionAsync);
         }
+#endif
 
         /// <summary>
         /// Posts the order id to api/Ordenes/copiarCotizacion and reads back the new quote. A
@@ -862,14 +940,22 @@ namespace Brimezo.Client.Pages.ordenes
         /// </summary>
         bool cancelarautorizado = false;
 
+        // Repeat of the copy built in DetallesOrden.razor.cs.
+#if false
         private bool VerModalCancelarOrden;
+#endif
+        // Repeat of the copy built in DetallesOrden.4.razor.cs.
+#if false
         /// <summary>
         /// Reason text bound to the cancel modal's textarea. It is filled from the order's existing
         /// reason when the modal opens, and emptied when the modal closes or after a successful
         /// cancellation.
         /// </summary>
         private string MotivoCancelacion = string.Empty;
+#endif
 
+        // Repeat of the copy built in DetallesOrden.4.razor.cs.
+#if false
         private void AbrirModalCancelarOrden()
         {
             // A null reason on the order becomes an empty string so that the textarea binding
@@ -878,14 +964,20 @@ namespace Brimezo.Client.Pages.ordenes
             VerModalCancelarOrden = true;
             StateHasChanged();
         }
+#endif
 
+        // Repeat of the copy built in DetallesOrden.4.razor.cs.
+#if false
         private void CerrarModalCancelarOrden()
         {
             VerModalCancelarOrden = false;
             MotivoCancelacion = string.Empty;
             StateHasChanged();
         }
+#endif
 
+        // Repeat of the copy built in DetallesOrden.4.razor.cs.
+#if false
         /// <summary>
         /// OK handler of the cancel modal. It hands off directly to SeguirCancelandoConGateAsync.
         /// </summary>
@@ -893,6 +985,7 @@ namespace Brimezo.Client.Pages.ordenes
         {
             await SeguirCancelandoConGateAsync();
         }
+#endif
 
         /// <summary>
         /// Posts the cancellation to api/codigo/cancelarOrden, with the order id in the query and

@@ -17,7 +17,6 @@ using Brimezo.Shared.Models;
 using Brimezo.Shared.Models.CFDI4;
 using Brimezo.Shared.Models.ClienteModel;
 using Brimezo.Shared.Models.Ordenes;
-using Syncfusion.Blazor.Grids;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

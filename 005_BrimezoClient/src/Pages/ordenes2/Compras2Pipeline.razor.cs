@@ -18,6 +18,7 @@ namespace Brimezo.Client.Pages.ordenes2
 	using Humanizer;
 	using Microsoft.AspNetCore.Authorization;
 	using Microsoft.AspNetCore.Components;
+	using Brimezo.Client.BrimezoBlazor.Componentes.Switch;
 	using Microsoft.AspNetCore.Components.Rendering;
 	using Microsoft.AspNetCore.Components.Web;
 	using Brimezo.Client.Helpers;

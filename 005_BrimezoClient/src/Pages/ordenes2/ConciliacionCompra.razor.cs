@@ -151,7 +151,7 @@ public class ConciliacionCompra : ComponentBase
             RecepcionIds = Detalle.Recepciones.Select(x => x.TransaccionArticulosId).ToList(),
             FechaEmision = DateTime.Today,
             FechaVencimiento = DateTime.Today.AddDays(30),
-            Lineas = Detalle.Lineas.Where(x => x.ProductoId.HasValue).Select(x => new RegistrarFacturaProveedorLineaDTO
+            Lineas = Detalle.Lineas.Where(x => x.ProductoId != Guid.Empty).Select(x => new RegistrarFacturaProveedorLineaDTO
             {
                 OrdenId = OrdenId,
                 ProductoId = x.ProductoId,
@@ -167,9 +167,9 @@ public class ConciliacionCompra : ComponentBase
         Devolucion = new RegistrarDevolucionProveedorDTO
         {
             IdempotencyKey = Guid.NewGuid(),
-            Lineas = Detalle.Lineas.Where(x => x.ProductoId.HasValue && x.CantidadRecibida > 0).Select(x => new RegistrarDevolucionProveedorLineaDTO
+            Lineas = Detalle.Lineas.Where(x => x.ProductoId != Guid.Empty && x.CantidadRecibida > 0).Select(x => new RegistrarDevolucionProveedorLineaDTO
             {
-                ProductoId = x.ProductoId.Value,
+                ProductoId = x.ProductoId,
                 CostoUnitario = x.PrecioRecibido
             }).ToList()
         };
@@ -772,7 +772,7 @@ public class ConciliacionCompra : ComponentBase
                     // The option with an empty value stands for a general incident with no
                     // product.
                     opciones.AddMarkupContent(0, "<option value>Incidencia general</option>");
-                    foreach (var linea in Detalle.Lineas.Where(x => x.ProductoId.HasValue))
+                    foreach (var linea in Detalle.Lineas.Where(x => x.ProductoId != Guid.Empty))
                     {
                         opciones.OpenElement(1, "option");
                         opciones.AddAttribute(2, "value", linea.ProductoId);

@@ -305,7 +305,7 @@ public class OrdenesTrabajoBoard : ComponentBase
     {
         CanalInteraccion.Llamada => "fas fa-phone-alt",
         CanalInteraccion.WhatsApp => "fab fa-whatsapp",
-        CanalInteraccion.Email => "fas fa-envelope",
+        CanalInteraccion.Correo => "fas fa-envelope",
         CanalInteraccion.Presencial => "fas fa-handshake",
         _ => "fas fa-comment-dots"
     };

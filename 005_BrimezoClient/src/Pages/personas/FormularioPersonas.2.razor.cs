@@ -12,7 +12,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.JSInterop;
-using Brimezo.Client.Componentes;
 using Brimezo.Client.Helpers;
 using Brimezo.Client.BrimezoBlazor.Componentes.Modal;
 using Brimezo.Client.BrimezoBlazor.Componentes.SelectorMultiple;
@@ -33,7 +32,7 @@ namespace Brimezo.Client.Pages.personas
     [Authorize(Roles = "admin")]
     [Route("/crear-personas")]
     [Route("/editar-personas/{PersonaId:guid}")]
-    public partial class FormularioPersonas
+    public partial class FormularioPersonas : ComponentBase
     {
         [Inject] IModalService modal { get; set; }
         [Inject] private IJSRuntime JS { get; set; }

@@ -24,7 +24,6 @@ using Brimezo.Client.BrimezoBlazor.Enum;
 using Brimezo.Client.Repositorios;
 using Brimezo.Client.Shared;
 using Brimezo.Shared.DTOs;
-using Brimezo.Shared.Models.Cheques;
 using Brimezo.Shared.Models.Ordenes;
 using System;
 using System.Collections.Generic;

@@ -417,7 +417,7 @@ namespace Brimezo.Client.Pages.producto
 
         private async Task CargarConceptosListadoPrecios()
         {
-            var possConceptos = await repositorio.Get<List<Concepto>>($"api/Concepto/ListaMatriz/{TipoDeConcepto.ListasDePrecios}");
+            var possConceptos = await repositorio.Get<List<Concepto>>($"api/Concepto/ListaMatriz/{TipoDeConcepto.ListadoPrecios}");
             if (possConceptos.Error)
             {
                 await mostrarMensajes.MostrarMensajeError(await possConceptos.GetBody());

@@ -27,7 +27,7 @@ namespace Brimezo.Client.Pages.proyecto
         /// Created once per component instance; the same object is passed to the form and later
         /// posted by Crear.
         /// </summary>
-        private Shared.Models.Proyectos.Proyecto Proyecto = new();
+        private Brimezo.Shared.Models.Proyectos.Proyecto Proyecto = new();
 
         protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
@@ -67,7 +67,7 @@ namespace Brimezo.Client.Pages.proyecto
             }
 
             // Enviar el proyecto a la API
-            var httpResponse = await repositorio.Post<Shared.Models.Proyectos.Proyecto>("api/Proyecto/CrearProyecto", Proyecto);
+            var httpResponse = await repositorio.Post<Brimezo.Shared.Models.Proyectos.Proyecto>("api/Proyecto/CrearProyecto", Proyecto);
 
             // Manejo de errores o éxito
             if (httpResponse.Error)

@@ -22,7 +22,7 @@ namespace Brimezo.Client.Pages.proyecto
         [Inject] private IMostrarMensaje mostrarMensaje { get; set; }
         [Inject] private IRepositorio repositorio { get; set; }
 
-        private Shared.Models.Proyectos.Proyecto? Proyecto;
+        private Brimezo.Shared.Models.Proyectos.Proyecto? Proyecto;
         [Parameter] public Guid ProyectoId { get; set; }
 
         protected override void BuildRenderTree(RenderTreeBuilder builder)
@@ -44,7 +44,7 @@ namespace Brimezo.Client.Pages.proyecto
 
         protected override async Task OnInitializedAsync()
         {
-            var httpResponse = await repositorio.Get<Shared.Models.Proyectos.Proyecto>($"api/Proyecto/ObtenerProyecto/{ProyectoId}");
+            var httpResponse = await repositorio.Get<Brimezo.Shared.Models.Proyectos.Proyecto>($"api/Proyecto/ObtenerProyecto/{ProyectoId}");
 
             if (httpResponse.Error)
             {
@@ -71,7 +71,7 @@ namespace Brimezo.Client.Pages.proyecto
             // Replaces the model's id with the route value before the PUT, so the request targets
             // the project named in the URL.
             Proyecto.ProyectoId = ProyectoId;
-            var httpResponse = await repositorio.Put<Shared.Models.Proyectos.Proyecto>("api/Proyecto/PutProyecto",Proyecto);
+            var httpResponse = await repositorio.Put<Brimezo.Shared.Models.Proyectos.Proyecto>("api/Proyecto/PutProyecto",Proyecto);
 
             if (httpResponse.Error)
             {

@@ -36,7 +36,6 @@ using Brimezo.Client.BrimezoBlazor.Componentes.Input;
 using Brimezo.Shared.Models.Nomina;
 using Brimezo.Client.BrimezoBlazor.Componentes.Boton;
 using Brimezo.Client.BrimezoBlazor.Componentes.Imagen;
-using Brimezo.Client.BrimezoBLazor.Componentes;
 using Brimezo.Shared.Models.ClienteModel;
 
 namespace Brimezo.Client.Pages.proyecto

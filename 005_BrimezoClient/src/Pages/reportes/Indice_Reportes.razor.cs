@@ -25,8 +25,6 @@ using Brimezo.Client.BrimezoBlazor.Componentes.ModalContent;
 using Brimezo.Client.BrimezoBlazor.Componentes.Tipografia;
 using Brimezo.Client.BrimezoBlazor.Enum;
 using Brimezo.Client.Repositorios;
-using Brimezo.Shared.Models.Paginacion;
-using Brimezo.Shared.Models.Ventas;
 using Brimezo.Shared.Models.Reporteador;
 using Brimezo.Shared.Models.ClienteModel;
 using Microsoft.AspNetCore.WebUtilities;

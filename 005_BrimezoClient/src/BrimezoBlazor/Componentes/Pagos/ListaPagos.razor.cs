@@ -20,6 +20,7 @@ using Microsoft.JSInterop;
 using Brimezo.Client.Helpers;
 using Brimezo.Client.Pages.carrito;
 using Brimezo.Client.Repositorios;
+using Brimezo.Shared.Models.CFDI;
 using Brimezo.Shared.Models.ClienteModel;
 using Brimezo.Shared.Models.Ordenes;
 

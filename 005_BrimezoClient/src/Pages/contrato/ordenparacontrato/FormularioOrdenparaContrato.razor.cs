@@ -25,9 +25,7 @@ using Brimezo.Client.Repositorios;
 using Brimezo.Shared.Models;
 using Brimezo.Shared.Models.ClienteModel;
 using Brimezo.Shared.Models.Configuraciones;
-using Brimezo.Shared.Models.Inventarios.Productos;
 using Brimezo.Shared.Models.Ordenes;
-using Brimezo.Shared.Models.Proveedor;
 using Brimezo.Shared.Models.Sat;
 using System.Globalization;
 using System.Linq.Expressions;
@@ -259,7 +257,7 @@ namespace Brimezo.Client.Pages.contrato.ordenparacontrato
                     contenido.AddMarkupContent(95, "\n                    ");
                     contenido.OpenComponent<CampoTexto<string>>(96);
                     contenido.AddComponentParameter(97, "Id", "comentarios");
-                    contenido.AddComponentParameter(98, "InputType", InputType.TextArea);
+                    contenido.AddComponentParameter(98, "Rows", 2);
                     contenido.AddComponentParameter(99, "Value", ProveedorEstado.OrdenParaContrato.Comentario);
                     // The order comment is written straight into the shared order on every change,
                     // with no local copy.

@@ -17,10 +17,7 @@ using Brimezo.Client.BrimezoBlazor.Componentes.Icono;
 using Brimezo.Client.BrimezoBlazor.Componentes.Input;
 using Brimezo.Client.BrimezoBlazor.Componentes.Modal;
 using Brimezo.Client.Repositorios;
-using Brimezo.Shared.Models.Catalogo;
 using Brimezo.Shared.Models.Ordenes;
-using Brimezo.Shared.Tools;
-using Syncfusion.Blazor.Grids;
 
 namespace Brimezo.Client.Pages.contrato.parcialidadescontrato
 {

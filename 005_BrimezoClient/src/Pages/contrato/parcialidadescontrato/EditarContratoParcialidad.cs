@@ -15,9 +15,7 @@ using Brimezo.Client.BrimezoBlazor.Enum;
 using Brimezo.Client.Repositorios;
 using Brimezo.Shared;
 using Brimezo.Shared.Helpers;
-using Brimezo.Shared.Models.Catalogo;
 using Brimezo.Shared.Models.Ordenes;
-using Brimezo.Shared.Tools;
 using System.Net;
 
 namespace Brimezo.Client.Pages.contrato.parcialidadescontrato

@@ -33,7 +33,7 @@ namespace Brimezo.Client.Pages.cuentas.cuentasbancarias
         {
             CuentasContables = new CuentasContables(),
             Bancos = new Bancos() { Nombre = "Seleccionar" },
-            Moneda = new Shared.Models.Sat.Moneda() { NombreMoneda = "Seleccionar" }
+            Moneda = new Brimezo.Shared.Models.Sat.Moneda() { NombreMoneda = "Seleccionar" }
         };
 
         protected override void BuildRenderTree(RenderTreeBuilder builder)

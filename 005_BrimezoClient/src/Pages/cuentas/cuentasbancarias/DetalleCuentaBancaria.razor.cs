@@ -254,11 +254,11 @@ public class DetalleCuentaBancaria : ComponentBase
     /// </summary>
     private static string NombreTipo(TipodeCuentaBancaria tipo) => tipo switch
     {
-        TipodeCuentaBancaria.Corriente => "Cuenta corriente",
-        TipodeCuentaBancaria.Cheques => "Cuenta con chequera",
-        TipodeCuentaBancaria.Ahorros => "Cuenta de ahorro",
-        TipodeCuentaBancaria.Nomina => "Cuenta de nómina",
-        TipodeCuentaBancaria.Dolares => "Cuenta en dólares",
+        TipodeCuentaBancaria.CuentaCorriente => "Cuenta corriente",
+        TipodeCuentaBancaria.CuentaconChequera => "Cuenta con chequera",
+        TipodeCuentaBancaria.CuentadeAhorro => "Cuenta de ahorro",
+        TipodeCuentaBancaria.CuentadeNomina => "Cuenta de nómina",
+        TipodeCuentaBancaria.CuentaenDolares => "Cuenta en dólares",
         _ => tipo.ToString()
     };
 

@@ -1657,10 +1657,10 @@ public class IndiceCuentasBancarias : ComponentBase
     private static string NombreTipo(TipodeCuentaBancaria tipo) => tipo switch
     {
         TipodeCuentaBancaria.CuentaCorriente => "Cuenta corriente",
-        TipodeCuentaBancaria.CuentaConChequera => "Cuenta con chequera",
-        TipodeCuentaBancaria.CuentaAhorro => "Cuenta de ahorro",
-        TipodeCuentaBancaria.Nomina => "Cuenta de nómina",
-        TipodeCuentaBancaria.CuentaDolares => "Cuenta en dólares",
+        TipodeCuentaBancaria.CuentaconChequera => "Cuenta con chequera",
+        TipodeCuentaBancaria.CuentadeAhorro => "Cuenta de ahorro",
+        TipodeCuentaBancaria.CuentadeNomina => "Cuenta de nómina",
+        TipodeCuentaBancaria.CuentaenDolares => "Cuenta en dólares",
         _ => tipo.ToString()
     };
 

@@ -191,11 +191,11 @@ namespace Brimezo.Client.Pages.producto.matrizdeutilidades
         {
             // Requests run one after the other; each list is assigned only when Error is false,
             // otherwise the property keeps its previous value.
-            var responsehttp = await repositorio.Get<List<Concepto>>($"api/Concepto/ListaMatriz/{TipoDeConcepto.MatrizdeUtilidadesprecio}");
+            var responsehttp = await repositorio.Get<List<Concepto>>($"api/Concepto/ListaMatriz/{TipoDeConcepto.ListadoPrecios}");
             if (!responsehttp.Error) { ListadoPrecios = responsehttp.Response; }
             // Reuses the same response variable because both calls return List<Concepto>; the
             // specialties request starts only after the price request finishes.
-            responsehttp = await repositorio.Get<List<Concepto>>($"api/Concepto/ListaMatriz/{TipoDeConcepto.Especialidades}");
+            responsehttp = await repositorio.Get<List<Concepto>>($"api/Concepto/ListaMatriz/{TipoDeConcepto.ListadoEspecialidad}");
             if (!responsehttp.Error) { ListadoEspecialidad = responsehttp.Response; }       
         }
     }

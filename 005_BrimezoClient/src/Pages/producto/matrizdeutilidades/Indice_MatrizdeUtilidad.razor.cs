@@ -315,12 +315,12 @@ namespace Brimezo.Client.Pages.producto.matrizdeutilidades
         /// </summary>
         private async Task Cargar()
         {
-            var Precios = await repositorio.Get<List<Concepto>>($"api/Concepto/ListaMatriz/{TipoDeConcepto.Nivel}");
+            var Precios = await repositorio.Get<List<Concepto>>($"api/Concepto/ListaMatriz/{TipoDeConcepto.ListadoPrecios}");
             if (!Precios.Error)
             {
                 ListadoPrecios = Precios.Response;
             }
-            var Especialidades = await repositorio.Get<List<Concepto>>($"api/Concepto/ListaMatriz/{TipoDeConcepto.Especialidad}");
+            var Especialidades = await repositorio.Get<List<Concepto>>($"api/Concepto/ListaMatriz/{TipoDeConcepto.ListadoEspecialidad}");
             if (!Especialidades.Error)
             {
                 ListadoEspecialidad = Especialidades.Response;

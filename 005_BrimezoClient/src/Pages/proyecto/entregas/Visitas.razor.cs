@@ -28,7 +28,7 @@ namespace Brimezo.Client.Pages.proyecto.entregas
 {
     [Authorize(Roles = "admin")]
     [Route("/proyecto-visitas/{ProyectoId:guid}")]
-    public partial class Visitas
+    public partial class Visitas : ComponentBase
     {
         [Inject] private IJSRuntime js { get; set; }
         [Inject] private NavigationManager navigationManager { get; set; }
