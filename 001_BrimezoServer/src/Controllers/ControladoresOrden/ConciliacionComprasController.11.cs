@@ -29,7 +29,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
         /// because they are read here and never queried; a missing cart is treated as an empty list
         /// rather than an error.
         /// </summary>
-        private async Task<ConciliacionCompraDetalleDTO> ObtenerPorOrden(Guid inquilinoId, Orden orden)
+        private async Task<ConciliacionCompraDetalleDTO> ConstruirDetalle(Orden orden, Guid inquilinoId)
         {
             // Receipts (Compra) and returns (CompraDevolucion) are loaded together and split later
             // by TipoDeOperacion; cancelled transactions are excluded, so they never count toward

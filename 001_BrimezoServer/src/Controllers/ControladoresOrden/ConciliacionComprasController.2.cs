@@ -274,7 +274,7 @@ public partial class ConciliacionComprasController : ControllerBase
     /// Error is null only on success. A missing user yields an empty tenant and a null user id,
     /// while a user without a tenant keeps its id alongside the error.
     /// </summary>
-    private async Task<(Guid InquilinoId, string? UsuarioId, string? Error)> ObtenerSesion()
+    private async Task<(Guid inquilinoId, string? usuarioId, string? error)> ObtenerSesion()
     {
         var userSesion = HttpContext.User;
         var user = await userManager.GetUserAsync(userSesion);

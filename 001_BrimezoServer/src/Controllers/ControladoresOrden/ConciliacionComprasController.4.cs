@@ -9,23 +9,22 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
+using Brimezo.Shared.DTOs;
 using Brimezo.Shared.Models.CuentasparaBancos;
 using Brimezo.Shared.Models.Ordenes;
 
 namespace Brimezo.Server.Controllers.ControladoresOrden;
 
-[ApiController]
-[Route("api/compras/conciliacion")]
-[Authorize(AuthenticationSchemes = "Bearer", Roles = "admin")]
 public partial class ConciliacionComprasController : ControllerBase
 {
     [HttpPost("{ordenId}/aprobar-compra")]
-    public async Task<ActionResult<List<Guid>>> Aprobar(Guid ordenId, AprobarConciliacionCompraDto dto)
+    [HttpPost("orden/{ordenId:guid}/aprobar")]
+    public async Task<ActionResult<List<Guid>>> Aprobar(Guid ordenId, AprobarConciliacionCompraDTO dto)
     {
         // Checked before the transaction opens, so a blank or whitespace-only comment costs no
         // database work.
         if (string.IsNullOrWhiteSpace(dto.Comentario)) return BadRequest("El comentario de aprobación es obligatorio.");
-        var sesion = SesionCompras();
+        var sesion = await ObtenerSesion();
         // Each early return disposes this transaction uncommitted, which rolls it back, and
         // nothing has been saved before the final save anyway.
         await using var tx = await context.Database.BeginTransactionAsync();

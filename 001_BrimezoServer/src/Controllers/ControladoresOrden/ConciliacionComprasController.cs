@@ -142,6 +142,8 @@ public partial class ConciliacionComprasController : ControllerBase
         return detalle;
     }
 
+// Built copy: Registrar in ConciliacionComprasController.9.cs (written against the model's FacturasProveedor and CFDImetadata).
+#if false
     /// <summary>
     /// Registers one supplier invoice against one or more orders. Cheap header checks run first.
     /// Inside a serializable transaction, each line is then matched to an active reservation and an
@@ -585,6 +587,7 @@ public partial class ConciliacionComprasController : ControllerBase
         }
         return respuesta;
     }
+#endif
 
     /// <summary>
     /// Runs the same internal recalculation used after invoices and returns, but with guardar set
@@ -657,6 +660,8 @@ public partial class ConciliacionComprasController : ControllerBase
         return respuesta;
     }
 
+// Left out: needs IncidenciaConciliacionCompra, MotivoIncidenciaCompra and unit conversions, which the model lacks.
+#if false
     /// <summary>
     /// Registers an incident on one order detail. Its quantity, converted to base units, must fit
     /// within the detail's uninvoiced quantity minus the active incidents already registered on
@@ -777,6 +782,7 @@ public partial class ConciliacionComprasController : ControllerBase
             }, true);
         return respuesta;
     }
+#endif
 
     /// <summary>
     /// Rejection sends the order's conciliation back to EnRevision and clears the approval date and
@@ -817,6 +823,8 @@ public partial class ConciliacionComprasController : ControllerBase
         return respuesta;
     }
 
+// Built copy: Aprobar in ConciliacionComprasController.4.cs (written against the model's FacturasProveedor and CuentasPorPagar).
+#if false
     /// <summary>
     /// Approves the conciliation chosen by its latest snapshot after checking invoice lines,
     /// reservations and receptions. It can also create payables: one per invoice and due date, plus
@@ -1083,7 +1091,10 @@ public partial class ConciliacionComprasController : ControllerBase
             }, true);
         return respuesta;
     }
+#endif
 
+// Built copy: RegistrarDevolucion in ConciliacionComprasController.8.cs (written against the model's inventory entities).
+#if false
     /// <summary>
     /// Records a return to the supplier of received material. When live invoice lines exist, the
     /// service validates the stock, builds an inventory adjustment and applies it. An accepted
@@ -1315,5 +1326,6 @@ public partial class ConciliacionComprasController : ControllerBase
         }
         return respuesta;
     }
+#endif
 
 }

@@ -68,7 +68,7 @@ namespace Brimezo.Client.Pages.pendientes
             Tarjetas
                 .Where(x => x.EmpleadoId is not null)
                 .GroupBy(x => x.EmpleadoId)
-                .Select(g => (g.Key, g.First().EmpleadoNombre))
+                .Select(g => (g.Key, Nombre: g.First().EmpleadoNombre))
                 .OrderBy(x => x.Nombre);
 
         /// <summary>

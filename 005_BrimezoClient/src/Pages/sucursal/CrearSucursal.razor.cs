@@ -16,7 +16,7 @@ public partial class CrearSucursal
     private async Task Crear()
     {
         // Sends the same instance that was passed to the form, not a copy.
-        var respHTTP = await repositorio.Post<Shared.Models.Nomina.Sucursal>("api/Sucursal", Sucursal);
+        var respHTTP = await repositorio.Post<Brimezo.Shared.Models.Nomina.Sucursal>("api/Sucursal", Sucursal);
         if (respHTTP.Error)
         {
             var mensajeError = await respHTTP.GetBody();

@@ -353,7 +353,7 @@ namespace Brimezo.Client.Pages.sucursal
 
         private async Task CargarDetalles()
         {
-            var httpResponse = await repositorio.Get<Shared.Models.Nomina.Sucursal>($"api/Sucursal/{SucursalId}");
+            var httpResponse = await repositorio.Get<Brimezo.Shared.Models.Nomina.Sucursal>($"api/Sucursal/{SucursalId}");
             // A 404 sends the user to the app root. For any other error, the response body is
             // shown as a message and Sucursal stays null, so the page keeps showing the loading
             // text.

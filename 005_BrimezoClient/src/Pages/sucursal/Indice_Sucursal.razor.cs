@@ -193,7 +193,7 @@ public class Indice_Sucursal : ComponentBase
     {
         var mensaje = $"¿Desea borrar este Sucursal: {sucursal.Nombre}?";
 
-        if (await JS.Confirm("Confirmar", mensaje, TipoMensajeSweetAlert.question))
+        if (await JS.Confirm("Confirmar", mensaje, IJSRuntimeExtensionMethods.TipoMensajeSweetAlert.question))
         {
             var httpDelete = await repositorio.Delete($"/api/Sucursal/{sucursal.SucursalId}");
             // On failure the response body is read and passed to the message service as the error

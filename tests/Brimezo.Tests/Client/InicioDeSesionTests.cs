@@ -1,0 +1,55 @@
+using Brimezo.Client.Auth;
+using Brimezo.Client.Helpers;
+using Brimezo.Client.Pages.authentication;
+using Brimezo.Client.Repositorios;
+using Brimezo.Server.Contexts;
+using Brimezo.Shared.Models.Configuraciones;
+using Brimezo.Tests.Server;
+using Bunit;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Authorization;
+using Microsoft.AspNetCore.Identity;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Brimezo.Tests.Client;
+
+[Collection(ServidorCollection.Nombre)]
+public class InicioDeSesionTests(ServidorFixture servidor)
+{
+    /// <summary>The client's own Login page, repository and JWT provider against the server: the user who signs
+    /// in is the one the authentication state then carries, and the page goes on to the home page.</summary>
+    [Fact]
+    public async Task LaPaginaDeLoginEntraConElServidorYElEstadoLlevaAlUsuario()
+    {
+        string correo = $"cliente{Guid.NewGuid():N}@pruebas.test";
+        using (var alcance = servidor.Services.CreateScope())
+        {
+            var usuarios = alcance.ServiceProvider.GetRequiredService<UserManager<ApplicationUser>>();
+            var usuario = new ApplicationUser { UserName = correo, Email = correo, EmailConfirmed = true, EsActivo = true, Nombre = "Ana", ApellidoPaterno = "Prueba",
+                Inquilino = new Inquilino { InquilinoId = Guid.NewGuid(), TituloEmpresa = "Empresa de pruebas" } };
+            Assert.True((await usuarios.CreateAsync(usuario, "Clave.Segura123")).Succeeded);
+            Assert.True((await usuarios.AddToRoleAsync(usuario, "admin")).Succeeded);
+        }
+
+        using var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        ctx.Services.AddSingleton(servidor.CreateClient());
+        ctx.Services.AddScoped<IRepositorio, Repositorio>();
+        ctx.Services.AddScoped<IMostrarMensaje, MostrarMensajes>();
+        ctx.Services.AddScoped<ProveedorAutenticacionJWT>();
+        ctx.Services.AddScoped<ILoginService>(sp => sp.GetRequiredService<ProveedorAutenticacionJWT>());
+        AuthenticationState estado = null;
+        ctx.Services.GetRequiredService<ProveedorAutenticacionJWT>().AuthenticationStateChanged += async tarea => estado = await tarea;
+
+        var login = ctx.Render<Login>();
+        login.Find("#card-email").Change(correo);
+        login.Find("#card-password").Change("Clave.Segura123");
+        login.Find("form").Submit();
+
+        login.WaitForState(() => estado != null, TimeSpan.FromSeconds(30));
+        Assert.True(estado.User.Identity!.IsAuthenticated);
+        Assert.Equal(correo, estado.User.Identity.Name);
+        Assert.True(estado.User.IsInRole("admin"));
+        Assert.EndsWith("/inicio", ctx.Services.GetRequiredService<NavigationManager>().Uri);
+    }
+}
