@@ -122,7 +122,6 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             var conciliacion = await context.ConciliacionesCompra
                 .AsNoTracking()
                 .Include(x => x.Diferencias)
-                .ThenInclude(x => x.Producto)
                 .FirstOrDefaultAsync(x => x.InquilinoId == inquilinoId && x.OrdenId == orden.OrdenId);
             // Payables are matched through the loaded invoice ids, so an order with no qualifying
             // invoices gets no payables and, as a result, no payments.
@@ -209,7 +208,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 {
                     DiferenciaConciliacionCompraId = x.DiferenciaConciliacionCompraId,
                     ProductoId = x.ProductoId,
-                    Producto = x.Producto?.Nombre,
+                    Producto = lineas.FirstOrDefault(l => l.ProductoId == x.ProductoId)?.Producto,
                     Tipo = x.Tipo,
                     Estado = x.Estado,
                     Descripcion = x.Descripcion,
@@ -252,9 +251,10 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                     .Select(s => new LoteDisponibleDevolucionDTO
                     {
                         LoteSerialId = lote.LoteSerialId,
-                        Lote = lote.LoteSerialId.ToString("N"),
-                        AlmacenId = s.AlmacenId,
-                        DisponibleDevolucion = s.Cantidad
+                        ProductoId = lote.ProductoId,
+                        Codigo = lote.LoteSerialId.ToString("N"),
+                        ContenedorId = s.ContenedorId,
+                        Disponible = s.Cantidad
                     }))
                     .ToList(),
             };
@@ -266,21 +266,19 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             {
                 CuentasPorPagarId = x.CuentasPorPagarId,
                 ProveedorClienteId = x.ProveedorClienteId,
-                ImporteOriginal = x.ImporteOriginal,
+                Importe = x.Importe,
                 Saldo = x.Saldo_Proveedor,
-                FechaEmision = x.FechaEmision,
+                FacturaFolio = facturas.FirstOrDefault(f => f.FacturaProveedorId == x.FacturaProveedorId)?.Folio,
                 FechaVencimiento = x.FechaVencimiento,
                 Estado = x.Estado,
-                Pagos = pagos.Where(p => p.CuentasPorPagarId == x.CuentasPorPagarId).Select(p => new PagoProveedorDTO
+                Pagos = pagos.Where(p => p.CuentasPorPagarId == x.CuentasPorPagarId).Select(p => new PagoProveedorResumenDTO
                 {
                     PagoProveedorId = p.PagoProveedorId,
-                    CuentasPorPagarId = p.CuentasPorPagarId,
-                    ProveedorClienteId = p.ProveedorClienteId,
                     Fecha = p.Fecha,
-                    MetodoPagoSAT = p.MetodoPagoSAT,
-                    Monto = p.Monto,
-                    EstadoPago = p.EstadoPago,
-                    Referencia = p.Referencia
+                    Importe = p.Importe,
+                    Referencia = p.Referencia,
+                    Comentario = p.Comentario,
+                    UsuarioId = p.UsuarioId
                 }).ToList()
             };
         }

@@ -19,12 +19,14 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
         /// Registra auditoría e IdempotencyKey.
         /// </summary>
         [HttpPost("{cuentaId:guid}/pagos")]
+        [HttpPost("cuentas/{cuentaId:guid}/pagos")]
         public async Task<ActionResult<Guid>> RegistrarPago(Guid cuentaId, [FromBody] RegistrarPagoProveedorDTO dto)
         {
+            var sesion = await ObtenerSesion();
             var yaExiste = await this.context.PagosProveedor
                 .AsNoTracking()
                 .FirstOrDefaultAsync(x =>
-                    x.InquilinoId == this.sesion.Item1 &&
+                    x.InquilinoId == sesion.Item1 &&
                     x.IdempotencyKey == dto.IdempotencyKey);
 
             if (yaExiste != null)
@@ -35,7 +37,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 .ThenInclude(x => x.Ordenes)
                 .FirstOrDefaultAsync(x =>
                     x.CuentasPorPagarId == cuentaId &&
-                    x.InquilinoId == this.sesion.Item1);
+                    x.InquilinoId == sesion.Item1);
 
             if (cuenta == null)
                 return NotFound();
@@ -56,14 +58,14 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             var pago = new PagoProveedor
             {
                 PagoProveedorId   = Guid.NewGuid(),
-                InquilinoId       = this.sesion.Item1,
+                InquilinoId       = sesion.Item1,
                 CuentasPorPagarId = cuentaId,
                 IdempotencyKey    = dto.IdempotencyKey,
                 Fecha             = dto.Fecha,
                 Importe           = dto.Importe,
                 Referencia        = dto.Referencia?.Trim(),
                 Comentario        = dto.Comentario?.Trim(),
-                UsuarioId         = this.sesion.Item2
+                UsuarioId         = sesion.Item2
             };
 
             this.context.PagosProveedor.Add(pago);
@@ -81,7 +83,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 var orden = await this.context.Ordenes
                     .FirstAsync(x =>
                         x.OrdenId     == enlace.OrdenId &&
-                        x.InquilinoId == this.sesion.Item1);
+                        x.InquilinoId == sesion.Item1);
 
                 var facturasOrdenIds = await this.context.FacturasProveedorOrdenes
                     .Where(x =>
@@ -91,7 +93,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
 
                 var cuentasOrden = await this.context.CuentasPorPagar
                     .Where(x =>
-                        x.InquilinoId == this.sesion.Item1 &&
+                        x.InquilinoId == sesion.Item1 &&
                         x.FacturaProveedorId != null &&
                         facturasOrdenIds.Contains(
                             x.FacturaProveedorId!.Value))
@@ -108,13 +110,13 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 var conciliacion = await this.context.ConciliacionesCompra
                     .FirstOrDefaultAsync(x =>
                         x.OrdenId     == orden.OrdenId &&
-                        x.InquilinoId == this.sesion.Item1);
+                        x.InquilinoId == sesion.Item1);
 
                 if (conciliacion != null)
                     conciliacion.Estado = fin;
 
                 this.AgregarAuditoria(
-                    this.sesion,
+                    sesion,
                     orden.OrdenId,
                     TipoAccionAuditoriaCompra.RegistrarPago,
                     estadoAnterior.ToString(),

@@ -19,9 +19,6 @@ using Brimezo.Shared.Models.Ordenes;
 
 namespace Brimezo.Server.Controllers.ControladoresOrden;
 
-[ApiController]
-[Route("api/compras/conciliacion")]
-[Authorize(AuthenticationSchemes = "Bearer", Roles = "admin")]
 public partial class ConciliacionComprasController : ControllerBase
 {
     /// <summary>
@@ -29,18 +26,19 @@ public partial class ConciliacionComprasController : ControllerBase
     /// applied inventory transaction.
     /// </summary>
     [HttpPost("ordenes/{ordenId:guid}/devoluciones")]
+    [HttpPost("orden/{ordenId:guid}/devoluciones")]
     public async Task<ActionResult<Guid>> RegistrarDevolucion(Guid ordenId, RegistrarDevolucionProveedorDTO dto)
     {
         if (!ValidarDevolucionCompleta(dto, out var errorValidacion))
             return BadRequest(errorValidacion);
 
-        var sesion = ObtenerSesion();
+        var sesion = await ObtenerSesion();
         var recalcular = false;
         // The transaction opens before the idempotency lookup, so all reads and writes run inside
         // it; any early return disposes it uncommitted, which rolls it back.
         await using var tx = await context.Database.BeginTransactionAsync();
         var existente = await context.TransaccionArticulos.AsNoTracking()
-            .FirstOrDefaultAsync(x => x.InquilinoId == sesion.Inquilino && x.IdempotencyKey == dto.IdempotencyKey);
+            .FirstOrDefaultAsync(x => x.InquilinoId == sesion.inquilinoId && x.IdempotencyKey == dto.IdempotencyKey);
         if (existente is not null)
         {
             // A key already used for another operation type or another order gets a 409. A key
@@ -51,10 +49,10 @@ public partial class ConciliacionComprasController : ControllerBase
             return existente.TransaccionArticulosId;
         }
 
-        var orden = await CargarOrdenCompra(ordenId, sesion.Inquilino, incluirLineas: true);
+        var orden = await CargarOrdenCompra(ordenId, sesion.inquilinoId, tracking: true);
         if (orden is null) return NotFound();
         // The container must belong to one of the tenant's warehouses.
-        if (!await context.Contenedores.AnyAsync(x => x.ContenedorId == dto.ContenedorId && x.Almacen.InquilinoId == sesion.Inquilino))
+        if (!await context.Contenedores.AnyAsync(x => x.ContenedorId == dto.ContenedorId && x.Almacen.InquilinoId == sesion.inquilinoId))
             return BadRequest("El contenedor no pertenece a esta empresa.");
 
         // Lines for the same product are summed. For example, two lines of 3 and 2 for product A
@@ -62,11 +60,11 @@ public partial class ConciliacionComprasController : ControllerBase
         var solicitadas = dto.Lineas.GroupBy(x => x.ProductoId).ToDictionary(x => x.Key, x => x.Sum(y => y.Cantidad));
         // Received and previously returned totals for this order, per product; a product with no
         // rows reads as 0 through TryGetValue.
-        var recibidas = await CantidadesPorOperacion(ordenId, sesion.Inquilino, TipoDeOperacion.Entrada);
-        var devueltas = await CantidadesPorOperacion(ordenId, sesion.Inquilino, TipoDeOperacion.DevolucionProveedor);
+        var recibidas = await RecibidoActivoPorProductoAsync(ordenId, sesion.inquilinoId, TipoDeOperacion.Entrada);
+        var devueltas = await RecibidoActivoPorProductoAsync(ordenId, sesion.inquilinoId, TipoDeOperacion.DevolucionProveedor);
 
         var stockContenedor = await context.StockProductos
-            .Where(x => x.InquilinoId == sesion.Inquilino && x.ContenedorId == dto.ContenedorId && solicitadas.Keys.Contains(x.ProductoId))
+            .Where(x => x.InquilinoId == sesion.inquilinoId && x.ContenedorId == dto.ContenedorId && solicitadas.Keys.Contains(x.ProductoId))
             .ToDictionaryAsync(x => x.ProductoId, x => x.Cantidad);
         // Each product is checked against received, already returned and container stock, and the
         // first failure returns its message as a 400.
@@ -86,7 +84,7 @@ public partial class ConciliacionComprasController : ControllerBase
         }
 
         var trackingProductos = await context.Productos.AsNoTracking()
-            .Where(x => x.InquilinoId == sesion.Inquilino && solicitadas.Keys.Contains(x.ProductoId))
+            .Where(x => x.InquilinoId == sesion.inquilinoId && solicitadas.Keys.Contains(x.ProductoId))
             .ToDictionaryAsync(x => x.ProductoId, x => x.TrackingMode);
         // Every requested product must exist for the tenant, so the indexer lookup on the next
         // line cannot miss.
@@ -101,7 +99,7 @@ public partial class ConciliacionComprasController : ControllerBase
             .ToDictionary(x => x.Key, x => (ProductoId: x.First().ProductoId, Cantidad: x.Sum(y => y.Cantidad)));
         if (lotesSolicitados.Count > 0)
         {
-            var lotes = await context.LotesSeriales.Where(x => x.InquilinoId == sesion.Inquilino && lotesSolicitados.Keys.Contains(x.LoteSerialId)).ToListAsync();
+            var lotes = await context.LotesSeriales.Where(x => x.InquilinoId == sesion.inquilinoId && lotesSolicitados.Keys.Contains(x.LoteSerialId)).ToListAsync();
             if (lotes.Count != lotesSolicitados.Count) return BadRequest("Uno o más lotes o series no pertenecen a esta empresa.");
             // Lot stock is read only for the chosen container; the lots themselves were already
             // confirmed to belong to the tenant.
@@ -143,11 +141,11 @@ public partial class ConciliacionComprasController : ControllerBase
             }).ToList()
         };
         // The records below reference the id returned by the inventory service.
-        var aplicado = await inventario.AplicarTransaccion(transaccion, sesion.Inquilino, sesion.Usuario);
+        var aplicado = await inventario.AplicarTransaccion(transaccion, sesion.inquilinoId, sesion.usuarioId);
         context.DevolucionesProveedorMetadata.Add(new DevolucionProveedorMetadata
         {
             DevolucionProveedorMetadataId = Guid.NewGuid(),
-            InquilinoId = sesion.Inquilino,
+            InquilinoId = sesion.inquilinoId,
             TransaccionArticulosId = aplicado.TransaccionArticulosId,
             OrdenId = ordenId,
             DiferenciaConciliacionCompraId = dto.DiferenciaConciliacionCompraId,
@@ -180,24 +178,37 @@ public partial class ConciliacionComprasController : ControllerBase
         context.EventosCompraOrden.Add(new EventoCompraOrden
         {
             EventoCompraOrdenId = Guid.NewGuid(),
-            InquilinoId = sesion.Inquilino,
+            InquilinoId = sesion.inquilinoId,
             OrdenId = ordenId,
             TransaccionArticulosId = aplicado.TransaccionArticulosId,
             Tipo = TipoEventoCompraOrden.DevolucionSinAjuste,
             EstadoAnterior = anterior,
             EstadoNuevo = estadoNuevo,
             Fecha = DateTime.Now,
-            UsuarioId = sesion.Usuario,
+            UsuarioId = sesion.usuarioId,
             Comentario = dto.Motivo.Trim()
         });
         // The audit entry stores the previous and new status as text, along with the trimmed
         // reason.
-        AgregarAuditoria(sesion, ordenId, TipoAccionAuditoriaCompra.DevolucionProveedor, anterior.ToString(), estadoNuevo.ToString(), dto.Motivo.Trim(), transaccionArticulosId: aplicado.TransaccionArticulosId);
+        AgregarAuditoria(sesion, ordenId, TipoAccionAuditoriaCompra.DevolucionProveedor, anterior.ToString(), estadoNuevo.ToString(), dto.Motivo.Trim(), transaccionId: aplicado.TransaccionArticulosId);
         // A single save writes the metadata, the order changes, the event and the audit entry, and
         // the commit then makes them durable together with the inventory writes.
         await context.SaveChangesAsync();
         await tx.CommitAsync();
         recalcular = true;
         return aplicado.TransaccionArticulosId;
+    }
+
+    /// <summary>
+    /// The key, the reason and at least one line with a positive quantity are required before the
+    /// transaction starts.
+    /// </summary>
+    private static bool ValidarDevolucionCompleta(RegistrarDevolucionProveedorDTO dto, out string? error)
+    {
+        error = dto == null || dto.IdempotencyKey == Guid.Empty || string.IsNullOrWhiteSpace(dto.Motivo) ||
+            dto.Lineas == null || dto.Lineas.Count == 0 || dto.Lineas.Any(x => x.Cantidad <= 0)
+            ? "Idempotencia, motivo y líneas positivas son requeridos."
+            : null;
+        return error == null;
     }
 }

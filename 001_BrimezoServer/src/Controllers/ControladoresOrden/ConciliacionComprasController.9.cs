@@ -19,16 +19,18 @@ namespace Brimezo.Server.Controllers.ControladoresOrden;
 public partial class ConciliacionComprasController : ControllerBase
 {
     [HttpPost("registrar")]
+    [HttpPost("facturas")]
     public async Task<ActionResult<Guid>> Registrar(RegistrarFacturaProveedorDTO dto)
     {
-        recalcular = false;
+        var sesion = await ObtenerSesion();
+        var recalcular = false;
         // A repeated request with the same tenant and idempotency key gets the earlier invoice id
         // back rather than an error, so retries never create a second invoice.
         var facturaDuplicada = await context.FacturasProveedor.AsNoTracking().FirstOrDefaultAsync(x => x.InquilinoId == sesion.Item1 && x.IdempotencyKey == dto.IdempotencyKey);
         if (facturaDuplicada is not null) return facturaDuplicada.FacturaProveedorId;
         if (!string.IsNullOrWhiteSpace(dto.UuidCfdi) && !Guid.TryParse(dto.UuidCfdi, out _)) return BadRequest("El UUID del CFDI no es válido.");
         string? uuid = NormalizarUuid(dto.UuidCfdi);
-        var proveedor = await context.Clientes.AsNoTracking().FirstOrDefaultAsync(x => x.ClienteId == dto.ProveedorClienteId && x.InquilinoId == sesion.Item1 && x.ClienteProveedor == Brimezo.Shared.Models.TiposEnums.TipoCliente.Proveedor);
+        var proveedor = await context.Clientes.AsNoTracking().FirstOrDefaultAsync(x => x.ClienteId == dto.ProveedorClienteId && x.InquilinoId == sesion.Item1 && x.ClienteProveedor == Brimezo.Shared.Models.ClienteModel.ClienteProveedor.Proveedor);
         if (proveedor is null) return BadRequest("El proveedor no existe en esta empresa.");
 
         var ordenIds = dto.OrdenIds.Distinct().ToList();
@@ -36,7 +38,7 @@ public partial class ConciliacionComprasController : ControllerBase
         // The orders are loaded with tracking so that their state change below is saved. The count
         // check rejects ids that don't exist or belong to another tenant: three distinct ids with
         // only two found gives 2 != 3.
-        if (ordenes.Count != ordenIds.Count || ordenes.Any(x => x.TipoDeOrden != TipoOrden.Compra || x.EsDevolucion || x.Baja || x.Estado == EstadoOrden.Cancelado || x.ClienteId != dto.ProveedorClienteId || x.EstadoFinancieroCompra != EstadoFinancieroCompra.Pendiente)) return BadRequest("Las órdenes deben ser compras vigentes del mismo proveedor.");
+        if (ordenes.Count != ordenIds.Count || ordenes.Any(x => x.Cancelada || x.ClienteId != dto.ProveedorClienteId || x.EstadoFinancieroCompra != EstadoFinancieroCompra.Pendiente)) return BadRequest("Las órdenes deben ser compras vigentes del mismo proveedor.");
 
         if (dto.CfdiComprobanteId.HasValue)
         {
@@ -44,8 +46,8 @@ public partial class ConciliacionComprasController : ControllerBase
             // && binds tighter than ||, so a match needs either a non-empty purchase order id on
             // the CFDI that is among the selected orders, or a non-blank supplier RFC that equals
             // the issuer RFC after both are normalized.
-            var coincide = cfdi is not null && (cfdi.OrdenCompraId != Guid.Empty && ordenIds.Contains(cfdi.OrdenCompraId) || !string.IsNullOrWhiteSpace(proveedor.Rfc) && NormalizarRfc(cfdi.RFCEmisor) == NormalizarRfc(proveedor.Rfc));
-            if (cfdi is null || cfdi.Cancelada || cfdi.TipoDeComprobante != "I" || cfdi.OrdenVentaId != Guid.Empty || !coincide) return BadRequest("El CFDI no es un comprobante de ingreso vigente asociado a estas compras.");
+            var coincide = cfdi is not null && (ordenIds.Contains(cfdi.OrdenCompraId ?? Guid.Empty) || !string.IsNullOrWhiteSpace(proveedor.Rfc) && NormalizarRfc(cfdi.RFCEmisor) == NormalizarRfc(proveedor.Rfc));
+            if (cfdi is null || cfdi.Cancelada || cfdi.TipoDeComprobante != "I" || cfdi.OrdenVentaId.GetValueOrDefault() != Guid.Empty || !coincide) return BadRequest("El CFDI no es un comprobante de ingreso vigente asociado a estas compras.");
             var cfdiUuid = cfdi.ComprobanteId.ToString().ToUpperInvariant();
             // A UUID given by the caller must equal the CFDI's id in upper case. When a CFDI is
             // selected, its id always becomes the stored UUID.
@@ -104,7 +106,7 @@ public partial class ConciliacionComprasController : ControllerBase
             CreadaPorId = sesion.Item2,
             Ordenes = ordenIds.Select(id => new FacturaProveedorOrden { OrdenId = id }).ToList(),
             Recepciones = recepcionIds.Select(id => new FacturaProveedorRecepcion { TransaccionArticulosId = id }).ToList(),
-            Lineas = dto.Lineas.Select((l, i) => new FacturaProveedorLinea { Orden = l.OrdenId, ConceptoSAT = l.ConceptoSAT.Trim(), UnidadSAT = l.UnidadSAT.Trim(), ProductoId = l.ProductoId, TransaccionRecepcionId = l.TransaccionRecepcionId, Descripcion = l.Descripcion.Trim(), Cantidad = l.Cantidad, ValorUnitario = l.ValorUnitario, Importe = l.Importe, Descuento = l.Descuento, CuentaContableSugeridaId = l.CuentaContableSugeridaId, CCOSugeridoId = l.CCOSugeridoId, Orden_linea = i + 1 }).ToList()
+            Lineas = dto.Lineas.Select((l, i) => CrearLineaProveedor(l, ordenIds, i)).ToList()
         };
         context.FacturasProveedor.Add(factura);
         foreach (var orden in ordenes)

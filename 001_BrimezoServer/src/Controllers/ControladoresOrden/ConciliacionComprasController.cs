@@ -598,7 +598,7 @@ public partial class ConciliacionComprasController : ControllerBase
     {
         var sesion = await ObtenerSesion();
         if (sesion.error != null) return BadRequest(sesion.error);
-        var resultado = await RecalcularInterno(ordenId, sesion, guardar: true);
+        var resultado = await RecalcularInterno(ordenId, sesion, devolverDetalle: true);
         return resultado;
     }
 
@@ -801,7 +801,7 @@ public partial class ConciliacionComprasController : ControllerBase
         var respuesta = await TransaccionResiliente.EjecutarAsync<ActionResult>(context, IsolationLevel.Serializable,
             async tx =>
             {
-                var orden = await CargarOrdenCompra(ordenId, sesion.inquilinoId, soloConciliacion: true);
+                var orden = await CargarOrdenCompra(ordenId, sesion.inquilinoId, tracking: true);
                 if (orden == null) return NotFound();
                 var conciliacion = await context.ConciliacionesCompra.FirstOrDefaultAsync(x =>
                     x.OrdenId == ordenId && x.InquilinoId == sesion.inquilinoId);

@@ -21,7 +21,6 @@ using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using NEvaldas.Blazor.Select2;
-using Brimezo.Client.BrimezoBlazor.Componentes.Alert;
 using Brimezo.Client.BrimezoBlazor.Componentes.BarraProgresiva;
 using Brimezo.Client.BrimezoBlazor.Componentes.Boton;
 using Brimezo.Client.BrimezoBlazor.Componentes.Card;
@@ -34,7 +33,6 @@ using Brimezo.Shared.DTOs;
 using Brimezo.Shared.Models.ClienteModel;
 using Brimezo.Shared.Models.Conciliacion;
 using Brimezo.Shared.Models.CuentasparaBancos;
-using Brimezo.Shared.Models.PagoModel;
 
 namespace Brimezo.Client.Pages.bancos
 {
@@ -55,7 +53,10 @@ namespace Brimezo.Client.Pages.bancos
         private bool ConciliandoLote = false;
         private bool CargandoDocumentos = false;
         private bool CargandoComplementos = false;
+        // Repeat of the copy built in ConciliacionBancaria.razor.cs.
+#if false
         private bool GuardandoAsignacion = false;
+#endif
         private bool GenerandoPolizas = false;
         private bool AplicandoReglas = false;
         private bool GuardandoRegla = false;
@@ -67,11 +68,14 @@ namespace Brimezo.Client.Pages.bancos
         private bool ModalAsignarVisible = false;
         private bool ModalIgnorarVisible = false;
         private bool ModalReglasVisible = false;
+        // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
+#if false
         /// <summary>
         /// While true, the Depositos list and the deposit tab count leave out every deposit whose
         /// state is not Pendiente. Withdrawals are never filtered by it.
         /// </summary>
         private bool SoloPendientes = true;
+#endif
         /// <summary>
         /// Active tab key. BuildRenderTree and CambiarTab compare it with the literals depositos,
         /// retiros, complementos and resumen, so any other value renders no tab body.
@@ -99,6 +103,8 @@ namespace Brimezo.Client.Pages.bancos
         /// policy actions return early.
         /// </summary>
         private string ImportacionSeleccionadaId = string.Empty;
+        // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
+#if false
         /// <summary>
         /// Looked up again on every access, but it returns the very object stored in Importaciones.
         /// That lets ActualizarContadores change its counters in place, and the header badges and
@@ -107,6 +113,7 @@ namespace Brimezo.Client.Pages.bancos
         /// </summary>
         private ImportacionResumenDTO? ImportacionActual =>
             Importaciones.FirstOrDefault(x => x.ImportacionEstadoCuentaId.ToString() == ImportacionSeleccionadaId);
+#endif
 
         // Vista previa del archivo antes de importar.
         private ArchivoEstadoCuentaPreviewDTO? Preview;
@@ -121,6 +128,8 @@ namespace Brimezo.Client.Pages.bancos
         /// entries instead of reloading it.
         /// </summary>
         private List<MovimientoBancarioDTO> Movimientos = [];
+        // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
+#if false
         /// <summary>
         /// Builds a fresh list on every access, so each render and each Count call filters
         /// Movimientos again and sees in-place state changes at once. Example: with SoloPendientes
@@ -131,6 +140,9 @@ namespace Brimezo.Client.Pages.bancos
             .Where(x => x.TipoMovimiento == TipoMovimientoBancario.Deposito)
             .Where(x => !SoloPendientes || x.Estado == EstadoMovimientoBancario.Pendiente)
             .ToList();
+#endif
+        // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
+#if false
         /// <summary>
         /// Withdrawals ignore SoloPendientes, so ignored and classified ones stay listed and can be
         /// reopened from the withdrawal table.
@@ -138,6 +150,7 @@ namespace Brimezo.Client.Pages.bancos
         private List<MovimientoBancarioDTO> Retiros => Movimientos
             .Where(x => x.TipoMovimiento == TipoMovimientoBancario.Retiro)
             .ToList();
+#endif
 
         // Complementos de pago (REP) de la importación seleccionada.
         private List<ComplementoPendienteDTO>? Complementos;
@@ -146,13 +159,18 @@ namespace Brimezo.Client.Pages.bancos
         private ResumenConciliacionPorImportacionDTO? ResumenDetalle;
 
         // Ids de pagos/movimientos que se están tocando en este momento (evita dobles clics).
+        // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
+#if false
         private readonly HashSet<long> Procesando = [];
+#endif
 
         // Sugerencias automáticas
         private IEnumerable<MovimientoBancarioDTO> DepositosPendientes => Movimientos
             .Where(x => x.TipoMovimiento == TipoMovimientoBancario.Deposito
                      && x.Estado == EstadoMovimientoBancario.Pendiente);
 
+        // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
+#if false
         /// <summary>
         /// A movement counts as an automatic suggestion when it has a suggested payment id and its
         /// confidence is Alta or Media; any other confidence leaves it to be handled by hand. The
@@ -161,25 +179,37 @@ namespace Brimezo.Client.Pages.bancos
         /// </summary>
         private static bool EsSugerenciaAutomatica(MovimientoBancarioDTO x) =>
             x.PagoSugeridoId.HasValue && x.ConfianzaSugerencia is ConfianzaMatchBancario.Alta or ConfianzaMatchBancario.Media;
+#endif
 
         // Diálogo de asignar (crear pago nuevo directo desde el movimiento)
         private MovimientoBancarioDTO? MovimientoAsignar;
+        // Repeat of the copy built in ConciliacionBancaria.razor.cs.
+#if false
         /// <summary>
         /// Customer list for the assign modal. It is loaded the first time the modal opens and
         /// reused after that; while it is null the modal shows a spinner instead of the selector.
         /// </summary>
         private List<Cliente>? Clientes;
+#endif
         private Cliente? ClienteAsignar;
+        // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
+#if false
         /// <summary>
         /// Rows shown in the assign modal. The list instance is readonly and is cleared and
         /// refilled, so the modal, the totals and GuardarAsignacion all read the same object.
         /// </summary>
         private readonly List<DocumentoAsignable> DocumentosAsignar = [];
+#endif
+        // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
+#if false
         /// <summary>
         /// Only checked rows count toward the total, so an unchecked row adds nothing whatever its
         /// Importe holds.
         /// </summary>
         private decimal TotalAsignado => DocumentosAsignar.Where(x => x.Incluir).Sum(x => x.Importe);
+#endif
+        // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
+#if false
         /// <summary>
         /// Deposit amount minus the assigned total, with a missing deposit read as zero. Example: a
         /// deposit of 1,000.00 with checked rows of 600.00 and 300.00 leaves 100.00 unassigned;
@@ -187,6 +217,7 @@ namespace Brimezo.Client.Pages.bancos
         /// while the absolute value is above 0.01.
         /// </summary>
         private decimal DiferenciaAsignada => (MovimientoAsignar?.Deposito ?? decimal.Zero) - TotalAsignado;
+#endif
 
         // Diálogo de ignorar
         private MovimientoBancarioDTO? MovimientoIgnorar;
@@ -198,11 +229,14 @@ namespace Brimezo.Client.Pages.bancos
 
         // Reglas de clasificación automática.
         private List<ReglaClasificacionDTO>? Reglas;
+        // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
+#if false
         /// <summary>
         /// A single form object serves for both create and edit. NuevaRegla and EditarRegla
         /// overwrite its fields instead of replacing it, and GuardarRegla posts this same instance.
         /// </summary>
         private readonly ReglaClasificacionDTO ReglaForm = new ReglaClasificacionDTO();
+#endif
         /// <summary>
         /// Rule scope kept as an int so the select can bind to it. GuardarRegla casts it to
         /// AplicaClasificacion just before saving; 0 is the default option.
@@ -223,6 +257,8 @@ namespace Brimezo.Client.Pages.bancos
 
         #region Ciclo de vida
 
+        // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
+#if false
         /// <summary>
         /// Loads the accounts, preselects the first one, clears the global loading flag and then
         /// loads that account's imports. Cargando is dropped before the imports request, so the
@@ -250,6 +286,7 @@ namespace Brimezo.Client.Pages.bancos
                 await CargarImportacionesAsync(cuentaId);
             }
         }
+#endif
 
         /// <summary>
         /// Replaces the import list for an account, selects its first entry and drops any pending
@@ -306,6 +343,8 @@ namespace Brimezo.Client.Pages.bancos
 
         #region Importación de archivo
 
+        // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
+#if false
         /// <summary>
         /// Handler of the account select. An empty or invalid option value leaves the previous
         /// imports and movements on screen; only a valid Guid triggers a reload.
@@ -318,7 +357,10 @@ namespace Brimezo.Client.Pages.bancos
                 await CargarImportacionesAsync(cuentaId);
             }
         }
+#endif
 
+        // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
+#if false
         /// <summary>
         /// Handler of the import select. It clears the preview and the old summary, starts the
         /// summary reload in the background and then awaits the movement reload, so the two
@@ -332,7 +374,10 @@ namespace Brimezo.Client.Pages.bancos
             _ = CargarResumenAsync();
             await CargarMovimientosAsync();
         }
+#endif
 
+        // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
+#if false
         /// <summary>
         /// Carga de archivo en DOS PASOS (como en otros módulos): primero muestra una vista previa
         /// con lo que se va a importar; hasta que el usuario confirma, NADA se guarda.
@@ -413,7 +458,10 @@ namespace Brimezo.Client.Pages.bancos
                 SubiendoArchivo = false;
             }
         }
+#endif
 
+        // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
+#if false
         /// <summary>
         /// Second step of the upload. It posts the preview object held in memory to the confirm
         /// endpoint, so the file itself is not sent again. It does nothing without both a preview
@@ -464,13 +512,19 @@ namespace Brimezo.Client.Pages.bancos
                 StateHasChanged();
             }
         }
+#endif
 
+        // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
+#if false
         private void CancelarPreview()
         {
             Preview = null;
             StateHasChanged();
         }
+#endif
 
+        // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
+#if false
         /// <summary>
         /// Creates the accounting entries for the import's pending policies. The count comes from
         /// PolizasPendientes of the selected import. When it is zero or below, the ||
@@ -523,7 +577,10 @@ namespace Brimezo.Client.Pages.bancos
                 StateHasChanged();
             }
         }
+#endif
 
+        // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
+#if false
         /// <summary>
         /// Runs the classification rules on the selected import. With a reglaId the URL carries
         /// ?reglaId=...; without one no query string is added. The header button passes null.
@@ -569,6 +626,7 @@ namespace Brimezo.Client.Pages.bancos
                 StateHasChanged();
             }
         }
+#endif
 
         /// <summary>
         /// Confirms a single row that has a suggested payment; a movement without one is skipped.
@@ -630,6 +688,8 @@ namespace Brimezo.Client.Pages.bancos
             return true;
         }
 
+        // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
+#if false
         /// <summary>
         /// Sends the ignore request for the movement chosen in the modal. A blank reason becomes
         /// null; any other reason is trimmed. The counters always treat the previous state as
@@ -672,7 +732,10 @@ namespace Brimezo.Client.Pages.bancos
                 AlertPersonalizado.Error("No se pudo ignorar", ex.Message);
             }
         }
+#endif
 
+        // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
+#if false
         /// <summary>
         /// Returns a movement to Pendiente. The counters move out of its current state before
         /// MovimientoAMemoria replaces it, and the complements are reloaded so that tab matches the
@@ -703,7 +766,10 @@ namespace Brimezo.Client.Pages.bancos
                 AlertPersonalizado.Error("No se pudo reabrir", ex.Message);
             }
         }
+#endif
 
+        // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
+#if false
         /// <summary>
         /// Deletes the selected import after a confirmation that names its file and movement count.
         /// Any non-success status is reported as the import no longer existing. On success the
@@ -746,11 +812,14 @@ namespace Brimezo.Client.Pages.bancos
                 AlertPersonalizado.Error("No se pudo eliminar", ex.Message);
             }
         }
+#endif
 
         #endregion
 
         #region Reglas de clasificación automática
 
+        // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
+#if false
         /// <summary>
         /// Opens the rule modal with a blank form. Rules and the chart of accounts are fetched only
         /// while their fields are still null, so reopening the modal reuses them. A non-success
@@ -773,6 +842,7 @@ namespace Brimezo.Client.Pages.bancos
             }
             StateHasChanged();
         }
+#endif
 
         /// <summary>
         /// Resets the shared form to a new rule: no id (so GuardarRegla will POST), empty pattern,
@@ -791,6 +861,8 @@ namespace Brimezo.Client.Pages.bancos
             CuentaContableForm = null;
         }
 
+        // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
+#if false
         /// <summary>
         /// Copies a listed rule into the form instead of binding to it, so edits reach the list
         /// only after a successful save reloads it.
@@ -811,7 +883,10 @@ namespace Brimezo.Client.Pages.bancos
                 .FirstOrDefault(x => x.CuentasContablesId == regla.CuentaContableId)
                 ?? new CuentasContables { CuentasContablesId = regla.CuentaContableId, Numero = regla.CuentaContableNumero, Nombre = regla.CuentaContableNombre };
         }
+#endif
 
+        // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
+#if false
         /// <summary>
         /// Checks the pattern and, for account rules, the chosen account. It then POSTs a new rule
         /// or PUTs an existing one, depending on whether the form has an id. On success the rules
@@ -866,7 +941,10 @@ namespace Brimezo.Client.Pages.bancos
                 StateHasChanged();
             }
         }
+#endif
 
+        // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
+#if false
         /// <summary>
         /// Asks first, then deletes by id and reloads the rule list. A non-success status is
         /// reported as the rule no longer existing.
@@ -893,7 +971,10 @@ namespace Brimezo.Client.Pages.bancos
                 AlertPersonalizado.Error("No se eliminó la regla", ex.Message);
             }
         }
+#endif
 
+        // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
+#if false
         /// <summary>
         /// Only hides the modal. The form, the rules and the chart stay loaded for the next
         /// opening.
@@ -903,11 +984,14 @@ namespace Brimezo.Client.Pages.bancos
             ModalReglasVisible = false;
             StateHasChanged();
         }
+#endif
 
         #endregion
 
         #region Resumen de conciliación
 
+        // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
+#if false
         /// <summary>
         /// Switches tab. The summary reload is not awaited, while complements are awaited, so the
         /// handler re-renders once they arrive. The deposit and withdrawal tabs need no request
@@ -926,6 +1010,7 @@ namespace Brimezo.Client.Pages.bancos
                 await CargarComplementosAsync();
             }
         }
+#endif
 
         /// <summary>
         /// Reloads the complements of the selected import. The finally lowers the flag even when
@@ -978,6 +1063,8 @@ namespace Brimezo.Client.Pages.bancos
             }
         }
 
+        // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
+#if false
         /// <summary>
         /// Selecciona una importación desde la vista de resumen y regresa al tab de depósitos.
         /// </summary>
@@ -991,11 +1078,14 @@ namespace Brimezo.Client.Pages.bancos
             await CargarMovimientosAsync();
             Tab = "depositos";
         }
+#endif
 
         #endregion
 
         #region Acciones masivas
 
+        // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
+#if false
         /// <summary>
         /// Concilia en lote todas las sugerencias de confianza alta que sigan pendientes.
         /// Recorre las sugerencias actualmente cargadas y aplica el flujo normal de conciliación.
@@ -1034,7 +1124,10 @@ namespace Brimezo.Client.Pages.bancos
             AlertPersonalizado.Info("Conciliación de lote terminada", $"Se conciliaron {ok} de {movimientos.Count} depósitos.");
             StateHasChanged();
         }
+#endif
 
+        // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
+#if false
         /// <summary>Marca como ignorados todos los retiros todavía pendientes (uno por uno, cada item
         /// usa su propio ignorar/log para quedar trazado).</summary>
         private async Task IgnorarTodosRetiros()
@@ -1081,6 +1174,7 @@ namespace Brimezo.Client.Pages.bancos
             _ = CargarResumenAsync();
             StateHasChanged();
         }
+#endif
 
         #endregion
 
@@ -1101,6 +1195,8 @@ namespace Brimezo.Client.Pages.bancos
             StateHasChanged();
         }
 
+        // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
+#if false
         /// <summary>Al elegir un cliente se precarga la lista de facturas/órdenes con saldo a la mano.</summary>
         private async Task ClienteAsignarCambiado(Cliente? cliente)
         {
@@ -1138,7 +1234,10 @@ namespace Brimezo.Client.Pages.bancos
             // finishes.
             CargandoDocumentos = false;
         }
+#endif
 
+        // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
+#if false
         /// <summary>
         /// Unchecking zeroes the amount. Checking a row whose amount is zero fills in its whole
         /// balance, not the deposit's remainder, so the total can exceed the deposit and the
@@ -1158,7 +1257,10 @@ namespace Brimezo.Client.Pages.bancos
                 documento.Importe = documento.Documento.Pendiente;
             }
         }
+#endif
 
+        // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
+#if false
         /// <summary>
         /// Creates a payment from the checked rows that have a positive amount and conciliates the
         /// deposit with it. It needs a movement, a customer and a customer id that parses as a
@@ -1220,6 +1322,7 @@ namespace Brimezo.Client.Pages.bancos
             AlertPersonalizado.Success("Depósito asignado",
                 $"Se creó el pago {resultado.PagoId} con {resultado.DetallesCreados} renglones y se conciliaron {resultado.DetallesActualizados}.");
         }
+#endif
 
         /// <summary>
         /// Hides the assign modal and drops its movement and rows. The chosen customer and the
@@ -1233,6 +1336,8 @@ namespace Brimezo.Client.Pages.bancos
             StateHasChanged();
         }
 
+        // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
+#if false
         /// <summary>
         /// Opens the ignore modal with an empty reason. No request is made until ConfirmarIgnorar
         /// runs.
@@ -1243,13 +1348,17 @@ namespace Brimezo.Client.Pages.bancos
             MotivoIgnorar = string.Empty;
             ModalIgnorarVisible = true;
         }
+#endif
 
+        // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
+#if false
         private void CerrarIgnorar()
         {
             ModalIgnorarVisible = false;
             MovimientoIgnorar = null;
             StateHasChanged();
         }
+#endif
 
         #endregion
 
@@ -1390,6 +1499,8 @@ namespace Brimezo.Client.Pages.bancos
             return (color, titulo);
         }
 
+        // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
+#if false
         /// <summary>Chips con las señales detectadas: RFC, cuenta y folio encontrado en el concepto.</summary>
         private static MarkupString SenalesChips(MovimientoBancarioDTO mov)
         {
@@ -1418,7 +1529,10 @@ namespace Brimezo.Client.Pages.bancos
                 ? "<span class=\"text-400\">—</span>"
                 : chips);
         }
+#endif
 
+        // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
+#if false
         /// <summary>
         /// Joins the document type label, its number (empty when null) and the date with an
         /// abbreviated month name from the current culture, separated by a middle dot.
@@ -1428,6 +1542,7 @@ namespace Brimezo.Client.Pages.bancos
             var d = doc.Documento;
             return $"{ETiquetas.TipoDocumentoPorOrigen(d.TipoOrigen)} {d.Numero ?? ""} · {d.Fecha:dd/MMM/yyyy}";
         }
+#endif
 
         /// <summary>
         /// Any value other than SoloDepositos and SoloRetiros reads as deposits and withdrawals.
@@ -1439,12 +1554,15 @@ namespace Brimezo.Client.Pages.bancos
             _ => "Depósitos y retiros"
         };
 
+        // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
+#if false
         /// <summary>
         /// Example: a 75-character concept with max 70 returns its first 70 characters plus an
         /// ellipsis, 71 in all; strings of 70 characters or fewer come back unchanged.
         /// </summary>
         private static string Truncar(string valor, int max) =>
             valor.Length <= max ? valor : valor[..max] + "…";
+#endif
 
         /// <summary>
         /// Documento que se puede asignar a un depósito: pago pendiente o factura/orden con saldo.

@@ -3,17 +3,12 @@
  * customer list once from the API and preselects the suggested customer before re-rendering.
  */
 using Microsoft.AspNetCore.Components;
-using Brimezo.Shared.Enums;
 using Brimezo.Shared.DTOs;
 using Brimezo.Shared.Models.ClienteModel;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Syncfusion.Blazor.Kanban;
-using Syncfusion.Blazor.DropDowns;
-using Syncfusion.Blazor.Buttons;
-using Syncfusion.Blazor.Popups;
 
 namespace Brimezo.Client.Pages.bancos
 {

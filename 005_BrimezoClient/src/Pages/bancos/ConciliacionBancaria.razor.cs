@@ -6,12 +6,9 @@
  */
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
-using Brimezo.Client.Services.CuentasparaBancos;
-using Brimezo.Client.Services.Proveedores;
 using Brimezo.Shared.DTOs;
 using Brimezo.Shared.Models.ClienteModel;
 using Brimezo.Shared.Models.CuentasparaBancos;
-using Brimezo.Shared.Models.Proveedores;
 namespace Brimezo.Client.Pages.bancos;
 
 [Route("/bancos/conciliacion")]

@@ -157,6 +157,8 @@ namespace Brimezo.Client.Pages.ordenes
         }
 #endif
 
+        // Menu handler built in DetallesOrden.3.razor.cs (Facturar).
+#if false
         /// <summary>
         /// Handler of the Facturar menu option. It invoices with whatever usage is currently
         /// selected, which is G03 unless the modal changed it. Because that value is not blank,
@@ -166,6 +168,7 @@ namespace Brimezo.Client.Pages.ordenes
         {
             return Facturar(UsoCfdiSeleccionado);
         }
+#endif
 
         // Repeat of the copy built in DetallesOrden.razor.cs.
 #if false
@@ -267,6 +270,8 @@ namespace Brimezo.Client.Pages.ordenes
         }
 #endif
 
+        // Contract selection is saved by the copy built in DetallesOrden.4.razor.cs (CrearConciliacion).
+#if false
         /// <summary>
         /// Sets SubTotal to the sum of each selected contract's Importe and Total to SubTotal plus
         /// SubTotal times the IVA configuration value. Example: importes of 1000 and 500 with an
@@ -290,6 +295,9 @@ namespace Brimezo.Client.Pages.ordenes
             }
             Total =SubTotal + (SubTotal * IvaActual);
         }
+#endif
+        // Contract selection is saved by the copy built in DetallesOrden.4.razor.cs (CrearConciliacion).
+#if false
         /// <summary>
         /// Fetches the order's cart again from the API and adds one printable DatosAdicionales
         /// entry per selected contract. Each entry has the key 'Contrato: ' plus the name and the
@@ -323,6 +331,7 @@ namespace Brimezo.Client.Pages.ordenes
             Vermodalconciliacion = false;
             StateHasChanged();
         }
+#endif
         /// <summary>
         /// Only turns Ver_Contratos on and re-renders. The contract rows it shows were already
         /// loaded in OnAfterRenderAsync.
@@ -418,6 +427,8 @@ namespace Brimezo.Client.Pages.ordenes
 #if false
         List<Contrato> ListaContratosdelaOrden= new List<Contrato>();
 #endif
+        // Loading built in DetallesOrden.3.razor.cs (OnParametersSetAsync, CargarDetalleOrden).
+#if false
         /// <summary>
         /// Loading happens here rather than in an initialisation method, so the page first renders
         /// with whatever ProveedorEstado.Orden already holds, and that order's id drives every
@@ -489,8 +500,11 @@ namespace Brimezo.Client.Pages.ordenes
             // reload may have replaced.
             OrdenID= ProveedorEstado.Orden.OrdenId;
         }
+#endif
 
 
+        // Repeat of the copy built in DetallesOrden.3.razor.cs.
+#if false
         /// <summary>
         /// True only for a non-null order in the Compra modality. It chooses between the
         /// purchase-status and fulfilment-status chips and the wording of the accepted badge on
@@ -498,13 +512,19 @@ namespace Brimezo.Client.Pages.ordenes
         /// </summary>
         public bool EsCompra(OrdenesModelDTO orden) =>
             orden != null && orden.Modalidad == ModalidaddeEstado.Compra;
+#endif
 
+        // Only used by recargarOrden below (excluded).
+#if false
         /// <summary>
         /// Scratch value for the per-day cost worked out in recargarOrden. Its content only matters
         /// right after that method writes it.
         /// </summary>
         double temp;
+#endif
 
+        // Reload built in DetallesOrden.3.razor.cs (CargarDetalleOrden).
+#if false
         /// <summary>
         /// Reloads the order into ProveedorEstado.Orden, derives CostoPorDiaEntrega, and loads the
         /// ledger statement when the CtaContableVisibleCliente setting is '1'. A failed status or a
@@ -528,7 +548,7 @@ namespace Brimezo.Client.Pages.ordenes
                 Loading = false;
                 return;
             }
-            var modelo = await ordenResponse.Content.ReadFromJsonAsync<OrdenesModelDTO>();
+            var modelo = await ordenResponse.Content.ReadFromJsonAsync<Orden>();
             if (modelo == null)
             {
                 ProveedorEstado.Orden = null;
@@ -609,8 +629,11 @@ namespace Brimezo.Client.Pages.ordenes
 
             Loading = false;
         }
+#endif
 
 
+        // Payments built in DetallesOrden.3.razor.cs (DetallesParaPago, FacturarPagos).
+#if false
         /// <summary>
         /// Calls actualizarprovedor, then sets VerError with a message chosen by OrdenPagada and
         /// re-renders. Facturar reads VerError straight after this call to decide whether to go on
@@ -632,7 +655,10 @@ namespace Brimezo.Client.Pages.ordenes
 
             StateHasChanged();
         }
+#endif
 
+        // Nothing calls it; only reads state of the excluded load above.
+#if false
         /// <summary>
         /// Stores the order's cart in respaldoCarrito and raises an error message when the order
         /// has no cart.
@@ -649,7 +675,10 @@ namespace Brimezo.Client.Pages.ordenes
 
             StateHasChanged();
         }
+#endif
 
+        // Invoicing built in DetallesOrden.3.razor.cs (Facturar, IniciarFacturacion).
+#if false
         /// <summary>
         /// Checks the prerequisites and hands off to one of four CFDI generators chosen by client
         /// type and billing modality. ReceptorSerie clients must use PolizaDeEgreso and go to the
@@ -817,6 +846,7 @@ namespace Brimezo.Client.Pages.ordenes
             }
 
         }
+#endif
 
 
 
@@ -858,6 +888,8 @@ namespace Brimezo.Client.Pages.ordenes
         }
 #endif
 
+        // Copy flow built in DetallesOrden.3.razor.cs (ConfirmarCopiarOrdenACotizacion, through ProveedorEstado).
+#if false
         /// <summary>
         /// Posts the order id to api/Ordenes/copiarCotizacion and reads back the new quote. A
         /// non-success status is turned into an exception so that a single catch shows one error
@@ -885,7 +917,7 @@ namespace Brimezo.Client.Pages.ordenes
                     throw new HttpRequestException("No se pudo copiar la cotización.");
                 }
 
-                var cotizacion = await response.Content.ReadFromJsonAsync<OrdenesModelDTO>();
+                var cotizacion = await response.Content.ReadFromJsonAsync<Orden>();
                 // The discard starts the event without waiting for it, so its asynchronous
                 // failures never reach the catch below or delay the success dialog.
                 _ = ClientAppEvents.PublishCarritoVacioAsync(bitacora.sessionId);
@@ -924,6 +956,9 @@ namespace Brimezo.Client.Pages.ordenes
             navigationManager.NavigateTo("detalles-total");
             return Task.CompletedTask;
         }
+#endif
+        // Cancellation built in DetallesOrden.4.razor.cs (CancelarOrden).
+#if false
         /// <summary>
         /// Raises cancelarautorizado and reloads the order, so the cancelled state and reason shown
         /// afterwards come from the server.
@@ -933,6 +968,7 @@ namespace Brimezo.Client.Pages.ordenes
             cancelarautorizado = true;
             await recargarOrden();
         }
+#endif
 
         /// <summary>
         /// Set by the copy and cancel flows. CopiarCotizacionAsync lowers it in finally, while the
@@ -987,6 +1023,8 @@ namespace Brimezo.Client.Pages.ordenes
         }
 #endif
 
+        // Cancellation built in DetallesOrden.4.razor.cs (CancelarOrden).
+#if false
         /// <summary>
         /// Posts the cancellation to api/codigo/cancelarOrden, with the order id in the query and
         /// the body built by OrdenCancelada("user"). On success it closes the modal, clears the
@@ -1018,6 +1056,7 @@ namespace Brimezo.Client.Pages.ordenes
                     ? "El backend rechazó la cancelación." : mensaje, SweetAlertIcon.warning);
             }
         }
+#endif
 
         /// <summary>
         /// Tooltip text shared by the re-tax option in the order's Acciones menu and the Re-tasar
@@ -1196,7 +1235,7 @@ namespace Brimezo.Client.Pages.ordenes
                         // other client types see neither.
                         if (cliente.ClienteProveedor == ClienteProveedor.Cliente && cliente.ModalidadFacturacion != ModalidadFacturacionCliente.NotaDeVenta)
                         {
-                            AgregarOpcion(b4, 87, AlHacerClic(FacturarSinConfirmacion), Contenido((AmbienteTimbrado?.Pruebas ?? false) ? "Facturar en PRUEBAS" : "Facturar"));
+                            AgregarOpcion(b4, 87, AlHacerClic(Facturar), Contenido((AmbienteTimbrado?.Pruebas ?? false) ? "Facturar en PRUEBAS" : "Facturar"));
                         }
                         else if (cliente.ClienteProveedor == ClienteProveedor.Cliente)
                         {
@@ -2622,7 +2661,7 @@ namespace Brimezo.Client.Pages.ordenes
             builder.AddAttribute(3, "class", "mb-0 text-nowrap");
             builder.OpenComponent<Enlace>(4);
             builder.AddComponentParameter(5, "Class", "text-900");
-            builder.AddComponentParameter(6, "Href", NavigationManagerExtensions.ConRetornoActual(navigationManager, "detalles-producto/" + articulo.Producto.ProductoId.ToString()));
+            builder.AddComponentParameter(6, "Href", Brimezo.Client.Helpers.NavigationManagerExtensions.ConRetornoActual(navigationManager, "detalles-producto/" + articulo.Producto.ProductoId.ToString()));
             builder.AddAttribute(7, "ChildContent", Contenido(articulo.Producto.Nombre));
             builder.CloseComponent();
             builder.CloseElement();

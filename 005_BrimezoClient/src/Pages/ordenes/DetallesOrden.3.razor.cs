@@ -15,6 +15,7 @@ using Brimezo.Client.Repositorios;
 using Brimezo.Shared.DTOs;
 using Brimezo.Shared.Models;
 using Brimezo.Shared.Models.CFDI4;
+using Brimezo.Shared.Models.CFDI;
 using Brimezo.Shared.Models.ClienteModel;
 using Brimezo.Shared.Models.Ordenes;
 using System;

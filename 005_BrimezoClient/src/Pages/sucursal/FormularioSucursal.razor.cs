@@ -378,7 +378,7 @@ namespace Brimezo.Client.Pages.sucursal
                     __builder2.AddMarkupContent(193, "\n                            ");
                     // Binds an Int32 property, so this field always stores a whole number and has
                     // no null state for a blank entry.
-                    __Blazor.Brimezo.Client.Pages.sucursal.FormularioSucursal.TypeInference.CreateCampoNumero_6<global::System.Int32>(__builder2, 194, 195, "num-interno", 196, "# Interno", 197, () => direccion.Num_int, 198, direccion.Num_int, 199, global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::System.Int32>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, __value => direccion.Num_int = __value, direccion.Num_int)));
+                    __Blazor.Brimezo.Client.Pages.sucursal.FormularioSucursal.TypeInference.CreateCampoNumero_6<global::System.String>(__builder2, 194, 195, "num-interno", 196, "# Interno", 197, () => direccion.Num_int, 198, direccion.Num_int, 199, global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::System.String>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, __value => direccion.Num_int = __value, direccion.Num_int)));
                     __builder2.CloseElement();
                     __builder2.CloseElement();
                     __builder2.AddMarkupContent(200, "\n                    ");
@@ -395,7 +395,7 @@ namespace Brimezo.Client.Pages.sucursal
                     __builder2.CloseComponent();
                     __builder2.AddMarkupContent(209, "\n                            ");
                     // Same Int32 binding as the interior number, writing into Num_ext.
-                    __Blazor.Brimezo.Client.Pages.sucursal.FormularioSucursal.TypeInference.CreateCampoNumero_7<global::System.Int32>(__builder2, 210, 211, "num-externo", 212, "# Externo", 213, () => direccion.Num_ext, 214, direccion.Num_ext, 215, global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::System.Int32>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, __value => direccion.Num_ext = __value, direccion.Num_ext)));
+                    __Blazor.Brimezo.Client.Pages.sucursal.FormularioSucursal.TypeInference.CreateCampoNumero_7<global::System.String>(__builder2, 210, 211, "num-externo", 212, "# Externo", 213, () => direccion.Num_ext, 214, direccion.Num_ext, 215, global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::System.String>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, __value => direccion.Num_ext = __value, direccion.Num_ext)));
                     __builder2.CloseElement();
                     __builder2.CloseElement();
                     __builder2.AddMarkupContent(216, "\n                    ");
@@ -429,7 +429,7 @@ namespace Brimezo.Client.Pages.sucursal
                     __builder2.CloseComponent();
                     __builder2.AddMarkupContent(242, "\n                            ");
                     // Codigo_postal is also bound as an Int32, like the two house numbers.
-                    __Blazor.Brimezo.Client.Pages.sucursal.FormularioSucursal.TypeInference.CreateCampoNumero_9<global::System.Int32>(__builder2, 243, 244, "codigo", 245, "Código Postal", 246, () => direccion.Codigo_postal, 247, direccion.Codigo_postal, 248, global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::System.Int32>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, __value => direccion.Codigo_postal = __value, direccion.Codigo_postal)));
+                    __Blazor.Brimezo.Client.Pages.sucursal.FormularioSucursal.TypeInference.CreateCampoNumero_9<global::System.String>(__builder2, 243, 244, "codigo", 245, "Código Postal", 246, () => direccion.Codigo_postal, 247, direccion.Codigo_postal, 248, global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::System.String>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, __value => direccion.Codigo_postal = __value, direccion.Codigo_postal)));
                     __builder2.CloseElement();
                     __builder2.CloseElement();
                     __builder2.AddMarkupContent(249, "\n                    ");
@@ -682,7 +682,7 @@ namespace Brimezo.Client.Pages.sucursal
                     __builder2.AddMarkupContent(434, "\n                            ");
                     // Writes the entered number back into Num_Telefono through the same value and
                     // callback pair as the other fields.
-                    __Blazor.Brimezo.Client.Pages.sucursal.FormularioSucursal.TypeInference.CreateCampoTexto_18<global::System.Int32>(__builder2, 435, 436, "telefonocontacto", 437, "Teléfono", 438, global::Brimezo.Client.BrimezoBlazor.Enum.InputType.Text, 439, () => contacto.Num_Telefono, 440, contacto.Num_Telefono, 441, global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::System.Int32>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, __value => contacto.Num_Telefono = __value, contacto.Num_Telefono)));
+                    __Blazor.Brimezo.Client.Pages.sucursal.FormularioSucursal.TypeInference.CreateCampoTexto_18<global::System.String>(__builder2, 435, 436, "telefonocontacto", 437, "Teléfono", 438, global::Brimezo.Client.BrimezoBlazor.Enum.InputType.Text, 439, () => contacto.Num_Telefono, 440, contacto.Num_Telefono, 441, global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::System.String>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, __value => contacto.Num_Telefono = __value, contacto.Num_Telefono)));
                     __builder2.CloseElement();
                     __builder2.CloseElement();
                     __builder2.AddMarkupContent(442, "\n                    ");
@@ -828,3 +828,55 @@ namespace Brimezo.Client.Pages.sucursal
     }
 }
 #pragma warning restore 1591
+
+namespace __Blazor.Brimezo.Client.Pages.sucursal.FormularioSucursal
+{
+    using global::System;
+    using global::System.Linq.Expressions;
+    using global::Microsoft.AspNetCore.Components;
+    using global::Microsoft.AspNetCore.Components.Rendering;
+    using global::Brimezo.Client.BrimezoBlazor.Componentes.Input;
+    using InputType = global::Brimezo.Client.BrimezoBlazor.Enum.InputType;
+    /// <summary>
+    /// The generic helpers the form's render code calls to open each generic field with its type
+    /// inferred from the bound value (the markup names no type argument).
+    /// </summary>
+    internal static class TypeInference
+    {
+        static void Abrir<TComponente>(RenderTreeBuilder b, int seq, params (int Seq, string Nombre, object Valor)[] parametros) where TComponente : IComponent
+        {
+            b.OpenComponent<TComponente>(seq);
+            foreach (var p in parametros) b.AddComponentParameter(p.Seq, p.Nombre, p.Valor);
+            b.CloseComponent();
+        }
+        static void Texto<T>(RenderTreeBuilder b, int seq, int s0, string Id, int s1, string Label, int s2, T Value, int s3, EventCallback<T> ValueChanged) => Abrir<CampoTexto<T>>(b, seq, (s0, "Id", Id), (s1, "Label", Label), (s2, "Value", Value), (s3, "ValueChanged", ValueChanged));
+        static void TextoTipo<T>(RenderTreeBuilder b, int seq, int s0, string Id, int s1, string Label, int s2, InputType InputType, int s3, Expression<Func<T>> ValueExpression, int s4, T Value, int s5, EventCallback<T> ValueChanged) => Abrir<CampoTexto<T>>(b, seq, (s0, "Id", Id), (s1, "Label", Label), (s2, "InputType", InputType), (s3, "ValueExpression", ValueExpression), (s4, "Value", Value), (s5, "ValueChanged", ValueChanged));
+        static void Numero<T>(RenderTreeBuilder b, int seq, int s0, string Id, int s1, string Label, int s2, Expression<Func<T>> ValueExpression, int s3, T Value, int s4, EventCallback<T> ValueChanged) => Abrir<CampoNumero<T>>(b, seq, (s0, "Id", Id), (s1, "Label", Label), (s2, "ValueExpression", ValueExpression), (s3, "Value", Value), (s4, "ValueChanged", ValueChanged));
+        static void Casilla<T>(RenderTreeBuilder b, int seq, int s0, string Label, int s1, T Value, int s2, EventCallback<T> ValueChanged) => Abrir<CasillaVerificacion<T>>(b, seq, (s0, "Label", Label), (s1, "Value", Value), (s2, "ValueChanged", ValueChanged));
+        public static void CreateCampoTexto_0<T>(RenderTreeBuilder b, int seq, int s0, string Id, int s1, string Label, int s2, T Value, int s3, EventCallback<T> ValueChanged) => Texto(b, seq, s0, Id, s1, Label, s2, Value, s3, ValueChanged);
+        public static void CreateCampoTexto_1<T>(RenderTreeBuilder b, int seq, int s0, string Id, int s1, string Label, int s2, T Value, int s3, EventCallback<T> ValueChanged) => Texto(b, seq, s0, Id, s1, Label, s2, Value, s3, ValueChanged);
+        public static void CreateCampoTexto_2<T>(RenderTreeBuilder b, int seq, int s0, string Id, int s1, string Label, int s2, T Value, int s3, EventCallback<T> ValueChanged) => Texto(b, seq, s0, Id, s1, Label, s2, Value, s3, ValueChanged);
+        public static void CreateSelectorEnum_3<TEnum>(RenderTreeBuilder b, int seq, int s0, TEnum Value, int s1, EventCallback<TEnum> ValueChanged, int s2, Expression<Func<TEnum>> ValueExpression) where TEnum : struct, Enum => Abrir<SelectorEnum<TEnum>>(b, seq, (s0, "Value", Value), (s1, "ValueChanged", ValueChanged), (s2, "ValueExpression", ValueExpression));
+        public static void CreateCasillaVerificacion_4<T>(RenderTreeBuilder b, int seq, int s0, string Label, int s1, T Value, int s2, EventCallback<T> ValueChanged) => Casilla(b, seq, s0, Label, s1, Value, s2, ValueChanged);
+        public static void CreateCampoTexto_5<T>(RenderTreeBuilder b, int seq, int s0, string Id, int s1, string Label, int s2, InputType InputType, int s3, Expression<Func<T>> ValueExpression, int s4, T Value, int s5, EventCallback<T> ValueChanged) => TextoTipo(b, seq, s0, Id, s1, Label, s2, InputType, s3, ValueExpression, s4, Value, s5, ValueChanged);
+        public static void CreateCampoNumero_6<T>(RenderTreeBuilder b, int seq, int s0, string Id, int s1, string Label, int s2, Expression<Func<T>> ValueExpression, int s3, T Value, int s4, EventCallback<T> ValueChanged) => Numero(b, seq, s0, Id, s1, Label, s2, ValueExpression, s3, Value, s4, ValueChanged);
+        public static void CreateCampoNumero_7<T>(RenderTreeBuilder b, int seq, int s0, string Id, int s1, string Label, int s2, Expression<Func<T>> ValueExpression, int s3, T Value, int s4, EventCallback<T> ValueChanged) => Numero(b, seq, s0, Id, s1, Label, s2, ValueExpression, s3, Value, s4, ValueChanged);
+        public static void CreateCampoTexto_8<T>(RenderTreeBuilder b, int seq, int s0, string Id, int s1, string Label, int s2, InputType InputType, int s3, Expression<Func<T>> ValueExpression, int s4, T Value, int s5, EventCallback<T> ValueChanged) => TextoTipo(b, seq, s0, Id, s1, Label, s2, InputType, s3, ValueExpression, s4, Value, s5, ValueChanged);
+        public static void CreateCampoNumero_9<T>(RenderTreeBuilder b, int seq, int s0, string Id, int s1, string Label, int s2, Expression<Func<T>> ValueExpression, int s3, T Value, int s4, EventCallback<T> ValueChanged) => Numero(b, seq, s0, Id, s1, Label, s2, ValueExpression, s3, Value, s4, ValueChanged);
+        public static void CreateCampoTexto_10<T>(RenderTreeBuilder b, int seq, int s0, string Id, int s1, string Label, int s2, InputType InputType, int s3, Expression<Func<T>> ValueExpression, int s4, T Value, int s5, EventCallback<T> ValueChanged) => TextoTipo(b, seq, s0, Id, s1, Label, s2, InputType, s3, ValueExpression, s4, Value, s5, ValueChanged);
+        public static void CreateCampoTexto_11<T>(RenderTreeBuilder b, int seq, int s0, string Id, int s1, string Label, int s2, InputType InputType, int s3, Expression<Func<T>> ValueExpression, int s4, T Value, int s5, EventCallback<T> ValueChanged) => TextoTipo(b, seq, s0, Id, s1, Label, s2, InputType, s3, ValueExpression, s4, Value, s5, ValueChanged);
+        public static void CreateCampoTexto_12<T>(RenderTreeBuilder b, int seq, int s0, string Id, int s1, string Label, int s2, InputType InputType, int s3, Expression<Func<T>> ValueExpression, int s4, T Value, int s5, EventCallback<T> ValueChanged) => TextoTipo(b, seq, s0, Id, s1, Label, s2, InputType, s3, ValueExpression, s4, Value, s5, ValueChanged);
+        public static void CreateCasillaVerificacion_13<T>(RenderTreeBuilder b, int seq, int s0, string Label, int s1, T Value, int s2, EventCallback<T> ValueChanged) => Casilla(b, seq, s0, Label, s1, Value, s2, ValueChanged);
+        public static void CreateCampoTexto_14<T>(RenderTreeBuilder b, int seq, int s0, string Id, int s1, string Label, int s2, InputType InputType, int s3, Expression<Func<T>> ValueExpression, int s4, T Value, int s5, EventCallback<T> ValueChanged) => TextoTipo(b, seq, s0, Id, s1, Label, s2, InputType, s3, ValueExpression, s4, Value, s5, ValueChanged);
+        public static void CreateCampoTexto_15<T>(RenderTreeBuilder b, int seq, int s0, string Id, int s1, string Label, int s2, InputType InputType, int s3, Expression<Func<T>> ValueExpression, int s4, T Value, int s5, EventCallback<T> ValueChanged) => TextoTipo(b, seq, s0, Id, s1, Label, s2, InputType, s3, ValueExpression, s4, Value, s5, ValueChanged);
+        public static void CreateCampoTexto_16<T>(RenderTreeBuilder b, int seq, int s0, string Id, int s1, string Label, int s2, InputType InputType, int s3, Expression<Func<T>> ValueExpression, int s4, T Value, int s5, EventCallback<T> ValueChanged) => TextoTipo(b, seq, s0, Id, s1, Label, s2, InputType, s3, ValueExpression, s4, Value, s5, ValueChanged);
+        public static void CreateCampoTexto_17<T>(RenderTreeBuilder b, int seq, int s0, string Id, int s1, InputType InputType, int s2, string Label, int s3, Expression<Func<T>> ValueExpression, int s4, T Value, int s5, EventCallback<T> ValueChanged) => TextoTipo(b, seq, s0, Id, s2, Label, s1, InputType, s3, ValueExpression, s4, Value, s5, ValueChanged);
+        public static void CreateCampoTexto_18<T>(RenderTreeBuilder b, int seq, int s0, string Id, int s1, string Label, int s2, InputType InputType, int s3, Expression<Func<T>> ValueExpression, int s4, T Value, int s5, EventCallback<T> ValueChanged) => TextoTipo(b, seq, s0, Id, s1, Label, s2, InputType, s3, ValueExpression, s4, Value, s5, ValueChanged);
+        public static void CreateCampoTexto_19<T>(RenderTreeBuilder b, int seq, int s0, string Id, int s1, string Label, int s2, InputType InputType, int s3, Expression<Func<T>> ValueExpression, int s4, T Value, int s5, EventCallback<T> ValueChanged) => TextoTipo(b, seq, s0, Id, s1, Label, s2, InputType, s3, ValueExpression, s4, Value, s5, ValueChanged);
+        public static void CreateInputFecha_20<T>(RenderTreeBuilder b, int seq, int s0, T Value, int s1, EventCallback<T> ValueChanged) => Abrir<InputFecha<T>>(b, seq, (s0, "Value", Value), (s1, "ValueChanged", ValueChanged));
+        public static void CreateCasillaVerificacion_21<T>(RenderTreeBuilder b, int seq, int s0, string Label, int s1, T Value, int s2, EventCallback<T> ValueChanged) => Casilla(b, seq, s0, Label, s1, Value, s2, ValueChanged);
+        public static void CreateCasillaVerificacion_22<T>(RenderTreeBuilder b, int seq, int s0, string Label, int s1, T Value, int s2, EventCallback<T> ValueChanged) => Casilla(b, seq, s0, Label, s1, Value, s2, ValueChanged);
+        public static void CreateCasillaVerificacion_23<T>(RenderTreeBuilder b, int seq, int s0, string Label, int s1, bool DisableRipple, int s2, T Value, int s3, EventCallback<T> ValueChanged) => Abrir<CasillaVerificacion<T>>(b, seq, (s0, "Label", Label), (s1, "DisableRipple", DisableRipple), (s2, "Value", Value), (s3, "ValueChanged", ValueChanged));
+        public static void CreateCasillaVerificacion_24<T>(RenderTreeBuilder b, int seq, int s0, string Label, int s1, T Value, int s2, EventCallback<T> ValueChanged) => Casilla(b, seq, s0, Label, s1, Value, s2, ValueChanged);
+    }
+}

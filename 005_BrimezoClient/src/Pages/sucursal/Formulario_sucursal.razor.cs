@@ -208,8 +208,8 @@ public partial class Formulario_sucursal : ComponentBase
     /// </summary>
     protected override void OnInitialized()
     {
-        Selected = SelectedPets.Select(x => new SelectorMultipleModel(Value: x.PetId.ToString(), Label: x.Name)).ToList();
-        NotSelected = pets.Select(x => new SelectorMultipleModel(Value: x.PetId.ToString(), Label: x.Name)).ToList();
+        Selected = SelectedPets.Select(x => new SelectorMultipleModel(llave: x.PetId.ToString(), valor: x.Name)).ToList();
+        NotSelected = pets.Select(x => new SelectorMultipleModel(llave: x.PetId.ToString(), valor: x.Name)).ToList();
     }
 
     private List<string> events = new List<string>();
