@@ -27,7 +27,8 @@ public partial class ConciliacionComprasController : ControllerBase
         var sesion = await ObtenerSesion();
         // Each early return disposes this transaction uncommitted, which rolls it back, and
         // nothing has been saved before the final save anyway.
-        await using var tx = await context.Database.BeginTransactionAsync();
+        // The retrying execution strategy set in Startup refuses a transaction opened directly, so it runs through TransaccionResiliente.
+        return await Helpers.TransaccionResiliente.EjecutarAsync<ActionResult<List<Guid>>>(context, async tx => {
         var orden = await CargarOrdenCompra(ordenId, sesion.inquilinoId, true);
         if (orden == null) return NotFound();
         // Filtering by tenant as well as order id keeps a caller from approving another tenant's
@@ -106,5 +107,6 @@ public partial class ConciliacionComprasController : ControllerBase
         await context.SaveChangesAsync();
         await tx.CommitAsync();
         return Ok(cuentas);
+        });
     }
 }

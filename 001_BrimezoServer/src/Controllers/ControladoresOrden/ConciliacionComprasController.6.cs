@@ -126,12 +126,14 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                     cuenta.CuentasPorPagarId);
             }
 
-            using var tx = await this.context.Database.BeginTransactionAsync();
+            // The retrying execution strategy set in Startup refuses a transaction opened directly, so it runs through TransaccionResiliente.
+            return await Helpers.TransaccionResiliente.EjecutarAsync<ActionResult<Guid>>(this.context, async tx => {
 
             await this.context.SaveChangesAsync();
             await tx.CommitAsync();
 
             return pago.PagoProveedorId;
+            }, false);
         }
     }
 }

@@ -36,7 +36,8 @@ public partial class ConciliacionComprasController : ControllerBase
         var recalcular = false;
         // The transaction opens before the idempotency lookup, so all reads and writes run inside
         // it; any early return disposes it uncommitted, which rolls it back.
-        await using var tx = await context.Database.BeginTransactionAsync();
+        // The retrying execution strategy set in Startup refuses a transaction opened directly, so it runs through TransaccionResiliente.
+        return await Helpers.TransaccionResiliente.EjecutarAsync<ActionResult<Guid>>(context, async tx => {
         var existente = await context.TransaccionArticulos.AsNoTracking()
             .FirstOrDefaultAsync(x => x.InquilinoId == sesion.inquilinoId && x.IdempotencyKey == dto.IdempotencyKey);
         if (existente is not null)
@@ -197,6 +198,7 @@ public partial class ConciliacionComprasController : ControllerBase
         await tx.CommitAsync();
         recalcular = true;
         return aplicado.TransaccionArticulosId;
+        });
     }
 
     /// <summary>

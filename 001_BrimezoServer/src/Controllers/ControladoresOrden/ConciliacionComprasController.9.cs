@@ -83,7 +83,8 @@ public partial class ConciliacionComprasController : ControllerBase
 
         // Disposing the transaction without CommitAsync rolls it back. An exception in
         // SaveChangesAsync therefore leaves neither the invoice nor the order changes stored.
-        await using var tx = await context.Database.BeginTransactionAsync();
+        // The retrying execution strategy set in Startup refuses a transaction opened directly, so it runs through TransaccionResiliente.
+        return await Helpers.TransaccionResiliente.EjecutarAsync<ActionResult<Guid>>(context, async tx => {
         // Lines keep the request order and get Orden_linea numbers starting at 1. FechaRecepcion
         // uses the server's local clock.
         var factura = new FacturaProveedor
@@ -120,5 +121,6 @@ public partial class ConciliacionComprasController : ControllerBase
         await tx.CommitAsync();
         recalcular = true;
         return factura.FacturaProveedorId;
+        });
     }
 }

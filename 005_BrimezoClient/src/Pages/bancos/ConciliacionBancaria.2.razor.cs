@@ -36,38 +36,83 @@ using Brimezo.Shared.Models.CuentasparaBancos;
 
 namespace Brimezo.Client.Pages.bancos
 {
+    // Route stands on the part built in ConciliacionBancaria.razor.cs.
+#if false
     [Route("/bancos/conciliacion")]
+#endif
     public partial class ConciliacionBancaria : ComponentBase
     {
         #region Estado
 
+        // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
+#if false
         /// <summary>
         /// Busy flags. Each one is raised before a request and lowered when it ends, and the render
         /// code reads them to show spinners, change button captions and disable buttons. Cargando
         /// starts true, so the first render shows the loading bar before the account list arrives.
         /// </summary>
         private bool Cargando = true;
+#endif
+        // Repeat of the copy built in ConciliacionBancaria.razor.cs.
+#if false
         private bool CargandoMovimientos = false;
+#endif
+        // Repeat of the copy built in ConciliacionBancaria.razor.cs.
+#if false
         private bool SubiendoArchivo = false;
+#endif
+        // Repeat of the copy built in ConciliacionBancaria.razor.cs.
+#if false
         private bool Importando = false;
+#endif
+        // Repeat of the copy built in ConciliacionBancaria.razor.cs.
+#if false
         private bool ConciliandoLote = false;
+#endif
+        // Repeat of the copy built in ConciliacionBancaria.razor.cs.
+#if false
         private bool CargandoDocumentos = false;
+#endif
+        // Repeat of the copy built in ConciliacionBancaria.razor.cs.
+#if false
         private bool CargandoComplementos = false;
+#endif
         // Repeat of the copy built in ConciliacionBancaria.razor.cs.
 #if false
         private bool GuardandoAsignacion = false;
 #endif
+        // Repeat of the copy built in ConciliacionBancaria.razor.cs.
+#if false
         private bool GenerandoPolizas = false;
+#endif
+        // Repeat of the copy built in ConciliacionBancaria.razor.cs.
+#if false
         private bool AplicandoReglas = false;
+#endif
+        // Repeat of the copy built in ConciliacionBancaria.razor.cs.
+#if false
         private bool GuardandoRegla = false;
+#endif
+        // Repeat of the copy built in ConciliacionBancaria.razor.cs.
+#if false
         private bool CargandoResumen = false;
+#endif
+        // Repeat of the copy built in ConciliacionBancaria.razor.cs.
+#if false
         /// <summary>
         /// The three ModalContent components are always in the render tree, and these flags only
         /// toggle their EsVisible parameter.
         /// </summary>
         private bool ModalAsignarVisible = false;
+#endif
+        // Repeat of the copy built in ConciliacionBancaria.razor.cs.
+#if false
         private bool ModalIgnorarVisible = false;
+#endif
+        // Repeat of the copy built in ConciliacionBancaria.razor.cs.
+#if false
         private bool ModalReglasVisible = false;
+#endif
         // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
 #if false
         /// <summary>
@@ -76,11 +121,14 @@ namespace Brimezo.Client.Pages.bancos
         /// </summary>
         private bool SoloPendientes = true;
 #endif
+        // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
+#if false
         /// <summary>
         /// Active tab key. BuildRenderTree and CambiarTab compare it with the literals depositos,
         /// retiros, complementos and resumen, so any other value renders no tab body.
         /// </summary>
         private string Tab = "depositos";
+#endif
 
         /// <summary>
         /// Invoked once in OnInitializedAsync, with the page title and with false, before any data
@@ -90,19 +138,31 @@ namespace Brimezo.Client.Pages.bancos
         private EventCallback<bool> CambiarBotonGuardar;
         private EventCallback<EventCallback<object>> GuardarClick;
 
+        // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
+#if false
         private List<CuentasBancarias> Cuentas = [];
+#endif
+        // Repeat of the copy built in ConciliacionBancaria.razor.cs.
+#if false
         /// <summary>
         /// Id of the chosen bank account, kept as the raw option value. Every consumer runs
         /// Guid.TryParse on it and does nothing when it is empty or not a Guid.
         /// </summary>
         private string CuentaSeleccionadaId = string.Empty;
+#endif
 
+        // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
+#if false
         private List<ImportacionResumenDTO> Importaciones = [];
+#endif
+        // Repeat of the copy built in ConciliacionBancaria.razor.cs.
+#if false
         /// <summary>
         /// Selected import id as a string. An empty value makes the movement, complement, rule and
         /// policy actions return early.
         /// </summary>
         private string ImportacionSeleccionadaId = string.Empty;
+#endif
         // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
 #if false
         /// <summary>
@@ -116,18 +176,27 @@ namespace Brimezo.Client.Pages.bancos
 #endif
 
         // Vista previa del archivo antes de importar.
+        // Repeat of the copy built in ConciliacionBancaria.razor.cs.
+#if false
         private ArchivoEstadoCuentaPreviewDTO? Preview;
+#endif
+        // Repeat of the copy built in ConciliacionBancaria.razor.cs.
+#if false
         /// <summary>
         /// Name of the uploaded file, shown in the preview card header.
         /// </summary>
         private string ArchivoNombre = string.Empty;
+#endif
 
+        // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
+#if false
         /// <summary>
         /// All movements of the selected import, deposits and withdrawals together. Depositos,
         /// Retiros and DepositosPendientes are views over this list, and the row actions update its
         /// entries instead of reloading it.
         /// </summary>
         private List<MovimientoBancarioDTO> Movimientos = [];
+#endif
         // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
 #if false
         /// <summary>
@@ -153,10 +222,16 @@ namespace Brimezo.Client.Pages.bancos
 #endif
 
         // Complementos de pago (REP) de la importación seleccionada.
+        // Repeat of the copy built in ConciliacionBancaria.razor.cs.
+#if false
         private List<ComplementoPendienteDTO>? Complementos;
+#endif
 
         // Resumen del avance de conciliación por importación.
+        // Repeat of the copy built in ConciliacionBancaria.razor.cs.
+#if false
         private ResumenConciliacionPorImportacionDTO? ResumenDetalle;
+#endif
 
         // Ids de pagos/movimientos que se están tocando en este momento (evita dobles clics).
         // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
@@ -165,9 +240,12 @@ namespace Brimezo.Client.Pages.bancos
 #endif
 
         // Sugerencias automáticas
+        // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
+#if false
         private IEnumerable<MovimientoBancarioDTO> DepositosPendientes => Movimientos
             .Where(x => x.TipoMovimiento == TipoMovimientoBancario.Deposito
                      && x.Estado == EstadoMovimientoBancario.Pendiente);
+#endif
 
         // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
 #if false
@@ -182,7 +260,10 @@ namespace Brimezo.Client.Pages.bancos
 #endif
 
         // Diálogo de asignar (crear pago nuevo directo desde el movimiento)
+        // Repeat of the copy built in ConciliacionBancaria.razor.cs.
+#if false
         private MovimientoBancarioDTO? MovimientoAsignar;
+#endif
         // Repeat of the copy built in ConciliacionBancaria.razor.cs.
 #if false
         /// <summary>
@@ -191,7 +272,10 @@ namespace Brimezo.Client.Pages.bancos
         /// </summary>
         private List<Cliente>? Clientes;
 #endif
+        // Repeat of the copy built in ConciliacionBancaria.razor.cs.
+#if false
         private Cliente? ClienteAsignar;
+#endif
         // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
 #if false
         /// <summary>
@@ -220,15 +304,24 @@ namespace Brimezo.Client.Pages.bancos
 #endif
 
         // Diálogo de ignorar
+        // Repeat of the copy built in ConciliacionBancaria.razor.cs.
+#if false
         private MovimientoBancarioDTO? MovimientoIgnorar;
+#endif
+        // Repeat of the copy built in ConciliacionBancaria.razor.cs.
+#if false
         /// <summary>
         /// Reason typed in the ignore modal. It is reset to empty each time the modal opens and
         /// sent as null when blank.
         /// </summary>
         private string MotivoIgnorar = string.Empty;
+#endif
 
         // Reglas de clasificación automática.
+        // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
+#if false
         private List<ReglaClasificacionDTO>? Reglas;
+#endif
         // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
 #if false
         /// <summary>
@@ -237,21 +330,30 @@ namespace Brimezo.Client.Pages.bancos
         /// </summary>
         private readonly ReglaClasificacionDTO ReglaForm = new ReglaClasificacionDTO();
 #endif
+        // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
+#if false
         /// <summary>
         /// Rule scope kept as an int so the select can bind to it. GuardarRegla casts it to
         /// AplicaClasificacion just before saving; 0 is the default option.
         /// </summary>
         private int AplicaAForm = 0;
+#endif
+        // Repeat of the copy built in ConciliacionBancaria.razor.cs.
+#if false
         /// <summary>
         /// Chart of accounts for the rule modal, fetched on the first opening. It stays null if
         /// that request fails, and the account selector then shows a spinner.
         /// </summary>
         private List<CuentasContables>? ListaCuentasContables;
+#endif
+        // Repeat of the copy built in ConciliacionBancaria.razor.cs.
+#if false
         /// <summary>
         /// Account chosen in the rule form. It is required only when the rule action is
         /// CuentaContable.
         /// </summary>
         private CuentasContables? CuentaContableForm;
+#endif
 
         #endregion
 
@@ -288,6 +390,8 @@ namespace Brimezo.Client.Pages.bancos
         }
 #endif
 
+        // Loading built in ConciliacionBancaria.3.razor.cs (CargarImportaciones).
+#if false
         /// <summary>
         /// Replaces the import list for an account, selects its first entry and drops any pending
         /// preview. When the account has no imports, the movement, complement and summary state is
@@ -318,7 +422,10 @@ namespace Brimezo.Client.Pages.bancos
             // StateHasChanged when it finishes, so the summary appears whenever it arrives.
             _ = CargarResumenAsync();
         }
+#endif
 
+        // Loading built in ConciliacionBancaria.3.razor.cs (CargarMovimientos).
+#if false
         /// <summary>
         /// Loads the movements and then the complements of the selected import, one after the
         /// other. With no valid import id it leaves the current lists as they are. The early
@@ -338,6 +445,7 @@ namespace Brimezo.Client.Pages.bancos
             Complementos = await _depositosPendientes.ObtenerComplementosAsync(importacionId);
             CargandoMovimientos = false;
         }
+#endif
 
         #endregion
 
@@ -628,6 +736,8 @@ namespace Brimezo.Client.Pages.bancos
         }
 #endif
 
+        // Conciliation built in ConciliacionBancaria.3.razor.cs (ConciliarConPago).
+#if false
         /// <summary>
         /// Confirms a single row that has a suggested payment; a movement without one is skipped.
         /// The bool from Conciliar is discarded because the alerts already report the outcome.
@@ -640,7 +750,10 @@ namespace Brimezo.Client.Pages.bancos
             }
             _ = await Conciliar(movimiento, movimiento.PagoSugeridoId.Value);
         }
+#endif
 
+        // Conciliation built in ConciliacionBancaria.3.razor.cs (ConciliarConPago).
+#if false
         /// <summary>comitea una conciliación (desde el botón directo o desde el diálogo de asignar).</summary>
         private async Task<bool> Conciliar(MovimientoBancarioDTO movimiento, long pagoId)
         {
@@ -687,6 +800,7 @@ namespace Brimezo.Client.Pages.bancos
             // already shown its own alert.
             return true;
         }
+#endif
 
         // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
 #if false
@@ -844,6 +958,8 @@ namespace Brimezo.Client.Pages.bancos
         }
 #endif
 
+        // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
+#if false
         /// <summary>
         /// Resets the shared form to a new rule: no id (so GuardarRegla will POST), empty pattern,
         /// scope 0, action Ignorar, priority 100, active and no account. It is also the handler of
@@ -860,6 +976,7 @@ namespace Brimezo.Client.Pages.bancos
             ReglaForm.Activa = true;
             CuentaContableForm = null;
         }
+#endif
 
         // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
 #if false
@@ -1012,6 +1129,8 @@ namespace Brimezo.Client.Pages.bancos
         }
 #endif
 
+        // Loading built in ConciliacionBancaria.3.razor.cs (CargarComplementos).
+#if false
         /// <summary>
         /// Reloads the complements of the selected import. The finally lowers the flag even when
         /// the request throws, and the exception then reaches the caller.
@@ -1035,7 +1154,10 @@ namespace Brimezo.Client.Pages.bancos
                 StateHasChanged();
             }
         }
+#endif
 
+        // Loading built in ConciliacionBancaria.3.razor.cs (CargarResumenDetalle).
+#if false
         /// <summary>
         /// Loads the summary of the selected import, or passes null when no import id parses.
         /// Errors clear the summary and show an alert instead of being thrown, which is what allows
@@ -1062,6 +1184,7 @@ namespace Brimezo.Client.Pages.bancos
                 StateHasChanged();
             }
         }
+#endif
 
         // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
 #if false
@@ -1180,6 +1303,8 @@ namespace Brimezo.Client.Pages.bancos
 
         #region Diálogo de asignar
 
+        // Assignment dialog built in ConciliacionBancaria.6.razor.cs (modalAsignarOpenClick).
+#if false
         /// <summary>
         /// Prepares the assign modal for one deposit. It sets the movement, clears any earlier
         /// customer and rows, shows the modal and loads the customers once.
@@ -1194,6 +1319,7 @@ namespace Brimezo.Client.Pages.bancos
             Clientes ??= await _depositosPendientes.ObtenerClientesAsync();
             StateHasChanged();
         }
+#endif
 
         // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
 #if false
@@ -1324,6 +1450,8 @@ namespace Brimezo.Client.Pages.bancos
         }
 #endif
 
+        // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
+#if false
         /// <summary>
         /// Hides the assign modal and drops its movement and rows. The chosen customer and the
         /// customer list are kept; AbrirAsignar resets the customer.
@@ -1335,6 +1463,7 @@ namespace Brimezo.Client.Pages.bancos
             DocumentosAsignar.Clear();
             StateHasChanged();
         }
+#endif
 
         // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
 #if false
@@ -1364,6 +1493,8 @@ namespace Brimezo.Client.Pages.bancos
 
         #region Helpers
 
+        // In-memory update of the excluded Conciliar; ConciliacionBancaria.3.razor.cs reloads instead (RefrescarTodo).
+#if false
         /// <summary>Reemplaza el movimiento de la lista por el que devolvió el servidor.</summary>
         private void ReemplazarEnMemoria(MovimientoBancarioDTO? actualizado)
         {
@@ -1379,7 +1510,10 @@ namespace Brimezo.Client.Pages.bancos
                 Movimientos[indice] = actualizado;
             }
         }
+#endif
 
+        // In-memory update of the excluded Conciliar; ConciliacionBancaria.3.razor.cs reloads instead (RefrescarTodo).
+#if false
         /// <summary>
         /// Keeps the selected import's counters in step with one state change without asking the
         /// server. Example: conciliating a pending deposit of 500.00 lowers DepositosPendientes by
@@ -1439,7 +1573,10 @@ namespace Brimezo.Client.Pages.bancos
                 ImportacionActual.DepositosIgnoradosMonto += monto;
             }
         }
+#endif
 
+        // In-memory update of the excluded Conciliar; ConciliacionBancaria.3.razor.cs reloads instead (RefrescarTodo).
+#if false
         /// <summary>
         /// Copies only these fields. Everything else on the row, such as the suggested payment and
         /// its confidence, keeps its old value.
@@ -1458,7 +1595,10 @@ namespace Brimezo.Client.Pages.bancos
             movimiento.DepositosClasificados = actualizado.DepositosClasificados;
             movimiento.DepositosPendientes = actualizado.DepositosPendientes;
         }
+#endif
 
+        // Confidence badge built in ConciliacionBancaria.4.razor.cs (ConfianzaBadge).
+#if false
         /// <summary>
         /// Marca de confianza de la sugerencia automática: bolita de color con el detalle del motivo
         /// en el tooltip (origen, cliente, monto y diferencia, factura).
@@ -1498,6 +1638,7 @@ namespace Brimezo.Client.Pages.bancos
 
             return (color, titulo);
         }
+#endif
 
         // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
 #if false
@@ -1544,6 +1685,8 @@ namespace Brimezo.Client.Pages.bancos
         }
 #endif
 
+        // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
+#if false
         /// <summary>
         /// Any value other than SoloDepositos and SoloRetiros reads as deposits and withdrawals.
         /// </summary>
@@ -1553,6 +1696,7 @@ namespace Brimezo.Client.Pages.bancos
             AplicaClasificacion.SoloRetiros => "Solo retiros",
             _ => "Depósitos y retiros"
         };
+#endif
 
         // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
 #if false
@@ -1564,6 +1708,8 @@ namespace Brimezo.Client.Pages.bancos
             valor.Length <= max ? valor : valor[..max] + "…";
 #endif
 
+        // Repeat of the copy built in ConciliacionBancaria.5.razor.cs.
+#if false
         /// <summary>
         /// Documento que se puede asignar a un depósito: pago pendiente o factura/orden con saldo.
         /// </summary>
@@ -1586,6 +1732,7 @@ namespace Brimezo.Client.Pages.bancos
 
             public string Etiqueta => Documento.Etiqueta;
         }
+#endif
 
         #endregion
 
@@ -1997,7 +2144,7 @@ namespace Brimezo.Client.Pages.bancos
             b.AddContent(144, "Depósitos (");
             // The count follows SoloPendientes, so with the switch on this tab counts pending
             // deposits only.
-            b.AddContent(145, Depositos.Count);
+            b.AddContent(145, Depositos.Count());
             b.AddContent(146, ")");
             b.CloseElement();
             b.CloseElement();
@@ -2012,7 +2159,7 @@ namespace Brimezo.Client.Pages.bancos
             b.AddComponentParameter(155, "Icon", "fas fa-arrow-up mr-1");
             b.CloseComponent();
             b.AddContent(156, "Retiros (");
-            b.AddContent(157, Retiros.Count);
+            b.AddContent(157, Retiros.Count());
             b.AddContent(158, ")");
             b.CloseElement();
             b.CloseElement();

@@ -16,6 +16,7 @@ using Brimezo.Client.Helpers;
 using Brimezo.Client.Repositorios;
 using Brimezo.Shared.DTOs;
 using Brimezo.Shared.Models.ClienteModel;
+using Brimezo.Shared.Models.CFDI;
 using Brimezo.Shared.Models.Conciliacion;
 using Brimezo.Shared.Models.CuentasparaBancos;
 using Brimezo.Shared.Models.Ordenes;

@@ -238,7 +238,7 @@ public partial class ConciliacionBancaria
             // The lambda captures this iteration's m and sug, so each row's button acts on its own
             // movement even though all rows share the sequence numbers.
             AgregarBoton(builder, 429, "btn btn-falcon-default btn-sm mr-1",
-                EventCallback.Factory.Create<MouseEventArgs>(this, () => AbrirAsignacion(m, sug)),
+                EventCallback.Factory.Create<MouseEventArgs>(this, () => modalAsignarOpenClick(sug, m)),
                 "Elegir cliente y documentos manualmente", "fas fa-hand-pointer");
             builder.AddMarkupContent(437, " ");
             AgregarBoton(builder, 438, "btn btn-falcon-default btn-sm",

@@ -38,7 +38,7 @@ namespace Brimezo.Client.Pages.bancos
             {
                 // If the suggested Id is not in the list, nothing is preselected and the dialog
                 // opens empty.
-                var cli = Clientes.FirstOrDefault(c => c.Id == sug.ClienteId!.Value);
+                var cli = Clientes.FirstOrDefault(c => c.ClienteId == sug.ClienteId!.Value);
                 if (cli is not null)
                     await ClienteAsignarCambiado(cli);
             }

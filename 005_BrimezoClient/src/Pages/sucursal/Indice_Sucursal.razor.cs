@@ -183,6 +183,10 @@ public class Indice_Sucursal : ComponentBase
     /// </summary>
     public List<Brimezo.Shared.Models.Nomina.Sucursal> ListaSucursal { get; set; }
     private TablaDiseño<Brimezo.Shared.Models.Nomina.Sucursal> TablaSucursal{get;set;}
+    protected override async Task OnInitializedAsync()
+    {
+        ListaSucursal = (await repositorio.Get<List<Brimezo.Shared.Models.Nomina.Sucursal>>("api/Sucursal")).Response;
+    }
     /// <summary>
     /// The method waits for the confirmation dialog and does nothing further if the user declines.
     /// Otherwise it issues a DELETE to /api/Sucursal/{id}. Example: for Nombre "Centro" the prompt
