@@ -4,10 +4,10 @@
 #                                  outside-services stand-in, in the background; does nothing for those already up.
 #   scripts/brimezo.sh servidor    the same, then the server in the foreground on http://127.0.0.1:8080
 #                                  (it serves the client at /; its schema is created on first start).
-# Data lives under $BRIMEZO_DATA (default ~/.local/share/brimezo-dev). Run as root (PostgreSQL runs as postgres).
+# Data lives under $BRIMEZO_DATA (default /var/lib/brimezo-dev, where the postgres user can reach it). Run as root (PostgreSQL runs as postgres).
 set -euo pipefail
 cd "$(dirname "$0")/.."
-DATA="${BRIMEZO_DATA:-$HOME/.local/share/brimezo-dev}"
+DATA="${BRIMEZO_DATA:-/var/lib/brimezo-dev}"
 PG=/usr/lib/postgresql/15/bin
 mkdir -p "$DATA"
 
