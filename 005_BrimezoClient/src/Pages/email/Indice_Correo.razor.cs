@@ -1,5 +1,5 @@
 /*
- * Renders an admin-only table of e-mails inside a card. The card header offers a "new" action that
+ * Renders an admin-only table of the company's e-mails (api/Correo, which refreshes their delivery state) inside a card. The card header offers a "new" action that
  * points to crear-correo. The card body hands ListadeCorreos to a generic table component, along
  * with a header fragment and a per-row template. ConstruirCabecera supplies the column titles.
  * ConstruirFila builds each row from one Correo and picks the event-time and status cells from the
@@ -36,6 +36,13 @@ namespace Brimezo.Client.Pages.email
         /// here appears after the next render.
         /// </summary>
         public List<Correo>? ListadeCorreos { get; set; }
+
+        protected override async Task OnInitializedAsync()
+        {
+            var respuesta = await repositorio.Get<List<Correo>>("api/Correo");
+            if (respuesta.Error) await mostrarMensajes.MostrarMensajeError(await respuesta.GetBody());
+            else ListadeCorreos = respuesta.Response;
+        }
 
         /// <summary>
         /// Sequence numbers are fixed constants for each call site, not counters. The renderer

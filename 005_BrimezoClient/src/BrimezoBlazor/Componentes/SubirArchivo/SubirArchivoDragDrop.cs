@@ -2,7 +2,8 @@
  * The upload dialog shown through IModalService: files dropped on the area or picked with it
  * (XML, PDF or images) are sent one by one to api/Upload, which stores them for the company
  * (an XML is read as a CFDI). Errors are shown per file; when all files are done the modal closes
- * with the number uploaded, so the page behind it reloads its list.
+ * with the id of the last file stored (the callers link it as a photo or attachment, or reload their list),
+ * or cancelled when none was stored.
  */
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
@@ -29,6 +30,7 @@ namespace Brimezo.Client.BrimezoBlazor.Componentes.SubirArchivo
         {
             subiendo = true;
             int subidos = 0;
+            Guid ultimo = Guid.Empty;
             var archivos = e.GetMultipleFiles(50);
             foreach (var archivo in archivos)
             {
@@ -44,9 +46,10 @@ namespace Brimezo.Client.BrimezoBlazor.Componentes.SubirArchivo
                     continue;
                 }
                 subidos++;
+                ultimo = respuesta.Response;
             }
             subiendo = false;
-            modal.Close(ModalResult.Ok(subidos));
+            modal.Close(subidos > 0 ? ModalResult.Ok(ultimo) : ModalResult.Cancel());
         }
 
         protected override void BuildRenderTree(RenderTreeBuilder builder)

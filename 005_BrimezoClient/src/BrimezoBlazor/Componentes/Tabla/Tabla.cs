@@ -1,6 +1,7 @@
 /*
  * A table over Items: Cabecera holds the header cells, Filas draws the cells of one item's row,
- * Pie the footer; when there are no items the SinRegistros content fills one row.
+ * Pie the footer; when there are no items the SinRegistros content fills one row. Pages name the
+ * fragments in English or in Spanish: TableHeader/Cabecera, RowTemplate/Filas, TableFooter/Pie.
  */
 using System.Collections.Generic;
 using Microsoft.AspNetCore.Components;
@@ -29,6 +30,9 @@ namespace Brimezo.Client.BrimezoBlazor.Componentes.Tabla
         /// </summary>
         [Parameter] public RenderFragment<TItem> Filas { get; set; }
         [Parameter] public RenderFragment Pie { get; set; }
+        [Parameter] public RenderFragment TableHeader { get => Cabecera; set => Cabecera = value; }
+        [Parameter] public RenderFragment<TItem> RowTemplate { get => Filas; set => Filas = value; }
+        [Parameter] public RenderFragment TableFooter { get => Pie; set => Pie = value; }
         /// <summary>
         /// Contenido cuando no hay registros.
         /// </summary>
