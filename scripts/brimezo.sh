@@ -48,6 +48,7 @@ case "${1:-}" in
   servidor)
     servicios
     dotnet build 001_BrimezoServer -v q -nologo -clp:ErrorsOnly
-    cd 001_BrimezoServer && ASPNETCORE_ENVIRONMENT="${ASPNETCORE_ENVIRONMENT:-Development}" exec dotnet bin/Debug/net10.0/Brimezo.Server.dll ;;
+    # The server was written for Mexican Spanish machines (dates such as 31/1/2021 are parsed in that culture).
+    cd 001_BrimezoServer && LANG=es_MX.UTF-8 ASPNETCORE_ENVIRONMENT="${ASPNETCORE_ENVIRONMENT:-Development}" exec dotnet bin/Debug/net10.0/Brimezo.Server.dll ;;
   *) echo "usage: $0 servicios|servidor" >&2; exit 2 ;;
 esac

@@ -113,7 +113,7 @@ namespace Brimezo.Server
 
                 options
                     .AddInterceptors(serviceProvider.GetRequiredService<DatabasePerformanceInterceptor>())
-                    .ConfigureWarnings(w => w.Ignore(Microsoft.EntityFrameworkCore.Diagnostics.RelationalEventId.PendingModelChangesWarning));
+                    .ConfigureWarnings(w => w.Ignore(Microsoft.EntityFrameworkCore.Diagnostics.RelationalEventId.PendingModelChangesWarning, Microsoft.EntityFrameworkCore.Diagnostics.CoreEventId.NavigationBaseIncludeIgnored));
             });
             services.AddDbContext<AsistenciaCarpinteriaDB>((serviceProvider, options) =>
             {
@@ -352,6 +352,7 @@ namespace Brimezo.Server
                 using var scope = serviceProvider.CreateScope();
                 var context = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
                 context.Database.Migrate();
+                scope.ServiceProvider.GetRequiredService<AsistenciaCarpinteriaDB>().Database.Migrate();
                 // El catalogo contable base es por empresa: el script global solo lo siembra
                 // para la empresa por defecto, asi que aqui se completa en las demas (idempotente).
                 try

@@ -213,7 +213,8 @@ namespace ServiciosExternos
                 FechaTimbrado = DateTime.Now,
             };
             var fechaTimbrado = timbre.FechaTimbrado.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
-            var uuidTexto = timbre.Uuid.ToString().ToUpperInvariant();
+            // En minúsculas, como lo buscan XmlController y el resto del servidor en Mongo.
+            var uuidTexto = timbre.Uuid.ToString();
             var cadenaTfd = $"||1.1|{uuidTexto}|{fechaTimbrado}|{RfcProvCertif}|{selloCfd}|{sat.NoCertificado}||";
             complemento.Add(new XElement(Tfd + "TimbreFiscalDigital",
                 new XAttribute(Xsi + "schemaLocation", "http://www.sat.gob.mx/TimbreFiscalDigital http://www.sat.gob.mx/sitio_internet/cfd/TimbreFiscalDigital/TimbreFiscalDigitalv11.xsd"),

@@ -5,8 +5,9 @@
  * token. Each instance keeps the messages it sent and received. Incoming messages (what a customer
  * would send) are given to POST /waapi/entrantes/{instanceId} {from, body, notifyName,
  * media{mimetype, filename, data}}; like WAAPI, the instance then posts the "message" webhook to
- * Waapi:WebhookUrl ({instanceId} is replaced), signed in x-waapi-hmac with Waapi:WebhookSecret when
- * one is set, and serves the attachment through get-message-media.
+ * Waapi:WebhookUrl ({instanceId} is replaced; default the local server's webhooks/waapi/message),
+ * signed in x-waapi-hmac with Waapi:WebhookSecret (default the secret the server's settings give
+ * its local account), and serves the attachment through get-message-media.
  */
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
@@ -114,14 +115,14 @@ namespace ServiciosExternos
                 }.ToJsonString();
 
                 var resultado = new JsonObject { ["messageId"] = mensaje.Id, ["webhook"] = JsonNode.Parse(webhook) };
-                var url = configuracion["Waapi:WebhookUrl"];
+                var url = configuracion["Waapi:WebhookUrl"] ?? "http://127.0.0.1:8080/webhooks/waapi/message";
                 if (!string.IsNullOrWhiteSpace(url))
                 {
                     using var envio = new HttpRequestMessage(HttpMethod.Post, url.Replace("{instanceId}", instanceId))
                     {
                         Content = new StringContent(webhook, Encoding.UTF8, "application/json")
                     };
-                    var secreto = configuracion["Waapi:WebhookSecret"];
+                    var secreto = configuracion["Waapi:WebhookSecret"] ?? "local-waapi-secret";
                     if (!string.IsNullOrWhiteSpace(secreto))
                         envio.Headers.Add("x-waapi-hmac", Convert.ToHexString(
                             HMACSHA256.HashData(Encoding.UTF8.GetBytes(secreto), Encoding.UTF8.GetBytes(webhook))).ToLowerInvariant());

@@ -318,6 +318,9 @@ public class WorkItemsController : ControllerBase
         // interpolated id sent as a parameter; the new rows below are only written by
         // SaveChangesAsync.
         await context.Database.ExecuteSqlInterpolatedAsync($"DELETE FROM TareaEmpleadosAsignados WHERE TareaId = {id};");
+        // The rows loaded with the task are gone from the database; stop tracking them so the new ones can be added.
+        tarea.EmpleadosAsignados.ToList().ForEach(x => context.Entry(x).State = EntityState.Detached);
+        tarea.EmpleadosAsignados.Clear();
 
         foreach (var empleadoId in empleadosValidos)
         {

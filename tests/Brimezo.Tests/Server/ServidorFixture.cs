@@ -35,7 +35,7 @@ public sealed class ServidorFixture : WebApplicationFactory<Startup>
             ["Logging:LogLevel:Default"] = "Warning",
         }));
 
-    /// <summary>A company with an active user, and a bearer token for that user with the admin role.</summary>
+    /// <summary>A company with an active user, and a bearer token for that user with the admin role in that company (as sign-in gives it).</summary>
     public async Task<(Guid Empresa, string Token)> AdministradorAsync()
     {
         using var alcance = Services.CreateScope();
@@ -46,7 +46,7 @@ public sealed class ServidorFixture : WebApplicationFactory<Startup>
         await db.SaveChangesAsync();
         var llave = alcance.ServiceProvider.GetRequiredService<IConfiguration>()["jwt:key"]!;
         string token = new JwtSecurityTokenHandler().WriteToken(new JwtSecurityToken(
-            claims: [new Claim(ClaimTypes.NameIdentifier, id), new Claim(ClaimTypes.Role, "admin")],
+            claims: [new Claim(ClaimTypes.NameIdentifier, id), new Claim(ClaimTypes.Role, "admin"), new Claim("InquilinoId", inquilino.InquilinoId.ToString())],
             expires: DateTime.UtcNow.AddMinutes(10),
             signingCredentials: new SigningCredentials(new SymmetricSecurityKey(Encoding.UTF8.GetBytes(llave)), SecurityAlgorithms.HmacSha256)));
         return (inquilino.InquilinoId, token);

@@ -214,6 +214,96 @@ namespace Brimezo.Server.Controllers.ControladoresCuentasBancarias
         }
 
         /// <summary>
+        /// One account's detail (/cuenta-bancaria/{id}): its summary and balance, movement counts by
+        /// state, the latest 100 movements, its statement imports and its log, newest first.
+        /// </summary>
+        [HttpGet("administracion/{id:guid}/detalle")]
+        public async Task<ActionResult<CuentaBancariaDetalleDTO>> GetDetalleAdministracion(Guid id)
+        {
+            var user = await _userManager.GetUserAsync(HttpContext.User);
+            if (user is null)
+                return Unauthorized();
+
+            var cuenta = await context.CuentasBancarias.AsNoTracking()
+                .Include(x => x.Bancos).Include(x => x.CuentasContables).Include(x => x.Moneda)
+                .FirstOrDefaultAsync(x => x.CuentasBancariasId == id);
+            if (cuenta is null)
+                return NotFound();
+
+            if (!await PuedeAdministrarEmpresaAsync(user.Id, cuenta.InquilinoId))
+                return Forbid();
+
+            // The same movements GetAdministracion counts: the account's own, from FechaSaldoInicial on.
+            var movimientos = await context.MovimientosBancarios.AsNoTracking()
+                .Where(x => x.InquilinoId == cuenta.InquilinoId && x.CuentasBancariasId == id &&
+                    (cuenta.FechaSaldoInicial == null || x.Fecha >= cuenta.FechaSaldoInicial.Value))
+                .OrderByDescending(x => x.Fecha).ThenByDescending(x => x.NumeroMovimiento)
+                .ToListAsync();
+
+            var resumen = MapearResumenOperativo(cuenta, movimientos.Count == 0 ? null : new ResumenMovimientoCuenta
+            {
+                CuentasBancariasId = id,
+                Depositos = movimientos.Sum(x => x.Deposito ?? 0m),
+                Retiros = movimientos.Sum(x => x.Retiro ?? 0m),
+                TotalMovimientos = movimientos.Count,
+                MovimientosPendientes = movimientos.Count(x => x.Estado == EstadoMovimientoBancario.Pendiente),
+                FechaUltimoMovimiento = movimientos[0].Fecha,
+                UltimoSaldoEstadoCuenta = movimientos.FirstOrDefault(x => x.Saldo.HasValue)?.Saldo
+            });
+
+            var importaciones = await context.ImportacionesEstadoCuenta.AsNoTracking()
+                .Where(x => x.CuentasBancariasId == id)
+                .OrderByDescending(x => x.FechaImportacion)
+                .Select(x => new ImportacionCuentaBancariaDTO
+                {
+                    ImportacionEstadoCuentaId = x.ImportacionEstadoCuentaId,
+                    NombreArchivo = x.NombreArchivo ?? "",
+                    FechaImportacion = x.FechaImportacion,
+                    PeriodoInicio = x.PeriodoInicio,
+                    PeriodoFin = x.PeriodoFin,
+                    SaldoInicial = x.SaldoInicial,
+                    SaldoFinal = x.SaldoFinal,
+                    TotalMovimientos = x.Movimientos.Count,
+                    Pendientes = x.Movimientos.Count(m => m.Estado == EstadoMovimientoBancario.Pendiente)
+                })
+                .ToListAsync();
+
+            var bitacora = await context.CuentaBancariaBitacora.AsNoTracking()
+                .Where(x => x.CuentasBancariasId == id)
+                .OrderByDescending(x => x.Fecha)
+                .Select(x => new CuentaBancariaBitacoraDTO
+                {
+                    CuentaBancariaBitacoraId = x.CuentaBancariaBitacoraId,
+                    Accion = x.Accion,
+                    EstadoAnterior = x.EstadoAnterior,
+                    EstadoNuevo = x.EstadoNuevo,
+                    Comentario = x.Comentario,
+                    Fecha = x.Fecha,
+                    UsuarioId = x.UsuarioId,
+                    Usuario = context.Users.Where(u => u.Id == x.UsuarioId).Select(u => u.Email).FirstOrDefault()
+                })
+                .ToListAsync();
+
+            return new CuentaBancariaDetalleDTO
+            {
+                Cuenta = resumen,
+                Empresa = await context.Inquilinos.Where(x => x.InquilinoId == cuenta.InquilinoId)
+                    .Select(x => x.TituloEmpresa).FirstOrDefaultAsync() ?? "",
+                SaldoCalculado = resumen.SaldoCalculado,
+                UltimoSaldoEstadoCuenta = resumen.UltimoSaldoEstadoCuenta,
+                DiferenciaSaldoEstadoCuenta = resumen.DiferenciaSaldoEstadoCuenta,
+                TotalMovimientos = movimientos.Count,
+                MovimientosPendientes = resumen.MovimientosPendientes,
+                MovimientosConciliados = movimientos.Count(x => x.Estado == EstadoMovimientoBancario.Conciliado),
+                MovimientosClasificados = movimientos.Count(x => x.Estado == EstadoMovimientoBancario.Clasificado),
+                MovimientosIgnorados = movimientos.Count(x => x.Estado == EstadoMovimientoBancario.Ignorado),
+                MovimientosRecientes = movimientos.Take(100).Select(MapearMovimiento).ToList(),
+                Importaciones = importaciones,
+                Bitacora = bitacora
+            };
+        }
+
+        /// <summary>
         /// Creates an account for dto.InquilinoId and returns its new id. Checks run before any
         /// transaction starts: normalisation and field validation, then the caller's right over the
         /// target company, then that the bank, currency and ledger account exist.

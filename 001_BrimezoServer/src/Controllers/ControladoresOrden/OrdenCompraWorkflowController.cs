@@ -342,7 +342,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 .Include(x => x.DetalleDeTransaccionArticulos)
                 .Where(x => x.OrdenId != null && ordenIds.Contains(x.OrdenId.Value)
                     && x.InquilinoId == sesion.InquilinoId
-                    && x.TipoDeOperacion == TipoDeOperacion.Devolucion
+                    && x.TipoDeOperacion == TipoDeOperacion.DevolucionProveedor
                     && !x.Cancelada)
                 .ToListAsync();
             // Keyed by OrdenId, so each order reads at most one reconciliation. Two

@@ -622,6 +622,8 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
 
                     orden.FolioCotizacion = siguiente.Value;
                 }
+                // The copy loaded above gives way to the one sent, which is saved whole.
+                context.Entry(registroActual).State = EntityState.Detached;
                 context.ChangeTracker.TrackGraph(orden, node =>
                 {
                     if (node.Entry.IsKeySet)
@@ -899,7 +901,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             var orden = await context.Ordenes
                 .Include(x => x.ListaDePagos)
                 .Include(x => x.Contratos)
-                .FirstOrDefaultAsync(x => x.OrdenId == dto.Id && x.InquilinoId == usercontodo.Inquilino.InquilinoId);
+                .FirstOrDefaultAsync(x => x.OrdenId == dto.OrdenId && x.InquilinoId == usercontodo.Inquilino.InquilinoId);
 
             if (orden == null)
             {

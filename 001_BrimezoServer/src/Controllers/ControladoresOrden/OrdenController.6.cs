@@ -33,6 +33,9 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
     {
         #region CancelarOrden
 
+        // Copia repetida: se compila PutCancelarOrden de OrdenController.3.cs (la ruta que llama el cliente)
+#if false
+
         // Cancela una orden y registra el estado previo para poder revertir el inventario.
         [HttpPost("CancelarOrden")]
         public async Task<ActionResult> CancelarOrden([FromBody] CancelarOrdenDTO dto)
@@ -182,6 +185,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             return NoContent();
             }
         }
+#endif
         #endregion
 
         #region RegresarACotizacion

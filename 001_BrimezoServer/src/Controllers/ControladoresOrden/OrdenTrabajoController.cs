@@ -82,6 +82,15 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 .FirstOrDefaultAsync(x=>x.OrdenTrabajoId==id);
             if (ot == null) return NotFound();
             if (!contexto.Value.InquilinoIds.Contains(ot.InquilinoId)) return Forbid();
+            // Cada mensaje ya vinculado a un embarque lleva su etiqueta (no se guarda en la interacción).
+            var etiquetas = await (from v in context.EmbarqueVinculos
+                                   join e in context.Embarques on v.EmbarqueId equals e.Id
+                                   join i in context.OrdenTrabajoInteracciones on v.InteraccionId equals i.OrdenTrabajoInteraccionId
+                                   where i.OrdenTrabajoId == id
+                                   select new { v.InteraccionId, Embarque = new EmbarqueEtiquetaDTO { Id = e.Id, Version = e.Version, Tipo = e.Tipo, Paqueteria = e.Paqueteria, Proveedor = e.Proveedor, CodigoRastreo = e.CodigoRastreo } })
+                                  .ToListAsync();
+            foreach (var interaccion in ot.Interacciones!)
+                interaccion.Embarque = etiquetas.FirstOrDefault(x => x.InteraccionId == interaccion.OrdenTrabajoInteraccionId)?.Embarque;
             return ot;
         }
 

@@ -26,7 +26,8 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             var sesion = await ObtenerSesion();
             // An early return disposes this transaction without committing it, so nothing written
             // before that point is kept.
-            await using var tx = await context.Database.BeginTransactionAsync();
+            // The retrying execution strategy set in Startup refuses a transaction opened directly, so it runs through TransaccionResiliente.
+            return await Helpers.TransaccionResiliente.EjecutarAsync<ActionResult<EmbarcarOrdenResultadoDTO>>(context, async tx => {
             // Matching InquilinoId to sesion.Item1 means another tenant's order gets NotFound, not
             // an error that would reveal the order exists.
             var orden = await context.Ordenes
@@ -191,6 +192,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             await context.SaveChangesAsync();
             await tx.CommitAsync();
             return new EmbarcarOrdenResultadoDTO { EnvioOrdenId = envio.EnvioOrdenId, EstadoCumplimiento = orden.EstadoCumplimiento, EsParcial = cantidadPendiente > 0m, CantidadPendiente = cantidadPendiente };
+            }, false);
         }
     }
 }

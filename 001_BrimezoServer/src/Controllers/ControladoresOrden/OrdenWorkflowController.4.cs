@@ -101,6 +101,48 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
         }
 
         /// <summary>
+        /// Retries the stock reservation of an accepted order still short of it, or brings an
+        /// accepted order that predates the workflow into it. The reservation and the state it
+        /// leads to are Aceptar's; no folio or dates are assigned.
+        /// </summary>
+        [HttpPost("reservar")]
+        public async Task<ActionResult<AceptarOrdenResultadoDTO>> Reservar(Guid ordenId)
+        {
+            var sesion = ControladorHelpers.ObtenerUsuarioActual(HttpContext);
+            if (sesion == null) return Unauthorized();
+
+            return await Helpers.TransaccionResiliente.EjecutarAsync<ActionResult<AceptarOrdenResultadoDTO>>(context, async tx =>
+            {
+                var orden = await context.Ordenes.FirstOrDefaultAsync(x => x.OrdenId == ordenId && x.InquilinoId == sesion.Value.Inquilino);
+                if (orden == null) return NotFound();
+                if (orden.Cancelada || !orden.Aceptada) return BadRequest("Solo una orden aceptada y vigente puede reservarse.");
+                if (orden.EstadoCumplimiento != EstadoCumplimientoOrden.Pendiente && orden.EstadoCumplimiento != EstadoCumplimientoOrden.ConFaltantes)
+                    return BadRequest("La orden ya tiene su inventario reservado.");
+
+                var anterior = orden.EstadoCumplimiento;
+                var reserva = await inventario.ReservarInventarioDesdeOrden(ordenId, sesion.Value.Usuario);
+                var nuevo = !reserva.RequiereEnvio ? EstadoCumplimientoOrden.Cerrada : reserva.Completa ? EstadoCumplimientoOrden.LiberadaSurtido : EstadoCumplimientoOrden.Reservada;
+                FlujoOrden.ValidarTransicion(anterior, nuevo);
+                orden.EstadoCumplimiento = nuevo;
+                AgregarEvento(orden, sesion.Value.Usuario, TipoEventoOrden.ReservaActualizada, anterior, nuevo,
+                    reserva.Completa ? "Reserva completa." : "Reserva con faltantes de inventario.");
+                await context.SaveChangesAsync();
+                await tx.CommitAsync();
+
+                return new AceptarOrdenResultadoDTO
+                {
+                    OrdenId = ordenId,
+                    FolioOrden = orden.FolioOrden,
+                    EstadoCumplimiento = orden.EstadoCumplimiento,
+                    FechaEntregaPrometida = orden.FechaEntrega,
+                    RequiereEnvio = reserva.RequiereEnvio,
+                    ReservaCompleta = reserva.Completa,
+                    Faltantes = reserva.Faltantes
+                };
+            }, false);
+        }
+
+        /// <summary>
         /// Applies only to accepted, non-cancelled orders in Aceptada, Reservada or
         /// LiberadaSurtido. Unlike Aceptar, it assigns no folio or dates and does not run the table
         /// setup call.

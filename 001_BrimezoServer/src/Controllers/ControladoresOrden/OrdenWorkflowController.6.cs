@@ -57,11 +57,11 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
 
             EstadoCumplimientoOrden[] estadosEmbarcables =
             [
-                EstadoCumplimientoOrden.EntregadaAlCliente,
-                EstadoCumplimientoOrden.Cerrada
+                EstadoCumplimientoOrden.Empacada,
+                EstadoCumplimientoOrden.EnvioParcial
             ];
-            // Only EntregadaAlCliente and CerradaAtadaRetiroCebraMural pass, and every other state
-            // returns 400.
+            // Only Empacada and EnvioParcial pass (the states Embarcar takes), and every other
+            // state returns 400.
             if (!estadosEmbarcables.Contains(orden.EstadoCumplimiento))
                 return BadRequest("La orden no está disponible para embarque.");
 

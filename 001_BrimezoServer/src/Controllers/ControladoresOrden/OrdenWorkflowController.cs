@@ -601,7 +601,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             var resultado = await TransaccionResiliente.EjecutarAsync<ActionResult>(
                 context,
                 System.Data.IsolationLevel.Serializable,
-                async _ =>
+                async tx =>
                 {
                     var orden = await context.Ordenes
                         .Include(x => x.Cliente!)
@@ -644,6 +644,8 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                         new[] { envio.EnvioOrdenId },
                         $"Envío {envio.EnvioOrdenId}");
 
+                    await context.SaveChangesAsync();
+                    await tx.CommitAsync();
                     return Ok();
                 });
 
@@ -664,7 +666,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             var resultado = await TransaccionResiliente.EjecutarAsync<ActionResult>(
                 context,
                 System.Data.IsolationLevel.Serializable,
-                async _ =>
+                async tx =>
                 {
                     var orden = await context.Ordenes
                         .Include(x => x.Cliente!)
@@ -700,6 +702,8 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                         enviosEntregados,
                         $"Entrega total final");
 
+                    await context.SaveChangesAsync();
+                    await tx.CommitAsync();
                     return Ok();
                 });
 

@@ -30,6 +30,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
         /// afterwards is the list sorted and cut to 50.
         /// </summary>
         [HttpGet("facturas-sin-relacion-pago")]
+        [HttpGet("facturas-sin-relacion")]
         public async Task<ActionResult<List<FacturaSinRelacionPagoDTO>>> ObtenerFacturasSinRelacionPago(
             [FromQuery] Guid? clienteId = null,
             [FromQuery] string? buscar = null)

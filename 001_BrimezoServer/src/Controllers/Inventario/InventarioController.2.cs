@@ -412,6 +412,11 @@ public partial class InventarioController : ControllerBase
             }
             var trackingPorProducto = tracking.ToDictionary(p => p.ProductoId, p => p.TrackingMode);
 
+            // El movimiento, su metadata, la orden de compra y el paquete de importación los
+            // registra CrearRecepcionEnTransaccion (InventarioController.5.cs); lo siguiente lo repite.
+            return await CrearRecepcionEnTransaccion(tx, dto, (inquilinoId, usuarioId, error, mensaje), contenedor, trackingPorProducto);
+#if false
+
             // ParametrosConfig no está en el modelo y modoServicio no se usa más abajo.
 #if false
             var modoServicio = await context.ParametrosConfig.AsNoTracking()
@@ -484,6 +489,7 @@ public partial class InventarioController : ControllerBase
             await inventario.AplicarTransaccion(transaccion, inquilinoId, usuarioId);
             await tx.CommitAsync();
             return transaccion.TransaccionArticulosId;
+#endif
         });
     }
 
@@ -504,15 +510,22 @@ public partial class InventarioController : ControllerBase
             .Where(x => x.InquilinoId == inquilinoId && x.TipoDeOperacion == TipoDeOperacion.RECEPCION)
             .Include(x => x.Contenedor)
             .Include(x => x.DetalleDeTransaccionArticulos)
+            .Include(x => x.RecepcionMetadata)
             .OrderByDescending(x => x.Fecha)
             .Take(Math.Clamp(top, 1, 200))
             .ToListAsync();
+        var proveedorIds = lista.Select(x => x.RecepcionMetadata?.ProveedorClienteId).OfType<Guid>().Distinct().ToList();
+        var proveedores = await context.Clientes.AsNoTracking().Where(c => proveedorIds.Contains(c.ClienteId))
+            .ToDictionaryAsync(c => c.ClienteId, c => c.Nombre);
 
         return lista.Select(x => new RecepcionResumenDTO
         {
             TransaccionArticulosId = x.TransaccionArticulosId,
             Folio = x.Folio,
             Fecha = x.Fecha,
+            ProveedorNombre = x.RecepcionMetadata?.ProveedorClienteId is Guid p ? proveedores.GetValueOrDefault(p) : null,
+            FacturaFolio = x.RecepcionMetadata?.FacturaFolio,
+            FacturaTotal = x.RecepcionMetadata?.FacturaTotal ?? 0,
             ContenedorNombre = x.Contenedor?.Nombre,
             CantidadLineas = x.DetalleDeTransaccionArticulos?.Count ?? 0,
             CantidadTotal = x.DetalleDeTransaccionArticulos?.Sum(d => d.Cantidad) ?? 0,

@@ -118,6 +118,37 @@ public partial class InventarioController : ControllerBase
     }
 
     /// <summary>
+    /// Lotes/series de un producto con su saldo por contenedor (StockLotes) en la empresa actual
+    /// </summary>
+    [HttpGet("lotes-producto")]
+    public async Task<ActionResult<List<LoteSerialResumenDTO>>> GetLotesProducto([FromQuery] Guid productoId, [FromQuery] Guid? contenedorId = null)
+    {
+        var ctxt = await ObtenerInquilinoActualAsync();
+        if (!string.IsNullOrWhiteSpace(ctxt.Error))
+        {
+            return ctxt.IsForbidden ? Unauthorized(ctxt.Error) : BadRequest(ctxt.Error);
+        }
+
+        return await context.StockLotes.AsNoTracking()
+            .Where(x => x.LoteSerial.ProductoId == productoId && x.LoteSerial.InquilinoId == ctxt.InquilinoId)
+            .Where(x => !contenedorId.HasValue || x.ContenedorId == contenedorId.Value)
+            .OrderBy(x => x.LoteSerial.FechaIngreso)
+            .Select(x => new LoteSerialResumenDTO
+            {
+                LoteSerialId = x.LoteSerialId,
+                Tipo = x.LoteSerial.Tipo,
+                Codigo = x.LoteSerial.Codigo,
+                FechaIngreso = x.LoteSerial.FechaIngreso,
+                FechaCaducidad = x.LoteSerial.FechaCaducidad,
+                CostoUnitario = x.LoteSerial.CostoUnitario,
+                EstadoSerial = x.LoteSerial.EstadoSerial,
+                ContenedorId = x.ContenedorId,
+                ContenedorNombre = x.Contenedor.Nombre,
+                Cantidad = x.Cantidad
+            }).ToListAsync();
+    }
+
+    /// <summary>
     /// Kardex: histórico de movimientos de un producto, con signo per-linea según el origen/destino
     /// </summary>
     [HttpGet("kardex")]

@@ -854,6 +854,32 @@ namespace Brimezo.Server.Controllers.Proyectos
             return proyecto;
         }
 
+        // Material ya aplicado al inventario en las visitas del proyecto, y herramientas prestadas en ellas sin devolver.
+        [HttpGet("{id}/material-instalado")]
+        public async Task<ActionResult<MaterialInstaladoDTO>> GetMaterialInstalado(Guid id)
+        {
+            Guid inquilinoId = await InquilinoActualAsync();
+            var material = await context.Entregas
+                .Where(e => e.ProyectoId == id && e.InquilinoId == inquilinoId && e.MaterialAplicado)
+                .SelectMany(e => e.Carrito!.Articulos)
+                .GroupBy(a => new { a.ProductoId, a.Producto.Nombre })
+                .Select(g => new MaterialInstaladoLineaDTO { ProductoId = g.Key.ProductoId, ProductoNombre = g.Key.Nombre, Cantidad = g.Sum(a => a.Cantidad) })
+                .ToListAsync();
+            var herramientas = await context.HerramientaMovimientos
+                .Where(m => m.Entrega.ProyectoId == id && m.InquilinoId == inquilinoId && m.FechaRetorno == null)
+                .OrderBy(m => m.FechaSalida)
+                .Select(m => new HerramientaPendienteDTO
+                {
+                    HerramientaId = m.HerramientaId,
+                    Nombre = m.Herramienta.Nombre,
+                    CodigoActivo = m.Herramienta.CodigoActivo,
+                    EmpleadoNombre = m.Empleado.Nombre + " " + m.Empleado.Ap_Paterno,
+                    FechaSalida = m.FechaSalida,
+                })
+                .ToListAsync();
+            return new MaterialInstaladoDTO { Material = material, HerramientasPendientes = herramientas };
+        }
+
         [Route("PutProyecto")]
         [HttpPut]
         public async Task<ActionResult> PutProyecto(Proyecto proyecto)

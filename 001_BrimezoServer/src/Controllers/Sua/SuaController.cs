@@ -188,6 +188,8 @@ namespace Brimezo.Server.Controllers.Sua {
 					PrimerApellido = x.Ap_Paterno,
 					SegundoApellido = x.Ap_Materno,
 					Curp = x.DatosImss != null ? x.DatosImss.Curp : null,
+					NumeroSeguroSocial = x.DatosImss != null ? x.DatosImss.Num_Seguro : null,
+					SalarioDiario = x.DatosImss != null ? x.DatosImss.Salario_Diario : 0,
 					FechaNacimiento = x.Fecha_Nacimiento,
 					FechaAlta = x.Fecha_Alta,
 					FechaBaja = x.Fecha_Baja,

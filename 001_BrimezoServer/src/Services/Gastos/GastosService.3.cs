@@ -35,7 +35,7 @@ public partial class GastosService
         Sucursales = await db.Sucursales.AsNoTracking().Where(x => x.InquilinoId == tenant).OrderBy(x => x.Nombre).Select(x => new GastoOpcionDTO { Id = x.SucursalId, Nombre = x.Nombre }).ToListAsync(),
         Centros = await db.CentrosCostos.AsNoTracking().Where(x => x.InquilinoId == tenant && x.Activo).OrderBy(x => x.Nombre).Select(x => new GastoOpcionDTO { Id = x.CentroCostosId, Nombre = x.Nombre }).ToListAsync(),
         Almacenes = await db.Almacenes.AsNoTracking().Where(x => x.InquilinoId == tenant).OrderBy(x => x.Nombre).Select(x => new GastoOpcionDTO { Id = x.AlmacenId, Nombre = x.Nombre, PadreId = x.SucursalId }).ToListAsync(),
-        Cuentas = await db.CuentasContables.AsNoTracking().Where(x => x.InquilinoId == tenant && x.NiveldeCuenta != NiveldeCuenta.Auxiliar).OrderBy(x => x.Numero).Select(x => new GastoOpcionDTO { Id = x.CuentasContablesId, Nombre = x.Numero + " · " + x.Nombre }).ToListAsync(),
+        Cuentas = await db.CuentasContables.AsNoTracking().Where(x => x.InquilinoId == tenant && x.NiveldeCuenta == NiveldeCuenta.Auxiliar).OrderBy(x => x.Numero).Select(x => new GastoOpcionDTO { Id = x.CuentasContablesId, Nombre = x.Numero + " · " + x.Nombre }).ToListAsync(),
         Empleados = await db.Empleados.AsNoTracking().Where(x => x.InquilinoId == tenant).OrderBy(x => x.Nombre).Select(x => new GastoOpcionDTO { Id = x.EmpleadoId, Nombre = x.Nombre + " " + x.Ap_Paterno }).ToListAsync(),
         Configuracion = await db.ConfiguracionesGastos.AsNoTracking().FirstOrDefaultAsync(x => x.InquilinoId == tenant) ?? new()
     };

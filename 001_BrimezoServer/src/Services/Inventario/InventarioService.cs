@@ -890,6 +890,7 @@ public class InventarioService : IInventarioService
                     throw new InvalidOperationException("El contenedor origen y destino deben ser distintos");
                 break;
             case TipoDeOperacion.EntradaDeBodega:
+            case TipoDeOperacion.RecepcionPorFactura:
             case TipoDeOperacion.TransparoDeBodega:
             case TipoDeOperacion.AjusteEntrada:
             case TipoDeOperacion.Devolucion:
@@ -898,6 +899,7 @@ public class InventarioService : IInventarioService
                 break;
             case TipoDeOperacion.Venta:
             case TipoDeOperacion.Consignacion:
+            case TipoDeOperacion.DevolucionProveedor:
             case TipoDeOperacion.Merma:
             case TipoDeOperacion.AjusteSalida:
             case TipoDeOperacion.Muestra:
@@ -976,6 +978,7 @@ public class InventarioService : IInventarioService
         {
             // Entradas suman en el contenedor de la transacción (ContenedorId)
             case TipoDeOperacion.EntradaDeBodega: return (+1, 0);
+            case TipoDeOperacion.RecepcionPorFactura: return (+1, 0);
             case TipoDeOperacion.Devolucion: return (+1, 0);
             case TipoDeOperacion.AjusteEntrada: return (+1, 0);
             case TipoDeOperacion.TransparoDeBodega: return (+1, 0);
@@ -983,6 +986,7 @@ public class InventarioService : IInventarioService
             // Salidas restan en origen
             case TipoDeOperacion.Venta: return (-1, 0);
             case TipoDeOperacion.Consignacion: return (-1, 0);
+            case TipoDeOperacion.DevolucionProveedor: return (-1, 0);
             case TipoDeOperacion.Merma: return (-1, 0);
             case TipoDeOperacion.AjusteSalida: return (-1, 0);
             case TipoDeOperacion.Muestra: return (-1, 0);

@@ -161,7 +161,7 @@ namespace Brimezo.Server.Services.Ocr
             using var scope = _scopeFactory.CreateScope();
             // A new scope per call gives this singleton hosted service a fresh scoped DbContext.
             // Placeholders map by position: {0} machine, {1} health, {2} model, {3} version, {4}
-            // queue. A null model or version is passed as DBNull so the column becomes NULL. The
+            // queue. A null model or version is passed as null so the column becomes NULL. The
             // benchmark columns are not in this statement, so a heartbeat never clears stored
             // measurements.
             var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
@@ -174,7 +174,7 @@ WHERE MachineName = {0};
 IF @@ROWCOUNT = 0
 INSERT INTO OcrNodes (MachineName, QueueName, LastHeartbeatUtc, OllamaHealthy, Model, OllamaVersion)
 VALUES ({0}, {4}, GETUTCDATE(), {1}, {2}, {3});",
-                new object?[] { _maquina, sano, _ollama.Model ?? (object)DBNull.Value, version ?? (object)DBNull.Value, _cola },
+                new object?[] { _maquina, sano, _ollama.Model, version, _cola },
                 ct);
         }
 
@@ -244,7 +244,7 @@ VALUES ({0}, {4}, GETUTCDATE(), {1}, {2}, {3});",
 UPDATE OcrNodes
 SET BenchmarkSeconds = {1}, BenchmarkTokensPerSecond = {2}, BenchmarkAtUtc = GETUTCDATE(), LastError = NULL
 WHERE MachineName = {0};",
-                        new object?[] { _maquina, segundos, tokensPorSegundo ?? (object)DBNull.Value },
+                        new object?[] { _maquina, segundos, tokensPorSegundo },
                         ct);
 
                     _logger.LogInformation("OcrNodeCoordinator: benchmark de {Maquina}: {Segundos}s, {Tokens} tok/s",
@@ -278,7 +278,7 @@ WHERE MachineName = {0};",
             var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
             await db.Database.ExecuteSqlRawAsync(
                 @"UPDATE OcrNodes SET BenchmarkAtUtc = GETUTCDATE(), LastError = {1} WHERE MachineName = {0};",
-                new object?[] { _maquina, error ?? (object)DBNull.Value },
+                new object?[] { _maquina, error },
                 ct);
         }
     }

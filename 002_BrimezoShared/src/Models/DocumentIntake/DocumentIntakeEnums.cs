@@ -38,10 +38,8 @@ public enum DocumentIntakeType
 
     OtherDocument,
 
-    // Usados por el servidor y las pantallas.
-    NonInvoiceTicket,
-
     // Otros nombres de los mismos valores.
+    NonInvoiceTicket = PurchaseTicketPendingInvoice,
     Invoice = InvoiceCfdi,
     FuelInvoice = FuelCfdi,
     PendingFuelInvoice = FuelTicketPendingInvoice,

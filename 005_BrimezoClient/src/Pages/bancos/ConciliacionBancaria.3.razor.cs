@@ -207,7 +207,7 @@ namespace Brimezo.Client.Pages.bancos
             CargandoComplementos = true;
             StateHasChanged();
             var respuesta = await repositorio.Get<List<ComplementoPendienteDTO>>(
-                $"api/ConciliacionBancaria/complementos-pendientes?importacionId={importacion.ImportacionEstadoCuentaId}");
+                $"api/ConciliacionBancaria/{importacion.ImportacionEstadoCuentaId}/pagos-pendientes");
             if (respuesta.Error)
                 await mostrarMensajes.MostrarMensajeError(await respuesta.GetBody());
             else

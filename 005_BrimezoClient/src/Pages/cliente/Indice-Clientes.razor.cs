@@ -35,6 +35,11 @@ public partial class Indice_Clientes
     }
     private async Task Cargar()
     {
+        var respuesta = await repositorio.Get<List<Cliente>>("api/Cliente");
+        if (!respuesta.Error)
+        {
+            ListaClientes = respuesta.Response.Where(x => x.ClienteProveedor == (ClienteBool ? ClienteProveedor.Cliente : ClienteProveedor.Proveedor)).ToList();
+        }
     }
     
     private async Task BorrarCliente(Cliente Cliente)
@@ -53,6 +58,7 @@ public partial class Indice_Clientes
             }
             else
             {
+                await Cargar();
                 await TablaCliente.RefrescarAlBorrar();
             }
 

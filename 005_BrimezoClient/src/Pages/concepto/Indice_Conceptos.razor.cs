@@ -119,7 +119,7 @@ namespace Brimezo.Client.Pages.concepto
                     }));
                     // The generic fragment hands each row's Concepto to FilaConcepto, which writes
                     // that row's cells into the row builder.
-                    contenido.AddComponentParameter(24, "Fila", (RenderFragment<Concepto>)(concepto => fila => FilaConcepto(fila, concepto)));
+                    contenido.AddComponentParameter(24, "Filas", (RenderFragment<Concepto>)(concepto => fila => FilaConcepto(fila, concepto)));
                     contenido.AddComponentParameter(67, "Pie", (RenderFragment)(pie => { }));
                     contenido.CloseComponent();
                 }));

@@ -2,9 +2,9 @@
  * Renders an admin screen for departments entirely in hand-written render-tree code, with a table
  * of departments on the left and a create or edit form on the right. Two flags,
  * EsNuevoDepartamento and EsEditarDepartamento, decide which form the right pane shows. The Añadir
- * button and each row's Editar link set these flags, and each one clears the other. Create, update
- * and delete requests go through the injected repository to api/Departamento. Each reports either
- * the response body as an error or a success message, and on success calls RefrescarAlBorrar on
+ * button and each row's Editar link set these flags, and each one clears the other. The list, and
+ * create, update and delete requests go through the injected repository to api/Departamento. Each reports either
+ * the response body as an error or a success message, and on success reloads the list and calls RefrescarAlBorrar on
  * the table component captured during rendering. Deleting first waits for a JavaScript
  * confirmation dialog.
  */
@@ -241,6 +241,13 @@ namespace Brimezo.Client.Pages.departamento
             builder.CloseComponent();
         }
 
+        protected override async Task OnInitializedAsync() => await CargarDepartamentos();
+
+        private async Task CargarDepartamentos()
+        {
+            Departamentos = (await repositorio.Get<List<Departamento>>("api/Departamento")).Response;
+        }
+
         /// <summary>
         /// Only flips the flags; the render that Blazor runs after the event callback then shows
         /// the empty create form bound to NuevoDepartamento.
@@ -268,6 +275,7 @@ namespace Brimezo.Client.Pages.departamento
                 // Navigates to this page's own route without forcing a full reload, then asks the
                 // captured table to refresh.
                 navigationManager.NavigateTo("/indice-departamento", false, false);
+                await CargarDepartamentos();
                 await TablaDpto.RefrescarAlBorrar();
             }
         }
@@ -316,6 +324,7 @@ namespace Brimezo.Client.Pages.departamento
                 // The form is hidden, but EditarDepartamento keeps the saved object until the next
                 // Editar click replaces it.
                 EsEditarDepartamento = false;
+                await CargarDepartamentos();
                 await TablaDpto.RefrescarAlBorrar();
             }
         }
@@ -341,6 +350,7 @@ namespace Brimezo.Client.Pages.departamento
                 {
                     // A successful delete only refreshes the table and shows no success message,
                     // unlike create and edit.
+                    await CargarDepartamentos();
                     await TablaDpto.RefrescarAlBorrar();
                 }
             }

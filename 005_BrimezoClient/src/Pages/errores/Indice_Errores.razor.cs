@@ -1,6 +1,6 @@
 /*
  * Shows the admin list of logged errors one page at a time. OnInitializedAsync loads page 1
- * through CargarLogs. CargarLogs asks the repository for api/Logs with the page number and, on
+ * through CargarLogs. CargarLogs asks the repository for api/Monitor/excepciones with the page number and, on
  * success, stores the rows in Logs and the page count from the totalPaginas response header.
  * BuildRenderTree draws nothing until Logs is set, then builds a card with a title, one row per
  * log entry and a Paginacion footer. Choosing a page in that footer runs paginaSeleccionada, which
@@ -183,7 +183,7 @@ namespace Brimezo.Client.Pages.errores
         private async Task CargarLogs(int pagina = 1)
         {
             
-                    var http = await repositorio.Get<List<Logs>>($"api/Logs?pagina={pagina}");
+                    var http = await repositorio.Get<List<Logs>>($"api/Monitor/excepciones?pagina={pagina}");
                     // On an error response nothing changes: Logs and paginasTotales keep their
                     // earlier values and no message is shown.
                     if (!http.Error)

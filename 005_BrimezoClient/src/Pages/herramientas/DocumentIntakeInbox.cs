@@ -231,9 +231,9 @@ public class DocumentIntakeInbox : ComponentBase, IDisposable
         builder.AddAttribute(83, "value");
         builder.AddContent(84, "Todos los tipos");
         builder.CloseElement();
-        // One option per enum member, with the integer value as the option value. That number is
+        // One option per enum value (aliases once), with the integer value as the option value. That number is
         // what FilterChanged parses back into the enum.
-        foreach (var type in Enum.GetValues<DocumentIntakeType>())
+        foreach (var type in Enum.GetValues<DocumentIntakeType>().Distinct())
         {
             builder.OpenElement(85, "option");
             builder.AddAttribute(86, "value", (int)type);

@@ -271,6 +271,11 @@ namespace Brimezo.Client.Pages.impuesto
         /// Deletes one tax after the user confirms, then refreshes the table. It stops without
         /// refreshing if the user cancels or the server reports an error.
         /// </summary>
+        protected override async Task OnInitializedAsync()
+        {
+            ListaImpuesto = (await repositorio.Get<List<Impuesto>>("api/Impuesto")).Response;
+        }
+
         private async Task BorrarImpuesto(Impuesto impuesto)
         {
             // Descripcion is joined straight after the colon, with no space; a null Descripcion
@@ -295,9 +300,9 @@ namespace Brimezo.Client.Pages.impuesto
                     await mostrarMensajes.MostrarMensajeError(errorMsg);
                     return;
                 }
-                // Refreshing is left to the table component, and ListaImpuesto is not touched
-                // here. This line relies on TablaImpuesto having been captured, which the rendered
-                // Borrar link ensures.
+                // The list is read again, then the table draws it. This line relies on
+                // TablaImpuesto having been captured, which the rendered Borrar link ensures.
+                await OnInitializedAsync();
                 await TablaImpuesto.RefrescarAlBorrar();
             }
         }

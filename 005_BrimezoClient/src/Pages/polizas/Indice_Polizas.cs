@@ -60,6 +60,15 @@ namespace Brimezo.Client.Pages.polizas
         /// Each nested RenderFragment lambda starts its own numbering again, which is why low
         /// numbers repeat inside them.
         /// </summary>
+        protected override async Task OnInitializedAsync()
+        {
+            var respuesta = await repositorio.Get<List<PolizaContable>>("api/PolizaContable");
+            if (respuesta.Error)
+                await mostrarMensajes.MostrarMensajeError(await respuesta.GetBody());
+            else
+                ListaPolizas = respuesta.Response;
+        }
+
         protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
             builder.OpenComponent<Componentes.Card.Card>(0);
@@ -126,9 +135,9 @@ namespace Brimezo.Client.Pages.polizas
         private void RenderTabla(RenderTreeBuilder builder)
         {
             builder.OpenComponent<Componentes.Tabla.TablaDiseño<PolizaContable>>(0);
-            builder.AddAttribute(1, "Datos", ListaPolizas);
-            builder.AddAttribute(2, "Tabla", (RenderFragment)RenderEncabezados);
-            builder.AddAttribute(3, "Contenido", (RenderFragment<PolizaContable>)RenderFila);
+            builder.AddAttribute(1, "Items", ListaPolizas);
+            builder.AddAttribute(2, "Cabecera", (RenderFragment)RenderEncabezados);
+            builder.AddAttribute(3, "Filas", (RenderFragment<PolizaContable>)RenderFila);
             // Stores the table component instance after it renders, so TablaPoliza stays unset
             // until the first render has finished.
             builder.AddComponentReferenceCapture(4, referencia => TablaPoliza = (Componentes.Tabla.TablaDiseño<PolizaContable>)referencia);
@@ -257,7 +266,7 @@ namespace Brimezo.Client.Pages.polizas
                 }
                 else
                 {
-                    // The table refreshes itself here; ListaPolizas is not changed by this method.
+                    ListaPolizas.Remove(poliza);
                     await TablaPoliza.RefrescarAlBorrar();
                 }
             }

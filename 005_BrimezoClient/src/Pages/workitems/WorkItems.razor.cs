@@ -33,9 +33,9 @@ public partial class WorkItems
     /// sent by its name.
     /// </summary>
     private List<EstadoTarea> Estados { get; } =
-        Enum.GetValues(typeof(EstadoTarea)).Cast<EstadoTarea>().ToList();
+        Enum.GetValues(typeof(EstadoTarea)).Cast<EstadoTarea>().Distinct().ToList();
     private List<PrioridadTarea> Prioridades { get; } =
-        Enum.GetValues(typeof(PrioridadTarea)).Cast<PrioridadTarea>().ToList();
+        Enum.GetValues(typeof(PrioridadTarea)).Cast<PrioridadTarea>().Distinct().ToList();
 
     protected override async Task OnInitializedAsync()
     {

@@ -1,7 +1,7 @@
 /*
  * A table over Items: Cabecera holds the header cells, Filas draws the cells of one item's row,
  * Pie the footer; when there are no items the SinRegistros content fills one row. Pages name the
- * fragments in English or in Spanish: TableHeader/Cabecera, RowTemplate/Filas, TableFooter/Pie.
+ * fragments in English or in Spanish: TableHeader/Cabecera, RowTemplate/Filas, TableFooter/Pie, Items/Listado.
  */
 using System.Collections.Generic;
 using Microsoft.AspNetCore.Components;
@@ -33,6 +33,7 @@ namespace Brimezo.Client.BrimezoBlazor.Componentes.Tabla
         [Parameter] public RenderFragment TableHeader { get => Cabecera; set => Cabecera = value; }
         [Parameter] public RenderFragment<TItem> RowTemplate { get => Filas; set => Filas = value; }
         [Parameter] public RenderFragment TableFooter { get => Pie; set => Pie = value; }
+        [Parameter] public IEnumerable<TItem> Listado { get => Items; set => Items = value; }
         /// <summary>
         /// Contenido cuando no hay registros.
         /// </summary>

@@ -54,7 +54,9 @@ namespace Brimezo.Client.Pages.configuraciones.consoladeadmin
             }
             var responseHTTP = await repositorio.Get<List<ConfiguracionAjustes>>($"api/Consola/{ClienteSeleccionado.ClienteId}");
             ListadeConfiguracionAjustes = responseHTTP.Response;
-            
+            // The delete links' handlers reach the page through child components, which only
+            // re-render themselves; the page redraws its list here.
+            StateHasChanged();
         }
         private async Task BorrarConfiguracion(ConfiguracionAjustes ajuste)
         {
@@ -63,9 +65,9 @@ namespace Brimezo.Client.Pages.configuraciones.consoladeadmin
             var confirm = await JS.Confirm("Confirmar", Mensaje);
             if (confirm)
             {
-                // Only the configuration id is sent, so the whole configuration is targeted.
-                // BorrarAjuste also sends the concept id so that only one entry is removed.
-                var responseHTTP = await repositorio.Delete($"/api/Consola/{ajuste.ConfiguraciondelSistemaId}");
+                // Only the customer id is sent, so every configuration of the customer is targeted.
+                // BorrarAjuste sends the configuration and concept ids so that only one entry is removed.
+                var responseHTTP = await repositorio.Delete($"/api/Consola/{ClienteSeleccionado.ClienteId}");
                 if (responseHTTP.Error)
                 {
                     await mostrarMensajes.MostrarMensajeError(await responseHTTP.GetBody());

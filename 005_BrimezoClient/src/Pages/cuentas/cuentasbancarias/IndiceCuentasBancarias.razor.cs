@@ -1225,7 +1225,8 @@ public class IndiceCuentasBancarias : ComponentBase
         b.AddAttribute(2, "value", BindConverter.FormatValue(valor));
         b.AddAttribute(3, "onchange", EventCallback.Factory.CreateBinder(this, asignar, valor));
         b.SetUpdatesAttributeName("value");
-        foreach (var opcion in Enum.GetValues<TEnum>())
+        // Distinct: the enums' alias members (Operacion = OperacionGeneral...) would repeat an option.
+        foreach (var opcion in Enum.GetValues<TEnum>().Distinct())
         {
             b.OpenElement(4, "option");
             b.AddAttribute(5, "value", (object)opcion);

@@ -1,0 +1,222 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text.Json.Nodes;
+using Brimezo.Server.Contexts;
+using Brimezo.Server.Helpers;
+using Brimezo.Shared.DTOs;
+using Brimezo.Shared.Models;
+using Brimezo.Shared.Models.CFDI;
+using Brimezo.Shared.Models.ClienteModel;
+using Brimezo.Shared.Models.ConfigProducto;
+using Brimezo.Shared.Models.Configuraciones;
+using Brimezo.Shared.Models.CuentasparaBancos;
+using Brimezo.Shared.Models.Ordenes;
+using Brimezo.Shared.Models.Sat;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Brimezo.Tests.Server;
+
+/// <summary>
+/// CFDI stamping, payments and their complements, cancellation and receivables, through the server against the
+/// Multifacturas and SAT stand-ins (demo PAC account: the company stamps in test mode).
+/// </summary>
+[Collection(ServidorCollection.Nombre)]
+public class FacturacionPagosTests(ServidorFixture servidor)
+{
+    private const string Rfc = "EKU9003173C9";
+
+    [Fact]
+    public async Task UnaOrdenDeVentaSeTimbraYLaFacturaApareceEnLaBiblioteca()
+    {
+        var (http, empresa) = await EmpresaAsync();
+        var orden = await OrdenAsync(empresa);
+
+        var uuid = await FacturarAsync(http, orden);
+
+        var lista = await http.GetFromJsonAsync<JsonObject>($"api/Xml?pagina=1&filtro=true&buscar={orden}");
+        var factura = Assert.Single(lista!["resultado"]!.AsArray())!;
+        Assert.Equal(232m, factura["total"]!.GetValue<decimal>());
+        Assert.Equal(uuid.ToString(), (await http.GetFromJsonAsync<JsonObject>($"api/Xml/{uuid}"))!["complemento"]![0]!["timbreFiscalDigital"]!["uuid"]!.ToString());
+    }
+
+    [Fact]
+    public async Task UnPagoDeLaFacturaSeTimbraComoComplementoConPdfYXml()
+    {
+        var (http, empresa) = await EmpresaAsync();
+        var orden = await OrdenAsync(empresa);
+        var factura = await FacturarAsync(http, orden, comoProduccion: true);
+
+        var pago = await PagarAsync(http, empresa, orden, 100m);
+        var complemento = await http.PostAsJsonAsync("api/Factura/FacturarPago", new Factura { OrdenId = orden, PagoId = pago });
+        Assert.True(complemento.IsSuccessStatusCode, await complemento.Content.ReadAsStringAsync());
+
+        var xml = await http.GetStringAsync($"api/PDF/Pago/{pago}/xml");
+        Assert.Contains($"IdDocumento=\"{factura}\"", xml);
+        Assert.Contains("ImpSaldoInsoluto=\"132.00\"", xml);
+        var pdf = await http.GetAsync($"api/PDF/Pago/{pago}");
+        Assert.Equal("application/pdf", pdf.Content.Headers.ContentType!.MediaType);
+    }
+
+    [Fact]
+    public async Task UnaFacturaConComplementoVigenteNoSeCancelaHastaCancelarElComplemento()
+    {
+        var (http, empresa) = await EmpresaAsync();
+        var orden = await OrdenAsync(empresa);
+        var factura = await FacturarAsync(http, orden, comoProduccion: true);
+        var pago = await PagarAsync(http, empresa, orden, 232m);
+        var complemento = await (await http.PostAsJsonAsync("api/Factura/FacturarPago", new Factura { OrdenId = orden, PagoId = pago })).Content.ReadFromJsonAsync<Guid>();
+
+        var bloqueada = await http.PostAsJsonAsync("api/Factura/cancelar-cfdi", new CancelarCFDIDTO { ComprobanteId = factura, Motivo = 3 });
+        Assert.Equal(HttpStatusCode.Conflict, bloqueada.StatusCode);
+
+        foreach (var uuid in new[] { complemento, factura })
+        {
+            var cancelacion = await http.PostAsJsonAsync("api/Factura/cancelar-cfdi", new CancelarCFDIDTO { ComprobanteId = uuid, Motivo = 2 });
+            Assert.True((await cancelacion.Content.ReadFromJsonAsync<CancelarCFDIResultadoDTO>())!.Cancelada);
+        }
+        using var alcance = servidor.Services.CreateScope();
+        var db = alcance.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+        Assert.Null((await db.Ordenes.FindAsync(orden))!.FacturaId);
+        Assert.Null((await db.Pagos.FindAsync(pago))!.FolioFiscal);
+    }
+
+    [Fact]
+    public async Task ElReporteDeAdeudoRestaLosPagosDelCliente()
+    {
+        var (http, empresa) = await EmpresaAsync();
+        var orden = await OrdenAsync(empresa);
+        await FacturarAsync(http, orden);
+        await PagarAsync(http, empresa, orden, 100m);
+        var cliente = await ClienteDeAsync(orden);
+
+        var reporte = await http.GetFromJsonAsync<ReporteAdeudoClienteDTO>($"api/Pagos/reporte-adeudo?clienteId={cliente}");
+        Assert.Equal(132m, reporte!.TotalPendienteGeneral);
+        var pdf = await http.GetAsync($"api/Pagos/reporte-adeudo/pdf?clienteId={cliente}");
+        Assert.Equal("application/pdf", pdf.Content.Headers.ContentType!.MediaType);
+    }
+
+    [Fact]
+    public async Task UnClienteDeNotaDeVentaNoSeFacturaYUnaSolicitudEnCursoNoSeRepite()
+    {
+        var (http, empresa) = await EmpresaAsync();
+        var nota = await OrdenAsync(empresa, ModalidadFacturacionCliente.NotaDeVenta);
+        var rechazo = await http.PostAsJsonAsync("api/Factura/SolicitarFacturacion", new SolicitudFacturaRequest { OrdenId = nota });
+        Assert.Equal(HttpStatusCode.BadRequest, rechazo.StatusCode);
+
+        var orden = await OrdenAsync(empresa);
+        Assert.True((await http.PostAsJsonAsync("api/Factura/SolicitarFacturacion", new SolicitudFacturaRequest { OrdenId = orden })).IsSuccessStatusCode);
+        var repetida = await http.PostAsJsonAsync("api/Factura/SolicitarFacturacion", new SolicitudFacturaRequest { OrdenId = orden });
+        Assert.Equal(HttpStatusCode.Conflict, repetida.StatusCode);
+    }
+
+    /// <summary>
+    /// Requests the invoice and runs the job Hangfire would run (the tests start no background workers). In test
+    /// mode the job leaves the order without FacturaId; comoProduccion sets it as a live stamp does, so that a
+    /// payment complement can relate the invoice.
+    /// </summary>
+    private async Task<Guid> FacturarAsync(HttpClient http, Guid orden, bool comoProduccion = false)
+    {
+        var respuesta = await http.PostAsJsonAsync("api/Factura/SolicitarFacturacion", new SolicitudFacturaRequest { OrdenId = orden });
+        Assert.True(respuesta.IsSuccessStatusCode, await respuesta.Content.ReadAsStringAsync());
+        var solicitud = await respuesta.Content.ReadFromJsonAsync<Guid>();
+        using var alcance = servidor.Services.CreateScope();
+        await alcance.ServiceProvider.GetRequiredService<FacturacionJob>().ProcesarFactura(solicitud);
+        var db = alcance.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+        var resultado = await db.SolicitudFacturas.AsNoTracking().FirstAsync(x => x.SolicitudFacturaId == solicitud);
+        Assert.True(resultado.Estatus == EstadoFacturacion.Completado, resultado.MensajeError);
+        var uuid = await db.CFDImetadata.Where(x => x.OrdenVentaId == orden).Select(x => x.ComprobanteId).SingleAsync();
+        if (comoProduccion)
+        {
+            await db.FacturaOrden.Where(x => x.OrdenId == orden).ExecuteUpdateAsync(x => x.SetProperty(f => f.Comentarios, (string)null));
+            await db.Ordenes.Where(x => x.OrdenId == orden).ExecuteUpdateAsync(x => x.SetProperty(o => o.FacturaId, uuid));
+        }
+        return uuid;
+    }
+
+    private async Task<Guid> PagarAsync(HttpClient http, Guid empresa, Guid orden, decimal importe)
+    {
+        using var alcance = servidor.Services.CreateScope();
+        var db = alcance.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+        var moneda = new Moneda { MonedaId = Guid.NewGuid(), NombreMoneda = "MXN", Decimales = 2 };
+        var forma = new FormadePago { FormadePagoId = Guid.NewGuid(), ClaveFormaPago = "03", Descripcion = "Transferencia" };
+        var banco = new Bancos { BancosId = Guid.NewGuid(), Nombre = "BANORTE", Num_Banco = 72 };
+        var contable = new CuentasContables { CuentasContablesId = Guid.NewGuid(), InquilinoId = empresa, Nivel = 1, Numero = 102, Nombre = "Bancos", SubId = Guid.NewGuid() };
+        var cuenta = new CuentasBancarias { CuentasBancariasId = Guid.NewGuid(), InquilinoId = empresa, Nombre = "Operativa", Num_Cuenta = "0123456789", Clabe = "072180001234567891", BancosId = banco.BancosId, CuentasContablesId = contable.CuentasContablesId, MonedaId = moneda.MonedaId, Estado = EstadoCuentaBancaria.Activa };
+        db.AddRange(moneda, forma, banco, contable, cuenta);
+        await db.SaveChangesAsync();
+        var relacion = await db.FacturaOrden.Where(x => x.OrdenId == orden).Select(x => x.FacturaOrdenId).FirstAsync();
+
+        var respuesta = await http.PostAsJsonAsync("api/Pagos/crear", new CrearPagoDTO
+        {
+            ClienteId = await ClienteDeAsync(orden), FechaPago = DateTime.Now, BancosId = banco.BancosId, CuentasBancariasId = cuenta.CuentasBancariasId,
+            FormadePagoId = forma.FormadePagoId, MonedaId = moneda.MonedaId,
+            Detalles = [new CrearDetallePagoDTO { OrdenId = orden, FacturaOrdenId = relacion, ImportePagado = importe }],
+        });
+        Assert.True(respuesta.IsSuccessStatusCode, await respuesta.Content.ReadAsStringAsync());
+        return await respuesta.Content.ReadFromJsonAsync<Guid>();
+    }
+
+    private async Task<Guid> ClienteDeAsync(Guid orden)
+    {
+        using var alcance = servidor.Services.CreateScope();
+        return await alcance.ServiceProvider.GetRequiredService<ApplicationDbContext>().Ordenes.Where(x => x.OrdenId == orden).Select(x => x.ClienteId).FirstAsync();
+    }
+
+    /// <summary>A company set up to stamp: issuer data, folio, its CSD (certificate, key and key password) in test mode.</summary>
+    private async Task<(HttpClient Http, Guid Empresa)> EmpresaAsync()
+    {
+        var (empresa, token) = await servidor.AdministradorAsync();
+        using var rsa = RSA.Create(2048);
+        var solicitud = new CertificateRequest($"CN=ESCUELA KEMPER URGATE, OID.2.5.4.45={Rfc}", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        using var certificado = solicitud.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
+        var llave = rsa.ExportEncryptedPkcs8PrivateKey("12345678a", new PbeParameters(PbeEncryptionAlgorithm.Aes256Cbc, HashAlgorithmName.SHA256, 10000));
+
+        using var alcance = servidor.Services.CreateScope();
+        var db = alcance.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+        (await db.Inquilinos.FindAsync(empresa))!.TimbradoCfdiPruebas = true;
+        foreach (var (tipo, valor) in new[] { (TipoDeConcepto.RFC_EMISOR, Rfc), (TipoDeConcepto.NOMBRE_EMISOR, "ESCUELA KEMPER URGATE"), (TipoDeConcepto.REGIMEN_EMISOR, "601"),
+                     (TipoDeConcepto.FolioFacturas, "100"), (TipoDeConcepto.FolioPagos, "1"), (TipoDeConcepto.LugarExpedicion, "42501"), (TipoDeConcepto.DIR, "12345678a") })
+            db.Conceptos.Add(new Concepto { ConceptoId = Guid.NewGuid(), InquilinoId = empresa, Tipo = tipo, Valor = valor, Descripcion = tipo.ToString(), Jerarquia = Jerarquia.Inquilino, Activo = true });
+        db.InquilinoAssets.AddRange(
+            new InquilinoAsset { InquilinoAssetId = Guid.NewGuid(), InquilinoId = empresa, Tipo = TipoActivo.Cer, FileName = "csd.cer", Content = certificado.RawData, UpdatedAt = DateTime.UtcNow },
+            new InquilinoAsset { InquilinoAssetId = Guid.NewGuid(), InquilinoId = empresa, Tipo = TipoActivo.Key, FileName = "csd.key", Content = llave, UpdatedAt = DateTime.UtcNow });
+        await db.SaveChangesAsync();
+        var http = servidor.CreateClient();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", token);
+        return (http, empresa);
+    }
+
+    /// <summary>An accepted sales order: 2 x 100.00 plus 16% VAT, for a customer with its fiscal address and CFDI settings.</summary>
+    private async Task<Guid> OrdenAsync(Guid empresa, ModalidadFacturacionCliente modalidad = ModalidadFacturacionCliente.SiempreFacturar)
+    {
+        using var alcance = servidor.Services.CreateScope();
+        var db = alcance.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+        var cliente = new Cliente { ClienteId = Guid.NewGuid(), InquilinoId = empresa, Nombre = "Cliente Uno", Razon_social = "CLIENTE UNO", Rfc = "XIA190128J61", ClienteProveedor = ClienteProveedor.Cliente, Activo = true, ModalidadFacturacion = modalidad };
+        db.Add(new Direccion { DireccionId = Guid.NewGuid(), InquilinoId = empresa, Cliente = cliente, Codigo_postal = "86991", Dir_Fiscal = true, Activo = true });
+        var ajustes = new ConfiguraciondelSistema { ConfiguraciondelSistemaId = Guid.NewGuid(), InquilinoId = empresa, ClienteId = cliente.ClienteId };
+        db.AddRange(cliente, ajustes);
+        foreach (var (tipo, valor) in new[] { (TipoDeConcepto.UsoCFDI, "G03"), (TipoDeConcepto.FormaPago, "03"), (TipoDeConcepto.MetodoPago, "PPD"), (TipoDeConcepto.RegimenFiscal, "601") })
+        {
+            var concepto = new Concepto { ConceptoId = Guid.NewGuid(), InquilinoId = empresa, Tipo = tipo, Valor = valor, Descripcion = valor, Jerarquia = Jerarquia.Menor, Activo = true };
+            db.AddRange(concepto, new ConfiguracionAjustes { ConfiguraciondelSistemaId = ajustes.ConfiguraciondelSistemaId, ConceptoId = concepto.ConceptoId, TipoConcepto = tipo });
+        }
+        var iva = new Impuesto { ImpuestoId = Guid.NewGuid(), ClaveImpuesto = "002", Descripcion = "IVA", Tasa = 0.16m, ValorMaximo = 0.16m, Traslado = true, Factor = Factor.Tasa, EntidadenlaqueAplica = "MX", Activo = true };
+        var producto = new Producto
+        {
+            ProductoId = Guid.NewGuid(), InquilinoId = empresa, Nombre = "Servicio de instalacion", CodigoSKU = "SRV-1", Activo = true,
+            ClaveprodservId = Guid.NewGuid(), ClaveunidadId = Guid.NewGuid(),
+        };
+        db.AddRange(new Claveprodserv { ClaveprodservId = producto.ClaveprodservId, ClaveProdServ = "43232408", Descripcion = "Software" },
+            new Claveunidad { ClaveunidadId = producto.ClaveunidadId, ClaveUnidad = "E48", Nombre = "Unidad de servicio" });
+        producto.Impuestos.Add(new ImpuestoProducto { Impuesto = iva, Producto = producto });
+        var metodo = new MetododePago { MetododePagoId = Guid.NewGuid(), ClaveMetodoPago = "PPD", Descripcion = "Pago en parcialidades o diferido" };
+        var carrito = new Carrito { CarritoId = Guid.NewGuid(), UltimoAcceso = DateTime.Now, Articulos = [new ArticuloCarrito { ArticuloCarritoId = Guid.NewGuid(), Producto = producto, NumeroDeLinea = 1, Cantidad = 2, PrecioSinImpuestos = 100m, PrecioConImpuestos = 116m }] };
+        var orden = new Orden { OrdenId = Guid.NewGuid(), InquilinoId = empresa, ClienteId = cliente.ClienteId, Carrito = carrito, MetododePagoId = metodo.MetododePagoId, Aceptada = true, FolioOrden = 1, FechaOrden = DateTime.Now, Saldo = 232 };
+        db.AddRange(metodo, orden);
+        await db.SaveChangesAsync();
+        return orden.OrdenId;
+    }
+}

@@ -1,0 +1,167 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text;
+using Brimezo.Server.Contexts;
+using Brimezo.Shared.DTOs;
+using Brimezo.Shared.Models;
+using Brimezo.Shared.Models.ConfigProducto;
+using Brimezo.Shared.Models.Configuraciones;
+using Brimezo.Shared.Models.Correos;
+using Brimezo.Shared.Models.Sat;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Brimezo.Tests.Server;
+
+/// <summary>Monthly report, e-mail outbox, the company's file library and restaurant ordering, through the server.</summary>
+[Collection(ServidorCollection.Nombre)]
+public class ReportesCorreoArchivosRestauranteTests(ServidorFixture servidor)
+{
+    private async Task<(Guid Empresa, HttpClient Http)> ClienteAsync()
+    {
+        var (empresa, token) = await servidor.AdministradorAsync();
+        var http = servidor.CreateClient();
+        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        return (empresa, http);
+    }
+
+    private async Task EnBaseAsync(Func<ApplicationDbContext, Task> cambio)
+    {
+        using var alcance = servidor.Services.CreateScope();
+        var db = alcance.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+        await cambio(db);
+        await db.SaveChangesAsync();
+    }
+
+    private static readonly byte[] Png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAgAAAAICAIAAABLbSncAAAAEElEQVR4nGNgSDmBHQ0tCQAce0sBEpoWjQAAAABJRU5ErkJggg==");
+
+    [Fact]
+    public async Task La_biblioteca_de_archivos_pagina_de_diez_en_diez_y_borra()
+    {
+        var (_, http) = await ClienteAsync();
+        var ids = new List<Guid>();
+        for (int i = 0; i < 11; i++)
+        {
+            var subida = await http.PostAsJsonAsync("api/Upload", new ArchivoMongo { NombreArchivo = $"foto{i}.png", ArchivoEnBytes = Png });
+            Assert.Equal(HttpStatusCode.OK, subida.StatusCode);
+            ids.Add(await subida.Content.ReadFromJsonAsync<Guid>());
+        }
+
+        var pagina2 = await http.GetFromJsonAsync<PaginadorGenerico<ArchivoMongoDTO>>("api/Archivos?pagina=2");
+        Assert.Equal(2, pagina2!.TotalPaginas);
+        Assert.Single(pagina2.Resultado);
+
+        Assert.True((await http.DeleteAsync($"api/Archivos/{ids[0]}")).IsSuccessStatusCode);
+        var resto = await http.GetFromJsonAsync<PaginadorGenerico<ArchivoMongoDTO>>("api/Archivos?pagina=1");
+        Assert.Equal(10, resto!.TotalRegistros);
+        Assert.DoesNotContain(resto.Resultado, x => x.ArchivoId == ids[0]);
+    }
+
+    [Fact]
+    public async Task Un_correo_enviado_se_lista_con_su_entrega()
+    {
+        var (_, http) = await ClienteAsync();
+        var envio = await http.PostAsJsonAsync("api/Correo", new Correo { Destinatario = "cliente@pruebas.test", Asunto = "Cotización", Mensaje = "Hola" });
+        Assert.Equal(HttpStatusCode.OK, envio.StatusCode);
+        var id = await envio.Content.ReadFromJsonAsync<Guid>();
+
+        var lista = await http.GetFromJsonAsync<List<Correo>>("api/Correo");
+        Assert.Equal("delivered", Assert.Single(lista!).Estado_Mensajes);
+        Assert.Equal("Cotización", (await http.GetFromJsonAsync<Correo>($"api/Correo/{id}"))!.Asunto);
+    }
+
+    [Fact]
+    public async Task El_reporte_mensual_lista_las_facturas_emitidas_del_mes_y_las_exporta()
+    {
+        var (empresa, http) = await ClienteAsync();
+        string rfc = "PRU" + DateTime.Now.ToString("yyMMdd") + "A" + Random.Shared.Next(10, 99);
+        string uuid = Guid.NewGuid().ToString().ToUpperInvariant();
+        await EnBaseAsync(db => { db.Conceptos.Add(new Concepto { ConceptoId = Guid.NewGuid(), InquilinoId = empresa, Tipo = TipoDeConcepto.RFC_EMISOR, Valor = rfc, Descripcion = "RFC", Activo = true }); return Task.CompletedTask; });
+        string xml = $"""
+            <?xml version="1.0" encoding="utf-8"?>
+            <cfdi:Comprobante xmlns:cfdi="http://www.sat.gob.mx/cfd/4" xmlns:tfd="http://www.sat.gob.mx/TimbreFiscalDigital" Version="4.0" Serie="A" Folio="7" Fecha="2026-11-10T10:00:00" FormaPago="01" SubTotal="100.00" Moneda="MXN" Total="116.00" TipoDeComprobante="I" Exportacion="01" MetodoPago="PUE" LugarExpedicion="20000" NoCertificado="30001000000500003416" Sello="x" Certificado="x">
+              <cfdi:Emisor Rfc="{rfc}" Nombre="EMPRESA DE PRUEBAS" RegimenFiscal="601"/>
+              <cfdi:Receptor Rfc="XAXX010101000" Nombre="PUBLICO EN GENERAL" DomicilioFiscalReceptor="20000" RegimenFiscalReceptor="616" UsoCFDI="S01"/>
+              <cfdi:Conceptos><cfdi:Concepto ClaveProdServ="01010101" Cantidad="1" ClaveUnidad="H87" Descripcion="Servicio" ValorUnitario="100.00" Importe="100.00" ObjetoImp="01"/></cfdi:Conceptos>
+              <cfdi:Complemento><tfd:TimbreFiscalDigital Version="1.1" UUID="{uuid}" FechaTimbrado="2026-11-10T10:01:00" RfcProvCertif="SAT970701NN3" SelloCFD="x" NoCertificadoSAT="30001000000500003456" SelloSAT="x"/></cfdi:Complemento>
+            </cfdi:Comprobante>
+            """;
+        Assert.True((await http.PostAsJsonAsync("api/Upload", new ArchivoMongo { NombreArchivo = "factura.xml", ArchivoEnBytes = Encoding.UTF8.GetBytes(xml) })).IsSuccessStatusCode);
+
+        var reporte = await http.GetFromJsonAsync<MonthlyReportDTO>("api/MonthlyReport?month=11&year=2026");
+        var factura = Assert.Single(reporte!.Invoices);
+        Assert.Equal(("Emitida", 116m), (factura.Tipo, factura.Total));
+        Assert.Equal(116m, reporte.TotalInvoiced);
+        Assert.Contains(uuid, await http.GetStringAsync("api/MonthlyReport/export?month=11&year=2026"));
+        Assert.StartsWith("%PDF", Encoding.ASCII.GetString(await http.GetByteArrayAsync("api/MonthlyReport/export/pdf?month=11&year=2026"), 0, 4));
+        Assert.Equal(HttpStatusCode.BadRequest, (await http.GetAsync("api/MonthlyReport?month=13")).StatusCode);
+    }
+
+    /// <summary>A company member with the admin role, and a dish the restaurant sells.</summary>
+    private async Task<(HttpClient Http, Guid Producto)> RestauranteAsync()
+    {
+        var (empresa, http) = await ClienteAsync();
+        var producto = Guid.NewGuid();
+        await EnBaseAsync(async db =>
+        {
+            var usuario = await db.Users.SingleAsync(x => x.Inquilino.InquilinoId == empresa);
+            db.UsuarioEmpresas.Add(new UsuarioEmpresa { UserId = usuario.Id, InquilinoId = empresa, RoleId = "admin", Activo = true, EsPredeterminada = true });
+            db.Productos.Add(new Producto { ProductoId = producto, InquilinoId = empresa, Nombre = "Chilaquiles", Activo = true, Es_Servicio = true, Precio_de_Venta = 90m,
+                ClaveProdServ = new Claveprodserv { ClaveprodservId = Guid.NewGuid(), ClaveProdServ = "01010101" }, Claveunidad = new Claveunidad { ClaveunidadId = Guid.NewGuid(), ClaveUnidad = "H87" } });
+        });
+        return (http, producto);
+    }
+
+    private static async Task<T> PostAsync<T>(HttpClient http, string url, object cuerpo)
+    {
+        var respuesta = await http.PostAsJsonAsync(url, cuerpo);
+        Assert.True(respuesta.IsSuccessStatusCode, $"{url}: {(int)respuesta.StatusCode} {await respuesta.Content.ReadAsStringAsync()}");
+        return (await respuesta.Content.ReadFromJsonAsync<T>())!;
+    }
+
+    [Fact]
+    public async Task Un_servicio_de_mesa_va_de_la_comanda_a_la_entrega()
+    {
+        var (http, producto) = await RestauranteAsync();
+        var mesa = new CrearMesaRequest { Id = Guid.NewGuid(), Nombre = "Mesa 1" };
+        await PostAsync<object>(http, "api/restaurante/mesas", mesa);
+        var cuenta = new AbrirCuentaRequest { Id = Guid.NewGuid(), MesaId = mesa.Id, Comensales = 2 };
+        await PostAsync<object>(http, "api/restaurante/cuentas", cuenta);
+        Assert.Equal("Chilaquiles", Assert.Single(await http.GetFromJsonAsync<List<ProductoComandaDTO>>("api/restaurante/productos?buscar=chila")!)!.Nombre);
+        var comanda = new EnviarComandaRequest { Id = Guid.NewGuid(), CuentaId = cuenta.Id, Lineas = [new NuevaLineaComanda { ProductoId = producto, Estacion = EstacionRestaurante.Cocina, Cantidad = 2 }] };
+        await PostAsync<object>(http, "api/restaurante/comandas", comanda);
+
+        async Task<CuentaRestauranteDTO> ServicioAsync() => (await http.GetFromJsonAsync<RestauranteTableroDTO>("api/restaurante/tablero"))!.Cuentas.Single(x => x.Id == cuenta.Id);
+        Assert.Equal(180m, (await ServicioAsync()).Total);
+
+        // The charge needs every dish delivered or cancelled first.
+        var pendiente = await ServicioAsync();
+        var cobro = await http.PostAsJsonAsync($"api/restaurante/cuentas/{cuenta.Id}/cobrar", new CobrarRestauranteRequest { OperacionId = Guid.NewGuid(), Version = pendiente.Version, ClienteId = Guid.NewGuid(), CuentaDestinoId = Guid.NewGuid(), FormaPagoId = Guid.NewGuid(), TotalEsperado = 180m, Recibido = 200m });
+        Assert.Equal(HttpStatusCode.Conflict, cobro.StatusCode);
+
+        foreach (var estado in new[] { EstadoLineaComanda.Preparando, EstadoLineaComanda.Lista, EstadoLineaComanda.Entregada })
+        {
+            var linea = Assert.Single((await ServicioAsync()).Lineas);
+            await PostAsync<object>(http, $"api/restaurante/lineas/{linea.Id}/estado", new CambiarLineaRequest { OperacionId = Guid.NewGuid(), Version = linea.Version, Estado = estado });
+        }
+        var entregado = await ServicioAsync();
+        Assert.Equal(EstadoLineaComanda.Entregada, Assert.Single(entregado.Lineas).Estado);
+        // A line state sent with a stale version is refused.
+        var vieja = await http.PostAsJsonAsync($"api/restaurante/lineas/{entregado.Lineas[0].Id}/estado", new CambiarLineaRequest { OperacionId = Guid.NewGuid(), Version = Guid.NewGuid(), Estado = EstadoLineaComanda.Cancelada, Motivo = "x" });
+        Assert.Equal(HttpStatusCode.Conflict, vieja.StatusCode);
+
+        var ticket = await http.GetFromJsonAsync<TicketRestauranteDTO>($"api/restaurante/comandas/{comanda.Id}/ticket?estacion=Cocina");
+        Assert.Equal(("Mesa 1", 2), (ticket!.Mesa, Assert.Single(ticket.Lineas).Cantidad));
+        // A table with consumption is freed by charging it, not by closing the service.
+        var cierre = await http.PostAsJsonAsync($"api/restaurante/cuentas/{cuenta.Id}/cerrar-servicio", new CerrarServicioRequest { OperacionId = Guid.NewGuid(), Version = entregado.Version });
+        Assert.Equal(HttpStatusCode.Conflict, cierre.StatusCode);
+    }
+
+    [Fact]
+    public async Task El_restaurante_no_atiende_a_quien_no_es_miembro_de_la_empresa()
+    {
+        var (_, http) = await ClienteAsync();
+        Assert.Equal(HttpStatusCode.Forbidden, (await http.GetAsync("api/restaurante/tablero")).StatusCode);
+    }
+}

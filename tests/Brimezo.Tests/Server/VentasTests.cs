@@ -1,0 +1,143 @@
+using System.IdentityModel.Tokens.Jwt;
+using System.Net;
+using System.Net.Http.Json;
+using System.Security.Claims;
+using System.Text;
+using System.Text.Json.Nodes;
+using Brimezo.Server.Contexts;
+using Brimezo.Shared.DTOs;
+using Brimezo.Shared.Models.ClienteModel;
+using Brimezo.Shared.Models.ConfigProducto;
+using Brimezo.Shared.Models.Configuraciones;
+using Brimezo.Shared.Models.Inventario;
+using Brimezo.Shared.Models.Ordenes;
+using Brimezo.Shared.Models.Sat;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.IdentityModel.Tokens;
+
+namespace Brimezo.Tests.Server;
+
+[Collection(ServidorCollection.Nombre)]
+public class VentasTests(ServidorFixture servidor)
+{
+    [Fact]
+    public async Task UnaCotizacionSeEditaSeEnviaConSuPdfSeAceptaRegresaYSeCancela()
+    {
+        var (empresa, http) = await AdministradorAsync();
+        var (cliente, producto, metodo) = await CatalogosAsync(empresa, folioCotizaciones: true);
+
+        var alta = await http.PostAsJsonAsync("api/Orden", NuevaCotizacion(cliente, producto, metodo));
+        Assert.True(alta.IsSuccessStatusCode, await alta.Content.ReadAsStringAsync());
+        var id = Guid.Parse((await alta.Content.ReadAsStringAsync()).Trim('"'));
+        int folio = await http.GetFromJsonAsync<int>($"api/Orden/Folio/{id}");
+        Assert.True(folio > 0);
+
+        // The wizard reads the quote back and saves it again with PUT.
+        var cotizacion = (await http.GetFromJsonAsync<Orden>($"api/Orden/{id}"))!;
+        cotizacion.Comentario = "Entrega en sitio";
+        var edicion = await http.PutAsJsonAsync("api/Orden/EditarCotizacion", cotizacion);
+        Assert.True(edicion.IsSuccessStatusCode, await edicion.Content.ReadAsStringAsync());
+
+        string correo = $"c{Guid.NewGuid():N}@pruebas.test";
+        var envio = await http.PostAsJsonAsync("api/cotizar2/enviar", new EnviarCotizacion2DTO { OrdenId = id, Destinatario = correo, Asunto = $"Cotización #{folio}", Mensaje = "Adjunta" });
+        Assert.True(envio.IsSuccessStatusCode, await envio.Content.ReadAsStringAsync());
+        using (var mailgun = new HttpClient())
+        {
+            mailgun.DefaultRequestHeaders.Authorization = new("Basic", Convert.ToBase64String("api:local-mailgun-key"u8.ToArray()));
+            var mensajes = await mailgun.GetFromJsonAsync<JsonObject>("http://127.0.0.1:5099/mailgun/v3/mg.facturacion.example/messages");
+            var mensaje = mensajes!["items"]!.AsArray().Single(m => (string?)m!["to"] == correo)!;
+            Assert.Equal($"Cotizacion-{folio}.pdf", (string?)mensaje["attachments"]![0]);
+        }
+
+        var aceptada = await http.PostAsync($"api/Orden/{id}/workflow/aceptar", null);
+        Assert.True(aceptada.IsSuccessStatusCode, await aceptada.Content.ReadAsStringAsync());
+        Assert.True((int)(await aceptada.Content.ReadFromJsonAsync<JsonObject>())!["folioOrden"]! > 0);
+
+        Assert.True((await http.PutAsJsonAsync("api/Orden/RegresarACotizacion", new RegresarACotizacionDTO { OrdenId = id })).IsSuccessStatusCode);
+        Assert.False((await http.GetFromJsonAsync<Orden>($"api/Orden/{id}"))!.Aceptada);
+
+        Assert.True((await http.PutAsJsonAsync("api/Orden/CancelarOrden", new CancelarOrdenDTO { OrdenId = id, MotivoCancelacion = "Sin presupuesto" })).IsSuccessStatusCode);
+        Assert.True((await http.GetFromJsonAsync<Orden>($"api/Orden/{id}"))!.Cancelada);
+    }
+
+    [Fact]
+    public async Task SinFolioDeCotizacionesConfiguradoLaCotizacionSeRechaza()
+    {
+        var (empresa, http) = await AdministradorAsync();
+        var (cliente, producto, metodo) = await CatalogosAsync(empresa, folioCotizaciones: false);
+
+        var alta = await http.PostAsJsonAsync("api/Orden", NuevaCotizacion(cliente, producto, metodo));
+        Assert.Equal(HttpStatusCode.BadRequest, alta.StatusCode);
+        Assert.Contains("folio de cotizaciones", await alta.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task UnaVentaConExistenciasSeSurteEmpacaEmbarcaYEntrega()
+    {
+        var (empresa, http) = await AdministradorAsync();
+        var (cliente, producto, metodo) = await CatalogosAsync(empresa, folioCotizaciones: true, existencias: 5);
+        var id = Guid.Parse((await (await http.PostAsJsonAsync("api/Orden", NuevaCotizacion(cliente, producto, metodo))).Content.ReadAsStringAsync()).Trim('"'));
+        var aceptada = (await (await http.PostAsync($"api/Orden/{id}/workflow/aceptar", null)).Content.ReadFromJsonAsync<JsonObject>())!;
+        Assert.True((bool)aceptada["reservaCompleta"]!);
+
+        // Shipping waits for packing.
+        var temprano = await http.PostAsJsonAsync($"api/Orden/{id}/workflow/embarcar", new { transportista = "DHL", numeroGuia = "G1" });
+        Assert.Equal(HttpStatusCode.BadRequest, temprano.StatusCode);
+        foreach (var accion in new[] { "iniciar-surtido", "marcar-surtida", "marcar-empacada" })
+            Assert.True((await http.PostAsync($"api/Orden/{id}/workflow/{accion}", null)).IsSuccessStatusCode, accion);
+
+        var preparacion = (await http.GetFromJsonAsync<JsonObject>($"api/Orden/{id}/workflow/preparacion-envio"))!;
+        var linea = preparacion["lineas"]!.AsArray().Single()!;
+        Assert.Equal(2m, (decimal)linea["cantidadDisponibleParaEnvio"]!);
+        var embarque = await http.PostAsJsonAsync($"api/Orden/{id}/workflow/embarcar", new { transportista = "DHL", numeroGuia = "G1", lineas = new[] { new { articuloCarritoId = (Guid)linea["articuloCarritoId"]!, cantidad = 2m } } });
+        Assert.True(embarque.IsSuccessStatusCode, await embarque.Content.ReadAsStringAsync());
+        var envio = (Guid)(await embarque.Content.ReadFromJsonAsync<JsonObject>())!["envioOrdenId"]!;
+
+        Assert.True((await http.PostAsync($"api/Orden/{id}/workflow/envios/{envio}/entregar", null)).IsSuccessStatusCode);
+        Assert.Equal(EstadoCumplimientoOrden.Entregada, (await http.GetFromJsonAsync<Orden>($"api/Orden/{id}"))!.EstadoCumplimiento);
+    }
+
+    /// <summary>The fixture's administrator, with the InquilinoId claim that sign-in puts in its token (the workflow actions read it).</summary>
+    private async Task<(Guid, HttpClient)> AdministradorAsync()
+    {
+        var (empresa, token) = await servidor.AdministradorAsync();
+        var jwt = new JwtSecurityTokenHandler().ReadJwtToken(token);
+        var llave = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(servidor.Services.GetRequiredService<IConfiguration>()["jwt:key"]!));
+        var http = servidor.CreateClient();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", new JwtSecurityTokenHandler().WriteToken(new JwtSecurityToken(
+            claims: jwt.Claims.Where(c => c.Type != "exp").Append(new Claim("InquilinoId", empresa.ToString())), expires: jwt.ValidTo,
+            signingCredentials: new SigningCredentials(llave, SecurityAlgorithms.HmacSha256))));
+        return (empresa, http);
+    }
+
+    private static Orden NuevaCotizacion(Cliente cliente, Producto producto, MetododePago metodo) => new()
+    {
+        Cliente = cliente, MetododePago = metodo, FechaCotizacion = DateTime.Today, FechaVencimiento = DateTime.Today.AddDays(15), DiasHabilesdeEntrega = 5,
+        Carrito = new Carrito { CarritoId = Guid.NewGuid(), Articulos = [new ArticuloCarrito { ArticuloCarritoId = Guid.NewGuid(), Producto = producto, ProductoId = producto.ProductoId, Cantidad = 2, PrecioSinImpuestos = 100, PrecioConImpuestos = 116 }] },
+    };
+
+    /// <summary>A customer, a product and a payment method for the company, the order folio, the quote folio and stock when asked.</summary>
+    private async Task<(Cliente, Producto, MetododePago)> CatalogosAsync(Guid empresa, bool folioCotizaciones, decimal existencias = 0)
+    {
+        using var alcance = servidor.Services.CreateScope();
+        var db = alcance.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+        var cliente = new Cliente { ClienteId = Guid.NewGuid(), InquilinoId = empresa, Nombre = "Cliente de pruebas", Rfc = "XAXX010101000", Email = "cliente@pruebas.test" };
+        var clave = new Claveprodserv { ClaveprodservId = Guid.NewGuid(), ClaveProdServ = "43211503", Descripcion = "Computadoras" };
+        var unidad = new Claveunidad { ClaveunidadId = Guid.NewGuid(), ClaveUnidad = "H87", Nombre = "Pieza" };
+        var producto = new Producto { ProductoId = Guid.NewGuid(), InquilinoId = empresa, Nombre = "Laptop", Activo = true, Precio_de_Venta = 116, Precio_de_Venta_SinImpuesto = 100, ClaveprodservId = clave.ClaveprodservId, ClaveunidadId = unidad.ClaveunidadId, ClavedeAlmacenaje = "Sin Almacen" };
+        var metodo = new MetododePago { MetododePagoId = Guid.NewGuid(), ClaveMetodoPago = "PUE", Descripcion = "Pago en una sola exhibición" };
+        db.AddRange(cliente, clave, unidad, producto, metodo);
+        foreach (var tipo in folioCotizaciones ? [TipoDeConcepto.FolioCotizaciones, TipoDeConcepto.FolioOrdenes] : new[] { TipoDeConcepto.FolioOrdenes })
+            db.Conceptos.Add(new Concepto { ConceptoId = Guid.NewGuid(), InquilinoId = empresa, Tipo = tipo, Valor = "1", Descripcion = "Folio", Activo = true });
+        if (existencias > 0)
+        {
+            var almacen = new Almacen { AlmacenId = Guid.NewGuid(), InquilinoId = empresa, Nombre = "Principal" };
+            var contenedor = new Contenedor { ContenedorId = Guid.NewGuid(), Nombre = "A1", Numero = 1, AlmacenId = almacen.AlmacenId };
+            db.AddRange(almacen, contenedor, new StockProducto { StockProductoId = Guid.NewGuid(), InquilinoId = empresa, ProductoId = producto.ProductoId, ContenedorId = contenedor.ContenedorId, Cantidad = existencias, UltimaActualizacion = DateTime.Now });
+        }
+        await db.SaveChangesAsync();
+        return (await db.Clientes.AsNoTracking().SingleAsync(x => x.ClienteId == cliente.ClienteId), await db.Productos.AsNoTracking().SingleAsync(x => x.ProductoId == producto.ProductoId), metodo);
+    }
+}
