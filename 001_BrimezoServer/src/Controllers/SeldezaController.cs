@@ -46,8 +46,25 @@ public class SeldezaController : ControllerBase
     {
         var db = new SqlConnection(configuration.GetConnectionString("SqlConnection"));
         await db.OpenAsync();
+        if (!schemaReady)
+        {
+            // Seldeza's own tables stand outside the EF model: they are created the first time they are needed.
+            using var exists = new SqlCommand("SELECT COUNT(*) FROM sys.tables WHERE name = 'SeldezaQuotes'", db);
+            if (Convert.ToInt32(await exists.ExecuteScalarAsync()) == 0)
+            {
+                using var create = new SqlCommand(Schema, db);
+                await create.ExecuteNonQueryAsync();
+            }
+            schemaReady = true;
+        }
         return db;
     }
+
+    private static bool schemaReady;
+
+    private const string Schema =
+        "CREATE TABLE SeldezaProducts (Id int IDENTITY(1,1) PRIMARY KEY, InquilinoId uniqueidentifier NOT NULL, Data nvarchar(max) NOT NULL, Active bit NOT NULL, Version bigint NOT NULL);" +
+        "CREATE TABLE SeldezaQuotes (Id uniqueidentifier NOT NULL PRIMARY KEY, InquilinoId uniqueidentifier NOT NULL, CreatedAt datetime2 NOT NULL, Data nvarchar(max) NOT NULL, RequestHash nvarchar(64) NULL)";
 
     private static SqlCommand Command(SqlConnection db, string sql, SqlTransaction? transaction = null)
     {

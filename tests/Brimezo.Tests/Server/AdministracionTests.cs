@@ -167,7 +167,7 @@ public class AdministracionTests(ServidorFixture servidor)
     [Fact]
     public async Task UnaSucursalGuardaSuDireccionYUnDepartamentoTomaLaSiguienteClave()
     {
-        var (empresa, http) = await AdminAsync();
+        var (_, http) = await AdminAsync();
         var alta = await http.PostAsJsonAsync("api/Sucursal", new Sucursal
         {
             Nombre = "Matriz", Clave = "M1", Direccion = [new Direccion { Calle = "Reforma", Num_ext = "10", Codigo_postal = "06600" }],
@@ -175,7 +175,9 @@ public class AdministracionTests(ServidorFixture servidor)
         Assert.True(alta.IsSuccessStatusCode, await alta.Content.ReadAsStringAsync());
         var sucursal = await alta.Content.ReadFromJsonAsync<Guid>();
         Assert.Contains((await http.GetFromJsonAsync<List<Sucursal>>("api/Sucursal"))!, x => x.SucursalId == sucursal);
-        Assert.Equal("Reforma", (await http.GetFromJsonAsync<List<Direccion>>("api/Direccion/DirSucursales/" + empresa))!.Single().Calle);
+        Assert.Equal("Reforma", (await http.GetFromJsonAsync<Sucursal>("api/Sucursal/" + sucursal))!.Direccion.Single().Calle);
+        var (_, otraEmpresa) = await AdminAsync();
+        Assert.Equal(HttpStatusCode.NotFound, (await otraEmpresa.GetAsync("api/Sucursal/" + sucursal)).StatusCode);
 
         var primero = await (await http.PostAsJsonAsync("api/Departamento", new Departamento { Nombre = "Ventas" })).Content.ReadFromJsonAsync<Guid>();
         var segundo = await (await http.PostAsJsonAsync("api/Departamento", new Departamento { Nombre = "Almacén" })).Content.ReadFromJsonAsync<Guid>();
@@ -220,6 +222,7 @@ public class AdministracionTests(ServidorFixture servidor)
         var html = lista["items"]!.AsArray().Last(x => (string)x!["to"]! == correo)!["html"]!.GetValue<string>();
         var verificacion = await http.GetAsync(new Uri(HttpUtility.HtmlDecode(Regex.Match(html, "href='([^']+)'").Groups[1].Value)).PathAndQuery);
         Assert.Equal(HttpStatusCode.Redirect, verificacion.StatusCode);
+        Assert.True(Ascii.IsValid(verificacion.Headers.Location!.OriginalString), "Kestrel only sends ASCII headers");
         var token = HttpUtility.ParseQueryString(verificacion.Headers.Location!.Query)["token"];
 
         var malo = new ResetPassword { Email = correo, Token = "no-es-un-token", Password = "Nueva.Clave123", ConfirmarPassword = "Nueva.Clave123" };

@@ -130,6 +130,23 @@ public class ComprasInventarioTests(ServidorFixture servidor)
     }
 
     [Fact]
+    public async Task UnaIncidenciaManualPideComentarioYSobreviveAlRecalculo()
+    {
+        var (http, empresa) = await ClienteAsync();
+        var (proveedor, productos) = await CatalogosAsync(empresa);
+        var orden = await OrdenCompraAsync(empresa, proveedor, productos);
+        Assert.True((await http.PostAsync($"api/Orden/{orden}/compra-workflow/aceptar", null)).IsSuccessStatusCode);
+        var ruta = $"api/compras/conciliacion/orden/{orden}/incidencias";
+
+        Assert.Equal(HttpStatusCode.BadRequest, (await http.PostAsJsonAsync(ruta, new RegistrarIncidenciaConciliacionCompraDTO { Tipo = TipoDiferenciaCompra.Danio, Comentario = " " })).StatusCode);
+        var alta = await http.PostAsJsonAsync(ruta, new RegistrarIncidenciaConciliacionCompraDTO { Tipo = TipoDiferenciaCompra.Danio, ProductoId = productos[1], Comentario = "Caja golpeada" });
+        Assert.True(alta.IsSuccessStatusCode, await alta.Content.ReadAsStringAsync());
+        Assert.True((await http.PostAsync($"api/compras/conciliacion/orden/{orden}/recalcular", null)).IsSuccessStatusCode);
+        var diferencia = (await http.GetFromJsonAsync<ConciliacionCompraDetalleDTO>($"api/compras/conciliacion/orden/{orden}"))!.Diferencias.Single(x => x.Tipo == TipoDiferenciaCompra.Danio);
+        Assert.Equal(EstadoDecisionDiferencia.Pendiente, diferencia.Estado);
+    }
+
+    [Fact]
     public async Task UnPaqueteDeImportacionConFotoSeLigaAlPedidoEnTransitoYSeRecibeUnaSolaVez()
     {
         var (http, empresa) = await ClienteAsync();
@@ -152,7 +169,7 @@ public class ComprasInventarioTests(ServidorFixture servidor)
         var id = await alta.Content.ReadFromJsonAsync<Guid>();
         Assert.Contains(orden, (await http.GetFromJsonAsync<List<PedidoTransitoDTO>>("api/ReciboImportacion/pedidos-transito"))!.Select(x => x.OrdenId));
         var recibo = (await http.GetFromJsonAsync<ReciboImportacion>($"api/ReciboImportacion/{id}"))!;
-        Assert.Equal(foto, await http.GetByteArrayAsync($"api/Imagenes/original/{recibo.Paquetes.Single().Fotos.Single().ArchivoId}/"));
+        Assert.Equal(foto, await http.GetByteArrayAsync($"api/Imagenes/original/{recibo.Fotos.Single(x => x.ReciboImportacionPaqueteId != null).ArchivoId}/"));
         recibo.Paquetes.Single().OrdenId = orden;
         Assert.True((await http.PutAsJsonAsync("api/ReciboImportacion", recibo)).IsSuccessStatusCode);
 

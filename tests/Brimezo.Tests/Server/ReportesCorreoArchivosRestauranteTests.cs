@@ -5,7 +5,9 @@ using System.Text;
 using Brimezo.Server.Contexts;
 using Brimezo.Shared.DTOs;
 using Brimezo.Shared.Models;
+using Brimezo.Shared.Models.ClienteModel;
 using Brimezo.Shared.Models.ConfigProducto;
+using Brimezo.Shared.Models.CuentasparaBancos;
 using Brimezo.Shared.Models.Configuraciones;
 using Brimezo.Shared.Models.Correos;
 using Brimezo.Shared.Models.Sat;
@@ -98,19 +100,30 @@ public class ReportesCorreoArchivosRestauranteTests(ServidorFixture servidor)
         Assert.Equal(HttpStatusCode.BadRequest, (await http.GetAsync("api/MonthlyReport?month=13")).StatusCode);
     }
 
-    /// <summary>A company member with the admin role, and a dish the restaurant sells.</summary>
-    private async Task<(HttpClient Http, Guid Producto)> RestauranteAsync()
+    /// <summary>A company member with the admin role, a dish the restaurant sells, and what a charge needs (a customer,
+    /// an MXN cash account, cash payment, PUE, quote, order and payment folios).</summary>
+    private async Task<(HttpClient Http, Guid Producto, Guid Cliente, Guid Caja, Guid Efectivo)> RestauranteAsync()
     {
         var (empresa, http) = await ClienteAsync();
-        var producto = Guid.NewGuid();
+        Guid producto = Guid.NewGuid(), cliente = Guid.NewGuid(), caja = Guid.NewGuid(), efectivo = Guid.Empty;
         await EnBaseAsync(async db =>
         {
             var usuario = await db.Users.SingleAsync(x => x.Inquilino.InquilinoId == empresa);
             db.UsuarioEmpresas.Add(new UsuarioEmpresa { UserId = usuario.Id, InquilinoId = empresa, RoleId = "admin", Activo = true, EsPredeterminada = true });
             db.Productos.Add(new Producto { ProductoId = producto, InquilinoId = empresa, Nombre = "Chilaquiles", Activo = true, Es_Servicio = true, Precio_de_Venta = 90m,
                 ClaveProdServ = new Claveprodserv { ClaveprodservId = Guid.NewGuid(), ClaveProdServ = "01010101" }, Claveunidad = new Claveunidad { ClaveunidadId = Guid.NewGuid(), ClaveUnidad = "H87" } });
+            db.Clientes.Add(new Cliente { ClienteId = cliente, InquilinoId = empresa, Nombre = "Público en general", Rfc = "XAXX010101000", Activo = true, ClienteProveedor = ClienteProveedor.Cliente });
+            var mxn = await db.Moneda.FirstOrDefaultAsync(x => x.NombreMoneda == "MXN") ?? new Moneda { MonedaId = Guid.NewGuid(), NombreMoneda = "MXN", Decimales = 2 };
+            var forma = await db.FormasdePago.FirstOrDefaultAsync(x => x.ClaveFormaPago == "01") ?? db.FormasdePago.Add(new FormadePago { FormadePagoId = Guid.NewGuid(), ClaveFormaPago = "01", Descripcion = "Efectivo" }).Entity;
+            efectivo = forma.FormadePagoId;
+            if (!await db.MetodosdePago.AnyAsync(x => x.ClaveMetodoPago == "PUE")) db.MetodosdePago.Add(new MetododePago { MetododePagoId = Guid.NewGuid(), ClaveMetodoPago = "PUE", Descripcion = "Pago en una sola exhibición" });
+            db.CuentasBancarias.Add(new CuentasBancarias { CuentasBancariasId = caja, InquilinoId = empresa, Nombre = "Caja", Moneda = mxn, Estado = EstadoCuentaBancaria.Activa,
+                Bancos = new Bancos { BancosId = Guid.NewGuid(), Nombre = "Banco de pruebas" },
+                CuentasContables = new CuentasContables { CuentasContablesId = Guid.NewGuid(), InquilinoId = empresa, Nombre = "Caja", Numero = 1.0m, Nivel = 3 } });
+            foreach (var folio in new[] { TipoDeConcepto.FolioCotizaciones, TipoDeConcepto.FolioOrdenes, TipoDeConcepto.FolioPagos })
+                db.Conceptos.Add(new Concepto { ConceptoId = Guid.NewGuid(), InquilinoId = empresa, Tipo = folio, Valor = "1", Descripcion = folio.ToString(), Activo = true });
         });
-        return (http, producto);
+        return (http, producto, cliente, caja, efectivo);
     }
 
     private static async Task<T> PostAsync<T>(HttpClient http, string url, object cuerpo)
@@ -121,9 +134,9 @@ public class ReportesCorreoArchivosRestauranteTests(ServidorFixture servidor)
     }
 
     [Fact]
-    public async Task Un_servicio_de_mesa_va_de_la_comanda_a_la_entrega()
+    public async Task Un_servicio_de_mesa_va_de_la_comanda_a_la_entrega_y_al_cobro()
     {
-        var (http, producto) = await RestauranteAsync();
+        var (http, producto, cliente, caja, efectivo) = await RestauranteAsync();
         var mesa = new CrearMesaRequest { Id = Guid.NewGuid(), Nombre = "Mesa 1" };
         await PostAsync<object>(http, "api/restaurante/mesas", mesa);
         var cuenta = new AbrirCuentaRequest { Id = Guid.NewGuid(), MesaId = mesa.Id, Comensales = 2 };
@@ -156,6 +169,14 @@ public class ReportesCorreoArchivosRestauranteTests(ServidorFixture servidor)
         // A table with consumption is freed by charging it, not by closing the service.
         var cierre = await http.PostAsJsonAsync($"api/restaurante/cuentas/{cuenta.Id}/cerrar-servicio", new CerrarServicioRequest { OperacionId = Guid.NewGuid(), Version = entregado.Version });
         Assert.Equal(HttpStatusCode.Conflict, cierre.StatusCode);
+
+        var pagado = await PostAsync<CobroRestauranteDTO>(http, $"api/restaurante/cuentas/{cuenta.Id}/cobrar", new CobrarRestauranteRequest { OperacionId = Guid.NewGuid(), Version = entregado.Version,
+            ClienteId = cliente, CuentaDestinoId = caja, FormaPagoId = efectivo, TotalEsperado = 180m, Recibido = 200m });
+        Assert.Equal((1, 1, 20m), (pagado.FolioOrden, pagado.FolioPago, pagado.Cambio));
+        var cobrado = await ServicioAsync();
+        Assert.NotNull(cobrado.CerradaUtc);
+        Assert.Equal(pagado.OrdenId, cobrado.Cobro!.OrdenId);
+        Assert.Equal("Mesa 1", (await http.GetFromJsonAsync<TicketRestauranteDTO>($"api/restaurante/cuentas/{cuenta.Id}/ticket"))!.Mesa);
     }
 
     [Fact]

@@ -33,6 +33,8 @@ public sealed class ServidorFixture : WebApplicationFactory<Startup>
             ["ConnectionStrings:Hangfire"] = Base,
             ["Serilog:DefaultConnection"] = Base,
             ["Logging:LogLevel:Default"] = "Warning",
+            // No Hangfire worker or recurring jobs in the tests: they call the job processors themselves.
+            ["Deployment:RunBackgroundJobs"] = "false",
         }));
 
     /// <summary>A company with an active user, and a bearer token for that user with the admin role in that company (as sign-in gives it).</summary>

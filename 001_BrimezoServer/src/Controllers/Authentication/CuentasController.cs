@@ -310,7 +310,7 @@ namespace Brimezo.Server.Controllers.Authentication
             }
             if (await _userManager.VerifyUserTokenAsync(user, _userManager.Options.Tokens.PasswordResetTokenProvider, "ResetPassword", token))
             {
-                var urlDeConfirmacion = $"https://{Request.Host.Value}/recuperar-contraseña?email={HttpUtility.UrlEncode(user.Email)}&token={HttpUtility.UrlEncode(token)}";
+                var urlDeConfirmacion = $"https://{Request.Host.Value}/{Uri.EscapeDataString("recuperar-contraseña")}?email={HttpUtility.UrlEncode(user.Email)}&token={HttpUtility.UrlEncode(token)}";
                 return Redirect(urlDeConfirmacion);
             }
             return Content("Token de verificación no válido");

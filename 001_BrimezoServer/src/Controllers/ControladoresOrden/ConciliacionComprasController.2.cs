@@ -96,6 +96,9 @@ public partial class ConciliacionComprasController : ControllerBase
                             Estado = EstadoDecisionDiferencia.Pendiente
                         };
                         conciliacion.Diferencias.Add(existente);
+                        // Added explicitly: with its key already set, a row only reached through a
+                        // tracked conciliation would be taken as existing and updated.
+                        context.DiferenciasConciliacionCompra.Add(existente);
                     }
 
                     existente.ProductoId = calculada.ProductoId;

@@ -785,6 +785,37 @@ public partial class ConciliacionComprasController : ControllerBase
 #endif
 
     /// <summary>
+    /// La incidencia manual de la página de conciliación queda como diferencia pendiente con clave
+    /// "manual:", que RecalcularInterno conserva; la conciliación se crea si aún no existe.
+    /// </summary>
+    [HttpPost("orden/{ordenId:guid}/incidencias")]
+    public async Task<ActionResult<Guid>> RegistrarIncidenciaManual(Guid ordenId, RegistrarIncidenciaConciliacionCompraDTO dto)
+    {
+        var sesion = await ObtenerSesion();
+        if (sesion.error != null) return BadRequest(sesion.error);
+        if (dto == null || string.IsNullOrWhiteSpace(dto.Comentario)) return BadRequest("El comentario de la incidencia es requerido.");
+        if (await CargarOrdenCompra(ordenId, sesion.inquilinoId) == null) return NotFound();
+        var conciliacion = await context.ConciliacionesCompra.FirstOrDefaultAsync(x => x.OrdenId == ordenId && x.InquilinoId == sesion.inquilinoId);
+        if (conciliacion == null)
+        {
+            var config = await ObtenerConfiguracionEntidad(sesion.inquilinoId);
+            conciliacion = new ConciliacionCompra { ConciliacionCompraId = Guid.NewGuid(), InquilinoId = sesion.inquilinoId, OrdenId = ordenId,
+                ToleranciaCantidad = config.ToleranciaCantidad, ToleranciaMonto = config.ToleranciaMonto, FechaCalculo = DateTime.Now };
+            context.ConciliacionesCompra.Add(conciliacion);
+        }
+        var diferencia = new DiferenciaConciliacionCompra
+        {
+            DiferenciaConciliacionCompraId = Guid.NewGuid(), InquilinoId = sesion.inquilinoId, ConciliacionCompraId = conciliacion.ConciliacionCompraId,
+            Clave = $"manual:{Guid.NewGuid():N}", Tipo = dto.Tipo, ProductoId = dto.ProductoId, Descripcion = dto.Comentario.Trim(),
+            CantidadEsperada = dto.CantidadEsperada, CantidadReal = dto.CantidadReal, MontoEsperado = dto.MontoEsperado, MontoReal = dto.MontoReal,
+            Estado = EstadoDecisionDiferencia.Pendiente
+        };
+        context.DiferenciasConciliacionCompra.Add(diferencia);
+        await context.SaveChangesAsync();
+        return diferencia.DiferenciaConciliacionCompraId;
+    }
+
+    /// <summary>
     /// Rejection sends the order's conciliation back to EnRevision and clears the approval date and
     /// approver. The rejection comment is stored in ComentarioAprobacion.
     /// </summary>

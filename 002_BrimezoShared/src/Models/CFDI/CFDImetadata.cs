@@ -55,7 +55,7 @@ namespace Brimezo.Shared.Models.CFDI
         public string? DimTipoCFDI { get; set; }
         public string? DimFormaPago { get; set; }
         public string? DimMetodoPago { get; set; }
-        public string? DimNumPlazos { get; set; }
+        public int? DimNumPlazos { get; set; }
         public string? DimTotal { get; set; }
         public string? DimMoneda { get; set; }
         public string? DimTipoCambio { get; set; }

@@ -38,7 +38,8 @@ public partial class Indice_Clientes
         var respuesta = await repositorio.Get<List<Cliente>>("api/Cliente");
         if (!respuesta.Error)
         {
-            ListaClientes = respuesta.Response.Where(x => x.ClienteProveedor == (ClienteBool ? ClienteProveedor.Cliente : ClienteProveedor.Proveedor)).ToList();
+            // Suppliers on one list; customers, and converted leads not yet classified (Ninguno), on the other.
+            ListaClientes = respuesta.Response.Where(x => (x.ClienteProveedor == ClienteProveedor.Proveedor) != ClienteBool).ToList();
         }
     }
     

@@ -205,7 +205,7 @@ namespace Brimezo.Client.Pages.configuraciones
                 contenido.AddAttribute(73, "Listado", ListaCategorias);
                 contenido.AddAttribute(74, "Cabecera", (RenderFragment)(encabezado =>
                     encabezado.AddMarkupContent(75, "<th scope=\"col\" class=\"text-center\">Categoría</th>")));
-                contenido.AddAttribute(76, "Cuerpo", (RenderFragment<CategoriaTipodeProducto>)(categoria => fila =>
+                contenido.AddAttribute(76, "Filas", (RenderFragment<CategoriaTipodeProducto>)(categoria => fila =>
                 {
                     fila.OpenElement(77, "td");
                     fila.AddAttribute(78, "class", "text-center");

@@ -77,6 +77,17 @@ namespace Brimezo.Client.Pages.asistencia.turnos
 
 
 
+        /// <summary>
+        /// Loads the company's shifts into the table's list, on start and after each save.
+        /// </summary>
+        private async Task CargarTurnos()
+        {
+            var http = await repositorio.Get<List<Turnos>>("api/Turnos");
+            if (!http.Error) ListaTurnos = http.Response;
+        }
+
+        protected override Task OnInitializedAsync() => CargarTurnos();
+
         private async Task MostrarFormularioNuevoTurno()
         {
             EsNuevoTurno = true;
@@ -98,7 +109,7 @@ namespace Brimezo.Client.Pages.asistencia.turnos
             // below.
             navigationManager.NavigateTo("/indice-turnos", false);
 
-
+            await CargarTurnos();
             await TablaTurnos!.RefrescarAlBorrar();
         }
 
@@ -144,9 +155,7 @@ namespace Brimezo.Client.Pages.asistencia.turnos
             await mostrarMensajes.MostrarMensajeExitoso("Turno Modificado");
             EsEditarTurno = false;
 
-
-
-
+            await CargarTurnos();
             await TablaTurnos!.RefrescarAlBorrar();
 
         }
