@@ -276,6 +276,8 @@ namespace Brimezo.Server
             services.AddSingleton<Brimezo.Server.Objects.CFDI.ICFDIMaintenanceService, Brimezo.Server.Objects.CFDI.CFDIMaintenanceService>();
             services.AddHttpClient<Brimezo.Server.Objects.CFDI.ISatConsultaService, Brimezo.Server.Objects.CFDI.SatConsultaService>();
             services.Configure<MultifacturasOptions>(Configuration.GetSection("Multifacturas"));
+            // Los avisos X-Contabilidad-Warning / X-Inventario-Warning llevan acentos: Kestrel los manda en UTF-8.
+            services.Configure<Microsoft.AspNetCore.Server.Kestrel.Core.KestrelServerOptions>(o => o.ResponseHeaderEncodingSelector = _ => System.Text.Encoding.UTF8);
             services.AddHttpClient<ITimbradoService, MultifacturasRestTimbradoService>();
             services.Configure<Brimezo.Server.Services.WhatsApp.WaapiOptions>(Configuration.GetSection("Waapi"));
             services.AddHttpClient<IWhatsAppSender, WaapiWhatsAppSender>();

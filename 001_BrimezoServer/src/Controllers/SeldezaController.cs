@@ -49,10 +49,10 @@ public class SeldezaController : ControllerBase
         if (!schemaReady)
         {
             // Seldeza's own tables stand outside the EF model: they are created the first time they are needed.
-            using var exists = new SqlCommand("SELECT COUNT(*) FROM sys.tables WHERE name = 'SeldezaQuotes'", db);
+            using var exists = Command(db, "SELECT COUNT(*) FROM sys.tables WHERE name = 'SeldezaQuotes'");
             if (Convert.ToInt32(await exists.ExecuteScalarAsync()) == 0)
             {
-                using var create = new SqlCommand(Schema, db);
+                using var create = Command(db, Schema);
                 await create.ExecuteNonQueryAsync();
             }
             schemaReady = true;

@@ -12,7 +12,9 @@ using Brimezo.Shared.Models;
 using Brimezo.Shared.Models.ClienteModel;
 using Brimezo.Shared.Models.Configuraciones;
 using Brimezo.Shared.Models.Nomina;
+using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.Identity;
+using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
@@ -33,6 +35,12 @@ public class AdministracionTests(ServidorFixture servidor)
         return (empresa, http);
     }
 
+    private string UsuarioDe(Guid empresa)
+    {
+        using var alcance = servidor.Services.CreateScope();
+        return alcance.ServiceProvider.GetRequiredService<ApplicationDbContext>().Users.Where(x => x.Inquilino.InquilinoId == empresa).Select(x => x.Id).Single();
+    }
+
     private static async Task<Guid> ClienteAsync(HttpClient http, string nombre)
     {
         var alta = await http.PostAsJsonAsync("api/Cliente", new ClienteConfiguracionAjuste
@@ -47,7 +55,7 @@ public class AdministracionTests(ServidorFixture servidor)
     public async Task ElAdministradorDaUnaEmpresaYRolYElUsuarioCambiaSoloAEmpresasSuyas()
     {
         var (empresa, http) = await AdminAsync();
-        string usuario;
+        string usuario = UsuarioDe(empresa);
         var otra = new Inquilino { InquilinoId = Guid.NewGuid(), TituloEmpresa = "Sucursal norte" };
         var ajena = new Inquilino { InquilinoId = Guid.NewGuid(), TituloEmpresa = "Empresa ajena" };
         using (var alcance = servidor.Services.CreateScope())
@@ -55,7 +63,6 @@ public class AdministracionTests(ServidorFixture servidor)
             var db = alcance.ServiceProvider.GetRequiredService<ApplicationDbContext>();
             db.Inquilinos.AddRange(otra, ajena);
             await db.SaveChangesAsync();
-            usuario = await db.Users.Where(x => x.Inquilino.InquilinoId == empresa).Select(x => x.Id).SingleAsync();
         }
 
         foreach (var inquilino in new[] { empresa, otra.InquilinoId })
@@ -82,7 +89,8 @@ public class AdministracionTests(ServidorFixture servidor)
         string correo = $"portal{Guid.NewGuid():N}@pruebas.test";
         var invitacion = await http.PostAsJsonAsync("api/portal-admin/invitar", new InvitarPortalUsuarioDTO { ClienteId = cliente, Email = correo });
         Assert.True(invitacion.IsSuccessStatusCode, await invitacion.Content.ReadAsStringAsync());
-        var liga = (await invitacion.Content.ReadFromJsonAsync<InvitacionPortalCreadaDTO>())!.LigaDeActivacion;
+        var creada = (await invitacion.Content.ReadFromJsonAsync<InvitacionPortalCreadaDTO>())!;
+        var liga = creada.LigaDeActivacion;
         Assert.Equal(HttpStatusCode.BadRequest, (await http.PostAsJsonAsync("api/portal-admin/invitar", new InvitarPortalUsuarioDTO { ClienteId = cliente, Email = correo })).StatusCode);
 
         // The link's token sets the contact's password, as a password reset does.
@@ -100,6 +108,10 @@ public class AdministracionTests(ServidorFixture servidor)
         Assert.Equal(HttpStatusCode.OK, (await portal.GetAsync("api/portal/mis-ordenes")).StatusCode);
         // A portal token is refused everywhere outside the portal API.
         Assert.Equal(HttpStatusCode.Unauthorized, (await portal.GetAsync("api/portal-admin/cliente/" + cliente + "/usuarios")).StatusCode);
+
+        // Once revoked, the contact can no longer sign in.
+        Assert.True((await http.PostAsJsonAsync("api/portal-admin/revocar", new RevocarPortalUsuarioDTO { UserId = creada.UserId })).IsSuccessStatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await portal.PostAsJsonAsync("api/Cuentas/Login", new UserInfoLogin { Email = correo, Password = "Portal.Clave123" })).StatusCode);
     }
 
     [Fact]
@@ -185,10 +197,28 @@ public class AdministracionTests(ServidorFixture servidor)
         Assert.Equal(departamentos!.Single(x => x.DepartamentoId == primero).Clave + 1, departamentos!.Single(x => x.DepartamentoId == segundo).Clave);
     }
 
+    private HubConnection Hub(string ruta, string token = null) => new HubConnectionBuilder()
+        .WithUrl(new Uri(servidor.Server.BaseAddress, ruta), o =>
+        {
+            o.HttpMessageHandlerFactory = _ => servidor.Server.CreateHandler();
+            o.Transports = HttpTransportType.LongPolling;
+            o.AccessTokenProvider = () => Task.FromResult(token);
+        }).Build();
+
     [Fact]
-    public async Task ElMonitorPaginaLasExcepcionesYMideLasRutas()
+    public async Task ElMonitorVeLaActividadDeLosConectadosPaginaLasExcepcionesYMideLasRutas()
     {
-        var (_, http) = await AdminAsync();
+        var (empresa, token) = await servidor.AdministradorAsync();
+        var http = servidor.CreateClient();
+        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        await using (var presencia = Hub("presenceHub", token))
+        {
+            await presencia.StartAsync();
+            await presencia.InvokeAsync("ReportarActividad", new ActividadDTO { Descripcion = "Viendo una orden", Entidad = "Orden", Desde = DateTime.UtcNow });
+            var conectados = await http.GetFromJsonAsync<List<UsuarioConectadoDTO>>("api/Monitor/conectados");
+            Assert.Equal("Viendo una orden", conectados!.Single(x => x.UserId == UsuarioDe(empresa)).ActividadActual!.Descripcion);
+        }
+
         var excepciones = await http.GetAsync("api/Monitor/excepciones?pagina=1&cantidadRegistros=5");
         Assert.Equal(HttpStatusCode.OK, excepciones.StatusCode);
         int conteo = int.Parse(excepciones.Headers.GetValues("conteo").Single());
@@ -196,6 +226,22 @@ public class AdministracionTests(ServidorFixture servidor)
         Assert.True((await excepciones.Content.ReadFromJsonAsync<List<JsonObject>>())!.Count <= 5);
         var rendimiento = await http.GetFromJsonAsync<RendimientoDTO>("api/Monitor/rendimiento");
         Assert.Contains(rendimiento!.Rutas, x => x.Ruta.Contains("Monitor/excepciones") && x.Cantidad > 0);
+    }
+
+    [Fact]
+    public async Task ElChatAvisaQuienSeUneYReparteLosMensajesATodos()
+    {
+        await using var ana = Hub("ChatHub");
+        await using var luis = Hub("ChatHub");
+        var recibidos = new List<string>();
+        var segundo = new TaskCompletionSource();
+        luis.On<string, string>(Brimezo.Client.Pages.chat.Messages.RECEIVE, (usuario, mensaje) => { lock (recibidos) { recibidos.Add(usuario + ": " + mensaje); if (recibidos.Count == 2) segundo.TrySetResult(); } });
+        await ana.StartAsync();
+        await luis.StartAsync();
+        await ana.InvokeAsync(Brimezo.Client.Pages.chat.Messages.REGISTER, "Ana");
+        await ana.InvokeAsync(Brimezo.Client.Pages.chat.Messages.SEND, "Ana", "Hola a todos");
+        await segundo.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        Assert.Equal(["Ana: [Aviso] Ana Se unio al chat", "Ana: Hola a todos"], recibidos);
     }
 
     [Fact]

@@ -134,6 +134,22 @@ public class BancosContabilidadTests(ServidorFixture servidor)
         Assert.Equal(1, aplicadas["clasificados"]!.GetValue<int>());
 
         var movimientos = (await JsonAsync(await http.GetAsync($"api/ConciliacionBancaria/movimientos?importacionId={importacion}"))).AsArray();
+        // The deposit is matched to the customer's payment of the same amount, which then awaits its payment receipt.
+        Guid deposito = movimientos.Single(m => m!["numeroMovimiento"]!.GetValue<string>() == "101")!["movimientoBancarioId"]!.GetValue<Guid>();
+        var pago = new Pago
+        {
+            PagoId = Guid.NewGuid(), FechaPago = new DateTime(2025, 12, 4), DetalledePagos = [new DetallePago { DetallePagoId = Guid.NewGuid(), ImportePagado = 2900m }],
+            Cliente = new Cliente { ClienteId = Guid.NewGuid(), InquilinoId = empresa, Nombre = "Juan Pérez", Rfc = "PEJJ800101AB1", Activo = true },
+        };
+        using (var alcance = servidor.Services.CreateScope())
+        {
+            var db = alcance.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+            db.Pagos.Add(pago);
+            await db.SaveChangesAsync();
+        }
+        Assert.Equal(HttpStatusCode.NoContent, (await http.PostAsJsonAsync("api/ConciliacionBancaria/conciliar", new ConciliarMovimientoDTO { MovimientoBancarioId = deposito, PagoId = pago.PagoId })).StatusCode);
+        var complementos = (await JsonAsync(await http.GetAsync($"api/ConciliacionBancaria/{importacion}/pagos-pendientes"))).AsArray();
+        Assert.Equal(pago.PagoId, complementos.Single()!["pagoId"]!.GetValue<Guid>());
         Guid cfe = movimientos.Single(m => m!["numeroMovimiento"]!.GetValue<string>() == "103")!["movimientoBancarioId"]!.GetValue<Guid>();
         Assert.Equal(HttpStatusCode.NoContent, (await http.PostAsJsonAsync("api/ConciliacionBancaria/ignorar", new IgnorarMovimientoDTO { MovimientoBancarioId = cfe, Motivo = "Duplicado" })).StatusCode);
         Assert.Equal(HttpStatusCode.NoContent, (await http.PostAsync($"api/ConciliacionBancaria/reabrir/{cfe}", null)).StatusCode);
@@ -231,9 +247,9 @@ public class BancosContabilidadTests(ServidorFixture servidor)
     }
 
     [Fact]
-    public async Task FacturaDeProveedorSeRegistraEnUnaCuentaDelCatalogoYSePaga()
+    public async Task FacturaDeProveedorSeRegistraSeContabilizaYSePaga()
     {
-        var (http, c, _) = await EmpresaAsync();
+        var (http, c, empresa) = await EmpresaAsync();
         var catalogos = await JsonAsync(await http.GetAsync("api/gastos/catalogos"));
         Guid cuenta = catalogos["cuentas"]!.AsArray().Select(x => x!["id"]!.GetValue<Guid>()).Single(x => x == c.Cuentas[601]);
         var hoy = DateTime.Today;
@@ -247,6 +263,15 @@ public class BancosContabilidadTests(ServidorFixture servidor)
 
         var mes = await JsonAsync(await http.GetAsync($"api/gastos/mes/{hoy.Year}/{hoy.Month}"));
         Assert.Equal(1160m, mes["facturas"]!.AsArray().Single()!["saldo"]!.GetValue<decimal>());
+
+        // With the suppliers account configured, the invoice posts a balanced póliza, once.
+        Assert.True((await http.PostAsJsonAsync("api/gastos/configuracion", new { CuentaProveedoresId = c.Cuentas[201] })).IsSuccessStatusCode);
+        await FoliosAsync(empresa);
+        Guid poliza = (await JsonAsync(await http.PostAsync($"api/gastos/facturas/{id}/poliza?clave=factura", null))).GetValue<Guid>();
+        Assert.Equal(poliza, (await JsonAsync(await http.PostAsync($"api/gastos/facturas/{id}/poliza?clave=factura", null))).GetValue<Guid>());
+        var registrada = (await JsonAsync(await http.GetAsync("api/PolizaContable"))).AsArray().Single()!;
+        Assert.Equal(1160m, registrada["total1"]!.GetValue<decimal>());
+        Assert.Equal(1160m, registrada["total2"]!.GetValue<decimal>());
 
         var pago = await http.PostAsJsonAsync($"api/gastos/facturas/{id}/pagos", new GuardarGastoPagoDTO { IdempotencyKey = Guid.NewGuid(), Monto = 1160m, Fecha = hoy, Medio = "Transferencia" });
         Assert.True(pago.IsSuccessStatusCode, await pago.Content.ReadAsStringAsync());

@@ -63,6 +63,25 @@ public class ComprasInventarioTests(ServidorFixture servidor)
     }
 
     [Fact]
+    public async Task UnaVentaAceptadaSinAplicarDescuentaElInventarioAlAplicarla()
+    {
+        var (http, empresa) = await ClienteAsync();
+        var (_, productos) = await CatalogosAsync(empresa);
+        var (a, _) = await ContenedoresAsync(http);
+        Assert.True((await http.PostAsJsonAsync("api/Inventario/recepciones", new CrearRecepcionDTO
+        {
+            ContenedorId = a, Lineas = [new() { ProductoId = productos[0], Cantidad = 12, CostoUnitario = 10 }, new() { ProductoId = productos[1], Cantidad = 5, CostoUnitario = 10 }],
+        })).IsSuccessStatusCode);
+        var venta = await OrdenCompraAsync(empresa, await ClienteDeVentaAsync(empresa), productos, aceptada: true, contenedor: a);
+
+        Assert.Equal(venta, (await http.GetFromJsonAsync<List<OrdenPendienteDTO>>("api/Inventario/ordenes-pendientes"))!.Single().OrdenId);
+        var aplicar = await http.PostAsync("api/Inventario/aplicar-ordenes-pendientes", null);
+        Assert.True(aplicar.IsSuccessStatusCode, await aplicar.Content.ReadAsStringAsync());
+        Assert.Empty((await http.GetFromJsonAsync<List<OrdenPendienteDTO>>("api/Inventario/ordenes-pendientes"))!);
+        Assert.Equal(2, (await http.GetFromJsonAsync<List<ExistenciaProductoDTO>>($"api/Inventario/existencias?productoId={productos[0]}"))!.Single().Cantidad);
+    }
+
+    [Fact]
     public async Task UnPedidoAProveedorSeEmiteSeConfirmaViajaYSuRecepcionLoDejaParcial()
     {
         var (http, empresa) = await ClienteAsync();
@@ -224,16 +243,26 @@ public class ComprasInventarioTests(ServidorFixture servidor)
         return (proveedor.ClienteId, productos.Select(x => x.ProductoId).ToArray());
     }
 
-    /// <summary>A supplier quote for 10 of the first product and 5 of the second.</summary>
-    private async Task<Guid> OrdenCompraAsync(Guid empresa, Guid proveedor, Guid[] productos)
+    private async Task<Guid> ClienteDeVentaAsync(Guid empresa)
+    {
+        using var alcance = servidor.Services.CreateScope();
+        var db = alcance.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+        var cliente = new Cliente { ClienteId = Guid.NewGuid(), InquilinoId = empresa, Nombre = "Cliente de mostrador", Rfc = "XAXX010101000", ClienteProveedor = ClienteProveedor.Cliente };
+        db.Clientes.Add(cliente);
+        await db.SaveChangesAsync();
+        return cliente.ClienteId;
+    }
+
+    /// <summary>A quote of the given client (a supplier, or a customer) for 10 of the first product and 5 of the second, taken from the container given.</summary>
+    private async Task<Guid> OrdenCompraAsync(Guid empresa, Guid proveedor, Guid[] productos, bool aceptada = false, Guid? contenedor = null)
     {
         using var alcance = servidor.Services.CreateScope();
         var db = alcance.ServiceProvider.GetRequiredService<ApplicationDbContext>();
         var orden = new Orden
         {
             OrdenId = Guid.NewGuid(), InquilinoId = empresa, ClienteId = proveedor, MetododePagoId = db.MetodosdePago.First().MetododePagoId,
-            FechaCotizacion = DateTime.Today, DiasHabilesdeEntrega = 5,
-            Carrito = new Carrito { CarritoId = Guid.NewGuid(), Articulos = productos.Select((p, i) => new ArticuloCarrito { ArticuloCarritoId = Guid.NewGuid(), ProductoId = p, NumeroDeLinea = i + 1, Cantidad = 10 - 5 * i, PrecioSinImpuestos = 10, PrecioConImpuestos = 11.6m }).ToList() },
+            FechaCotizacion = DateTime.Today, DiasHabilesdeEntrega = 5, Aceptada = aceptada,
+            Carrito = new Carrito { CarritoId = Guid.NewGuid(), Articulos = productos.Select((p, i) => new ArticuloCarrito { ArticuloCarritoId = Guid.NewGuid(), ProductoId = p, NumeroDeLinea = i + 1, Cantidad = 10 - 5 * i, PrecioSinImpuestos = 10, PrecioConImpuestos = 11.6m, ContenedorId = contenedor }).ToList() },
         };
         db.Ordenes.Add(orden);
         await db.SaveChangesAsync();

@@ -8,6 +8,7 @@ using Brimezo.Shared.Models;
 using Brimezo.Shared.Models.ClienteModel;
 using Brimezo.Shared.Models.ConfigProducto;
 using Brimezo.Shared.Models.CuentasparaBancos;
+using Brimezo.Shared.Models.Ordenes;
 using Brimezo.Shared.Models.Configuraciones;
 using Brimezo.Shared.Models.Correos;
 using Brimezo.Shared.Models.Sat;
@@ -177,6 +178,10 @@ public class ReportesCorreoArchivosRestauranteTests(ServidorFixture servidor)
         Assert.NotNull(cobrado.CerradaUtc);
         Assert.Equal(pagado.OrdenId, cobrado.Cobro!.OrdenId);
         Assert.Equal("Mesa 1", (await http.GetFromJsonAsync<TicketRestauranteDTO>($"api/restaurante/cuentas/{cuenta.Id}/ticket"))!.Mesa);
+
+        // The sale it made prints as a sale ticket, with the header the reports page sets.
+        Assert.Equal(HttpStatusCode.NoContent, (await http.PutAsJsonAsync("api/Ticket", new TicketVenta { Encabezado = "Restaurante de pruebas", Atendio = "Caja", Pie = "Gracias" })).StatusCode);
+        Assert.StartsWith("%PDF", Encoding.ASCII.GetString(await http.GetByteArrayAsync($"api/Ticket/iframe/{pagado.OrdenId}/Venta"), 0, 4));
     }
 
     [Fact]

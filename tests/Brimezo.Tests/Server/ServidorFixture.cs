@@ -24,6 +24,8 @@ public sealed class ServidorFixture : WebApplicationFactory<Startup>
     {
         Environment.SetEnvironmentVariable("BRIMEZO_MONGODB_CONNECTION_STRING", "mongodb://127.0.0.1:27017/?directConnection=true");
         Environment.SetEnvironmentVariable("BRIMEZO_MONGODB_DATABASE", "BrimezoPruebas");
+        // As on the Mexican Spanish machines the server was written for (scripts/brimezo.sh sets LANG=es_MX.UTF-8).
+        System.Globalization.CultureInfo.DefaultThreadCurrentCulture = new System.Globalization.CultureInfo("es-MX");
     }
 
     protected override void ConfigureWebHost(Microsoft.AspNetCore.Hosting.IWebHostBuilder builder) =>

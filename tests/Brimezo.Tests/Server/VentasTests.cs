@@ -4,6 +4,7 @@ using System.Net.Http.Json;
 using System.Security.Claims;
 using System.Text;
 using System.Text.Json.Nodes;
+using System.Web;
 using Brimezo.Server.Contexts;
 using Brimezo.Shared.DTOs;
 using Brimezo.Shared.Models.ClienteModel;
@@ -99,18 +100,107 @@ public class VentasTests(ServidorFixture servidor)
         Assert.Equal(EstadoCumplimientoOrden.Entregada, (await http.GetFromJsonAsync<Orden>($"api/Orden/{id}"))!.EstadoCumplimiento);
     }
 
-    /// <summary>The fixture's administrator, with the InquilinoId claim that sign-in puts in its token (the workflow actions read it).</summary>
-    private async Task<(Guid, HttpClient)> AdministradorAsync()
+    [Fact]
+    public async Task UnCarritoSeGuardaYSeLeeConSusArticulos()
+    {
+        var (empresa, http) = await AdministradorAsync();
+        var (_, producto, _) = await CatalogosAsync(empresa, folioCotizaciones: false);
+        var carrito = NuevaCotizacion(null!, producto, null!).Carrito;
+        var alta = await http.PostAsJsonAsync("api/Carrito", carrito);
+        Assert.True(alta.IsSuccessStatusCode, await alta.Content.ReadAsStringAsync());
+
+        var leido = (await http.GetFromJsonAsync<Carrito>($"api/Carrito/{await alta.Content.ReadFromJsonAsync<Guid>()}"))!;
+        Assert.Equal(2, leido.Articulos.Single(x => x.ProductoId == producto.ProductoId).Cantidad);
+    }
+
+    [Fact]
+    public async Task UnContratoEnParcialidadesCuadraSuImporteYSeEdita()
+    {
+        var (empresa, http) = await AdministradorAsync();
+        var (cliente, _, _) = await CatalogosAsync(empresa, folioCotizaciones: false);
+        var alta = await http.PostAsJsonAsync("api/Contrato", new Contrato
+        {
+            Nombre = "Mantenimiento", TipodeContrato = TipodeContrato.Parcialidades, Cantidad_Parcialidades = 3, Importe = 1000, Importe_SinImpuesto = 1000,
+            Importe_con_Impuesto = 1000, Inicio_del_Contrato = DateTime.Today, PrimerDia_de_Corte = DateTime.Today, Cliente = cliente,
+        });
+        Assert.True(alta.IsSuccessStatusCode, await alta.Content.ReadAsStringAsync());
+        var contrato = (await http.GetFromJsonAsync<Contrato>($"api/Contrato/{await alta.Content.ReadFromJsonAsync<Guid>()}"))!;
+        // 1000 in three instalments: the last one takes the rounding so they add up to the whole.
+        Assert.Equal(3, contrato.ContratoenParcialidades.Count);
+        Assert.Equal(1000m, contrato.ContratoenParcialidades.Sum(x => x.PagoEsperadoRedondeado));
+
+        contrato.Descripcion = "Servicio mensual";
+        contrato.ContratoenParcialidades = [];
+        Assert.True((await http.PutAsJsonAsync("api/Contrato", contrato)).IsSuccessStatusCode);
+        Assert.Equal("Servicio mensual", (await http.GetFromJsonAsync<Contrato>($"api/Contrato/{contrato.ContratoId}"))!.Descripcion);
+    }
+
+    [Fact]
+    public async Task MercadoLibreSeConectaListaEImportaUnaVenta()
+    {
+        var (_, http) = await AdministradorAsync();
+        var autorizacion = (await (await http.PostAsJsonAsync("api/mercadolibre/authorize", new { })).Content.ReadFromJsonAsync<JsonObject>())!;
+        // The seller consents on the stand-in, which sends the browser back with code and state.
+        using var navegador = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        var consentimiento = await navegador.GetAsync((string)autorizacion["url"]!);
+        var vuelta = HttpUtility.ParseQueryString(consentimiento.Headers.Location!.Query);
+        var callback = await http.PostAsJsonAsync("api/mercadolibre/callback", new { code = vuelta["code"], state = vuelta["state"] });
+        Assert.True(callback.IsSuccessStatusCode, await callback.Content.ReadAsStringAsync());
+
+        var venta = await navegador.PostAsJsonAsync("http://127.0.0.1:5099/mercadolibre/orders", new { items = new[] { new { id = "MLM9", title = "Laptop", quantity = 1, unit_price = 1160 } } });
+        long id = (long)(await venta.Content.ReadFromJsonAsync<JsonObject>())!["id"]!;
+        var ordenes = await http.GetStringAsync("api/mercadolibre/orders?limit=50");
+        Assert.Contains(id.ToString(), ordenes);
+        Assert.True((await http.PostAsync($"api/mercadolibre/orders/{id}/import", null)).IsSuccessStatusCode);
+        Assert.Contains(id.ToString(), await http.GetStringAsync("api/mercadolibre/imports"));
+    }
+
+    [Fact]
+    public async Task SeldezaPublicaUnProductoRecibeUnaCotizacionAnonimaYLeDaSeguimiento()
+    {
+        var (_, http) = await AdministradorAsync(SeldezaCatalogTenant);
+        var alta = await http.PutAsJsonAsync("api/seldeza/products/0", new { codigo = $"T-{Guid.NewGuid():N}", marca = "Seldeza", producto = "Silla", precio_exhibicion = 116m, active = true });
+        Assert.True(alta.IsSuccessStatusCode, await alta.Content.ReadAsStringAsync());
+        int producto = (int)(await alta.Content.ReadFromJsonAsync<JsonObject>())!["id"]!;
+
+        var anonimo = servidor.CreateClient();
+        var descuento = await anonimo.PostAsJsonAsync("api/seldeza/quotes", new { id = Guid.NewGuid(), priceList = "descuento", lines = new[] { new { id = producto, version = 1, quantity = 1 } } });
+        Assert.Equal(HttpStatusCode.Forbidden, descuento.StatusCode);
+        var cotizacion = Guid.NewGuid();
+        var pedida = await anonimo.PostAsJsonAsync("api/seldeza/quotes", new { id = cotizacion, customer = "Ana", lines = new[] { new { id = producto, version = 1, quantity = 3 } } });
+        Assert.True(pedida.IsSuccessStatusCode, await pedida.Content.ReadAsStringAsync());
+        Assert.Equal(348m, (decimal)(await pedida.Content.ReadFromJsonAsync<JsonObject>())!["total"]!);
+
+        var seguimiento = await http.PostAsJsonAsync($"api/seldeza/quotes/{cotizacion}/activity", new { id = Guid.NewGuid(), revision = 1, status = "enviada", note = "Enviada" });
+        Assert.True(seguimiento.IsSuccessStatusCode, await seguimiento.Content.ReadAsStringAsync());
+        Assert.Contains(cotizacion.ToString(), await http.GetStringAsync("api/seldeza/quotes?status=enviada"));
+    }
+
+    /// <summary>The fixture's administrator, or an admin member of the given company (the InquilinoId claim names it).</summary>
+    private async Task<(Guid, HttpClient)> AdministradorAsync(Guid? empresaFija = null)
     {
         var (empresa, token) = await servidor.AdministradorAsync();
+        if (empresaFija is Guid fija)
+        {
+            // Seldeza's catalogue lives in one fixed company: the administrator is made an admin member of it.
+            using var alcance = servidor.Services.CreateScope();
+            var db = alcance.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+            if (!await db.Inquilinos.AnyAsync(x => x.InquilinoId == fija)) db.Inquilinos.Add(new Inquilino { InquilinoId = fija, TituloEmpresa = "Seldeza" });
+            var usuario = new JwtSecurityTokenHandler().ReadJwtToken(token).Claims.First(c => c.Type == ClaimTypes.NameIdentifier || c.Type == "nameid").Value;
+            db.UsuarioEmpresas.Add(new UsuarioEmpresa { UserId = usuario, InquilinoId = fija, RoleId = (await db.Roles.SingleAsync(x => x.Name == "admin")).Id, Activo = true });
+            await db.SaveChangesAsync();
+            empresa = fija;
+        }
         var jwt = new JwtSecurityTokenHandler().ReadJwtToken(token);
         var llave = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(servidor.Services.GetRequiredService<IConfiguration>()["jwt:key"]!));
         var http = servidor.CreateClient();
         http.DefaultRequestHeaders.Authorization = new("Bearer", new JwtSecurityTokenHandler().WriteToken(new JwtSecurityToken(
-            claims: jwt.Claims.Where(c => c.Type != "exp").Append(new Claim("InquilinoId", empresa.ToString())), expires: jwt.ValidTo,
+            claims: jwt.Claims.Where(c => c.Type != "exp" && c.Type != "InquilinoId").Append(new Claim("InquilinoId", empresa.ToString())), expires: jwt.ValidTo,
             signingCredentials: new SigningCredentials(llave, SecurityAlgorithms.HmacSha256))));
         return (empresa, http);
     }
+
+    private static readonly Guid SeldezaCatalogTenant = Brimezo.Server.Services.Seldeza.SeldezaCatalog.TenantId;
 
     private static Orden NuevaCotizacion(Cliente cliente, Producto producto, MetododePago metodo) => new()
     {

@@ -9,8 +9,15 @@ using MongoDB.Bson.Serialization.Serializers;
 
 namespace Brimezo.Shared.Models.CFDI4
 {
-    public class ComplementoArraySerializer : SerializerBase<ComprobanteComplemento[]>
+    public class ComplementoArraySerializer : SerializerBase<ComprobanteComplemento[]>, IBsonArraySerializer
     {
+        // Para que los filtros LINQ sobre Complemento (x.Complemento.FirstOrDefault()...) se traduzcan.
+        public bool TryGetItemSerializationInfo(out BsonSerializationInfo serializationInfo)
+        {
+            serializationInfo = new BsonSerializationInfo(null, BsonSerializer.LookupSerializer<ComprobanteComplemento>(), typeof(ComprobanteComplemento));
+            return true;
+        }
+
         public override ComprobanteComplemento[] Deserialize(BsonDeserializationContext context, BsonDeserializationArgs args)
         {
             var reader = context.Reader;

@@ -2905,7 +2905,7 @@ namespace Brimezo.Client.Pages.bancos
         /// </summary>
         private void RenderResumenPorCuenta(RenderTreeBuilder b)
         {
-            var filas = ResumenDetalle!.PorCuentaContable;
+            var filas = ResumenDetalle!.Clasificacion;
             b.OpenElement(733, "div");
             b.AddAttribute(734, "class", "table-responsive");
             b.OpenElement(735, "table");
@@ -2945,7 +2945,7 @@ namespace Brimezo.Client.Pages.bancos
         /// </summary>
         private void RenderResumenPorCliente(RenderTreeBuilder b)
         {
-            var filas = ResumenDetalle!.PorCliente;
+            var filas = ResumenDetalle!.Clientes;
             b.OpenElement(773, "div");
             b.AddAttribute(774, "class", "table-responsive");
             b.OpenElement(775, "table");
@@ -3261,9 +3261,7 @@ namespace Brimezo.Client.Pages.bancos
                     {
                         b.OpenElement(966, "span");
                         b.AddAttribute(967, "class", "badge badge-soft-info");
-                        b.AddContent(968, regla.CuentaContableNumero);
-                        b.AddContent(969, " ");
-                        b.AddContent(970, regla.CuentaContableNombre);
+                        b.AddContent(968, regla.CuentaContable);
                         b.CloseElement();
                     }
                     else

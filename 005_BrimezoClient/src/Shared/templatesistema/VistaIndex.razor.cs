@@ -28,6 +28,7 @@ namespace Brimezo.Client.Shared.templatesistema;
 /// IDisposable is implemented only to stop the auto-refresh timer when Blazor removes the
 /// component.
 /// </summary>
+[Authorize]
 [Route("/")]
 [Route("/inicio")]
 public class VistaIndex : ComponentBase, IDisposable
