@@ -179,7 +179,7 @@ public class BancosContabilidadTests(ServidorFixture servidor)
     [Fact]
     public async Task ContabilidadDeOrdenesSeActivaSoloConTodosLosRolesYLuegoLosBloquea()
     {
-        var (http, c, _) = await EmpresaAsync();
+        var (http, c, empresa) = await EmpresaAsync();
         var sinCuentas = await http.PostAsJsonAsync("api/ContabilidadConfig/activar", new { });
         Assert.Equal(HttpStatusCode.BadRequest, sinCuentas.StatusCode);
         Assert.Contains("Clientes", await sinCuentas.Content.ReadAsStringAsync());
@@ -200,8 +200,28 @@ public class BancosContabilidadTests(ServidorFixture servidor)
         var bloqueada = await http.PostAsJsonAsync("api/ContabilidadConfig/asignar", new GuardarAsignacionContableDTO { Llave = LlavesContables.Ventas, CuentasContablesId = c.Cuentas[601] });
         Assert.Equal(HttpStatusCode.BadRequest, bloqueada.StatusCode);
 
+        // Back-posting history turns each customer receipt into its póliza (cash against customer advances).
+        using (var alcance = servidor.Services.CreateScope())
+        {
+            var db = alcance.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+            db.Pagos.Add(new Pago
+            {
+                PagoId = Guid.NewGuid(), FechaPago = DateTime.Today, EfectoDelPago = EfectoDelPago.Cobro, DetalledePagos = [new DetallePago { DetallePagoId = Guid.NewGuid(), ImportePagado = 1160m }],
+                Cliente = new Cliente { ClienteId = Guid.NewGuid(), InquilinoId = empresa, Nombre = "Juan Pérez", Rfc = "PEJJ800101AB1", Activo = true },
+            });
+            await db.SaveChangesAsync();
+        }
+        var lote = await JsonAsync(await http.PostAsync("api/Contabilidad/sincronizar-pagos", null));
+        Assert.Equal(1, lote["procesados"]!.GetValue<int>());
+        Assert.Empty(lote["errores"]!.AsArray());
+        // Running it again changes nothing.
+        Assert.Empty((await JsonAsync(await http.PostAsync("api/Contabilidad/sincronizar-pagos", null)))["errores"]!.AsArray());
+        var poliza = (await JsonAsync(await http.GetAsync("api/PolizaContable"))).AsArray().Single()!;
+        Assert.Equal((int)OrigenPoliza.PagoCliente, poliza["origen"]!.GetValue<int>());
+        Assert.Equal(1160m, poliza["total1"]!.GetValue<decimal>());
+        Assert.Equal(1160m, poliza["total2"]!.GetValue<decimal>());
         var verificador = await JsonAsync(await http.GetAsync("api/Contabilidad/verificador?soloDiferencias=true"));
-        Assert.NotNull(verificador);
+        Assert.Equal(0, verificador["polizasDesbalanceadas"]!.GetValue<int>());
     }
 
     [Fact]

@@ -77,8 +77,11 @@ public class FacturacionPagosTests(ServidorFixture servidor)
             var cancelacion = await http.PostAsJsonAsync("api/Factura/cancelar-cfdi", new CancelarCFDIDTO { ComprobanteId = uuid, Motivo = 2 });
             Assert.True((await cancelacion.Content.ReadFromJsonAsync<CancelarCFDIResultadoDTO>())!.Cancelada);
         }
+        var busqueda = await http.GetFromJsonAsync<JsonObject>($"api/CFDImetadata?filtro=true&buscar={factura}&registros_por_pagina=100");
+        Assert.NotNull(busqueda!["resultado"]);
         using var alcance = servidor.Services.CreateScope();
         var db = alcance.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+        Assert.True((await db.CFDImetadata.FindAsync(factura))!.Cancelada);
         Assert.Null((await db.Ordenes.FindAsync(orden))!.FacturaId);
         Assert.Null((await db.Pagos.FindAsync(pago))!.FolioFiscal);
     }

@@ -158,6 +158,8 @@ public class ProyectosPersonalTests(ServidorFixture servidor)
         var (http, _) = await ClienteAsync();
         var empleado = await EmpleadoAsync(http);
         var registro = await RegistroPatronalAsync(http, empleado);
+        var afiliado = (await http.GetFromJsonAsync<JsonArray>($"api/Sua/empleados?registroPatronalId={registro}"))!.Single()!;
+        Assert.Equal("12345678901", (string)afiliado["numeroSeguroSocial"]!);
         var periodo = await IdAsync(http.PostAsJsonAsync("api/Sua/periodos", new { registroPatronalId = registro, anio = 2026, mes = 3, tipo = 0 }));
         Assert.Equal(HttpStatusCode.BadRequest, (await http.PostAsJsonAsync("api/Sua/periodos", new { registroPatronalId = registro, anio = 2026, mes = 3, tipo = 0 })).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await http.PutAsJsonAsync("api/Sua/periodos/pagar", new { periodoSuaId = periodo })).StatusCode);

@@ -40,6 +40,8 @@ public class VentasTests(ServidorFixture servidor)
         cotizacion.Comentario = "Entrega en sitio";
         var edicion = await http.PutAsJsonAsync("api/Orden/EditarCotizacion", cotizacion);
         Assert.True(edicion.IsSuccessStatusCode, await edicion.Content.ReadAsStringAsync());
+        // A second save from the same, now stale, copy is refused as a conflict.
+        Assert.Equal(HttpStatusCode.Conflict, (await http.PutAsJsonAsync("api/Orden/EditarCotizacion", cotizacion)).StatusCode);
 
         string correo = $"c{Guid.NewGuid():N}@pruebas.test";
         var envio = await http.PostAsJsonAsync("api/cotizar2/enviar", new EnviarCotizacion2DTO { OrdenId = id, Destinatario = correo, Asunto = $"Cotización #{folio}", Mensaje = "Adjunta" });
@@ -165,7 +167,7 @@ public class VentasTests(ServidorFixture servidor)
 
         var anonimo = servidor.CreateClient();
         var descuento = await anonimo.PostAsJsonAsync("api/seldeza/quotes", new { id = Guid.NewGuid(), priceList = "descuento", lines = new[] { new { id = producto, version = 1, quantity = 1 } } });
-        Assert.Equal(HttpStatusCode.Forbidden, descuento.StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, descuento.StatusCode);
         var cotizacion = Guid.NewGuid();
         var pedida = await anonimo.PostAsJsonAsync("api/seldeza/quotes", new { id = cotizacion, customer = "Ana", lines = new[] { new { id = producto, version = 1, quantity = 3 } } });
         Assert.True(pedida.IsSuccessStatusCode, await pedida.Content.ReadAsStringAsync());

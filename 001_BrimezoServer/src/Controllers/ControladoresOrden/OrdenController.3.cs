@@ -636,7 +636,9 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                     }
                 });
                 context.Ordenes.Update(orden);
-                await context.SaveChangesAsync();
+                // A stale copy (another save came first, RowVersion) gets 409, which the quote wizard answers with its conflict dialog.
+                try { await context.SaveChangesAsync(); }
+                catch (DbUpdateConcurrencyException) { return Conflict("Otra persona guardó esta cotización mientras la editabas."); }
                 return Ok();
             }
 
@@ -808,6 +810,8 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             return orden.OrdenId.ToString();
         }
 
+        // Copia repetida: se compila CancelarOrden de OrdenController.6.cs (PUT, la ruta que llama el cliente)
+#if false
         /// <summary>
         /// Marca la orden como cancelada para revisión administrativa.
         /// </summary>
@@ -876,6 +880,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             await SincronizarOrdenContabilidad(orden.InquilinoId, orden.OrdenId);
             return Ok();
         }
+#endif
 
         /// <summary>
         /// Regresa una orden a cotización: limpia el estado Aceptada y elimina

@@ -33,11 +33,11 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
     {
         #region CancelarOrden
 
-        // Copia repetida: se compila PutCancelarOrden de OrdenController.3.cs (la ruta que llama el cliente)
-#if false
+        // The copy built for PUT api/Orden/CancelarOrden (the route the client calls); PutCancelarOrden in
+        // OrdenController.3.cs repeats it without releasing reservations or returning stock.
 
         // Cancela una orden y registra el estado previo para poder revertir el inventario.
-        [HttpPost("CancelarOrden")]
+        [HttpPut("CancelarOrden")]
         public async Task<ActionResult> CancelarOrden([FromBody] CancelarOrdenDTO dto)
         {
             // The signed-in user only supplies the Id; usercontodo loads the user with its
@@ -185,7 +185,6 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             return NoContent();
             }
         }
-#endif
         #endregion
 
         #region RegresarACotizacion

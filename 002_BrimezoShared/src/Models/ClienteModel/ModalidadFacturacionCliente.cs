@@ -9,7 +9,8 @@ namespace Brimezo.Shared.Models.ClienteModel
         SiempreFacturar,
         PreguntarUsoCfdi,
         NotaDeVenta,
-        Pagada,
+        // Alta de clientes (CrearCliente) la preselecciona: es "Siempre factura" del formulario.
+        Pagada = SiempreFacturar,
         SiempreFactura = SiempreFacturar,
         RequiereFactura = SiempreFacturar,
         PreguntarG01G03 = PreguntarUsoCfdi,

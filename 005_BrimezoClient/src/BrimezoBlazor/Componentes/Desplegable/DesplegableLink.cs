@@ -4,6 +4,7 @@
 using System.Collections.Generic;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.AspNetCore.Components.Web;
 using Brimezo.Client.BrimezoBlazor.Base;
 using Brimezo.Client.BrimezoBlazor.Utilities;
 
@@ -20,6 +21,10 @@ namespace Brimezo.Client.BrimezoBlazor.Componentes.Desplegable
 
         [Parameter] public string Href { get; set; }
         [Parameter] public RenderFragment ChildContent { get; set; }
+        /// <summary>
+        /// Acción al hacer clic (callers write onclick="Metodo" or onclick="() => ...").
+        /// </summary>
+        [Parameter] public EventCallback<MouseEventArgs> OnClick { get; set; }
 
         protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
@@ -28,7 +33,8 @@ namespace Brimezo.Client.BrimezoBlazor.Componentes.Desplegable
             builder.AddAttribute(2, "class", Classname);
             builder.AddAttribute(3, "style", Style);
             builder.AddAttribute(4, "href", Href ?? "javascript:void(0)");
-            builder.AddContent(5, ChildContent);
+            builder.AddAttribute(5, "onclick", OnClick);
+            builder.AddContent(6, ChildContent);
             builder.CloseElement();
         }
     }
