@@ -73,30 +73,13 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 orden.EstadoCumplimiento = EstadoCumplimientoOrden.Autorizada;
                 await context.SaveChangesAsync();
 
-                var reserva = await inventario.ReservarInventarioDesdeOrden(ordenId, sesion.Value.Usuario);
-                // No shipping needed gives Cerrada. Shipping with a complete reservation gives
-                // LiberadaSurtido. Shipping with shortfalls gives Reservada. For example,
-                // RequiereEnvio true and Completa false gives Reservada.
-                var nuevo = !reserva.RequiereEnvio ? EstadoCumplimientoOrden.Cerrada : reserva.Completa ? EstadoCumplimientoOrden.LiberadaSurtido : EstadoCumplimientoOrden.Reservada;
-                // Validated from the original state, not from the intermediate Autorizada, before
-                // the new state is assigned.
-                FlujoOrden.ValidarTransicion(anterior, nuevo);
-                orden.EstadoCumplimiento = nuevo;
-                AgregarEvento(orden, sesion.Value.Usuario, TipoEventoOrden.Aceptacion, anterior, nuevo,
-                    reserva.Completa ? "Cotización aceptada y reserva completa." : "Cotización aceptada con faltantes de inventario.");
+                // Validated from the original state, not from the intermediate Autorizada.
+                var reserva = await ReservarYAvanzar(orden, anterior, sesion.Value.Usuario, TipoEventoOrden.Aceptacion,
+                    "Cotización aceptada y reserva completa.", "Cotización aceptada con faltantes de inventario.");
                 await context.SaveChangesAsync();
                 await tx.CommitAsync();
 
-                return new AceptarOrdenResultadoDTO
-                {
-                    OrdenId = ordenId,
-                    FolioOrden = orden.FolioOrden,
-                    EstadoCumplimiento = orden.EstadoCumplimiento,
-                    FechaEntregaPrometida = orden.FechaEntrega,
-                    RequiereEnvio = reserva.RequiereEnvio,
-                    ReservaCompleta = reserva.Completa,
-                    Faltantes = reserva.Faltantes
-                };
+                return Resultado(orden, reserva);
             });
         }
 
@@ -119,28 +102,42 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 if (orden.EstadoCumplimiento != EstadoCumplimientoOrden.Pendiente && orden.EstadoCumplimiento != EstadoCumplimientoOrden.ConFaltantes)
                     return BadRequest("La orden ya tiene su inventario reservado.");
 
-                var anterior = orden.EstadoCumplimiento;
-                var reserva = await inventario.ReservarInventarioDesdeOrden(ordenId, sesion.Value.Usuario);
-                var nuevo = !reserva.RequiereEnvio ? EstadoCumplimientoOrden.Cerrada : reserva.Completa ? EstadoCumplimientoOrden.LiberadaSurtido : EstadoCumplimientoOrden.Reservada;
-                FlujoOrden.ValidarTransicion(anterior, nuevo);
-                orden.EstadoCumplimiento = nuevo;
-                AgregarEvento(orden, sesion.Value.Usuario, TipoEventoOrden.ReservaActualizada, anterior, nuevo,
-                    reserva.Completa ? "Reserva completa." : "Reserva con faltantes de inventario.");
+                var reserva = await ReservarYAvanzar(orden, orden.EstadoCumplimiento, sesion.Value.Usuario, TipoEventoOrden.ReservaActualizada,
+                    "Reserva completa.", "Reserva con faltantes de inventario.");
                 await context.SaveChangesAsync();
                 await tx.CommitAsync();
 
-                return new AceptarOrdenResultadoDTO
-                {
-                    OrdenId = ordenId,
-                    FolioOrden = orden.FolioOrden,
-                    EstadoCumplimiento = orden.EstadoCumplimiento,
-                    FechaEntregaPrometida = orden.FechaEntrega,
-                    RequiereEnvio = reserva.RequiereEnvio,
-                    ReservaCompleta = reserva.Completa,
-                    Faltantes = reserva.Faltantes
-                };
+                return Resultado(orden, reserva);
             }, false);
         }
+
+        /// <summary>
+        /// Reserves the order's stock and moves it on from <paramref name="anterior"/>: no shipping needed gives
+        /// Cerrada, shipping with a complete reservation LiberadaSurtido, shipping with shortfalls Reservada
+        /// (RequiereEnvio true and Completa false gives Reservada). The transition is checked before the state is
+        /// assigned, and the event is added for the caller's SaveChangesAsync.
+        /// </summary>
+        private async Task<ReservaOrdenResult> ReservarYAvanzar(Orden orden, EstadoCumplimientoOrden anterior, string usuario,
+            TipoEventoOrden tipo, string comentarioCompleta, string comentarioFaltantes)
+        {
+            var reserva = await inventario.ReservarInventarioDesdeOrden(orden.OrdenId, usuario);
+            var nuevo = !reserva.RequiereEnvio ? EstadoCumplimientoOrden.Cerrada : reserva.Completa ? EstadoCumplimientoOrden.LiberadaSurtido : EstadoCumplimientoOrden.Reservada;
+            FlujoOrden.ValidarTransicion(anterior, nuevo);
+            orden.EstadoCumplimiento = nuevo;
+            AgregarEvento(orden, usuario, tipo, anterior, nuevo, reserva.Completa ? comentarioCompleta : comentarioFaltantes);
+            return reserva;
+        }
+
+        private static AceptarOrdenResultadoDTO Resultado(Orden orden, ReservaOrdenResult reserva) => new()
+        {
+            OrdenId = orden.OrdenId,
+            FolioOrden = orden.FolioOrden,
+            EstadoCumplimiento = orden.EstadoCumplimiento,
+            FechaEntregaPrometida = orden.FechaEntrega,
+            RequiereEnvio = reserva.RequiereEnvio,
+            ReservaCompleta = reserva.Completa,
+            Faltantes = reserva.Faltantes
+        };
 
         /// <summary>
         /// Applies only to accepted, non-cancelled orders in Aceptada, Reservada or

@@ -3,6 +3,7 @@
  * period as PeriodoSuaDTO plus its stored dues rows) and the days of an incident that fall inside
  * a period.
  */
+using System.Linq.Expressions;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Brimezo.Shared.DTOs;
@@ -12,12 +13,8 @@ namespace Brimezo.Server.Controllers.Sua;
 
 public partial class SuaController : ControllerBase
 {
-    /// <summary>Periodo con sus cuotas por empleado; null cuando no existe en el inquilino.</summary>
-    private async Task<PeriodoSuaDetalleDTO?> ArmarDetalle(Guid periodoSuaId, Guid inquilinoId)
-    {
-        var periodo = await context.PeriodosSua.AsNoTracking()
-            .Where(x => x.PeriodoSuaId == periodoSuaId && x.InquilinoId == inquilinoId)
-            .Select(x => new PeriodoSuaDTO {
+    /// <summary>A period as the list and the detail show it (Descripcion is filled in afterwards).</summary>
+    private static readonly Expression<Func<PeriodoSua, PeriodoSuaDTO>> PeriodoComoDto = x => new PeriodoSuaDTO {
                 PeriodoSuaId = x.PeriodoSuaId,
                 RegistroPatronalId = x.RegistroPatronalId,
                 RegistroPatronalNombre = x.RegistroPatronal.Registro,
@@ -33,7 +30,14 @@ public partial class SuaController : ControllerBase
                 TotalObrero = x.TotalObrero,
                 Total = x.Total,
                 TotalEmpleados = x.Cuotas.Count
-            })
+    };
+
+    /// <summary>Periodo con sus cuotas por empleado; null cuando no existe en el inquilino.</summary>
+    private async Task<PeriodoSuaDetalleDTO?> ArmarDetalle(Guid periodoSuaId, Guid inquilinoId)
+    {
+        var periodo = await context.PeriodosSua.AsNoTracking()
+            .Where(x => x.PeriodoSuaId == periodoSuaId && x.InquilinoId == inquilinoId)
+            .Select(PeriodoComoDto)
             .FirstOrDefaultAsync();
         if (periodo == null) return null;
         periodo.Descripcion = DescripcionPeriodo(periodo.Anio, periodo.Mes, periodo.Tipo);

@@ -252,23 +252,7 @@ namespace Brimezo.Server.Controllers.Sua {
 			// Ordering is newest year first, then newest month or bimester, then by Tipo, so
 			// monthly and bimonthly periods with the same key sit next to each other.
 			var lista = await q.OrderByDescending(x => x.Anio).ThenByDescending(x => x.Mes).ThenBy(x => x.Tipo)
-				.Select(x => new PeriodoSuaDTO {
-					PeriodoSuaId = x.PeriodoSuaId,
-					RegistroPatronalId = x.RegistroPatronalId,
-					RegistroPatronalNombre = x.RegistroPatronal.Registro,
-					Anio = x.Anio,
-					Mes = x.Mes,
-					Tipo = x.Tipo,
-					Clave = x.Clave,
-					DiasDelPeriodo = x.DiasDelPeriodo,
-					FechaLimitePago = x.FechaLimitePago,
-					Estado = x.Estado,
-					FechaPago = x.FechaPago,
-					TotalPatron = x.TotalPatron,
-					TotalObrero = x.TotalObrero,
-					Total = x.Total,
-					TotalEmpleados = x.Cuotas.Count
-				})
+				.Select(PeriodoComoDto)
 				.ToListAsync();
 
 			// The readable description is filled in after the list is loaded, from the year, month
