@@ -78,7 +78,8 @@ public class ReportesCorreoArchivosRestauranteTests(ServidorFixture servidor)
     public async Task El_reporte_mensual_lista_las_facturas_emitidas_del_mes_y_las_exporta()
     {
         var (empresa, http) = await ClienteAsync();
-        string rfc = "PRU" + DateTime.Now.ToString("yyMMdd") + "A" + Random.Shared.Next(10, 99);
+        // An RFC of this test's own (the MongoDB stand-in keeps earlier runs' invoices).
+        string rfc = string.Concat(Enumerable.Range(0, 3).Select(_ => (char)Random.Shared.Next('A', 'Z' + 1))) + "261110" + Guid.NewGuid().ToString("N")[..3].ToUpperInvariant();
         string uuid = Guid.NewGuid().ToString().ToUpperInvariant();
         await EnBaseAsync(db => { db.Conceptos.Add(new Concepto { ConceptoId = Guid.NewGuid(), InquilinoId = empresa, Tipo = TipoDeConcepto.RFC_EMISOR, Valor = rfc, Descripcion = "RFC", Activo = true }); return Task.CompletedTask; });
         string xml = $"""
