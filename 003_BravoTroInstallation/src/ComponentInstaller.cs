@@ -514,7 +514,7 @@ public sealed class ComponentInstaller(string rootDirectory, HttpClient httpClie
     /// </summary>
     void SetPrintStartup(InstalledComponent installed)
     {
-        if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException("Startup registration requires Windows.");
+        if (!OperatingSystem.IsWindows() && !MonoRuntime) throw new PlatformNotSupportedException("Startup registration requires Windows.");
         string command = BuildPrintStartupCommand(installed);
         using var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run");
         key.SetValue("BrimezoPrintAgent", command);
@@ -730,11 +730,16 @@ public sealed class ComponentInstaller(string rootDirectory, HttpClient httpClie
     internal static string ToBase64Utf8(string s) => Convert.ToBase64String(Encoding.UTF8.GetBytes(s));
 
     /// <summary>
+    /// Mono runs the net48 programs in Windows' place off Windows: its registry (files under ~/.mono/registry, read by
+    /// nothing at sign-in) takes the print agent's startup entry, and its process start runs the installed programs.
+    /// </summary>
+    static readonly bool MonoRuntime = Type.GetType("Mono.Runtime") is not null;
+    /// <summary>
     /// Starts the process and returns at once without waiting for it or tracking it.
     /// </summary>
     static void StartWindowsProcess(ProcessStartInfo start)
     {
-        if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException("Windows is required to launch components.");
+        if (!OperatingSystem.IsWindows() && !MonoRuntime) throw new PlatformNotSupportedException("Windows is required to launch components.");
         Process.Start(start);
     }
 }

@@ -77,6 +77,29 @@ public class BravoTroTests
     }
 
     [Fact]
+    public async Task PaquetesDelCompiladoSeInstalanYSeVerifican()
+    {
+        // The Development bundle that 007's build writes beside BravoTro.exe, and the key BravoTro embeds.
+        var salida = new DirectoryInfo(AppContext.BaseDirectory);
+        var bravoTro = Path.Combine(salida.Parent.Parent.Parent.Parent.Parent.FullName, "007_BravoTroWindows");
+        var releases = Path.Combine(bravoTro, "bin", salida.Parent.Name, "net48", "releases");
+        using var clave = RSA.Create(); clave.ImportFromPem(File.ReadAllText(Path.Combine(bravoTro, "Trust", "catalog-public.pem")));
+        var catalogo = ReleaseCatalogVerifier.Verify(JsonSerializer.Deserialize<SignedCatalog>(File.ReadAllText(Path.Combine(releases, "catalog.json")), PolicyCodec.CreateOptions()),
+            clave, ReleaseChannel.Development, DateTimeOffset.UtcNow);
+        var raiz = Directory.CreateTempSubdirectory("bravotro-").FullName;
+        var instalador = new ComponentInstaller(raiz, new HttpClient(), clave);
+        var plan = new SetupPlan(Inquilino, Equipo, ReleaseChannel.Development,
+            [new(Component.PrintAgent, StartBehavior.UserSignIn, false), new(Component.Support, StartBehavior.UserRequest, false)], []);
+
+        var resultado = await instalador.InstallAsync(plan, catalogo, new(PrintServerUri: new Uri("https://dev.accounting.example/"),
+            AllowUnsignedPilotPackages: true, LocalPackageDirectory: Path.Combine(releases, "packages")));
+        Assert.True(resultado.Success, string.Join(" ", resultado.Components.Select(x => x.Message)));
+        Assert.Equal(Component.PrintAgent, (await instalador.VerifyInstalledAsync(Component.PrintAgent)).Component);
+        Assert.Equal(Component.Support, (await instalador.VerifyInstalledAsync(Component.Support)).Component);
+        Directory.Delete(raiz, true);
+    }
+
+    [Fact]
     public void CertificadoDelRestauranteSoloCoincideConSuHost()
     {
         using var ec = ECDsa.Create(ECCurve.NamedCurves.nistP256);
