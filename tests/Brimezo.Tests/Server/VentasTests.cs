@@ -10,6 +10,8 @@ using Brimezo.Shared.DTOs;
 using Brimezo.Shared.Models.ClienteModel;
 using Brimezo.Shared.Models.ConfigProducto;
 using Brimezo.Shared.Models.Configuraciones;
+using Brimezo.Shared.Models.Contabilidad;
+using Brimezo.Shared.Models.CuentasparaBancos;
 using Brimezo.Shared.Models.Inventario;
 using Brimezo.Shared.Models.Ordenes;
 using Brimezo.Shared.Models.Sat;
@@ -100,6 +102,32 @@ public class VentasTests(ServidorFixture servidor)
 
         Assert.True((await http.PostAsync($"api/Orden/{id}/workflow/envios/{envio}/entregar", null)).IsSuccessStatusCode);
         Assert.Equal(EstadoCumplimientoOrden.Entregada, (await http.GetFromJsonAsync<Orden>($"api/Orden/{id}"))!.EstadoCumplimiento);
+    }
+
+    [Fact]
+    public async Task ConContabilidadActivaAceptarPublicaLaPolizaDeLaOrden()
+    {
+        var (empresa, http) = await AdministradorAsync();
+        var (cliente, producto, metodo) = await CatalogosAsync(empresa, folioCotizaciones: true);
+        // One detail account per required role, assigned as /configuracion-contable does, then activated.
+        using (var alcance = servidor.Services.CreateScope())
+        {
+            var db = alcance.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+            foreach (var (llave, i) in LlavesContables.Requeridas.Select((x, i) => (x, i)))
+            {
+                var cuenta = new CuentasContables { CuentasContablesId = Guid.NewGuid(), InquilinoId = empresa, Nivel = 2, Numero = 701 + i, Nombre = llave, Es_requerido = true, NiveldeCuenta = NiveldeCuenta.Auxiliar };
+                db.AddRange(cuenta, new CuentaContableAsignacion { CuentaContableAsignacionId = Guid.NewGuid(), InquilinoId = empresa, Llave = llave, CuentasContablesId = cuenta.CuentasContablesId });
+            }
+            await db.SaveChangesAsync();
+        }
+        Assert.Equal(HttpStatusCode.NoContent, (await http.PostAsync("api/ContabilidadConfig/activar", null)).StatusCode);
+        var id = Guid.Parse((await (await http.PostAsJsonAsync("api/Orden", NuevaCotizacion(cliente, producto, metodo))).Content.ReadAsStringAsync()).Trim('"'));
+
+        var aceptada = await http.PostAsync($"api/Orden/{id}/workflow/aceptar", null);
+        Assert.True(aceptada.IsSuccessStatusCode, await aceptada.Content.ReadAsStringAsync());
+        var poliza = (await http.GetFromJsonAsync<JsonArray>("api/PolizaContable"))!.Single()!;
+        Assert.Equal((int)OrigenPoliza.MemorandumOrden, (int)poliza["origen"]!);
+        Assert.Equal((decimal)(await http.GetFromJsonAsync<Orden>($"api/Orden/{id}"))!.Total, (decimal)poliza["total1"]!);
     }
 
     [Fact]

@@ -41,7 +41,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             // The transaction is opened inside the delegate so that a retry from the execution
             // strategy replays the whole unit, reads included.
             var strategy = context.Database.CreateExecutionStrategy();
-            return await strategy.ExecuteAsync<ActionResult<AceptarOrdenResultadoDTO>>(async () =>
+            var resultado = await strategy.ExecuteAsync<ActionResult<AceptarOrdenResultadoDTO>>(async () =>
             {
                 await using var tx = await context.Database.BeginTransactionAsync();
 
@@ -81,6 +81,12 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
 
                 return Resultado(orden, reserva);
             });
+
+            // An error (Result set) returns as is; the accounting sync runs after the transaction.
+            if (resultado.Result != null)
+                return resultado;
+            await SincronizarContabilidad(sesion.Value.Inquilino, ordenId, sesion.Value.Usuario);
+            return resultado;
         }
 
         /// <summary>

@@ -62,6 +62,18 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             this.polizas = polizas;
         }
 
+        private async Task SincronizarContabilidad(Guid inquilinoId, Guid ordenId, string usuarioId)
+        {
+            try
+            {
+                await polizas.SincronizarOrdenAsync(inquilinoId, ordenId, usuarioId);
+            }
+            catch (Exception ex)
+            {
+                HttpContext.Response.Headers["X-Contabilidad-Warning"] = ex.Message;
+            }
+        }
+
         // Copia repetida: se compila Aceptar de OrdenWorkflowController.4.cs
 #if false
         /// <summary>
