@@ -131,6 +131,26 @@ public class VentasTests(ServidorFixture servidor)
     }
 
     [Fact]
+    public async Task LasOrdenesSinPagoDelClienteSonLasAceptadasConSaldo()
+    {
+        var (empresa, http) = await AdministradorAsync();
+        var (cliente, producto, metodo) = await CatalogosAsync(empresa, folioCotizaciones: true);
+        // A customer with no orders has an empty list (its detail page opens).
+        Assert.Empty((await http.GetFromJsonAsync<List<Orden>>($"api/Orden/OrdenesSinPago/{cliente.ClienteId}"))!);
+        var id = Guid.Parse((await (await http.PostAsJsonAsync("api/Orden", NuevaCotizacion(cliente, producto, metodo))).Content.ReadAsStringAsync()).Trim('"'));
+        Assert.True((await http.PostAsync($"api/Orden/{id}/workflow/aceptar", null)).IsSuccessStatusCode);
+        using (var alcance = servidor.Services.CreateScope())
+        {
+            var db = alcance.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+            db.Pagos.Add(new Pago { PagoId = Guid.NewGuid(), FechaPago = DateTime.Today, ClienteId = cliente.ClienteId, DetalledePagos = [new DetallePago { DetallePagoId = Guid.NewGuid(), OrdenId = id, ImportePagado = 50m }] });
+            await db.SaveChangesAsync();
+        }
+
+        var pendiente = Assert.Single((await http.GetFromJsonAsync<List<Orden>>($"api/Orden/OrdenesSinPago/{cliente.ClienteId}"))!);
+        Assert.Equal((id, (decimal)pendiente.Total - 50m), (pendiente.OrdenId, pendiente.AdeudoPendiente));
+    }
+
+    [Fact]
     public async Task UnCarritoSeGuardaYSeLeeConSusArticulos()
     {
         var (empresa, http) = await AdministradorAsync();

@@ -108,19 +108,11 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
 
             consulta = consulta.Where(x => x.Cliente.ClienteId == ClienteId);
 
-
-
-
-            var maxFolio = await consulta
-            .OrderByDescending(x => x.FolioCotizacion)
-            .FirstOrDefaultAsync();
-
-            // Convertir a DateTime (hora exacta actual)
-            var fechaActual = DateTime.Now;
-
-            return maxFolio != null
-                ? Ok(new { FolioMaximo = maxFolio, FechaActual = fechaActual })
-                : NotFound();
+            // Accepted, uncancelled orders still owed: AdeudoPendiente is the total less this
+            // order's payments, as the receivables report computes it.
+            var ordenes = await consulta.Include(x => x.Cliente).Include(x => x.Carrito).ThenInclude(x => x.Articulos)
+                .Include(x => x.ListaDePagos).Where(x => x.Aceptada && !x.Cancelada).ToListAsync();
+            return ordenes.Where(x => x.AdeudoPendiente > 0).ToList();
         }
 
 
