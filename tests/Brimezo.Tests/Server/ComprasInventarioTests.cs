@@ -149,6 +149,31 @@ public class ComprasInventarioTests(ServidorFixture servidor)
     }
 
     [Fact]
+    public async Task UnaFacturaQueDifiereDeLaRecepcionMuestraSusDiferenciasAlRegistrarse()
+    {
+        var (http, empresa) = await ClienteAsync();
+        var (proveedor, productos) = await CatalogosAsync(empresa);
+        var (a, _) = await ContenedoresAsync(http);
+        var orden = await OrdenCompraAsync(empresa, proveedor, productos);
+        Assert.True((await http.PostAsync($"api/Orden/{orden}/compra-workflow/aceptar", null)).IsSuccessStatusCode);
+        Assert.True((await http.PostAsJsonAsync("api/Inventario/recepciones", new CrearRecepcionDTO
+        {
+            ContenedorId = a, OrdenCompraId = orden, Lineas = productos.Select((p, i) => new CrearRecepcionLineaDTO { ProductoId = p, Cantidad = 10 - 5 * i, CostoUnitario = 10 }).ToList(),
+        })).IsSuccessStatusCode);
+
+        // 8 of the 10 received screws are invoiced: the match runs with the registration, no "Recalcular" needed.
+        var factura = await http.PostAsJsonAsync("api/compras/conciliacion/facturas", new RegistrarFacturaProveedorDTO
+        {
+            ProveedorClienteId = proveedor, Folio = "A-2", IdempotencyKey = Guid.NewGuid(), OrdenIds = [orden], Subtotal = 130, Impuestos = 20.8m, Total = 150.8m,
+            Lineas = productos.Select((p, i) => new RegistrarFacturaProveedorLineaDTO { OrdenId = orden, ProductoId = p, Cantidad = 8 - 3 * i, PrecioUnitario = 10, ImporteImpuestos = 12.8m - 4.8m * i, Total = 92.8m - 34.8m * i }).ToList(),
+        });
+        Assert.True(factura.IsSuccessStatusCode, await factura.Content.ReadAsStringAsync());
+        var detalle = (await http.GetFromJsonAsync<ConciliacionCompraDetalleDTO>($"api/compras/conciliacion/orden/{orden}"))!;
+        Assert.Equal(EstadoFinancieroCompra.ConDiferencias, detalle.EstadoFinanciero);
+        Assert.Contains(detalle.Diferencias, x => x.ProductoId == productos[0] && x.Estado == EstadoDecisionDiferencia.Pendiente);
+    }
+
+    [Fact]
     public async Task UnaIncidenciaManualPideComentarioYSobreviveAlRecalculo()
     {
         var (http, empresa) = await ClienteAsync();

@@ -4,7 +4,7 @@
  * supplier, the orders, the optional electronic invoice (CFDI) and its UUID, the receipts, the
  * products and the lines, all scoped to the tenant in sesion.Item1. It then saves the invoice,
  * moves each order from Pendiente to Facturada with an audit entry, and commits everything in one
- * transaction. The recalcular field is true only after a successful commit.
+ * transaction. Only after a successful commit does RecalcularInterno run the match for each order.
  */
 using System.Linq.Expressions;
 using Microsoft.AspNetCore.Authorization;
@@ -84,7 +84,7 @@ public partial class ConciliacionComprasController : ControllerBase
         // Disposing the transaction without CommitAsync rolls it back. An exception in
         // SaveChangesAsync therefore leaves neither the invoice nor the order changes stored.
         // The retrying execution strategy set in Startup refuses a transaction opened directly, so it runs through TransaccionResiliente.
-        return await Helpers.TransaccionResiliente.EjecutarAsync<ActionResult<Guid>>(context, async tx => {
+        var respuesta = await Helpers.TransaccionResiliente.EjecutarAsync<ActionResult<Guid>>(context, async tx => {
         // Lines keep the request order and get Orden_linea numbers starting at 1. FechaRecepcion
         // uses the server's local clock.
         var factura = new FacturaProveedor
@@ -122,5 +122,15 @@ public partial class ConciliacionComprasController : ControllerBase
         recalcular = true;
         return factura.FacturaProveedorId;
         });
+
+        // Runs after the transactional call has returned, once for each distinct order id.
+        if (recalcular)
+        {
+            foreach (var ordenId in ordenIds)
+            {
+                await RecalcularInterno(ordenId, sesion, devolverDetalle: false);
+            }
+        }
+        return respuesta;
     }
 }
