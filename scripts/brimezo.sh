@@ -34,7 +34,11 @@ servicios() {
     esperar 127.0.0.1 27017
   fi
   if ! arriba 5099; then
+    # The PAC accounts the server sends: the demo account in test mode; in live mode FacturaController's
+    # (invoices' complements, cancellations) and NominaTimbradoController's and FacturacionJob's.
     nohup dotnet stubs/ServiciosExternos/bin/Debug/net10.0/ServiciosExternos.dll --urls http://127.0.0.1:5099 \
+      --Multifacturas:Usuarios:0=DEMO700101XXX:DEMO700101XXX --Multifacturas:Usuarios:1=PAC_USUARIO_PRODUCCION:PAC_PASSWORD_PRODUCCION \
+      '--Multifacturas:Usuarios:2=<MULTIFACTURAS_USUARIO>:<MULTIFACTURAS_PASSWORD>' \
       > "$DATA/servicios-externos.log" 2>&1 &
     esperar 127.0.0.1 5099
   fi

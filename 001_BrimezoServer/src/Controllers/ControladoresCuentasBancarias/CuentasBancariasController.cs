@@ -715,8 +715,9 @@ namespace Brimezo.Server.Controllers.ControladoresCuentasBancarias
         }
 
         /// <summary>
-        /// Lists only the Activa accounts of the caller's own company, without navigation
-        /// properties. A user with no company gets an empty list rather than an error.
+        /// Lists only the Activa accounts of the caller's own company, with their bank and
+        /// currency (the payment forms send both from the chosen account). A user with no company
+        /// gets an empty list rather than an error.
         /// </summary>
         [Route("ListaCuentasBancarias")]
         [HttpGet]
@@ -729,6 +730,8 @@ namespace Brimezo.Server.Controllers.ControladoresCuentasBancarias
 
             var cuentas = await context.CuentasBancarias
                 .AsNoTracking()
+                .Include(x => x.Bancos)
+                .Include(x => x.Moneda)
                 .Where(x =>
                     x.InquilinoId == inquilinoId &&
                     (int)x.Estado == (int)EstadoCuentaBancaria.Activa)

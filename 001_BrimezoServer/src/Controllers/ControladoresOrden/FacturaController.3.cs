@@ -211,11 +211,9 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 if (orden == null)
                     return BadRequest($"No se encontro la orden relacionada al pago: {detalle.OrdenId}");
                 // Earlier settlements are this order's detail rows whose payment already has a
-                // fiscal UUID, limited to PagoId when one was given. The payment being stamped has
-                // no UUID yet, so it never counts here.
+                // fiscal UUID. The payment being stamped has no UUID yet, so it never counts here.
                 var cobrosValidosOrden = (orden.ListaDePagos ?? new List<DetallePago>())
                     .Where(x => x.OrdenId == orden.OrdenId
-                        && (factura.PagoId == null || x.PagoId == factura.PagoId)
                         && x.Pago != null
                         && x.Pago.FolioFiscal != null
                         && x.Pago.FolioFiscal != Guid.Empty)

@@ -368,6 +368,8 @@ namespace Brimezo.Client.Pages.cuentas
             // The bank is not chosen separately; it is taken from the selected account.
             pago.BancosId = CuentaSeleccionada.BancosId;
             pago.Bancos = CuentaSeleccionada.Bancos;
+            pago.MonedaId = CuentaSeleccionada.MonedaId;
+            pago.Moneda = CuentaSeleccionada.Moneda;
 
             // Asignar forma de pago si se seleccionó
             if (FormaSeleccionada != null)

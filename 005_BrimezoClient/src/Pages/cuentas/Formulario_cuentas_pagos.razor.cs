@@ -357,6 +357,8 @@ public class Formulario_cuentas_pagos : ComponentBase
         pago.CuentasBancarias = CuentaSeleccionada;
         pago.BancosId = CuentaSeleccionada.BancosId;
         pago.Bancos = CuentaSeleccionada.Bancos;
+        pago.MonedaId = CuentaSeleccionada.MonedaId;
+        pago.Moneda = CuentaSeleccionada.Moneda;
 
         // With no payment method chosen, these fields are left as they are, including values set
         // by an earlier attempt on this form.

@@ -390,6 +390,8 @@ namespace Brimezo.Client.Pages.cuentas
             pago.CuentasBancarias = CuentaSeleccionada;
             pago.BancosId = CuentaSeleccionada.BancosId;
             pago.Bancos = CuentaSeleccionada.Bancos;
+            pago.MonedaId = CuentaSeleccionada.MonedaId;
+            pago.Moneda = CuentaSeleccionada.Moneda;
 
             // When no method is chosen, pago's method fields are left as they were, so a method
             // set in an earlier failed attempt stays on the record.

@@ -432,7 +432,7 @@ namespace Brimezo.Client.BrimezoBlazor.Componentes.Pagos
                 return;
             }
 
-            var urlApi = $"api/Pagos?pagina={pagina}";
+            var urlApi = $"api/Pagos/rango-fechas?pagina={pagina}";
             if (ClienteSeleccionado != null)
                 urlApi += $"&clienteId={ClienteSeleccionado.ClienteId}";
             if (FechaInicio.HasValue)
