@@ -93,23 +93,21 @@ namespace Brimezo.Server.Objects.CFDI
             {
                 // Exact match on the tax ID, unlike the free-text search below, which matches
                 // substrings.
-                queryable = queryable.Where(m => m.Emisor_Rfc == rfcEmisor);
+                queryable = queryable.Where(m => m.RFCEmisor == rfcEmisor);
             }
             if (!string.IsNullOrWhiteSpace(rfcReceptor))
             {
-                queryable = queryable.Where(m => m.Receptor_Rfc == rfcReceptor);
+                queryable = queryable.Where(m => m.RFCReceptor == rfcReceptor);
             }
 
-            // Estado del SAT: sólo aplica sobre comprobantes de PAGO sincronizados.
-            // "todos" → sin filtro. "vigente" → EstatusSAT = "Vigente". "cancelada" →
-            // EstatusSAT = "Cancelada". Para comprobantes sin estado cacheado (T/I/nómina/
-            // pago nuevo no sincronizado) con estado != "todos" se excluyen.
+            // Estado: "todos" → sin filtro. "vigente" → no cancelados. "cancelada" → Cancelada
+            // (la cancelación y la consulta de estado al SAT la marcan).
             if (!string.IsNullOrWhiteSpace(estado) && !estado.Equals("todos", StringComparison.OrdinalIgnoreCase))
             {
                 if (estado.Equals("vigente", StringComparison.OrdinalIgnoreCase))
-                    queryable = queryable.Where(m => m.EstatusSAT == "Vigente");
+                    queryable = queryable.Where(m => !m.Cancelada);
                 else if (estado.Equals("cancelada", StringComparison.OrdinalIgnoreCase))
-                    queryable = queryable.Where(m => m.EstatusSAT == "Cancelada");
+                    queryable = queryable.Where(m => m.Cancelada);
             }
 
             // The search term is ignored unless filtro is true.
@@ -130,11 +128,11 @@ namespace Brimezo.Server.Objects.CFDI
                 || m.DimUsuario.Contains(buscar)
                 || m.DimSerie.Contains(buscar)
                 || m.DimFolio.Contains(buscar)
-                || m.Emisor_Rfc.Contains(buscar)
+                || m.RFCEmisor.Contains(buscar)
                 || m.Emisor_DimNombre.Contains(buscar)
                 || m.Emisor_RegimenFiscal.Contains(buscar)
                 || m.Expedicion_DimCodigoPostal.Contains(buscar)
-                || m.Receptor_Rfc.Contains(buscar)
+                || m.RFCReceptor.Contains(buscar)
                 || m.Receptor_DimNombre.Contains(buscar)
                 || m.Receptor_DomicilioFiscal.Contains(buscar)
                 || m.Receptor_RegimenFiscal.Contains(buscar)
@@ -159,9 +157,9 @@ namespace Brimezo.Server.Objects.CFDI
                     "MetodoPago" => asc ? queryable.OrderBy(m => m.MetodoPago) : queryable.OrderByDescending(m => m.MetodoPago),
                     "Total" => asc ? queryable.OrderBy(m => m.Total) : queryable.OrderByDescending(m => m.Total),
                     "Moneda" => asc ? queryable.OrderBy(m => m.Moneda) : queryable.OrderByDescending(m => m.Moneda),
-                    "Emisor_Rfc" => asc ? queryable.OrderBy(m => m.Emisor_Rfc) : queryable.OrderByDescending(m => m.Emisor_Rfc),
+                    "Emisor_Rfc" => asc ? queryable.OrderBy(m => m.RFCEmisor) : queryable.OrderByDescending(m => m.RFCEmisor),
                     "Emisor_Nombre" => asc ? queryable.OrderBy(m => m.Emisor_Nombre) : queryable.OrderByDescending(m => m.Emisor_Nombre),
-                    "Receptor_Rfc" => asc ? queryable.OrderBy(m => m.Receptor_Rfc) : queryable.OrderByDescending(m => m.Receptor_Rfc),
+                    "Receptor_Rfc" => asc ? queryable.OrderBy(m => m.RFCReceptor) : queryable.OrderByDescending(m => m.RFCReceptor),
                     "Receptor_Nombre" => asc ? queryable.OrderBy(m => m.Receptor_Nombre) : queryable.OrderByDescending(m => m.Receptor_Nombre),
                     _ => queryable
                 };

@@ -31,18 +31,15 @@ namespace Brimezo.Shared.Models.CFDI
 
         public bool Cancelada { get; set; }
         public string? EstadoCancelacion { get; set; }
-        public string? EstatusSAT { get; set; }
         public int? MotivoCancelacion { get; set; }
         public DateTime? FechaSolicitudCancelacion { get; set; }
         public DateTime? FechaCancelacion { get; set; }
         public Guid? SustituyeComprobanteId { get; set; }
         public Guid? SustituidoPorComprobanteId { get; set; }
 
-        public string? Emisor_Rfc { get; set; }
         public string? Emisor_Nombre { get; set; }
         public string? Emisor_DimNombre { get; set; }
         public string? Emisor_RegimenFiscal { get; set; }
-        public string? Receptor_Rfc { get; set; }
         public string? Receptor_Nombre { get; set; }
         public string? Receptor_DimNombre { get; set; }
         public string? Receptor_DomicilioFiscal { get; set; }
