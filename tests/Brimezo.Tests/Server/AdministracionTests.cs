@@ -115,7 +115,7 @@ public class AdministracionTests(ServidorFixture servidor)
     }
 
     [Fact]
-    public async Task LosConceptosDeUnClienteSeGuardanEnLaConsolaYSoloLosDeTotalesVanAFacturar()
+    public async Task LosConceptosDeUnClienteSeGuardanEnLaConsolaYSoloLosDelCfdiVanAFacturar()
     {
         var (_, http) = await AdminAsync();
         async Task<Guid> Concepto(TipoDeConcepto tipo, string valor)
@@ -124,13 +124,13 @@ public class AdministracionTests(ServidorFixture servidor)
             return await alta.Content.ReadFromJsonAsync<Guid>();
         }
         var folio = await Concepto(TipoDeConcepto.FolioFacturas, "100");
-        var subtotal = await Concepto(TipoDeConcepto.Subtotal, "Subtotal");
+        var usoCfdi = await Concepto(TipoDeConcepto.UsoCFDI, "G03");
         var cliente = await ClienteAsync(http, "Cliente con ajustes");
 
         var consola = await http.PostAsJsonAsync("api/Consola", new ConfiguraciondelSistema
         {
             Cliente = new Cliente { ClienteId = cliente, Nombre = "Cliente con ajustes", Rfc = "XAXX010101000" },
-            ConfiguracionAjustes = [new ConfiguracionAjustes { ConceptoId = folio }, new ConfiguracionAjustes { ConceptoId = subtotal }],
+            ConfiguracionAjustes = [new ConfiguracionAjustes { ConceptoId = folio }, new ConfiguracionAjustes { ConceptoId = usoCfdi }],
         });
         Assert.True(consola.IsSuccessStatusCode, await consola.Content.ReadAsStringAsync());
         var configuracion = await consola.Content.ReadFromJsonAsync<Guid>();
@@ -138,7 +138,7 @@ public class AdministracionTests(ServidorFixture servidor)
         var ajustes = await http.GetFromJsonAsync<List<ConfiguracionAjustes>>("api/Consola/" + cliente);
         Assert.Equal(TipoDeConcepto.FolioFacturas, ajustes!.Single(x => x.ConceptoId == folio).TipoConcepto);
         var paraFacturar = await http.GetFromJsonAsync<List<ConfiguracionAjustes>>("api/Consola/AjustesparaFacturar/" + cliente);
-        Assert.Equal([subtotal], paraFacturar!.Select(x => x.ConceptoId));
+        Assert.Equal([usoCfdi], paraFacturar!.Select(x => x.ConceptoId));
 
         Assert.Equal(HttpStatusCode.NoContent, (await http.DeleteAsync($"api/Consola/{configuracion}/{folio}")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await http.DeleteAsync($"api/Consola/{configuracion}/{folio}")).StatusCode);

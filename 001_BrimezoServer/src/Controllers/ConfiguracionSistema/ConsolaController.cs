@@ -114,7 +114,7 @@ namespace Brimezo.Server.Controllers.ConfiguracionSistema
 
             var ListaAjustes2 = new List<Brimezo.Shared.Models.Configuraciones.ConfiguracionAjustes>();
 
-            ListaAjustes2 = ListaAjustes.Where(x => (int)x.TipoConcepto == 0 || x.TipoConcepto == Brimezo.Shared.Models.Configuraciones.TipoDeConcepto.Subtotal || x.TipoConcepto == Brimezo.Shared.Models.Configuraciones.TipoDeConcepto.BaseSujetaaBeneficio || x.TipoConcepto== Brimezo.Shared.Models.Configuraciones.TipoDeConcepto.TotalConIva).OrderBy(x=>x.TipoConcepto).ToList();
+            ListaAjustes2 = ListaAjustes.Where(x => (int)x.TipoConcepto == 0 || x.TipoConcepto == Brimezo.Shared.Models.Configuraciones.TipoDeConcepto.FormaPago || x.TipoConcepto == Brimezo.Shared.Models.Configuraciones.TipoDeConcepto.UsoCFDI || x.TipoConcepto== Brimezo.Shared.Models.Configuraciones.TipoDeConcepto.RegimenFiscal).OrderBy(x=>x.TipoConcepto).ToList();
                 
             return ListaAjustes2;
         }
@@ -134,19 +134,19 @@ namespace Brimezo.Server.Controllers.ConfiguracionSistema
             // Tipos requeridos
             var tiposRequeridos = new[]
             {
-                Brimezo.Shared.Models.Configuraciones.TipoDeConcepto.ProntoPago,
-                Brimezo.Shared.Models.Configuraciones.TipoDeConcepto.IVA,
-                Brimezo.Shared.Models.Configuraciones.TipoDeConcepto.Descuento,
-                Brimezo.Shared.Models.Configuraciones.TipoDeConcepto.IVARetenido,
-                Brimezo.Shared.Models.Configuraciones.TipoDeConcepto.IIBB
+                Brimezo.Shared.Models.Configuraciones.TipoDeConcepto.MetodoPago,
+                Brimezo.Shared.Models.Configuraciones.TipoDeConcepto.FormaPago,
+                Brimezo.Shared.Models.Configuraciones.TipoDeConcepto.UsoCFDI,
+                Brimezo.Shared.Models.Configuraciones.TipoDeConcepto.RegimenFiscal
             };
 
-            // Traer conceptos filtrados y proyectar a ConfiguracionAjustes en memoria
+            // Traer conceptos filtrados y proyectar a ConfiguracionAjustes en memoria, uno por tipo
+            // (el formulario del cliente muestra una lista de conceptos por cada uno)
             var conceptos = await context.Conceptos
                 .Where(x => x.InquilinoId == inquilinoId && tiposRequeridos.Contains(x.Tipo))
                 .ToListAsync();
 
-            var ajustes = conceptos
+            var ajustes = conceptos.GroupBy(c => c.Tipo).OrderBy(g => g.Key).Select(g => g.First())
                 .Select(c => new Brimezo.Shared.Models.Configuraciones.ConfiguracionAjustes
                 {
                     Concepto = c,
