@@ -21,7 +21,7 @@ namespace Brimezo.Tests.Server;
 
 /// <summary>
 /// CFDI stamping, payments and their complements, cancellation and receivables, through the server against the
-/// Multifacturas and SAT stand-ins (demo PAC account: the company stamps in test mode).
+/// Multifacturas and SAT stand-ins (the company stamps in test mode with the demo PAC account unless a test sets it live).
 /// </summary>
 [Collection(ServidorCollection.Nombre)]
 public class FacturacionPagosTests(ServidorFixture servidor)
@@ -61,6 +61,25 @@ public class FacturacionPagosTests(ServidorFixture servidor)
     }
 
     [Fact]
+    public async Task DosPagosDeUnaFacturaPpdSeTimbranEnProduccionDesdeLaListaDePagosComoParcialidadesUnoYDos()
+    {
+        var (http, empresa) = await EmpresaAsync(pruebas: false);
+        var orden = await OrdenAsync(empresa);
+        await FacturarAsync(http, orden);
+        Guid[] pagos = [await PagarAsync(http, empresa, orden, 100m), await PagarAsync(http, empresa, orden, 132m)];
+
+        // As the payments list (/cuentasXcobrar) does: the order comes from the listed payment's detail lines.
+        var lista = await http.GetFromJsonAsync<List<Pago>>($"api/Pagos/rango-fechas?pagina=1&clienteId={await ClienteDeAsync(orden)}");
+        foreach (var (pago, parcialidad) in pagos.Zip([1, 2]))
+        {
+            var detalle = lista!.Single(x => x.PagoId == pago).DetalledePagos.First(x => x.OrdenId.HasValue);
+            var complemento = await http.PostAsJsonAsync("api/Factura/FacturarPago", new Factura { OrdenId = detalle.OrdenId!.Value, PagoId = pago });
+            Assert.True(complemento.IsSuccessStatusCode, await complemento.Content.ReadAsStringAsync());
+            Assert.Contains($"NumParcialidad=\"{parcialidad}\"", await http.GetStringAsync($"api/PDF/Pago/{pago}/xml"));
+        }
+    }
+
+    [Fact]
     public async Task UnaFacturaConComplementoVigenteNoSeCancelaHastaCancelarElComplemento()
     {
         var (http, empresa) = await EmpresaAsync();
@@ -84,6 +103,50 @@ public class FacturacionPagosTests(ServidorFixture servidor)
         Assert.True((await db.CFDImetadata.FindAsync(factura))!.Cancelada);
         Assert.Null((await db.Ordenes.FindAsync(orden))!.FacturaId);
         Assert.Null((await db.Pagos.FindAsync(pago))!.FolioFiscal);
+    }
+
+    [Fact]
+    public async Task ElListadoDeCfdiFiltraPorRfcDeEmisorYReceptorYPorEstado()
+    {
+        var (http, empresa) = await EmpresaAsync();
+        // A receiver of this test's own (the listing holds every run's CFDI).
+        string receptor = "XIA" + Random.Shared.Next(100000, 999999) + Guid.NewGuid().ToString("N")[..3].ToUpperInvariant();
+        var factura = await FacturarAsync(http, await OrdenAsync(empresa, rfc: receptor), comoProduccion: true);
+        async Task<IEnumerable<Guid>> ListaAsync(string estado) =>
+            (await http.GetFromJsonAsync<PaginadorGenerico<CFDImetadata>>($"api/CFDImetadata?rfcEmisor={Rfc}&rfcReceptor={receptor}&estado={estado}"))!.Resultado!.Select(x => x.ComprobanteId);
+
+        Assert.Equal([factura], await ListaAsync("vigente"));
+        var cancelacion = await http.PostAsJsonAsync("api/Factura/cancelar-cfdi", new CancelarCFDIDTO { ComprobanteId = factura, Motivo = 2 });
+        Assert.True((await cancelacion.Content.ReadFromJsonAsync<CancelarCFDIResultadoDTO>())!.Cancelada);
+        Assert.Equal([factura], await ListaAsync("cancelada"));
+        Assert.Empty(await ListaAsync("vigente"));
+    }
+
+    [Fact]
+    public async Task UnClienteQueSiempreFacturaSeCreaConLosAjustesDeLaConsolaYSuFacturaLosLleva()
+    {
+        var (http, empresa) = await EmpresaAsync();
+        using (var alcance = servidor.Services.CreateScope())
+        {
+            var db = alcance.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+            foreach (var (tipo, valor) in new[] { (TipoDeConcepto.UsoCFDI, "G01"), (TipoDeConcepto.FormaPago, "04"), (TipoDeConcepto.MetodoPago, "PUE"), (TipoDeConcepto.RegimenFiscal, "612") })
+                db.Conceptos.Add(new Concepto { ConceptoId = Guid.NewGuid(), InquilinoId = empresa, Tipo = tipo, Valor = valor, Descripcion = valor, Jerarquia = Jerarquia.Inquilino, Activo = true });
+            await db.SaveChangesAsync();
+        }
+
+        // The customer form offers the company's concepts from AjustesConceptos and sends the chosen ones with the customer.
+        var catalogo = await http.GetFromJsonAsync<List<ConfiguracionAjustes>>("api/Consola/AjustesConceptos");
+        var alta = await http.PostAsJsonAsync("api/Cliente", new ClienteConfiguracionAjuste
+        {
+            Cliente = new Cliente { Nombre = "Cliente Dos", Razon_social = "CLIENTE DOS", Rfc = "XIA190128J61", ClienteProveedor = ClienteProveedor.Cliente, ModalidadFacturacion = ModalidadFacturacionCliente.SiempreFacturar,
+                Contacto = [], Direccion = [new Direccion { Codigo_postal = "86991", Dir_Fiscal = true, Activo = true }] },
+            Conceptos = catalogo!.Select(x => x.Concepto).ToList(),
+        });
+        Assert.True(alta.IsSuccessStatusCode, await alta.Content.ReadAsStringAsync());
+
+        var uuid = await FacturarAsync(http, await OrdenAsync(empresa, clienteId: await alta.Content.ReadFromJsonAsync<Guid>()));
+        var comprobante = (await http.GetFromJsonAsync<JsonObject>($"api/Xml/{uuid}"))!;
+        Assert.Equal(["G01", "04", "PUE", "612"], new[] { comprobante["receptor"]!["usoCFDI"], comprobante["formaPago"], comprobante["metodoPago"], comprobante["receptor"]!["regimenFiscalReceptor"] }.Select(x => x?.ToString()));
     }
 
     [Fact]
@@ -168,8 +231,8 @@ public class FacturacionPagosTests(ServidorFixture servidor)
         return await alcance.ServiceProvider.GetRequiredService<ApplicationDbContext>().Ordenes.Where(x => x.OrdenId == orden).Select(x => x.ClienteId).FirstAsync();
     }
 
-    /// <summary>A company set up to stamp: issuer data, folio, its CSD (certificate, key and key password) in test mode.</summary>
-    private async Task<(HttpClient Http, Guid Empresa)> EmpresaAsync()
+    /// <summary>A company set up to stamp: issuer data, folio, its CSD (certificate, key and key password), in test mode unless pruebas is false.</summary>
+    private async Task<(HttpClient Http, Guid Empresa)> EmpresaAsync(bool pruebas = true)
     {
         var (empresa, token) = await servidor.AdministradorAsync();
         using var rsa = RSA.Create(2048);
@@ -179,7 +242,7 @@ public class FacturacionPagosTests(ServidorFixture servidor)
 
         using var alcance = servidor.Services.CreateScope();
         var db = alcance.ServiceProvider.GetRequiredService<ApplicationDbContext>();
-        (await db.Inquilinos.FindAsync(empresa))!.TimbradoCfdiPruebas = true;
+        (await db.Inquilinos.FindAsync(empresa))!.TimbradoCfdiPruebas = pruebas;
         foreach (var (tipo, valor) in new[] { (TipoDeConcepto.RFC_EMISOR, Rfc), (TipoDeConcepto.NOMBRE_EMISOR, "ESCUELA KEMPER URGATE"), (TipoDeConcepto.REGIMEN_EMISOR, "601"),
                      (TipoDeConcepto.FolioFacturas, "100"), (TipoDeConcepto.FolioPagos, "1"), (TipoDeConcepto.LugarExpedicion, "42501"), (TipoDeConcepto.DIR, "12345678a") })
             db.Conceptos.Add(new Concepto { ConceptoId = Guid.NewGuid(), InquilinoId = empresa, Tipo = tipo, Valor = valor, Descripcion = tipo.ToString(), Jerarquia = Jerarquia.Inquilino, Activo = true });
@@ -192,19 +255,25 @@ public class FacturacionPagosTests(ServidorFixture servidor)
         return (http, empresa);
     }
 
-    /// <summary>An accepted sales order: 2 x 100.00 plus 16% VAT, for a customer with its fiscal address and CFDI settings.</summary>
-    private async Task<Guid> OrdenAsync(Guid empresa, ModalidadFacturacionCliente modalidad = ModalidadFacturacionCliente.SiempreFacturar)
+    /// <summary>
+    /// An accepted sales order: 2 x 100.00 plus 16% VAT, for the given customer or a new one (RFC rfc) with its fiscal
+    /// address and CFDI settings.
+    /// </summary>
+    private async Task<Guid> OrdenAsync(Guid empresa, ModalidadFacturacionCliente modalidad = ModalidadFacturacionCliente.SiempreFacturar, string rfc = "XIA190128J61", Guid? clienteId = null)
     {
         using var alcance = servidor.Services.CreateScope();
         var db = alcance.ServiceProvider.GetRequiredService<ApplicationDbContext>();
-        var cliente = new Cliente { ClienteId = Guid.NewGuid(), InquilinoId = empresa, Nombre = "Cliente Uno", Razon_social = "CLIENTE UNO", Rfc = "XIA190128J61", ClienteProveedor = ClienteProveedor.Cliente, Activo = true, ModalidadFacturacion = modalidad };
-        db.Add(new Direccion { DireccionId = Guid.NewGuid(), InquilinoId = empresa, Cliente = cliente, Codigo_postal = "86991", Dir_Fiscal = true, Activo = true });
-        var ajustes = new ConfiguraciondelSistema { ConfiguraciondelSistemaId = Guid.NewGuid(), InquilinoId = empresa, ClienteId = cliente.ClienteId };
-        db.AddRange(cliente, ajustes);
-        foreach (var (tipo, valor) in new[] { (TipoDeConcepto.UsoCFDI, "G03"), (TipoDeConcepto.FormaPago, "03"), (TipoDeConcepto.MetodoPago, "PPD"), (TipoDeConcepto.RegimenFiscal, "601") })
+        var cliente = new Cliente { ClienteId = clienteId ?? Guid.NewGuid(), InquilinoId = empresa, Nombre = "Cliente Uno", Razon_social = "CLIENTE UNO", Rfc = rfc, ClienteProveedor = ClienteProveedor.Cliente, Activo = true, ModalidadFacturacion = modalidad };
+        if (clienteId is null)
         {
-            var concepto = new Concepto { ConceptoId = Guid.NewGuid(), InquilinoId = empresa, Tipo = tipo, Valor = valor, Descripcion = valor, Jerarquia = Jerarquia.Menor, Activo = true };
-            db.AddRange(concepto, new ConfiguracionAjustes { ConfiguraciondelSistemaId = ajustes.ConfiguraciondelSistemaId, ConceptoId = concepto.ConceptoId, TipoConcepto = tipo });
+            db.Add(new Direccion { DireccionId = Guid.NewGuid(), InquilinoId = empresa, Cliente = cliente, Codigo_postal = "86991", Dir_Fiscal = true, Activo = true });
+            var ajustes = new ConfiguraciondelSistema { ConfiguraciondelSistemaId = Guid.NewGuid(), InquilinoId = empresa, ClienteId = cliente.ClienteId };
+            db.AddRange(cliente, ajustes);
+            foreach (var (tipo, valor) in new[] { (TipoDeConcepto.UsoCFDI, "G03"), (TipoDeConcepto.FormaPago, "03"), (TipoDeConcepto.MetodoPago, "PPD"), (TipoDeConcepto.RegimenFiscal, "601") })
+            {
+                var concepto = new Concepto { ConceptoId = Guid.NewGuid(), InquilinoId = empresa, Tipo = tipo, Valor = valor, Descripcion = valor, Jerarquia = Jerarquia.Menor, Activo = true };
+                db.AddRange(concepto, new ConfiguracionAjustes { ConfiguraciondelSistemaId = ajustes.ConfiguraciondelSistemaId, ConceptoId = concepto.ConceptoId, TipoConcepto = tipo });
+            }
         }
         var iva = new Impuesto { ImpuestoId = Guid.NewGuid(), ClaveImpuesto = "002", Descripcion = "IVA", Tasa = 0.16m, ValorMaximo = 0.16m, Traslado = true, Factor = Factor.Tasa, EntidadenlaqueAplica = "MX", Activo = true };
         var producto = new Producto
