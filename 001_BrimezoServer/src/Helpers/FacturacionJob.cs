@@ -66,7 +66,7 @@ namespace Brimezo.Server.Helpers
             if (solicitud == null) return;
 
             // 2. Marcar como procesando y resetear logs
-            solicitud.Estatus = EstadoFacturacion.Procesando;
+            solicitud.Estatus = EstadoFacturacion.Facturando;
             solicitud.FechaActualizacion = DateTime.Now;
             solicitud.Logs = new List<string>(); // iniciar logs para esta ejecución
             await _context.SaveChangesAsync();
@@ -543,7 +543,7 @@ namespace Brimezo.Server.Helpers
                     }
 
                     await AgregarLog(solicitud, "Vinculando factura con la orden...");
-                    solicitud.Estatus = EstadoFacturacion.Completado;
+                    solicitud.Estatus = EstadoFacturacion.Exitoso;
                     solicitud.FechaActualizacion = DateTime.Now;
                     await _context.SaveChangesAsync();
 
@@ -600,7 +600,7 @@ namespace Brimezo.Server.Helpers
         private async Task MarcarError(SolicitudFactura solicitud, string mensaje)
         {
             solicitud.Logs.Add($"[{DateTime.Now:HH:mm:ss}] ERROR {mensaje}");
-            solicitud.Estatus = EstadoFacturacion.Error;
+            solicitud.Estatus = EstadoFacturacion.ErrorFacturacion;
             solicitud.MensajeError = mensaje;
             solicitud.FechaActualizacion = DateTime.Now;
             await _context.SaveChangesAsync();

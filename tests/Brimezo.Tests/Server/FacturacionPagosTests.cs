@@ -129,7 +129,7 @@ public class FacturacionPagosTests(ServidorFixture servidor)
         await alcance.ServiceProvider.GetRequiredService<FacturacionJob>().ProcesarFactura(solicitud);
         var db = alcance.ServiceProvider.GetRequiredService<ApplicationDbContext>();
         var resultado = await db.SolicitudFacturas.AsNoTracking().FirstAsync(x => x.SolicitudFacturaId == solicitud);
-        Assert.True(resultado.Estatus == EstadoFacturacion.Completado, resultado.MensajeError);
+        Assert.True(resultado.Estatus == EstadoFacturacion.Exitoso, resultado.MensajeError);
         var uuid = await db.CFDImetadata.Where(x => x.OrdenVentaId == orden).Select(x => x.ComprobanteId).SingleAsync();
         if (comoProduccion)
         {

@@ -103,6 +103,28 @@ public class VentasTests(ServidorFixture servidor)
     }
 
     [Fact]
+    public async Task UnaVentaConFaltantesEsperaSuReservaYLaReintentaAlLlegarExistencias()
+    {
+        var (empresa, http) = await AdministradorAsync();
+        var (cliente, producto, metodo) = await CatalogosAsync(empresa, folioCotizaciones: true, existencias: 1);
+        var id = Guid.Parse((await (await http.PostAsJsonAsync("api/Orden", NuevaCotizacion(cliente, producto, metodo))).Content.ReadAsStringAsync()).Trim('"'));
+        var aceptada = (await (await http.PostAsync($"api/Orden/{id}/workflow/aceptar", null)).Content.ReadFromJsonAsync<AceptarOrdenResultadoDTO>())!;
+        Assert.Equal(EstadoCumplimientoOrden.PendienteReserva, aceptada.EstadoCumplimiento);
+        Assert.Equal(HttpStatusCode.BadRequest, (await http.PostAsync($"api/Orden/{id}/workflow/iniciar-surtido", null)).StatusCode);
+
+        // The missing piece arrives and the reservation is retried.
+        using (var alcance = servidor.Services.CreateScope())
+        {
+            var db = alcance.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+            (await db.StockProductos.SingleAsync(x => x.ProductoId == producto.ProductoId)).Cantidad = 5;
+            await db.SaveChangesAsync();
+        }
+        var reserva = (await (await http.PostAsync($"api/Orden/{id}/workflow/reservar", null)).Content.ReadFromJsonAsync<AceptarOrdenResultadoDTO>())!;
+        Assert.Equal(EstadoCumplimientoOrden.Reservada, reserva.EstadoCumplimiento);
+        Assert.True((await http.PostAsync($"api/Orden/{id}/workflow/iniciar-surtido", null)).IsSuccessStatusCode);
+    }
+
+    [Fact]
     public async Task UnCarritoSeGuardaYSeLeeConSusArticulos()
     {
         var (empresa, http) = await AdministradorAsync();

@@ -90,7 +90,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             if (pago.DetalledePagos.Any(x => x.Orden == null || x.Orden.InquilinoId != usercontodo.Inquilino.InquilinoId))
                 return BadRequest("El pago contiene una orden que no pertenece al flujo de ventas de esta empresa.");
 
-            if (pago.DetalledePagos.Any(x => x.Orden.Cliente.ModalidadFacturacion == ModalidadFacturacionCliente.NotaVenta))
+            if (pago.DetalledePagos.Any(x => x.Orden.Cliente.ModalidadFacturacion == ModalidadFacturacionCliente.NotaDeVenta))
                 return BadRequest("No se puede timbrar complemento de pago para un cliente configurado con nota de venta.");
 
             // One payment receipt has a single receiver, so all orders must share one ClienteId.
@@ -514,7 +514,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
 
             // Guardar UUID y estado antes de subir el XML
             pago.FolioFiscal = uuidNuevo;
-            factura.Estatus = EstadoFacturacion.Timbrada;
+            factura.Estatus = EstadoFacturacion.Exitoso;
             // The UUID is saved before the XML upload. If a later step fails, a retry returns this
             // UUID at the early return instead of stamping again.
             context.SaveChanges();

@@ -249,7 +249,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             // one order never has two requests in flight.
             var solicitudActiva = await context.SolicitudFacturas
                 .AnyAsync(x => x.OrdenId == request.OrdenId &&
-                (x.Estatus == EstadoFacturacion.Procesando || x.Estatus == EstadoFacturacion.Pendiente));
+                (x.Estatus == EstadoFacturacion.Facturando || x.Estatus == EstadoFacturacion.EnEspera));
 
             if (solicitudActiva)
             {
@@ -266,7 +266,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 Pruebas = usaPruebas,
                 UsoCfdi = usoCfdiCatalogo,
                 SustituyeComprobanteId = request.SustituyeComprobanteId,
-                Estatus = EstadoFacturacion.Pendiente,
+                Estatus = EstadoFacturacion.EnEspera,
                 FechaCreacion = DateTime.Now
             };
 

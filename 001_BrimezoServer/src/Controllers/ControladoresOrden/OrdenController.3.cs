@@ -779,7 +779,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             orden.Carrito = carrito;
 
             // Estado de cumplimiento y compra en su valor inicial.
-            orden.EstadoCumplimiento = EstadoCumplimientoOrden.Pendiente;
+            orden.EstadoCumplimiento = EstadoCumplimientoOrden.NoIniciada;
             orden.EstadoCompra = EstadoCompraOrden.Disponible;
 
             // Limpiar fechas de cumplimiento heredadas de ser el mismo pedido

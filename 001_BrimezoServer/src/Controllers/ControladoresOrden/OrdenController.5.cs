@@ -78,7 +78,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             orden.FacturaId = null;
             orden.FacturaFolio = null;
             orden.Cancelada = false;
-            orden.EstadoCumplimiento = EstadoCumplimientoOrden.Pendiente;
+            orden.EstadoCumplimiento = EstadoCumplimientoOrden.NoIniciada;
             orden.EstadoCompra = EstadoCompraOrden.Pendiente;
             orden.FechaEntrega = null;
             orden.FechaEnvio = null;

@@ -84,7 +84,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 // En ventas todavia no hay surtido; en compras, el mismo requerimiento aun puede estar por autorizar,
                 // enviar o recibirse totalmente antes de que exista evidencia de almacen o factura.
                 bool yaProcesoCompraSurtido = !esCotizacionCompra && orden.EstadoCumplimiento is
-                    EstadoCumplimientoOrden.Autorizada or EstadoCumplimientoOrden.Enviada or EstadoCumplimientoOrden.ParcialmenteEnviada or EstadoCumplimientoOrden.Entregada or EstadoCumplimientoOrden.Cerrada;
+                    EstadoCumplimientoOrden.Autorizada or EstadoCumplimientoOrden.Enviada or EstadoCumplimientoOrden.ParcialmenteEnviada or EstadoCumplimientoOrden.Entregada or EstadoCumplimientoOrden.NoRequiereEnvio;
                 if (yaProcesoCompraSurtido)
                 {
                     return BadRequest("La orden ya inició el proceso de almacén y no puede regresar a cotización.");
@@ -138,7 +138,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 orden.FechaEntrega = null;
                 orden.FechaEnvio = null;
                 orden.FechaEntregaReal = null;
-                orden.EstadoCumplimiento = EstadoCumplimientoOrden.Pendiente;
+                orden.EstadoCumplimiento = EstadoCumplimientoOrden.NoIniciada;
                 orden.EstadoCompra = EstadoCompraOrden.Pendiente;
                 orden.FechaConfirmacionProveedor = null;
                 orden.FechaRecepcionCompleta = null;
@@ -183,9 +183,9 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                         EventoOrdenId = Guid.NewGuid(),
                         InquilinoId = orden.InquilinoId,
                         OrdenId = orden.OrdenId,
-                        Tipo = TipoEventoOrden.ReabrirOrden,
+                        Tipo = TipoEventoOrden.RegresadaACotizacion,
                         EstadoAnterior = estadoAnterior,
-                        EstadoNuevo = EstadoCumplimientoOrden.Pendiente,
+                        EstadoNuevo = EstadoCumplimientoOrden.NoIniciada,
                         Fecha = DateTime.Now,
                         UsuarioId = user.Id,
                         Comentario = "Orden regresada a cotización."

@@ -84,7 +84,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             orden.FechaEntrega = null;
             orden.FechaEnvio = null;
             orden.FechaEntregaReal = null;
-            orden.EstadoCumplimiento = EstadoCumplimientoOrden.Nueva;
+            orden.EstadoCumplimiento = EstadoCumplimientoOrden.NoIniciada;
             orden.EstadoCompra = EstadoCompraOrden.Borrador;
             orden.FechaConfirmacionProveedor = null;
             orden.FechaRecepcionCompleta = null;

@@ -38,8 +38,8 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 return BadRequest("Las órdenes de proveedores no generan embarques de venta.");
             // Embarque_Parcial is accepted so that an order shipped in part can take further
             // shipments.
-            if (orden.EstadoCumplimiento != EstadoCumplimientoOrden.Empaque
-                && orden.EstadoCumplimiento != EstadoCumplimientoOrden.Embarque_Parcial)
+            if (orden.EstadoCumplimiento != EstadoCumplimientoOrden.Empacada
+                && orden.EstadoCumplimiento != EstadoCumplimientoOrden.ParcialmenteEnviada)
                 return BadRequest("La orden debe estar empacada antes de embarcarse.");
 
             // The trimmed values are used both for the duplicate check and for the stored
@@ -58,7 +58,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             // Ordering by date and then by id gives a fixed oldest-first order for taking
             // quantities from reservations below.
             var reservas = await context.ReservasInventarioOrden.AsNoTracking()
-                .Where(x => x.OrdenId == ordenId && x.Estado == EstadoReservaInventario.Reservado)
+                .Where(x => x.OrdenId == ordenId && x.Estado == EstadoReservaInventario.Activa)
                 .OrderBy(x => x.FechaReserva)
                 .ThenBy(x => x.ReservaInventarioOrdenId)
                 .ToListAsync();
@@ -163,7 +163,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
 
             var envio = new EnvioOrden
             {
-                EnvioOrdenId = Guid.NewGuid(), InquilinoId = sesion.Item1, OrdenId = ordenId, Estado = EstadoEnvioOrden.Embarcado, FechaCreacion = DateTime.Now, FechaEnvio = DateTime.Now, Transportista = transportista, NumeroGuia = numeroGuia, Servicio = dto.Servicio?.Trim(), Peso = dto.Peso, Notas = dto.Notas?.Trim(), ArchivoEtiquetaId = dto.ArchivoEtiquetaId, Lineas = lineas
+                EnvioOrdenId = Guid.NewGuid(), InquilinoId = sesion.Item1, OrdenId = ordenId, Estado = EstadoEnvioOrden.EnTransito, FechaCreacion = DateTime.Now, FechaEnvio = DateTime.Now, Transportista = transportista, NumeroGuia = numeroGuia, Servicio = dto.Servicio?.Trim(), Peso = dto.Peso, Notas = dto.Notas?.Trim(), ArchivoEtiquetaId = dto.ArchivoEtiquetaId, Lineas = lineas
             };
             context.EnviosOrden.Add(envio);
             // The first save writes the shipment inside the open transaction before its id is
@@ -178,8 +178,8 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
 
             var anterior = orden.EstadoCumplimiento;
             var nuevoEstado = cantidadPendiente > 0m
-                ? EstadoCumplimientoOrden.Embarque_Parcial
-                : EstadoCumplimientoOrden.Embarcada;
+                ? EstadoCumplimientoOrden.ParcialmenteEnviada
+                : EstadoCumplimientoOrden.Enviada;
             // The move from the old state to the new one is checked before the order is changed.
             Brimezo.Shared.Models.Ordenes.FlujoOrden.ValidarTransicion(anterior, nuevoEstado);
             orden.EstadoCumplimiento = nuevoEstado;

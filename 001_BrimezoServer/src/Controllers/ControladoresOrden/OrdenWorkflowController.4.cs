@@ -74,7 +74,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 await context.SaveChangesAsync();
 
                 // Validated from the original state, not from the intermediate Autorizada.
-                var reserva = await ReservarYAvanzar(orden, anterior, sesion.Value.Usuario, TipoEventoOrden.Aceptacion,
+                var reserva = await ReservarYAvanzar(orden, anterior, sesion.Value.Usuario, TipoEventoOrden.CotizacionAceptada,
                     "Cotización aceptada y reserva completa.", "Cotización aceptada con faltantes de inventario.");
                 await context.SaveChangesAsync();
                 await tx.CommitAsync();
@@ -99,7 +99,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 var orden = await context.Ordenes.FirstOrDefaultAsync(x => x.OrdenId == ordenId && x.InquilinoId == sesion.Value.Inquilino);
                 if (orden == null) return NotFound();
                 if (orden.Cancelada || !orden.Aceptada) return BadRequest("Solo una orden aceptada y vigente puede reservarse.");
-                if (orden.EstadoCumplimiento != EstadoCumplimientoOrden.Pendiente && orden.EstadoCumplimiento != EstadoCumplimientoOrden.ConFaltantes)
+                if (orden.EstadoCumplimiento != EstadoCumplimientoOrden.NoIniciada && orden.EstadoCumplimiento != EstadoCumplimientoOrden.PendienteReserva)
                     return BadRequest("La orden ya tiene su inventario reservado.");
 
                 var reserva = await ReservarYAvanzar(orden, orden.EstadoCumplimiento, sesion.Value.Usuario, TipoEventoOrden.ReservaActualizada,
@@ -113,15 +113,15 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
 
         /// <summary>
         /// Reserves the order's stock and moves it on from <paramref name="anterior"/>: no shipping needed gives
-        /// Cerrada, shipping with a complete reservation LiberadaSurtido, shipping with shortfalls Reservada
-        /// (RequiereEnvio true and Completa false gives Reservada). The transition is checked before the state is
+        /// NoRequiereEnvio, shipping with a complete reservation Reservada, shipping with shortfalls PendienteReserva
+        /// (RequiereEnvio true and Completa false gives PendienteReserva). The transition is checked before the state is
         /// assigned, and the event is added for the caller's SaveChangesAsync.
         /// </summary>
         private async Task<ReservaOrdenResult> ReservarYAvanzar(Orden orden, EstadoCumplimientoOrden anterior, string usuario,
             TipoEventoOrden tipo, string comentarioCompleta, string comentarioFaltantes)
         {
             var reserva = await inventario.ReservarInventarioDesdeOrden(orden.OrdenId, usuario);
-            var nuevo = !reserva.RequiereEnvio ? EstadoCumplimientoOrden.Cerrada : reserva.Completa ? EstadoCumplimientoOrden.LiberadaSurtido : EstadoCumplimientoOrden.Reservada;
+            var nuevo = !reserva.RequiereEnvio ? EstadoCumplimientoOrden.NoRequiereEnvio : reserva.Completa ? EstadoCumplimientoOrden.Reservada : EstadoCumplimientoOrden.PendienteReserva;
             FlujoOrden.ValidarTransicion(anterior, nuevo);
             orden.EstadoCumplimiento = nuevo;
             AgregarEvento(orden, usuario, tipo, anterior, nuevo, reserva.Completa ? comentarioCompleta : comentarioFaltantes);
@@ -140,8 +140,8 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
         };
 
         /// <summary>
-        /// Applies only to accepted, non-cancelled orders in Aceptada, Reservada or
-        /// LiberadaSurtido. Unlike Aceptar, it assigns no folio or dates and does not run the table
+        /// Applies only to accepted, non-cancelled orders in PendienteReserva or
+        /// Reservada. Unlike Aceptar, it assigns no folio or dates and does not run the table
         /// setup call.
         /// </summary>
         [HttpPost("confirmar-entrega-directa")]
@@ -159,32 +159,32 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 if (orden == null) return NotFound();
                 if (orden.Cliente?.ClienteProveedor == ClienteProveedor.Proveedor) return BadRequest("Las órdenes de proveedores usan el workflow de compras.");
                 if (!orden.Aceptada || orden.Cancelada) return BadRequest("La orden no está vigente.");
-                // Any other state, including Autorizada or Cerrada, is rejected here.
-                if (orden.EstadoCumplimiento is not (EstadoCumplimientoOrden.Aceptada or EstadoCumplimientoOrden.Reservada or EstadoCumplimientoOrden.LiberadaSurtido)) return BadRequest("La orden ya avanzó al proceso de surtido.");
+                // Any other state, including Autorizada or NoRequiereEnvio, is rejected here.
+                if (orden.EstadoCumplimiento is not (EstadoCumplimientoOrden.PendienteReserva or EstadoCumplimientoOrden.Reservada)) return BadRequest("La orden ya avanzó al proceso de surtido.");
                 // Compatibilidad con órdenes históricas: si ya existía salida de inventario pero aún tenían el estado simplificado, se incorporan al workflow sin duplicar inventario.
                 var movimientoExistente = await context.TransaccionArticulos.AnyAsync(x => x.OrdenId == ordenId && x.TipoDeOperacion == TipoDeOperacion.Venta && !x.Cancelada);
-                // Only orders still in Aceptada that already have a non-cancelled exit movement go
-                // straight to Cerrada. This path skips ReservarInventarioDesdeOrden and
+                // Only orders still in PendienteReserva that already have a non-cancelled exit movement go
+                // straight to NoRequiereEnvio. This path skips ReservarInventarioDesdeOrden and
                 // ValidarTransicion.
-                if (orden.EstadoCumplimiento == EstadoCumplimientoOrden.Aceptada && movimientoExistente)
+                if (orden.EstadoCumplimiento == EstadoCumplimientoOrden.PendienteReserva && movimientoExistente)
                 {
                     var anteriorHistorico = orden.EstadoCumplimiento;
-                    orden.EstadoCumplimiento = EstadoCumplimientoOrden.Cerrada;
-                    AgregarEvento(orden, sesion.Value.Usuario, TipoEventoOrden.ConfirmacionEntrega, anteriorHistorico, orden.EstadoCumplimiento, "Orden histórica incorporada al workflow; la salida de inventario ya existía.");
+                    orden.EstadoCumplimiento = EstadoCumplimientoOrden.NoRequiereEnvio;
+                    AgregarEvento(orden, sesion.Value.Usuario, TipoEventoOrden.Entregada, anteriorHistorico, orden.EstadoCumplimiento, "Orden histórica incorporada al workflow; la salida de inventario ya existía.");
                     await context.SaveChangesAsync();
                     await tx.CommitAsync();
                     // Reports RequiereEnvio and ReservaCompleta as true and leaves Faltantes
                     // unset, because no reservation was run.
                     return new AceptarOrdenResultadoDTO { OrdenId = ordenId, FolioOrden = orden.FolioOrden, EstadoCumplimiento = orden.EstadoCumplimiento, FechaEntregaPrometida = orden.FechaEntrega, RequiereEnvio = true, ReservaCompleta = true };
                 }
-                // Makes the same reservation call as Aceptar. For an order already in Reservada, a
-                // complete result moves it to LiberadaSurtido.
+                // Makes the same reservation call as Aceptar. For an order still in PendienteReserva, a
+                // complete result moves it to Reservada.
                 var reserva = await inventario.ReservarInventarioDesdeOrden(ordenId, sesion.Value.Usuario);
                 var anterior = orden.EstadoCumplimiento;
-                var nuevo = !reserva.RequiereEnvio ? EstadoCumplimientoOrden.Cerrada : reserva.Completa ? EstadoCumplimientoOrden.LiberadaSurtido : EstadoCumplimientoOrden.Reservada;
+                var nuevo = !reserva.RequiereEnvio ? EstadoCumplimientoOrden.NoRequiereEnvio : reserva.Completa ? EstadoCumplimientoOrden.Reservada : EstadoCumplimientoOrden.PendienteReserva;
                 FlujoOrden.ValidarTransicion(anterior, nuevo);
                 orden.EstadoCumplimiento = nuevo;
-                AgregarEvento(orden, sesion.Value.Usuario, TipoEventoOrden.ConfirmacionEntrega, anterior, nuevo, reserva.Completa ? "Reserva de inventario completa." : "La reserva continúa con faltantes.");
+                AgregarEvento(orden, sesion.Value.Usuario, TipoEventoOrden.Entregada, anterior, nuevo, reserva.Completa ? "Reserva de inventario completa." : "La reserva continúa con faltantes.");
                 await context.SaveChangesAsync();
                 await tx.CommitAsync();
                 // EstadoCumplimiento here is nuevo, which is the value just assigned to the order.

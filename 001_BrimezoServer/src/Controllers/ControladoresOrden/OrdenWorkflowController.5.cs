@@ -29,8 +29,8 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             // returns 404.
             var orden = await context.Ordenes.Include(x => x.Cliente).FirstOrDefaultAsync(x => x.OrdenId == ordenId && x.InquilinoId == sesion.Item1);
             if (orden == null) return NotFound();
-            // A null Cliente also fails this test, because null never equals NoAplica.
-            if (orden.Cliente?.ClienteProveedor != ClienteProveedor.NoAplica) return BadRequest("Las órdenes de proveedores usan el workflow de compras.");
+            // A null Cliente also fails this test, because null never equals Cliente.
+            if (orden.Cliente?.ClienteProveedor != ClienteProveedor.Cliente) return BadRequest("Las órdenes de proveedores usan el workflow de compras.");
             if (!orden.Aceptada || orden.Cancelada) return BadRequest("La orden no está vigente.");
             // Kept before overwriting so the event can record the state the order left.
             var actual = orden.EstadoCumplimiento;
@@ -51,13 +51,13 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             if (sesion.Item3 != null) return BadRequest(sesion.Item3);
             var orden = await context.Ordenes.Include(x => x.Cliente).FirstOrDefaultAsync(x => x.OrdenId == ordenId && x.InquilinoId == sesion.Item1);
             if (orden == null) return NotFound();
-            if (orden.Cliente?.ClienteProveedor != ClienteProveedor.NoAplica) return BadRequest("Las órdenes de proveedores usan el workflow de compras.");
+            if (orden.Cliente?.ClienteProveedor != ClienteProveedor.Cliente) return BadRequest("Las órdenes de proveedores usan el workflow de compras.");
             var actual = orden.EstadoCumplimiento;
             FlujoOrden.ValidarTransicion(actual, EstadoCumplimientoOrden.Incidencia);
             orden.EstadoCumplimiento = EstadoCumplimientoOrden.Incidencia;
             // Only the newest Enviado shipment by FechaEnvio is flagged; if there is none, just
             // the order changes.
-            var ultimoEnvio = await context.EnviosOrden.Where(x => x.OrdenId == ordenId && x.Estado == EstadoEnvioOrden.Enviado).OrderByDescending(x => x.FechaEnvio).FirstOrDefaultAsync()
+            var ultimoEnvio = await context.EnviosOrden.Where(x => x.OrdenId == ordenId && x.Estado == EstadoEnvioOrden.EnTransito).OrderByDescending(x => x.FechaEnvio).FirstOrDefaultAsync()
 ;
             if (ultimoEnvio != null)
                 ultimoEnvio.Estado = EstadoEnvioOrden.Incidencia;

@@ -58,7 +58,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             EstadoCumplimientoOrden[] estadosEmbarcables =
             [
                 EstadoCumplimientoOrden.Empacada,
-                EstadoCumplimientoOrden.EnvioParcial
+                EstadoCumplimientoOrden.ParcialmenteEnviada
             ];
             // Only Empacada and EnvioParcial pass (the states Embarcar takes), and every other
             // state returns 400.

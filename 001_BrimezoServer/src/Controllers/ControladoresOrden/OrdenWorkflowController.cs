@@ -313,7 +313,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
         /// </summary>
         [HttpPost("marcar-surtida")]
         public Task<ActionResult> MarcarSurtida(Guid ordenId) =>
-            AplicarCambioEstado(ordenId, EstadoCumplimientoOrden.Surtida, TipoEventoOrden.OrdenSurtida,
+            AplicarCambioEstado(ordenId, EstadoCumplimientoOrden.Surtida, TipoEventoOrden.SurtidoTerminado,
                 "Orden surtida.");
 
         /// <summary>
@@ -321,7 +321,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
         /// </summary>
         [HttpPost("marcar-empacada")]
         public Task<ActionResult> MarcarEmpacada(Guid ordenId) =>
-            AplicarCambioEstado(ordenId, EstadoCumplimientoOrden.Empacada, TipoEventoOrden.OrdenEmpacada,
+            AplicarCambioEstado(ordenId, EstadoCumplimientoOrden.Empacada, TipoEventoOrden.Empacada,
                 "Empaque y control de calidad terminados.");
 
         // Copia repetida: se compila ObtenerPreparacionEnvio de OrdenWorkflowController.6.cs
@@ -629,7 +629,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
 
                     // Shipments in any state other than Embarcado, such as Incidencia or
                     // Cancelado, cannot be delivered here.
-                    if (envio.Estado != EstadoEnvioOrden.Embarcado)
+                    if (envio.Estado != EstadoEnvioOrden.EnTransito)
                         return BadRequest("Solo se pueden entregar envíos en estado Embarcado.");
 
                     envio.Estado = EstadoEnvioOrden.Entregado;
@@ -679,7 +679,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                         return NotFound();
 
                     var enviosPendientes = await context.EnviosOrden
-                        .Where(x => x.OrdenId == ordenId && x.Estado == EstadoEnvioOrden.Embarcado)
+                        .Where(x => x.OrdenId == ordenId && x.Estado == EstadoEnvioOrden.EnTransito)
                         .ToListAsync();
 
                     // Ids are collected before the loop so the helper can exclude these shipments
@@ -886,7 +886,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             string referencia)
         {
             var quedanReservas = await context.ReservasInventarioOrden.AnyAsync(
-                x => x.OrdenId == orden.OrdenId && x.Estado == EstadoReservaInventario.Reservado);
+                x => x.OrdenId == orden.OrdenId && x.Estado == EstadoReservaInventario.Activa);
 
             var quedanEnviosConIncidencia = await context.EnviosOrden.AnyAsync(
                 x => x.OrdenId == orden.OrdenId
@@ -908,10 +908,10 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             var nuevoEstado = quedanEnviosConIncidencia
                 ? EstadoCumplimientoOrden.Incidencia
                 : quedanReservas
-                    ? EstadoCumplimientoOrden.SurtidaParcial
+                    ? EstadoCumplimientoOrden.ParcialmenteEnviada
                     : !quedanEnviosEmbarcados
-                        ? EstadoCumplimientoOrden.EntregadaTotal
-                        : EstadoCumplimientoOrden.EntregadaParcial;
+                        ? EstadoCumplimientoOrden.Entregada
+                        : EstadoCumplimientoOrden.Enviada;
 
             FlujoOrden.ValidarTransicion(estadoAnterior, nuevoEstado);
 
@@ -919,7 +919,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
 
             // At full delivery the real delivery date is overwritten with now, replacing the
             // first-delivery time set by the callers.
-            if (nuevoEstado == EstadoCumplimientoOrden.EntregadaTotal)
+            if (nuevoEstado == EstadoCumplimientoOrden.Entregada)
                 orden.FechaEntregaReal = DateTime.Now;
 
             // The event type and comment follow the same split: OrdenEntregada for full delivery,
@@ -927,12 +927,12 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             AgregarEvento(
                 orden,
                 usuarioId,
-                nuevoEstado == EstadoCumplimientoOrden.EntregadaTotal
-                    ? TipoEventoOrden.OrdenEntregada
-                    : TipoEventoOrden.EntregaParcial,
+                nuevoEstado == EstadoCumplimientoOrden.Entregada
+                    ? TipoEventoOrden.Entregada
+                    : TipoEventoOrden.EntregaParcialConfirmada,
                 estadoAnterior,
                 nuevoEstado,
-                nuevoEstado == EstadoCumplimientoOrden.EntregadaTotal
+                nuevoEstado == EstadoCumplimientoOrden.Entregada
                     ? $"Entrega total confirmada ({referencia})."
                     : $"Entrega parcial confirmada ({referencia}).");
         }

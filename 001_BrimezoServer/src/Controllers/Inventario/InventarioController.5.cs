@@ -127,7 +127,7 @@ namespace Brimezo.Server.Controllers.Inventario
 
                 // The order must belong to the tenant and its client must be flagged as a
                 // supplier; both failures return the same message.
-                if (ordenCompra == null || ordenCompra.Cliente?.ClienteProveedor != ClienteProveedor.proveedor)
+                if (ordenCompra == null || ordenCompra.Cliente?.ClienteProveedor != ClienteProveedor.Proveedor)
                     return BadRequest("La orden de compra no existe en esta empresa.");
 
                 if (!ordenYaRecibida && (!ordenCompra.Aceptada || ordenCompra.Cancelada))

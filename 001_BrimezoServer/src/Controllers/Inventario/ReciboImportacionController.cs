@@ -499,7 +499,7 @@ public class ReciboImportacionController : ControllerBase
                         x.EstadoCompra != EstadoCompraOrden.Cerrada &&
                         x.EstadoCompra != EstadoCompraOrden.OrdenAnulada &&
                         x.EstadoCompra != EstadoCompraOrden.OrdenDevolucion &&
-                        x.Cliente.ClienteProveedor == ClienteProveedor.Proveedores);
+                        x.Cliente.ClienteProveedor == ClienteProveedor.Proveedor);
 
         if (proveedorId.HasValue)
         {
@@ -547,7 +547,7 @@ public class ReciboImportacionController : ControllerBase
             Rfc = string.IsNullOrWhiteSpace(dto.Rfc) ? null : dto.Rfc.Trim(),
             Email = string.IsNullOrWhiteSpace(dto.Email) ? null : dto.Email.Trim(),
             Celular = string.IsNullOrWhiteSpace(dto.Celular) ? null : dto.Celular.Trim(),
-            ClienteProveedor = Brimezo.Shared.Models.ClienteModel.ClienteProveedor.Proveedores,
+            ClienteProveedor = Brimezo.Shared.Models.ClienteModel.ClienteProveedor.Proveedor,
             FechadeAlta = DateTime.Now,
             Activo = true
         };
@@ -589,7 +589,7 @@ public class ReciboImportacionController : ControllerBase
                 && o.EstadoCompra != EstadoCompraOrden.Cerrada
                 && o.EstadoCompra != EstadoCompraOrden.OrdenAnulada
                 && o.EstadoCompra != EstadoCompraOrden.OrdenDevolucion
-                && o.Cliente.ClienteProveedor == ClienteProveedor.Proveedores);
+                && o.Cliente.ClienteProveedor == ClienteProveedor.Proveedor);
             if (conteo != ordenIds.Count)
             {
                 return "Algún pedido ligado no es una orden de compra vigente de esta empresa";

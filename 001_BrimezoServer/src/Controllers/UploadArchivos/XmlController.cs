@@ -604,7 +604,7 @@ namespace Brimezo.Server.Controllers.UploadArchivos
                 Comp.Fecha == default ? DateTime.Now : Comp.Fecha,
                 orden.DiasHabilesdeEntrega);
 
-            orden.EstadoCumplimiento = EstadoCumplimientoOrden.PorAtender;
+            orden.EstadoCumplimiento = EstadoCumplimientoOrden.NoIniciada;
 
             var folioCotizacion = await _folios.SiguienteDesdeConceptoAsync(orden.InquilinoId, TipoDeConcepto.FolioCotizaciones);
             if (folioCotizacion == null)

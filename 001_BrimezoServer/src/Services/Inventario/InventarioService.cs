@@ -333,7 +333,7 @@ public class InventarioService : IInventarioService
         var reservas = await context.ReservasInventarioOrden
             .Where(x => x.InquilinoId == orden.InquilinoId
                 && idsProductos.Contains(x.ProductoId)
-                && x.Estado == EstadoReservaInventario.Reservada)
+                && x.Estado == EstadoReservaInventario.Activa)
             .ToListAsync();
         var nuevas = new List<ReservaInventarioOrden>();
         var faltantes = new List<FaltanteReservaOrdenDTO>();
@@ -452,7 +452,7 @@ public class InventarioService : IInventarioService
     public async Task LiberarReservasOrden(Guid ordenId)
     {
         var reservas = await context.ReservasInventarioOrden
-            .Where(x => x.OrdenId == ordenId && x.Estado == EstadoReservaInventario.Reservada)
+            .Where(x => x.OrdenId == ordenId && x.Estado == EstadoReservaInventario.Activa)
             .ToListAsync();
         foreach (var reserva in reservas)
         {
@@ -492,7 +492,7 @@ public class InventarioService : IInventarioService
         // Product is included because its Costo becomes the unit cost of each sale line.
         var reservas = await context.ReservasInventarioOrden
             .Include(x => x.Producto)
-            .Where(x => x.OrdenId == ordenId && x.Estado == EstadoReservaInventario.Reservada)
+            .Where(x => x.OrdenId == ordenId && x.Estado == EstadoReservaInventario.Activa)
             .ToListAsync();
         if (reservas.Count == 0)
             throw new InvalidOperationException("La orden no tiene inventario reservado para embarcar");
@@ -665,7 +665,7 @@ public class InventarioService : IInventarioService
             ContenedorId = contenedorId,
             LoteSerialId = loteSerialId,
             Cantidad = cantidad,
-            Estado = EstadoReservaInventario.Reservada,
+            Estado = EstadoReservaInventario.Activa,
             FechaReserva = DateTime.Now,
             UsuarioId = usuarioId
         };
@@ -713,7 +713,7 @@ public class InventarioService : IInventarioService
             return null;
         if (orden.Cliente?.ClienteProveedor != Brimezo.Shared.Models.ClienteModel.ClienteProveedor.Cliente)
             throw new InvalidOperationException("Las órdenes de proveedores se procesan mediante recepciones");
-        if (orden.EstadoCumplimiento != EstadoCumplimientoOrden.Pendiente)
+        if (orden.EstadoCumplimiento != EstadoCumplimientoOrden.NoIniciada)
             throw new InvalidOperationException("La orden usa el workflow de almacén; el inventario se descuenta al embarcar.");
 
         // Only physical lines are sold; services are skipped, and an order of only services
@@ -1180,7 +1180,7 @@ public class InventarioService : IInventarioService
                 && o.Aceptada
                 && !o.Cancelada
                 && o.Cliente.ClienteProveedor == Brimezo.Shared.Models.ClienteModel.ClienteProveedor.Cliente
-                && o.EstadoCumplimiento == EstadoCumplimientoOrden.Pendiente
+                && o.EstadoCumplimiento == EstadoCumplimientoOrden.NoIniciada
                 && !yaAplicadas.Contains(o.OrdenId))
             .ToListAsync();
 

@@ -8,9 +8,6 @@ namespace Brimezo.Shared.Models.ClienteModel
     {
         Cliente,
         Proveedor,
-        Ninguno,
-        Proveedores = Proveedor,
-        proveedor = Proveedor,
-        NoAplica = Cliente
+        Ninguno
     }
 }

@@ -8,14 +8,6 @@ namespace Brimezo.Shared.Models.ClienteModel
     {
         SiempreFacturar,
         PreguntarUsoCfdi,
-        NotaDeVenta,
-        // Alta de clientes (CrearCliente) la preselecciona: es "Siempre factura" del formulario.
-        Pagada = SiempreFacturar,
-        SiempreFactura = SiempreFacturar,
-        RequiereFactura = SiempreFacturar,
-        PreguntarG01G03 = PreguntarUsoCfdi,
-        PeticionCliente = PreguntarUsoCfdi,
-        NotaVenta = NotaDeVenta,
-        NotaDeVentaSinFactura = NotaDeVenta
+        NotaDeVenta
     }
 }

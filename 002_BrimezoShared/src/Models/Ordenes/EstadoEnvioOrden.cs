@@ -9,7 +9,5 @@ public enum EstadoEnvioOrden
     EnTransito,
     Entregado,
     Incidencia,
-    Cancelado,
-    Embarcado = EnTransito,
-    Enviado = EnTransito
+    Cancelado
 }

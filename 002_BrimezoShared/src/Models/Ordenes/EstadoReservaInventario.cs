@@ -7,7 +7,5 @@ public enum EstadoReservaInventario
 {
     Activa,
     Consumida,
-    Liberada,
-    Reservada = Activa,
-    Reservado = Activa
+    Liberada
 }

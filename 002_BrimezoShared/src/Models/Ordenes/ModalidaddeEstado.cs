@@ -15,9 +15,6 @@ namespace Brimezo.Shared.Models.Ordenes
         //Cotizaciones
         CotizacionVenta,
         CotizacionCompra,
-        CompraEntregaCliente,
-        Orden = OrdenDeVenta,
-        Cotizacion = CotizacionVenta,
-        Compra = OrdenDeCompra
+        CompraEntregaCliente
     }
 }

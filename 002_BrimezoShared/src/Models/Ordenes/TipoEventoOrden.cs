@@ -18,15 +18,5 @@ public enum TipoEventoOrden
     RegresadaACotizacion,
     /// <summary>Entrega parcial contractual (ej. se entregó 1 de 3 computadoras; se crearía un nuevo documento de "1 computadora" y quedaría pendiente la entrega del resto).</summary>
     EntregaParcialConfirmada,
-    Cambio_Estado,
-    OrdenAceptada = CotizacionAceptada,
-    Aceptacion = CotizacionAceptada,
-    OrdenSurtida = SurtidoTerminado,
-    OrdenEmpacada = Empacada,
-    OrdenEmbarcada = Embarcada,
-    OrdenEntregada = Entregada,
-    ConfirmacionEntrega = Entregada,
-    EntregaParcial = EntregaParcialConfirmada,
-    IncidenciaRegistrada = Incidencia,
-    ReabrirOrden = RegresadaACotizacion
+    Cambio_Estado
 }

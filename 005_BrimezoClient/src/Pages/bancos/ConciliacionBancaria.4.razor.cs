@@ -407,7 +407,7 @@ public partial class ConciliacionBancaria : ComponentBase
                 Orden = orden,
                 OrdenId = orden.OrdenId,
                 PagoId = comp.PagoId,
-                Estatus = EstadoFacturacion.Pendiente
+                Estatus = EstadoFacturacion.EnEspera
             };
 
             var responseFactura = await repositorio.Post<Factura>("api/Factura/FacturarPago", factura);

@@ -69,7 +69,7 @@ public class CrearCliente : ComponentBase
         {
             Cliente.ClienteProveedor = ClienteProveedor.Cliente;
             // Only customers get a billing modality preset; suppliers keep the model's default.
-            Cliente.ModalidadFacturacion = ModalidadFacturacionCliente.Pagada;
+            Cliente.ModalidadFacturacion = ModalidadFacturacionCliente.SiempreFacturar;
         }
         else
         {

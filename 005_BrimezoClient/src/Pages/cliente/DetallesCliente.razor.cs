@@ -1110,9 +1110,9 @@ namespace Brimezo.Client.Pages.cliente
         /// </summary>
         private static string TextoModalidadFacturacion(ModalidadFacturacionCliente modalidad) => modalidad switch
         {
-            ModalidadFacturacionCliente.SiempreFactura => "Siempre factura",
-            ModalidadFacturacionCliente.PreguntarG01G03 => "Preguntar G01/G03",
-            ModalidadFacturacionCliente.NotaVenta => "Nota de venta",
+            ModalidadFacturacionCliente.SiempreFacturar => "Siempre factura",
+            ModalidadFacturacionCliente.PreguntarUsoCfdi => "Preguntar G01/G03",
+            ModalidadFacturacionCliente.NotaDeVenta => "Nota de venta",
             _ => modalidad.ToString()
         };
     }

@@ -297,7 +297,7 @@ namespace Brimezo.Client.Pages.cliente
                 opciones.OpenElement(7, "option");
                 // Each option's value is the enum member itself, and InputSelect parses the
                 // selected string back into ModalidadFacturacionCliente.
-                opciones.AddAttribute(8, "value", (object)ModalidadFacturacionCliente.SiempreFactura);
+                opciones.AddAttribute(8, "value", (object)ModalidadFacturacionCliente.SiempreFacturar);
                 opciones.AddContent(9, "Siempre factura");
                 opciones.CloseElement();
                 opciones.OpenElement(10, "option");
@@ -305,7 +305,7 @@ namespace Brimezo.Client.Pages.cliente
                 opciones.AddContent(12, "Preguntar G01 o G03 al facturar");
                 opciones.CloseElement();
                 opciones.OpenElement(13, "option");
-                opciones.AddAttribute(14, "value", (object)ModalidadFacturacionCliente.NotaDeVentaSinFactura);
+                opciones.AddAttribute(14, "value", (object)ModalidadFacturacionCliente.NotaDeVenta);
                 opciones.AddContent(15, "Nota de venta, sin factura");
                 opciones.CloseElement();
             }));
@@ -316,7 +316,7 @@ namespace Brimezo.Client.Pages.cliente
             builder.AddContent(18, DescripcionModalidadFacturacion(Cliente.ModalidadFacturacion));
             builder.CloseElement();
 
-            if (Cliente.ModalidadFacturacion == ModalidadFacturacionCliente.SiempreFactura)
+            if (Cliente.ModalidadFacturacion == ModalidadFacturacionCliente.SiempreFacturar)
             {
                 builder.OpenElement(19, "small");
                 builder.AddAttribute(20, "class", "form-text text-warning");
@@ -752,9 +752,9 @@ namespace Brimezo.Client.Pages.cliente
         {
             return modalidad switch
             {
-                ModalidadFacturacionCliente.SiempreFactura => "Al timbrar se usará el Uso CFDI configurado para este cliente.",
+                ModalidadFacturacionCliente.SiempreFacturar => "Al timbrar se usará el Uso CFDI configurado para este cliente.",
                 ModalidadFacturacionCliente.PreguntarUsoCfdi => "Antes de timbrar se deberá elegir G01 - Adquisición de mercancías o G03 - Gastos en general.",
-                ModalidadFacturacionCliente.NotaDeVentaSinFactura => "Las órdenes del cliente se manejarán como nota de venta y el timbrado quedará bloqueado.",
+                ModalidadFacturacionCliente.NotaDeVenta => "Las órdenes del cliente se manejarán como nota de venta y el timbrado quedará bloqueado.",
                 _ => string.Empty
             };
         }

@@ -63,7 +63,7 @@ public partial class Herramientas : ComponentBase
                 // Keeps only orders from the first page whose Modalidad is Compra, so the picker
                 // shows only those.
                 OrdenesCompra = result.Response
-                    .Where(o => o.Modalidad == ModalidaddeEstado.Compra)
+                    .Where(o => o.Modalidad == ModalidaddeEstado.OrdenDeCompra)
                     .ToList();
                 StateHasChanged();
             }

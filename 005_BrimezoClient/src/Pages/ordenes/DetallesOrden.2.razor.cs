@@ -1117,7 +1117,7 @@ namespace Brimezo.Client.Pages.ordenes
                     RenderDetalleOrden(builder);
                 }
                 else if (ProveedorEstado.Orden.Modalidad == ModalidaddeEstado.CotizacionCompra
-                    || ProveedorEstado.Orden.Modalidad == ModalidaddeEstado.Cotizacion)
+                    || ProveedorEstado.Orden.Modalidad == ModalidaddeEstado.CotizacionVenta)
                 {
                     RenderDetalleCotizacion(builder);
                 }
@@ -1681,7 +1681,7 @@ namespace Brimezo.Client.Pages.ordenes
                         b3.OpenElement(701, "div");
                         b3.AddAttribute(702, "class", "d-flex align-items-center justify-content-between");
                         AgregarTexto(b3, 703, Typo.h5, "mb-0", Contenido("Estado de Facturación"));
-                        if (SolicitudActual.Estatus == EstadoFacturacion.Completada || SolicitudActual.Estatus == EstadoFacturacion.Error)
+                        if (SolicitudActual.Estatus == EstadoFacturacion.Exitoso || SolicitudActual.Estatus == EstadoFacturacion.ErrorFacturacion)
                         {
                             b3.OpenComponent<Boton>(708);
                             b3.AddComponentParameter(709, "Class", "btn btn-sm btn-falcon-default");
@@ -1710,22 +1710,22 @@ namespace Brimezo.Client.Pages.ordenes
                         // Each status has its own view: a spinner with a waiting text for
                         // Pendiente and Procesando, a green icon for Completada, and a red icon
                         // with the server message for Error.
-                        if (SolicitudActual.Estatus == EstadoFacturacion.Pendiente)
+                        if (SolicitudActual.Estatus == EstadoFacturacion.EnEspera)
                         {
                             AgregarProgreso(b3, 727);
                             AgregarTexto(b3, 730, Typo.h6, "mt-3", Contenido("En espera de procesamiento..."));
                         }
-                        else if (SolicitudActual.Estatus == EstadoFacturacion.Procesando)
+                        else if (SolicitudActual.Estatus == EstadoFacturacion.Facturando)
                         {
                             AgregarProgreso(b3, 735);
                             AgregarTexto(b3, 738, Typo.h6, "mt-3", Contenido("Timbrando con el SAT..."));
                         }
-                        else if (SolicitudActual.Estatus == EstadoFacturacion.Completada)
+                        else if (SolicitudActual.Estatus == EstadoFacturacion.Exitoso)
                         {
                             AgregarIcono(b3, 743, "fas fa-check-circle text-success", estilo: "font-size:3rem");
                             AgregarTexto(b3, 747, Typo.h6, "text-success mt-3", Contenido("Factura generada exitosamente"));
                         }
-                        else if (SolicitudActual.Estatus == EstadoFacturacion.Error)
+                        else if (SolicitudActual.Estatus == EstadoFacturacion.ErrorFacturacion)
                         {
                             AgregarIcono(b3, 752, "fas fa-times-circle text-danger", estilo: "font-size:3rem");
                             AgregarTexto(b3, 756, Typo.h6, "text-danger mt-3", b4 =>

@@ -37,49 +37,48 @@ namespace Brimezo.Client.Pages.ordenes
         [Parameter] public Guid OrdenId { get; set; }
 
         /// <summary>
-        /// Fulfilment label for a sales order. Aceptada reads "Con faltantes" and
-        /// VigenciaProrrogada reads "Reservada". Any value not listed, Pendiente included, falls
-        /// through to "Pendiente".
+        /// Fulfilment label for a sales order. PendienteReserva reads "Con faltantes". Any value not
+        /// listed, NoIniciada included, falls through to "Pendiente".
         /// </summary>
         private static string TextoEstadoOperativo(EstadoCumplimientoOrden estado) => estado switch
         {
-            EstadoCumplimientoOrden.Aceptada => "Con faltantes",
-            EstadoCumplimientoOrden.VigenciaProrrogada => "Reservada",
+            EstadoCumplimientoOrden.PendienteReserva => "Con faltantes",
+            EstadoCumplimientoOrden.Reservada => "Reservada",
             EstadoCumplimientoOrden.EnSurtido => "En surtido",
             EstadoCumplimientoOrden.Surtida => "Surtida",
             EstadoCumplimientoOrden.Empacada => "Empacada",
-            EstadoCumplimientoOrden.EnvioParcial => "Envío parcial",
-            EstadoCumplimientoOrden.EnTransito => "En tránsito",
+            EstadoCumplimientoOrden.ParcialmenteEnviada => "Envío parcial",
+            EstadoCumplimientoOrden.Enviada => "En tránsito",
             EstadoCumplimientoOrden.Entregada => "Entregada",
             EstadoCumplimientoOrden.Incidencia => "Incidencia",
-            EstadoCumplimientoOrden.SinEnvio => "Sin envío",
+            EstadoCumplimientoOrden.NoRequiereEnvio => "Sin envío",
             EstadoCumplimientoOrden.Cancelada => "Cancelada",
             _ => "Pendiente"
         };
 
         /// <summary>
-        /// Badge classes paired with TextoEstadoOperativo. Aceptada shares the danger colour with
-        /// Incidencia. EnvioParcial and every unlisted state, Pendiente and Cancelada included, get
+        /// Badge classes paired with TextoEstadoOperativo. PendienteReserva shares the danger colour with
+        /// Incidencia. ParcialmenteEnviada and every unlisted state, NoIniciada and Cancelada included, get
         /// the warning colour.
         /// </summary>
         private static string ClaseEstadoOperativo(EstadoCumplimientoOrden estado) => estado switch
         {
             EstadoCumplimientoOrden.Entregada => "badge badge-pill badge-soft-success fs--2",
-            EstadoCumplimientoOrden.Aceptada or EstadoCumplimientoOrden.Incidencia => "badge badge-pill badge-soft-danger fs--2",
-            EstadoCumplimientoOrden.EnvioParcial => "badge badge-pill badge-soft-warning fs--2",
-            EstadoCumplimientoOrden.EnTransito => "badge badge-pill badge-soft-info fs--2",
-            EstadoCumplimientoOrden.VigenciaProrrogada => "badge badge-pill badge-soft-primary fs--2",
+            EstadoCumplimientoOrden.PendienteReserva or EstadoCumplimientoOrden.Incidencia => "badge badge-pill badge-soft-danger fs--2",
+            EstadoCumplimientoOrden.ParcialmenteEnviada => "badge badge-pill badge-soft-warning fs--2",
+            EstadoCumplimientoOrden.Enviada => "badge badge-pill badge-soft-info fs--2",
+            EstadoCumplimientoOrden.Reservada => "badge badge-pill badge-soft-primary fs--2",
             _ => "badge badge-pill badge-soft-warning fs--2"
         };
 
         /// <summary>
-        /// Returns true only for Pendiente, Aceptada, VigenciaProrrogada and SinEnvio. EnSurtido
+        /// Returns true only for NoIniciada, PendienteReserva, Reservada and NoRequiereEnvio. EnSurtido
         /// and every later state, as well as Incidencia and Cancelada, return false.
         /// </summary>
         private static bool PuedeDeshacerOperacion(EstadoCumplimientoOrden estado)
         {
-            return estado is EstadoCumplimientoOrden.Pendiente or EstadoCumplimientoOrden.Aceptada
-                or EstadoCumplimientoOrden.VigenciaProrrogada or EstadoCumplimientoOrden.SinEnvio;
+            return estado is EstadoCumplimientoOrden.NoIniciada or EstadoCumplimientoOrden.PendienteReserva
+                or EstadoCumplimientoOrden.Reservada or EstadoCumplimientoOrden.NoRequiereEnvio;
         }
 
         /// <summary>
@@ -87,7 +86,7 @@ namespace Brimezo.Client.Pages.ordenes
         /// false rather than an exception.
         /// </summary>
         private static bool EsCompra(Orden orden) =>
-            orden?.Modalidad is ModalidaddeEstado.Compra or ModalidaddeEstado.CompraEntregaCliente;
+            orden?.Modalidad is ModalidaddeEstado.OrdenDeCompra or ModalidaddeEstado.CompraEntregaCliente;
 
         /// <summary>
         /// Chooses the undo rule by modality. Purchases check EstadoCompra, while everything else
@@ -145,8 +144,8 @@ namespace Brimezo.Client.Pages.ordenes
         /// True for the Orden and Compra modalities only. CompraEntregaCliente or a missing order
         /// gives false, and Regresar then falls back to "/indice-ordenes/false".
         /// </summary>
-        private bool EsDetalleOrden => ProveedorEstado?.Orden?.Modalidad == ModalidaddeEstado.Orden ||
-                                           ProveedorEstado?.Orden?.Modalidad == ModalidaddeEstado.Compra;
+        private bool EsDetalleOrden => ProveedorEstado?.Orden?.Modalidad == ModalidaddeEstado.OrdenDeVenta ||
+                                           ProveedorEstado?.Orden?.Modalidad == ModalidaddeEstado.OrdenDeCompra;
         /// <summary>
         /// Turned on by VerPantalla for pdf files and off by CerrarPantalla.
         /// </summary>
@@ -450,7 +449,7 @@ namespace Brimezo.Client.Pages.ordenes
             factura.Orden = ProveedorEstado.Orden;
             factura.OrdenId = ProveedorEstado.Orden.OrdenId;
 
-            factura.Estatus = EstadoFacturacion.Procesando;
+            factura.Estatus = EstadoFacturacion.Facturando;
 
             var httpResponse = await repositorio.Post<Factura>("api/Factura/FacturarPago", factura);
 
@@ -516,7 +515,7 @@ namespace Brimezo.Client.Pages.ordenes
                 await mostrarMensajes.MostrarMensajeError("Este cliente está configurado para nota de venta y no permite timbrar.");
                 return;
             }
-            if (modalidad == ModalidadFacturacionCliente.PeticionCliente)
+            if (modalidad == ModalidadFacturacionCliente.PreguntarUsoCfdi)
             {
                 UsoCfdiSeleccionado = "G03";
                 VerModalUsoCfdi = true;
@@ -575,7 +574,7 @@ namespace Brimezo.Client.Pages.ordenes
                 SolicitudFacturaId = resp.Response,
                 OrdenId = ProveedorEstado.Orden.OrdenId,
                 UsoCfdi = usoCfdi,
-                Estatus = EstadoFacturacion.SolicitudActiva
+                Estatus = EstadoFacturacion.EnEspera
             };
             await ConectarFacturacionHub(SolicitudActual.SolicitudFacturaId);
             StateHasChanged();
@@ -606,12 +605,12 @@ namespace Brimezo.Client.Pages.ordenes
                     // Timbrada shows success and reloads invoices. An error message is shown only
                     // when the state is still Procesando and carries a MensajeError; every other
                     // update only refreshes SolicitudActual.
-                    if (solicitud.Estatus == EstadoFacturacion.Timbrada)
+                    if (solicitud.Estatus == EstadoFacturacion.Exitoso)
                     {
                         await mostrarMensajes.MostrarMensajeExitoso("Factura timbrada correctamente.");
                         await CargarFacturas();
                     }
-                    else if (solicitud.Estatus == EstadoFacturacion.Procesando
+                    else if (solicitud.Estatus == EstadoFacturacion.Facturando
                              && !string.IsNullOrWhiteSpace(solicitud.MensajeError))
                     {
                         await mostrarMensajes.MostrarMensajeError(solicitud.MensajeError);

@@ -166,16 +166,16 @@ namespace Brimezo.Client.Pages.ordenes2
 
             return ord.EstadoCumplimiento switch
             {
-                EstadoCumplimientoOrden.ConFaltantes => "Con faltantes",
+                EstadoCumplimientoOrden.PendienteReserva => "Con faltantes",
                 EstadoCumplimientoOrden.Reservada => "Reservadas",
                 EstadoCumplimientoOrden.EnSurtido => "En surtido",
                 EstadoCumplimientoOrden.Surtida => "Surtidas",
                 EstadoCumplimientoOrden.Empacada => "Empacadas",
-                EstadoCumplimientoOrden.EnvioParcial => "Embarques parciales",
-                EstadoCumplimientoOrden.EnTransito => "En tránsito",
+                EstadoCumplimientoOrden.ParcialmenteEnviada => "Embarques parciales",
+                EstadoCumplimientoOrden.Enviada => "En tránsito",
                 EstadoCumplimientoOrden.Entregada => "Entregadas",
                 EstadoCumplimientoOrden.Incidencia => "Incidencias",
-                EstadoCumplimientoOrden.SinEnvio => "Sin envío",
+                EstadoCumplimientoOrden.NoRequiereEnvio => "Sin envío",
                 _ => "Pendientes",
             };
         }
@@ -211,8 +211,8 @@ namespace Brimezo.Client.Pages.ordenes2
         /// </summary>
         private int ContarEnTransito() =>
             Ordenes.Count(x => x.EstadoCumplimiento
-                is EstadoCumplimientoOrden.EnTransito
-                or EstadoCumplimientoOrden.EnvioParcial);
+                is EstadoCumplimientoOrden.Enviada
+                or EstadoCumplimientoOrden.ParcialmenteEnviada);
 
         /// <summary>
         /// True only for orders that are not cancelled and have not started picking: pending, short
@@ -221,10 +221,10 @@ namespace Brimezo.Client.Pages.ordenes2
         /// </summary>
         private static bool PuedeDeshacerOperacion(OrdenPipelineDTO orden) =>
             !orden.Cancelada && orden.EstadoCumplimiento is
-                EstadoCumplimientoOrden.Pendiente
-                or EstadoCumplimientoOrden.ConFaltantes
+                EstadoCumplimientoOrden.NoIniciada
+                or EstadoCumplimientoOrden.PendienteReserva
                 or EstadoCumplimientoOrden.Reservada
-                or EstadoCumplimientoOrden.SinEnvio;
+                or EstadoCumplimientoOrden.NoRequiereEnvio;
 
         /// <summary>
         /// Share of the billable amount that has been collected, over orders that are not
@@ -502,16 +502,16 @@ namespace Brimezo.Client.Pages.ordenes2
         /// </summary>
         private static string TextoEstadoOperativo(EstadoCumplimientoOrden estado) => estado switch
         {
-            EstadoCumplimientoOrden.ConFaltantes => "Con faltantes",
+            EstadoCumplimientoOrden.PendienteReserva => "Con faltantes",
             EstadoCumplimientoOrden.Reservada => "Reservada",
             EstadoCumplimientoOrden.EnSurtido => "En surtido",
             EstadoCumplimientoOrden.Surtida => "Surtida",
             EstadoCumplimientoOrden.Empacada => "Empacada",
-            EstadoCumplimientoOrden.EnvioParcial => "Envío parcial",
-            EstadoCumplimientoOrden.EnTransito => "En tránsito",
+            EstadoCumplimientoOrden.ParcialmenteEnviada => "Envío parcial",
+            EstadoCumplimientoOrden.Enviada => "En tránsito",
             EstadoCumplimientoOrden.Entregada => "Entregada",
             EstadoCumplimientoOrden.Incidencia => "Incidencia",
-            EstadoCumplimientoOrden.SinEnvio => "Sin envío",
+            EstadoCumplimientoOrden.NoRequiereEnvio => "Sin envío",
             EstadoCumplimientoOrden.Cancelada => "Cancelada",
             _ => "Pendiente",
         };
@@ -523,9 +523,9 @@ namespace Brimezo.Client.Pages.ordenes2
         private static string ClaseEstadoOperativo(EstadoCumplimientoOrden estado) => estado switch
         {
             EstadoCumplimientoOrden.Entregada => "badge badge-pill badge-soft-success fs--2",
-            EstadoCumplimientoOrden.ConFaltantes or EstadoCumplimientoOrden.Incidencia => "badge badge-pill badge-soft-danger fs--2",
-            EstadoCumplimientoOrden.EnvioParcial => "badge badge-pill badge-soft-warning fs--2",
-            EstadoCumplimientoOrden.EnTransito => "badge badge-pill badge-soft-info fs--2",
+            EstadoCumplimientoOrden.PendienteReserva or EstadoCumplimientoOrden.Incidencia => "badge badge-pill badge-soft-danger fs--2",
+            EstadoCumplimientoOrden.ParcialmenteEnviada => "badge badge-pill badge-soft-warning fs--2",
+            EstadoCumplimientoOrden.Enviada => "badge badge-pill badge-soft-info fs--2",
             EstadoCumplimientoOrden.Reservada => "badge badge-pill badge-soft-primary fs--2",
             _ => "badge badge-pill badge-soft-warning fs--2"
         };
@@ -918,7 +918,7 @@ namespace Brimezo.Client.Pages.ordenes2
                 return Chip("badge badge-pill badge-soft-info fs--2 ml-1", "fas fa-file-invoice ml-1",
                     string.IsNullOrWhiteSpace(ord.FacturaFolio) ? "Facturada" : "Factura " + ord.FacturaFolio);
 
-            if (ord.ModalidadFacturacion == ModalidadFacturacionCliente.RequiereFactura)
+            if (ord.ModalidadFacturacion == ModalidadFacturacionCliente.SiempreFacturar)
                 return Chip("badge badge-pill badge-soft-warning fs--2 ml-1", "fas fa-file-invoice ml-1", "Factura pendiente");
 
             return Chip("badge badge-pill badge-soft-secondary fs--2 ml-1", "fas fa-question-circle ml-1", "Preguntar G01/G03");
@@ -938,12 +938,12 @@ namespace Brimezo.Client.Pages.ordenes2
             if (ord.Adeudo > 0 && !ord.Cancelada)
                 builder.AddContent(1, EnlaceMenu("Registrar Pago", () => RegistrarPago(ord)));
 
-            if (ord.EstadoCumplimiento == EstadoCumplimientoOrden.ConFaltantes)
+            if (ord.EstadoCumplimiento == EstadoCumplimientoOrden.PendienteReserva)
                 builder.AddContent(2, EnlaceMenu("Reintentar reserva", () => ReintentarReserva(ord)));
 
             // Pending orders enter the workflow through the same reservation call used for
             // retrying.
-            if (ord.EstadoCumplimiento == EstadoCumplimientoOrden.Pendiente)
+            if (ord.EstadoCumplimiento == EstadoCumplimientoOrden.NoIniciada)
                 builder.AddContent(3, EnlaceMenu("Incorporar al workflow", () => ReintentarReserva(ord)));
 
             if (ord.EstadoCumplimiento == EstadoCumplimientoOrden.Reservada)
@@ -958,16 +958,16 @@ namespace Brimezo.Client.Pages.ordenes2
                 builder.AddContent(6, EnlaceMenu("Marcar empacada",
                     () => EjecutarTransicion(ord, "marcar-empacada", "Orden empacada")));
 
-            if (ord.EstadoCumplimiento is EstadoCumplimientoOrden.Empacada or EstadoCumplimientoOrden.EnvioParcial)
+            if (ord.EstadoCumplimiento is EstadoCumplimientoOrden.Empacada or EstadoCumplimientoOrden.ParcialmenteEnviada)
                 builder.AddContent(7, EnlaceMenu(
                     ord.EstadoCumplimiento == EstadoCumplimientoOrden.Empacada ? "Embarcar" : "Crear siguiente embarque",
                     () => AbrirModalEmbarcar(ord)));
 
             // Shipment tracking is offered once at least one shipment may exist, including after
             // delivery.
-            if (ord.EstadoCumplimiento is EstadoCumplimientoOrden.EnTransito
+            if (ord.EstadoCumplimiento is EstadoCumplimientoOrden.Enviada
                 or EstadoCumplimientoOrden.Entregada
-                or EstadoCumplimientoOrden.EnvioParcial)
+                or EstadoCumplimientoOrden.ParcialmenteEnviada)
                 builder.AddContent(8, EnlaceMenu("Ver envíos y entregas", () => AbrirModalEnvios(ord)));
 
             // Stricter than cancelling: returning to a quote also requires that the order has no

@@ -295,7 +295,7 @@ namespace Brimezo.Client.BrimezoBlazor.Componentes.Pagos
                     facturaPago.Orden = ProveedorEstado.Orden;
                     facturaPago.OrdenId = ProveedorEstado.Orden.OrdenId;
                     facturaPago.PagoId = pago.PagoId;
-                    facturaPago.Estatus = EstadoFacturacion.Activa;
+                    facturaPago.Estatus = EstadoFacturacion.EnEspera;
 
                     var httpResponse = await repositorio.Post<Factura, Guid>("api/Factura/FacturarPago", facturaPago);
                     if (httpResponse.Error)
