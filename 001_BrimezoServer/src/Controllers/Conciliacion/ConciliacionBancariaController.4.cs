@@ -149,7 +149,7 @@ namespace Brimezo.Server.Controllers.Conciliacion
                     Tipodepoliza = esDeposito ? Tipodepoliza.Ingreso : Tipodepoliza.Egreso,
                     NumeroPoliza = numeroPoliza.Value,
                     Concepto = concepto,
-                    Origen = OrigenPoliza.Conciliacion,
+                    Origen = OrigenPoliza.ConciliacionBancaria,
                     OrigenId = mov.MovimientoBancarioId,
                     CreadaUtc = DateTime.UtcNow,
                     Total1 = importe,

@@ -126,12 +126,12 @@ public partial class ConciliacionComprasController : ControllerBase
                 // approval gives ConDiferencias. The same case with a valid approval gives
                 // Conciliada.
                 var estadoFinanciero = !receptionPresent
-                    ? EstadoFinancieroCompra.SinRecepcion
+                    ? EstadoFinancieroCompra.PendienteRecepcion
                     : detalle.Facturas.Count == 0
-                        ? EstadoFinancieroCompra.Pendiente
+                        ? EstadoFinancieroCompra.PendienteFactura
                         : hayPendientes && !aprobacionVigente
                             ? EstadoFinancieroCompra.ConDiferencias
-                            : EstadoFinancieroCompra.Conciliada;
+                            : EstadoFinancieroCompra.ListaParaPagar;
 
                 // An approval is dropped as soon as the current difference states no longer pass
                 // PuedeAprobar. This runs before the Cerrada/Cancelada check, so closed or
@@ -145,13 +145,13 @@ public partial class ConciliacionComprasController : ControllerBase
 
                 // Closed and cancelled orders keep their status, although their differences are
                 // still refreshed.
-                if (anterior is EstadoFinancieroCompra.Cerrada or EstadoFinancieroCompra.Cancelada)
+                if (anterior is EstadoFinancieroCompra.Pagada or EstadoFinancieroCompra.Cancelada)
                     estadoFinanciero = anterior;
 
                 conciliacion.Estado = estadoFinanciero;
                 orden.EstadoFinancieroCompra = estadoFinanciero;
                 // The audit entry is written even when the status did not change.
-                AgregarAuditoria(sesion, ordenId, TipoAccionAuditoriaCompra.RecalculoConciliacion, anterior.ToString(), estadoFinanciero.ToString(),
+                AgregarAuditoria(sesion, ordenId, TipoAccionAuditoriaCompra.ConciliacionCalculada, anterior.ToString(), estadoFinanciero.ToString(),
                     $"Conciliación recalculada con tolerancias cantidad {config.ToleranciaCantidad:0.####} y monto {config.ToleranciaMonto:0.####}.");
 
                 await context.SaveChangesAsync();

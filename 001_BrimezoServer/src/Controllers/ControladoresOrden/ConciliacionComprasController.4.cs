@@ -45,13 +45,13 @@ public partial class ConciliacionComprasController : ControllerBase
         // Captured before any state changes so the audit entry records the real transition into
         // Aprobada.
         var anterior = orden.EstadoFinancieroCompra;
-        concil.Estado = EstadoFinancieroCompra.Aprobada;
+        concil.Estado = EstadoFinancieroCompra.ListaParaPagar;
         concil.FechaAprobacion = DateTime.Now;
         concil.AprobadaPorId = sesion.usuarioId;
         concil.ComentarioAprobacion = dto.Comentario.Trim();
-        orden.EstadoFinancieroCompra = EstadoFinancieroCompra.Aprobada;
+        orden.EstadoFinancieroCompra = EstadoFinancieroCompra.ListaParaPagar;
         foreach (var f in facturas) f.Estado = EstadoFacturaProveedor.Aprobada;
-        AgregarAuditoria(sesion, ordenId, TipoAccionAuditoriaCompra.AprobarConciliacion, anterior.ToString(), EstadoFinancieroCompra.Aprobada.ToString(), dto.Comentario.Trim());
+        AgregarAuditoria(sesion, ordenId, TipoAccionAuditoriaCompra.ConciliacionAprobada, anterior.ToString(), EstadoFinancieroCompra.ListaParaPagar.ToString(), dto.Comentario.Trim());
         var cuentas = new List<Guid>();
         if (dto.GenerarCuentaPorPagar)
             foreach (var factura in facturas)
@@ -71,7 +71,7 @@ public partial class ConciliacionComprasController : ControllerBase
                     // date, be Aprobada, PagadaParcial or Pagada, and pass the same difference
                     // check as this order; otherwise the invoice gets no payable now.
                     bool listas = concilIds.Count == otrasOrdenes.Count && concilIds.All(x => x.FechaAprobacion.HasValue
-                        && x.Estado is EstadoFinancieroCompra.Aprobada or EstadoFinancieroCompra.PagadaParcial or EstadoFinancieroCompra.Pagada
+                        && x.Estado is EstadoFinancieroCompra.ListaParaPagar or EstadoFinancieroCompra.ParcialmentePagada or EstadoFinancieroCompra.Pagada
                         && MotorConciliacionCompra.PuedeAprobar(x.Diferencias.Select(d => d.Estado)));
                     if (!listas) continue;
                 }
@@ -92,11 +92,11 @@ public partial class ConciliacionComprasController : ControllerBase
                         Importe = factura.Total,
                         Saldo_Proveedor = factura.Total,
                         Descripcion = $"Factura proveedor {factura.Serie}{factura.Folio}",
-                        Estado = EstadoFinancieroCompra.Aprobada,
+                        Estado = EstadoFinancieroCompra.ListaParaPagar,
                         IdempotencyKey = DerivarIdempotencia(dto.IdempotencyKey, factura.FacturaProveedorId)
                     };
                     context.CuentasPorPagar.Add(cuenta);
-                    AgregarAuditoria(sesion, ordenId, TipoAccionAuditoriaCompra.GenerarCuentaPorPagar, null, EstadoFinancieroCompra.Aprobada.ToString(), $"Cuenta por pagar generada por {factura.Total:0.00}.", factura.FacturaProveedorId, cuenta.CuentasPorPagarId);
+                    AgregarAuditoria(sesion, ordenId, TipoAccionAuditoriaCompra.CuentaPorPagarGenerada, null, EstadoFinancieroCompra.ListaParaPagar.ToString(), $"Cuenta por pagar generada por {factura.Total:0.00}.", factura.FacturaProveedorId, cuenta.CuentasPorPagarId);
                 }
                 // The result holds ids of new and existing payables alike; invoices skipped for
                 // unready orders add none.

@@ -75,7 +75,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
 
             // Al liquidarse la cuenta → factura PorPagar
             if (cuenta.Estado == EstadoFinancieroCompra.Pagada)
-                cuenta.FacturaProveedor.Estado = EstadoFacturaProveedor.PorPagar;
+                cuenta.FacturaProveedor.Estado = EstadoFacturaProveedor.Aprobada;
 
             // Actualiza EstadoFinancieroCompra en cada orden de la factura
             foreach (var enlace in cuenta.FacturaProveedor.Ordenes)
@@ -103,7 +103,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                     ? EstadoFinancieroCompra.Pagada
                     : (cuentasOrden.Any(x => x.Anticipo > 0m)
                         ? EstadoFinancieroCompra.ParcialmentePagada
-                        : EstadoFinancieroCompra.Conciliada);
+                        : EstadoFinancieroCompra.ListaParaPagar);
 
                 orden.EstadoFinancieroCompra = fin;
 
@@ -118,7 +118,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 this.AgregarAuditoria(
                     sesion,
                     orden.OrdenId,
-                    TipoAccionAuditoriaCompra.RegistrarPago,
+                    TipoAccionAuditoriaCompra.PagoRegistrado,
                     estadoAnterior.ToString(),
                     fin.ToString(),
                     $"Pago de proveedor por {dto.Importe:0.00}. {dto.Comentario}".Trim(),

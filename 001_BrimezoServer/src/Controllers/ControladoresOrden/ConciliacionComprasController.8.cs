@@ -168,14 +168,14 @@ public partial class ConciliacionComprasController : ControllerBase
         var todasEnOrden = pedidas.Count == 0 || pedidas.All(x => MotorConciliacionCompra.ValidarDevolucion(
             recibidas.GetValueOrDefault(x.Key), devueltas.GetValueOrDefault(x.Key), 0m, 0m).DevolucionDentroDelMargen());
         var anterior = orden.EstadoCompra;
-        // When every ordered product passes, the status becomes ConciliadaPorPrecio. Otherwise it
-        // becomes RecibidaCompleta and the full-receipt date is cleared.
-        var estadoNuevo = todasEnOrden ? EstadoCompraOrden.ConciliadaPorPrecio : EstadoCompraOrden.RecibidaCompleta;
+        // The status becomes Recibida; when some ordered product fails, the full-receipt date is
+        // also cleared.
+        var estadoNuevo = EstadoCompraOrden.Recibida;
         orden.EstadoCompra = estadoNuevo;
         if (!todasEnOrden) orden.FechaRecepcionCompleta = null;
         // The financial status is set to DevolucionSinAjuste on every return, whichever purchase
         // status was chosen.
-        orden.EstadoFinancieroCompra = EstadoFinancieroCompra.DevolucionSinAjuste;
+        orden.EstadoFinancieroCompra = EstadoFinancieroCompra.Devuelto;
         context.EventosCompraOrden.Add(new EventoCompraOrden
         {
             EventoCompraOrdenId = Guid.NewGuid(),
@@ -191,7 +191,7 @@ public partial class ConciliacionComprasController : ControllerBase
         });
         // The audit entry stores the previous and new status as text, along with the trimmed
         // reason.
-        AgregarAuditoria(sesion, ordenId, TipoAccionAuditoriaCompra.DevolucionProveedor, anterior.ToString(), estadoNuevo.ToString(), dto.Motivo.Trim(), transaccionId: aplicado.TransaccionArticulosId);
+        AgregarAuditoria(sesion, ordenId, TipoAccionAuditoriaCompra.DevolucionProveedorRegistrada, anterior.ToString(), estadoNuevo.ToString(), dto.Motivo.Trim(), transaccionId: aplicado.TransaccionArticulosId);
         // A single save writes the metadata, the order changes, the event and the audit entry, and
         // the commit then makes them durable together with the inventory writes.
         await context.SaveChangesAsync();

@@ -38,7 +38,7 @@ public partial class ConciliacionComprasController : ControllerBase
         // The orders are loaded with tracking so that their state change below is saved. The count
         // check rejects ids that don't exist or belong to another tenant: three distinct ids with
         // only two found gives 2 != 3.
-        if (ordenes.Count != ordenIds.Count || ordenes.Any(x => x.Cancelada || x.ClienteId != dto.ProveedorClienteId || x.EstadoFinancieroCompra != EstadoFinancieroCompra.Pendiente)) return BadRequest("Las órdenes deben ser compras vigentes del mismo proveedor.");
+        if (ordenes.Count != ordenIds.Count || ordenes.Any(x => x.Cancelada || x.ClienteId != dto.ProveedorClienteId || x.EstadoFinancieroCompra != EstadoFinancieroCompra.PendienteFactura)) return BadRequest("Las órdenes deben ser compras vigentes del mismo proveedor.");
 
         if (dto.CfdiComprobanteId.HasValue)
         {
@@ -112,10 +112,10 @@ public partial class ConciliacionComprasController : ControllerBase
         context.FacturasProveedor.Add(factura);
         foreach (var orden in ordenes)
         {
-            orden.EstadoFinancieroCompra = EstadoFinancieroCompra.Facturada;
+            orden.EstadoFinancieroCompra = EstadoFinancieroCompra.ListaParaPagar;
             // Each audit entry records the Pendiente to Facturada move and links the new invoice
             // id. It is written in the same save as the invoice.
-            AgregarAuditoria(sesion, orden.OrdenId, TipoAccionAuditoriaCompra.FacturaRegistrada, EstadoFinancieroCompra.Pendiente.ToString(), EstadoFinancieroCompra.Facturada.ToString(), $"Factura de proveedor {factura.Serie}{factura.Folio} registrada.", factura.FacturaProveedorId);
+            AgregarAuditoria(sesion, orden.OrdenId, TipoAccionAuditoriaCompra.FacturaRegistrada, EstadoFinancieroCompra.PendienteFactura.ToString(), EstadoFinancieroCompra.ListaParaPagar.ToString(), $"Factura de proveedor {factura.Serie}{factura.Folio} registrada.", factura.FacturaProveedorId);
         }
         await context.SaveChangesAsync();
         await tx.CommitAsync();

@@ -643,14 +643,14 @@ public partial class ConciliacionComprasController : ControllerBase
                 diferencia.FechaDecision = DateTime.Now;
                 diferencia.UsuarioDecisionId = sesion.usuarioId;
                 diferencia.ComentarioDecision = dto.Comentario.Trim();
-                diferencia.ConciliacionCompra.Estado = EstadoFinancieroCompra.EnRevision;
-                diferencia.ConciliacionCompra.Orden.EstadoFinancieroCompra = EstadoFinancieroCompra.EnRevision;
+                diferencia.ConciliacionCompra.Estado = EstadoFinancieroCompra.ConDiferencias;
+                diferencia.ConciliacionCompra.Orden.EstadoFinancieroCompra = EstadoFinancieroCompra.ConDiferencias;
                 // Rechazada is audited as DecisionRechazada. Every other non-pending state is
                 // audited as an acceptance.
                 AgregarAuditoria(sesion, diferencia.ConciliacionCompra.OrdenId,
                     dto.Estado == EstadoDecisionDiferencia.Rechazada
-                        ? TipoAccionAuditoriaCompra.DecisionRechazada
-                        : TipoAccionAuditoriaCompra.DecisionAceptada,
+                        ? TipoAccionAuditoriaCompra.DiferenciaRechazada
+                        : TipoAccionAuditoriaCompra.DiferenciaAceptada,
                     anterior.ToString(), dto.Estado.ToString(), dto.Comentario.Trim(),
                     null, null, diferencia.DiferenciaConciliacionCompraId, null);
                 await context.SaveChangesAsync();
@@ -839,13 +839,13 @@ public partial class ConciliacionComprasController : ControllerBase
                 if (conciliacion == null) return BadRequest("No existe una conciliación para rechazar.");
                 // The order's state before the change is kept for the audit entry.
                 var anterior = orden.EstadoFinancieroCompra;
-                conciliacion.Estado = EstadoFinancieroCompra.EnRevision;
+                conciliacion.Estado = EstadoFinancieroCompra.ConDiferencias;
                 conciliacion.FechaAprobacion = null;
                 conciliacion.AprobadaPorId = null;
                 conciliacion.ComentarioAprobacion = dto.Comentario.Trim();
-                orden.EstadoFinancieroCompra = EstadoFinancieroCompra.EnRevision;
-                AgregarAuditoria(sesion, ordenId, TipoAccionAuditoriaCompra.Rechazo,
-                    anterior.ToString(), EstadoFinancieroCompra.EnRevision.ToString(), dto.Comentario.Trim(),
+                orden.EstadoFinancieroCompra = EstadoFinancieroCompra.ConDiferencias;
+                AgregarAuditoria(sesion, ordenId, TipoAccionAuditoriaCompra.ConciliacionRechazada,
+                    anterior.ToString(), EstadoFinancieroCompra.ConDiferencias.ToString(), dto.Comentario.Trim(),
                     null, null, null, null);
                 await context.SaveChangesAsync();
                 await tx.CommitAsync();

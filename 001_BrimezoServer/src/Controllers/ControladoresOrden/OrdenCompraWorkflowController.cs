@@ -99,7 +99,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 var estadoAnterior = orden.EstadoCompra;
                 // Orders with goods enter Aceptada and wait for receipt. Orders with only
                 // services, or with no lines at all, go straight to NoAplica.
-                var nuevoEstado = tieneServicios ? EstadoCompraOrden.Aceptada : EstadoCompraOrden.NoAplica;
+                var nuevoEstado = tieneServicios ? EstadoCompraOrden.Emitida : EstadoCompraOrden.NoRequiereRecepcion;
                 // Runs before any field is assigned, so a rejected transition leaves the tracked
                 // order unchanged.
                 FlujoCompraOrden.ValidarTransicion(estadoAnterior, nuevoEstado);
@@ -113,8 +113,8 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 orden.EstadoCompra = nuevoEstado;
                 // Follows the same split: orders with goods stay PorFacturar, while service-only
                 // orders are marked FacturaConciliada immediately.
-                orden.EstadoFinancieroCompra = tieneServicios ? EstadoFinancieroCompra.PorFacturar : EstadoFinancieroCompra.FacturaConciliada;
-                AgregarEvento(orden, sesion.UsuarioId, TipoEventoCompraOrden.EmisionOrden, estadoAnterior, nuevoEstado,
+                orden.EstadoFinancieroCompra = tieneServicios ? EstadoFinancieroCompra.PendienteFactura : EstadoFinancieroCompra.ListaParaPagar;
+                AgregarEvento(orden, sesion.UsuarioId, TipoEventoCompraOrden.OrdenEmitida, estadoAnterior, nuevoEstado,
                     tieneServicios ? "Orden de compra emitida al proveedor." : "Orden de compra emitida; no requiere recepción de inventario.");
                 // The queued event is saved by this same call, and then the transaction is
                 // committed explicitly.
@@ -146,33 +146,33 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                     return BadRequest("Esta orden no pertenece al flujo de compras.");
                 if (!orden.Aceptada || orden.Cancelada)
                     return BadRequest("La orden de compra no está vigente.");
-                if (orden.EstadoCompra != EstadoCompraOrden.Pendiente) return Resultado(orden);
+                if (orden.EstadoCompra != EstadoCompraOrden.NoIniciada) return Resultado(orden);
                 // Example: the cart needs 5 of product A. Receipts of 5 of A make the order
                 // RecepcionConciliada, while receipts of only 3 make it RecepcionParcial.
                 var nuevoEstado = await CalcularEstadoRecepcion(orden);
                 // Pendiente here means goods were ordered but nothing has been received yet, so
                 // the order is treated as already sent and moved to EnTransito.
-                if (nuevoEstado == EstadoCompraOrden.Pendiente)
+                if (nuevoEstado == EstadoCompraOrden.NoIniciada)
                 {
                     var tieneServicios = (orden.Carrito?.Articulos ?? new List<ArticuloCarrito>())
                         .Any(x => x.Producto is not null && !x.Producto.Es_Servicio);
-                    nuevoEstado = tieneServicios ? EstadoCompraOrden.EnTransito : EstadoCompraOrden.NoAplica;
+                    nuevoEstado = tieneServicios ? EstadoCompraOrden.EnTransito : EstadoCompraOrden.NoRequiereRecepcion;
                 }
                 FlujoCompraOrden.ValidarTransicion(orden.EstadoCompra, nuevoEstado);
                 var estadoHistorico = orden.EstadoCompra;
                 orden.EstadoCompra = nuevoEstado;
                 // Only a fully reconciled receipt or NoAplica is marked FacturaConciliada. Every
                 // other resulting state stays PorFacturar.
-                orden.EstadoFinancieroCompra = nuevoEstado == EstadoCompraOrden.RecepcionConciliada
-                    || nuevoEstado == EstadoCompraOrden.NoAplica
-                        ? EstadoFinancieroCompra.FacturaConciliada
-                        : EstadoFinancieroCompra.PorFacturar;
+                orden.EstadoFinancieroCompra = nuevoEstado == EstadoCompraOrden.Recibida
+                    || nuevoEstado == EstadoCompraOrden.NoRequiereRecepcion
+                        ? EstadoFinancieroCompra.ListaParaPagar
+                        : EstadoFinancieroCompra.PendienteFactura;
                 // The ??= keeps any completion date the order already has.
-                if (nuevoEstado == EstadoCompraOrden.RecepcionConciliada)
+                if (nuevoEstado == EstadoCompraOrden.Recibida)
                     orden.FechaRecepcionCompleta ??= DateTime.Now;
                 // estadoHistorico was captured before the overwrite, so the event records the
                 // state the order had when it was incorporated.
-                AgregarEvento(orden, sesion.UsuarioId, TipoEventoCompraOrden.HistoricoIngresado, estadoHistorico,
+                AgregarEvento(orden, sesion.UsuarioId, TipoEventoCompraOrden.OrdenHistoricaIncorporada, estadoHistorico,
                     nuevoEstado, "Orden histórica incorporada al workflow de compras.");
                 await context.SaveChangesAsync();
                 await tx.CommitAsync();
@@ -194,7 +194,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 .Where(x => x.Producto is not null && !x.Producto.Es_Servicio)
                 .GroupBy(x => x.ProductoId)
                 .ToDictionary(x => x.Key, x => x.Sum(a => (decimal)a.Cantidad));
-            if (requeridas.Count == 0) return EstadoCompraOrden.NoAplica;
+            if (requeridas.Count == 0) return EstadoCompraOrden.NoRequiereRecepcion;
             // Read without tracking, so these rows never join the pending save. Devolucion
             // transactions are not subtracted here, unlike in Pipeline.
             var recibidas = await context.TransaccionArticulos.AsNoTracking()
@@ -203,10 +203,10 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 .GroupBy(x => x.ProductoId)
                 .Select(x => new { ProductoId = x.Key, Cantidad = x.Sum(d => d.Cantidad) })
                 .ToDictionaryAsync(x => x.ProductoId, x => x.Cantidad);
-            if (recibidas.Count == 0) return EstadoCompraOrden.Pendiente;
+            if (recibidas.Count == 0) return EstadoCompraOrden.NoIniciada;
             return requeridas.All(x => recibidas.TryGetValue(x.Key, out var qty) && qty >= x.Value)
-                ? EstadoCompraOrden.RecepcionConciliada
-                : EstadoCompraOrden.RecepcionParcial;
+                ? EstadoCompraOrden.Recibida
+                : EstadoCompraOrden.ParcialmenteRecibida;
         }
 
         /// <summary>
@@ -215,12 +215,12 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
         /// </summary>
         [HttpPost("confirmar-proveedor")]
         public Task<ActionResult> ConfirmarProveedor(Guid ordenId) => CambiarEstado(ordenId,
-            EstadoCompraOrden.ConfirmadaProveedor, TipoEventoCompraOrden.ConfirmacionProveedor,
+            EstadoCompraOrden.ConfirmadaProveedor, TipoEventoCompraOrden.ConfirmadaProveedor,
             "El proveedor confirmó la orden de compra.", true);
 
         [HttpPost("marcar-transito")]
         public Task<ActionResult> MarcarEnTransito(Guid ordenId) => CambiarEstado(ordenId,
-            EstadoCompraOrden.EnTransito, TipoEventoCompraOrden.EnTransitoProveedor, "Pedido marcado en tránsito.");
+            EstadoCompraOrden.EnTransito, TipoEventoCompraOrden.MarcadaEnTransito, "Pedido marcado en tránsito.");
 
         /// <summary>
         /// The trimmed description becomes the event comment. A null, empty or whitespace
@@ -358,7 +358,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 .AsNoTracking()
                 .Include(x => x.Ordenes)
                 .Where(x => x.InquilinoId == sesion.InquilinoId
-                    && x.Estado != EstadoFacturaProveedor.Cancelada
+                    && x.Estado != EstadoFacturaProveedor.Anulada
                     && x.Ordenes.Any(o => ordenIds.Contains(o.OrdenId)))
                 .ToListAsync();
             var facturaIds = facturas.Select(x => x.FacturaProveedorId).ToList();
@@ -428,11 +428,11 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                         : facturasOrden.Sum(x => x.Total),
                     MontoDiferencias = conciliacion is null
                         ? decimal.Zero
-                        : conciliacion.Diferencias.Where(x => x.Estado != EstadoDecisionDiferencia.Resuelta)
+                        : conciliacion.Diferencias.Where(x => x.Estado != EstadoDecisionDiferencia.Aceptada)
                             .Sum(x => Math.Abs(x.MontoReal - x.MontoEsperado)),
                     DiasAtraso = diasAtraso,
                     FacturasSinConciliar = facturasOrden.Count(x => x.Estado is
-                        EstadoFacturaProveedor.Registrada or EstadoFacturaProveedor.ConDiferencias),
+                        EstadoFacturaProveedor.Registrada or EstadoFacturaProveedor.EnConciliacion),
                     CuentasProximasVencer = cuentasOrden.Count(x => x.Saldo_Proveedor > 0
                         && x.FechaVencimiento.HasValue
                         && x.FechaVencimiento.Value.Date <= hoy.AddDays(diasAlerta))

@@ -780,7 +780,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
 
             // Estado de cumplimiento y compra en su valor inicial.
             orden.EstadoCumplimiento = EstadoCumplimientoOrden.NoIniciada;
-            orden.EstadoCompra = EstadoCompraOrden.Disponible;
+            orden.EstadoCompra = EstadoCompraOrden.NoIniciada;
 
             // Limpiar fechas de cumplimiento heredadas de ser el mismo pedido
             orden.FechaEntrega = null;

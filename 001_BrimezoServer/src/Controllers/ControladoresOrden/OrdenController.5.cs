@@ -79,7 +79,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             orden.FacturaFolio = null;
             orden.Cancelada = false;
             orden.EstadoCumplimiento = EstadoCumplimientoOrden.NoIniciada;
-            orden.EstadoCompra = EstadoCompraOrden.Pendiente;
+            orden.EstadoCompra = EstadoCompraOrden.NoIniciada;
             orden.FechaEntrega = null;
             orden.FechaEnvio = null;
             orden.FechaEntregaReal = null;

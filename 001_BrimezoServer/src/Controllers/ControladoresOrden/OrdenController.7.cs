@@ -139,7 +139,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 orden.FechaEnvio = null;
                 orden.FechaEntregaReal = null;
                 orden.EstadoCumplimiento = EstadoCumplimientoOrden.NoIniciada;
-                orden.EstadoCompra = EstadoCompraOrden.Pendiente;
+                orden.EstadoCompra = EstadoCompraOrden.NoIniciada;
                 orden.FechaConfirmacionProveedor = null;
                 orden.FechaRecepcionCompleta = null;
                 orden.Conciliada = false;
@@ -200,9 +200,9 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                         EventoCompraOrdenId = Guid.NewGuid(),
                         InquilinoId = orden.InquilinoId,
                         OrdenId = orden.OrdenId,
-                        Tipo = TipoEventoCompraOrden.CompraRegresadaCotizacion,
+                        Tipo = TipoEventoCompraOrden.RegresadaACotizacion,
                         EstadoAnterior = estadoCompraAnterior,
-                        EstadoNuevo = EstadoCompraOrden.Pendiente,
+                        EstadoNuevo = EstadoCompraOrden.NoIniciada,
                         Fecha = DateTime.Now,
                         UsuarioId = user.Id,
                         Comentario = "Orden de compra regresada a cotización."

@@ -85,7 +85,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             orden.FechaEnvio = null;
             orden.FechaEntregaReal = null;
             orden.EstadoCumplimiento = EstadoCumplimientoOrden.NoIniciada;
-            orden.EstadoCompra = EstadoCompraOrden.Borrador;
+            orden.EstadoCompra = EstadoCompraOrden.NoIniciada;
             orden.FechaConfirmacionProveedor = null;
             orden.FechaRecepcionCompleta = null;
             orden.RowVersion = null;

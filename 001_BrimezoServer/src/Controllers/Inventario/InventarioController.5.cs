@@ -133,9 +133,9 @@ namespace Brimezo.Server.Controllers.Inventario
                 if (!ordenYaRecibida && (!ordenCompra.Aceptada || ordenCompra.Cancelada))
                     return BadRequest("La orden de compra no está vigente.");
 
-                if (!ordenYaRecibida && (ordenCompra.EstadoCompra == EstadoCompraOrden.recibida
-                    || ordenCompra.EstadoCompra == EstadoCompraOrden.cerrada
-                    || ordenCompra.EstadoCompra == EstadoCompraOrden.cancelada))
+                if (!ordenYaRecibida && (ordenCompra.EstadoCompra == EstadoCompraOrden.Recibida
+                    || ordenCompra.EstadoCompra == EstadoCompraOrden.Cerrada
+                    || ordenCompra.EstadoCompra == EstadoCompraOrden.Cancelada))
                     return BadRequest("La orden de compra ya no admite recepciones.");
 
                 // A supplier given in the DTO must be the order's client; when absent it is filled
@@ -358,8 +358,8 @@ namespace Brimezo.Server.Controllers.Inventario
 
                 var estadoAnterior = ordenCompra.EstadoCompra;
                 var estadoNuevo = recepcionCompleta
-                    ? EstadoCompraOrden.recibida
-                    : EstadoCompraOrden.recibidaParcial;
+                    ? EstadoCompraOrden.Recibida
+                    : EstadoCompraOrden.ParcialmenteRecibida;
 
                 // The computed move is checked against the purchase flow before it is assigned.
                 FlujoCompraOrden.ValidarTransicion(estadoAnterior, estadoNuevo);
@@ -373,8 +373,8 @@ namespace Brimezo.Server.Controllers.Inventario
                 // La recepción no concilia ni paga; esos indicadores conservan sus bloqueos
                 // independientes y solo se alinean con el estado maestro de abastecimiento.
                 ordenCompra.EstadoFinancieroCompra = tieneFactura
-                    ? EstadoFinancieroCompra.facturada
-                    : recepcionCompleta ? EstadoFinancieroCompra.pendiente : EstadoFinancieroCompra.noAplica;
+                    ? EstadoFinancieroCompra.ListaParaPagar
+                    : recepcionCompleta ? EstadoFinancieroCompra.PendienteFactura : EstadoFinancieroCompra.NoAplica;
 
                 // A partial receipt leaves any earlier completion date unchanged.
                 if (recepcionCompleta)

@@ -497,7 +497,7 @@ public class ReciboImportacionController : ControllerBase
                         x.Aceptada &&
                         !x.Cancelada &&
                         x.EstadoCompra != EstadoCompraOrden.Cerrada &&
-                        x.EstadoCompra != EstadoCompraOrden.OrdenAnulada &&
+                        x.EstadoCompra != EstadoCompraOrden.Cancelada &&
                         x.EstadoCompra != EstadoCompraOrden.OrdenDevolucion &&
                         x.Cliente.ClienteProveedor == ClienteProveedor.Proveedor);
 
@@ -587,7 +587,7 @@ public class ReciboImportacionController : ControllerBase
             var conteo = await context.Ordenes.CountAsync(o => ordenIds.Contains(o.OrdenId) && o.InquilinoId == inquilinoId
                 && o.Aceptada && !o.Cancelada
                 && o.EstadoCompra != EstadoCompraOrden.Cerrada
-                && o.EstadoCompra != EstadoCompraOrden.OrdenAnulada
+                && o.EstadoCompra != EstadoCompraOrden.Cancelada
                 && o.EstadoCompra != EstadoCompraOrden.OrdenDevolucion
                 && o.Cliente.ClienteProveedor == ClienteProveedor.Proveedor);
             if (conteo != ordenIds.Count)

@@ -74,7 +74,7 @@ public partial class GastosService
             user,
             id,
             dto,
-            OrigenPoliza.Reversa);
+            OrigenPoliza.Reverso);
         // Links both entries to each other; the check on ReversadaPorPolizaId above depends on
         // this link.
         reversa.ReversaDePolizaId = original.PolizaContableId;
@@ -121,10 +121,10 @@ public partial class GastosService
             esquema.Saldo_Proveedor += pago.Pago.Importe;
             esquema.Anticipo -= pago.Pago.Importe;
             esquema.Estado = esquema.Anticipo > 0
-                ? EstadoFinancieroCompra.Parcial
-                : EstadoFinancieroCompra.Pendiente;
+                ? EstadoFinancieroCompra.ParcialmentePagada
+                : EstadoFinancieroCompra.PendienteFactura;
             esquema.FechaLiquidacion = null;
-            factura.Factura.Estado = EstadoFacturaProveedor.Contabilizada;
+            factura.Factura.Estado = EstadoFacturaProveedor.Aprobada;
             await SincronizarPendiente(tenant, factura);
             return pagoId;
         });

@@ -84,10 +84,10 @@ public partial class GastosService
             // and its balance equal to the total, under its own new operation key.
             var factura = new FacturaProveedor { FacturaProveedorId = id, InquilinoId = tenant, ProveedorClienteId = dto.ProveedorClienteId, Folio = folio, FechaEmision = dto.FechaEmision.Date,
                 FechaRecepcion = DateTime.Today, FechaVencimiento = dto.FechaVencimiento.Date, Subtotal = dto.Subtotal, Impuestos = dto.Impuestos, Total = total,
-                Estado = EstadoFacturaProveedor.Confirmada, IdempotencyKey = dto.IdempotencyKey, CreadaPorId = user,
+                Estado = EstadoFacturaProveedor.Aprobada, IdempotencyKey = dto.IdempotencyKey, CreadaPorId = user,
                 CuentaPorPagar = new CuentasPorPagar { CuentasPorPagarId = Guid.NewGuid(), InquilinoId = tenant, FacturaProveedorId = id, ProveedorClienteId = dto.ProveedorClienteId,
                     Fecha_Actual = dto.FechaEmision.Date, FechaVencimiento = dto.FechaVencimiento.Date, Importe = total, Saldo_Proveedor = total,
-                    Estado = EstadoFinancieroCompra.Pendiente, IdempotencyKey = Guid.NewGuid(), Descripcion = $"Gasto {folio}" }
+                    Estado = EstadoFinancieroCompra.PendienteFactura, IdempotencyKey = Guid.NewGuid(), Descripcion = $"Gasto {folio}" }
             };
             db.FacturasProveedor.Add(factura);
             db.GastosFacturas.Add(new GastoFactura
@@ -167,7 +167,7 @@ public partial class GastosService
                 Secuencia = await db.GastosPagos.Where(x => x.InquilinoId == tenant && x.FacturaProveedorId == id).MaxAsync(x => (int?)x.Secuencia) is { } seq ? seq + 1 : 1,
                 TipoCambioMxn = cambio, FuenteTipoCambio = fuente });
             // The invoice closes only when the balance is exactly zero.
-            if (cuenta.Saldo_Proveedor == 0) gasto.Factura.Estado = EstadoFacturaProveedor.Cerrada;
+            if (cuenta.Saldo_Proveedor == 0) gasto.Factura.Estado = EstadoFacturaProveedor.Pagada;
             await SincronizarPendiente(tenant, gasto);
             return pago.PagoProveedorId;
         });

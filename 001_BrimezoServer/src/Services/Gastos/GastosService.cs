@@ -290,7 +290,7 @@ namespace Brimezo.Server.Services.Gastos
                 PolizaContableId = Guid.NewGuid(), InquilinoId = tenant,
                 NumeroPoliza = folio!.Value, Fecha = vista.Fecha, Concepto = vista.Concepto, Origen = origen,
                 OrigenId = id,
-                Tipodepoliza = origen == OrigenPoliza.PagoCXP ? Tipodepoliza.Egreso : Tipodepoliza.Diario,
+                Tipodepoliza = origen == OrigenPoliza.GastoPago ? Tipodepoliza.Egreso : Tipodepoliza.Diario,
                 CreadaPorUserId = user, CreadaUtc = DateTime.UtcNow,
                 Total1 = vista.Lineas.Sum(x => x.Cargo), Total2 = vista.Lineas.Sum(x => x.Abono)
             };
@@ -331,8 +331,8 @@ namespace Brimezo.Server.Services.Gastos
                 // The origin follows the key: invoice, payment, or monthly recognition for any
                 // "periodo:" key.
                 var poliza = await CrearPoliza(tenant, user, id, vista, clave == "factura"
-                    ? OrigenPoliza.FacturadeProveedores
-                    : clave.StartsWith("pago:") ? OrigenPoliza.PagoCXP : OrigenPoliza.Devengo);
+                    ? OrigenPoliza.GastoFactura
+                    : clave.StartsWith("pago:") ? OrigenPoliza.GastoPago : OrigenPoliza.DevengoFactura);
                 return poliza.PolizaContableId;
             });
         }

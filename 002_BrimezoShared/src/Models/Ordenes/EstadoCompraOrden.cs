@@ -15,22 +15,5 @@ public enum EstadoCompraOrden
     Cancelada,
     NoRequiereRecepcion,
     Cerrada,
-    OrdenDevolucion,
-    Borrador = NoIniciada,
-    Pendiente = NoIniciada,
-    SinRecepcion = NoRequiereRecepcion,
-    Confirmada = ConfirmadaProveedor,
-    Aceptada = Emitida,
-    RecepcionParcial = ParcialmenteRecibida,
-    recibidaParcial = ParcialmenteRecibida,
-    RecibidaCompleta = Recibida,
-    recibida = Recibida,
-    cancelada = Cancelada,
-    NoAplica = NoRequiereRecepcion,
-    RecepcionConciliada = Recibida,
-    ConciliadaPorPrecio = RecepcionConciliada,
-    cerrada = Cerrada,
-    OrdenAnulada = Cancelada,
-    Disponible = NoIniciada,
-    Cotizada = NoIniciada
+    OrdenDevolucion
 }

@@ -7,7 +7,5 @@ public enum EstadoDecisionDiferencia
 {
     Pendiente,
     Aceptada,
-    Rechazada,
-    Aprobada = Aceptada,
-    Resuelta = Aceptada
+    Rechazada
 }

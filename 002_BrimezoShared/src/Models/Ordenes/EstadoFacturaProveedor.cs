@@ -10,11 +10,5 @@ public enum EstadoFacturaProveedor
     Aprobada,
     Rechazada,
     Pagada,
-    Anulada,
-    Cancelada = Anulada,
-    ConDiferencias = EnConciliacion,
-    PorPagar = Aprobada,
-    Confirmada = Aprobada,
-    Contabilizada = Aprobada,
-    Cerrada = Pagada
+    Anulada
 }

@@ -18,11 +18,5 @@ public enum OrigenPoliza
     GastoPago,
     GastoPeriodo,
     InteresPago,
-    Respaldo,
-    Conciliacion = ConciliacionBancaria,
-    Reversa = Reverso,
-    Devengo = DevengoFactura,
-    FacturadeProveedores = GastoFactura,
-    PagoCXP = GastoPago,
-    Cobranza = PagoCliente
+    Respaldo
 }

@@ -16,15 +16,5 @@ public enum TipoAccionAuditoriaCompra
     PagoRegistrado,
     DevolucionProveedorRegistrada,
     IncidenciaRegistrada,
-    CambioEstadoFinanciero,
-    RecalculoConciliacion = ConciliacionCalculada,
-    AprobarConciliacion = ConciliacionAprobada,
-    Aprobacion = ConciliacionAprobada,
-    Rechazo = ConciliacionRechazada,
-    GenerarCuentaPorPagar = CuentaPorPagarGenerada,
-    RegistrarPago = PagoRegistrado,
-    DevolucionProveedor = DevolucionProveedorRegistrada,
-    Devolucion = DevolucionProveedorRegistrada,
-    DecisionAceptada = DiferenciaAceptada,
-    DecisionRechazada = DiferenciaRechazada
+    CambioEstadoFinanciero
 }

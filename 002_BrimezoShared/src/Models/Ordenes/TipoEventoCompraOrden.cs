@@ -16,10 +16,5 @@ public enum TipoEventoCompraOrden
     RegresadaACotizacion,
     OrdenHistoricaIncorporada,
     DevolucionProveedor,
-    DevolucionSinAjuste,
-    EmisionOrden = OrdenEmitida,
-    ConfirmacionProveedor = ConfirmadaProveedor,
-    EnTransitoProveedor = MarcadaEnTransito,
-    HistoricoIngresado = OrdenHistoricaIncorporada,
-    CompraRegresadaCotizacion = RegresadaACotizacion
+    DevolucionSinAjuste
 }

@@ -99,9 +99,9 @@ namespace Brimezo.Client.Pages.ordenes
             {
                 // A purchase can be undone only while it is Pendiente, Emitida or Confirmada.
                 // EnTransito, receptions, Incidencia, Cancelada and SinRecepcion return false.
-                return orden.EstadoCompra is EstadoCompraOrden.Pendiente
+                return orden.EstadoCompra is EstadoCompraOrden.NoIniciada
                     or EstadoCompraOrden.Emitida
-                    or EstadoCompraOrden.Confirmada;
+                    or EstadoCompraOrden.ConfirmadaProveedor;
             }
 
             return PuedeDeshacerOperacion(orden.EstadoCumplimiento);
@@ -114,13 +114,13 @@ namespace Brimezo.Client.Pages.ordenes
         private static string TextoEstadoCompra(EstadoCompraOrden estado) => estado switch
         {
             EstadoCompraOrden.Emitida => "Emitida",
-            EstadoCompraOrden.Confirmada => "Confirmada",
+            EstadoCompraOrden.ConfirmadaProveedor => "Confirmada",
             EstadoCompraOrden.EnTransito => "En tránsito",
-            EstadoCompraOrden.RecepcionParcial => "Recepción parcial",
+            EstadoCompraOrden.ParcialmenteRecibida => "Recepción parcial",
             EstadoCompraOrden.Recibida => "Recibida",
             EstadoCompraOrden.Incidencia => "Incidencia",
             EstadoCompraOrden.Cancelada => "Cancelada",
-            EstadoCompraOrden.SinRecepcion => "Sin recepción",
+            EstadoCompraOrden.NoRequiereRecepcion => "Sin recepción",
             _ => "Pendiente"
         };
 
@@ -134,7 +134,7 @@ namespace Brimezo.Client.Pages.ordenes
             EstadoCompraOrden.Recibida => "badge badge-pill badge-soft-success fs--2",
             EstadoCompraOrden.Incidencia or EstadoCompraOrden.Cancelada => "badge badge-pill badge-soft-danger fs--2",
             EstadoCompraOrden.EnTransito => "badge badge-pill badge-soft-info fs--2",
-            EstadoCompraOrden.Confirmada => "badge badge-pill badge-soft-primary fs--2",
+            EstadoCompraOrden.ConfirmadaProveedor => "badge badge-pill badge-soft-primary fs--2",
             _ => "badge badge-pill badge-soft-warning fs--2"
         };
 

@@ -158,7 +158,7 @@ namespace Brimezo.Client.Pages.ordenes2
 				// so Recibidas can show a number while its column is off.
 				AgregarResumen(builder, 34, "Por confirmar", Contar(EstadoCompraOrden.Emitida));
 				AgregarResumen(builder, 35, "En tránsito", Contar(EstadoCompraOrden.EnTransito));
-				AgregarResumen(builder, 36, "Recepción parcial", Contar(EstadoCompraOrden.RecepcionParcial));
+				AgregarResumen(builder, 36, "Recepción parcial", Contar(EstadoCompraOrden.ParcialmenteRecibida));
 				AgregarResumen(builder, 37, "Recibidas", Contar(EstadoCompraOrden.Recibida));
 				// Amounts are summed first and formatted once by Moneda. The card is passed a
 				// string, while the count cards are passed ints.
@@ -357,7 +357,7 @@ namespace Brimezo.Client.Pages.ordenes2
 
 				// Each workflow step is offered only in the single state it advances from, so a
 				// card shows at most one of the three step actions.
-				if (orden.EstadoCompra == EstadoCompraOrden.Borrador)
+				if (orden.EstadoCompra == EstadoCompraOrden.NoIniciada)
 				{
 					AgregarAccion(menu, 2, "Incorporar al workflow", EventCallback.Factory.Create<MouseEventArgs>(this, () => Ejecutar(orden, "incorporar", "Orden incorporada")));
 				}
@@ -374,7 +374,7 @@ namespace Brimezo.Client.Pages.ordenes2
 
 				// Reception and incident entries are offered for every open stage, from Emitida to
 				// RecepcionParcial, but not for Borrador or closed states.
-				if (orden.EstadoCompra is EstadoCompraOrden.Emitida or EstadoCompraOrden.ConfirmadaProveedor or EstadoCompraOrden.EnTransito or EstadoCompraOrden.RecepcionParcial)
+				if (orden.EstadoCompra is EstadoCompraOrden.Emitida or EstadoCompraOrden.ConfirmadaProveedor or EstadoCompraOrden.EnTransito or EstadoCompraOrden.ParcialmenteRecibida)
 				{
 					AgregarAccion(menu, 5, "Registrar recepción", EventCallback.Factory.Create<MouseEventArgs>(this, () => RegistrarRecepcion(orden)));
 					AgregarAccion(menu, 6, "Registrar incidencia", EventCallback.Factory.Create<MouseEventArgs>(this, () => AbrirIncidencia(orden)));
@@ -553,11 +553,11 @@ namespace Brimezo.Client.Pages.ordenes2
 			{
 				var columnas = new List<ColumnaCompra>
 				{
-					new() { Estado = EstadoCompraOrden.Borrador, Nombre = "Históricas", Clase = "bg-200 text-600" },
+					new() { Estado = EstadoCompraOrden.NoIniciada, Nombre = "Históricas", Clase = "bg-200 text-600" },
 					new() { Estado = EstadoCompraOrden.Emitida, Nombre = "Emitidas", Clase = "bg-soft-warning text-warning" },
 					new() { Estado = EstadoCompraOrden.ConfirmadaProveedor, Nombre = "Confirmadas", Clase = "bg-soft-primary text-primary" },
 					new() { Estado = EstadoCompraOrden.EnTransito, Nombre = "En tránsito", Clase = "bg-soft-info text-info" },
-					new() { Estado = EstadoCompraOrden.RecepcionParcial, Nombre = "Recepción parcial", Clase = "bg-soft-warning text-warning" }
+					new() { Estado = EstadoCompraOrden.ParcialmenteRecibida, Nombre = "Recepción parcial", Clase = "bg-soft-warning text-warning" }
 				};
 
 				// Incidencias is placed first, and only while some order is in that state. Once
@@ -572,7 +572,7 @@ namespace Brimezo.Client.Pages.ordenes2
 				if (MostrarCerradas)
 				{
 					columnas.Add(new ColumnaCompra { Estado = EstadoCompraOrden.Recibida, Nombre = "Recibidas", Clase = "bg-soft-success text-success" });
-					columnas.Add(new ColumnaCompra { Estado = EstadoCompraOrden.SinRecepcion, Nombre = "Sin recepción", Clase = "bg-soft-secondary text-secondary" });
+					columnas.Add(new ColumnaCompra { Estado = EstadoCompraOrden.NoRequiereRecepcion, Nombre = "Sin recepción", Clase = "bg-soft-secondary text-secondary" });
 					columnas.Add(new ColumnaCompra { Estado = EstadoCompraOrden.Cancelada, Nombre = "Canceladas", Clase = "bg-200 text-600" });
 				}
 
@@ -676,11 +676,11 @@ namespace Brimezo.Client.Pages.ordenes2
 			EstadoCompraOrden.Emitida => "Emitida",
 			EstadoCompraOrden.ConfirmadaProveedor => "Confirmada",
 			EstadoCompraOrden.EnTransito => "En tránsito",
-			EstadoCompraOrden.RecepcionParcial => "Recepción parcial",
+			EstadoCompraOrden.ParcialmenteRecibida => "Recepción parcial",
 			EstadoCompraOrden.Recibida => "Recibida",
 			EstadoCompraOrden.Incidencia => "Incidencia",
 			EstadoCompraOrden.Cancelada => "Cancelada",
-			EstadoCompraOrden.SinRecepcion => "Sin recepción",
+			EstadoCompraOrden.NoRequiereRecepcion => "Sin recepción",
 			_ => "Histórica"
 		};
 
@@ -703,11 +703,11 @@ namespace Brimezo.Client.Pages.ordenes2
 		/// </summary>
 		private static string TextoEstadoFinanciero(EstadoFinancieroCompra estado) => estado switch
 		{
-			EstadoFinancieroCompra.SinRecepcion => "Pendiente recepción",
+			EstadoFinancieroCompra.PendienteRecepcion => "Pendiente recepción",
 			EstadoFinancieroCompra.PendienteFactura => "Pendiente factura",
 			EstadoFinancieroCompra.ConDiferencias => "Con diferencias",
 			EstadoFinancieroCompra.ListaParaPagar => "Lista para pagar",
-			EstadoFinancieroCompra.PagoParcial => "Pago parcial",
+			EstadoFinancieroCompra.ParcialmentePagada => "Pago parcial",
 			EstadoFinancieroCompra.Pagada => "Pagada",
 			_ => estado.ToString()
 		};
@@ -720,7 +720,7 @@ namespace Brimezo.Client.Pages.ordenes2
 		{
 			EstadoFinancieroCompra.Pagada => "badge badge-pill badge-soft-success fs--2",
 			EstadoFinancieroCompra.ListaParaPagar => "badge badge-pill badge-soft-primary fs--2",
-			EstadoFinancieroCompra.PagoParcial => "badge badge-pill badge-soft-info fs--2",
+			EstadoFinancieroCompra.ParcialmentePagada => "badge badge-pill badge-soft-info fs--2",
 			EstadoFinancieroCompra.ConDiferencias => "badge badge-pill badge-soft-danger fs--2",
 			_ => "badge badge-pill badge-soft-warning fs--2",
 		};

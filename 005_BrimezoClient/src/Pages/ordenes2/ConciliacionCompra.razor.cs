@@ -439,8 +439,8 @@ public class ConciliacionCompra : ComponentBase
     /// </summary>
     private static string TextoEstado(EstadoFinancieroCompra estado) => estado switch
     {
-        EstadoFinancieroCompra.AbiertaSinRecepcion => "Pendiente de recepción",
-        EstadoFinancieroCompra.RecibidaSinFactura => "Pendiente de factura",
+        EstadoFinancieroCompra.PendienteRecepcion => "Pendiente de recepción",
+        EstadoFinancieroCompra.PendienteFactura => "Pendiente de factura",
         EstadoFinancieroCompra.ConDiferencias => "Con diferencias",
         EstadoFinancieroCompra.ListaParaPagar => "Lista para pagar",
         EstadoFinancieroCompra.ParcialmentePagada => "Parcialmente pagada",
