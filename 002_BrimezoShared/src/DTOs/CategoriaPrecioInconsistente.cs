@@ -1,6 +1,5 @@
 /*
- * Six category codes; their values are 0 through 5 in declaration order. The server's price report
- * names the same six codes by what each one means; those names stand below as aliases.
+ * Six category codes; their values are 0 through 5 in declaration order.
  */
 namespace Brimezo.Shared.DTOs;
 
@@ -11,12 +10,5 @@ public enum CategoriaPrecioInconsistente
     B,
     C,
     D,
-    E,
-
-    WithTaxCeroSinConfiguracion = A1,
-    WithTaxCeroConConfiguracion = A2,
-    SinMenorQueCon = B,
-    ConNoCoincideSGC = C,
-    ConMayorQueSin = D,
-    UnitWithTaxLeakLegacy = E
+    E
 }

@@ -18,7 +18,7 @@ public partial class ConciliacionComprasController : ControllerBase
     /// </summary>
     private async Task<Dictionary<Guid, decimal>> RecibidoActivoPorProductoAsync(
         Guid ordenId, Guid inquilinoId,
-        TipoDeOperacion operacion = TipoDeOperacion.RecepcionCompra)
+        TipoDeOperacion operacion = TipoDeOperacion.RecepcionPorFactura)
     {
         // Flattens the detail lines of matching transactions, then groups and sums them per
         // product. Products with no active receipt get no key, so a missing key means nothing

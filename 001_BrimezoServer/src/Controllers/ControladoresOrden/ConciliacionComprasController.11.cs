@@ -41,7 +41,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 .Where(x => x.InquilinoId == inquilinoId
                     && x.OrdenId == orden.OrdenId
                     && !x.Cancelada
-                    && (x.TipoDeOperacion == TipoDeOperacion.Compra || x.TipoDeOperacion == TipoDeOperacion.CompraDevolucion))
+                    && (x.TipoDeOperacion == TipoDeOperacion.RecepcionPorFactura || x.TipoDeOperacion == TipoDeOperacion.DevolucionProveedor))
                 .ToListAsync();
 
             // Invoices count when any of their linked orders is this one, so one invoice can
@@ -71,11 +71,11 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             foreach (var productoId in productoIds)
             {
                 var ordenadas = (orden.Carrito?.Articulos ?? new List<ArticuloCarrito>()).Where(x => x.ProductoId == productoId).ToList();
-                var recibidas = transacciones.Where(x => x.TipoDeOperacion == TipoDeOperacion.Compra)
+                var recibidas = transacciones.Where(x => x.TipoDeOperacion == TipoDeOperacion.RecepcionPorFactura)
                     .SelectMany(x => x.DetalleDeTransaccionArticulos)
                     .Where(x => x.ProductoId == productoId)
                     .ToList();
-                var devueltas = transacciones.Where(x => x.TipoDeOperacion == TipoDeOperacion.CompraDevolucion)
+                var devueltas = transacciones.Where(x => x.TipoDeOperacion == TipoDeOperacion.DevolucionProveedor)
                     .SelectMany(x => x.DetalleDeTransaccionArticulos)
                     .Where(x => x.ProductoId == productoId)
                     .ToList();
@@ -154,7 +154,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             var configuracion = await ObtenerConfiguracionEntidad(inquilinoId);
             // Only receipt transactions can be lot origins; returns are never used to look up
             // lots.
-            var recepcionIds = transacciones.Where(x => x.TipoDeOperacion == TipoDeOperacion.Compra).Select(x => x.TransaccionArticulosId).ToList();
+            var recepcionIds = transacciones.Where(x => x.TipoDeOperacion == TipoDeOperacion.RecepcionPorFactura).Select(x => x.TransaccionArticulosId).ToList();
             var lotes = await context.LotesSeriales
                 .AsNoTracking()
                 .Where(x => x.InquilinoId == inquilinoId
@@ -239,7 +239,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                     UsuarioId = x.UsuarioId,
                     Comentario = x.Comentario
                 }).ToList(),
-                Recepciones = transacciones.Where(x => x.TipoDeOperacion == TipoDeOperacion.Compra).Select(x => new RecepcionVinculableDTO
+                Recepciones = transacciones.Where(x => x.TipoDeOperacion == TipoDeOperacion.RecepcionPorFactura).Select(x => new RecepcionVinculableDTO
                 {
                     TransaccionArticulosId = x.TransaccionArticulosId,
                     Folio = x.Folio,

@@ -61,7 +61,7 @@ public partial class ConciliacionComprasController : ControllerBase
         var solicitadas = dto.Lineas.GroupBy(x => x.ProductoId).ToDictionary(x => x.Key, x => x.Sum(y => y.Cantidad));
         // Received and previously returned totals for this order, per product; a product with no
         // rows reads as 0 through TryGetValue.
-        var recibidas = await RecibidoActivoPorProductoAsync(ordenId, sesion.inquilinoId, TipoDeOperacion.Entrada);
+        var recibidas = await RecibidoActivoPorProductoAsync(ordenId, sesion.inquilinoId, TipoDeOperacion.RecepcionPorFactura);
         var devueltas = await RecibidoActivoPorProductoAsync(ordenId, sesion.inquilinoId, TipoDeOperacion.DevolucionProveedor);
 
         var stockContenedor = await context.StockProductos

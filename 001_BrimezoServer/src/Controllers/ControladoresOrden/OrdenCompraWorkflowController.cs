@@ -198,7 +198,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             // Read without tracking, so these rows never join the pending save. Devolucion
             // transactions are not subtracted here, unlike in Pipeline.
             var recibidas = await context.TransaccionArticulos.AsNoTracking()
-                .Where(x => x.OrdenId == orden.OrdenId && x.TipoDeOperacion == TipoDeOperacion.Entrada && !x.Cancelada)
+                .Where(x => x.OrdenId == orden.OrdenId && x.TipoDeOperacion == TipoDeOperacion.RecepcionPorFactura && !x.Cancelada)
                 .SelectMany(x => x.DetalleDeTransaccionArticulos)
                 .GroupBy(x => x.ProductoId)
                 .Select(x => new { ProductoId = x.Key, Cantidad = x.Sum(d => d.Cantidad) })
@@ -334,7 +334,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 .Include(x => x.DetalleDeTransaccionArticulos)
                 .Where(x => x.OrdenId != null && ordenIds.Contains(x.OrdenId.Value)
                     && x.InquilinoId == sesion.InquilinoId
-                    && x.TipoDeOperacion == TipoDeOperacion.Entrada
+                    && x.TipoDeOperacion == TipoDeOperacion.RecepcionPorFactura
                     && !x.Cancelada)
                 .ToListAsync();
             var devoluciones = await context.TransaccionArticulos

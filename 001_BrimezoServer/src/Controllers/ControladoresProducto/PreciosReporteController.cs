@@ -76,7 +76,7 @@ namespace Brimezo.Server.Controllers.ControladoresProducto
                 // impuestos vigentes: el precio con impuestos se uso como base.
                 if (precioSin <= 0 && precioCon > 0 && tieneConfig)
                 {
-                    categoria = CategoriaPrecioInconsistente.UnitWithTaxLeakLegacy;
+                    categoria = CategoriaPrecioInconsistente.E;
 
                     // Se recalcula con las mismas funciones que usa la normalizacion,
                     // para que el "Esperado" muestre el valor que se escribira
@@ -116,12 +116,12 @@ namespace Brimezo.Server.Controllers.ControladoresProducto
             // Each product has exactly one category, so the six counts add up to
             // TotalInconsistentes.
             reporte.TotalInconsistentes = reporte.Productos.Count;
-            reporte.ConteoA1 = reporte.Productos.Count(x => x.Categoria == CategoriaPrecioInconsistente.WithTaxCeroSinConfiguracion);
-            reporte.ConteoA2 = reporte.Productos.Count(x => x.Categoria == CategoriaPrecioInconsistente.WithTaxCeroConConfiguracion);
-            reporte.ConteoB = reporte.Productos.Count(x => x.Categoria == CategoriaPrecioInconsistente.SinMenorQueCon);
-            reporte.ConteoC = reporte.Productos.Count(x => x.Categoria == CategoriaPrecioInconsistente.ConNoCoincideSGC);
-            reporte.ConteoD = reporte.Productos.Count(x => x.Categoria == CategoriaPrecioInconsistente.ConMayorQueSin);
-            reporte.ConteoE = reporte.Productos.Count(x => x.Categoria == CategoriaPrecioInconsistente.UnitWithTaxLeakLegacy);
+            reporte.ConteoA1 = reporte.Productos.Count(x => x.Categoria == CategoriaPrecioInconsistente.A1);
+            reporte.ConteoA2 = reporte.Productos.Count(x => x.Categoria == CategoriaPrecioInconsistente.A2);
+            reporte.ConteoB = reporte.Productos.Count(x => x.Categoria == CategoriaPrecioInconsistente.B);
+            reporte.ConteoC = reporte.Productos.Count(x => x.Categoria == CategoriaPrecioInconsistente.C);
+            reporte.ConteoD = reporte.Productos.Count(x => x.Categoria == CategoriaPrecioInconsistente.D);
+            reporte.ConteoE = reporte.Productos.Count(x => x.Categoria == CategoriaPrecioInconsistente.E);
 
             return reporte;
         }
@@ -213,13 +213,13 @@ namespace Brimezo.Server.Controllers.ControladoresProducto
             // and A1 when none do.
             if (precioCon == 0 && precioSin > 0)
                 return tieneConfig
-                    ? CategoriaPrecioInconsistente.WithTaxCeroConConfiguracion     // A2
-                    : CategoriaPrecioInconsistente.WithTaxCeroSinConfiguracion;     // A1
+                    ? CategoriaPrecioInconsistente.A2     // A2
+                    : CategoriaPrecioInconsistente.A1;     // A1
 
             // For example, a base of 100 with a with-tax price of 90 is B, whether or not taxes
             // are configured.
             if (precioCon > 0 && precioCon < precioSin)
-                return CategoriaPrecioInconsistente.SinMenorQueCon;                 // B
+                return CategoriaPrecioInconsistente.B;                 // B
 
             // A zero or negative base with a positive with-tax price also reaches this block.
             if (precioCon > 0 && precioCon >= precioSin)
@@ -229,14 +229,14 @@ namespace Brimezo.Server.Controllers.ControladoresProducto
                     // For example, an expected 116.00 against a stored 115.50 differs by 0.50 and
                     // gives C, while a stored 115.99 differs by 0.01 and is treated as correct.
                     if (Math.Abs(precioCon - esperado.Value) > 0.02m)
-                        return CategoriaPrecioInconsistente.ConNoCoincideSGC;       // C
+                        return CategoriaPrecioInconsistente.C;       // C
                     // delta <= 0.02 -> estado correcto, no se incluye
                     return null;
                 }
                 // This is reached only without tax configuration. A base of 100 with 116 gives D,
                 // and equal prices fall through to null.
                 if (precioCon > precioSin)
-                    return CategoriaPrecioInconsistente.ConMayorQueSin;             // D
+                    return CategoriaPrecioInconsistente.D;             // D
             }
             // The remaining cases are both prices zero, or a negative with-tax price, and neither
             // is reported.

@@ -127,7 +127,7 @@ public partial class InventarioController : ControllerBase
                 // the new lot's id, and other lines pass the sent value through.
                 var loteSerialId = linea.LoteSerialId;
                 var productoTracking = tracking[linea.ProductoId];
-                if (productoTracking != TipoTracking.SIN_SEGUIMIENTO)
+                if (productoTracking != TipoTracking.None)
                 {
                     if (esEntrada)
                     {
@@ -135,23 +135,21 @@ public partial class InventarioController : ControllerBase
                         {
                             return BadRequest("El producto requiere lote o número de serie nuevo");
                         }
-                        // An explicit NuevoTipoTracking wins; otherwise a SERIE_COMPLETO product
-                        // gets a SERIE lot and any other tracking type is copied, e.g. a
-                        // SERIE_COMPLETO product with no override yields Tipo SERIE. The lot
-                        // starts EN_STOCK in the target container and links back through
-                        // TransaccionOrigenId.
+                        // An explicit NuevoTipoTracking wins; otherwise the product's tracking type
+                        // is copied. The lot starts Disponible in the target container and links
+                        // back through TransaccionOrigenId.
                         var loteSerial = new LoteSerial
                         {
                             LoteSerialId = Guid.NewGuid(),
                             InquilinoId = inquilinoId,
                             ProductoId = linea.ProductoId,
-                            Tipo = linea.NuevoTipoTracking ?? (productoTracking == TipoTracking.SERIE_COMPLETO ? TipoTracking.SERIE : productoTracking),
+                            Tipo = linea.NuevoTipoTracking ?? productoTracking,
                             Codigo = linea.NuevoCodigo.Trim(),
                             FechaCaducidad = linea.NuevaFechaCaducidad,
                             FechaIngreso = transaccion.Fecha,
                             CostoUnitario = linea.CostoUnitario,
                             ContenedorActualId = dto.ContenedorId,
-                            EstadoSerial = EstadoSerial.EN_STOCK,
+                            EstadoSerial = EstadoSerial.Disponible,
                             TransaccionOrigenId = transaccion.TransaccionArticulosId
                         };
                         context.LotesSeriales.Add(loteSerial);
@@ -206,7 +204,7 @@ public partial class InventarioController : ControllerBase
         }
 
         var query = context.TransaccionArticulos.AsNoTracking()
-            .Where(x => x.InquilinoId == inquilinoId && x.TipoDeOperacion != TipoDeOperacion.VENTA);
+            .Where(x => x.InquilinoId == inquilinoId && x.TipoDeOperacion != TipoDeOperacion.Venta);
         if (tipo.HasValue)
         {
             query = query.Where(x => x.TipoDeOperacion == tipo.Value);
@@ -263,7 +261,7 @@ public partial class InventarioController : ControllerBase
         {
             return "Cada cantidad debe ser mayor a cero";
         }
-        if (tracking[linea.ProductoId] != TipoTracking.SIN_SEGUIMIENTO && !linea.LoteSerialId.HasValue)
+        if (tracking[linea.ProductoId] != TipoTracking.None && !linea.LoteSerialId.HasValue)
         {
             return "El producto tiene seguimiento; selecciona el lote o serie";
         }
@@ -271,20 +269,19 @@ public partial class InventarioController : ControllerBase
     }
 
     /// <summary>
-    /// Accepted adjustment types; anything else, such as RECEPCION or VENTA, is rejected by
+    /// Accepted adjustment types; anything else, such as RecepcionPorFactura or Venta, is rejected by
     /// CrearAjuste before the database is touched.
     /// </summary>
     private static bool EsAjusteValido(TipoDeOperacion t) =>
-        t is TipoDeOperacion.AJUSTE_POSITIVO or TipoDeOperacion.AJUSTE_NEGATIVO
-          or TipoDeOperacion.ENTRADA_POR_AJUSTE or TipoDeOperacion.SALIDA_POR_AJUSTE
-          or TipoDeOperacion.MERMA;
+        t is TipoDeOperacion.AjusteSobrante or TipoDeOperacion.AjusteFaltante
+          or TipoDeOperacion.AjusteMerma;
 
     /// <summary>
-    /// Only these two create new lots; the other three adjustment types are treated as outgoing and
+    /// Only AjusteSobrante creates new lots; the other adjustment types are treated as outgoing and
     /// need an existing LoteSerialId for tracked products.
     /// </summary>
     private static bool EsEntradaPorAjuste(TipoDeOperacion t) =>
-        t is TipoDeOperacion.AJUSTE_POSITIVO or TipoDeOperacion.ENTRADA_POR_AJUSTE;
+        t is TipoDeOperacion.AjusteSobrante;
 
     /// <summary>
     /// Applies a sale order's stock movements through the service. The order must belong to the
@@ -507,7 +504,7 @@ public partial class InventarioController : ControllerBase
         }
 
         var lista = await context.TransaccionArticulos.AsNoTracking()
-            .Where(x => x.InquilinoId == inquilinoId && x.TipoDeOperacion == TipoDeOperacion.RECEPCION)
+            .Where(x => x.InquilinoId == inquilinoId && x.TipoDeOperacion == TipoDeOperacion.RecepcionPorFactura)
             .Include(x => x.Contenedor)
             .Include(x => x.DetalleDeTransaccionArticulos)
             .Include(x => x.RecepcionMetadata)

@@ -165,7 +165,7 @@ namespace Brimezo.Server.Controllers.Inventario
                     var cantidadesRecibidas = await context.TransaccionArticulos
                         .AsNoTracking()
                         .Where(x => x.OrdenId == ordenCompraId
-                            && x.TipoDeOperacion == TipoDeOperacion.Entrada
+                            && x.TipoDeOperacion == TipoDeOperacion.RecepcionPorFactura
                             && !x.Cancelada)
                         .SelectMany(x => x.DetalleDeTransaccionArticulos)
                         .GroupBy(x => x.ProductoId)
@@ -198,7 +198,7 @@ namespace Brimezo.Server.Controllers.Inventario
             {
                 TransaccionArticulosId = Guid.NewGuid(),
                 IdempotencyKey = dto.IdempotencyKey,
-                TipoDeOperacion = TipoDeOperacion.Entrada,
+                TipoDeOperacion = TipoDeOperacion.RecepcionPorFactura,
                 Fecha = dto.Fecha ?? DateTime.Now,
                 Comentarios = dto.Comentarios,
                 // Mantiene la cabecera compatible con reportes que aún leen TransaccionArticulos.AlmacenId.
@@ -230,7 +230,7 @@ namespace Brimezo.Server.Controllers.Inventario
                 // A tracked product needs a non-blank code, and each such line creates its own
                 // LoteSerial in the container, marked available and pointing back to this
                 // movement.
-                if (tracking != TipoTracking.Ninguno)
+                if (tracking != TipoTracking.None)
                 {
                     if (string.IsNullOrWhiteSpace(linea.Codigo))
                         return BadRequest("El producto requiere lote o número de serie");
@@ -243,7 +243,7 @@ namespace Brimezo.Server.Controllers.Inventario
                         LoteSerialId = Guid.NewGuid(),
                         InquilinoId = ctxt.Item1,
                         ProductoId = linea.ProductoId,
-                        Tipo = linea.TipoTracking ?? (tracking == TipoTracking.Ambos ? TipoTracking.Lote : tracking),
+                        Tipo = linea.TipoTracking ?? (tracking == TipoTracking.LoteYSerial ? TipoTracking.Lote : tracking),
                         Codigo = linea.Codigo.Trim(),
                         FechaCaducidad = linea.FechaCaducidad,
                         FechaIngreso = mov1.Fecha,
@@ -343,7 +343,7 @@ namespace Brimezo.Server.Controllers.Inventario
                 var cantidadesRecibidas = await context.TransaccionArticulos
                     .AsNoTracking()
                     .Where(x => x.OrdenId == ordenCompraId
-                        && x.TipoDeOperacion == TipoDeOperacion.Entrada
+                        && x.TipoDeOperacion == TipoDeOperacion.RecepcionPorFactura
                         && !x.Cancelada)
                     .SelectMany(x => x.DetalleDeTransaccionArticulos)
                     .GroupBy(x => x.ProductoId)

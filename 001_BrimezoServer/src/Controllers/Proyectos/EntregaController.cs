@@ -222,7 +222,7 @@ namespace Brimezo.Server.Controllers.Proyectos
 
             var transaccion = new TransaccionArticulos
             {
-                TipoDeOperacion = TipoDeOperacion.SalidaDeProyecto,
+                TipoDeOperacion = TipoDeOperacion.SalidaInstalacion,
                 EntregaId = entrega.EntregaId,
                 ContenedorId = contenedorId,
                 Fecha = DateTime.Now,

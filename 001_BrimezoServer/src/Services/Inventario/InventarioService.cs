@@ -242,15 +242,15 @@ public class InventarioService : IInventarioService
         // uses the serial's current container.
         var series = await context.LotesSeriales.AsNoTracking()
             .Where(x => x.ProductoId == productoId
-                && x.Tipo == TipoTracking.Serie
-                && x.EstadoSerial == EstadoSerial.EnStock
+                && x.Tipo == TipoTracking.Serial
+                && x.EstadoSerial == EstadoSerial.Disponible
                 && (!contenedorId.HasValue || x.ContenedorActualId == contenedorId.Value))
             .OrderBy(x => x.FechaIngreso)
             .Select(x => new SugerenciaLoteSerial
             {
                 LoteSerialId = x.LoteSerialId,
                 ContenedorId = x.ContenedorActualId ?? Guid.Empty,
-                Tipo = TipoTracking.Serie,
+                Tipo = TipoTracking.Serial,
                 Codigo = x.Codigo,
                 Disponible = 1,
                 FechaIngreso = x.FechaIngreso,
@@ -352,7 +352,7 @@ public class InventarioService : IInventarioService
             // The line's own container takes precedence over the product default. With neither,
             // every container of the tenant that holds the product is a candidate.
             var contenedorPreferido = articulo.ContenedorId ?? articulo.Producto.ContenedorDefaultId;
-            if (articulo.Producto.TrackingMode == TipoTracking.Ninguno)
+            if (articulo.Producto.TrackingMode == TipoTracking.None)
             {
                 // Considera las reservas aún no guardadas (otras líneas de esta misma
                 // orden) para no reservar dos veces el mismo stock disponible.
@@ -543,9 +543,9 @@ public class InventarioService : IInventarioService
             if (lote == null)
                 throw new InvalidOperationException("El lote o serie reservado ya no existe");
             var cantidadSeleccionada = grupoLote.Sum(x => x.Cantidad);
-            if (lote.Tipo == TipoTracking.Serie)
+            if (lote.Tipo == TipoTracking.Serial)
             {
-                if (cantidadSeleccionada != 1 || lote.EstadoSerial != EstadoSerial.EnStock
+                if (cantidadSeleccionada != 1 || lote.EstadoSerial != EstadoSerial.Disponible
                     || lote.ContenedorActualId != grupoLote.Key.ContenedorId)
                     throw new InvalidOperationException($"La serie {lote.Codigo} ya no está disponible");
             }
@@ -740,7 +740,7 @@ public class InventarioService : IInventarioService
             // For a tracked product without a chosen lot, the whole line quantity is booked
             // against the first FIFO suggestion. With no suggestion the lot stays null, and only
             // StockProductos moves.
-            if (!loteSerialId.HasValue && articulo.Producto.TrackingMode != TipoTracking.Ninguno)
+            if (!loteSerialId.HasValue && articulo.Producto.TrackingMode != TipoTracking.None)
             {
                 var sugeridos = await SugerirLotesFIFO(articulo.ProductoId, articulo.Cantidad, contenedorId.Value);
                 loteSerialId = sugeridos.FirstOrDefault()?.LoteSerialId;
@@ -892,16 +892,16 @@ public class InventarioService : IInventarioService
             case TipoDeOperacion.EntradaDeBodega:
             case TipoDeOperacion.RecepcionPorFactura:
             case TipoDeOperacion.TransparoDeBodega:
-            case TipoDeOperacion.AjusteEntrada:
-            case TipoDeOperacion.Devolucion:
+            case TipoDeOperacion.AjusteSobrante:
+            case TipoDeOperacion.DevolucionCliente:
                 if (t.ContenedorId == null)
                     throw new InvalidOperationException("Operación de entrada requiere contenedor destino (ContenedorId)");
                 break;
             case TipoDeOperacion.Venta:
             case TipoDeOperacion.Consignacion:
             case TipoDeOperacion.DevolucionProveedor:
-            case TipoDeOperacion.Merma:
-            case TipoDeOperacion.AjusteSalida:
+            case TipoDeOperacion.AjusteMerma:
+            case TipoDeOperacion.AjusteFaltante:
             case TipoDeOperacion.Muestra:
                 if (t.ContenedorId == null)
                     throw new InvalidOperationException("Operación de salida requiere contenedor origen (ContenedorId)");
@@ -979,16 +979,16 @@ public class InventarioService : IInventarioService
             // Entradas suman en el contenedor de la transacción (ContenedorId)
             case TipoDeOperacion.EntradaDeBodega: return (+1, 0);
             case TipoDeOperacion.RecepcionPorFactura: return (+1, 0);
-            case TipoDeOperacion.Devolucion: return (+1, 0);
-            case TipoDeOperacion.AjusteEntrada: return (+1, 0);
+            case TipoDeOperacion.DevolucionCliente: return (+1, 0);
+            case TipoDeOperacion.AjusteSobrante: return (+1, 0);
             case TipoDeOperacion.TransparoDeBodega: return (+1, 0);
 
             // Salidas restan en origen
             case TipoDeOperacion.Venta: return (-1, 0);
             case TipoDeOperacion.Consignacion: return (-1, 0);
             case TipoDeOperacion.DevolucionProveedor: return (-1, 0);
-            case TipoDeOperacion.Merma: return (-1, 0);
-            case TipoDeOperacion.AjusteSalida: return (-1, 0);
+            case TipoDeOperacion.AjusteMerma: return (-1, 0);
+            case TipoDeOperacion.AjusteFaltante: return (-1, 0);
             case TipoDeOperacion.Muestra: return (-1, 0);
 
             // Movimiento: origen menos, destino más
@@ -1064,10 +1064,10 @@ public class InventarioService : IInventarioService
 
         // Serials carry no quantity: a negative delta marks them Vendido, a positive one EnStock,
         // and either way records the container.
-        if (loteSerial.Tipo == TipoTracking.Serie)
+        if (loteSerial.Tipo == TipoTracking.Serial)
         {
             loteSerial.ContenedorActualId = contenedorId;
-            loteSerial.EstadoSerial = delta < 0 ? EstadoSerial.Vendido : EstadoSerial.EnStock;
+            loteSerial.EstadoSerial = delta < 0 ? EstadoSerial.Vendido : EstadoSerial.Disponible;
             return;
         }
 

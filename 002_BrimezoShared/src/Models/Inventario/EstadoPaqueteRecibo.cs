@@ -9,6 +9,4 @@ public enum EstadoPaqueteRecibo
     Identificado,
     Procesado,
     Rechazado,
-    Abierto = Pendiente,
-    CompletoParcial = Identificado
 }

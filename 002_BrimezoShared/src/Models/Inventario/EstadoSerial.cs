@@ -8,9 +8,5 @@ public enum EstadoSerial
     Disponible,
     Reservado,
     Vendido,
-    Bajacontable,
-    EnStock = Disponible,
-    EN_STOCK = Disponible,
-    Consumido = Vendido,
-    Dañado = Bajacontable
+    Bajacontable
 }

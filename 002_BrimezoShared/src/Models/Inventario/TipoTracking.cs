@@ -11,13 +11,5 @@ public enum TipoTracking
 
     Serial,
 
-    LoteYSerial,
-    Ninguno = None,
-    SIN_SEGUIMIENTO = None,
-    SIN_TRACKING = None,
-    Serie = Serial,
-    SERIE = Serial,
-    SERIE_COMPLETO = Serial,
-    Ambos = LoteYSerial,
-    LoteYSerie = LoteYSerial
+    LoteYSerial
 }

@@ -8,7 +8,6 @@ namespace Brimezo.Shared.Models.Sat
         EnVenta,
         Nuevo,
         PorVencer,
-        Vencido,
-        Activo = EnVenta
+        Vencido
     }
 }

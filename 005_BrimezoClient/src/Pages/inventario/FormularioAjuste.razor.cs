@@ -53,7 +53,7 @@ namespace Brimezo.Client.Pages.inventario
         private Contenedor? ContenedorSeleccionado { get; set; }
 
         // Cabecera
-        private TipoDeOperacion _tipo = TipoDeOperacion.AjusteSalida;
+        private TipoDeOperacion _tipo = TipoDeOperacion.AjusteMerma;
 
         /// <summary>
         /// The setter clears lot data only when the direction flips. For example, going from Merma
@@ -90,7 +90,7 @@ namespace Brimezo.Client.Pages.inventario
         /// </summary>
         private bool EsEntrada => EsEntradaPorTipo(_tipo);
         private static bool EsEntradaPorTipo(TipoDeOperacion t) =>
-            t == TipoDeOperacion.AjusteEntrada || t == TipoDeOperacion.EntradaSinOC;
+            t == TipoDeOperacion.AjusteSobrante || t == TipoDeOperacion.EntradaSinOC;
         /// <summary>
         /// Defaults to the local time when the page instance is created.
         /// </summary>
@@ -221,9 +221,9 @@ namespace Brimezo.Client.Pages.inventario
             b.AddAttribute(10, "value", BindConverter.FormatValue(TipoSeleccionado));
             b.AddAttribute(11, "onchange", EventCallback.Factory.CreateBinder<TipoDeOperacion>(this, valor => TipoSeleccionado = valor, TipoSeleccionado));
             b.SetUpdatesAttributeName("value");
-            b.AddContent(12, Opcion(TipoDeOperacion.AjusteSalida, "Merma (salida)"));
-            b.AddContent(13, Opcion(TipoDeOperacion.Faltante, "Faltante (salida)"));
-            b.AddContent(14, Opcion(TipoDeOperacion.AjusteEntrada, "Sobrante (entrada)"));
+            b.AddContent(12, Opcion(TipoDeOperacion.AjusteMerma, "Merma (salida)"));
+            b.AddContent(13, Opcion(TipoDeOperacion.AjusteFaltante, "Faltante (salida)"));
+            b.AddContent(14, Opcion(TipoDeOperacion.AjusteSobrante, "Sobrante (entrada)"));
             b.AddContent(15, Opcion(TipoDeOperacion.EntradaSinOC, "Devolución del cliente (entrada)"));
             b.AddContent(16, Opcion(TipoDeOperacion.DevolucionProveedor, "Devolución al proveedor (salida)"));
             b.CloseElement();

@@ -436,7 +436,7 @@ namespace Brimezo.Client.Pages.inventario
                 builder.AddAttribute(194, "style", "width:160px");
                 // The badge appears only after a tracked product is chosen; an empty line or an
                 // untracked product shows a dash.
-                if (linea.Producto != null && linea.Producto.TrackingMode != TipoTracking.Ninguno)
+                if (linea.Producto != null && linea.Producto.TrackingMode != TipoTracking.None)
                 {
                     builder.OpenElement(195, "span");
                     builder.AddAttribute(196, "class", "badge badge-soft-info");
@@ -455,7 +455,7 @@ namespace Brimezo.Client.Pages.inventario
                 // Code and expiry inputs show while no product is chosen and for tracked products,
                 // and are hidden only for untracked ones. Values typed before switching to an
                 // untracked product stay on the line and are still sent by Guardar.
-                if (linea.Producto == null || linea.Producto.TrackingMode != TipoTracking.Ninguno)
+                if (linea.Producto == null || linea.Producto.TrackingMode != TipoTracking.None)
                 {
                     builder.OpenElement(202, "input");
                     builder.AddAttribute(203, "type", "text");
@@ -472,7 +472,7 @@ namespace Brimezo.Client.Pages.inventario
                 builder.OpenElement(209, "td");
                 builder.AddAttribute(210, "style", "width:160px");
                 // Same visibility rule as the code column.
-                if (linea.Producto == null || linea.Producto.TrackingMode != TipoTracking.Ninguno)
+                if (linea.Producto == null || linea.Producto.TrackingMode != TipoTracking.None)
                 {
                     builder.OpenElement(211, "input");
                     builder.AddAttribute(212, "type", "date");
@@ -661,7 +661,7 @@ namespace Brimezo.Client.Pages.inventario
             }
             // The null-forgiving access holds because the product check above already returned if
             // any line lacked a product.
-            if (Lineas.Any(x => x.Producto!.TrackingMode != TipoTracking.Ninguno && string.IsNullOrWhiteSpace(x.Codigo)))
+            if (Lineas.Any(x => x.Producto!.TrackingMode != TipoTracking.None && string.IsNullOrWhiteSpace(x.Codigo)))
             {
                 await mostrarMensajes.MostrarMensajeError("Los productos con seguimiento requieren un código de lote o serie");
                 return;
@@ -691,7 +691,7 @@ namespace Brimezo.Client.Pages.inventario
                         ProductoId = x.Producto!.ProductoId,
                         Cantidad = x.Cantidad,
                         CostoUnitario = x.CostoUnitario,
-                        TipoTracking = x.Producto.TrackingMode != TipoTracking.Ninguno ? x.Producto.TrackingMode : null,
+                        TipoTracking = x.Producto.TrackingMode != TipoTracking.None ? x.Producto.TrackingMode : null,
                         Codigo = x.Codigo,
                         FechaCaducidad = x.FechaCaducidad
                     }).ToList()

@@ -157,7 +157,7 @@ namespace Brimezo.Client.Pages.inventario
 
                 // Lots appear only for tracked products with at least one row. For SIN_TRACKING
                 // products, CargarLotes leaves the list empty anyway.
-                if (ProductoSeleccionado.TrackingMode != TipoTracking.SIN_TRACKING && Lotes.Count > 0)
+                if (ProductoSeleccionado.TrackingMode != TipoTracking.None && Lotes.Count > 0)
                 {
                     builder.OpenRegion(17);
                     RenderLotes(builder);
@@ -356,7 +356,7 @@ namespace Brimezo.Client.Pages.inventario
                         contenido.OpenElement(28, "td");
                         // Serial status applies only to serial rows. Lot rows get an empty cell so
                         // the columns stay aligned.
-                        if (l.Tipo == TipoTracking.SERIE)
+                        if (l.Tipo == TipoTracking.Serial)
                         {
                             contenido.OpenElement(29, "span");
                             // EstadoBadge supplies the class suffix; for example, Reservado gives
@@ -663,7 +663,7 @@ namespace Brimezo.Client.Pages.inventario
         {
             // Untracked products skip the request and get an empty list, which also hides the lots
             // section.
-            if (ProductoSeleccionado.TrackingMode == TipoTracking.SIN_TRACKING)
+            if (ProductoSeleccionado.TrackingMode == TipoTracking.None)
             {
                 Lotes = new List<LoteSerialResumenDTO>();
                 return;
@@ -748,8 +748,8 @@ namespace Brimezo.Client.Pages.inventario
         {
             EstadoSerial.Disponible => "success",
             EstadoSerial.Reservado => "warning",
-            EstadoSerial.Consumido => "secondary",
-            EstadoSerial.Dañado => "danger",
+            EstadoSerial.Vendido => "secondary",
+            EstadoSerial.Bajacontable => "danger",
             _ => "secondary"
         };
     }

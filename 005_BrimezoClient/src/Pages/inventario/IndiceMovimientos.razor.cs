@@ -62,12 +62,12 @@ namespace Brimezo.Client.Pages.inventario
             var opcionesTipo = new (TipoDeOperacion Tipo, string Texto)[]
             {
                 (TipoDeOperacion.Traspaso, "Traspaso"),
-                (TipoDeOperacion.Merma, "Merma"),
-                (TipoDeOperacion.Faltante, "Faltante"),
-                (TipoDeOperacion.Sobrante, "Sobrante"),
+                (TipoDeOperacion.AjusteMerma, "Merma"),
+                (TipoDeOperacion.AjusteFaltante, "Faltante"),
+                (TipoDeOperacion.AjusteSobrante, "Sobrante"),
                 (TipoDeOperacion.DevolucionCliente, "Devolución cliente"),
                 (TipoDeOperacion.DevolucionProveedor, "Devolución proveedor"),
-                (TipoDeOperacion.VentaMenudeo, "Venta")
+                (TipoDeOperacion.Venta, "Venta")
             };
 
             void AgregarIcono(RenderTreeBuilder b, string icono)
@@ -291,12 +291,12 @@ namespace Brimezo.Client.Pages.inventario
         private static string BadgeClase(TipoDeOperacion t) => t switch
         {
             TipoDeOperacion.Traspaso => "badge-soft-info",
-            TipoDeOperacion.Merma => "badge-soft-danger",
-            TipoDeOperacion.Faltante => "badge-soft-danger",
-            TipoDeOperacion.Sobrante => "badge-soft-success",
+            TipoDeOperacion.AjusteMerma => "badge-soft-danger",
+            TipoDeOperacion.AjusteFaltante => "badge-soft-danger",
+            TipoDeOperacion.AjusteSobrante => "badge-soft-success",
             TipoDeOperacion.DevolucionCliente => "badge-soft-success",
             TipoDeOperacion.DevolucionProveedor => "badge-soft-warning",
-            TipoDeOperacion.VentaMenudeo => "badge-soft-primary",
+            TipoDeOperacion.Venta => "badge-soft-primary",
             _ => "badge-soft-secondary"
         };
     }

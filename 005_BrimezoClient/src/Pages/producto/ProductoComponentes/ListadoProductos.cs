@@ -47,7 +47,7 @@ namespace Brimezo.Client.Pages.producto.ProductoComponentes
 
         protected static string ColorStatus(Producto producto) => producto.StatusdelProducto switch
         {
-            StatusdelProducto.Activo => "badge-success",
+            StatusdelProducto.EnVenta => "badge-success",
             StatusdelProducto.Nuevo => "badge-info",
             _ => ""
         };

@@ -49,7 +49,7 @@ namespace Brimezo.Client.Pages.producto.ProductoComponentes
             // badge has no colour class.
             switch (producto.StatusdelProducto)
             {
-                case StatusdelProducto.Activo:
+                case StatusdelProducto.EnVenta:
                     ColorStatus = "badge-success";
                     break;
                 case StatusdelProducto.Nuevo:
