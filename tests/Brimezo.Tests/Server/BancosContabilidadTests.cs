@@ -206,7 +206,7 @@ public class BancosContabilidadTests(ServidorFixture servidor)
             var db = alcance.ServiceProvider.GetRequiredService<ApplicationDbContext>();
             db.Pagos.Add(new Pago
             {
-                PagoId = Guid.NewGuid(), FechaPago = DateTime.Today, EfectoDelPago = EfectoDelPago.Cobro, DetalledePagos = [new DetallePago { DetallePagoId = Guid.NewGuid(), ImportePagado = 1160m }],
+                PagoId = Guid.NewGuid(), FechaPago = DateTime.Today, EfectoDelPago = EfectoDelPago.debe, DetalledePagos = [new DetallePago { DetallePagoId = Guid.NewGuid(), ImportePagado = 1160m }],
                 Cliente = new Cliente { ClienteId = Guid.NewGuid(), InquilinoId = empresa, Nombre = "Juan Pérez", Rfc = "PEJJ800101AB1", Activo = true },
             });
             await db.SaveChangesAsync();

@@ -72,7 +72,7 @@ namespace Brimezo.Server.Controllers.CajaChica
                 .GroupBy(_ => 1)
                 .Select(g => new
                 {
-                    Entradas = g.Where(x => x.Tipo == TipoMovimientoCaja.Entrada).Sum(x => (decimal?)x.Monto) ?? 0,
+                    Entradas = g.Where(x => x.Tipo == TipoMovimientoCaja.Fondeo).Sum(x => (decimal?)x.Monto) ?? 0,
                     Gastos   = g.Where(x => x.Tipo == TipoMovimientoCaja.Gasto).Sum(x => (decimal?)x.Monto) ?? 0,
                     Ajustes  = g.Where(x => x.Tipo == TipoMovimientoCaja.Ajuste).Sum(x => (decimal?)x.Monto) ?? 0,
                     Ultimo   = g.Max(x => (DateTime?)x.FechaPago),

@@ -329,7 +329,7 @@ namespace Brimezo.Server.Controllers.Conciliacion
                 return BadRequest("El patrón de la regla es requerido (texto a buscar en el concepto)");
             }
 
-            if (dto.Accion == AccionReglaClasificacion.ClasificarCuenta)
+            if (dto.Accion == AccionReglaClasificacion.CuentaContable)
             {
                 if (dto.CuentaContableId == null)
                 {
@@ -378,7 +378,7 @@ namespace Brimezo.Server.Controllers.Conciliacion
             regla.Accion = dto.Accion;
             // The account is kept only for ClasificarCuenta, so switching a rule to another action
             // drops any stale account.
-            regla.CuentaContableId = dto.Accion == AccionReglaClasificacion.ClasificarCuenta ? dto.CuentaContableId : null;
+            regla.CuentaContableId = dto.Accion == AccionReglaClasificacion.CuentaContable ? dto.CuentaContableId : null;
             // A blank reason is stored as null instead of an empty string.
             regla.Motivo = string.IsNullOrWhiteSpace(dto.Motivo) ? null : dto.Motivo.Trim();
             regla.Activa = dto.Activa;

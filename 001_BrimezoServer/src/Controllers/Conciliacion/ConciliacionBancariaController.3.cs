@@ -92,7 +92,7 @@ public partial class ConciliacionBancariaController : ControllerBase
 
             // Any action other than clasificar is handled as ignore. Clearing the ledger account
             // keeps the line out of GenerarPolizas, which requires CuentaContableId.
-            if (regla.Accion != AccionReglaClasificacion.clasificar)
+            if (regla.Accion != AccionReglaClasificacion.CuentaContable)
             {
                 // Solo estas quedan en ignorados (con su motivo); no se generan pólizas.
                 mov.Estado = EstadoMovimientoBancario.Ignorado;

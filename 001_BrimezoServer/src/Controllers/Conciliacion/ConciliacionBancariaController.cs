@@ -266,7 +266,7 @@ namespace Brimezo.Server.Controllers.Conciliacion
                         : null,
                     CuentaContraparte = mov.CuentaContraparte,
                     BancoContraparte = mov.BancoContraparte,
-                    Estado = EstadoMovimientoBancario.Nuevo,
+                    Estado = EstadoMovimientoBancario.Pendiente,
                     HashMovimiento = hash
                 });
             }

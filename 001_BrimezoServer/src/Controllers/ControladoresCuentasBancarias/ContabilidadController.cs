@@ -155,7 +155,7 @@ public class ContabilidadController : ControllerBase
 
         // Only payments whose effect is Cobro are taken, and the tenant is matched through the
         // payment's client.
-        var cobros = context.Pagos.Where(x => x.Cliente.InquilinoId == inquilinoId && x.EfectoDelPago == EfectoDelPago.Cobro);
+        var cobros = context.Pagos.Where(x => x.Cliente.InquilinoId == inquilinoId && x.EfectoDelPago == EfectoDelPago.debe);
         var resultado = new SincronizacionLoteResultadoDTO
         {
             Saltar = saltar,

@@ -373,7 +373,7 @@ namespace Brimezo.Server.Controllers.ControladoresCuentasBancarias
                     AgregarBitacora(
                         cuenta,
                         user.Id,
-                        AccionCuentaBancaria.Alta,
+                        AccionCuentaBancaria.Creada,
                         null,
                         cuenta.Estado.ToString(),
                         dto.Comentario ?? "Cuenta bancaria registrada.");
@@ -474,7 +474,7 @@ namespace Brimezo.Server.Controllers.ControladoresCuentasBancarias
                     AgregarBitacora(
                         cuenta,
                         user.Id,
-                        AccionCuentaBancaria.Edicion,
+                        AccionCuentaBancaria.Actualizada,
                         cuenta.Estado.ToString(),
                         cuenta.Estado.ToString(),
                         dto.Comentario ?? "Datos de la cuenta bancaria actualizados.");
@@ -489,7 +489,7 @@ namespace Brimezo.Server.Controllers.ControladoresCuentasBancarias
                         AgregarBitacora(
                             cuenta,
                             user.Id,
-                            AccionCuentaBancaria.CambioPredeterminada,
+                            AccionCuentaBancaria.PredeterminadaCambiada,
                             eraPredeterminada ? "Predeterminada" : "Normal",
                             dto.EsPredeterminada ? "Predeterminada" : "Normal",
                             dto.Comentario ?? "Configuración de cuenta predeterminada actualizada.");
@@ -601,7 +601,7 @@ namespace Brimezo.Server.Controllers.ControladoresCuentasBancarias
             AgregarBitacora(
                 cuenta,
                 user.Id,
-                AccionCuentaBancaria.CambioEstado,
+                AccionCuentaBancaria.EstadoCambiado,
                 estadoAnterior.ToString(),
                 cuenta.Estado.ToString(),
                 dto.Comentario.Trim());
@@ -697,7 +697,7 @@ namespace Brimezo.Server.Controllers.ControladoresCuentasBancarias
             AgregarBitacora(
                 cuenta,
                 user.Id,
-                AccionCuentaBancaria.CorteRegistrado,
+                AccionCuentaBancaria.CorteConciliacionRegistrado,
                 valorAnterior,
                 $"{dto.Fecha:yyyy-MM-dd} | {dto.Saldo:N2}",
                 dto.Comentario.Trim());
@@ -787,14 +787,14 @@ namespace Brimezo.Server.Controllers.ControladoresCuentasBancarias
 
             // State and purpose are forced, whatever the body contained.
             cuenta.Estado = EstadoCuentaBancaria.Activa;
-            cuenta.Proposito = PropositoCuentaBancaria.General;
+            cuenta.Proposito = PropositoCuentaBancaria.OperacionGeneral;
 
             context.CuentasBancarias.Add(cuenta);
 
             AgregarBitacora(
                 cuenta,
                 user.Id,
-                AccionCuentaBancaria.Alta,
+                AccionCuentaBancaria.Creada,
                 null,
                 cuenta.Estado.ToString(),
                 "Cuenta registrada desde el formulario heredado.");
@@ -946,7 +946,7 @@ namespace Brimezo.Server.Controllers.ControladoresCuentasBancarias
             AgregarBitacora(
                 cuenta,
                 user.Id,
-                AccionCuentaBancaria.Edicion,
+                AccionCuentaBancaria.Actualizada,
                 cuenta.Estado.ToString(),
                 cuenta.Estado.ToString(),
                 "Cuenta actualizada desde el formulario heredado.");
@@ -1124,7 +1124,7 @@ namespace Brimezo.Server.Controllers.ControladoresCuentasBancarias
             AgregarBitacora(
                 cuenta,
                 userId,
-                AccionCuentaBancaria.CambioEstado,
+                AccionCuentaBancaria.EstadoCambiado,
                 estadoAnterior.ToString(),
                 cuenta.Estado.ToString(),
                 comentario);

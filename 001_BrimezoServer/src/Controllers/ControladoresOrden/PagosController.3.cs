@@ -82,7 +82,7 @@ public partial class PagosController : ControllerBase
             // and 50 on one such payment give 150. Payments with other effects still feed the
             // invoiced total.
             var totalPagadoXmlIndividual = pagosCuenta
-                .Where(p => p.EfectoDelPago == EfectoDelPago.Cobro)
+                .Where(p => p.EfectoDelPago == EfectoDelPago.debe)
                 .Sum(p => p.DetalledePagos?.Sum(d => d.ImportePagado) ?? 0);
 
             // Only details whose Orden is accepted count. Grouping by document key counts a

@@ -186,8 +186,8 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 ModalidaddePago = dto.ModalidaddePago,
                 Comentarios = dto.Comentarios,
                 EfectoDelPago = cliente.ClienteProveedor == ClienteProveedor.Proveedor
-                    ? EfectoDelPago.Salida
-                    : EfectoDelPago.Entrada,
+                    ? EfectoDelPago.haber
+                    : EfectoDelPago.debe,
                 DetalledePagos = detalles
             };
             context.Pagos.Add(mov);

@@ -62,7 +62,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             if (cuenta is null)
                 return BadRequest("La cuenta bancaria seleccionada no existe o no pertenece a la empresa actual");
 
-            if (cuenta.Estado != EstadoCuentaBancaria.Activo)
+            if (cuenta.Estado != EstadoCuentaBancaria.Activa)
                 return BadRequest("La cuenta bancaria debe estar activa para registrar pagos");
 
             var ordenIds = dto.Detalles.Select(x => x.OrdenId).Distinct().ToList();
@@ -188,8 +188,8 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 return BadRequest("El cliente del pago no existe o no pertenece a esta empresa");
 
             pago.EfectoDelPago = cliente.ClienteProveedor == ClienteProveedor.Proveedor
-                ? EfectoDelPago.Egreso
-                : EfectoDelPago.Ingreso;
+                ? EfectoDelPago.haber
+                : EfectoDelPago.debe;
             pago.Cliente = null;
 
             if (pago.CuentasBancarias is null)
@@ -203,7 +203,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             if (cuenta is null)
                 return BadRequest("La cuenta bancaria seleccionada no existe o no pertenece a la empresa actual");
 
-            if (cuenta.Estado != EstadoCuentaBancaria.Activo)
+            if (cuenta.Estado != EstadoCuentaBancaria.Activa)
                 return BadRequest("La cuenta bancaria debe estar activa para registrar pagos");
 
             pago.CuentasBancariasId = cuentaId;

@@ -63,7 +63,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             // the response.
             var pagos = await context.Pagos
                 .AsNoTracking()
-                .Where(p => p.Cliente.InquilinoId == ctx.InquilinoId && p.EfectoDelPago == Brimezo.Shared.Models.Ordenes.EfectoDelPago.CP)
+                .Where(p => p.Cliente.InquilinoId == ctx.InquilinoId && p.EfectoDelPago == Brimezo.Shared.Models.Ordenes.EfectoDelPago.debe)
                 .Where(p => p.FechaPago != null && p.FechaPago.Value >= desde && p.FechaPago.Value < hastaExclusivo)
                 .Include(p => p.Cliente)
                 .Include(p => p.FormadePago)
@@ -123,7 +123,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 : await context.DetallePago
                     .AsNoTracking()
                     .Where(d => d.Pago.Cliente.InquilinoId == ctx.InquilinoId)
-                    .Where(d => d.Pago.EfectoDelPago == Brimezo.Shared.Models.Ordenes.EfectoDelPago.CP)
+                    .Where(d => d.Pago.EfectoDelPago == Brimezo.Shared.Models.Ordenes.EfectoDelPago.debe)
                     .Where(d =>
                         (d.FacturaOrdenId.HasValue && facturaIds.Contains(d.FacturaOrden!.FacturaId)) ||
                         (d.FacturaOrdenId == null && d.OrdenId != null && d.Orden!.FacturaId != null && facturaIds.Contains(d.Orden.FacturaId.Value)))

@@ -61,7 +61,7 @@ public class ConciliacionMatcher : IConciliacionMatcher
             .AsNoTracking()
             .Where(x => x.InquilinoId == inquilinoId
                         && x.ImportacionEstadoCuentaId == importacionId
-                        && x.Estado == EstadoMovimientoBancario.NoConciliado
+                        && x.Estado == EstadoMovimientoBancario.Pendiente
                         && x.Deposito != null)
             .OrderBy(x => x.Fecha)
             .ToListAsync();
@@ -88,7 +88,7 @@ public class ConciliacionMatcher : IConciliacionMatcher
             .Include(x => x.DetalledePagos)
             .Include(x => x.Cliente)
             .Where(x => x.Cliente.InquilinoId == inquilinoId
-                        && x.EfectoDelPago == EfectoDelPago.Ingreso
+                        && x.EfectoDelPago == EfectoDelPago.debe
                         && !x.PagoConfirmado)
             .ToListAsync();
 
@@ -226,7 +226,7 @@ public class ConciliacionMatcher : IConciliacionMatcher
                 ReglaId = regla.ReglaClasificacionBancariaId,
                 AccionRegla = regla.Accion,
                 CuentaContableNombre = regla.CuentaContable?.Nombre,
-                Motivo = regla.Accion == AccionReglaClasificacion.AplicarACuentaContable
+                Motivo = regla.Accion == AccionReglaClasificacion.CuentaContable
                     ? $"Regla \"{regla.Patron}\": aplicar a la cuenta contable {regla.CuentaContable?.Nombre}"
                     : $"Regla \"{regla.Patron}\": ignorar{(string.IsNullOrWhiteSpace(regla.Motivo) ? string.Empty : $" ({regla.Motivo})")}"
             };

@@ -119,7 +119,7 @@ namespace Brimezo.Server.Services.Contabilidad
 
             // A missing payment, or one whose effect is not Cobro, leaves the target list empty.
             // Every entry in force for it is then reversed.
-            if (pago != null && pago.EfectoDelPago == EfectoDelPago.Cobro)
+            if (pago != null && pago.EfectoDelPago == EfectoDelPago.debe)
             {
                 var snapshot = await CargarPagoSnapshotAsync(pago, inquilinoId, motor, overrides);
 
@@ -493,7 +493,7 @@ namespace Brimezo.Server.Services.Contabilidad
                 .ToHashSet();
 
             var pagos = await context.DetallePago.AsNoTracking()
-                .Where(x => x.OrdenId == ordenId && x.Pago.EfectoDelPago == EfectoDelPago.Cobro)
+                .Where(x => x.OrdenId == ordenId && x.Pago.EfectoDelPago == EfectoDelPago.debe)
                 .Select(x => new
                 {
                     x.DetallePagoId,

@@ -149,8 +149,8 @@ public static class LocalRestaurantBootstrap
         // MXN may have been staged but not saved by AddReferenceCatalogs, so the tracked entities
         // are searched before the database query.
         var mxn = db.Moneda.Local.FirstOrDefault(x => x.NombreMoneda == "MXN") ?? await db.Moneda.FirstAsync(x => x.NombreMoneda == "MXN");
-        var account = new CuentasContables { CuentasContablesId = Guid.NewGuid(), InquilinoId = tenantId, Nombre = CashName, Numero = 1.0m, Nivel = 3, NiveldeCuenta = NiveldeCuenta.Alias, Naturaleza = Naturaleza.Deudora, Clasificacion = Clasificacion.Activo, TipodeCuenta = TipodeCuenta.PerteneceABanco, Es_requerido = false };
-        var bank = new CuentasBancarias { CuentasBancariasId = Guid.NewGuid(), InquilinoId = tenantId, Nombre = CashName, Bancos = cash, CuentasContables = account, Moneda = mxn, Estado = EstadoCuentaBancaria.Activa, Proposito = PropositoCuentaBancaria.EntradasYSalidas };
+        var account = new CuentasContables { CuentasContablesId = Guid.NewGuid(), InquilinoId = tenantId, Nombre = CashName, Numero = 1.0m, Nivel = 3, NiveldeCuenta = NiveldeCuenta.Auxiliar, Naturaleza = Naturaleza.Deudora, Clasificacion = Clasificacion.Activo, TipodeCuenta = TipodeCuenta.Balance, Es_requerido = false };
+        var bank = new CuentasBancarias { CuentasBancariasId = Guid.NewGuid(), InquilinoId = tenantId, Nombre = CashName, Bancos = cash, CuentasContables = account, Moneda = mxn, Estado = EstadoCuentaBancaria.Activa, Proposito = PropositoCuentaBancaria.OperacionGeneral };
         // The log records the new Activa state and the admin who created the account.
         bank.Bitacora.Add(new CuentaBancariaBitacora { CuentaBancariaBitacoraId = Guid.NewGuid(), InquilinoId = tenantId, Accion = AccionCuentaBancaria.Creada, EstadoNuevo = bank.Estado.ToString(), Fecha = DateTime.Now, UsuarioId = userId, Comentario = "Configuración local inicial de efectivo, saldo cero; sin institución bancaria ni datos fiscales." });
         db.CuentasBancarias.Add(bank);

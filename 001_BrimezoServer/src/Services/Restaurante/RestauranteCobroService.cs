@@ -34,7 +34,7 @@ public class RestauranteCobroService(ApplicationDbContext db, IFolioService foli
     /// for clave "28". Cobrar applies the same account and Formas filters, so these lists match
     /// what it accepts.
     /// </summary>
-    public async Task<OpcionesCobroRestauranteDTO> Opciones(Guid tenant, CancellationToken ct) { return new() { CuentasBancarias = await db.CuentasBancarias.AsNoTracking().Where(x => x.InquilinoId == tenant && x.Estado == Shared.Models.CuentasparaBancos.EstadoCuentaBancaria.Activo && x.Moneda!.NombreMoneda == "MXN").OrderByDescending(x => x.EsPredeterminada).ThenBy(x => x.Nombre).Select(x => new OpcionCobroDTO(x.CuentasBancariasId, x.Nombre, LocalRestaurantBootstrap.NombreCaja(x.Nombre), x.BancosId == LocalRestaurantBootstrap.CashBankId)).ToListAsync(ct), FormasdePago = await db.FormasdePago.AsNoTracking().Where(x => Formas.Contains(x.ClaveFormaPago)).OrderBy(x => x.ClaveFormaPago).Select(x => new OpcionCobroDTO(x.FormadePagoId, x.ClaveFormaPago + " · " + x.Descripcion, x.Descripcion, x.ClaveFormaPago == "28")).ToListAsync(ct) }; }
+    public async Task<OpcionesCobroRestauranteDTO> Opciones(Guid tenant, CancellationToken ct) { return new() { CuentasBancarias = await db.CuentasBancarias.AsNoTracking().Where(x => x.InquilinoId == tenant && x.Estado == Shared.Models.CuentasparaBancos.EstadoCuentaBancaria.Activa && x.Moneda!.NombreMoneda == "MXN").OrderByDescending(x => x.EsPredeterminada).ThenBy(x => x.Nombre).Select(x => new OpcionCobroDTO(x.CuentasBancariasId, x.Nombre, LocalRestaurantBootstrap.NombreCaja(x.Nombre), x.BancosId == LocalRestaurantBootstrap.CashBankId)).ToListAsync(ct), FormasdePago = await db.FormasdePago.AsNoTracking().Where(x => Formas.Contains(x.ClaveFormaPago)).OrderBy(x => x.ClaveFormaPago).Select(x => new OpcionCobroDTO(x.FormadePagoId, x.ClaveFormaPago + " · " + x.Descripcion, x.Descripcion, x.ClaveFormaPago == "28")).ToListAsync(ct) }; }
     /// <summary>
     /// Failures surface as RestauranteException, some with a status code: 404 for a missing
     /// service, 409 for stale or conflicting state, 503 for an unconfirmed save.
@@ -87,7 +87,7 @@ public class RestauranteCobroService(ApplicationDbContext db, IFolioService foli
                 if (await db.Productos.CountAsync(x => x.InquilinoId == tenant && x.Es_Servicio && productIds.Contains(x.ProductoId), ct) != productIds.Count) throw new RestauranteException("Revisa los productos del servicio; no se generarán ventas con productos ajenos o que requieren inventario.", 409);
                 bool cliente = await db.Clientes.AnyAsync(x => x.ClienteId == r.ClienteId && x.InquilinoId == tenant && x.Activo && x.ClienteProveedor == Shared.Models.ClienteModel.ClienteProveedor.Cliente, ct); if (!cliente) throw new RestauranteException("El cliente no está activo en esta empresa.");
                 var destino = await db.CuentasBancarias.Include(x => x.Moneda).SingleOrDefaultAsync(x => x.CuentasBancariasId == r.CuentaDestinoId && x.InquilinoId == tenant, ct);
-                if (destino is null || destino.Estado != Shared.Models.CuentasparaBancos.EstadoCuentaBancaria.Activo || destino.Moneda?.NombreMoneda != "MXN") throw new RestauranteException("Selecciona una cuenta activa en MXN de esta empresa.");
+                if (destino is null || destino.Estado != Shared.Models.CuentasparaBancos.EstadoCuentaBancaria.Activa || destino.Moneda?.NombreMoneda != "MXN") throw new RestauranteException("Selecciona una cuenta activa en MXN de esta empresa.");
                 // The payment form is looked up globally but restricted to Formas.
                 var forma = await db.FormasdePago.SingleOrDefaultAsync(x => x.FormadePagoId == r.FormaPagoId, ct); if (forma is null || !Formas.Contains(forma.ClaveFormaPago)) throw new RestauranteException("Forma de pago no admitida.");
                 // The local cash-box account accepts only clave "01".
@@ -115,7 +115,7 @@ public class RestauranteCobroService(ApplicationDbContext db, IFolioService foli
                 var pago = new Pago { 
                     PagoId = Guid.NewGuid(), ClienteId = r.ClienteId, FechaPago = ahora, FolioPago = await Folio(tenant, Shared.Models.Configuraciones.TipoDeConcepto.FolioPagos), 
                     CuentasBancariasId = destino.CuentasBancariasId, BancosId = destino.BancosId == LocalRestaurantBootstrap.CashBankId ? null : destino.BancosId, MonedaId = destino.MonedaId, 
-                    FormadePagoId = forma.FormadePagoId, EfectoDelPago = EfectoDelPago.Ingreso, ModalidaddePago = forma.ClaveFormaPago switch { "01" => ModalidaddePago.Efectivo, "03" => ModalidaddePago.Transferencia, "04" => ModalidaddePago.TarjetaCredito, _ => ModalidaddePago.Otro }, 
+                    FormadePagoId = forma.FormadePagoId, EfectoDelPago = EfectoDelPago.debe, ModalidaddePago = forma.ClaveFormaPago switch { "01" => ModalidaddePago.Efectivo, "03" => ModalidaddePago.Transferencia, "04" => ModalidaddePago.TarjetaCredito, _ => ModalidaddePago.Otro }, 
                     Comentarios = orden.Comentario + (r.Referencia.Length == 0 ? "" : " · Ref: " + r.Referencia), 
                     DetalledePagos = [new() { DetallePagoId = Guid.NewGuid(), Orden = orden, ImportePagado = total }] 
                 };

@@ -7,6 +7,5 @@ public enum TipoMovimientoCaja
 {
     Fondeo,
     Gasto,
-    Ajuste,
-    Entrada = Fondeo
+    Ajuste
 }

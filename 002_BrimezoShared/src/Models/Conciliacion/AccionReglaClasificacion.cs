@@ -8,9 +8,5 @@ public enum AccionReglaClasificacion
 {
     CuentaContable,
     Ignorar,
-    ComplementoPago,
-    ClasificarCuenta = CuentaContable,
-    clasificar = CuentaContable,
-    AplicarACuentaContable = CuentaContable,
-    CategorizarComoEgreso = CuentaContable
+    ComplementoPago
 }

@@ -10,13 +10,5 @@ public enum EstadoMovimientoBancario
     Clasificado,
     Conciliado,
     Ignorado,
-    Contabilizado,
-    Nuevo = Pendiente,
-    PendientesdeProcesar = Pendiente,
-    NoConciliado = Pendiente,
-    PendienteConciliar = Pendiente,
-    SinConfirmar = Pendiente,
-    EnRevision = Clasificado,
-    ConciliadoSistema = Conciliado,
-    Procesado = Contabilizado
+    Contabilizado
 }

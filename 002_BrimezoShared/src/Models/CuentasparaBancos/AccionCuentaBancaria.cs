@@ -13,14 +13,5 @@ public enum AccionCuentaBancaria
     Actualizada,
     EstadoCambiado,
     PredeterminadaCambiada,
-    CorteConciliacionRegistrado,
-    Alta = Creada,
-    Creacion = Creada,
-    Edicion = Actualizada,
-    Actualizacion = Actualizada,
-    CambioEstado = EstadoCambiado,
-    CambioPredeterminada = PredeterminadaCambiada,
-    PredeterminadaActualizada = PredeterminadaCambiada,
-    CorteRegistrado = CorteConciliacionRegistrado,
-    Conciliacion = CorteConciliacionRegistrado
+    CorteConciliacionRegistrado
 }

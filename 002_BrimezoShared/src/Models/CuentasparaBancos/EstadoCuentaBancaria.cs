@@ -15,6 +15,5 @@ public enum EstadoCuentaBancaria
     /// <summary>Bloqueada temporalmente. No acepta nuevas transacciones.</summary>
     Congelada,
     /// <summary>Cerrada permanentemente. No admite reactivación.</summary>
-    Cerrada,
-    Activo = Activa
+    Cerrada
 }

@@ -7,8 +7,6 @@ namespace Brimezo.Shared.Models.CuentasparaBancos
     {
         Titulo,
         Mayor,
-        Auxiliar,
-        Principal = Titulo,
-        Alias = Auxiliar
+        Auxiliar
     }
 }

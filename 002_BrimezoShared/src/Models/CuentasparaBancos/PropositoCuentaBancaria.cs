@@ -12,9 +12,5 @@ public enum PropositoCuentaBancaria
     PagosProveedores,
     Nomina,
     Impuestos,
-    Ahorro,
-    Operacion = OperacionGeneral,
-    General = OperacionGeneral,
-    EntradasYSalidas = OperacionGeneral,
-    Pagos = PagosProveedores
+    Ahorro
 }

@@ -6,7 +6,6 @@ namespace Brimezo.Shared.Models.CuentasparaBancos
     public enum TipodeCuenta
     {
         Balance,
-        Resultados,
-        PerteneceABanco = Balance
+        Resultados
     }
 }

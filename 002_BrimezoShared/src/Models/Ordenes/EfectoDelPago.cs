@@ -6,13 +6,6 @@ namespace Brimezo.Shared.Models.Ordenes
     public enum EfectoDelPago
     {
         debe,
-        haber,
-        Ingreso = debe,
-        Cobro = debe,
-        Entrada = debe,
-        CP = debe,
-        AFavor = debe,
-        Egreso = haber,
-        Salida = haber
+        haber
     }
 }

@@ -94,7 +94,7 @@ public partial class ConciliacionBancaria : ComponentBase
 
         // Only the expense action uses an account; for every other action the id is cleared so a
         // stale choice is not saved with the rule.
-        if (ReglaForm.Accion == AccionReglaClasificacion.CategorizarComoEgreso)
+        if (ReglaForm.Accion == AccionReglaClasificacion.CuentaContable)
         {
             ReglaForm.CuentaContableId = CuentaContableForm?.CuentasContablesId;
             if (ReglaForm.CuentaContableId is null)
@@ -256,7 +256,7 @@ public partial class ConciliacionBancaria : ComponentBase
     {
         // Snapshot taken before the confirm dialog, so the count in the prompt is the number of
         // movements that will be posted.
-        var pendientes = Retiros.Where(x => x.Estado == EstadoMovimientoBancario.PendienteConciliar).ToList();
+        var pendientes = Retiros.Where(x => x.Estado == EstadoMovimientoBancario.Pendiente).ToList();
         if (!await JS.InvokeAsync<bool>("confirm", $"¿Marcar los {pendientes.Count} retiros pendientes como egresos?"))
         {
             return;

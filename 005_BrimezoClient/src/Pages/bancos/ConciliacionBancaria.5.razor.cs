@@ -122,7 +122,7 @@ public partial class ConciliacionBancaria
         builder.OpenElement(362, "td");
         builder.AddAttribute(363, "class", "align-middle");
 
-        if (m.Estado == EstadoMovimientoBancario.ConciliadoSistema)
+        if (m.Estado == EstadoMovimientoBancario.Conciliado)
         {
             builder.OpenElement(364, "span");
             builder.AddAttribute(365, "class", "badge badge-soft-success");
@@ -144,7 +144,7 @@ public partial class ConciliacionBancaria
             builder.AddContent(374, m.MotivoIgnorado);
             builder.CloseElement();
         }
-        else if (m.Estado == EstadoMovimientoBancario.EnRevision)
+        else if (m.Estado == EstadoMovimientoBancario.Clasificado)
         {
             builder.OpenElement(375, "span");
             builder.AddAttribute(376, "class", "badge badge-soft-info");
@@ -208,7 +208,7 @@ public partial class ConciliacionBancaria
         {
             builder.AddMarkupContent(401, "<span class=\"spinner-border spinner-border-sm text-primary\" role=\"status\"></span>");
         }
-        else if (m.Estado == EstadoMovimientoBancario.SinConfirmar)
+        else if (m.Estado == EstadoMovimientoBancario.Pendiente)
         {
             // The null-conditional makes a missing suggestion fall through all three branches,
             // leaving just the manual and ignore buttons.

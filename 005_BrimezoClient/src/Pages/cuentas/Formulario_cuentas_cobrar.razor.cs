@@ -49,7 +49,7 @@ namespace Brimezo.Client.Pages.cuentas
         /// </summary>
         Pago pago = new Pago
         {
-            EfectoDelPago = EfectoDelPago.Cobro,
+            EfectoDelPago = EfectoDelPago.debe,
             DetalledePagos = new List<DetallePago>()
         };
 

@@ -39,7 +39,7 @@ public class Formulario_cuentas_pagos : ComponentBase
     /// </summary>
     private Pago pago = new()
     {
-        EfectoDelPago = EfectoDelPago.Egreso,
+        EfectoDelPago = EfectoDelPago.haber,
         DetalledePagos = []
     };
 

@@ -70,7 +70,7 @@ namespace Brimezo.Client.Pages.cuentas
         /// </summary>
         private Pago pago = new()
         {
-            EfectoDelPago = EfectoDelPago.AFavor,
+            EfectoDelPago = EfectoDelPago.debe,
             ModalidaddePago = ModalidaddePago.Pago,
             DetalledePagos = new List<DetallePago>()
         };

@@ -240,9 +240,9 @@ public class DetalleCuentaBancaria : ComponentBase
     /// </summary>
     private static string NombreProposito(PropositoCuentaBancaria proposito) => proposito switch
     {
-        PropositoCuentaBancaria.Operacion => "Operación general",
+        PropositoCuentaBancaria.OperacionGeneral => "Operación general",
         PropositoCuentaBancaria.Cobros => "Cobros",
-        PropositoCuentaBancaria.Pagos => "Pagos a proveedores",
+        PropositoCuentaBancaria.PagosProveedores => "Pagos a proveedores",
         PropositoCuentaBancaria.Nomina => "Nómina",
         PropositoCuentaBancaria.Impuestos => "Impuestos",
         PropositoCuentaBancaria.Ahorro => "Ahorro",
@@ -291,11 +291,11 @@ public class DetalleCuentaBancaria : ComponentBase
     /// </summary>
     private static string NombreAccion(AccionCuentaBancaria accion) => accion switch
     {
-        AccionCuentaBancaria.Creacion => "Cuenta creada",
-        AccionCuentaBancaria.Actualizacion => "Cuenta actualizada",
-        AccionCuentaBancaria.CambioEstado => "Estado cambiado",
-        AccionCuentaBancaria.PredeterminadaActualizada => "Predeterminada actualizada",
-        AccionCuentaBancaria.Conciliacion => "Corte conciliado",
+        AccionCuentaBancaria.Creada => "Cuenta creada",
+        AccionCuentaBancaria.Actualizada => "Cuenta actualizada",
+        AccionCuentaBancaria.EstadoCambiado => "Estado cambiado",
+        AccionCuentaBancaria.PredeterminadaCambiada => "Predeterminada actualizada",
+        AccionCuentaBancaria.CorteConciliacionRegistrado => "Corte conciliado",
         _ => accion.ToString()
     };
 

@@ -1225,8 +1225,7 @@ public class IndiceCuentasBancarias : ComponentBase
         b.AddAttribute(2, "value", BindConverter.FormatValue(valor));
         b.AddAttribute(3, "onchange", EventCallback.Factory.CreateBinder(this, asignar, valor));
         b.SetUpdatesAttributeName("value");
-        // Distinct: the enums' alias members (Operacion = OperacionGeneral...) would repeat an option.
-        foreach (var opcion in Enum.GetValues<TEnum>().Distinct())
+        foreach (var opcion in Enum.GetValues<TEnum>())
         {
             b.OpenElement(4, "option");
             b.AddAttribute(5, "value", (object)opcion);
@@ -1644,7 +1643,7 @@ public class IndiceCuentasBancarias : ComponentBase
     {
         PropositoCuentaBancaria.OperacionGeneral => "Operación general",
         PropositoCuentaBancaria.Cobros => "Cobros",
-        PropositoCuentaBancaria.Pagos => "Pagos a proveedores",
+        PropositoCuentaBancaria.PagosProveedores => "Pagos a proveedores",
         PropositoCuentaBancaria.Nomina => "Nómina",
         PropositoCuentaBancaria.Impuestos => "Impuestos",
         PropositoCuentaBancaria.Ahorro => "Ahorro",

@@ -57,7 +57,7 @@ namespace Brimezo.Client.Pages.cuentas.cuentascontables
         {
             CuentasContables.SubId = CuentasContablesId;
             CuentasContables.Nivel=Nivel + 1;
-            CuentasContables.NiveldeCuenta = NiveldeCuenta.Principal;
+            CuentasContables.NiveldeCuenta = NiveldeCuenta.Titulo;
 
             CuentasContables.Es_requerido = true;
         }

@@ -754,11 +754,11 @@ namespace Brimezo.Client.Pages.metodopago.pagocontrato
             // it as Egreso.
             if (ProveedorEstado.OrdenParaContrato.Cliente.ClienteProveedor == ClienteProveedor.Cliente)
             {
-                pago.EfectoDelPago = EfectoDelPago.Ingreso;
+                pago.EfectoDelPago = EfectoDelPago.debe;
             }
             else
             {
-                pago.EfectoDelPago = EfectoDelPago.Egreso;
+                pago.EfectoDelPago = EfectoDelPago.haber;
             }
             // Assigns the same list the table edits, so the amounts typed per row travel with the
             // payment without copying.
