@@ -239,12 +239,12 @@ public class WorkItemsController : ControllerBase
             tarea.FechaCompletada = DateTime.Now;
             tarea.FechaFinal = DateTime.Now;
         }
-        else if (tarea.Estado == EstadoTarea.NoAsignada || tarea.Estado == EstadoTarea.Asignada || tarea.Estado == EstadoTarea.Aceptada)
+        else if (tarea.Estado == EstadoTarea.Nueva || tarea.Estado == EstadoTarea.Asignada || tarea.Estado == EstadoTarea.Aceptada)
         {
             tarea.Estado = EstadoTarea.EnProceso;
         }
 
-        AgregarHistorial(tarea, usuario.Id, TipoEventoTarea.CambioProgreso, progresoAnterior.ToString(), dto.Progreso.ToString(), dto.Comentario);
+        AgregarHistorial(tarea, usuario.Id, TipoEventoTarea.Progreso, progresoAnterior.ToString(), dto.Progreso.ToString(), dto.Comentario);
         await context.SaveChangesAsync();
 
         return NoContent();
@@ -278,7 +278,7 @@ public class WorkItemsController : ControllerBase
 
         // Only a history entry is added; the task itself, including its last-modified user, is not
         // touched.
-        AgregarHistorial(tarea, usuario.Id, TipoEventoTarea.ComentarioAgregado, null, null, dto.Comentario.Trim());
+        AgregarHistorial(tarea, usuario.Id, TipoEventoTarea.Comentario, null, null, dto.Comentario.Trim());
         await context.SaveChangesAsync();
 
         return NoContent();
@@ -336,7 +336,7 @@ public class WorkItemsController : ControllerBase
         // anyone is still assigned.
         if (tarea.Estado != EstadoTarea.Completada && tarea.Estado != EstadoTarea.Cancelada)
         {
-            tarea.Estado = empleadosValidos.Any() ? EstadoTarea.Asignada : EstadoTarea.NoAsignada;
+            tarea.Estado = empleadosValidos.Any() ? EstadoTarea.Asignada : EstadoTarea.Nueva;
         }
 
         tarea.UltimaModificacionPorUserId = usuario.Id;

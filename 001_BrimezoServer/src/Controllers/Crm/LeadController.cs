@@ -263,7 +263,7 @@ namespace Brimezo.Server.Controllers.Crm
                 return BadRequest("Un lead convertido ya no puede cambiar de estado");
             }
 
-            if (dto.Estado == EstadoLead.NoInteresado && string.IsNullOrWhiteSpace(dto.MotivoDescarte))
+            if (dto.Estado == EstadoLead.Descartado && string.IsNullOrWhiteSpace(dto.MotivoDescarte))
             {
                 return BadRequest("El motivo de descarte es requerido");
             }
@@ -271,7 +271,7 @@ namespace Brimezo.Server.Controllers.Crm
             lead.Estado = dto.Estado;
             // The discard reason is kept only while the lead is NoInteresado; any other state
             // clears it, so a reopened lead carries no stale reason.
-            lead.MotivoDescarte = dto.Estado == EstadoLead.NoInteresado ? dto.MotivoDescarte : null;
+            lead.MotivoDescarte = dto.Estado == EstadoLead.Descartado ? dto.MotivoDescarte : null;
 
             // Only these two states count as a contact; moving back to Nuevo or to NoInteresado
             // leaves the last contact date unchanged.

@@ -226,9 +226,9 @@ namespace Brimezo.Server.Controllers.Crm
 
             // Una oportunidad nunca nace ganada ni perdida (para perdida hay un
             // endpoint dedicado /etapa que exige MotivoPerdida).
-            if (!Enum.IsDefined(typeof(EtapaOportunidad), oportunidad.Etapa) || oportunidad.Etapa == EtapaOportunidad.CerradaGanada || oportunidad.Etapa == EtapaOportunidad.CerradaPerdida)
+            if (!Enum.IsDefined(typeof(EtapaOportunidad), oportunidad.Etapa) || oportunidad.Etapa == EtapaOportunidad.Ganada || oportunidad.Etapa == EtapaOportunidad.Perdida)
             {
-                oportunidad.Etapa = EtapaOportunidad.Prospecto;
+                oportunidad.Etapa = EtapaOportunidad.Prospeccion;
             }
             // Close data is cleared, and so is the Cliente navigation. Because Add follows the
             // reachable graph, clearing Cliente keeps a client object sent in the body from being
@@ -257,7 +257,7 @@ namespace Brimezo.Server.Controllers.Crm
 
             // El cambio de etapa y el motivo de pérdida tienen su propio endpoint
             // (/etapa); este no toca la etapa del registro existente.
-            if (existente.Etapa == EtapaOportunidad.CerradaGanada || existente.Etapa == EtapaOportunidad.CerradaPerdida)
+            if (existente.Etapa == EtapaOportunidad.Ganada || existente.Etapa == EtapaOportunidad.Perdida)
             {
                 return BadRequest("No se puede editar una oportunidad ganada o perdida");
             }
@@ -313,13 +313,13 @@ namespace Brimezo.Server.Controllers.Crm
             if (!Enum.IsDefined(typeof(EtapaOportunidad), dto.Etapa)) return BadRequest("La etapa indicada no es válida");
             // The reason is checked before any field changes, so a rejected request leaves the
             // entity untouched.
-            if (dto.Etapa == EtapaOportunidad.CerradaPerdida && string.IsNullOrWhiteSpace(dto.MotivoPerdida))
+            if (dto.Etapa == EtapaOportunidad.Perdida && string.IsNullOrWhiteSpace(dto.MotivoPerdida))
             {
                 return BadRequest("Debes indicar el motivo de la pérdida");
             }
 
             oportunidad.Etapa = dto.Etapa;
-            if (dto.Etapa == EtapaOportunidad.CerradaGanada)
+            if (dto.Etapa == EtapaOportunidad.Ganada)
             {
                 // Winning stamps the close time, fixes probability at 100 and drops any loss
                 // reason sent in the DTO.
@@ -327,7 +327,7 @@ namespace Brimezo.Server.Controllers.Crm
                 oportunidad.Probabilidad = 100;
                 oportunidad.MotivoPerdida = null;
             }
-            else if (dto.Etapa == EtapaOportunidad.CerradaPerdida)
+            else if (dto.Etapa == EtapaOportunidad.Perdida)
             {
                 oportunidad.FechaCierreReal = DateTime.Now;
                 // Losing fixes probability at 0 and stores the reason already checked as

@@ -39,7 +39,7 @@ namespace Brimezo.Server.Controllers.Pendientes
             var corteHechas = hoy.AddDays(-14);
             var lista = await context.Pendientes
                 .Where(x => x.InquilinoId == inquilinoId
-                    && (x.Estado != EstadoPendiente.Terminado || x.FechaCompletado >= corteHechas))
+                    && (x.Estado != EstadoPendiente.Hecha || x.FechaCompletado >= corteHechas))
                 .Select(x => new PendienteDTO
                 {
                     PendienteId = x.PendienteId,
@@ -182,7 +182,7 @@ namespace Brimezo.Server.Controllers.Pendientes
             var estadoPrevio = pendiente.Estado;
             pendiente.Estado = dto.Estado;
 
-            if (dto.Estado == EstadoPendiente.Terminado && estadoPrevio != EstadoPendiente.Terminado)
+            if (dto.Estado == EstadoPendiente.Hecha && estadoPrevio != EstadoPendiente.Hecha)
             {
                 // Registra cuándo se completó: es lo que gobierna su vigencia en la lista.
                 pendiente.FechaCompletado = DateTime.Now;
@@ -212,7 +212,7 @@ namespace Brimezo.Server.Controllers.Pendientes
                     context.Pendientes.Add(siguiente);
                 }
             }
-            else if (dto.Estado != EstadoPendiente.Terminado)
+            else if (dto.Estado != EstadoPendiente.Hecha)
             {
                 pendiente.FechaCompletado = null;
             }
@@ -233,7 +233,7 @@ namespace Brimezo.Server.Controllers.Pendientes
             // Check-off: si viene de una orden, solo se marca completado (NO se borra).
             if (pendiente.OrdenId != null)
             {
-                pendiente.Estado = EstadoPendiente.Terminado;
+                pendiente.Estado = EstadoPendiente.Hecha;
                 pendiente.FechaCompletado = DateTime.Now;
             }
             else

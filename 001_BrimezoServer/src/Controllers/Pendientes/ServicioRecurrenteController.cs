@@ -241,10 +241,10 @@ public class ServicioRecurrenteController : ControllerBase
         // Cerrar el pendiente del mes si existe
         var pendiente = await context.Pendientes.FirstOrDefaultAsync(x =>
             x.InquilinoId == inquilinoId && x.ServicioRecurrenteId == dto.ServicioRecurrenteId &&
-            x.PeriodoAnio == dto.Anio && x.PeriodoMes == dto.Mes && x.Estado != EstadoPendiente.Completado);
+            x.PeriodoAnio == dto.Anio && x.PeriodoMes == dto.Mes && x.Estado != EstadoPendiente.Hecha);
         if (pendiente != null)
         {
-            pendiente.Estado = EstadoPendiente.Completado;
+            pendiente.Estado = EstadoPendiente.Hecha;
             pendiente.FechaCompletado = DateTime.Now;
         }
 
@@ -274,7 +274,7 @@ public class ServicioRecurrenteController : ControllerBase
         // is cleared so it reads as open again.
         var pendiente = await context.Pendientes.FirstOrDefaultAsync(x =>
             x.InquilinoId == inquilinoId && x.ServicioRecurrenteId == pago.ServicioRecurrenteId &&
-            x.PeriodoAnio == pago.Anio && x.PeriodoMes == pago.Mes && x.Estado == EstadoPendiente.Completado);
+            x.PeriodoAnio == pago.Anio && x.PeriodoMes == pago.Mes && x.Estado == EstadoPendiente.Hecha);
         if (pendiente != null)
         {
             pendiente.Estado = EstadoPendiente.Pendiente;

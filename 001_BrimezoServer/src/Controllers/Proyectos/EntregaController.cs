@@ -251,7 +251,7 @@ namespace Brimezo.Server.Controllers.Proyectos
             {
                 if (h.Estado == EstadoHerramienta.Disponible)
                 {
-                    h.Estado = EstadoHerramienta.EnTransito;
+                    h.Estado = EstadoHerramienta.EnUso;
                     context.HerramientaMovimientos.Add(new HerramientaMovimiento
                     {
                         InquilinoId = inquilinoId,
@@ -285,9 +285,9 @@ namespace Brimezo.Server.Controllers.Proyectos
                     {
                         herr.Estado = d.Condicion switch
                         {
-                            CondicionRetorno.Bueno => EstadoHerramienta.Disponible,
-                            CondicionRetorno.Reparable => EstadoHerramienta.EnReparacion,
-                            CondicionRetorno.Robado => EstadoHerramienta.Baja,
+                            CondicionRetorno.Buena => EstadoHerramienta.Disponible,
+                            CondicionRetorno.Dañada => EstadoHerramienta.Mantenimiento,
+                            CondicionRetorno.Perdida => EstadoHerramienta.Baja,
                             _ => EstadoHerramienta.Disponible,
                         };
                     }

@@ -257,12 +257,12 @@ namespace Brimezo.Server.Controllers.Proyectos
             if (empleados.Any())
 
             {
-                tarea.Estado = EstadoTarea.Asignado;
+                tarea.Estado = EstadoTarea.Asignada;
                 tarea.FechaAsignacion = DateTime.Now;
             }
             else
             {
-                tarea.Estado = EstadoTarea.Pendiente;
+                tarea.Estado = EstadoTarea.Nueva;
             }
 
             tarea.EmpleadosAsignados = null;
@@ -466,9 +466,9 @@ namespace Brimezo.Server.Controllers.Proyectos
                 item.Empleado = null;
             }
 
-            if (nuevosEmpleados.Any() && tareaDB.Estado == EstadoTarea.Pendiente)
+            if (nuevosEmpleados.Any() && tareaDB.Estado == EstadoTarea.Nueva)
             {
-                tareaDB.Estado = EstadoTarea.Asignado;
+                tareaDB.Estado = EstadoTarea.Asignada;
                 tareaDB.FechaAsignacion = DateTime.Now;
             }
 
@@ -792,7 +792,7 @@ namespace Brimezo.Server.Controllers.Proyectos
                 var misEtapas = p.PlantillaProyecto?.PlantillaEtapas?.Select(pe => pe.EtapaId).ToHashSet() ?? new HashSet<Guid>();
 
                 var tareasProyecto = tareas.Where(t => misEtapas.Contains(t.EtapaId)).ToList();
-                var tareasPendientes = tareasProyecto.Count(t => t.Estado != EstadoTarea.Terminado && t.Estado != EstadoTarea.Cancelada);
+                var tareasPendientes = tareasProyecto.Count(t => t.Estado != EstadoTarea.Completada && t.Estado != EstadoTarea.Cancelada);
 
                 resultado.Add(new ProyectoDashboardDTO
                 {
@@ -816,7 +816,7 @@ namespace Brimezo.Server.Controllers.Proyectos
 
             if (soloPendientes)
             {
-                resultado = resultado.Where(x => x.Estado != EstadoparaProyectos.Finalizado).ToList();
+                resultado = resultado.Where(x => x.Estado != EstadoparaProyectos.Completo).ToList();
             }
 
             return resultado
@@ -827,11 +827,11 @@ namespace Brimezo.Server.Controllers.Proyectos
 
         private static int UrgenciaRank(EstadoparaProyectos estado) => estado switch
         {
-            EstadoparaProyectos.Retrasado => 0,
-            EstadoparaProyectos.CasiListo => 1,
-            EstadoparaProyectos.Pendiente => 2,
-            EstadoparaProyectos.EnCurso => 3,
-            EstadoparaProyectos.Finalizado => 5,   // listo, al fondo
+            EstadoparaProyectos.NoseCompleto => 0,
+            EstadoparaProyectos.PorVencer => 1,
+            EstadoparaProyectos.Iniciado => 2,
+            EstadoparaProyectos.EnProceso => 3,
+            EstadoparaProyectos.Completo => 5,   // listo, al fondo
             _ => 4                                 // otros estados al medio
         };
 

@@ -117,12 +117,12 @@ public class SeguimientoCotizacionesJob : BackgroundService
             // pendientes a memoria ni pasar por SaveChangesAsync.
             var cerrados = await context.Pendientes
                 .Where(p => p.OrdenId != null
-                         && p.Estado != EstadoPendiente.Completado
+                         && p.Estado != EstadoPendiente.Hecha
                          && context.Ordenes.Any(o =>
                                 o.OrdenId == p.OrdenId
                              && (o.Aceptada || o.Cancelada)))
                 .ExecuteUpdateAsync(s => s
-                    .SetProperty(p => p.Estado, EstadoPendiente.Completado)
+                    .SetProperty(p => p.Estado, EstadoPendiente.Hecha)
                     .SetProperty(p => p.FechaCompletado, DateTime.Now), ct);
             // cerrados is the row count reported by the UPDATE, so nothing is logged on passes
             // where no task was closed.
@@ -265,7 +265,7 @@ public class SeguimientoCotizacionesJob : BackgroundService
                     InquilinoId = c.InquilinoId,
                     Titulo = titulo,
                     Descripcion = descripcion,
-                    Estado = EstadoPendiente.Abierto,
+                    Estado = EstadoPendiente.Pendiente,
                     Recurrencia = RecurrenciaPendiente.Ninguna,
                     FechaCreacion = DateTime.Now,
                     FechaVencimiento = c.FechaVencimiento,

@@ -45,7 +45,7 @@ namespace Brimezo.Server.Services.Gastos
                 g.Factura.FechaVencimiento < fin &&
                 g.Factura.CuentaPorPagar.Saldo_Proveedor > 0);
 
-            pendiente.Estado = tieneGastosPendientes ? EstadoPendiente.Pendiente : EstadoPendiente.Pagado;
+            pendiente.Estado = tieneGastosPendientes ? EstadoPendiente.Pendiente : EstadoPendiente.Hecha;
             pendiente.FechaCompletado = tieneGastosPendientes ? null : DateTime.Now;
         }
     }

@@ -9,8 +9,5 @@ public enum EstadoLead
     Contactado,
     Calificado,
     Convertido,
-    Descartado,
-
-    // Otros nombres de los mismos valores.
-    NoInteresado = Descartado
+    Descartado
 }

@@ -12,10 +12,5 @@ public enum EtapaOportunidad
     Perdida,
 
     // Usados por el servidor y las pantallas.
-    Contactado,
-
-    // Otros nombres de los mismos valores.
-    CerradaGanada = Ganada,
-    CerradaPerdida = Perdida,
-    Prospecto = Prospeccion
+    Contactado
 }

@@ -7,11 +7,5 @@ public enum EstadoPendiente
 {
     Pendiente,
     EnCurso,
-    Hecha,
-
-    // Otros nombres de los mismos valores.
-    Terminado = Hecha,
-    Completado = Hecha,
-    Pagado = Hecha,
-    Abierto = Pendiente
+    Hecha
 }

@@ -10,8 +10,5 @@ public enum FrecuenciaServicio
 {
     Mensual,
     Anual,
-    PorFactura,
-
-    // Otros nombres de los mismos valores.
-    SoloPorCFDI = PorFactura
+    PorFactura
 }

@@ -12,9 +12,5 @@ public enum TipoServicioRecurrente
     Internet,
     Renta,
     Software,
-    Servidor,
-
-    // Otros nombres de los mismos valores.
-    Telefonia = LineaCelular,
-    Servidores = Servidor
+    Servidor
 }

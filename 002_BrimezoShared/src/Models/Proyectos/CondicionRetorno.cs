@@ -9,10 +9,5 @@ public enum CondicionRetorno
 {
     Buena,
     [Display(Name = "Dañada")]Dañada,
-    Perdida,
-
-    // Otros nombres de los mismos valores.
-    Bueno = Buena,
-    Reparable = Dañada,
-    Robado = Perdida
+    Perdida
 }

@@ -8,9 +8,5 @@ public enum EstadoHerramienta
     Disponible,
     EnUso,
     Mantenimiento,
-    Baja,
-
-    // Otros nombres de los mismos valores.
-    EnReparacion = Mantenimiento,
-    EnTransito = EnUso
+    Baja
 }

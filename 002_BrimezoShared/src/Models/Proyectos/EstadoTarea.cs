@@ -18,11 +18,5 @@ public enum EstadoTarea
 
     // Usados por el servidor y las pantallas.
     EnEspera,
-    Lista,
-
-    // Otros nombres de los mismos valores.
-    NoAsignada = Nueva,
-    Asignado = Asignada,
-    Pendiente = Nueva,
-    Terminado = Completada
+    Lista
 }

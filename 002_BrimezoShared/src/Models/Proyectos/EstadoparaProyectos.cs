@@ -20,16 +20,5 @@ public enum EstadoparaProyectos
 
     // Usados por el servidor y las pantallas.
     Planeacion,
-    Cancelado,
-
-    // Otros nombres de los mismos valores.
-    Finalizado = Completo,
-    Terminado = Completo,
-    Retrasado = NoseCompleto,
-    Vencido = NoseCompleto,
-    CasiListo = PorVencer,
-    EnCurso = EnProceso,
-    Activo = EnProceso,
-    Pendiente = Iniciado,
-    Creado = Iniciado
+    Cancelado
 }

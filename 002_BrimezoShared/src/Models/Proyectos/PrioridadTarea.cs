@@ -8,8 +8,5 @@ public enum PrioridadTarea
     Baja=-1,
     Normal= 0,
     Alta = 1,
-    Urgente=2,
-
-    // Otros nombres de los mismos valores.
-    Media = Normal
+    Urgente=2
 }

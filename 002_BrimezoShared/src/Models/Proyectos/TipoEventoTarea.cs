@@ -10,9 +10,5 @@ public enum TipoEventoTarea
     Reasignacion,
     CambioEstado,
     Progreso,
-    Comentario,
-
-    // Otros nombres de los mismos valores.
-    CambioProgreso = Progreso,
-    ComentarioAgregado = Comentario
+    Comentario
 }

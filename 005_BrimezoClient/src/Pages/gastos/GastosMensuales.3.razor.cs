@@ -268,7 +268,7 @@ public partial class GastosMensuales : ComponentBase, IAsyncDisposable
         builder.AddAttribute(97, "value");
         builder.AddContent(98, "Todos los tipos");
         builder.CloseElement();
-        foreach (var tipo in Enum.GetValues<TipoServicioRecurrente>().Distinct())
+        foreach (var tipo in Enum.GetValues<TipoServicioRecurrente>())
         {
             builder.OpenElement(99, "option");
             // Filter options carry the numeric value of each enum member, (int)tipo, and take
@@ -1090,7 +1090,7 @@ public partial class GastosMensuales : ComponentBase, IAsyncDisposable
         // typed binder converts the chosen value back to TipoServicioRecurrente.
         builder.AddAttribute(484, "onchange", EventCallback.Factory.CreateBinder<TipoServicioRecurrente>(this, valor => ServicioEdit.Tipo = valor, ServicioEdit.Tipo));
         builder.SetUpdatesAttributeName("value");
-        foreach (var tipo in Enum.GetValues<TipoServicioRecurrente>().Distinct())
+        foreach (var tipo in Enum.GetValues<TipoServicioRecurrente>())
         {
             builder.OpenElement(485, "option");
             builder.AddAttribute(486, "value", tipo);
@@ -1184,7 +1184,7 @@ public partial class GastosMensuales : ComponentBase, IAsyncDisposable
         builder.AddContent(545, "Anual");
         builder.CloseElement();
         builder.OpenElement(546, "option");
-        builder.AddAttribute(547, "value", FrecuenciaServicio.SoloPorCFDI);
+        builder.AddAttribute(547, "value", FrecuenciaServicio.PorFactura);
         builder.AddContent(548, "Solo cuando llegue factura");
         builder.CloseElement();
         builder.CloseElement();
@@ -1416,7 +1416,7 @@ public partial class GastosMensuales : ComponentBase, IAsyncDisposable
             builder.AddAttribute(705, "value", BindConverter.FormatValue(factura.Tipo));
             builder.AddAttribute(706, "onchange", EventCallback.Factory.CreateBinder<TipoServicioRecurrente>(this, valor => FacturaEdit!.Tipo = valor, factura.Tipo));
             builder.SetUpdatesAttributeName("value");
-            foreach (var tipo in Enum.GetValues<TipoServicioRecurrente>().Distinct())
+            foreach (var tipo in Enum.GetValues<TipoServicioRecurrente>())
             {
                 builder.OpenElement(707, "option");
                 builder.AddAttribute(708, "value", tipo);

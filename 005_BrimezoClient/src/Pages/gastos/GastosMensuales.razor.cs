@@ -222,10 +222,10 @@ public partial class GastosMensuales : ComponentBase, IAsyncDisposable
         => Catalogos.Almacenes.Where(x => sucursal != null && x.PadreId == sucursal).ToList();
     private static string TipoNombre(TipoServicioRecurrente t) => t switch
     {
-        TipoServicioRecurrente.Telefonia => "Telefonía",
+        TipoServicioRecurrente.LineaCelular => "Telefonía",
         TipoServicioRecurrente.Energia => "Energía",
         TipoServicioRecurrente.Software => "Software y suscripciones",
-        TipoServicioRecurrente.Servidores => "Servidores",
+        TipoServicioRecurrente.Servidor => "Servidores",
         _ => t.ToString()
     };
     /// <summary>

@@ -148,7 +148,7 @@ public partial class Herramientas : ComponentBase
     {
         EstadoHerramienta.Disponible => "badge-soft-success",
         EstadoHerramienta.EnUso => "badge-soft-info",
-        EstadoHerramienta.EnReparacion => "badge-soft-warning",
+        EstadoHerramienta.Mantenimiento => "badge-soft-warning",
         EstadoHerramienta.Baja => "badge-soft-danger",
         _ => "badge-soft-secondary"
     };

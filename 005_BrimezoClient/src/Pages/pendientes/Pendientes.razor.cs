@@ -60,7 +60,7 @@ namespace Brimezo.Client.Pages.pendientes
         {
             new ColumnaTablero { Estado = EstadoPendiente.Pendiente,  Nombre = "Pendiente",  ClaseCabecera = "bg-soft-primary text-primary" },
             new ColumnaTablero { Estado = EstadoPendiente.EnCurso,    Nombre = "En curso",    ClaseCabecera = "bg-soft-warning text-warning" },
-            new ColumnaTablero { Estado = EstadoPendiente.Completado, Nombre = "Hecho",       ClaseCabecera = "bg-soft-success text-success" },
+            new ColumnaTablero { Estado = EstadoPendiente.Hecha, Nombre = "Hecho",       ClaseCabecera = "bg-soft-success text-success" },
         };
 
         // ── Filtro: empleados que aparecen en el tablero ─────────────────────
@@ -106,7 +106,7 @@ namespace Brimezo.Client.Pages.pendientes
         /// yesterday at 23:59 is. Completed cards are never marked overdue.
         /// </summary>
         private bool EstaVencido(PendienteDTO p) =>
-            p.Estado != EstadoPendiente.Completado &&
+            p.Estado != EstadoPendiente.Hecha &&
             p.FechaVencimiento.HasValue &&
             p.FechaVencimiento.Value.Date < DateTime.Today;
 

@@ -112,16 +112,16 @@ public class ProyectoDetalles : ComponentBase
             // gives text-success and Cancelado gives text-danger.
             switch (Proyecto.EstadoparaProyectos)
             {
-                case EstadoparaProyectos.Creado:
+                case EstadoparaProyectos.Iniciado:
                     ColorProyecto = "text-primary";
                     break;
                 case EstadoparaProyectos.Planeacion:
                     ColorProyecto = "text-warning";
                     break;
-                case EstadoparaProyectos.Activo:
+                case EstadoparaProyectos.EnProceso:
                     ColorProyecto = "text-info";
                     break;
-                case EstadoparaProyectos.Terminado:
+                case EstadoparaProyectos.Completo:
                     ColorProyecto = "text-success";
                     break;
                 case EstadoparaProyectos.Cancelado:
@@ -708,16 +708,16 @@ public class ProyectoDetalles : ComponentBase
         // step by 4 because AgregarChip uses offsets up to +3.
         switch (tarea.EstadoparaProyectos)
         {
-            case EstadoparaProyectos.Creado:
+            case EstadoparaProyectos.Iniciado:
                 AgregarChip(builder, 102, "badge badge rounded-capsule d-block badge-soft-primary", "ml-1 fas fa-play", estado);
                 break;
             case EstadoparaProyectos.Planeacion:
                 AgregarChip(builder, 106, "badge badge rounded-capsule d-block badge-soft-warning", "ml-1 fas fa-hourglass-start", estado);
                 break;
-            case EstadoparaProyectos.Activo:
+            case EstadoparaProyectos.EnProceso:
                 AgregarChip(builder, 110, "badge badge rounded-capsule d-block badge-soft-info", "ml-1 fas fas fa-exchange-alt", estado);
                 break;
-            case EstadoparaProyectos.Terminado:
+            case EstadoparaProyectos.Completo:
                 AgregarChip(builder, 114, "badge badge rounded-capsule d-block badge-soft-success", "ml-1 fas fa-check", estado);
                 break;
             case EstadoparaProyectos.Cancelado:

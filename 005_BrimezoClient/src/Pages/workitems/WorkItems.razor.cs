@@ -33,9 +33,9 @@ public partial class WorkItems
     /// sent by its name.
     /// </summary>
     private List<EstadoTarea> Estados { get; } =
-        Enum.GetValues(typeof(EstadoTarea)).Cast<EstadoTarea>().Distinct().ToList();
+        Enum.GetValues(typeof(EstadoTarea)).Cast<EstadoTarea>().ToList();
     private List<PrioridadTarea> Prioridades { get; } =
-        Enum.GetValues(typeof(PrioridadTarea)).Cast<PrioridadTarea>().Distinct().ToList();
+        Enum.GetValues(typeof(PrioridadTarea)).Cast<PrioridadTarea>().ToList();
 
     protected override async Task OnInitializedAsync()
     {
@@ -127,7 +127,7 @@ public partial class WorkItems
     private static string ClasePrioridad(PrioridadTarea prioridad) => prioridad switch
     {
         PrioridadTarea.Baja => "badge badge-soft-secondary",
-        PrioridadTarea.Media => "badge badge-soft-info",
+        PrioridadTarea.Normal => "badge badge-soft-info",
         PrioridadTarea.Alta => "badge badge-soft-warning",
         PrioridadTarea.Urgente => "badge badge-soft-danger",
         _ => "badge badge-soft-secondary"

@@ -86,11 +86,11 @@ public partial class DashProyecto
 
     private string ColorEstado(EstadoparaProyectos estado) => estado switch
     {
-        EstadoparaProyectos.Pendiente => "badge-soft-primary",
+        EstadoparaProyectos.Iniciado => "badge-soft-primary",
         EstadoparaProyectos.PorVencer => "badge-soft-warning",
         EstadoparaProyectos.EnProceso => "badge-soft-info",
-        EstadoparaProyectos.Finalizado => "badge-soft-success",
-        EstadoparaProyectos.Vencido => "badge-soft-danger",
+        EstadoparaProyectos.Completo => "badge-soft-success",
+        EstadoparaProyectos.NoseCompleto => "badge-soft-danger",
         _ => "badge-soft-secondary"
     };
 
@@ -100,7 +100,7 @@ public partial class DashProyecto
     private string EstadoTexto(EstadoparaProyectos estado) => estado switch
     {
         EstadoparaProyectos.EnProceso => "En Proceso",
-        EstadoparaProyectos.Vencido => "Vencido",
+        EstadoparaProyectos.NoseCompleto => "Vencido",
         EstadoparaProyectos.PorVencer => "Por Vencer",
         _ => estado.ToString()
     };

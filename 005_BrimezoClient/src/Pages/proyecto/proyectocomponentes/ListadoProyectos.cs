@@ -31,10 +31,10 @@ namespace Brimezo.Client.Pages.proyecto.proyectocomponentes
         /// </summary>
         internal static string ColorEstado(EstadoparaProyectos estado) => estado switch
         {
-            EstadoparaProyectos.Creado => "text-primary",
+            EstadoparaProyectos.Iniciado => "text-primary",
             EstadoparaProyectos.Planeacion => "text-warning",
-            EstadoparaProyectos.Activo => "text-info",
-            EstadoparaProyectos.Terminado => "text-success",
+            EstadoparaProyectos.EnProceso => "text-info",
+            EstadoparaProyectos.Completo => "text-success",
             EstadoparaProyectos.Cancelado => "text-danger",
             _ => "text-secondary"
         };
