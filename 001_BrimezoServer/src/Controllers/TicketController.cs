@@ -47,23 +47,23 @@ namespace Brimezo.Server.Controllers
 			List<Orden> ordenes;
 			switch (tipo)
 			{
-				case TipoReporte.Venta:
+				case TipoReporte.TicketVenta:
 					ordenes = context.Ordenes.Where(x => x.OrdenId == id).Include(x => x.Cliente).Include(x => x.Carrito.Articulos).ThenInclude(x => x.Carrito).Include(x => x.Carrito.Articulos).ThenInclude(x => x.Producto).ToList();
 					dataToPrint = Reportes.GenerarTickets.Venta(ordenes, ticket);
 					return File(dataToPrint, "application/pdf");
-				case TipoReporte.Etiqueta:
+				case TipoReporte.Etiqueta30_20:
 					ordenes = context.Ordenes.Where(x => x.OrdenId == id).Include(x => x.Cliente).Include(x => x.Carrito.Articulos).ThenInclude(x => x.Carrito).Include(x => x.Carrito.Articulos).ThenInclude(x => x.Producto).ToList();
 					dataToPrint = Reportes.GenerarTickets.Etiqueta(ordenes);
 					return File(dataToPrint, "application/pdf");
-				case TipoReporte.ETIQUETAS:
+				case TipoReporte.Etiqueta30_30:
 					ordenes = context.Ordenes.Where(x => x.OrdenId == id).Include(x => x.Cliente).Include(x => x.Carrito.Articulos).ThenInclude(x => x.Carrito).Include(x => x.Carrito.Articulos).ThenInclude(x => x.Producto).ToList();
 					dataToPrint = Reportes.GenerarTickets.Etiqueta(ordenes);
 					return File(dataToPrint, "application/pdf");
-				case TipoReporte.Preorden:
+				case TipoReporte.TransaccionAlmacen:
 					ordenes = context.Ordenes.Where(x => x.OrdenId == id).Include(x => x.Cliente).Include(x => x.Carrito.Articulos).ThenInclude(x => x.Carrito).Include(x => x.Carrito.Articulos).ThenInclude(x => x.Producto).ToList();
 					dataToPrint = Reportes.GenerarTickets.Transaccion(ordenes, ticket);
 					return File(dataToPrint, "application/pdf");
-				case TipoReporte.Nomina:
+				case TipoReporte.TicketNomina:
 					var Persona = context.Personas.Where(x => x.PersonaId == id).FirstOrDefault();
 					dataToPrint = Reportes.GenerarTickets.Nomina(Persona);
 					return File(dataToPrint, "application/pdf");

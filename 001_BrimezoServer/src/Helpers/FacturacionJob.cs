@@ -233,8 +233,8 @@ namespace Brimezo.Server.Helpers
                 // 7. Verificar que existan CER/KEY/pass del emisor del inquilino (no hay
                 //    fallback global; el job sólo timbra con la configuración del inquilino de la orden).
                 await AgregarLog(solicitud, "Verificando certificados del emisor (CER/KEY)...");
-                var cerBase64 = await _assetStore.GetBase64Async(usercontodo.Inquilino.InquilinoId, TipoActivo.Cer);
-                var cveBase64 = await _assetStore.GetBase64Async(usercontodo.Inquilino.InquilinoId, TipoActivo.Cve);
+                var cerBase64 = await _assetStore.GetBase64Async(usercontodo.Inquilino.InquilinoId, TipoActivo.CertificadoCsd);
+                var cveBase64 = await _assetStore.GetBase64Async(usercontodo.Inquilino.InquilinoId, TipoActivo.LlavePrivadaCsd);
                 var certificadoPass = GetConcepto(usercontodo.Inquilino.InquilinoId, TipoDeConcepto.DIR);
 
                 if (cerBase64 == null || cveBase64 == null || certificadoPass == null)
@@ -506,7 +506,7 @@ namespace Brimezo.Server.Helpers
                     await AgregarLog(solicitud, "Guardando XML timbrado...");
                     using MemoryStream archivo = new MemoryStream(pacTimbrado.XmlBytes);
 
-                    var fotoBytes = await _assetStore.GetBytesAsync(usercontodo.Inquilino.InquilinoId, TipoActivo.Fot);
+                    var fotoBytes = await _assetStore.GetBytesAsync(usercontodo.Inquilino.InquilinoId, TipoActivo.Logotipo);
                     ArchivosRepositorio repo = new ArchivosRepositorio(_cfdi, _pagoRelaciones, _logger);
                     repo.UploadXML(archivo, usercontodo.Inquilino.InquilinoId, orden.Comentario, fotoBytes);
 

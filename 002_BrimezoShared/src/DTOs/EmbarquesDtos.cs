@@ -19,31 +19,21 @@ public enum ShippingCarrier
     FedEx,
     DHL,
     USPS,
-    Other,
-
-    // Otros nombres de los mismos valores.
-    Desconocida = Unknown
+    Other
 }
 
 public enum ShippingLabelKind
 {
     Unknown,
     ForwarderIntake,
-    CarrierOriginal,
-
-    // Otros nombres de los mismos valores.
-    Desconocido = Unknown
+    CarrierOriginal
 }
 
 public enum VerificacionPaquete
 {
     PendienteRevision,
     Verificado,
-    CorregidoAMano,
-
-    // Otros nombres de los mismos valores.
-    SinVerificar = PendienteRevision,
-    Pendiente = PendienteRevision
+    CorregidoAMano
 }
 
 public enum TipoArchivoEmbarque
@@ -51,11 +41,5 @@ public enum TipoArchivoEmbarque
     Guia,
     Etiqueta,
     Evidencia,
-    Otro,
-
-    // Otros nombres de los mismos valores.
-    GuiaMadre = Guia,
-    GuiaPrincipal = Guia,
-    GuiaPdf = Guia,
-    EtiquetaPaquete = Etiqueta
+    Otro
 }

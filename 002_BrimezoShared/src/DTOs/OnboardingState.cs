@@ -7,8 +7,5 @@ public enum OnboardingState
 {
     Pending = 0,
     Partial = 1,
-    Done = 2,
-
-    // Otros nombres de los mismos valores.
-    InProgress = Partial
+    Done = 2
 }

@@ -16,14 +16,7 @@ public enum EstadoLineaComanda
     Preparando,
     Lista,
     Entregada,
-    Cancelada,
-
-    // Otros nombres de los mismos estados.
-    EnPreparacion = Preparando,
-    Listo = Lista,
-    Servida = Entregada,
-    Entregado = Entregada,
-    Cancelado = Cancelada
+    Cancelada
 }
 
 public static class RolesRestaurante

@@ -28,9 +28,5 @@ public enum TamañoImagen
     x320,
     x640,
     x800,
-    original,
-
-    // Otros nombres de los mismos valores.
-    Pequeño = thumb,
-    Original = original
+    original
 }

@@ -184,8 +184,8 @@ public class FacturacionPagosTests(ServidorFixture servidor)
                      (TipoDeConcepto.FolioFacturas, "100"), (TipoDeConcepto.FolioPagos, "1"), (TipoDeConcepto.LugarExpedicion, "42501"), (TipoDeConcepto.DIR, "12345678a") })
             db.Conceptos.Add(new Concepto { ConceptoId = Guid.NewGuid(), InquilinoId = empresa, Tipo = tipo, Valor = valor, Descripcion = tipo.ToString(), Jerarquia = Jerarquia.Inquilino, Activo = true });
         db.InquilinoAssets.AddRange(
-            new InquilinoAsset { InquilinoAssetId = Guid.NewGuid(), InquilinoId = empresa, Tipo = TipoActivo.Cer, FileName = "csd.cer", Content = certificado.RawData, UpdatedAt = DateTime.UtcNow },
-            new InquilinoAsset { InquilinoAssetId = Guid.NewGuid(), InquilinoId = empresa, Tipo = TipoActivo.Key, FileName = "csd.key", Content = llave, UpdatedAt = DateTime.UtcNow });
+            new InquilinoAsset { InquilinoAssetId = Guid.NewGuid(), InquilinoId = empresa, Tipo = TipoActivo.CertificadoCsd, FileName = "csd.cer", Content = certificado.RawData, UpdatedAt = DateTime.UtcNow },
+            new InquilinoAsset { InquilinoAssetId = Guid.NewGuid(), InquilinoId = empresa, Tipo = TipoActivo.LlavePrivadaCsd, FileName = "csd.key", Content = llave, UpdatedAt = DateTime.UtcNow });
         await db.SaveChangesAsync();
         var http = servidor.CreateClient();
         http.DefaultRequestHeaders.Authorization = new("Bearer", token);

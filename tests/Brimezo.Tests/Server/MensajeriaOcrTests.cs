@@ -44,7 +44,7 @@ public class MensajeriaOcrTests(ServidorFixture servidor)
         });
         Assert.Equal(HttpStatusCode.NoContent, respuesta.StatusCode);
         var orden = await http.GetFromJsonAsync<OrdenTrabajo>($"api/OrdenTrabajo/{conversacion.OrdenTrabajoId}");
-        Assert.Equal([DireccionInteraccion.Saliente, DireccionInteraccion.Entrada], orden!.Interacciones!.Select(x => x.Direccion));
+        Assert.Equal([DireccionInteraccion.Saliente, DireccionInteraccion.Entrante], orden!.Interacciones!.Select(x => x.Direccion));
     }
 
     [Fact]
@@ -83,7 +83,7 @@ public class MensajeriaOcrTests(ServidorFixture servidor)
         EmbarqueRevisionDTO Revision() => new()
         {
             OperacionId = Guid.NewGuid(), AnalisisId = analisis.AnalisisId, Tipo = "Importación", Paqueteria = "Estafeta", Proveedor = "Proveedor Uno",
-            CodigoRastreo = "7788990011", Vinculos = [new() { InteraccionId = guia, Rol = TipoArchivoEmbarque.GuiaPrincipal }, new() { InteraccionId = etiqueta, Rol = TipoArchivoEmbarque.Etiqueta }],
+            CodigoRastreo = "7788990011", Vinculos = [new() { InteraccionId = guia, Rol = TipoArchivoEmbarque.Guia }, new() { InteraccionId = etiqueta, Rol = TipoArchivoEmbarque.Etiqueta }],
         };
         var guardado = await http.PostAsJsonAsync("api/embarques", Revision());
         Assert.True(guardado.IsSuccessStatusCode, await guardado.Content.ReadAsStringAsync());

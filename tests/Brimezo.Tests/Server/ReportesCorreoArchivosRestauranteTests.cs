@@ -182,7 +182,7 @@ public class ReportesCorreoArchivosRestauranteTests(ServidorFixture servidor)
 
         // The sale it made prints as a sale ticket, with the header the reports page sets.
         Assert.Equal(HttpStatusCode.NoContent, (await http.PutAsJsonAsync("api/Ticket", new TicketVenta { Encabezado = "Restaurante de pruebas", Atendio = "Caja", Pie = "Gracias" })).StatusCode);
-        Assert.StartsWith("%PDF", Encoding.ASCII.GetString(await http.GetByteArrayAsync($"api/Ticket/iframe/{pagado.OrdenId}/Venta"), 0, 4));
+        Assert.StartsWith("%PDF", Encoding.ASCII.GetString(await http.GetByteArrayAsync($"api/Ticket/iframe/{pagado.OrdenId}/TicketVenta"), 0, 4));
     }
 
     [Fact]

@@ -173,8 +173,8 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
 
             // The certificate and key bytes come from the tenant asset store. The private key
             // password is the value of the Directorio concept.
-            var certBytes = await _assetStore.GetBytesAsync(usercontodo.Inquilino.InquilinoId, TipoActivo.Certificado);
-            var keyBytes = await _assetStore.GetBytesAsync(usercontodo.Inquilino.InquilinoId, TipoActivo.Key);
+            var certBytes = await _assetStore.GetBytesAsync(usercontodo.Inquilino.InquilinoId, TipoActivo.CertificadoCsd);
+            var keyBytes = await _assetStore.GetBytesAsync(usercontodo.Inquilino.InquilinoId, TipoActivo.LlavePrivadaCsd);
 
             if (certBytes is null || keyBytes is null || conceptoDir is null)
             {

@@ -208,7 +208,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 return Conflict("Origen pendiente de conciliación.");
             var filas = await context.OrdenTrabajoInteracciones
                 .Where(x => x.OrdenTrabajoInteraccionId == interaccionId && x.ArchivoId == null
-                    && x.EstadoAdjunto == EstadoAdjuntoWhatsApp.Falla)
+                    && x.EstadoAdjunto == EstadoAdjuntoWhatsApp.Error)
                 .ExecuteUpdateAsync(s => s
                     .SetProperty(x => x.EstadoAdjunto, EstadoAdjuntoWhatsApp.Pendiente)
                     .SetProperty(x => x.DescargaIntentos, 0)

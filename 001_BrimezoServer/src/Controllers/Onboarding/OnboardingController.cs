@@ -158,7 +158,7 @@ namespace Brimezo.Server.Controllers.Onboarding
             items.Add(NewItem("fiscal.folios", "Fiscal / SAT", "Folios de documentos",
                 "Folios consecutivos para órdenes, cotizaciones y pagos.",
                 "fas fa-list-ol",
-                foliosCompletos ? OnboardingState.Done : (foliosParciales ? OnboardingState.InProgress : OnboardingState.Pending),
+                foliosCompletos ? OnboardingState.Done : (foliosParciales ? OnboardingState.Partial : OnboardingState.Pending),
                 foliosCompletos ? null : "Faltan uno o más folios",
                 "/indice-concepto/FolioOrdenes", "Configurar folios", critical: true));
 
@@ -237,7 +237,7 @@ namespace Brimezo.Server.Controllers.Onboarding
             }
             else if (almacenesIncluidos == 0)
             {
-                almacenState = OnboardingState.InProgress;
+                almacenState = OnboardingState.Partial;
                 almacenDetail = $"{almacenes.Count} almacén(es), pero ninguno marcado para existencias";
             }
             else
@@ -295,7 +295,7 @@ namespace Brimezo.Server.Controllers.Onboarding
             {
                 // Partial coverage: for example, 4 of 10 physical products with a container gives
                 // InProgress with "4 de 10 productos con contenedor por defecto".
-                defState = OnboardingState.InProgress;
+                defState = OnboardingState.Partial;
                 defDetail = $"{productosConContenedor} de {productosFisicos.Count} productos con contenedor por defecto";
             }
             else

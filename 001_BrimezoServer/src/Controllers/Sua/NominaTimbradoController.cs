@@ -1185,7 +1185,7 @@ public class NominaTimbradoController : ControllerBase
 
         // Only the border zone uses the border minimum wage; any other zone, or no registry found,
         // uses the general one.
-        var salarioMinimo = zona == ZonaSalarioMinimo.Zona03Frontera
+        var salarioMinimo = zona == ZonaSalarioMinimo.Frontera
             ? valores.SalarioMinimoFrontera
             : valores.SalarioMinimoGeneral;
 

@@ -174,7 +174,7 @@ public partial class SuaController : ControllerBase
         entidad.TipoHoras = dto.TipoHoras;
         entidad.TipoIncapacidad = dto.TipoIncapacidad;
         entidad.FolioIncapacidad = string.IsNullOrWhiteSpace(dto.FolioIncapacidad) ? null : dto.FolioIncapacidad.Trim();
-        entidad.ImportePagadoPatron = dto.Tipo == TipoIncidenciaNomina.IncapacidadPatron ? dto.ImportePagadoPatron : 0m;
+        entidad.ImportePagadoPatron = dto.Tipo == TipoIncidenciaNomina.Incapacidad ? dto.ImportePagadoPatron : 0m;
         // Vacaciones with no percentage, or with 0, is stored as 25. Every other type stores 0.
         entidad.PrimaVacacionalPorcentaje = dto.Tipo == TipoIncidenciaNomina.Vacaciones ? (dto.PrimaVacacionalPorcentaje > 0m ? dto.PrimaVacacionalPorcentaje : 25m) : 0m;
         entidad.Notas = string.IsNullOrWhiteSpace(dto.Notas) ? null : dto.Notas.Trim();

@@ -48,7 +48,7 @@ namespace Brimezo.Server.Controllers.Sua
             // The overlap test keeps any incident that touches the range at all. No employee
             // filter is applied here, so each employee's incidents are picked out in memory inside
             // the loop.
-            var incidencias = await context.IncidenciasNomina.AsNoTracking().Where(x => x.InquilinoId == inquilinoId && x.FechaInicio <= fin && x.FechaFin >= ini && (x.Tipo == TipoIncidenciaNomina.Incapacidad || x.Tipo == TipoIncidenciaNomina.Ausentismo)).Select(x => new { x.EmpleadoId, x.Tipo, x.FechaInicio, x.FechaFin, x.Dias }).ToListAsync();
+            var incidencias = await context.IncidenciasNomina.AsNoTracking().Where(x => x.InquilinoId == inquilinoId && x.FechaInicio <= fin && x.FechaFin >= ini && (x.Tipo == TipoIncidenciaNomina.Incapacidad || x.Tipo == TipoIncidenciaNomina.Falta)).Select(x => new { x.EmpleadoId, x.Tipo, x.FechaInicio, x.FechaFin, x.Dias }).ToListAsync();
 
             // RemoveRange only marks the rows for deletion. If an exception occurs before
             // SaveChangesAsync, the old rows stay in place.
@@ -69,7 +69,7 @@ namespace Brimezo.Server.Controllers.Sua
                 int incap(TipoIncidenciaNomina t) => incidencias.Where(x => x.EmpleadoId == emp.EmpleadoId && x.Tipo == t).Sum(x => DiasLaborablesEnPeriodo(x.FechaInicio, x.FechaFin, x.Dias, ini, fin));
 
                 var diasInc = incap(TipoIncidenciaNomina.Incapacidad);
-                var diasAus = incap(TipoIncidenciaNomina.Ausentismo);
+                var diasAus = incap(TipoIncidenciaNomina.Falta);
                 
                 // Incapacity is capped first, and absence is then capped to what is left. For
                 // example, with 30 days, 10 incapacity and 25 absence, absence becomes 20 and the

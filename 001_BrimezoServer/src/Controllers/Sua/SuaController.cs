@@ -306,7 +306,7 @@ namespace Brimezo.Server.Controllers.Sua {
 				FechaLimitePago = new DateTime(fin.Year, fin.Month, 1).AddMonths(1).AddDays(16),
 				ValorUma = valores.Uma,
 				SalarioMinimo = rp.Zona == ZonaSalarioMinimo.Frontera ? valores.SalarioMinimoFrontera : valores.SalarioMinimoGeneral,
-				Estado = EstadoPeriodoSua.Capturado,
+				Estado = EstadoPeriodoSua.Abierto,
 				FechaCreacion = DateTime.Now,
 				CreadoPorUserId = userId
 			};
@@ -353,9 +353,9 @@ namespace Brimezo.Server.Controllers.Sua {
 			if (periodo == null) return NotFound();
 			// Only the Capturado state is refused; any other state, including an already paid one,
 			// is set to paid again, overwriting the payment date and capture line.
-			if (periodo.Estado == EstadoPeriodoSua.Capturado) return BadRequest("Calcula el periodo antes de marcarlo como pagado");
+			if (periodo.Estado == EstadoPeriodoSua.Abierto) return BadRequest("Calcula el periodo antes de marcarlo como pagado");
 
-			periodo.Estado = EstadoPeriodoSua.PagadoVenceFechado;
+			periodo.Estado = EstadoPeriodoSua.Pagado;
 			// Without a payment date the current date is used, with no time part.
 			periodo.FechaPago = dto.FechaPago ?? DateTime.Today;
 			periodo.LineaCaptura = dto.LineaCaptura?.Trim();
@@ -369,7 +369,7 @@ namespace Brimezo.Server.Controllers.Sua {
 			var periodo = await context.PeriodosSua.FirstOrDefaultAsync(x => x.PeriodoSuaId == id && x.InquilinoId == inquilinoId);
 			if (periodo == null) return NotFound();
 			// Only the paid state blocks deletion; captured and calculated periods can be removed.
-			if (periodo.Estado == EstadoPeriodoSua.PagadoVenceFechado) return BadRequest("No se puede eliminar un periodo ya pagado");
+			if (periodo.Estado == EstadoPeriodoSua.Pagado) return BadRequest("No se puede eliminar un periodo ya pagado");
 
 			context.PeriodosSua.Remove(periodo);
 			await context.SaveChangesAsync();

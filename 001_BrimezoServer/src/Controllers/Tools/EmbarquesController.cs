@@ -114,7 +114,7 @@ public class EmbarquesController : ControllerBase
     /// </summary>
     private async Task AnalizarGuia(EmbarquePropuestaDTO propuesta, string nombre, byte[] bytes, string hash, CancellationToken ct)
     {
-        var archivo = NuevoArchivo(nombre, bytes, hash, TipoArchivoEmbarque.GuiaMadre);
+        var archivo = NuevoArchivo(nombre, bytes, hash, TipoArchivoEmbarque.Guia);
         propuesta.Archivos.Add(archivo);
 
         if (propuesta.Guia != null)
@@ -148,7 +148,7 @@ public class EmbarquesController : ControllerBase
         {
             PaqueteId = Guid.NewGuid(),
             Etiqueta = etiqueta,
-            Verificacion = VerificacionPaquete.SinVerificar,
+            Verificacion = VerificacionPaquete.PendienteRevision,
             ChecksumOk = TrackingChecksum.EsValido(etiqueta.TrackingNumber, etiqueta.Carrier),
         };
         paquete.ArchivoIds.Add(archivo.ArchivoId);

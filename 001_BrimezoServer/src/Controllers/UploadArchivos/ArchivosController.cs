@@ -70,7 +70,7 @@ namespace Brimezo.Server.Controllers.UploadArchivos
                     if (ordenOriginal != null)
                     {
                         byte[] logo = await assetStore.GetBytesAsync(
-                            ordenOriginal.InquilinoId, TipoActivo.Logo);
+                            ordenOriginal.InquilinoId, TipoActivo.Logotipo);
 
                         byte[] archivo4 = ComprobanteAPDF.ConvertCFDi4(xml, "", ordenOriginal.Comentario, logo);
 

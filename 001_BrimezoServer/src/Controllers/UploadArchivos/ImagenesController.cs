@@ -47,13 +47,13 @@ namespace Brimezo.Server.Controllers.UploadArchivos
         [HttpGet("{Tamaño}/{id}")]
         public IActionResult Get(Shared.Models.TamañoImagen Tamaño, Guid id)
         {
-            Tamaño = Shared.Models.TamañoImagen.Pequeño;
+            Tamaño = Shared.Models.TamañoImagen.thumb;
 
             var resultado = Contexts.ArchivosRepositorio.ObtenerArchivo(id);
 
             if (resultado != null)
             {
-                if (Tamaño == Shared.Models.TamañoImagen.Original)
+                if (Tamaño == Shared.Models.TamañoImagen.original)
                 {
                     return File(resultado.ArchivoEnBytes, "image/jpg");
                 }

@@ -199,7 +199,7 @@ public class WaapiWebhookController : ControllerBase
                     OrdenTrabajoId = Guid.NewGuid(),
                     InquilinoId = destino,
                     FechaCreacion = DateTime.Now,
-                    Estado = EstadoOrdenTrabajo.Solicitado,
+                    Estado = EstadoOrdenTrabajo.Pendiente,
                     Asunto = "WhatsApp entrante",
                     NombreContacto = LeerNotifyName(message),
                     TelefonoContacto = numero
@@ -260,7 +260,7 @@ public class WaapiWebhookController : ControllerBase
                 OrdenTrabajoId = orden.OrdenTrabajoId,
                 Fecha = LeerFechaUtc(message) ?? DateTime.UtcNow,
                 Canal = CanalInteraccion.WhatsApp,
-                Direccion = DireccionInteraccion.Entrada,
+                Direccion = DireccionInteraccion.Entrante,
                 Contenido = !string.IsNullOrWhiteSpace(cuerpoTexto)
                     ? cuerpoTexto
                     : WhatsAppAdjunto.Describir(type, media?.MimeType, media?.NombreArchivo),
@@ -277,8 +277,8 @@ public class WaapiWebhookController : ControllerBase
                 RecibidoUtc = DateTime.UtcNow,
                 ModificadoUtc = DateTime.UtcNow,
                 DescargaError = descargaError,
-                EstadoAdjunto = descargaError is not null ? EstadoAdjuntoWhatsApp.Fallo
-                    : archivoId.HasValue ? EstadoAdjuntoWhatsApp.Descargado
+                EstadoAdjunto = descargaError is not null ? EstadoAdjuntoWhatsApp.Error
+                    : archivoId.HasValue ? EstadoAdjuntoWhatsApp.Disponible
                     : tieneAdjunto ? EstadoAdjuntoWhatsApp.Pendiente : EstadoAdjuntoWhatsApp.Ninguno,
                 DescargaSiguienteUtc = descargaError is null && tieneAdjunto && archivoId is null
                     ? DateTime.UtcNow : null,

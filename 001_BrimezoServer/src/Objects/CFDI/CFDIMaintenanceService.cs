@@ -83,7 +83,7 @@ public class CFDIMaintenanceService : ICFDIMaintenanceService
     }
 
     public Task RebuildMetadata(Guid runId) =>
-        ExecuteJob(runId, CFDIMaintenanceKind.ReconstruirMetadata, async (db, mongo, ct) =>
+        ExecuteJob(runId, CFDIMaintenanceKind.RebuildMetadata, async (db, mongo, ct) =>
         {
             int scanned = 0, added = 0, skipped = 0;
             // Scans only the version 4 collection, so version 3.3 documents never get index rows
@@ -231,7 +231,7 @@ public class CFDIMaintenanceService : ICFDIMaintenanceService
         });
 
     public Task ConsultSatCancelStatus(Guid runId, ConsultSatRequest request) =>
-        ExecuteJob(runId, CFDIMaintenanceKind.ConsultarEstatusSAT, async (db, mongo, ct) =>
+        ExecuteJob(runId, CFDIMaintenanceKind.ConsultSatCancelStatus, async (db, mongo, ct) =>
         {
             List<Guid> uuids;
             // Explicit UUIDs take precedence over the date range. They are de-duplicated before
@@ -317,12 +317,12 @@ public class CFDIMaintenanceService : ICFDIMaintenanceService
         var run = await db.CFDIMaintenanceRuns.FirstOrDefaultAsync(x => x.Id == runId);
         if (run is null)
         {
-            run = new CFDIMaintenanceRun { Id = runId, Kind = kind, State = CFDIMaintenanceState.Running, StartedAt = DateTime.UtcNow };
+            run = new CFDIMaintenanceRun { Id = runId, Kind = kind, State = CFDIMaintenanceState.Processing, StartedAt = DateTime.UtcNow };
             db.CFDIMaintenanceRuns.Add(run);
         }
         else
         {
-            run.State     = CFDIMaintenanceState.Running;
+            run.State     = CFDIMaintenanceState.Processing;
             run.StartedAt = DateTime.UtcNow;
         }
         await db.SaveChangesAsync(CancellationToken.None);

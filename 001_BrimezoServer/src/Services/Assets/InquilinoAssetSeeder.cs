@@ -84,8 +84,8 @@ public class InquilinoAssetSeeder : IHostedService
             // Maps the setting type to the matching asset type. Any row that is not CERT_DIR
             // must be KEY_DIR, because of the filter above.
             var tipo = concepto.Tipo == TipoDeConcepto.CERT_DIR
-                ? TipoActivo.CertificadoSat
-                : TipoActivo.LlavePrivadaSat;
+                ? TipoActivo.CertificadoCsd
+                : TipoActivo.LlavePrivadaCsd;
 
             // A metadata lookup is enough to detect an existing row, and it avoids loading the
             // stored bytes.

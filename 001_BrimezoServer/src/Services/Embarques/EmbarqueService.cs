@@ -125,7 +125,7 @@ public class EmbarqueService
             resultado.Guia = await reader.ReadAsync(bytesPdf, ct);
             // pdf is the same object held in evidencias, so this role reaches SeleccionJson;
             // Guardar later reads the analyzed guide from GuiaInteraccionId.
-            pdf.Rol = TipoArchivoEmbarque.GuiaPrincipal;
+            pdf.Rol = TipoArchivoEmbarque.Guia;
             resultado.Advertencias.AddRange(resultado.Guia?.Advertencias ?? []);
         }
         else
@@ -158,7 +158,7 @@ public class EmbarqueService
                 {
                     PaqueteId = Guid.NewGuid(),
                     Etiqueta = etiqueta,
-                    Verificacion = VerificacionPaquete.Pendiente,
+                    Verificacion = VerificacionPaquete.PendienteRevision,
                     ArchivoIds = grupo.Select(x => x.ArchivoId!.Value).Distinct().ToList(),
                     ChecksumOk = Brimezo.Shared.Helpers.TrackingChecksum.EsValido(etiqueta.TrackingNumber, etiqueta.Carrier)
                 });
@@ -226,7 +226,7 @@ public class EmbarqueService
         if (dto.Vinculos.Any(x => x.Rol == TipoArchivoEmbarque.Etiqueta && !anteriores.Any(a => a.InteraccionId == x.InteraccionId && a.Rol == TipoArchivoEmbarque.Etiqueta))) throw new EmbarqueException(409, "Analiza las imágenes identificadas como etiquetas antes de guardar.");
         // At most one main guide, and it must be the analyzed PDF; when the analysis had none, no
         // link may take that role.
-        if (dto.Vinculos.Count(x => x.Rol == TipoArchivoEmbarque.GuiaPrincipal) > 1 || dto.Vinculos.Any(x => x.Rol == TipoArchivoEmbarque.GuiaPrincipal && x.InteraccionId != analisis.GuiaInteraccionId)) throw new EmbarqueException(409, "La guía principal debe coincidir con el PDF analizado.");
+        if (dto.Vinculos.Count(x => x.Rol == TipoArchivoEmbarque.Guia) > 1 || dto.Vinculos.Any(x => x.Rol == TipoArchivoEmbarque.Guia && x.InteraccionId != analisis.GuiaInteraccionId)) throw new EmbarqueException(409, "La guía principal debe coincidir con el PDF analizado.");
         // A message may belong to one shipment only; an update may keep its own links.
         if (await db.EmbarqueVinculos.AnyAsync(x => ids.Contains(x.InteraccionId) && (id == null || x.EmbarqueId != id), ct)) throw new EmbarqueException(409, "Un mensaje pertenece a otro embarque. Desvincúlalo explícitamente en su ficha antes de moverlo.");
         // Snapshot taken before any change. Obtener reads without tracking, so it does not

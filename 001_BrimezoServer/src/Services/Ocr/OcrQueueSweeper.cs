@@ -69,7 +69,7 @@ namespace Brimezo.Server.Services.Ocr
 
             // Pendientes asignados a otra cola distinta de la preferida: se mueven.
             var pendingTrabados = await _db.ShippingLabelOcrJobs
-                .Where(x => x.Status == ShippingLabelOcrJobStatus.Pending && x.AssignedQueue != colaPreferida)
+                .Where(x => x.Status == ShippingLabelOcrJobStatus.Queued && x.AssignedQueue != colaPreferida)
                 .ToListAsync();
             foreach (var job in pendingTrabados)
             {
@@ -105,7 +105,7 @@ namespace Brimezo.Server.Services.Ocr
                 }
                 else
                 {
-                    job.Status = ShippingLabelOcrJobStatus.Pending;
+                    job.Status = ShippingLabelOcrJobStatus.Queued;
                     job.Progress = 5;
                     job.Stage = "Reencolada (el nodo se desconectó)";
                     job.StartedAtUtc = null;

@@ -148,8 +148,8 @@ public class OllamaShippingLabelReader : IShippingLabelReader
     /// </summary>
     private static ShippingLabelResult Fallido(string nota, string? rawModelJson = null) => new ShippingLabelResult
     {
-        Kind = ShippingLabelKind.Desconocido,
-        Carrier = ShippingCarrier.Desconocida,
+        Kind = ShippingLabelKind.Unknown,
+        Carrier = ShippingCarrier.Unknown,
         Notes = nota,
         ErrorMessage = nota,
         RawModelJson = rawModelJson,

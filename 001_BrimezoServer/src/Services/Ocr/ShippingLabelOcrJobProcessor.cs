@@ -48,7 +48,7 @@ public class ShippingLabelOcrJobProcessor : IShippingLabelOcrJobProcessor
             job = await _db.ShippingLabelOcrJobs.FindAsync(jobId);
             // Missing or already completed rows return quietly, and finally still releases the
             // gate.
-            if (job == null || job.Status == ShippingLabelOcrJobStatus.Completado)
+            if (job == null || job.Status == ShippingLabelOcrJobStatus.Succeeded)
                 return;
 
             var hangfireJobId = context?.BackgroundJob?.Id;
@@ -60,12 +60,12 @@ public class ShippingLabelOcrJobProcessor : IShippingLabelOcrJobProcessor
 
             // Si otro intento sigue vigente (todavía dentro de la ventana de ejecución),
             // éste no hace nada.
-            if (job.Status == ShippingLabelOcrJobStatus.Procesando
+            if (job.Status == ShippingLabelOcrJobStatus.Processing
                 && job.StartedAtUtc.HasValue
                 && DateTime.UtcNow - job.StartedAtUtc.Value < TimeSpan.FromMinutes(15))
                 return;
 
-            job.Status = ShippingLabelOcrJobStatus.Procesando;
+            job.Status = ShippingLabelOcrJobStatus.Processing;
             job.ProcessedBy = Environment.MachineName;
             job.Progress = 15;
             job.Stage = "Preparando imagen";
@@ -123,7 +123,7 @@ public class ShippingLabelOcrJobProcessor : IShippingLabelOcrJobProcessor
             if (result is null || !string.IsNullOrEmpty(result.ErrorMessage)
                 || string.IsNullOrWhiteSpace(result.RawModelJson))
             {
-                job.Status = ShippingLabelOcrJobStatus.Fallido;
+                job.Status = ShippingLabelOcrJobStatus.Failed;
                 job.Progress = 100;
                 job.Stage = "No se pudo procesar";
                 // Fallido fills Notes with the reader's failure text, so that text becomes the
@@ -140,7 +140,7 @@ public class ShippingLabelOcrJobProcessor : IShippingLabelOcrJobProcessor
             // Clearing the raw reply keeps the model's full response out of the stored ResultJson.
             result.RawModelJson = null;
             job.ResultJson = JsonSerializer.Serialize(result);
-            job.Status = ShippingLabelOcrJobStatus.Completado;
+            job.Status = ShippingLabelOcrJobStatus.Succeeded;
             job.Progress = 100;
             job.Stage = "Completado";
             job.CompletedAtUtc = DateTime.UtcNow;
@@ -155,7 +155,7 @@ public class ShippingLabelOcrJobProcessor : IShippingLabelOcrJobProcessor
             job ??= await _db.ShippingLabelOcrJobs.FindAsync(jobId);
             if (job != null)
             {
-                job.Status = ShippingLabelOcrJobStatus.Fallido;
+                job.Status = ShippingLabelOcrJobStatus.Failed;
                 job.Progress = 100;
                 job.Stage = "Error";
                 // Exception messages are stored cut to 2000 characters.

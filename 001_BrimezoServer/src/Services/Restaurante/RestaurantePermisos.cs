@@ -35,9 +35,9 @@ public static class RestaurantePermisos
     /// </summary>
     public static bool PuedeCambiar(RestaurantePermisosDTO p, EstadoLineaComanda estado) => estado switch
     {
-        EstadoLineaComanda.Preparando or EstadoLineaComanda.Listo => p.Preparar,
-        EstadoLineaComanda.Entregado => p.Entregar,
-        EstadoLineaComanda.Cancelado => p.Cancelar,
+        EstadoLineaComanda.Preparando or EstadoLineaComanda.Lista => p.Preparar,
+        EstadoLineaComanda.Entregada => p.Entregar,
+        EstadoLineaComanda.Cancelada => p.Cancelar,
         _ => false
     };
 }

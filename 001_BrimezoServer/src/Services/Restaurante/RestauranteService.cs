@@ -265,7 +265,7 @@ public class RestauranteService(ApplicationDbContext db)
         var cuenta = await Cuenta(tenant, id, ct);
         if (cuenta.Version != r.Version) throw new RestauranteException("La cuenta cambió. Actualiza antes de cerrar.", 409);
         // Any dish that is neither Servida nor Cancelada blocks closing.
-        if (await db.Set<LineaComanda>().AnyAsync(x => x.InquilinoId == tenant && x.Comanda.CuentaId == id && x.Estado != EstadoLineaComanda.Servida && x.Estado != EstadoLineaComanda.Cancelada, ct))
+        if (await db.Set<LineaComanda>().AnyAsync(x => x.InquilinoId == tenant && x.Comanda.CuentaId == id && x.Estado != EstadoLineaComanda.Entregada && x.Estado != EstadoLineaComanda.Cancelada, ct))
             throw new RestauranteException("Entrega o cancela los platillos pendientes antes de cerrar el servicio.", 409);
         var lineas = await db.Set<LineaComanda>().Where(x => x.InquilinoId == tenant && x.Comanda.CuentaId == id && x.Estado != EstadoLineaComanda.Cancelada).ToListAsync(ct);
         // A tab whose non-cancelled lines total zero, including an empty tab, closes; for example,
@@ -282,10 +282,10 @@ public class RestauranteService(ApplicationDbContext db)
     /// Lista to Cancelada is allowed, and Servida and Cancelada are final.
     /// </summary>
     public static bool TransicionPermitida(EstadoLineaComanda actual, EstadoLineaComanda siguiente) =>
-        ((actual == EstadoLineaComanda.Pendiente && siguiente == EstadoLineaComanda.EnPreparacion) ||
-         (actual == EstadoLineaComanda.EnPreparacion && siguiente == EstadoLineaComanda.Lista) ||
-         (actual == EstadoLineaComanda.Lista && siguiente == EstadoLineaComanda.Servida)) ||
-        (siguiente == EstadoLineaComanda.Cancelada && actual is EstadoLineaComanda.Pendiente or EstadoLineaComanda.EnPreparacion or EstadoLineaComanda.Lista);
+        ((actual == EstadoLineaComanda.Pendiente && siguiente == EstadoLineaComanda.Preparando) ||
+         (actual == EstadoLineaComanda.Preparando && siguiente == EstadoLineaComanda.Lista) ||
+         (actual == EstadoLineaComanda.Lista && siguiente == EstadoLineaComanda.Entregada)) ||
+        (siguiente == EstadoLineaComanda.Cancelada && actual is EstadoLineaComanda.Pendiente or EstadoLineaComanda.Preparando or EstadoLineaComanda.Lista);
 
     /// <summary>
     /// Loads the tab tracked for update and rejects a tab that is missing, belongs to another

@@ -36,15 +36,15 @@ namespace Brimezo.Server.Services.WhatsApp
                     var jobs = scope.ServiceProvider.GetRequiredService<IBackgroundJobClient>();
                     var now = DateTime.UtcNow;
                     await db.OrdenTrabajoInteracciones.Where(x =>
-                        x.EstadoAdjunto == EstadoAdjuntoWhatsApp.PendienteDescarga &&
+                        x.EstadoAdjunto == EstadoAdjuntoWhatsApp.Pendiente &&
                         x.DescargaReservaUtc < now && x.DescargaIntentos >= 4)
                         .ExecuteUpdateAsync(s => s
-                            .SetProperty(x => x.EstadoAdjunto, EstadoAdjuntoWhatsApp.FalloDefinitivo)
+                            .SetProperty(x => x.EstadoAdjunto, EstadoAdjuntoWhatsApp.Error)
                             .SetProperty(x => x.DescargaError, "Se agotaron los intentos de descarga.")
                             .SetProperty(x => x.ModificadoUtc, now), stoppingToken);
                     var workload = await db.OrdenTrabajoInteracciones.AsNoTracking()
                         .Where(x => x.ArchivoId == null && x.DescargaIntentos < 4 &&
-                            (x.EstadoAdjunto == EstadoAdjuntoWhatsApp.Pendiente || x.EstadoAdjunto == EstadoAdjuntoWhatsApp.PendienteDescarga) &&
+                            x.EstadoAdjunto == EstadoAdjuntoWhatsApp.Pendiente &&
                             (x.DescargaReservaUtc == null || x.DescargaReservaUtc < now) &&
                             (x.DescargaSiguienteUtc == null || x.DescargaSiguienteUtc <= now) &&
                             (x.DescargaDespachoUtc == null || x.DescargaDespachoUtc < now))

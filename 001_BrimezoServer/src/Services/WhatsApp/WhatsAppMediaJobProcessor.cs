@@ -41,12 +41,12 @@ public class WhatsAppMediaJobProcessor : IWhatsAppMediaJobProcessor
         var lease = Guid.NewGuid();
         var locked = await db.OrdenTrabajoInteracciones
             .Where(x => x.OrdenTrabajoInteraccionId == interaccionId && x.ArchivoId == null && x.DescargaIntentos < 4
-                && (x.EstadoAdjunto == EstadoAdjuntoWhatsApp.Pendiente || x.EstadoAdjunto == EstadoAdjuntoWhatsApp.Procesando)
+                && (x.EstadoAdjunto == EstadoAdjuntoWhatsApp.Pendiente || x.EstadoAdjunto == EstadoAdjuntoWhatsApp.Descargando)
                 && (x.DescargaReservaUtc == null || x.DescargaReservaUtc < now)
                 && (x.DescargaSiguienteUtc == null || x.DescargaSiguienteUtc <= now))
             .ExecuteUpdateAsync(s => s.SetProperty(x => x.DescargaReservaId, lease)
                 .SetProperty(x => x.DescargaReservaUtc, now.AddMinutes(5))
-                .SetProperty(x => x.EstadoAdjunto, EstadoAdjuntoWhatsApp.Procesando)
+                .SetProperty(x => x.EstadoAdjunto, EstadoAdjuntoWhatsApp.Descargando)
                 .SetProperty(x => x.DescargaIntentos, x => x.DescargaIntentos + 1));
         // Zero rows updated means another run holds the row, or it no longer qualifies.
         if (locked == 0) return;
@@ -87,7 +87,7 @@ public class WhatsAppMediaJobProcessor : IWhatsAppMediaJobProcessor
                 .SetProperty(x => x.ArchivoSha256, EmbarqueService.Hash(media.Contenido))
                 .SetProperty(x => x.ArchivoBytes, (long)media.Contenido.Length)
                 .SetProperty(x => x.Contenido, texto)
-                .SetProperty(x => x.EstadoAdjunto, EstadoAdjuntoWhatsApp.Completado)
+                .SetProperty(x => x.EstadoAdjunto, EstadoAdjuntoWhatsApp.Disponible)
                 .SetProperty(x => x.ModificadoUtc, DateTime.UtcNow)
                 .SetProperty(x => x.DescargaReservaUtc, (DateTime?)null)
                 .SetProperty(x => x.DescargaReservaId, (Guid?)null)

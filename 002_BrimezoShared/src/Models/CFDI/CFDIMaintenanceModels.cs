@@ -12,11 +12,7 @@ public enum CFDIMaintenanceKind
     RebuildMetadata = 1,
     BackfillPagoLinks = 2,
     DetectIntegrityIssues = 3,
-    ConsultSatCancelStatus = 4,
-    ReconstruirMetadata = RebuildMetadata,
-    DetectIntegrity = DetectIntegrityIssues,
-    ConsultSatStatus = ConsultSatCancelStatus,
-    ConsultarEstatusSAT = ConsultSatCancelStatus
+    ConsultSatCancelStatus = 4
 }
 
 public enum CFDIMaintenanceState
@@ -24,6 +20,5 @@ public enum CFDIMaintenanceState
     Queued = 0,
     Processing = 1,
     Succeeded = 2,
-    Failed = 3,
-    Running = Processing
+    Failed = 3
 }

@@ -9,16 +9,5 @@ public enum TipoActivo
     CertificadoCsd,
     LlavePrivadaCsd,
     Logotipo,
-    LogoTicket,
-    CertificadoCer = CertificadoCsd,
-    Certificado = CertificadoCsd,
-    Cer = CertificadoCsd,
-    CertificadoSat = CertificadoCsd,
-    LlavePrivadaKey = LlavePrivadaCsd,
-    Key = LlavePrivadaCsd,
-    Cve = LlavePrivadaCsd,
-    LlavePrivadaSat = LlavePrivadaCsd,
-    LogoPrincipal = Logotipo,
-    Logo = Logotipo,
-    Fot = Logotipo
+    LogoTicket
 }

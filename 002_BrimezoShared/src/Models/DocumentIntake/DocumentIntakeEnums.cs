@@ -9,11 +9,7 @@ public enum DocumentIntakeStatus
     Queued,
     Processing,
     Completed,
-    Failed,
-
-    // Otros nombres de los mismos valores.
-    Received = Queued,
-    Classified = Completed
+    Failed
 }
 
 public enum DocumentIntakeType
@@ -36,16 +32,5 @@ public enum DocumentIntakeType
 
     DeliveryOrPackingSlip,
 
-    OtherDocument,
-
-    // Otros nombres de los mismos valores.
-    NonInvoiceTicket = PurchaseTicketPendingInvoice,
-    Invoice = InvoiceCfdi,
-    FuelInvoice = FuelCfdi,
-    PendingFuelInvoice = FuelTicketPendingInvoice,
-    FuelNonInvoice = FuelTicketPendingInvoice,
-    PendingInvoice = PurchaseTicketPendingInvoice,
-    PaymentReceipt = PaymentProof,
-    DeliveryNote = DeliveryOrPackingSlip,
-    Other = OtherDocument
+    OtherDocument
 }

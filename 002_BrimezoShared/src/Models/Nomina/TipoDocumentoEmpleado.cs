@@ -16,15 +16,5 @@ public enum TipoDocumentoEmpleado
     IdentificacionBeneficiario,
     IdentificacionOficial,
     NumeroSeguridadSocial,
-    Otro,
-
-    // Otros nombres de los mismos valores.
-    ActaDeNacimiento = ActaNacimiento,
-    CertificadoDeEstudios = CertificadoEstudios,
-    ComprobanteDeDomicilio = ComprobanteDomicilio,
-    ConstanciaDeSituacionFiscal = ConstanciaSituacionFiscal,
-    CURP = Curp,
-    EstadoDeCuentaBancario = EstadoCuentaBancario,
-    NSS = NumeroSeguridadSocial,
-    Otros = Otro
+    Otro
 }

@@ -8,13 +8,5 @@ public enum ShippingLabelOcrJobStatus
     Queued,
     Processing,
     Succeeded,
-    Failed,
-
-    // Otros nombres de los mismos estados.
-    Pending = Queued,
-    Procesando = Processing,
-    Completed = Succeeded,
-    Completado = Succeeded,
-    Error = Failed,
-    Fallido = Failed
+    Failed
 }

@@ -19,6 +19,5 @@ public enum DireccionInteraccion
 {
     Entrante,
     Saliente,
-    Interna,
-    Entrada = Entrante
+    Interna
 }

@@ -16,12 +16,5 @@ public enum EstadoAdjuntoWhatsApp
     Descargando,
     Disponible,
     Error,
-    Reintentando,
-    PendienteDescarga = Pendiente,
-    Procesando = Descargando,
-    Descargado = Disponible,
-    Completado = Disponible,
-    Falla = Error,
-    Fallo = Error,
-    FalloDefinitivo = Error
+    Reintentando
 }

@@ -9,6 +9,5 @@ public enum EstadoOrdenTrabajo
     EnProceso,
     Terminada,
     Cerrada,
-    Cancelada,
-    Solicitado = Pendiente
+    Cancelada
 }

@@ -14,14 +14,5 @@ public enum TipoReporte
     TransaccionAlmacen,
     Etiqueta30_20,
     Etiqueta30_30,
-    ReporteMensual,
-
-    // Otros nombres de los mismos valores.
-    Venta = TicketVenta,
-    Nomina = TicketNomina,
-    Etiqueta = Etiqueta30_20,
-    ETIQUETAS = Etiqueta30_30,
-    EtiquetaProducto = Etiqueta30_30,
-    Preorden = TransaccionAlmacen,
-    ReporMes = ReporteMensual
+    ReporteMensual
 }

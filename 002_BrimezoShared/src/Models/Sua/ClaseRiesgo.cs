@@ -6,12 +6,5 @@ public enum ClaseRiesgo
     II = 2,
     III = 3,
     IV = 4,
-    V = 5,
-
-    // Los mismos valores con el nombre completo de la clase.
-    ClaseI = I,
-    ClaseII = II,
-    ClaseIII = III,
-    ClaseIV = IV,
-    ClaseV = V,
+    V = 5
 }

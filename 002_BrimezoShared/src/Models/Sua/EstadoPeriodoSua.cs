@@ -7,10 +7,5 @@ public enum EstadoPeriodoSua
 {
     Abierto,
     Calculado,
-    Pagado,
-
-    // Otros nombres de los mismos estados.
-    Capturado = Abierto,
-    Borrador = Abierto,
-    PagadoVenceFechado = Pagado,
+    Pagado
 }

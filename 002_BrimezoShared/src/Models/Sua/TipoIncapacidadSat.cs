@@ -7,9 +7,5 @@ public enum TipoIncapacidadSat
 {
     RiesgoDeTrabajo = 1,
     EnfermedadGeneral = 2,
-    MaternidadRiesgo = 3,
-
-    // Otros nombres de los mismos tipos.
-    RiesgoTrabajo = RiesgoDeTrabajo,
-    Maternidad = MaternidadRiesgo,
+    MaternidadRiesgo = 3
 }

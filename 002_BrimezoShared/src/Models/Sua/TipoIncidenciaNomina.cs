@@ -8,9 +8,5 @@ public enum TipoIncidenciaNomina
     HorasExtra = 1,
     Incapacidad = 2,
     Falta = 3,
-    Vacaciones = 4,
-
-    // Otros nombres de los mismos tipos.
-    Ausentismo = Falta,
-    IncapacidadPatron = Incapacidad,
+    Vacaciones = 4
 }

@@ -118,8 +118,8 @@ public partial class Indice_CFDI : ComponentBase, IDisposable
         {
             new() { Kind = CFDIMaintenanceKind.RebuildMetadata,   Titulo = "Reconstruir metadatos",   Descripcion = "Crea filas CFDImetadata faltantes desde los XMLs en Mongo." },
             new() { Kind = CFDIMaintenanceKind.BackfillPagoLinks,  Titulo = "Backfill enlaces de pago", Descripcion = "Recorre los CFDIs tipo P y persiste las relaciones DoctoRelacionado." },
-            new() { Kind = CFDIMaintenanceKind.DetectIntegrity,    Titulo = "Detectar problemas de integridad", Descripcion = "Cuenta orfanos SQL↔Mongo y UUIDs duplicados." },
-            new() { Kind = CFDIMaintenanceKind.ConsultSatStatus,   Titulo = "Consultar SAT (solo estado)", Descripcion = "Consulta de solo lectura para actualizar el estado de cancelación; no envía cancelaciones al SAT." },
+            new() { Kind = CFDIMaintenanceKind.DetectIntegrityIssues,    Titulo = "Detectar problemas de integridad", Descripcion = "Cuenta orfanos SQL↔Mongo y UUIDs duplicados." },
+            new() { Kind = CFDIMaintenanceKind.ConsultSatCancelStatus,   Titulo = "Consultar SAT (solo estado)", Descripcion = "Consulta de solo lectura para actualizar el estado de cancelación; no envía cancelaciones al SAT." },
         };
         // Loads status and the integrity report once at start; the result list stays empty until
         // the user searches.
@@ -427,7 +427,7 @@ public partial class Indice_CFDI : ComponentBase, IDisposable
             CFDIMaintenanceJobResponse resp;
             // Only the status query sends a body, the date range; the other jobs post an empty
             // object.
-            if (op.Kind == CFDIMaintenanceKind.ConsultSatStatus)
+            if (op.Kind == CFDIMaintenanceKind.ConsultSatCancelStatus)
             {
                 var req = new ConsultSatRequest { RangeStart = _satDesde, RangeEnd = _satHasta };
                 var r = await repositorio.Post<ConsultSatRequest, CFDIMaintenanceJobResponse>(
@@ -443,7 +443,7 @@ public partial class Indice_CFDI : ComponentBase, IDisposable
                 {
                     CFDIMaintenanceKind.RebuildMetadata => "api/cfdi/maintenance/rebuild-metadata",
                     CFDIMaintenanceKind.BackfillPagoLinks => "api/cfdi/maintenance/backfill-pago-links",
-                    CFDIMaintenanceKind.DetectIntegrity => "api/cfdi/maintenance/detect-integrity",
+                    CFDIMaintenanceKind.DetectIntegrityIssues => "api/cfdi/maintenance/detect-integrity",
                     _ => throw new InvalidOperationException(),
                 };
                 var r = await repositorio.Post<object, CFDIMaintenanceJobResponse>(endpoint, new { });

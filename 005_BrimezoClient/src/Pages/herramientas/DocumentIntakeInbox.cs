@@ -231,9 +231,9 @@ public class DocumentIntakeInbox : ComponentBase, IDisposable
         builder.AddAttribute(83, "value");
         builder.AddContent(84, "Todos los tipos");
         builder.CloseElement();
-        // One option per enum value (aliases once), with the integer value as the option value. That number is
+        // One option per enum member, with the integer value as the option value. That number is
         // what FilterChanged parses back into the enum.
-        foreach (var type in Enum.GetValues<DocumentIntakeType>().Distinct())
+        foreach (var type in Enum.GetValues<DocumentIntakeType>())
         {
             builder.OpenElement(85, "option");
             builder.AddAttribute(86, "value", (int)type);
@@ -323,7 +323,7 @@ public class DocumentIntakeInbox : ComponentBase, IDisposable
                         builder.AddMarkupContent(125, "<span class=\"badge badge-soft-warning mt-1\">Requiere factura</span>");
                     }
                     else if (request.RequiresInvoice == false &&
-                             (request.DocumentType == DocumentIntakeType.Invoice || request.DocumentType == DocumentIntakeType.FuelInvoice))
+                             (request.DocumentType == DocumentIntakeType.InvoiceCfdi || request.DocumentType == DocumentIntakeType.FuelCfdi))
                     {
                         builder.AddMarkupContent(126, "<span class=\"badge badge-soft-success mt-1\">Ya es fiscal</span>");
                     }
@@ -690,15 +690,15 @@ public class DocumentIntakeInbox : ComponentBase, IDisposable
     /// </summary>
     private static string TypeText(DocumentIntakeType type) => type switch
     {
-        DocumentIntakeType.Invoice => "Factura / CFDI",
-        DocumentIntakeType.FuelNonInvoice => "Gasolina por facturar",
-        DocumentIntakeType.FuelInvoice => "CFDI de gasolina",
-        DocumentIntakeType.NonInvoiceTicket => "Ticket por facturar",
+        DocumentIntakeType.InvoiceCfdi => "Factura / CFDI",
+        DocumentIntakeType.FuelTicketPendingInvoice => "Gasolina por facturar",
+        DocumentIntakeType.FuelCfdi => "CFDI de gasolina",
+        DocumentIntakeType.PurchaseTicketPendingInvoice => "Ticket por facturar",
         DocumentIntakeType.ExpenseReceipt => "Comprobante de gasto",
-        DocumentIntakeType.PaymentReceipt => "Comprobante de pago",
+        DocumentIntakeType.PaymentProof => "Comprobante de pago",
         DocumentIntakeType.ShippingLabel => "Etiqueta de envío",
-        DocumentIntakeType.DeliveryNote => "Remisión / entrega",
-        DocumentIntakeType.Other => "Otro documento",
+        DocumentIntakeType.DeliveryOrPackingSlip => "Remisión / entrega",
+        DocumentIntakeType.OtherDocument => "Otro documento",
         _ => "Sin clasificar"
     };
 
@@ -708,9 +708,9 @@ public class DocumentIntakeInbox : ComponentBase, IDisposable
     /// </summary>
     private static string TypeClass(DocumentIntakeType type) => type switch
     {
-        DocumentIntakeType.FuelNonInvoice or DocumentIntakeType.NonInvoiceTicket => "badge-soft-warning",
-        DocumentIntakeType.FuelInvoice or DocumentIntakeType.Invoice => "badge-soft-success",
-        DocumentIntakeType.ExpenseReceipt or DocumentIntakeType.PaymentReceipt => "badge-soft-info",
+        DocumentIntakeType.FuelTicketPendingInvoice or DocumentIntakeType.PurchaseTicketPendingInvoice => "badge-soft-warning",
+        DocumentIntakeType.FuelCfdi or DocumentIntakeType.InvoiceCfdi => "badge-soft-success",
+        DocumentIntakeType.ExpenseReceipt or DocumentIntakeType.PaymentProof => "badge-soft-info",
         DocumentIntakeType.Unknown => "badge-soft-secondary",
         _ => "badge-soft-primary"
     };

@@ -662,7 +662,7 @@ public class EtiquetaOcrSolicitudes : ComponentBase, IDisposable
         builder.AddAttribute(265, "class", "text-right");
         // Retry is offered only for jobs in the Error state. Once the refreshed data no longer
         // shows Error, the button is no longer drawn.
-        if (job.Status == ShippingLabelOcrJobStatus.Error)
+        if (job.Status == ShippingLabelOcrJobStatus.Failed)
         {
             var reintentando = Reintentando == job.JobId;
             builder.OpenElement(266, "button");
@@ -827,8 +827,8 @@ public class EtiquetaOcrSolicitudes : ComponentBase, IDisposable
     {
         ShippingLabelOcrJobStatus.Queued => "En cola",
         ShippingLabelOcrJobStatus.Processing => "Procesando",
-        ShippingLabelOcrJobStatus.Completed => "Completada",
-        ShippingLabelOcrJobStatus.Error => "Error",
+        ShippingLabelOcrJobStatus.Succeeded => "Completada",
+        ShippingLabelOcrJobStatus.Failed => "Error",
         _ => status.ToString()
     };
 
@@ -840,8 +840,8 @@ public class EtiquetaOcrSolicitudes : ComponentBase, IDisposable
     {
         ShippingLabelOcrJobStatus.Queued => "badge-soft-warning",
         ShippingLabelOcrJobStatus.Processing => "badge-soft-primary",
-        ShippingLabelOcrJobStatus.Completed => "badge-soft-success",
-        ShippingLabelOcrJobStatus.Error => "badge-soft-danger",
+        ShippingLabelOcrJobStatus.Succeeded => "badge-soft-success",
+        ShippingLabelOcrJobStatus.Failed => "badge-soft-danger",
         _ => "badge-soft-secondary"
     };
 

@@ -226,11 +226,11 @@ public class EmbarqueRevision : ComponentBase
                 builder.AddContent(76, "Evidencia");
                 builder.CloseElement();
                 builder.OpenElement(78, "option");
-                builder.AddAttribute(79, "value", TipoArchivoEmbarque.GuiaPdf);
+                builder.AddAttribute(79, "value", TipoArchivoEmbarque.Guia);
                 builder.AddContent(80, "Guía principal");
                 builder.CloseElement();
                 builder.OpenElement(82, "option");
-                builder.AddAttribute(83, "value", TipoArchivoEmbarque.EtiquetaPaquete);
+                builder.AddAttribute(83, "value", TipoArchivoEmbarque.Etiqueta);
                 builder.AddContent(84, "Etiqueta de paquete");
                 builder.CloseElement();
                 builder.OpenElement(86, "option");
@@ -488,7 +488,7 @@ public class EmbarqueRevision : ComponentBase
         };
         // Restores the guide choice from the first evidence item whose role is GuiaPdf, or clears
         // it.
-        GuiaElegida = Evidencias.FirstOrDefault(x => x.Rol == TipoArchivoEmbarque.GuiaPdf)?.InteraccionId.ToString() ?? "";
+        GuiaElegida = Evidencias.FirstOrDefault(x => x.Rol == TipoArchivoEmbarque.Guia)?.InteraccionId.ToString() ?? "";
         // Example: the record links messages A and B and the dialog was opened with B and C;
         // Except yields C, so the union A, B, C is posted and only C is appended.
         if (InteraccionIds.Except(Evidencias.Select(x => x.InteraccionId)).Any())
@@ -510,7 +510,7 @@ public class EmbarqueRevision : ComponentBase
         Buscando = false;
         // Fetches previews for images and for the main guide PDF, the two kinds the evidence
         // column displays inline.
-        foreach (var item in Evidencias.Where(x => (x.Mime?.StartsWith("image/") ?? false) || x.Rol == TipoArchivoEmbarque.GuiaPdf))
+        foreach (var item in Evidencias.Where(x => (x.Mime?.StartsWith("image/") ?? false) || x.Rol == TipoArchivoEmbarque.Guia))
             await VerArchivo(item);
     }
 
@@ -560,7 +560,7 @@ public class EmbarqueRevision : ComponentBase
                 new()
                 {
                     InteraccionIds = Evidencias.Select(x => x.InteraccionId).ToList(),
-                    EtiquetaInteraccionIds = Evidencias.Where(x => x.Rol == TipoArchivoEmbarque.EtiquetaPaquete).Select(x => x.InteraccionId).ToList(),
+                    EtiquetaInteraccionIds = Evidencias.Where(x => x.Rol == TipoArchivoEmbarque.Etiqueta).Select(x => x.InteraccionId).ToList(),
                     GuiaInteraccionId = Guid.TryParse(GuiaElegida, out var g) ? g : null
                 });
             // The early return still runs the finally block, so Ocupado is reset.
@@ -571,7 +571,7 @@ public class EmbarqueRevision : ComponentBase
             // The server's evidence list replaces the local one, so roles and membership
             // afterwards are the ones the response returns.
             Evidencias = Analisis.Evidencias;
-            GuiaElegida = Evidencias.FirstOrDefault(x => x.Rol == TipoArchivoEmbarque.GuiaPdf)?.InteraccionId.ToString() ?? "";
+            GuiaElegida = Evidencias.FirstOrDefault(x => x.Rol == TipoArchivoEmbarque.Guia)?.InteraccionId.ToString() ?? "";
             // Prefill happens only in create mode and only into blank fields; for example, an
             // empty Paqueteria takes Guia.Carrier, while a value the user typed is kept.
             if (Ficha is null)
@@ -582,7 +582,7 @@ public class EmbarqueRevision : ComponentBase
             }
             // Loads the preview of the guide PDF that the server marked, so the iframe appears
             // without an extra click.
-            var pdf = Evidencias.FirstOrDefault(x => x.Rol == TipoArchivoEmbarque.GuiaPdf);
+            var pdf = Evidencias.FirstOrDefault(x => x.Rol == TipoArchivoEmbarque.Guia);
             if (pdf is not null) await VerArchivo(pdf);
         }
         finally { Ocupado = false; }

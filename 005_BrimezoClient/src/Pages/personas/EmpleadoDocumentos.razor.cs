@@ -35,17 +35,17 @@ public partial class EmpleadoDocumentos
     /// </summary>
     private static readonly List<TipoExpediente> Tipos = new()
     {
-        new(TipoDocumentoEmpleado.ActaDeNacimiento, "Acta de nacimiento", "Documento de identidad y datos de nacimiento.", "fas fa-file-alt"),
-        new(TipoDocumentoEmpleado.CertificadoDeEstudios, "Certificado de estudios", "Comprobante del último grado de estudios.", "fas fa-graduation-cap"),
-        new(TipoDocumentoEmpleado.ComprobanteDeDomicilio, "Comprobante de domicilio", "Recibo o constancia vigente del domicilio.", "fas fa-home"),
+        new(TipoDocumentoEmpleado.ActaNacimiento, "Acta de nacimiento", "Documento de identidad y datos de nacimiento.", "fas fa-file-alt"),
+        new(TipoDocumentoEmpleado.CertificadoEstudios, "Certificado de estudios", "Comprobante del último grado de estudios.", "fas fa-graduation-cap"),
+        new(TipoDocumentoEmpleado.ComprobanteDomicilio, "Comprobante de domicilio", "Recibo o constancia vigente del domicilio.", "fas fa-home"),
         new(TipoDocumentoEmpleado.Contrato, "Contrato", "Contrato laboral firmado o plantilla de trabajo.", "fas fa-file-signature"),
-        new(TipoDocumentoEmpleado.ConstanciaDeSituacionFiscal, "Constancia de situación fiscal", "CSF emitida por el SAT.", "fas fa-receipt"),
-        new(TipoDocumentoEmpleado.CURP, "CURP", "Constancia de la Clave Única de Registro de Población.", "fas fa-id-badge"),
-        new(TipoDocumentoEmpleado.EstadoDeCuentaBancario, "Estado de cuenta bancario", "Carátula o estado con la cuenta para nómina.", "fas fa-university"),
+        new(TipoDocumentoEmpleado.ConstanciaSituacionFiscal, "Constancia de situación fiscal", "CSF emitida por el SAT.", "fas fa-receipt"),
+        new(TipoDocumentoEmpleado.Curp, "CURP", "Constancia de la Clave Única de Registro de Población.", "fas fa-id-badge"),
+        new(TipoDocumentoEmpleado.EstadoCuentaBancario, "Estado de cuenta bancario", "Carátula o estado con la cuenta para nómina.", "fas fa-university"),
         new(TipoDocumentoEmpleado.IdentificacionBeneficiario, "Identificación de beneficiario", "Identificación oficial de la persona beneficiaria.", "fas fa-user-friends"),
         new(TipoDocumentoEmpleado.IdentificacionOficial, "Identificación oficial", "INE, pasaporte u otra identificación vigente.", "fas fa-address-card"),
-        new(TipoDocumentoEmpleado.NSS, "Número de Seguridad Social", "Constancia de asignación o localización del NSS.", "fas fa-shield-alt"),
-        new(TipoDocumentoEmpleado.Otros, "Otros documentos", "Cualquier documento adicional del expediente.", "fas fa-folder-plus")
+        new(TipoDocumentoEmpleado.NumeroSeguridadSocial, "Número de Seguridad Social", "Constancia de asignación o localización del NSS.", "fas fa-shield-alt"),
+        new(TipoDocumentoEmpleado.Otro, "Otros documentos", "Cualquier documento adicional del expediente.", "fas fa-folder-plus")
     };
 
     private EmpleadoExpedienteDTO Expediente;
@@ -61,7 +61,7 @@ public partial class EmpleadoDocumentos
     /// Builds a new filtered list on every access.
     /// </summary>
     private static List<TipoExpediente> TiposRequeridos =>
-        Tipos.Where(x => x.Tipo != TipoDocumentoEmpleado.Otros).ToList();
+        Tipos.Where(x => x.Tipo != TipoDocumentoEmpleado.Otro).ToList();
 
     /// <summary>
     /// A category counts once as soon as it has any document, so several versions of the same type

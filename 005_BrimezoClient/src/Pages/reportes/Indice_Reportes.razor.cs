@@ -106,7 +106,7 @@ namespace Brimezo.Client.Pages.reportes
         public async Task GenerarReporte()
         {
             VerFormulario = !VerFormulario;
-            TipoDeReporte = TipoReporte.ReporMes;
+            TipoDeReporte = TipoReporte.ReporteMensual;
             ReporteDelMes = true;
         }
         private void closeModalReporteDelMes()
@@ -146,7 +146,7 @@ namespace Brimezo.Client.Pages.reportes
             builder.AddAttribute(5, "BotonesModal", ModalContent.TiposdeBoton.Cancelar);
             builder.AddAttribute(6, "OnClose", EventCallback.Factory.Create<bool>(this, closeModalTicket));
             // The URL is built inside the fragment, so it reflects Id and TipoDeReporte at render
-            // time. For example, the payroll button yields /api/Ticket/iframe/{IdEmpleado}/Nomina,
+            // time. For example, the payroll button yields /api/Ticket/iframe/{IdEmpleado}/TicketNomina,
             // because enum ToString gives the member name.
             builder.AddAttribute(7, "ChildContent", (RenderFragment)(modal =>
                 RenderIFrame(modal, "/api/Ticket/iframe/" + Id.ToString() + "/" + TipoDeReporte.ToString())));
@@ -157,7 +157,7 @@ namespace Brimezo.Client.Pages.reportes
             builder.AddAttribute(10, "BotonesModal", ModalContent.TiposdeBoton.Cancelar);
             builder.AddAttribute(11, "OnClose", EventCallback.Factory.Create<bool>(this, closeModalReporteDelMes));
             // Example: a selected customer with Rfc ABC and title Enero gives
-            // /api/ticket/RepMes/ABC/ReporMes/Enero. ClienteSeleccionado.Rfc is read when this
+            // /api/ticket/RepMes/ABC/ReporteMensual/Enero. ClienteSeleccionado.Rfc is read when this
             // fragment is rendered.
             builder.AddAttribute(12, "ChildContent", (RenderFragment)(modal =>
                 RenderIFrame(modal, "/api/ticket/RepMes/" + ClienteSeleccionado.Rfc + "/" + TipoDeReporte.ToString() + "/" + titulo)));
@@ -195,12 +195,12 @@ namespace Brimezo.Client.Pages.reportes
                 contenido.AddAttribute(1, "class", "row");
                 // Each button gets its own region sequence, 2 through 7, so the buttons stay
                 // distinct in the diff.
-                RenderBoton(contenido, 2, "#3498DB", "fas fa-receipt", " Ticket de Venta", () => verTicket(TipoReporte.Venta, IdVenta));
-                RenderBoton(contenido, 3, "#1ABC9C", "fas fa-file-invoice-dollar", " Nomina", () => verTicket(TipoReporte.Nomina, IdEmpleado));
+                RenderBoton(contenido, 2, "#3498DB", "fas fa-receipt", " Ticket de Venta", () => verTicket(TipoReporte.TicketVenta, IdVenta));
+                RenderBoton(contenido, 3, "#1ABC9C", "fas fa-file-invoice-dollar", " Nomina", () => verTicket(TipoReporte.TicketNomina, IdEmpleado));
                 // The two label buttons share a caption and differ only in the report type sent,
                 // Etiqueta versus EtiquetaProducto; both pass IdVenta.
-                RenderBoton(contenido, 4, "#D4AC0D", "fa fa-barcode", " Ver Ejemplo Etiqueta", () => verTicket(TipoReporte.Etiqueta, IdVenta));
-                RenderBoton(contenido, 5, "#BA4A00", "fa fa-barcode", " Ver Ejemplo Etiqueta", () => verTicket(TipoReporte.EtiquetaProducto, IdVenta));
+                RenderBoton(contenido, 4, "#D4AC0D", "fa fa-barcode", " Ver Ejemplo Etiqueta", () => verTicket(TipoReporte.Etiqueta30_20, IdVenta));
+                RenderBoton(contenido, 5, "#BA4A00", "fa fa-barcode", " Ver Ejemplo Etiqueta", () => verTicket(TipoReporte.Etiqueta30_30, IdVenta));
                 RenderBoton(contenido, 6, "#717D7E", "fas fa-receipt", " Transacción de Almacen", () => verTicket(TipoReporte.TransaccionAlmacen, IdVenta));
                 RenderBoton(contenido, 7, "#F08080", "fab fa-wpforms", " Formulario", AbrirFormulario);
                 contenido.CloseElement();

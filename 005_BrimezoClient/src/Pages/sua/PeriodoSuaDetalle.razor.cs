@@ -172,7 +172,7 @@ public class PeriodoSuaDetalle : ComponentBase
             b.AddContent(10, BotonAccion("btn btn-primary btn-sm",
                 EventCallback.Factory.Create<MouseEventArgs>(this, AbrirPago),
                 ConIcono("fas fa-check-circle mr-1", "Marcar pagado"),
-                p.Estado == EstadoPeriodoSua.Borrador));
+                p.Estado == EstadoPeriodoSua.Abierto));
         }
         else
         {

@@ -249,7 +249,7 @@ public class RegistrosPatronales : ComponentBase
         b.OpenElement(19, "td");
         b.AddAttribute(20, "class", "fs--1");
         // Any zone other than FronteraNorte is shown as "General".
-        b.AddContent(21, r.Zona == ZonaSalarioMinimo.FronteraNorte ? "Frontera" : "General");
+        b.AddContent(21, r.Zona == ZonaSalarioMinimo.Frontera ? "Frontera" : "General");
         b.CloseElement();
 
         b.OpenElement(22, "td");
@@ -352,11 +352,11 @@ public class RegistrosPatronales : ComponentBase
             // Tells the renderer that the change event updates the "value" attribute, so the value
             // the user picks and the one rendered next stay in step.
             s.SetUpdatesAttributeName("value");
-            Opcion(s, 5, ClaseRiesgo.ClaseI, "I");
-            Opcion(s, 6, ClaseRiesgo.ClaseII, "II");
-            Opcion(s, 7, ClaseRiesgo.ClaseIII, "III");
-            Opcion(s, 8, ClaseRiesgo.ClaseIV, "IV");
-            Opcion(s, 9, ClaseRiesgo.ClaseV, "V");
+            Opcion(s, 5, ClaseRiesgo.I, "I");
+            Opcion(s, 6, ClaseRiesgo.II, "II");
+            Opcion(s, 7, ClaseRiesgo.III, "III");
+            Opcion(s, 8, ClaseRiesgo.IV, "IV");
+            Opcion(s, 9, ClaseRiesgo.V, "V");
             s.CloseElement();
         });
         Grupo(b, 6, "col-sm-2 form-group", "rp-frac", "Fracción",
@@ -385,7 +385,7 @@ public class RegistrosPatronales : ComponentBase
             s.AddAttribute(4, "onchange", EventCallback.Factory.CreateBinder<ZonaSalarioMinimo>(this, v => Editando!.Zona = v, Editando!.Zona));
             s.SetUpdatesAttributeName("value");
             Opcion(s, 5, ZonaSalarioMinimo.General, "General");
-            Opcion(s, 6, ZonaSalarioMinimo.FronteraNorte, "Frontera Norte (ZLFN)");
+            Opcion(s, 6, ZonaSalarioMinimo.Frontera, "Frontera Norte (ZLFN)");
             s.CloseElement();
         });
         Grupo(b, 9, "col-sm-6 form-group", "rp-rep", "Representante legal",

@@ -41,9 +41,9 @@ namespace Brimezo.Client.Pages.configuraciones.InquilinoAssets
         /// </summary>
         private static readonly TipoActivo[] TiposVisibles = new[]
         {
-            TipoActivo.CertificadoCer,
-            TipoActivo.LlavePrivadaKey,
-            TipoActivo.LogoPrincipal,
+            TipoActivo.CertificadoCsd,
+            TipoActivo.LlavePrivadaCsd,
+            TipoActivo.Logotipo,
             TipoActivo.LogoTicket,
         };
 
@@ -235,9 +235,9 @@ namespace Brimezo.Client.Pages.configuraciones.InquilinoAssets
         {
             return tipo switch
             {
-                TipoActivo.CertificadoCer => "Certificado (.cer)",
-                TipoActivo.LlavePrivadaKey => "Llave privada (.key)",
-                TipoActivo.LogoPrincipal => "Logo principal",
+                TipoActivo.CertificadoCsd => "Certificado (.cer)",
+                TipoActivo.LlavePrivadaCsd => "Llave privada (.key)",
+                TipoActivo.Logotipo => "Logo principal",
                 TipoActivo.LogoTicket => "Logo para tickets",
                 _ => tipo.ToString(),
             };
