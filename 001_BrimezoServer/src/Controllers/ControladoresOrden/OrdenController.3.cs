@@ -771,8 +771,8 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             orden.Carrito = carrito;
 
             // Estado de cumplimiento y compra en su valor inicial.
-            orden.EstadoCumplimiento = EstadoCumplimientoOrden.Pendiente;
-            orden.EstadoCompra = EstadoCompraOrden.Disponible;
+            orden.EstadoCumplimiento = EstadoCumplimientoOrden.NoIniciada;
+            orden.EstadoCompra = EstadoCompraOrden.NoIniciada;
 
             // Limpiar fechas de cumplimiento heredadas de ser el mismo pedido
             orden.FechaEntrega = null;

@@ -78,8 +78,8 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             orden.FacturaId = null;
             orden.FacturaFolio = null;
             orden.Cancelada = false;
-            orden.EstadoCumplimiento = EstadoCumplimientoOrden.Pendiente;
-            orden.EstadoCompra = EstadoCompraOrden.Pendiente;
+            orden.EstadoCumplimiento = EstadoCumplimientoOrden.NoIniciada;
+            orden.EstadoCompra = EstadoCompraOrden.NoIniciada;
             orden.FechaEntrega = null;
             orden.FechaEnvio = null;
             orden.FechaEntregaReal = null;

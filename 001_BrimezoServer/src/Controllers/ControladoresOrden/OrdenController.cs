@@ -84,8 +84,8 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             orden.FechaEntrega = null;
             orden.FechaEnvio = null;
             orden.FechaEntregaReal = null;
-            orden.EstadoCumplimiento = EstadoCumplimientoOrden.Nueva;
-            orden.EstadoCompra = EstadoCompraOrden.Borrador;
+            orden.EstadoCumplimiento = EstadoCumplimientoOrden.NoIniciada;
+            orden.EstadoCompra = EstadoCompraOrden.NoIniciada;
             orden.FechaConfirmacionProveedor = null;
             orden.FechaRecepcionCompleta = null;
             orden.RowVersion = null;

@@ -127,15 +127,15 @@ namespace Brimezo.Server.Controllers.Inventario
 
                 // The order must belong to the tenant and its client must be flagged as a
                 // supplier; both failures return the same message.
-                if (ordenCompra == null || ordenCompra.Cliente?.ClienteProveedor != ClienteProveedor.proveedor)
+                if (ordenCompra == null || ordenCompra.Cliente?.ClienteProveedor != ClienteProveedor.Proveedor)
                     return BadRequest("La orden de compra no existe en esta empresa.");
 
                 if (!ordenYaRecibida && (!ordenCompra.Aceptada || ordenCompra.Cancelada))
                     return BadRequest("La orden de compra no está vigente.");
 
-                if (!ordenYaRecibida && (ordenCompra.EstadoCompra == EstadoCompraOrden.recibida
-                    || ordenCompra.EstadoCompra == EstadoCompraOrden.cerrada
-                    || ordenCompra.EstadoCompra == EstadoCompraOrden.cancelada))
+                if (!ordenYaRecibida && (ordenCompra.EstadoCompra == EstadoCompraOrden.Recibida
+                    || ordenCompra.EstadoCompra == EstadoCompraOrden.Cerrada
+                    || ordenCompra.EstadoCompra == EstadoCompraOrden.Cancelada))
                     return BadRequest("La orden de compra ya no admite recepciones.");
 
                 // A supplier given in the DTO must be the order's client; when absent it is filled
@@ -165,7 +165,7 @@ namespace Brimezo.Server.Controllers.Inventario
                     var cantidadesRecibidas = await context.TransaccionArticulos
                         .AsNoTracking()
                         .Where(x => x.OrdenId == ordenCompraId
-                            && x.TipoDeOperacion == TipoDeOperacion.Entrada
+                            && x.TipoDeOperacion == TipoDeOperacion.RecepcionPorFactura
                             && !x.Cancelada)
                         .SelectMany(x => x.DetalleDeTransaccionArticulos)
                         .GroupBy(x => x.ProductoId)
@@ -198,7 +198,7 @@ namespace Brimezo.Server.Controllers.Inventario
             {
                 TransaccionArticulosId = Guid.NewGuid(),
                 IdempotencyKey = dto.IdempotencyKey,
-                TipoDeOperacion = TipoDeOperacion.Entrada,
+                TipoDeOperacion = TipoDeOperacion.RecepcionPorFactura,
                 Fecha = dto.Fecha ?? DateTime.Now,
                 Comentarios = dto.Comentarios,
                 // Mantiene la cabecera compatible con reportes que aún leen TransaccionArticulos.AlmacenId.
@@ -230,7 +230,7 @@ namespace Brimezo.Server.Controllers.Inventario
                 // A tracked product needs a non-blank code, and each such line creates its own
                 // LoteSerial in the container, marked available and pointing back to this
                 // movement.
-                if (tracking != TipoTracking.Ninguno)
+                if (tracking != TipoTracking.None)
                 {
                     if (string.IsNullOrWhiteSpace(linea.Codigo))
                         return BadRequest("El producto requiere lote o número de serie");
@@ -243,7 +243,7 @@ namespace Brimezo.Server.Controllers.Inventario
                         LoteSerialId = Guid.NewGuid(),
                         InquilinoId = ctxt.Item1,
                         ProductoId = linea.ProductoId,
-                        Tipo = linea.TipoTracking ?? (tracking == TipoTracking.Ambos ? TipoTracking.Lote : tracking),
+                        Tipo = linea.TipoTracking ?? (tracking == TipoTracking.LoteYSerial ? TipoTracking.Lote : tracking),
                         Codigo = linea.Codigo.Trim(),
                         FechaCaducidad = linea.FechaCaducidad,
                         FechaIngreso = mov1.Fecha,
@@ -343,7 +343,7 @@ namespace Brimezo.Server.Controllers.Inventario
                 var cantidadesRecibidas = await context.TransaccionArticulos
                     .AsNoTracking()
                     .Where(x => x.OrdenId == ordenCompraId
-                        && x.TipoDeOperacion == TipoDeOperacion.Entrada
+                        && x.TipoDeOperacion == TipoDeOperacion.RecepcionPorFactura
                         && !x.Cancelada)
                     .SelectMany(x => x.DetalleDeTransaccionArticulos)
                     .GroupBy(x => x.ProductoId)
@@ -358,8 +358,8 @@ namespace Brimezo.Server.Controllers.Inventario
 
                 var estadoAnterior = ordenCompra.EstadoCompra;
                 var estadoNuevo = recepcionCompleta
-                    ? EstadoCompraOrden.recibida
-                    : EstadoCompraOrden.recibidaParcial;
+                    ? EstadoCompraOrden.Recibida
+                    : EstadoCompraOrden.ParcialmenteRecibida;
 
                 // The computed move is checked against the purchase flow before it is assigned.
                 FlujoCompraOrden.ValidarTransicion(estadoAnterior, estadoNuevo);
@@ -373,8 +373,8 @@ namespace Brimezo.Server.Controllers.Inventario
                 // La recepción no concilia ni paga; esos indicadores conservan sus bloqueos
                 // independientes y solo se alinean con el estado maestro de abastecimiento.
                 ordenCompra.EstadoFinancieroCompra = tieneFactura
-                    ? EstadoFinancieroCompra.facturada
-                    : recepcionCompleta ? EstadoFinancieroCompra.pendiente : EstadoFinancieroCompra.noAplica;
+                    ? EstadoFinancieroCompra.ListaParaPagar
+                    : recepcionCompleta ? EstadoFinancieroCompra.PendienteFactura : EstadoFinancieroCompra.NoAplica;
 
                 // A partial receipt leaves any earlier completion date unchanged.
                 if (recepcionCompleta)

@@ -63,7 +63,7 @@ public partial class Herramientas : ComponentBase
                 // Keeps only orders from the first page whose Modalidad is Compra, so the picker
                 // shows only those.
                 OrdenesCompra = result.Response
-                    .Where(o => o.Modalidad == ModalidaddeEstado.Compra)
+                    .Where(o => o.Modalidad == ModalidaddeEstado.OrdenDeCompra)
                     .ToList();
                 StateHasChanged();
             }
@@ -148,7 +148,7 @@ public partial class Herramientas : ComponentBase
     {
         EstadoHerramienta.Disponible => "badge-soft-success",
         EstadoHerramienta.EnUso => "badge-soft-info",
-        EstadoHerramienta.EnReparacion => "badge-soft-warning",
+        EstadoHerramienta.Mantenimiento => "badge-soft-warning",
         EstadoHerramienta.Baja => "badge-soft-danger",
         _ => "badge-soft-secondary"
     };
