@@ -8,6 +8,7 @@
 using System;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.JSInterop;
 using Brimezo.Client.BrimezoBlazor.Componentes.Modal;
 using Brimezo.Client.BrimezoBlazor.Componentes.SubirArchivo;
@@ -58,6 +59,16 @@ namespace Brimezo.Client.Pages.email
             string text = await JSRuntime.InvokeAsync<string>("QuillFunctions.getQuillText", divEditorElement);
             EditorContent = text;
             Correo.Mensaje = EditorContent;
+        }
+
+        /// <summary>
+        /// The form's submit: the editor's text is read before the form is validated.
+        /// </summary>
+        async Task Enviar(EditContext contexto)
+        {
+            await GetText();
+            if (contexto.Validate())
+                await OnValidSubmit.InvokeAsync();
         }
 
         async Task GetHTML()

@@ -505,10 +505,8 @@ namespace Brimezo.Client.Pages.polizas
             //obtener el total
             Total = PolizaConMovimientoDTO.MovimientoconPolizas.Sum(x => x.MovimientoPoliza.Cargo);
 
-            // Total1 and Total2 both receive the Cargo sum, so the Diferencia computed below comes
-            // out 0.
             PolizaContable.Total1 = Total;
-            PolizaContable.Total2 = Total;
+            PolizaContable.Total2 = SubTotal;
 
             PolizaContable.Diferencia = PolizaContable.Total1 - PolizaContable.Total2;
         }

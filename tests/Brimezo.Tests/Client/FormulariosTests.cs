@@ -1,0 +1,75 @@
+using Brimezo.Client.BrimezoBlazor.Componentes.Modal;
+using Brimezo.Client.Helpers;
+using Brimezo.Client.Pages.email;
+using Brimezo.Client.Pages.polizas;
+using Brimezo.Client.Repositorios;
+using Brimezo.Server.Contexts;
+using Brimezo.Shared.Models.Correos;
+using Brimezo.Shared.Models.CuentasparaBancos;
+using Brimezo.Shared.Models.Ordenes;
+using Brimezo.Tests.Server;
+using Bunit;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Brimezo.Tests.Client;
+
+/// <summary>The client's own forms, rendered with bUnit.</summary>
+[Collection(ServidorCollection.Nombre)]
+public class FormulariosTests(ServidorFixture servidor)
+{
+    /// <summary>The póliza form against the server: the company's free movements added in its dialog give Total1 the
+    /// cargos, Total2 the abonos, and their difference.</summary>
+    [Fact]
+    public async Task LaPolizaLlevaCargosYAbonosASusTotalesYSuDiferencia()
+    {
+        var (empresa, token) = await servidor.AdministradorAsync();
+        using (var alcance = servidor.Services.CreateScope())
+        {
+            var db = alcance.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+            var cuenta = new CuentasContables { CuentasContablesId = Guid.NewGuid(), InquilinoId = empresa, Nivel = 2, Numero = 601, Nombre = "Gastos" };
+            foreach (var (numero, cargo, abono) in new[] { (2, 1005800m, 0m), (1, 0m, 5800m) })
+                db.MovimientoPoliza.Add(new MovimientoPoliza { MovimientoPolizaId = Guid.NewGuid(), InquilinoId = empresa, NumeroMoviemiento = numero, Concepto = "Mov " + numero, Referencia = "R", Cargo = cargo, Abono = abono, CuentasContables = cuenta });
+            await db.SaveChangesAsync();
+        }
+        using var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        var http = servidor.CreateClient();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", token);
+        ctx.Services.AddSingleton(http);
+        ctx.Services.AddScoped<IRepositorio, Repositorio>();
+        ctx.Services.AddScoped<IMostrarMensaje, MostrarMensajes>();
+        var poliza = new PolizaContable { Movimientos = [] };
+
+        var formulario = ctx.Render<FormularioPoliza>(p => p.Add(x => x.PolizaContable, poliza));
+        await formulario.Find("button[class*='mr-1 mb-1']").ClickAsync(new());
+        formulario.WaitForElement("#simple-movimiento option[value='1']", TimeSpan.FromSeconds(30));
+        foreach (var opcion in new[] { "0", "1" })
+        {
+            await formulario.Find("#simple-movimiento").ChangeAsync(new() { Value = opcion });
+            await formulario.Find("button[class$='btn btn-sm btn-falcon-default']").ClickAsync(new());
+        }
+
+        Assert.Equal(1005800m, poliza.Total1);
+        Assert.Equal(5800m, poliza.Total2);
+        Assert.Equal(1000000m, poliza.Diferencia);
+    }
+
+    /// <summary>The e-mail form's one submit reads the editor's text into the message before validating, and sends.</summary>
+    [Fact]
+    public async Task ElCorreoLeeElTextoDelEditorYSeEnviaALaPrimera()
+    {
+        using var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        ctx.JSInterop.Setup<string>("QuillFunctions.getQuillText", _ => true).SetResult("Hola desde el editor");
+        ctx.Services.AddScoped<IModalService, ModalService>();
+        var correo = new Correo { Destinatario = "cliente@pruebas.test", Asunto = "Cotización" };
+        int enviados = 0;
+
+        var formulario = ctx.Render<FormularioCorreo>(p => p.Add(x => x.Correo, correo).Add(x => x.OnValidSubmit, EventCallback.Factory.Create(this, () => enviados++)));
+        await formulario.Find("form").SubmitAsync();
+
+        Assert.Equal(1, enviados);
+        Assert.Equal("Hola desde el editor", correo.Mensaje);
+    }
+}
