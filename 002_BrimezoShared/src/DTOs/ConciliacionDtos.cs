@@ -21,15 +21,5 @@ public enum TipoSugerenciaConciliacion
     Clasificar,
 
     // Usados por el servidor y las pantallas.
-    DocumentosPendientes,
-    PagosMultiples,
-    Manual,
-
-    // Otros nombres de los mismos valores.
-    PagoCapturado = ConfirmarPagoExistente,
-    PagoExistente = ConfirmarPagoExistente,
-    UnPago = ConfirmarPagoExistente,
-    ReglaIngresoManual = Clasificar,
-    Regla = Clasificar,
-    SinSugerencia = Ninguna
+    Manual
 }

@@ -7,6 +7,7 @@ using Brimezo.Server.Contexts;
 using Brimezo.Shared.DTOs;
 using Brimezo.Shared.Models.CajaChica;
 using Brimezo.Shared.Models.ClienteModel;
+using Brimezo.Shared.Models.ConfigProducto;
 using Brimezo.Shared.Models.Conciliacion;
 using Brimezo.Shared.Models.Configuraciones;
 using Brimezo.Shared.Models.Contabilidad;
@@ -174,6 +175,36 @@ public class BancosContabilidadTests(ServidorFixture servidor)
             Fecha = new DateTime(2025, 12, 31), Saldo = 3300m, Comentario = "Cierre", RowVersion = detalle["cuenta"]!["rowVersion"]!.Deserialize<byte[]>(),
         });
         Assert.Equal(HttpStatusCode.Conflict, corte.StatusCode);
+    }
+
+    /// <summary>The deposit whose RFC names a customer with an accepted order of the same amount is suggested as the
+    /// payment to create over that order, the suggestion the page's "Crear pago" button acts on.</summary>
+    [Fact]
+    public async Task DepositoDeUnClienteConUnaOrdenDelMismoMontoSugiereCrearSuPago()
+    {
+        var (http, c, empresa) = await EmpresaAsync();
+        Guid cuenta = await CuentaBancariaAsync(http, c, empresa);
+        var cliente = new Cliente { ClienteId = Guid.NewGuid(), InquilinoId = empresa, Nombre = "Juan Pérez", Rfc = "PEJJ800101AB1", ClienteProveedor = ClienteProveedor.Cliente, Activo = true };
+        var producto = new Producto { ProductoId = Guid.NewGuid(), InquilinoId = empresa, Nombre = "Servicio", CodigoSKU = "SRV-1", Activo = true,
+            ClaveProdServ = new Claveprodserv { ClaveprodservId = Guid.NewGuid(), ClaveProdServ = "43232408" }, Claveunidad = new Claveunidad { ClaveunidadId = Guid.NewGuid(), ClaveUnidad = "E48" } };
+        var carrito = new Carrito { CarritoId = Guid.NewGuid(), UltimoAcceso = DateTime.Now, Articulos = [new ArticuloCarrito { ArticuloCarritoId = Guid.NewGuid(), Producto = producto, NumeroDeLinea = 1, Cantidad = 25, PrecioSinImpuestos = 100m, PrecioConImpuestos = 116m }] };
+        var orden = new Orden { OrdenId = Guid.NewGuid(), InquilinoId = empresa, Cliente = cliente, Carrito = carrito, Aceptada = true, FolioOrden = 103, FechaOrden = DateTime.Now,
+            MetododePago = new MetododePago { MetododePagoId = Guid.NewGuid(), ClaveMetodoPago = "PUE", Descripcion = "Pago en una sola exhibición" } };
+        using (var alcance = servidor.Services.CreateScope())
+        {
+            var db = alcance.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+            db.Add(orden);
+            await db.SaveChangesAsync();
+        }
+        Guid importacion = (await ImportarAsync(http, cuenta, false))["importacionEstadoCuentaId"]!.GetValue<Guid>();
+
+        var sugerencia = (await JsonAsync(await http.GetAsync($"api/ConciliacionBancaria/sugerencias?importacionId={importacion}"))).AsArray().Single()!;
+        Assert.Equal((int)TipoSugerenciaConciliacion.CrearPago, sugerencia["tipo"]!.GetValue<int>());
+        Assert.Equal((int)ConfianzaSugerencia.Alta, sugerencia["confianza"]!.GetValue<int>());
+        Assert.Equal(cliente.ClienteId, sugerencia["clienteId"]!.GetValue<Guid>());
+        var documento = sugerencia["documentos"]!.AsArray().Single()!;
+        Assert.Equal(orden.OrdenId, documento["ordenId"]!.GetValue<Guid>());
+        Assert.Equal(2900m, documento["importeAsignado"]!.GetValue<decimal>());
     }
 
     [Fact]

@@ -50,7 +50,7 @@ public class ConciliacionMatcher : IConciliacionMatcher
 
     /// <summary>
     /// Returns one suggestion per selected deposit, in the same date order, including deposits for
-    /// which nothing was found (type SinSugerencia).
+    /// which nothing was found (type Ninguna).
     /// </summary>
     public async Task<List<SugerenciaConciliacionDTO>> GenerarSugerenciasAsync(Guid inquilinoId, Guid importacionId)
     {
@@ -182,7 +182,7 @@ public class ConciliacionMatcher : IConciliacionMatcher
 
             // Only captured-payment suggestions reserve a payment. Document-based suggestions do
             // not block the same documents from being proposed for other deposits.
-            if (sugerencia.Tipo == TipoSugerenciaConciliacion.PagoCapturado && sugerencia.PagoId != null)
+            if (sugerencia.Tipo == TipoSugerenciaConciliacion.ConfirmarPagoExistente && sugerencia.PagoId != null)
             {
                 pagosYaSugeridos.Add(sugerencia.PagoId.Value);
             }
@@ -221,7 +221,7 @@ public class ConciliacionMatcher : IConciliacionMatcher
             return new SugerenciaConciliacionDTO
             {
                 MovimientoBancarioId = mov.MovimientoBancarioId,
-                Tipo = TipoSugerenciaConciliacion.ReglaIngresoManual,
+                Tipo = TipoSugerenciaConciliacion.Clasificar,
                 Confianza = ConfianzaSugerencia.Alta,
                 ReglaId = regla.ReglaClasificacionBancariaId,
                 AccionRegla = regla.Accion,
@@ -254,7 +254,7 @@ public class ConciliacionMatcher : IConciliacionMatcher
             return new SugerenciaConciliacionDTO
             {
                 MovimientoBancarioId = mov.MovimientoBancarioId,
-                Tipo = TipoSugerenciaConciliacion.PagoCapturado,
+                Tipo = TipoSugerenciaConciliacion.ConfirmarPagoExistente,
                 Confianza = pagosCoincidentes.Count == 1 ? ConfianzaSugerencia.Alta : ConfianzaSugerencia.Media,
                 Motivo = pagosCoincidentes.Count == 1
                     ? $"Pago {pago.Pago.FolioPago} capturado por el mismo monto (falta confirmarlo)"
@@ -373,7 +373,7 @@ public class ConciliacionMatcher : IConciliacionMatcher
         return new SugerenciaConciliacionDTO
         {
             MovimientoBancarioId = mov.MovimientoBancarioId,
-            Tipo = TipoSugerenciaConciliacion.SinSugerencia,
+            Tipo = TipoSugerenciaConciliacion.Ninguna,
             Confianza = ConfianzaSugerencia.Ninguna,
             Motivo = señales.Any()
                 ? $"Sin coincidencias. Señales encontradas: {string.Join(", ", señales)}"
@@ -387,13 +387,13 @@ public class ConciliacionMatcher : IConciliacionMatcher
     /// </summary>
     private static SugerenciaConciliacionDTO CrearSugerenciaPago(MovimientoBancario mov, Guid clienteId, string clienteNombre, List<DocumentoPendientePagoDTO> documentos, decimal monto)
     {
-        // The result is always of type DocumentosPendientes for the given client. Only the
+        // The result is always of type CrearPago for the given client. Only the
         // confidence, reason and document list vary, depending on which of the steps below
         // succeeds.
         var sugerencia = new SugerenciaConciliacionDTO
         {
             MovimientoBancarioId = mov.MovimientoBancarioId,
-            Tipo = TipoSugerenciaConciliacion.DocumentosPendientes,
+            Tipo = TipoSugerenciaConciliacion.CrearPago,
             ClienteId = clienteId,
             ClienteNombre = clienteNombre
         };

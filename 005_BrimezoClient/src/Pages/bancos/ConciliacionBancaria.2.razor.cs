@@ -264,14 +264,11 @@ namespace Brimezo.Client.Pages.bancos
 #if false
         private MovimientoBancarioDTO? MovimientoAsignar;
 #endif
-        // Repeat of the copy built in ConciliacionBancaria.razor.cs.
-#if false
         /// <summary>
         /// Customer list for the assign modal. It is loaded the first time the modal opens and
         /// reused after that; while it is null the modal shows a spinner instead of the selector.
         /// </summary>
         private List<Cliente>? Clientes;
-#endif
         // Repeat of the copy built in ConciliacionBancaria.razor.cs.
 #if false
         private Cliente? ClienteAsignar;
@@ -338,14 +335,11 @@ namespace Brimezo.Client.Pages.bancos
         /// </summary>
         private int AplicaAForm = 0;
 #endif
-        // Repeat of the copy built in ConciliacionBancaria.razor.cs.
-#if false
         /// <summary>
         /// Chart of accounts for the rule modal, fetched on the first opening. It stays null if
         /// that request fails, and the account selector then shows a spinner.
         /// </summary>
         private List<CuentasContables>? ListaCuentasContables;
-#endif
         // Repeat of the copy built in ConciliacionBancaria.razor.cs.
 #if false
         /// <summary>

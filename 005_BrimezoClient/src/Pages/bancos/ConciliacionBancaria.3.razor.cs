@@ -463,14 +463,14 @@ namespace Brimezo.Client.Pages.bancos
 
         /// <summary>
         /// Qualifies a movement for bulk reconciliation only with a high-confidence suggestion:
-        /// PagoExistente always qualifies, while CrearPago also needs a client and at least one
+        /// ConfirmarPagoExistente always qualifies, while CrearPago also needs a client and at least one
         /// document with a positive assigned amount.
         /// </summary>
         private bool EsSugerenciaAutomatica(MovimientoBancarioDTO mov)
         {
             if (!Sugerencias.TryGetValue(mov.MovimientoBancarioId, out var s)) return false;
             if (s.Confianza != ConfianzaSugerencia.Alta) return false;
-            if (s.Tipo == TipoSugerenciaConciliacion.PagoExistente) return true;
+            if (s.Tipo == TipoSugerenciaConciliacion.ConfirmarPagoExistente) return true;
             return s.Tipo == TipoSugerenciaConciliacion.CrearPago && s.ClienteId.HasValue
                 && s.Documentos.Any(d => d.ImporteAsignado > 0);
         }
@@ -488,7 +488,7 @@ namespace Brimezo.Client.Pages.bancos
                 // reload stored.
                 if (!Sugerencias.TryGetValue(mov.MovimientoBancarioId, out var s)) continue;
                 // An existing-payment suggestion without PagoId is skipped and not counted.
-                if (s.Tipo == TipoSugerenciaConciliacion.PagoExistente && s.PagoId.HasValue)
+                if (s.Tipo == TipoSugerenciaConciliacion.ConfirmarPagoExistente && s.PagoId.HasValue)
                 {
                     var respuesta = await repositorio.Post<ConciliarMovimientoDTO>(
                         "api/ConciliacionBancaria/conciliar",

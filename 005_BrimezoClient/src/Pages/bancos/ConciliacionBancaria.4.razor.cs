@@ -519,7 +519,7 @@ public partial class ConciliacionBancaria : ComponentBase
     {
         // The suggestion type is checked before confidence, so rule and manual suggestions never
         // show a confidence level, and any confidence other than high or medium falls to "Baja".
-        if (sug.Tipo == TipoSugerenciaConciliacion.Regla)
+        if (sug.Tipo == TipoSugerenciaConciliacion.Clasificar)
         {
             builder.AddMarkupContent(0, "<span class=\"badge badge-soft-info mr-1\">Regla</span>");
         }

@@ -174,7 +174,7 @@ public partial class ConciliacionBancaria
 
             // Only a multi-payment suggestion with at least one document lists its documents, each
             // with the amount the suggestion assigns to it.
-            if (sug.Tipo == TipoSugerenciaConciliacion.PagosMultiples && sug.Documentos.Any())
+            if (sug.Tipo == TipoSugerenciaConciliacion.CrearPago && sug.Documentos.Any())
             {
                 builder.OpenElement(391, "div");
                 builder.AddAttribute(392, "class", "text-600 mt-1");
@@ -212,13 +212,13 @@ public partial class ConciliacionBancaria
         {
             // The null-conditional makes a missing suggestion fall through all three branches,
             // leaving just the manual and ignore buttons.
-            if (sug?.Tipo == TipoSugerenciaConciliacion.Regla)
+            if (sug?.Tipo == TipoSugerenciaConciliacion.Clasificar)
             {
                 AgregarBoton(builder, 402, "btn btn-info btn-sm mr-1",
                     EventCallback.Factory.Create<MouseEventArgs>(this, () => AplicarReglas(m.MovimientoBancarioId)),
                     "Aplicar la regla de clasificación", "fas fa-book mr-1", "Clasificar");
             }
-            else if (sug?.Tipo == TipoSugerenciaConciliacion.UnPago && sug.PagoId.HasValue)
+            else if (sug?.Tipo == TipoSugerenciaConciliacion.ConfirmarPagoExistente && sug.PagoId.HasValue)
             {
                 // The branch condition guarantees sug and PagoId are set, so the lambda's
                 // PagoId.Value holds the suggested payment id.
@@ -226,7 +226,7 @@ public partial class ConciliacionBancaria
                     EventCallback.Factory.Create<MouseEventArgs>(this, () => ConciliarConPago(m, sug.PagoId.Value)),
                     "Confirmar el pago existente contra este depósito", "fas fa-link mr-1", "Conciliar");
             }
-            else if (sug?.Tipo == TipoSugerenciaConciliacion.PagosMultiples
+            else if (sug?.Tipo == TipoSugerenciaConciliacion.CrearPago
                      && sug.ClienteId.HasValue
                      && sug.Documentos.Any(d => d.ImporteAsignado > 0m))
             {

@@ -22,7 +22,10 @@ public partial class ConciliacionBancaria : ComponentBase
     private List<ComplementoPendienteDTO> Complementos = [];
     private bool CargandoComplementos = false;
     private string? CuentaSeleccionadaId;
+    // Repeat of the copy built in ConciliacionBancaria.2.razor.cs.
+#if false
     private List<Cliente> Clientes = [];
+#endif
     private ImportarEstadoCuentaResultadoDTO? Preview;
     /// <summary>
     /// The file name and its encoded content are kept as a pair, and both start as null until a
@@ -43,7 +46,10 @@ public partial class ConciliacionBancaria : ComponentBase
     private string MotivoIgnorar = "";
     private bool ModalReglasVisible;
     private CuentasContables? CuentaContableForm;
+    // Repeat of the copy built in ConciliacionBancaria.2.razor.cs.
+#if false
     private List<CuentasContables> ListaCuentasContables = [];
+#endif
     private bool GuardandoRegla;
     private bool AplicandoReglas;
     private bool GenerandoPolizas;
