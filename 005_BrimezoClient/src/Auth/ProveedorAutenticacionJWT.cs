@@ -3,13 +3,17 @@
  * company switch) returns is kept in local storage under TOKENKEY; the signed-in user is read
  * from the token's claims (name, role, InquilinoId, Empresa ...). Login stores the token and
  * Logout removes it, and both tell the app that the user changed, so menus and AuthorizeView
- * redraw at once.
+ * redraw at once. Building the signed-in state puts the token on the app's HttpClient
+ * (Program.cs) as its bearer Authorization header, so every call the pages make carries it;
+ * Logout takes it off.
  */
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.JSInterop;
 using Brimezo.Client.Helpers;
 using System;
 using System.Collections.Generic;
+using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Security.Claims;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -24,12 +28,14 @@ namespace Brimezo.Client.Auth
         public const string TOKENKEY = "TOKENKEY";
 
         private readonly IJSRuntime js;
+        private readonly HttpClient httpClient;
 
         private static AuthenticationState Anonimo => new AuthenticationState(new ClaimsPrincipal(new ClaimsIdentity()));
 
-        public ProveedorAutenticacionJWT(IJSRuntime js)
+        public ProveedorAutenticacionJWT(IJSRuntime js, HttpClient httpClient)
         {
             this.js = js;
+            this.httpClient = httpClient;
         }
 
         public override async Task<AuthenticationState> GetAuthenticationStateAsync()
@@ -49,11 +55,13 @@ namespace Brimezo.Client.Auth
         public async Task Logout()
         {
             await js.RemoveItem(TOKENKEY);
+            httpClient.DefaultRequestHeaders.Authorization = null;
             NotifyAuthenticationStateChanged(Task.FromResult(Anonimo));
         }
 
-        private static AuthenticationState ConstruirAuthenticationState(string token)
+        private AuthenticationState ConstruirAuthenticationState(string token)
         {
+            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("bearer", token);
             return new AuthenticationState(new ClaimsPrincipal(new ClaimsIdentity(ParsearClaimsDelJWT(token), "jwt")));
         }
 

@@ -1,36 +1,29 @@
 /*
- * IRepositorio over the HttpClient pointed at the server (Program.cs). Before each call it puts
- * the signed-in user's token, kept in local storage under ProveedorAutenticacionJWT.TOKENKEY, in
- * the Authorization header. A success status gives the body read as JSON (property names in any
- * case, as the server writes them in camelCase); an error status gives Error and leaves the body
- * for GetBody.
+ * IRepositorio over the HttpClient pointed at the server (Program.cs), which carries the
+ * signed-in user's token (ProveedorAutenticacionJWT sets it). A success status gives the body
+ * read as JSON (property names in any case, as the server writes them in camelCase); an error
+ * status gives Error and leaves the body for GetBody.
  */
 using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using Microsoft.JSInterop;
-using Brimezo.Client.Auth;
-using Brimezo.Client.Helpers;
 
 namespace Brimezo.Client.Repositorios
 {
     public class Repositorio : IRepositorio
     {
         private readonly HttpClient httpClient;
-        private readonly IJSRuntime js;
 
         private static readonly JsonSerializerOptions OpcionesPorDefectoJSON = new JsonSerializerOptions
         {
             PropertyNameCaseInsensitive = true
         };
 
-        public Repositorio(HttpClient httpClient, IJSRuntime js)
+        public Repositorio(HttpClient httpClient)
         {
             this.httpClient = httpClient;
-            this.js = js;
         }
 
         public Task<HttpResponseWrapper<T>> Get<T>(string url) => Get<T>(url, CancellationToken.None);
@@ -99,12 +92,9 @@ namespace Brimezo.Client.Repositorios
             };
         }
 
-        private async Task<HttpResponseMessage> Enviar(HttpRequestMessage request, CancellationToken cancellationToken)
+        private Task<HttpResponseMessage> Enviar(HttpRequestMessage request, CancellationToken cancellationToken)
         {
-            var token = await js.GetFromLocalStorage(ProveedorAutenticacionJWT.TOKENKEY);
-            if (!string.IsNullOrWhiteSpace(token))
-                request.Headers.Authorization = new AuthenticationHeaderValue("bearer", token);
-            return await httpClient.SendAsync(request, cancellationToken);
+            return httpClient.SendAsync(request, cancellationToken);
         }
 
         private static async Task<T> DeserializarRespuesta<T>(HttpResponseMessage httpResponse, CancellationToken cancellationToken)

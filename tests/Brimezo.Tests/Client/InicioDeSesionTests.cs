@@ -1,6 +1,7 @@
 using Brimezo.Client.Auth;
 using Brimezo.Client.Helpers;
 using Brimezo.Client.Pages.authentication;
+using Brimezo.Client.Pages.reportes;
 using Brimezo.Client.Repositorios;
 using Brimezo.Server.Contexts;
 using Brimezo.Shared.Models.Configuraciones;
@@ -51,5 +52,31 @@ public class InicioDeSesionTests(ServidorFixture servidor)
         Assert.Equal(correo, estado.User.Identity.Name);
         Assert.True(estado.User.IsInRole("admin"));
         Assert.EndsWith("/inicio", ctx.Services.GetRequiredService<NavigationManager>().Uri);
+    }
+
+    /// <summary>The monthly report exports through the app's HttpClient directly: once the authentication state is
+    /// built from the stored token, that call carries it and the file reaches the browser.</summary>
+    [Fact]
+    public async Task ElReporteMensualExportaConElTokenDeLaSesion()
+    {
+        var (empresa, token) = await servidor.AdministradorAsync();
+        using (var alcance = servidor.Services.CreateScope())
+        {
+            var db = alcance.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+            db.Conceptos.Add(new Concepto { ConceptoId = Guid.NewGuid(), InquilinoId = empresa, Tipo = TipoDeConcepto.RFC_EMISOR, Valor = "EMP010101AB1", Descripcion = "RFC", Activo = true });
+            await db.SaveChangesAsync();
+        }
+        using var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        ctx.JSInterop.Setup<string>("localStorage.getItem", ProveedorAutenticacionJWT.TOKENKEY).SetResult(token);
+        ctx.Services.AddSingleton(servidor.CreateClient());
+        ctx.Services.AddScoped<IRepositorio, Repositorio>();
+        ctx.Services.AddScoped<IMostrarMensaje, MostrarMensajes>();
+        ctx.Services.AddScoped<AuthenticationStateProvider, ProveedorAutenticacionJWT>();
+
+        var pagina = ctx.Render<CascadingAuthenticationState>(p => p.AddChildContent<MonthlyReport>());
+        pagina.WaitForElement("button[title='Exportar CSV']:not([disabled])", TimeSpan.FromSeconds(30)).Click();
+
+        pagina.WaitForAssertion(() => ctx.JSInterop.VerifyInvoke("saveAsFile"), TimeSpan.FromSeconds(30));
     }
 }

@@ -9,7 +9,6 @@
  */
 using System.Linq.Expressions;
 using System.Net;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
@@ -18,8 +17,6 @@ using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
-using Brimezo.Client.Auth;
-using Brimezo.Client.Helpers;
 using Brimezo.Shared.DTOs;
 using Brimezo.Shared.Impresion;
 
@@ -554,9 +551,6 @@ namespace Brimezo.Client.Pages.configuraciones.impresoras
         {
             loading = true;
             if (!silencioso) error = null;
-            // The print API takes the session's token, sent as Repositorio sends it.
-            var token = await Js.GetFromLocalStorage(ProveedorAutenticacionJWT.TOKENKEY);
-            Http.DefaultRequestHeaders.Authorization = string.IsNullOrWhiteSpace(token) ? null : new AuthenticationHeaderValue("bearer", token);
             try
             {
                 // The two lists are fetched one after the other. Both are assigned only after both
