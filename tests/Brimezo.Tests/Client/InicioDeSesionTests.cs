@@ -1,4 +1,6 @@
+using Brimezo.Client;
 using Brimezo.Client.Auth;
+using Brimezo.Client.BrimezoBlazor.Componentes.Modal;
 using Brimezo.Client.Helpers;
 using Brimezo.Client.Pages.authentication;
 using Brimezo.Client.Pages.reportes;
@@ -7,10 +9,12 @@ using Brimezo.Server.Contexts;
 using Brimezo.Shared.Models.Configuraciones;
 using Brimezo.Tests.Server;
 using Bunit;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.JSInterop;
 
 namespace Brimezo.Tests.Client;
 
@@ -78,5 +82,44 @@ public class InicioDeSesionTests(ServidorFixture servidor)
         pagina.WaitForElement("button[title='Exportar CSV']:not([disabled])", TimeSpan.FromSeconds(30)).Click();
 
         pagina.WaitForAssertion(() => ctx.JSInterop.VerifyInvoke("saveAsFile"), TimeSpan.FromSeconds(30));
+    }
+
+    /// <summary>The password-reset link opened in a fresh browser: while the app finds out (from local storage, held
+    /// back here) that no one is signed in, nothing asks the server for the user's companies, whose 401 would send the
+    /// visitor to login; the reset form shows and sets the new password.</summary>
+    [Fact]
+    public async Task ElEnlaceDeRecuperacionAbreElFormularioSinSesionYCambiaLaContrasena()
+    {
+        string correo = $"cliente{Guid.NewGuid():N}@pruebas.test", token;
+        using (var alcance = servidor.Services.CreateScope())
+        {
+            var usuarios = alcance.ServiceProvider.GetRequiredService<UserManager<ApplicationUser>>();
+            var usuario = new ApplicationUser { UserName = correo, Email = correo, EmailConfirmed = true, EsActivo = true, Nombre = "Ana" };
+            Assert.True((await usuarios.CreateAsync(usuario, "Clave.Segura123")).Succeeded);
+            token = await usuarios.GeneratePasswordResetTokenAsync(usuario);
+        }
+
+        using var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        var tokenGuardado = ctx.JSInterop.Setup<string>("localStorage.getItem", ProveedorAutenticacionJWT.TOKENKEY);
+        ctx.Services.AddSingleton(sp => servidor.CreateDefaultClient(new UnauthorizedResponseHandler(sp.GetRequiredService<IJSRuntime>(), sp.GetRequiredService<NavigationManager>())));
+        ctx.Services.AddScoped<IRepositorio, Repositorio>();
+        ctx.Services.AddScoped<IMostrarMensaje, MostrarMensajes>();
+        ctx.Services.AddScoped<IModalService, ModalService>();
+        ctx.Services.AddAuthorizationCore().AddSingleton<IAuthorizationService, DefaultAuthorizationService>();
+        ctx.Services.AddScoped<ProveedorAutenticacionJWT>();
+        ctx.Services.AddScoped<AuthenticationStateProvider>(sp => sp.GetRequiredService<ProveedorAutenticacionJWT>());
+        ctx.Services.AddScoped<ILoginService>(sp => sp.GetRequiredService<ProveedorAutenticacionJWT>());
+        var navegacion = ctx.Services.GetRequiredService<Bunit.TestDoubles.BunitNavigationManager>();
+        navegacion.NavigateTo($"recuperar-contraseña?email={Uri.EscapeDataString(correo)}&token={Uri.EscapeDataString(token)}");
+
+        var app = ctx.Render<App>();
+        await Task.Delay(500);
+        tokenGuardado.SetResult(null);
+        app.WaitForElement("#card-reset-password", TimeSpan.FromSeconds(30)).Change("Nueva.Clave456");
+        app.Find("#card-reset-confirm-password").Change("Nueva.Clave456");
+        app.Find("form").Submit();
+
+        app.WaitForAssertion(() => Assert.EndsWith("/contraseña-actualizada", Uri.UnescapeDataString(navegacion.Uri)), TimeSpan.FromSeconds(30));
     }
 }

@@ -620,12 +620,14 @@ public class MenuUp : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// Companies load once per component instance. A successful company switch reloads the whole
-    /// page, which creates the component again and loads them afresh.
+    /// Companies load once per component instance, and only for a signed-in user (the bar also
+    /// shows while a signed-out visitor's page is being authorized). A successful company switch
+    /// reloads the whole page, which creates the component again and loads them afresh.
     /// </summary>
     protected override async Task OnInitializedAsync()
     {
-        await CargarEmpresas();
+        var authenticationState = AuthenticationStateTask == null ? null : await AuthenticationStateTask;
+        if (authenticationState?.User.Identity?.IsAuthenticated == true) { await CargarEmpresas(); }
     }
 
     /// <summary>
