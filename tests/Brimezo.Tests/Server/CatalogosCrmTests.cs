@@ -1,5 +1,9 @@
 using System.Net;
 using System.Net.Http.Json;
+using Brimezo.Client.BrimezoBlazor.Componentes.Modal;
+using Brimezo.Client.Helpers;
+using Brimezo.Client.Pages.producto;
+using Brimezo.Client.Repositorios;
 using Brimezo.Server.Contexts;
 using Brimezo.Shared.DTOs;
 using Brimezo.Shared.Models.ClienteModel;
@@ -7,6 +11,8 @@ using Brimezo.Shared.Models.ConfigProducto;
 using Brimezo.Shared.Models.Configuraciones;
 using Brimezo.Shared.Models.Crm;
 using Brimezo.Shared.Models.Sat;
+using Bunit;
+using Microsoft.AspNetCore.Components;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using UglyToad.PdfPig.Content;
@@ -148,6 +154,41 @@ public class CatalogosCrmTests(ServidorFixture servidor)
             Assert.True((await http.PostAsJsonAsync("api/Votos", new VotoProducto { ProductoId = id, Voto = voto })).IsSuccessStatusCode);
         using (var alcance = servidor.Services.CreateScope())
             Assert.Equal(4, Assert.Single(alcance.ServiceProvider.GetRequiredService<ApplicationDbContext>().VotoProductos.Where(x => x.ProductoId == id)).Voto);
+    }
+
+    /// <summary>"Nuevo" opens /crear-producto: the form in create mode posts to api/Producto, which refuses a product
+    /// without its SAT key with its own message and saves it with one, and the page goes back to the list.</summary>
+    [Fact]
+    public async Task LaPaginaCrearProductoGuardaElProductoYVuelveALaLista()
+    {
+        var clave = new Claveprodserv { ClaveprodservId = Guid.NewGuid(), ClaveProdServ = "27112700", Descripcion = "Herramientas eléctricas" };
+        var unidad = new Claveunidad { ClaveunidadId = Guid.NewGuid(), ClaveUnidad = "H87", Nombre = "Pieza" };
+        using (var alcance = servidor.Services.CreateScope())
+        {
+            var db = alcance.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+            db.AddRange(clave, unidad);
+            await db.SaveChangesAsync();
+        }
+        using var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        ctx.Services.AddSingleton(await ClienteHttpAsync());
+        ctx.Services.AddScoped<IRepositorio, Repositorio>();
+        ctx.Services.AddScoped<IMostrarMensaje, MostrarMensajes>();
+        ctx.Services.AddScoped<IModalService, ModalService>();
+
+        var pagina = ctx.Render<CrearProducto>();
+        pagina.WaitForElement("#precioventa", TimeSpan.FromSeconds(30));
+        pagina.Find("#producto").Change("Taladro de banco");
+        pagina.FindComponent<FormularioProducto>().Instance.Producto.Claveunidad = unidad;
+        pagina.Find("form").Submit();
+        pagina.WaitForAssertion(() => Assert.Contains("Se requiere una Clave de Producto o Servicio",
+            ctx.JSInterop.Invocations["MostrarAlerta"].SelectMany(x => x.Arguments).OfType<string>()), TimeSpan.FromSeconds(30));
+
+        pagina.FindComponent<FormularioProducto>().Instance.Producto.ClaveProdServ = clave;
+        pagina.Find("form").Submit();
+        pagina.WaitForAssertion(() => Assert.EndsWith("/lista-producto", ctx.Services.GetRequiredService<NavigationManager>().Uri), TimeSpan.FromSeconds(30));
+        using (var alcance = servidor.Services.CreateScope())
+            Assert.Equal(clave.ClaveprodservId, (await alcance.ServiceProvider.GetRequiredService<ApplicationDbContext>().Productos.SingleAsync(x => x.Nombre == "Taladro de banco" && x.ClaveunidadId == unidad.ClaveunidadId)).ClaveprodservId);
     }
 
     [Fact]

@@ -154,16 +154,16 @@ namespace Brimezo.Client.Pages.producto
             {
                 titulo.AddContent(0, model!.Producto.Nombre);
                 titulo.AddContent(1, " (");
-                // Requires Fecha_publicacion to have a value; the title is Nombre followed by just
-                // the four-digit year in parentheses.
-                titulo.AddContent(2, model.Producto.Fecha_publicacion.Value.ToString("yyyy"));
+                // The title is Nombre followed by just the four-digit year in parentheses (empty
+                // when the product has no Fecha_publicacion).
+                titulo.AddContent(2, model.Producto.Fecha_publicacion?.ToString("yyyy"));
                 titulo.AddContent(3, ")");
             });
 
-            // Shows the same publication date in full. No culture is passed, so the abbreviated
-            // month name follows the current culture.
+            // Shows the same publication date in full, or nothing without one. No culture is
+            // passed, so the abbreviated month name follows the current culture.
             AgregarTexto(builder, 15, Typo.body1, "fs--1 mb-2 d-block", fecha =>
-                fecha.AddContent(0, model!.Producto.Fecha_publicacion.Value.ToString("dd MMM yyyy")));
+                fecha.AddContent(0, model!.Producto.Fecha_publicacion?.ToString("dd MMM yyyy")));
 
             builder.OpenComponent<Texto>(19);
             builder.AddComponentParameter(20, "Typo", Typo.body1);
