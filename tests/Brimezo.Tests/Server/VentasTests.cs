@@ -5,14 +5,21 @@ using System.Security.Claims;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Web;
+using Brimezo.Client.Helpers;
+using Brimezo.Client.Pages.carrito;
+using Brimezo.Client.Pages.metodopago.pagocontrato;
+using Brimezo.Client.Repositorios;
 using Brimezo.Server.Contexts;
 using Brimezo.Shared.DTOs;
 using Brimezo.Shared.Models.ClienteModel;
 using Brimezo.Shared.Models.ConfigProducto;
 using Brimezo.Shared.Models.Configuraciones;
+using Brimezo.Shared.Models.CuentasparaBancos;
 using Brimezo.Shared.Models.Inventario;
 using Brimezo.Shared.Models.Ordenes;
 using Brimezo.Shared.Models.Sat;
+using Bunit;
+using Microsoft.AspNetCore.Components;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -135,6 +142,64 @@ public class VentasTests(ServidorFixture servidor)
         contrato.ContratoenParcialidades = [];
         Assert.True((await http.PutAsJsonAsync("api/Contrato", contrato)).IsSuccessStatusCode);
         Assert.Equal("Servicio mensual", (await http.GetFromJsonAsync<Contrato>($"api/Contrato/{contrato.ContratoId}"))!.Descripcion);
+    }
+
+    /// <summary>A contract order paid from the client's payment form (/formulario-pagocontrato): the amount, date and
+    /// comment typed there reach the saved payment, and the order's balance drops by the amount.</summary>
+    [Fact]
+    public async Task ElPagoDeUnaOrdenDeContratoGuardaImporteFechaYComentarioDelFormulario()
+    {
+        var (empresa, http) = await AdministradorAsync();
+        var (cliente, _, metodo) = await CatalogosAsync(empresa, folioCotizaciones: false);
+        using (var alcance = servidor.Services.CreateScope())
+        {
+            var db = alcance.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+            var contable = new CuentasContables { CuentasContablesId = Guid.NewGuid(), InquilinoId = empresa, Nivel = 1, Numero = 102, Nombre = "Bancos", SubId = Guid.NewGuid() };
+            var banco = new Bancos { BancosId = Guid.NewGuid(), Nombre = "BANORTE", Num_Banco = 72 };
+            var moneda = new Moneda { MonedaId = Guid.NewGuid(), NombreMoneda = "MXN", Decimales = 2 };
+            db.AddRange(contable, banco, moneda, new FormadePago { FormadePagoId = Guid.NewGuid(), ClaveFormaPago = "03", Descripcion = "Transferencia" },
+                new CuentasBancarias { CuentasBancariasId = Guid.NewGuid(), InquilinoId = empresa, Nombre = "Operativa", BancosId = banco.BancosId, CuentasContablesId = contable.CuentasContablesId, MonedaId = moneda.MonedaId, Estado = EstadoCuentaBancaria.Activa });
+            foreach (var tipo in new[] { TipoDeConcepto.FolioContrato, TipoDeConcepto.FolioPagos })
+                db.Conceptos.Add(new Concepto { ConceptoId = Guid.NewGuid(), InquilinoId = empresa, Tipo = tipo, Valor = "1", Descripcion = "Folio", Activo = true });
+            await db.SaveChangesAsync();
+        }
+        var alta = await http.PostAsJsonAsync("api/Contrato", new Contrato
+        {
+            Nombre = "Mantenimiento", TipodeContrato = TipodeContrato.Parcialidades, Cantidad_Parcialidades = 2, Importe = 10730, Importe_SinImpuesto = 10730,
+            Importe_con_Impuesto = 10730, Inicio_del_Contrato = DateTime.Today, PrimerDia_de_Corte = DateTime.Today, Cliente = cliente,
+        });
+        var contrato = (await http.GetFromJsonAsync<Contrato>($"api/Contrato/{await alta.Content.ReadFromJsonAsync<Guid>()}"))!;
+        var orden = await http.PostAsJsonAsync("api/Contrato/ParcialidadesOrden", new OrdenParaContrato
+        {
+            Cliente = cliente, MetododePago = metodo, Comentario = "", FechaCreacion = DateTime.Now, CarritoContrato = new CarritoContrato
+            {
+                Parcialidades = [new ParcialidadesCarrito { ContratoenParcialidades = contrato.ContratoenParcialidades.First(), Cantidad = 1, ImporteSinImpuestos = 5365, ImporteConImpuestos = 5365 }],
+            },
+        });
+        Assert.True(orden.IsSuccessStatusCode, await orden.Content.ReadAsStringAsync());
+
+        using var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        ctx.Services.AddSingleton(http);
+        ctx.Services.AddScoped<IRepositorio, Repositorio>();
+        ctx.Services.AddScoped<IMostrarMensaje, MostrarMensajes>();
+        var estado = new ProveedorEstado { OrdenParaContrato = new OrdenParaContrato { ClienteId = cliente.ClienteId, Cliente = cliente } };
+        var pagina = ctx.Render<CascadingValue<ProveedorEstado>>(p => p.Add(x => x.Value, estado).AddChildContent<FormularioPagosContrato>());
+        pagina.WaitForElement("#orden-pendiente-pago option[value='0']", TimeSpan.FromSeconds(30));
+        pagina.Find("#orden-pendiente-pago").Change("0");
+        pagina.WaitForElement("button.btn-block", TimeSpan.FromSeconds(30)).Click();
+        pagina.WaitForElement("table tbody input", TimeSpan.FromSeconds(30)).Change("2000");
+        pagina.Find("input[type=date]").Change("2026-12-14");
+        pagina.Find("#comentarios").Change("Parcialidad 1");
+        foreach (var lista in new[] { "simple-banco", "simple-cuentacontable", "simple-formapago", "simple-tipodecambio" })
+            pagina.WaitForElement($"#{lista} option[value='0']", TimeSpan.FromSeconds(30)).ParentElement!.Change("0");
+        pagina.FindAll("button").Single(x => x.TextContent.Contains("Guardar")).Click();
+
+        pagina.WaitForAssertion(() => Assert.EndsWith("/indice-ordenescontrato", ctx.Services.GetRequiredService<NavigationManager>().Uri), TimeSpan.FromSeconds(30));
+        var pendiente = (await http.GetFromJsonAsync<List<OrdenParaContrato>>($"api/Contrato/OrdenesSinPago/{cliente.ClienteId}"))!.Single();
+        Assert.Equal(3365m, pendiente.AdeudoPendiente);
+        var pago = pendiente.ListaDePagos!.Single();
+        Assert.Equal((2000m, new DateTime(2026, 12, 14), "Parcialidad 1"), (pago.ImportePagado, pago.Pago.FechaPago!.Value.Date, pago.Pago.Comentarios));
     }
 
     [Fact]

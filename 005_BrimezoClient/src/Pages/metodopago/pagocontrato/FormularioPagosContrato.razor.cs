@@ -71,7 +71,7 @@ namespace Brimezo.Client.Pages.metodopago.pagocontrato
         OrdenParaContrato OrdenSeleccionada { get; set; }
         /// <summary>
         /// Single payment object that every deposit input writes into directly through its
-        /// ValorChanged or ValueChanged callback, so its fields always hold what is on screen.
+        /// ValueChanged callback, so its fields always hold what is on screen.
         /// </summary>
         Pago pago = new Pago();
         /// <summary>
@@ -349,8 +349,8 @@ namespace Brimezo.Client.Pages.metodopago.pagocontrato
                             // the foreach variable is a fresh capture per iteration; the amount
                             // typed here is sent as part of the list on save.
                             contenido.OpenComponent<CampoNumero<decimal>>(195);
-                            contenido.AddComponentParameter(196, "Valor", detalle.ImportePagado);
-                            contenido.AddComponentParameter(197, "ValorChanged", EventCallback.Factory.Create<decimal>(this, valor => detalle.ImportePagado = valor));
+                            contenido.AddComponentParameter(196, "Value", detalle.ImportePagado);
+                            contenido.AddComponentParameter(197, "ValueChanged", EventCallback.Factory.Create<decimal>(this, valor => detalle.ImportePagado = valor));
                             contenido.CloseComponent();
                             contenido.CloseElement();
                             contenido.CloseElement();
@@ -406,8 +406,8 @@ namespace Brimezo.Client.Pages.metodopago.pagocontrato
                     // Nullable date input; it shows DateTime.Now on first display because
                     // OnInitializedAsync sets pago.FechaPago before the first render.
                     contenido.OpenComponent<InputFecha<DateTime?>>(228);
-                    contenido.AddComponentParameter(229, "Valor", pago.FechaPago);
-                    contenido.AddComponentParameter(230, "ValorChanged", EventCallback.Factory.Create<DateTime?>(this, valor => pago.FechaPago = valor));
+                    contenido.AddComponentParameter(229, "Value", pago.FechaPago);
+                    contenido.AddComponentParameter(230, "ValueChanged", EventCallback.Factory.Create<DateTime?>(this, valor => pago.FechaPago = valor));
                     contenido.CloseComponent();
                     contenido.CloseElement();
                     contenido.CloseElement();
@@ -513,8 +513,8 @@ namespace Brimezo.Client.Pages.metodopago.pagocontrato
                     contenido.OpenComponent<CampoTexto<string>>(323);
                     contenido.AddComponentParameter(324, "id", "comentarios");
                     contenido.AddComponentParameter(325, "Filas", 2);
-                    contenido.AddComponentParameter(326, "Valor", pago.Comentarios);
-                    contenido.AddComponentParameter(327, "ValorChanged", EventCallback.Factory.Create<string>(this, valor => pago.Comentarios = valor));
+                    contenido.AddComponentParameter(326, "Value", pago.Comentarios);
+                    contenido.AddComponentParameter(327, "ValueChanged", EventCallback.Factory.Create<string>(this, valor => pago.Comentarios = valor));
                     contenido.CloseComponent();
                     contenido.CloseElement();
                     contenido.CloseElement();
