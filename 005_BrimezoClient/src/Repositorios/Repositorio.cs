@@ -30,7 +30,7 @@ namespace Brimezo.Client.Repositorios
 
         public async Task<HttpResponseWrapper<T>> Get<T>(string url, CancellationToken cancellationToken)
         {
-            var responseHttp = await Enviar(new HttpRequestMessage(HttpMethod.Get, url), cancellationToken);
+            var responseHttp = await httpClient.SendAsync(new HttpRequestMessage(HttpMethod.Get, url), cancellationToken);
             if (!responseHttp.IsSuccessStatusCode)
                 return new HttpResponseWrapper<T>(default, true, responseHttp);
             var response = await DeserializarRespuesta<T>(responseHttp, cancellationToken);
@@ -39,7 +39,7 @@ namespace Brimezo.Client.Repositorios
 
         public async Task<HttpResponseWrapper<byte[]>> GetBytes(string url)
         {
-            var responseHttp = await Enviar(new HttpRequestMessage(HttpMethod.Get, url), CancellationToken.None);
+            var responseHttp = await httpClient.SendAsync(new HttpRequestMessage(HttpMethod.Get, url), CancellationToken.None);
             if (!responseHttp.IsSuccessStatusCode)
                 return new HttpResponseWrapper<byte[]>(null, true, responseHttp);
             var bytes = await responseHttp.Content.ReadAsByteArrayAsync();
@@ -48,13 +48,13 @@ namespace Brimezo.Client.Repositorios
 
         public async Task<HttpResponseWrapper<object>> Post<T>(string url, T enviar)
         {
-            var responseHttp = await Enviar(ConCuerpo(HttpMethod.Post, url, enviar), CancellationToken.None);
+            var responseHttp = await httpClient.SendAsync(ConCuerpo(HttpMethod.Post, url, enviar), CancellationToken.None);
             return new HttpResponseWrapper<object>(null, !responseHttp.IsSuccessStatusCode, responseHttp);
         }
 
         public async Task<HttpResponseWrapper<TResponse>> Post<T, TResponse>(string url, T enviar)
         {
-            var responseHttp = await Enviar(ConCuerpo(HttpMethod.Post, url, enviar), CancellationToken.None);
+            var responseHttp = await httpClient.SendAsync(ConCuerpo(HttpMethod.Post, url, enviar), CancellationToken.None);
             if (!responseHttp.IsSuccessStatusCode)
                 return new HttpResponseWrapper<TResponse>(default, true, responseHttp);
             var response = await DeserializarRespuesta<TResponse>(responseHttp, CancellationToken.None);
@@ -63,13 +63,13 @@ namespace Brimezo.Client.Repositorios
 
         public async Task<HttpResponseWrapper<object>> Put<T>(string url, T enviar)
         {
-            var responseHttp = await Enviar(ConCuerpo(HttpMethod.Put, url, enviar), CancellationToken.None);
+            var responseHttp = await httpClient.SendAsync(ConCuerpo(HttpMethod.Put, url, enviar), CancellationToken.None);
             return new HttpResponseWrapper<object>(null, !responseHttp.IsSuccessStatusCode, responseHttp);
         }
 
         public async Task<HttpResponseWrapper<TResponse>> Put<T, TResponse>(string url, T enviar)
         {
-            var responseHttp = await Enviar(ConCuerpo(HttpMethod.Put, url, enviar), CancellationToken.None);
+            var responseHttp = await httpClient.SendAsync(ConCuerpo(HttpMethod.Put, url, enviar), CancellationToken.None);
             if (!responseHttp.IsSuccessStatusCode)
                 return new HttpResponseWrapper<TResponse>(default, true, responseHttp);
             var response = await DeserializarRespuesta<TResponse>(responseHttp, CancellationToken.None);
@@ -78,7 +78,7 @@ namespace Brimezo.Client.Repositorios
 
         public async Task<HttpResponseWrapper<object>> Delete(string url)
         {
-            var responseHttp = await Enviar(new HttpRequestMessage(HttpMethod.Delete, url), CancellationToken.None);
+            var responseHttp = await httpClient.SendAsync(new HttpRequestMessage(HttpMethod.Delete, url), CancellationToken.None);
             return new HttpResponseWrapper<object>(null, !responseHttp.IsSuccessStatusCode, responseHttp);
         }
 
@@ -90,11 +90,6 @@ namespace Brimezo.Client.Repositorios
             {
                 Content = JsonContent.Create(enviar, enviar?.GetType() ?? typeof(T))
             };
-        }
-
-        private Task<HttpResponseMessage> Enviar(HttpRequestMessage request, CancellationToken cancellationToken)
-        {
-            return httpClient.SendAsync(request, cancellationToken);
         }
 
         private static async Task<T> DeserializarRespuesta<T>(HttpResponseMessage httpResponse, CancellationToken cancellationToken)
