@@ -1,6 +1,7 @@
 -- A minimal set of the catalogs a new database lacks (the tree holds no SAT or bank catalog data): banks,
 -- currencies, a template chart of accounts (InquilinoId empty: the server copies it into each company at start),
--- product/service and unit keys, tax rates, payment forms and methods. For a local trial on the SQL Server stand-in's
+-- product/service and unit keys, tax rates, payment forms and methods, and the Seldeza storefront's company
+-- (SeldezaCatalog.TenantId). For a local trial on the SQL Server stand-in's
 -- PostgreSQL database: psql -h 127.0.0.1 -U postgres -d brimezo -f scripts/catalogos-minimos.sql
 insert into bancos (bancosid, nombre, num_banco, razon_social, clave_fiscal) values
  ('b0000000-0000-4000-8000-000000000072','BANORTE',72,'Banco Mercantil del Norte','BMN930209927'),
@@ -43,3 +44,5 @@ insert into formasdepago (formadepagoid, claveformapago, descripcion) values
 insert into metodosdepago (metododepagoid, clavemetodopago, descripcion) values
  ('d0000000-0000-4000-8000-000000000041','PUE','Pago en una sola exhibición'),
  ('d0000000-0000-4000-8000-000000000042','PPD','Pago en parcialidades o diferido') on conflict do nothing;
+insert into inquilinos (inquilinoid, tituloempresa) values
+ ('7ec4074b-5ae4-48eb-b337-518750994205','Seldeza') on conflict do nothing;
