@@ -698,6 +698,18 @@ public partial class ApplicationDbContext : IdentityDbContext<ApplicationUser>
         modelBuilder.Entity<CFDImetadata>().HasIndex(x => x.RFCReceptor);
         modelBuilder.Entity<CFDImetadata>().HasIndex(x => x.SustituyeComprobanteId);
         modelBuilder.Entity<CFDImetadata>().HasIndex(x => x.SustituidoPorComprobanteId);
+        // The Dim text columns that have a source in the row are its values as text, computed by the
+        // database for every row (the listing's search reads them); the others stay plain columns.
+        modelBuilder.Entity<CFDImetadata>().Property(x => x.DimSerie).HasComputedColumnSql("[Serie]");
+        modelBuilder.Entity<CFDImetadata>().Property(x => x.DimFolio).HasComputedColumnSql("[Folio]");
+        modelBuilder.Entity<CFDImetadata>().Property(x => x.DimTipoDeComprobante).HasComputedColumnSql("[TipoDeComprobante]");
+        modelBuilder.Entity<CFDImetadata>().Property(x => x.DimFormaPago).HasComputedColumnSql("[FormaPago]");
+        modelBuilder.Entity<CFDImetadata>().Property(x => x.DimMetodoPago).HasComputedColumnSql("[MetodoPago]");
+        modelBuilder.Entity<CFDImetadata>().Property(x => x.DimMoneda).HasComputedColumnSql("[Moneda]");
+        modelBuilder.Entity<CFDImetadata>().Property(x => x.DimTotal).HasComputedColumnSql("CONVERT(nvarchar(40), [Total])");
+        modelBuilder.Entity<CFDImetadata>().Property(x => x.DimFechaEmision).HasComputedColumnSql("CONVERT(nvarchar(30), [FechaEmision], 126)");
+        modelBuilder.Entity<CFDImetadata>().Property(x => x.Emisor_DimNombre).HasComputedColumnSql("[Emisor_Nombre]");
+        modelBuilder.Entity<CFDImetadata>().Property(x => x.Receptor_DimNombre).HasComputedColumnSql("[Receptor_Nombre]");
 
         // The list of strings is stored as one JSON array in an nvarchar(max) column, using
         // default serializer options. A stored JSON null reads back as an empty list instead of

@@ -1,9 +1,9 @@
 /*
  * Stand-in for the SQL Server EF Core provider's behaviour, built on the Npgsql provider's services:
  * the context's connection is a SqlConnection; raw SQL (ExecuteSql*, FromSql/SqlQuery) and the
- * model's index filters and column types are T-SQL translated to PostgreSQL; string columns compare
- * ignoring case (citext), as under SQL Server's default collation; unique violations on SaveChanges
- * come out as SqlException 2601/2627.
+ * model's index filters, computed columns and column types are T-SQL translated to PostgreSQL;
+ * string columns compare ignoring case (citext), as under SQL Server's default collation; unique
+ * violations on SaveChanges come out as SqlException 2601/2627.
  */
 using System.Data.Common;
 using System.Linq.Expressions;
@@ -117,8 +117,8 @@ internal sealed class ConvencionesSqlServer(ProviderConventionSetBuilderDependen
 }
 
 /// <summary>
-/// Index filters written in T-SQL ([Col] IS NULL, [Flag] = 1) and SQL Server column types
-/// (nvarchar(max)) become PostgreSQL; every column's name is noted with whether it is a bit.
+/// Index filters and computed columns written in T-SQL ([Col] IS NULL, [Flag] = 1) and SQL Server column
+/// types (nvarchar(max)) become PostgreSQL; every column's name is noted with whether it is a bit.
 /// String columns are citext: they compare, sort, group and stay unique ignoring case, as under
 /// SQL Server's default collation (and EF's parameters for them take that type).
 /// </summary>
@@ -145,6 +145,12 @@ internal sealed class ConvencionTSql : IModelFinalizingConvention
                     && (tipo == null || Regex.IsMatch(tipo, @"^(n?varchar|text)\b", RegexOptions.IgnoreCase)))
                     propiedad.SetColumnType("citext");
                 else if (tipo != null && TSql.TraducirTipo(tipo) != tipo) propiedad.SetColumnType(TSql.TraducirTipo(tipo));
+                // PostgreSQL computes a column only as stored (GENERATED ... STORED).
+                if (propiedad.GetComputedColumnSql() is { } calculada)
+                {
+                    propiedad.SetComputedColumnSql(TSql.Traducir(calculada));
+                    propiedad.SetIsStored(true);
+                }
             }
             foreach (var indice in entidad.GetDeclaredIndexes())
             {

@@ -1,8 +1,9 @@
 /*
  * Stand-in for SQL Server's T-SQL dialect: rewrites the T-SQL forms that Brimezo sends (raw SQL
- * through EF, SqlCommand texts, index filters of the model, the data statements of its migrations)
- * into PostgreSQL, so the product's SQL stays as written. Identifiers are left unquoted: PostgreSQL
- * folds them to lower case, which is how the stand-in names the schema (lower-case naming convention).
+ * through EF, SqlCommand texts, index filters and computed columns of the model, the data statements
+ * of its migrations) into PostgreSQL, so the product's SQL stays as written. Identifiers are left
+ * unquoted: PostgreSQL folds them to lower case, which is how the stand-in names the schema
+ * (lower-case naming convention).
  */
 using System.Collections.Concurrent;
 using System.Text;
@@ -105,7 +106,8 @@ internal static class TSql
     {
         ["GETUTCDATE"] = a => "(now() AT TIME ZONE 'utc')",
         ["NEWID"] = a => "gen_random_uuid()",
-        ["CONVERT"] = a => $"CAST({a[1]} AS {a[0]})",
+        // Style 126 is ISO 8601 (yyyy-mm-ddThh:mi:ss) through the function MigradorDesdeModelo makes; other styles are dropped.
+        ["CONVERT"] = a => a.Count > 2 && a[2] == "126" ? $"CAST(iso8601_({a[1]}) AS {a[0]})" : $"CAST({a[1]} AS {a[0]})",
         ["TRY_CAST"] = a =>
         {
             var m = Regex.Match(a[0], @"^(.*)\s+AS\s+(\w+)$", Opciones);

@@ -123,6 +123,19 @@ public class FacturacionPagosTests(ServidorFixture servidor)
     }
 
     [Fact]
+    public async Task LaBusquedaDelListadoDeCfdiEncuentraLaFacturaPorSuSerie()
+    {
+        var (http, empresa) = await EmpresaAsync();
+        string receptor = "XIA" + Random.Shared.Next(100000, 999999) + Guid.NewGuid().ToString("N")[..3].ToUpperInvariant();
+        var factura = await FacturarAsync(http, await OrdenAsync(empresa, rfc: receptor));
+        async Task<IEnumerable<Guid>> BuscarAsync(string buscar) =>
+            (await http.GetFromJsonAsync<PaginadorGenerico<CFDImetadata>>($"api/CFDImetadata?rfcReceptor={receptor}&filtro=true&buscar={buscar}"))!.Resultado!.Select(x => x.ComprobanteId);
+
+        Assert.Equal([factura], await BuscarAsync("PRUEBA")); // the series a test-mode stamp carries
+        Assert.Empty(await BuscarAsync("SIN-COINCIDENCIA"));
+    }
+
+    [Fact]
     public async Task UnClienteQueSiempreFacturaSeCreaConLosAjustesDeLaConsolaYSuFacturaLosLleva()
     {
         var (http, empresa) = await EmpresaAsync();

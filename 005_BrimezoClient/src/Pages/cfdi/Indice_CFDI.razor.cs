@@ -170,7 +170,7 @@ public partial class Indice_CFDI : ComponentBase, IDisposable
         // Blank or whitespace text filters are left out; the others are URL-encoded.
         if (!string.IsNullOrWhiteSpace(_rfcEmisor)) qs.Add("rfcEmisor=" + WebUtility.UrlEncode(_rfcEmisor));
         if (!string.IsNullOrWhiteSpace(_rfcReceptor)) qs.Add("rfcReceptor=" + WebUtility.UrlEncode(_rfcReceptor));
-        if (!string.IsNullOrWhiteSpace(_buscar)) qs.Add("buscar=" + WebUtility.UrlEncode(_buscar));
+        if (!string.IsNullOrWhiteSpace(_buscar)) qs.Add("filtro=true&buscar=" + WebUtility.UrlEncode(_buscar));
 
         return "api/CFDImetadata?" + string.Join("&", qs);
     }
