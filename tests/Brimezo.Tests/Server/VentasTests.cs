@@ -7,6 +7,7 @@ using System.Text.Json.Nodes;
 using System.Web;
 using Brimezo.Client.Helpers;
 using Brimezo.Client.Pages.carrito;
+using Brimezo.Client.Pages.contrato.ordenparacontrato;
 using Brimezo.Client.Pages.metodopago.pagocontrato;
 using Brimezo.Client.Repositorios;
 using Brimezo.Server.Contexts;
@@ -269,6 +270,32 @@ public class VentasTests(ServidorFixture servidor)
         Assert.Equal(3365m, pendiente.AdeudoPendiente);
         var pago = pendiente.ListaDePagos!.Single();
         Assert.Equal((2000m, new DateTime(2026, 12, 14), "Parcialidad 1"), (pago.ImportePagado, pago.Pago.FechaPago!.Value.Date, pago.Pago.Comentarios));
+    }
+
+    /// <summary>A contract order stored without a date, opened by its address (/ordencontrato-detalles/{id}) with no order
+    /// shared yet: the detail page loads it by itself and renders it.</summary>
+    [Fact]
+    public async Task LaOrdenDeContratoSinFechaSeAbrePorSuDireccion()
+    {
+        var (empresa, http) = await AdministradorAsync();
+        var (cliente, _, metodo) = await CatalogosAsync(empresa, folioCotizaciones: false);
+        var orden = new OrdenParaContrato { OrdenParaContratoId = Guid.NewGuid(), InquilinoId = empresa, FolioOrdenParaContrato = 7, Comentario = "", ClienteId = cliente.ClienteId,
+            MetododePagoId = metodo.MetododePagoId, CarritoContrato = new CarritoContrato { CarritoContratoId = Guid.NewGuid(), Parcialidades = [] } };
+        using (var alcance = servidor.Services.CreateScope())
+        {
+            var db = alcance.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+            db.Add(orden);
+            await db.SaveChangesAsync();
+        }
+
+        using var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        ctx.Services.AddSingleton(http);
+        ctx.Services.AddScoped<IRepositorio, Repositorio>();
+        ctx.Services.AddScoped<IMostrarMensaje, MostrarMensajes>();
+        var pagina = ctx.Render<CascadingValue<ProveedorEstado>>(p => p.Add(x => x.Value, new ProveedorEstado())
+            .AddChildContent<DetallesOrdenContrato>(d => d.Add(x => x.OrdenParaContratoId, orden.OrdenParaContratoId)));
+        pagina.WaitForAssertion(() => Assert.Contains("Detalle de Orden para Contrato: #7", pagina.Markup), TimeSpan.FromSeconds(30));
     }
 
     [Fact]

@@ -52,6 +52,14 @@ namespace Brimezo.Client.Pages.contrato.ordenparacontrato
 
         #endregion
 
+        protected override async Task OnParametersSetAsync()
+        {
+            if (ProveedorEstado.OrdenParaContrato?.OrdenParaContratoId != OrdenParaContratoId)
+            {
+                await CargarDetalleOrden(OrdenParaContratoId);
+            }
+        }
+
         private async Task CargarDetalleOrden(Guid Id)
         {
             //Método para cargar la orden de venta en específico

@@ -232,9 +232,7 @@ public class Indice_OrdenContrato : ComponentBase
 
         fila.OpenElement(71, "td");
         fila.AddAttribute(72, "class", "py-2 align-middle");
-        // FechaCreacion is nullable and .Value throws InvalidOperationException when it is null;
-        // "MMM" takes the month abbreviation from the current culture.
-        fila.AddContent(73, item.FechaCreacion!.Value.ToString("dd-MMM-yyyy"));
+        fila.AddContent(73, item.FechaCreacion?.ToString("dd-MMM-yyyy"));
         fila.CloseElement();
         fila.AddMarkupContent(74, "\n                                    ");
 
