@@ -1,8 +1,9 @@
 /*
  * A delegating HTTP handler that passes every request through and reacts to a 401 reply. It
  * removes the stored token through the RemoveItem JavaScript helper and, unless the user is
- * already on the login page, reloads the page at login with the current page as returnUrl. The
- * response is always returned to the caller unchanged, so callers still receive the 401.
+ * already on the login page, reloads the page at login with the current page (other than the root
+ * or logout) as returnUrl. The response is always returned to the caller unchanged, so callers
+ * still receive the 401.
  */
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
@@ -65,8 +66,10 @@ namespace Brimezo.Client.Auth
                 // concurrent 401 sees 0 and redirects. The shown code never resets the flag.
                 if (Interlocked.Exchange(ref redireccionIniciada, 1) == 0)
                 {
-                    // An empty relative path, the app root, goes to login without a returnUrl.
-                    string destino = string.IsNullOrWhiteSpace(actual)
+                    // An empty relative path, the app root, goes to login without a returnUrl, and
+                    // so does logout (opened by address, its sign-out clears the token while the
+                    // menu bar's first request is out): returning there would sign out again.
+                    string destino = string.IsNullOrWhiteSpace(actual) || ruta.Equals("logout", StringComparison.OrdinalIgnoreCase)
                         ? "login"
                         : "login?returnUrl=" + Uri.EscapeDataString(actual);
 

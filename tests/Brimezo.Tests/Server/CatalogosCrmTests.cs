@@ -191,6 +191,35 @@ public class CatalogosCrmTests(ServidorFixture servidor)
             Assert.Equal(clave.ClaveprodservId, (await alcance.ServiceProvider.GetRequiredService<ApplicationDbContext>().Productos.SingleAsync(x => x.Nombre == "Taladro de banco" && x.ClaveunidadId == unidad.ClaveunidadId)).ClaveprodservId);
     }
 
+    /// <summary>The top bar's search opens another product on the product page already shown, whose route id alone
+    /// changes: the page loads and shows that product.</summary>
+    [Fact]
+    public async Task LaPaginaDeProductoMuestraElProductoDeSuNuevaDireccion()
+    {
+        var http = await ClienteHttpAsync();
+        var clave = new Claveprodserv { ClaveprodservId = Guid.NewGuid(), ClaveProdServ = "27111600", Descripcion = "Herramientas de corte" };
+        var unidad = new Claveunidad { ClaveunidadId = Guid.NewGuid(), ClaveUnidad = "H87", Nombre = "Pieza" };
+        using (var alcance = servidor.Services.CreateScope())
+        {
+            var db = alcance.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+            db.AddRange(clave, unidad);
+            await db.SaveChangesAsync();
+        }
+        var ids = new List<Guid>();
+        foreach (var nombre in new[] { "Martillo de bola", "Pinza de corte" })
+            ids.Add(await LeerAsync<Guid>(await http.PostAsJsonAsync("api/Producto", new Producto { Nombre = nombre, ClaveProdServ = clave, Claveunidad = unidad })));
+        using var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        ctx.Services.AddSingleton(http);
+        ctx.Services.AddScoped<IRepositorio, Repositorio>();
+        ctx.Services.AddScoped<IMostrarMensaje, MostrarMensajes>();
+
+        var pagina = ctx.Render<DetallesProducto>(p => p.Add(x => x.ProductoId, ids[0]));
+        pagina.WaitForAssertion(() => Assert.Contains("Martillo de bola", pagina.Markup), TimeSpan.FromSeconds(30));
+        pagina.Render(p => p.Add(x => x.ProductoId, ids[1]));
+        pagina.WaitForAssertion(() => Assert.Contains("Pinza de corte", pagina.Markup), TimeSpan.FromSeconds(30));
+    }
+
     [Fact]
     public async Task UnImpuestoSinTrasladoNiRetencionSeRechaza()
     {

@@ -1,7 +1,7 @@
 /*
  * Renders an admin detail view for one customer or supplier record by building the Blazor render
  * tree by hand. It also handles upload and download of the record's tax certificate, in-place
- * editing, and navigation to an order. OnInitializedAsync loads the record, its billing settings
+ * editing, and navigation to an order. OnParametersSetAsync loads the record, its billing settings
  * and its unpaid orders from the API into fields that BuildRenderTree reads, and until the record
  * arrives only a loading text is shown. Small static helpers each open their own render region, so
  * every helper numbers its frames from zero. Uploads, downloads, edits and order clicks run
@@ -742,16 +742,22 @@ namespace Brimezo.Client.Pages.cliente
         }
 
         /// <summary>
-        /// The three loads run one after another. ComponentBase renders while the first await is
-        /// pending, showing Cargando..., and again when this method finishes. So the full page
-        /// first appears with all three results already in place.
+        /// The three loads run one after another when no record is shown yet or the shown one is
+        /// not the route's (the top bar's search opens another record on this same page), after
+        /// the previous record's edit and upload message are dropped. ComponentBase renders while
+        /// the first await is pending, showing Cargando... on the first load, and again when this
+        /// method finishes. So the full page first appears with all three results already in place.
         /// </summary>
-        protected override async Task OnInitializedAsync()
+        protected override async Task OnParametersSetAsync()
         {
-            await CargarDetalles();
-            await CargarDetallesdeConfiguracion();
-            await CargarOrdenesPendietes();
-
+            if (model == null || model.Cliente.ClienteId != ClienteId)
+            {
+                CancelarEdicion();
+                MensajeDocumentoCliente = null;
+                await CargarDetalles();
+                await CargarDetallesdeConfiguracion();
+                await CargarOrdenesPendietes();
+            }
         }
         /// <summary>
         /// Loads the record with its contacts, addresses and documents. A 404 sends the user to the

@@ -1,9 +1,10 @@
 /*
  * Loads one invoice by the route id and, on request, fetches the order linked to it and opens that
- * order's page. OnInitializedAsync awaits VerDetalles, which either fills Comprobante or, on a
- * 404, navigates to the invoice list. Procesando stays true until that call ends, so the markup
- * shows a spinner first. VerOrdenesdelaFactura stores the found order in the cascaded
- * ProveedorEstado before navigating.
+ * order's page. OnParametersSetAsync awaits VerDetalles when no invoice is shown yet or the shown
+ * one is not the route's (the top bar's search opens another invoice on this same page); it either
+ * fills Comprobante or, on a 404, navigates to the invoice list. Procesando stays true until the
+ * first call ends, so the markup shows a spinner first. VerOrdenesdelaFactura stores the found
+ * order in the cascaded ProveedorEstado before navigating.
  */
 using System;
 using System.Net;
@@ -26,9 +27,12 @@ namespace Brimezo.Client.Pages.facturas
         [Inject] private IMostrarMensaje mostrarMensajes { get; set; } = null!;
         [Inject] private IRepositorio repositorio { get; set; } = null!;
 
-        protected override async Task OnInitializedAsync()
+        protected override async Task OnParametersSetAsync()
         {
-            await VerDetalles();
+            if (!string.Equals(Comprobante?.UUID, ComprobanteId.ToString(), StringComparison.OrdinalIgnoreCase))
+            {
+                await VerDetalles();
+            }
         }
 
         /// <summary>

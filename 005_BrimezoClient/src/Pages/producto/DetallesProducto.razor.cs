@@ -1,6 +1,6 @@
 /*
  * Routed Blazor page that loads one product by its GUID, then that product's monthly sales, and
- * draws everything with hand-written render-tree code. OnInitializedAsync calls Cargar, which
+ * draws everything with hand-written render-tree code. OnParametersSetAsync calls Cargar, which
  * fills model and then chains into CargarVentas; until model is set, BuildRenderTree shows only a
  * spinner. The product-type list is fetched separately after the first render. Picking a type in
  * the Select2 loads that type's categories into a second card, whose dropdowns call Cargar again
@@ -486,13 +486,17 @@ namespace Brimezo.Client.Pages.producto
         }
 
         /// <summary>
-        /// returnUrl is read from the query before Cargar runs, so Regresar already has it once the
-        /// page shows.
+        /// Loads when no product is shown yet or the shown one is not the route's (the top bar's
+        /// search opens another product on this same page). returnUrl is read from the query
+        /// before Cargar runs, so Regresar already has it once the page shows.
         /// </summary>
-        protected override async Task OnInitializedAsync()
+        protected override async Task OnParametersSetAsync()
         {
-            returnUrl = navigationManager.ObtenerParametroQuery("returnUrl");
-            await Cargar();
+            if (model == null || model.Producto.ProductoId != ProductoId)
+            {
+                returnUrl = navigationManager.ObtenerParametroQuery("returnUrl");
+                await Cargar();
+            }
         }
 
         /// <summary>
