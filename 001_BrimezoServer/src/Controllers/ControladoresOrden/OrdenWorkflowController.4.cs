@@ -185,16 +185,11 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 }
                 // Makes the same reservation call as Aceptar. For an order still in PendienteReserva, a
                 // complete result moves it to Reservada.
-                var reserva = await inventario.ReservarInventarioDesdeOrden(ordenId, sesion.Value.Usuario);
-                var anterior = orden.EstadoCumplimiento;
-                var nuevo = !reserva.RequiereEnvio ? EstadoCumplimientoOrden.NoRequiereEnvio : reserva.Completa ? EstadoCumplimientoOrden.Reservada : EstadoCumplimientoOrden.PendienteReserva;
-                FlujoOrden.ValidarTransicion(anterior, nuevo);
-                orden.EstadoCumplimiento = nuevo;
-                AgregarEvento(orden, sesion.Value.Usuario, TipoEventoOrden.Entregada, anterior, nuevo, reserva.Completa ? "Reserva de inventario completa." : "La reserva continúa con faltantes.");
+                var reserva = await ReservarYAvanzar(orden, orden.EstadoCumplimiento, sesion.Value.Usuario, TipoEventoOrden.Entregada,
+                    "Reserva de inventario completa.", "La reserva continúa con faltantes.");
                 await context.SaveChangesAsync();
                 await tx.CommitAsync();
-                // EstadoCumplimiento here is nuevo, which is the value just assigned to the order.
-                return new AceptarOrdenResultadoDTO { OrdenId = ordenId, FolioOrden = orden.FolioOrden, EstadoCumplimiento = nuevo, FechaEntregaPrometida = orden.FechaEntrega, RequiereEnvio = reserva.RequiereEnvio, ReservaCompleta = reserva.Completa, Faltantes = reserva.Faltantes };
+                return Resultado(orden, reserva);
             });
         }
     }
