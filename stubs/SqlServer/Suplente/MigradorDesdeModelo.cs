@@ -89,14 +89,14 @@ internal sealed class MigradorDesdeModelo : NpgsqlMigrator
                     END IF;
                     END $o$
                     """);
-                // CONVERT(..., 126) as TSql translates it: immutable (to_char is only stable), so a stored computed column can use it.
-                Ejecutar(sql, """CREATE OR REPLACE FUNCTION iso8601_(timestamp) RETURNS text LANGUAGE sql IMMUTABLE STRICT AS $f$ SELECT to_char($1, 'YYYY-MM-DD"T"HH24:MI:SS') $f$""");
                 // SQL Server converts a string to uniqueidentifier where one is expected (the migrations' seed statements rely on it).
                 Ejecutar(sql, "DO $c$ BEGIN CREATE CAST (text AS uuid) WITH INOUT AS IMPLICIT; EXCEPTION WHEN duplicate_object THEN NULL; END $c$");
                 historial.CreateIfNotExists();
                 var aplicadas = historial.GetAppliedMigrations().Select(r => r.MigrationId).ToHashSet();
                 if (aplicadas.Count == 0)
                 {
+                    // CONVERT(..., 126) as TSql translates it: immutable (to_char is only stable), so a stored computed column can use it.
+                    Ejecutar(sql, """CREATE OR REPLACE FUNCTION iso8601_(timestamp) RETURNS text LANGUAGE sql IMMUTABLE STRICT AS $f$ SELECT to_char($1, 'YYYY-MM-DD"T"HH24:MI:SS') $f$""");
                     CrearEsquema(sql);
                     AplicarDatos(sql);
                 }
