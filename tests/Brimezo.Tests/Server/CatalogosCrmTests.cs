@@ -26,6 +26,18 @@ namespace Brimezo.Tests.Server;
 [Collection(ServidorCollection.Nombre)]
 public class CatalogosCrmTests(ServidorFixture servidor)
 {
+    /// <summary>A SAT product key of the test's own and the piece unit, stored for its products.</summary>
+    private async Task<(Claveprodserv, Claveunidad)> ClavesAsync(string claveProdServ, string descripcion)
+    {
+        var clave = new Claveprodserv { ClaveprodservId = Guid.NewGuid(), ClaveProdServ = claveProdServ, Descripcion = descripcion };
+        var unidad = new Claveunidad { ClaveunidadId = Guid.NewGuid(), ClaveUnidad = "H87", Nombre = "Pieza" };
+        using var alcance = servidor.Services.CreateScope();
+        var db = alcance.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+        db.AddRange(clave, unidad);
+        await db.SaveChangesAsync();
+        return (clave, unidad);
+    }
+
     private async Task<HttpClient> ClienteHttpAsync()
     {
         var (_, token) = await servidor.AdministradorAsync();
@@ -94,14 +106,7 @@ public class CatalogosCrmTests(ServidorFixture servidor)
     public async Task UnProductoConCategoriaImpuestoYMargenGuardaSuHistorialYSeNormalizaSuPrecio()
     {
         var http = await ClienteHttpAsync();
-        var clave = new Claveprodserv { ClaveprodservId = Guid.NewGuid(), ClaveProdServ = "27111700", Descripcion = "Herramientas de mano" };
-        var unidad = new Claveunidad { ClaveunidadId = Guid.NewGuid(), ClaveUnidad = "H87", Nombre = "Pieza" };
-        using (var alcance = servidor.Services.CreateScope())
-        {
-            var db = alcance.ServiceProvider.GetRequiredService<ApplicationDbContext>();
-            db.AddRange(clave, unidad);
-            await db.SaveChangesAsync();
-        }
+        var (clave, unidad) = await ClavesAsync("27111700", "Herramientas de mano");
 
         var categoria = await LeerAsync<Guid>(await http.PostAsJsonAsync("api/Categoria", new Categoria { Nombre = "Ferretería" }));
         var tipo = await LeerAsync<Guid>(await http.PostAsJsonAsync("api/TipodeProducto", new TipodeProducto
@@ -161,19 +166,8 @@ public class CatalogosCrmTests(ServidorFixture servidor)
     [Fact]
     public async Task LaPaginaCrearProductoGuardaElProductoYVuelveALaLista()
     {
-        var clave = new Claveprodserv { ClaveprodservId = Guid.NewGuid(), ClaveProdServ = "27112700", Descripcion = "Herramientas eléctricas" };
-        var unidad = new Claveunidad { ClaveunidadId = Guid.NewGuid(), ClaveUnidad = "H87", Nombre = "Pieza" };
-        using (var alcance = servidor.Services.CreateScope())
-        {
-            var db = alcance.ServiceProvider.GetRequiredService<ApplicationDbContext>();
-            db.AddRange(clave, unidad);
-            await db.SaveChangesAsync();
-        }
-        using var ctx = new BunitContext();
-        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-        ctx.Services.AddSingleton(await ClienteHttpAsync());
-        ctx.Services.AddScoped<IRepositorio, Repositorio>();
-        ctx.Services.AddScoped<IMostrarMensaje, MostrarMensajes>();
+        var (clave, unidad) = await ClavesAsync("27112700", "Herramientas eléctricas");
+        using var ctx = ServidorFixture.Paginas(await ClienteHttpAsync());
         ctx.Services.AddScoped<IModalService, ModalService>();
 
         var pagina = ctx.Render<CrearProducto>();
@@ -197,22 +191,11 @@ public class CatalogosCrmTests(ServidorFixture servidor)
     public async Task LaPaginaDeProductoMuestraElProductoDeSuNuevaDireccion()
     {
         var http = await ClienteHttpAsync();
-        var clave = new Claveprodserv { ClaveprodservId = Guid.NewGuid(), ClaveProdServ = "27111600", Descripcion = "Herramientas de corte" };
-        var unidad = new Claveunidad { ClaveunidadId = Guid.NewGuid(), ClaveUnidad = "H87", Nombre = "Pieza" };
-        using (var alcance = servidor.Services.CreateScope())
-        {
-            var db = alcance.ServiceProvider.GetRequiredService<ApplicationDbContext>();
-            db.AddRange(clave, unidad);
-            await db.SaveChangesAsync();
-        }
+        var (clave, unidad) = await ClavesAsync("27111600", "Herramientas de corte");
         var ids = new List<Guid>();
         foreach (var nombre in new[] { "Martillo de bola", "Pinza de corte" })
             ids.Add(await LeerAsync<Guid>(await http.PostAsJsonAsync("api/Producto", new Producto { Nombre = nombre, ClaveProdServ = clave, Claveunidad = unidad })));
-        using var ctx = new BunitContext();
-        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-        ctx.Services.AddSingleton(http);
-        ctx.Services.AddScoped<IRepositorio, Repositorio>();
-        ctx.Services.AddScoped<IMostrarMensaje, MostrarMensajes>();
+        using var ctx = ServidorFixture.Paginas(http);
 
         var pagina = ctx.Render<DetallesProducto>(p => p.Add(x => x.ProductoId, ids[0]));
         pagina.WaitForAssertion(() => Assert.Contains("Martillo de bola", pagina.Markup), TimeSpan.FromSeconds(30));

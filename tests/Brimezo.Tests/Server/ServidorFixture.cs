@@ -1,9 +1,12 @@
 using System.IdentityModel.Tokens.Jwt;
 using System.Security.Claims;
 using System.Text;
+using Brimezo.Client.Helpers;
+using Brimezo.Client.Repositorios;
 using Brimezo.Server;
 using Brimezo.Server.Contexts;
 using Brimezo.Shared.Models.Configuraciones;
+using Bunit;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -38,6 +41,17 @@ public sealed class ServidorFixture : WebApplicationFactory<Startup>
             // No Hangfire worker or recurring jobs in the tests: they call the job processors themselves.
             ["Deployment:RunBackgroundJobs"] = "false",
         }));
+
+    /// <summary>A bUnit context whose client pages talk to this server through <paramref name="http"/>, with the services they inject.</summary>
+    public static BunitContext Paginas(HttpClient http)
+    {
+        var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        ctx.Services.AddSingleton(http);
+        ctx.Services.AddScoped<IRepositorio, Repositorio>();
+        ctx.Services.AddScoped<IMostrarMensaje, MostrarMensajes>();
+        return ctx;
+    }
 
     /// <summary>A company with an active user, and a bearer token for that user with the admin role in that company (as sign-in gives it).</summary>
     public async Task<(Guid Empresa, string Token)> AdministradorAsync()

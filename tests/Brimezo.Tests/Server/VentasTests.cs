@@ -248,11 +248,7 @@ public class VentasTests(ServidorFixture servidor)
         });
         Assert.True(orden.IsSuccessStatusCode, await orden.Content.ReadAsStringAsync());
 
-        using var ctx = new BunitContext();
-        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-        ctx.Services.AddSingleton(http);
-        ctx.Services.AddScoped<IRepositorio, Repositorio>();
-        ctx.Services.AddScoped<IMostrarMensaje, MostrarMensajes>();
+        using var ctx = ServidorFixture.Paginas(http);
         var estado = new ProveedorEstado { OrdenParaContrato = new OrdenParaContrato { ClienteId = cliente.ClienteId, Cliente = cliente } };
         var pagina = ctx.Render<CascadingValue<ProveedorEstado>>(p => p.Add(x => x.Value, estado).AddChildContent<FormularioPagosContrato>());
         pagina.WaitForElement("#orden-pendiente-pago option[value='0']", TimeSpan.FromSeconds(30));
@@ -288,11 +284,7 @@ public class VentasTests(ServidorFixture servidor)
             await db.SaveChangesAsync();
         }
 
-        using var ctx = new BunitContext();
-        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-        ctx.Services.AddSingleton(http);
-        ctx.Services.AddScoped<IRepositorio, Repositorio>();
-        ctx.Services.AddScoped<IMostrarMensaje, MostrarMensajes>();
+        using var ctx = ServidorFixture.Paginas(http);
         var pagina = ctx.Render<CascadingValue<ProveedorEstado>>(p => p.Add(x => x.Value, new ProveedorEstado())
             .AddChildContent<DetallesOrdenContrato>(d => d.Add(x => x.OrdenParaContratoId, orden.OrdenParaContratoId)));
         pagina.WaitForAssertion(() => Assert.Contains("Detalle de Orden para Contrato: #7", pagina.Markup), TimeSpan.FromSeconds(30));
