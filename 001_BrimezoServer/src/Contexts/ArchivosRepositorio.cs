@@ -145,7 +145,7 @@ public class ArchivosRepositorio
                 }
             }
 
-            return Guid.NewGuid();
+            return x;
 
 
         }
@@ -178,9 +178,9 @@ public class ArchivosRepositorio
         }
         else
         {
-            // Matches on the UUID text containing Id.ToString(), which is the lowercase hyphenated
-            // form. A hit skips storing files, but GenerateOrder below still runs.
-            bool ExisteAidi = mongo.XMLs.Find(x => x.Complemento.TimbreFiscalDigital.UUID.Contains(Id.ToString())).Any();
+            // Matches on the lowercased UUID text containing Id.ToString(), which is the lowercase
+            // hyphenated form. A hit skips storing files, but GenerateOrder below still runs.
+            bool ExisteAidi = mongo.XMLs.Find(x => x.Complemento.TimbreFiscalDigital.UUID.ToLower().Contains(Id.ToString())).Any();
             if (ExisteAidi)
             {
             }
@@ -201,18 +201,20 @@ public class ArchivosRepositorio
 
         }
 
-        // Decides the return value: the new XML file id when the 3.3 collection holds this UUID,
+        // Decides the return value: the XML file id when the 3.3 collection holds this UUID,
         // otherwise Guid.Empty.
-        bool Existe = mongo.XMLs.Find(x => x.Complemento.TimbreFiscalDigital.UUID.Contains(Id.ToString())).Any();
+        bool Existe = mongo.XMLs.Find(x => x.Complemento.TimbreFiscalDigital.UUID.ToLower().Contains(Id.ToString())).Any();
 
         if (Existe)
         {
+            string nombreXml = Id.ToString() + ".xml";
+            var archivoXml = mongo.Archivos.Find(a => a.NombreArchivo == nombreXml && a.InquilinoId == InquilinoId).FirstOrDefault();
+            if (archivoXml != null)
+                return archivoXml.ArchivoId;
             ms.Position = 0;
             var x = GuardarMemoryStream(ms, Id.ToString() + ".xml", InquilinoId);
             var pdf = ComprobanteAPDF.ConvertCFDi(documento, "", comentario, logoBytes);
             GuardarArchivo(pdf, Id.ToString() + ".pdf", InquilinoId);
-            MongoDbContext mongo = new MongoDbContext();
-            mongo.XMLs.InsertOne(documento);
             return x;
         }
         else
