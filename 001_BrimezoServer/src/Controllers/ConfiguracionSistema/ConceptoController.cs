@@ -185,6 +185,12 @@ namespace Brimezo.Server.Controllers.ConfiguracionSistema
         [HttpGet("{clienteId}/{tipo}")]
         public async Task<ActionResult<List<Concepto>>> Get(Guid clienteId, TipoDeConcepto tipo)
         {
+            var user = await _userManager.GetUserAsync(HttpContext.User!);
+
+            var usercontodo = context.Users.Where(x => x.Id == user!.Id).Include(x => x.Inquilino).FirstOrDefault();
+
+            var inquilinoId = usercontodo.Inquilino.InquilinoId;
+
             var configuracion = context.ConfiguraciondelSistema.Where(x => x.ClienteId == clienteId).ToList();
 
             List<ConfiguracionAjustes> listaconceptos = new List<ConfiguracionAjustes>();
@@ -192,9 +198,9 @@ namespace Brimezo.Server.Controllers.ConfiguracionSistema
             foreach (var item in configuracion)
             {
                 var consulta = context.ConfiguracionAjustes.Include(x => x.Concepto)
-                    .Where(x => x.ConfiguraciondelSistemaId == item.ConfiguraciondelSistemaId && x.TipoConcepto == tipo).ToList();
+                    .Where(x => x.ConfiguraciondelSistemaId == item.ConfiguraciondelSistemaId && x.TipoConcepto == tipo && x.Concepto.InquilinoId == inquilinoId).ToList();
 
-                listaconceptos = consulta;
+                listaconceptos.AddRange(consulta);
             }
 
             List<Concepto> regresar = new List<Concepto>();
