@@ -67,9 +67,9 @@ namespace Brimezo.Server.Controllers.ConfiguracionSistema
 
             foreach (var configuracion in listaconfiguracion)
             {
-                var ajustesConfigurables = context.ConfiguracionAjustes.Include(x=>x.Concepto).Where(x => x.Concepto.Jerarquia == Brimezo.Shared.Models.Configuraciones.Jerarquia.Menor).ToList();
+                var ajustesConfigurables = context.ConfiguracionAjustes.Include(x=>x.Concepto).Where(x => x.ConfiguraciondelSistemaId == configuracion.ConfiguraciondelSistemaId && x.Concepto.Jerarquia == Brimezo.Shared.Models.Configuraciones.Jerarquia.Menor).ToList();
 
-                ListaAjustes= ajustesConfigurables;
+                ListaAjustes.AddRange(ajustesConfigurables);
             }
 
             return ListaAjustes;
