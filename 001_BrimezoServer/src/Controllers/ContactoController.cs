@@ -32,7 +32,8 @@ namespace Brimezo.Server.Controllers
              .Where(x => x.Id == user.Id)
              .Include(x => x.Inquilino)
              .FirstOrDefault();
-            List<Sucursal> listasucursales = context.Sucursales.Where(x => x.InquilinoId == id).ToList();            
+            var inquilinoId = usercontodo.Inquilino.InquilinoId;
+            List<Sucursal> listasucursales = context.Sucursales.Where(x => x.InquilinoId == id && x.InquilinoId == inquilinoId).ToList();            
             List<Guid> listadeguid = new List<Guid>();
             foreach (var item in listasucursales)
             {
@@ -43,7 +44,7 @@ namespace Brimezo.Server.Controllers
             {
                 ListaARegresar.Add(context.Contactos.Where(x => x.Sucursal.SucursalId == GuidSucursal).FirstOrDefault());
             }
-            var objetos = await context.Contactos.Where(x => x.Cliente.ClienteId == id).ToListAsync();
+            var objetos = await context.Contactos.Where(x => x.Cliente.ClienteId == id && x.Cliente.InquilinoId == inquilinoId).ToListAsync();
             if (objetos != null)
             {
                 foreach (var item in objetos)
