@@ -292,43 +292,52 @@ namespace Brimezo.Server.Controllers.ControladoresNomina
                 }
                 else
                 {
+                    if (empleado.DatosImss.ImssId != empleadoDB.ImssId)
+                    {
+                        return BadRequest("Los datos del IMSS no pertenecen al empleado");
+                    }
                     context.Entry(empleado.DatosImss).State = EntityState.Modified;
                 }
             }
 
             if (empleado.CuentasBancarias != null)
             {
-                context.Entry(empleado.CuentasBancarias).State = EntityState.Modified;
+                context.Entry(empleado.CuentasBancarias).State = EntityState.Unchanged;
             }
 
             if (empleado.Bancos != null)
             {
-                context.Entry(empleado.Bancos).State = EntityState.Modified;
+                context.Entry(empleado.Bancos).State = EntityState.Unchanged;
             }
 
             if (empleado.FrecuenciaPago != null)
             {
-                context.Entry(empleado.FrecuenciaPago).State = EntityState.Modified;
+                context.Entry(empleado.FrecuenciaPago).State = EntityState.Unchanged;
             }
 
             if (empleado.FormadePago != null)
             {
-                context.Entry(empleado.FormadePago).State = EntityState.Modified;
+                context.Entry(empleado.FormadePago).State = EntityState.Unchanged;
             }  
 
             if (empleado.RegimenFiscal != null)
             {
-                context.Entry(empleado.RegimenFiscal).State = EntityState.Modified;
+                context.Entry(empleado.RegimenFiscal).State = EntityState.Unchanged;
             }
 
             if (empleado.Vacaciones != null)
             {
-                context.Entry(empleado.Vacaciones).State = EntityState.Modified;
+                context.Entry(empleado.Vacaciones).State = EntityState.Unchanged;
             }
 
             if (empleado.Turnos != null)
             {
-                context.Entry(empleado.Turnos).State = EntityState.Modified;
+                context.Entry(empleado.Turnos).State = EntityState.Unchanged;
+            }
+
+            if (!await DireccionesPertenecenAEmpleado(empleado))
+            {
+                return BadRequest("Las direcciones no pertenecen al empleado");
             }
 
             foreach (var direccion in empleado.Direccion)
@@ -378,6 +387,25 @@ namespace Brimezo.Server.Controllers.ControladoresNomina
             }
 
             empleado.InquilinoId = inquilinoId;
+
+            NormalizarApplicationUserId(empleado);
+
+            var applicationUserValido = await ApplicationUserPerteneceAInquilino(empleado.ApplicationUserId, empleado.InquilinoId);
+
+            if (!applicationUserValido)
+            {
+                return BadRequest("El usuario seleccionado no pertenece a la empresa actual");
+            }
+
+            var applicationUserAsignado = await ApplicationUserAsignadoAOtroEmpleado(empleado.ApplicationUserId, empleado.InquilinoId, empleado.EmpleadoId);
+
+            if (applicationUserAsignado)
+            {
+                return BadRequest("El usuario seleccionado ya está vinculado a otro empleado");
+            }
+
+            var imssIdActual = await context.Empleados.Where(x => x.EmpleadoId == empleado.EmpleadoId).Select(x => x.ImssId).FirstOrDefaultAsync();
+
             empleado.Activo = false;
             empleado.Fecha_Baja = DateTime.Now;
             context.Entry(empleado).State = EntityState.Modified;
@@ -390,43 +418,52 @@ namespace Brimezo.Server.Controllers.ControladoresNomina
                 }
                 else
                 {
+                    if (empleado.DatosImss.ImssId != imssIdActual)
+                    {
+                        return BadRequest("Los datos del IMSS no pertenecen al empleado");
+                    }
                     context.Entry(empleado.DatosImss).State = EntityState.Modified;
                 }
             }
 
             if (empleado.CuentasBancarias != null)
             {
-                context.Entry(empleado.CuentasBancarias).State = EntityState.Modified;
+                context.Entry(empleado.CuentasBancarias).State = EntityState.Unchanged;
             }
 
             if (empleado.Bancos != null)
             {
-                context.Entry(empleado.Bancos).State = EntityState.Modified;
+                context.Entry(empleado.Bancos).State = EntityState.Unchanged;
             }
 
             if (empleado.FrecuenciaPago != null)
             {
-                context.Entry(empleado.FrecuenciaPago).State = EntityState.Modified;
+                context.Entry(empleado.FrecuenciaPago).State = EntityState.Unchanged;
             }
 
             if (empleado.FormadePago != null)
             {
-                context.Entry(empleado.FormadePago).State = EntityState.Modified;
+                context.Entry(empleado.FormadePago).State = EntityState.Unchanged;
             }
 
             if (empleado.RegimenFiscal != null)
             {
-                context.Entry(empleado.RegimenFiscal).State = EntityState.Modified;
+                context.Entry(empleado.RegimenFiscal).State = EntityState.Unchanged;
             }
 
             if (empleado.Vacaciones != null)
             {
-                context.Entry(empleado.Vacaciones).State = EntityState.Modified;
+                context.Entry(empleado.Vacaciones).State = EntityState.Unchanged;
             }
 
             if (empleado.Turnos != null)
             {
-                context.Entry(empleado.Turnos).State = EntityState.Modified;
+                context.Entry(empleado.Turnos).State = EntityState.Unchanged;
+            }
+
+            if (!await DireccionesPertenecenAEmpleado(empleado))
+            {
+                return BadRequest("Las direcciones no pertenecen al empleado");
             }
 
             foreach (var direccion in empleado.Direccion)
@@ -471,7 +508,10 @@ namespace Brimezo.Server.Controllers.ControladoresNomina
         {
             var inquilinoId = await ObtenerInquilinoIdActual();
 
-            var entidad = await context.Empleados.Where(x => x.PersonaId == id && x.InquilinoId == inquilinoId).FirstOrDefaultAsync();
+            var entidad = await context.Empleados
+                                       .Include(x => x.DepartamentosAsignados).ThenInclude(x => x.Departamento)
+                                       .Include(x => x.EmpleadoPuestos)
+                                       .Where(x => x.PersonaId == id && x.InquilinoId == inquilinoId).FirstOrDefaultAsync();
 
             if (entidad is null)
             {
@@ -492,6 +532,13 @@ namespace Brimezo.Server.Controllers.ControladoresNomina
             var user = await _userManager.GetUserAsync(HttpContext.User);
             var usercontodo = context.Users.Where(x => x.Id == user.Id).Include(x => x.Inquilino).FirstOrDefault();
             return usercontodo.Inquilino.InquilinoId;
+        }
+
+        private async Task<bool> DireccionesPertenecenAEmpleado(Empleado empleado)
+        {
+            var direccionesIds = empleado.Direccion.Select(x => x.DireccionId).ToList();
+
+            return !await context.Direcciones.AnyAsync(x => direccionesIds.Contains(x.DireccionId) && x.Empleado.EmpleadoId != empleado.EmpleadoId);
         }
 
         private static void NormalizarApplicationUserId(Empleado empleado)
