@@ -31,7 +31,7 @@ public partial class ConciliacionComprasController : ControllerBase
             && g.FacturaProveedorId == c.FacturaProveedorId));
         if (tieneGasto)
             return BadRequest("Registra este pago en Gastos y servicios para conservar su moneda, comprobantes y contabilidad.");
-        return await TransaccionResiliente.EjecutarAsync(context, System.Data.IsolationLevel.Serializable, async transaccion =>
+        return await TransaccionResiliente.EjecutarAsync<ActionResult<Guid>>(context, System.Data.IsolationLevel.Serializable, async transaccion =>
         {
             // Reloaded inside the transaction so the pending balance checked below is read under
             // serializable isolation.
