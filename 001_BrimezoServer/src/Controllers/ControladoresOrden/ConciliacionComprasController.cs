@@ -268,12 +268,12 @@ public partial class ConciliacionComprasController : ControllerBase
                         x.ComplementoAprobadoId != null) && x.InquilinoId == sesion.inquilinoId
                         && x.Estado == EstadoMovimientoInventario.Aplicado)
                     .ToListAsync();
-                // Loads the non-cancelled details of those entries, with Producto and
+                // Loads the non-cancelled details of those entries, with Mermas, Producto and
                 // PesoProveedor included for the weight checks and policy lookups below.
                 var detalles = await context.DetallesEntradaInventario
                     .Where(x => entradas.Select(y => y.EntradaInventarioId).Contains(x.EntradaInventarioId)
                         && !x.Cancelado)
-                    .Include(x => x.Producto).Include(x => x.PesoProveedor)
+                    .Include(x => x.Mermas).Include(x => x.Producto).Include(x => x.PesoProveedor)
                     .ToListAsync();
                 // Balances within this request, kept per reservation. Two lines that draw on the
                 // same reservation share one remaining amount instead of each starting from the
@@ -427,14 +427,12 @@ public partial class ConciliacionComprasController : ControllerBase
                         linea.PoliticaToleranciaEvaluadaId = null;
                     }
                     // The quantity tolerance is added only while its flag stays set, and a
-                    // negative value counts as zero. The line fails only when both the base
-                    // quantity and the raw quantity exceed the limit. With 65 available and a
-                    // tolerance of 5, base 72 with quantity 6 passes because 6 ≤ 70.
+                    // negative value counts as zero. The line fails when the base quantity
+                    // exceeds the limit. With 65 available and a tolerance of 5, base 72 is
+                    // rejected because 72 > 70.
                     var excedeBase = cantidadBase > disponible +
                         (linea.PoliticaToleranciaCantidadAplicada ? Math.Max(0, linea.PoliticaToleranciaCantidadValor) : 0);
-                    var excedeCantidad = linea.Cantidad > disponible +
-                        (linea.PoliticaToleranciaCantidadAplicada ? Math.Max(0, linea.PoliticaToleranciaCantidadValor) : 0);
-                    if (excedeBase && excedeCantidad)
+                    if (excedeBase)
                     {
                         return BadRequest("La factura supera el disponible fiscal del producto y sus mermas.");
                     }
@@ -442,6 +440,7 @@ public partial class ConciliacionComprasController : ControllerBase
                     // next line on that reservation sees 65 − 50 = 15.
                     consumosPorReserva[reserva.OrdenCompraReservaInventarioId] = consumado + cantidadBase;
                     disponiblesPorReserva[reserva.OrdenCompraReservaInventarioId] = disponible - cantidadBase;
+                    reserva.CantidadFacturada += cantidadBase;
                     // The DTO line is updated in place because the grouping for inventory
                     // confirmation later reads CantidadBase from dto.Lineas.
                     linea.CantidadBase = cantidadBase;
@@ -573,6 +572,7 @@ public partial class ConciliacionComprasController : ControllerBase
                 // Guid through the normal path.
                 recalcular = true;
                 await context.SaveChangesAsync();
+                await tx.CommitAsync();
                 return factura.FacturaProveedorCompraId;
             }, true);
 
@@ -724,11 +724,13 @@ public partial class ConciliacionComprasController : ControllerBase
                     .ToListAsync();
                 // Each active incident is converted from its own stored unit to base before
                 // summing, so incidents recorded in different units add up in the same measure.
-                var incidenciasComparables = (await Task.WhenAll(incidenciasActivas
-                    .Select(async existente => (await ConversionUnidadesCompra.ResolverAsync(context, detalle.Producto,
-                        detalle.UnidadMedida, existente.Unidad, 1, dto.InquilinoId, detal: detalle)).CantidadBase *
-                        existente.Cantidad)))
-                    .Sum();
+                var incidenciasComparables = 0m;
+                foreach (var existente in incidenciasActivas)
+                {
+                    incidenciasComparables += (await ConversionUnidadesCompra.ResolverAsync(context, detalle.Producto,
+                        detalle.UnidadMedida, existente.Unidad, 1, sesion.inquilinoId, detal: detalle)).CantidadBase *
+                        existente.Cantidad;
+                }
                 // Available is the base of (ordered minus invoiced, floored at zero) minus the
                 // active incidents. Ordered 10, invoiced 6 and factor 12 give 48. With 24 already
                 // in incidents, 24 remain, so a 3-unit incident worth 36 is rejected.
@@ -946,7 +948,8 @@ public partial class ConciliacionComprasController : ControllerBase
                             x.ProductoId == reserva.ProductoId && !x.Cancelado &&
                             (x.ListaPeso == 1 || x.Cantidad > 0)) ||
                         linea.ProductoId != reserva.ProductoId ||
-                        linea.EntradaInventarioDetalleId != reserva.OrdenCompraDetalleId)
+                        !detallesOrigen.Any(x => x.DetalleEntradaInventarioId == linea.EntradaInventarioDetalleId &&
+                            x.EntradaInventarioId == reserva.EntradaInventarioId))
                     {
                         return BadRequest("Las facturas deben apuntar a recepciones activas y consumibles.");
                     }
