@@ -310,6 +310,11 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             var user = await _userManager.GetUserAsync(HttpContext.User);
             var usercontodo = context.Users.Where(x => x.Id == user.Id).Include(x => x.Inquilino).FirstOrDefault();
             parcialidad.InquilinoId = usercontodo.Inquilino.InquilinoId;
+            var existeContrato = await context.Contratos.AnyAsync(x => x.ContratoId == parcialidad.ContratoId && x.InquilinoId == usercontodo.Inquilino.InquilinoId);
+            if (!existeContrato)
+            {
+                return NotFound();
+            }
 
             context.Add(parcialidad);
             context.SaveChanges();
