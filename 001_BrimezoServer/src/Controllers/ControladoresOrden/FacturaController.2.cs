@@ -495,7 +495,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 catch (Exception ex)
                 {
                     // La cancelación ya quedó guardada.
-                    HttpContext.Response.Headers["X-Contabilidad-Warning"] = ex.Message;
+                    HttpContext.Response.Headers["X-Contabilidad-Warning"] = new string(ex.Message.Select(c => char.IsControl(c) ? ' ' : c).ToArray());
                 }
             }
 
