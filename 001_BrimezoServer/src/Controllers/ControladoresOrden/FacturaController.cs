@@ -619,6 +619,7 @@ public partial class FacturaController : ControllerBase
             metadata.EstadoCancelacion  = "Pendiente de aceptar";
 
             context.CFDImetadata.Update(metadata);
+            await context.SaveChangesAsync();
         }
 
         // Hangfire: consulta status final del SAT en 5 min (async_cancel_response v0.2)
