@@ -338,6 +338,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
 				}
 
 				orden.ValorAnticipo = ordenCompleta.ValorAnticipo;
+				var productosPrevios = ordenCompleta.Productos;
 				ordenCompleta.Productos = [];
 				ordenCompleta.Productos = orden.Productos;
 				if (ordenCompleta.AnticiposAplicados is { Count: > 0 })
@@ -357,6 +358,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
 				}
 				else
 					ordenCompleta.ValorAnticipo = orden.ValorAnticipo;
+				var clienteAnteriorId = ordenCompleta.ClienteId;
 				ordenCompleta.ClienteId = orden.ClienteId;
 				ordenCompleta.Ordencompra = orden.Ordencompra;
 				ordenCompleta.Fecha = orden.Fecha;
@@ -440,13 +442,13 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
 						}
 					}
 					o.OrdenId = orden.OrdenId;
-					o.OrdenProductoId = new Guid();
 					o.CostoPromedio = mappingProductosInv.TryGetValue(o.OrdenProductoId, out var costo) ? costo : 0;
+					o.OrdenProductoId = new Guid();
 					context.Add(o);
 				}
 
 				var query = string.Empty;
-				var datos = new List<KeyValuePair<string, string>>();
+				var datos = new List<object>();
 				if (ordenCompleta.SucursalId is not null && quitardesucursal is { Count: > 0 })
 				{
 					var mapping = context.SucursalProductos
@@ -461,15 +463,15 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
 					{
 						var productoid = quitardesucursal[i].ToString();
 						var total = mapping.TryGetValue(quitardesucursal[i], out var total2) ? total2 - ordenCompleta.Productos[i].Cantidad : -ordenCompleta.Productos[i].Cantidad;
-						query += "Update SucursalProductos Set InvActual = @invactual" + i + " WHERE ArticuloId = @ArticuloId" + i + " AND SucursalId = @idsucursal;";
-						datos.Add(new KeyValuePair<string, string>("@invactual" + i, total.ToString()));
-						datos.Add(new KeyValuePair<string, string>("@ArticuloId" + i, productoid));
+						query += "Update SucursalProductos Set InvActual = {" + (2 * i) + "} WHERE ArticuloId = {" + (2 * i + 1) + "} AND SucursalId = {" + (2 * quitardesucursal.Count) + "};";
+						datos.Add(total);
+						datos.Add(productoid);
 					}
-					datos.Add(new KeyValuePair<string, string>("@idsucursal", ordenCompleta.SucursalId.ToString()!));
+					datos.Add(ordenCompleta.SucursalId.Value);
 					await context.Database.ExecuteSqlRawAsync(query, datos);
 				}
-				var provision = 0d;
-				var costoTotal = 0d;
+				var provision = 0m;
+				var costoTotal = 0m;
 				var config = context.Configuraciones.First(x => x.InquilinoId == orden.InquilinoId);
 				decimal acumuladoParaIva = 0;
 				decimal subtotal = 0;
@@ -559,7 +561,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
 							return new DetallePoliza
 							{
 								CuentaContableId = config.Netos_CuentaContableCosto!.CuentaContableId,
-								Debe = Math.Abs(costoTotal),
+								Debe = Math.Abs(x.Costo * x.Cantidad),
 								Haber = 0,
 								Concepto = "Orden " + ordenCompleta.OrdenId + " a " + ordenCompleta.Cliente!.Nombre,
 							};
@@ -642,25 +644,25 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
 								Debe = CalcularMontoFinal(orden),
 								CuentaContableId = config.Netos_CuentaContableCxCId!.Value,
 								Haber = 0,
-								Concepto = "Orden de Venta # " + orden.OrdenComprarFinal + " por " + orden.Cliente!.Nombre,
+								Concepto = "Orden de Venta # " + orden.OrdenComprarFinal + " por " + ordenCompleta.Cliente!.Nombre,
 							},
 							new DetallePoliza{
 								Debe = CalcularIvaOrden(orden)+ acumuladoParaIva,
 								CuentaContableId = config.Netos_CuentaContableIVAId!.Value,
 								Haber = 0,
-								Concepto = "Orden de Venta # "+ orden.OrdenComprarFinal +" por " + orden.Cliente!.Nombre,
+								Concepto = "Orden de Venta # "+ orden.OrdenComprarFinal +" por " + ordenCompleta.Cliente!.Nombre,
 							},
 							new DetallePoliza{
 								CuentaContableId = config.Netos_CuentaContableVentasProductosId!.Value,
 								Debe = 0,
 								Haber = Math.Round(subtotal,2),
-								Concepto = "Orden de Venta # "+ orden.OrdenComprarFinal +" por " + orden.Cliente!.Nombre,
+								Concepto = "Orden de Venta # "+ orden.OrdenComprarFinal +" por " + ordenCompleta.Cliente!.Nombre,
 							},
 							new DetallePoliza{
 								CuentaContableId = config.Netos_CuentaContableVentasServiciosId!.Value,
 								Debe = 0,
 								Haber = Math.Round(subtotal,2),
-								Concepto = "Orden de Venta # "+ orden.OrdenComprarFinal +" por " + orden.Cliente!.Nombre,
+								Concepto = "Orden de Venta # "+ orden.OrdenComprarFinal +" por " + ordenCompleta.Cliente!.Nombre,
 							},
 							.. ordenCompleta.Contratos!
 									.GroupBy(contrato => config.TipoPoliza == "Globales" ? config.Globales_CuentaContableIngresosPorProdyServId :
@@ -671,7 +673,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
 										CuentaContableId = c.Key!.Value!,
 										Debe = 0,
 										Haber = Math.Round(c.Sum(z=> (ordenCompleta.Productos!.Sum(z=> z.Cantidad * z.PrecioVenta) - ordenCompleta.Contratos!.Sum(x => x.Descuento)) * (z.Porcentaje / 100)), 2),
-										Concepto = "Orden de Venta # "+ orden.OrdenComprarFinal +" por " + orden.Cliente!.Nombre,
+										Concepto = "Orden de Venta # "+ orden.OrdenComprarFinal +" por " + ordenCompleta.Cliente!.Nombre,
 									}),
 							new DetallePoliza{
 								Debe = Math.Abs(provision),
@@ -713,7 +715,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
 									CuentaContableId = c.CuentaContablePuenteOVPId!.Value,
 									Debe = montoTotal,
 									Haber = 0,
-									Concepto = "Orden de Venta # " + orden.OrdenComprarFinal + " por " + orden.Cliente!.Nombre,
+									Concepto = "Orden de Venta # " + orden.OrdenComprarFinal + " por " + ordenCompleta.Cliente!.Nombre,
 								};
 							}));
 
@@ -733,7 +735,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
 									CuentaContableId = c.CuentaContablePuenteOVSId!.Value,
 									Debe = montoTotal,
 									Haber = 0,
-									Concepto = "Orden de Venta # " + orden.OrdenComprarFinal + " por " + orden.Cliente!.Nombre,
+									Concepto = "Orden de Venta # " + orden.OrdenComprarFinal + " por " + ordenCompleta.Cliente!.Nombre,
 								};
 							}));
 
@@ -744,16 +746,18 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
 						Debe = 0,
 						CuentaContableId = customer.CuentaContableVentas!.CuentaContableId,
 						Haber = Math.Round(subtotal, 2),
-						Concepto = "Orden de Venta # " + orden.OrdenComprarFinal + " por " + orden.Cliente!.Nombre,
+						Concepto = "Orden de Venta # " + orden.OrdenComprarFinal + " por " + ordenCompleta.Cliente!.Nombre,
 					});
 					else if (serviciosfiltrado) poliza.Detalles.Add(new DetallePoliza
 					{
 						Debe = 0,
 						CuentaContableId = customer.CuentaContableServicios!.CuentaContableId,
 						Haber = Math.Round(subtotal, 2),
-						Concepto = "Orden de Venta # " + orden.OrdenComprarFinal + " por " + orden.Cliente!.Nombre,
+						Concepto = "Orden de Venta # " + orden.OrdenComprarFinal + " por " + ordenCompleta.Cliente!.Nombre,
 					});
 					else context.Add(poliza);
+					if (customer is not null && (productosfiltrado || serviciosfiltrado))
+						context.Add(poliza);
 				}
 				var ordenesContraluz = context.OrdenesContraluz.FirstOrDefault(x => x.OrdenContraluzId == orden.OrdenId);
 				if (ordenesContraluz is not null)
@@ -772,25 +776,25 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
 								Debe = CalcularMontoFinal(orden),
 								CuentaContableId = config.Netos_CuentaContableOrdenesCanceladas!.CuentaContableId,
 								Haber = 0,
-								Concepto = "Cancelación de Orden por " + orden.Cliente!.Nombre + ", Orden #" + orden.OrdenId,
+								Concepto = "Cancelación de Orden por " + ordenCompleta.Cliente!.Nombre + ", Orden #" + orden.OrdenId,
 							},
 							new DetallePoliza{
 								Debe = CalcularIvaOrden(orden)+ acumuladoParaIva,
 								CuentaContableId = config.TipoPoliza=="Globales"?config.Globales_CuentaContableIVAId!.Value: config.Netos_CuentaContableIVAId!.Value,
 								Haber = 0,
-								Concepto = "Cancelación de Orden por " + orden.Cliente!.Nombre + ", Orden #" + orden.OrdenId,
+								Concepto = "Cancelación de Orden por " + ordenCompleta.Cliente!.Nombre + ", Orden #" + orden.OrdenId,
 							},
 							new DetallePoliza{
 								CuentaContableId = config.Netos_CuentaContableVentasProductosId!.Value,
 								Debe = 0,
 								Haber = Math.Round(subtotal,2),
-								Concepto = "Cancelación de Orden por " + orden.Cliente!.Nombre + ", Orden #" + orden.OrdenId,
+								Concepto = "Cancelación de Orden por " + ordenCompleta.Cliente!.Nombre + ", Orden #" + orden.OrdenId,
 							},
 							new DetallePoliza{
 								CuentaContableId = config.Netos_CuentaContableVentasServiciosId!.Value,
 								Debe = 0,
 								Haber = Math.Round(subtotal,2),
-								Concepto = "Cancelación de Orden por " + orden.Cliente!.Nombre + ", Orden #" + orden.OrdenId,
+								Concepto = "Cancelación de Orden por " + ordenCompleta.Cliente!.Nombre + ", Orden #" + orden.OrdenId,
 							},
 							.. ordenCompleta.Contratos!
 									.GroupBy(contrato => (config.TipoPoliza=="Globales"?config.Globales_CuentaContableIngresosPorProdyServId: contrato.Contrato!.CuentaContableVentasProductos!.Codigo.StartsWith(config.Netos_CuentaContableVentasProductos!.Codigo) ? config.Netos_CuentaContableVentasProductosId : config.Netos_CuentaContableVentasServiciosId))
@@ -799,13 +803,13 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
 										CuentaContableId = c.Key!.Value,
 										Debe = 0,
 										Haber = Math.Round(c.Sum(z=> (ordenCompleta.Productos!.Sum(z=> z.Cantidad * z.PrecioVenta) - ordenCompleta.Contratos!.Sum(x => x.Descuento) ) * (z.Porcentaje / 100)), 2),
-										Concepto = "Cancelación de Orden por " + orden.Cliente!.Nombre + ", Orden #" + orden.OrdenId,
+										Concepto = "Cancelación de Orden por " + ordenCompleta.Cliente!.Nombre + ", Orden #" + orden.OrdenId,
 									}),
 							new DetallePoliza{
 								Debe = 0,
 								CuentaContableId = config.Netos_CuentaContableCosto!.CuentaContableId,
 								Haber = costoTotal,
-								Concepto = "Cancelación de Orden por " + orden.Cliente!.Nombre + ", Orden #" + orden.OrdenId,
+								Concepto = "Cancelación de Orden por " + ordenCompleta.Cliente!.Nombre + ", Orden #" + orden.OrdenId,
 							},
 						]
 					)));
@@ -829,7 +833,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
 					operacionjob = "validacion";
 					var jobId = await globBackgroundJob.EnqueueAsync(new AnticipoPolizaInvalida(ordenCompleta.OrdenId));
 				}
-				if (ordenCompleta.ClienteId != orden.ClienteId)
+				if (clienteAnteriorId != orden.ClienteId)
 					await crm.TotalVencidoDispo(ordenCompleta.InquilinoId, ordenCompleta.ClienteId, false);
 
 				if (listaTarea is { Count: > 0 })
@@ -847,7 +851,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
 							g => g.Key,
 							g => g.Sum(x => x.Cantidad * x.PrecioVenta));
 
-					var productosAnteriores = (ordenCompleta.Productos ?? [])
+					var productosAnteriores = (productosPrevios ?? [])
 						.Where(x => x.Producto is not null)
 						.GroupBy(x => x.Producto!.Tipo)
 						.ToDictionary(
