@@ -34,7 +34,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             {
                 var orden = await context.COT001_Ordenes
                     .Include(x => x.COT003_OrdenDetalle)
-                    .SingleOrDefaultAsync(x => x.IdOrden == dto.IdOrdenPedido);
+                    .SingleOrDefaultAsync(x => x.IdOrden == dto.IdOrdenPedido && x.InquilinoId == usercontodo.Inquilino.InquilinoId);
                 if (orden == null)
                     return NotFound($"La cotización {dto.IdOrdenPedido} no existe.");
 
