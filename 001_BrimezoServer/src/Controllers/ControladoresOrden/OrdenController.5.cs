@@ -103,7 +103,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 var entidadArticulo = new ArticuloCarrito()
                 {
                     ArticuloCarritoId = Guid.NewGuid(),
-                    ProductoId = (Guid)item.Producto.ProductoId,
+                    ProductoId = ObtenerProductoId(item),
                     Producto = item.Producto,
                     Cantidad = item.Cantidad,
                     PrecioSinImpuestos = item.PrecioSinImpuestos,
