@@ -217,7 +217,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
         async Task<ActionResult> RegresarEnTransaccion(Microsoft.EntityFrameworkCore.Storage.IDbContextTransaction txRegreso)
         {
             // Tenant-scoped lookup; a missing or foreign order returns 404.
-            var orden = await context.Ordenes.FirstOrDefaultAsync(x => x.OrdenId == dto.OrdenId && x.InquilinoId == usercontodo.Inquilino.InquilinoId);
+            var orden = await context.Ordenes.Include(x => x.OrdenItems).FirstOrDefaultAsync(x => x.OrdenId == dto.OrdenId && x.InquilinoId == usercontodo.Inquilino.InquilinoId);
             if (orden == null)
                 return NotFound();
 
@@ -408,6 +408,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             // Only entries whose Observaciones match this exact text are removed.
             if (trasMuelle.Count > 0)
                 context.TransaccionArticulos.RemoveRange(trasMuelle);
+            await context.SaveChangesAsync();
 
             // los movimientos de la orden ya no sirven para reverso
             await context.Database.ExecuteSqlRawAsync(
