@@ -53,7 +53,8 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             if (orden == null) return NotFound();
             if (orden.Cliente?.ClienteProveedor != ClienteProveedor.Cliente) return BadRequest("Las órdenes de proveedores usan el workflow de compras.");
             var actual = orden.EstadoCumplimiento;
-            FlujoOrden.ValidarTransicion(actual, EstadoCumplimientoOrden.Incidencia);
+            try { FlujoOrden.ValidarTransicion(actual, EstadoCumplimientoOrden.Incidencia); }
+            catch (InvalidOperationException ex) { return BadRequest(ex.Message); }
             orden.EstadoCumplimiento = EstadoCumplimientoOrden.Incidencia;
             // Only the newest Enviado shipment by FechaEnvio is flagged; if there is none, just
             // the order changes.
