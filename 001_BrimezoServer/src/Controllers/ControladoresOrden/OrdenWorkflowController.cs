@@ -79,8 +79,8 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
         /// <summary>
         /// Moves a draft order to Aceptada inside one Serializable transaction. It checks items and
         /// credit, reserves stock, assigns a number if the order has none and sets payment status,
-        /// then hands off to CambiarEstado. The accounting sync runs only after the transaction
-        /// returns.
+        /// then sets the state and records the event. The accounting sync runs only after the
+        /// transaction returns.
         /// </summary>
         [HttpPost("aceptar")]
         public async Task<ActionResult<AceptarOrdenResultadoDTO>> Aceptar(Guid ordenId)
@@ -188,20 +188,15 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                         EstadoCumplimientoOrden.Borrador, EstadoCumplimientoOrden.Aceptada,
                         $"Orden aceptada con {cantidadReservada:N2} piezas reservadas.");
 
-                    // CambiarEstado looks the order up again in the same context and produces the
-                    // result the transaction returns.
-                    return await CambiarEstado(
-                        ordenId,
-                        EstadoCumplimientoOrden.Aceptada,
-                        TipoEventoOrden.OrdenAceptada,
-                        $"Orden aceptada con {cantidadReservada:N2} piezas reservadas.");
+                    // The state and event are already set on the tracked order, so the
+                    // transaction returns Ok.
+                    return Ok();
                 },
                 verificarExterno: true);
 
-            // An ActionResult<T> with a non-null Result carries an action such as BadRequest,
-            // NotFound or Ok rather than a DTO value. In that case the response is returned as is
-            // and the accounting sync is skipped.
-            if (resultado.Result != null)
+            // Any result other than Ok, such as BadRequest or NotFound, is returned as is and the
+            // accounting sync is skipped.
+            if (resultado.Result is not (null or OkResult or OkObjectResult))
                 return resultado;
 
             // Runs after the transaction has completed, outside the Serializable scope.
@@ -296,11 +291,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                         EstadoCumplimientoOrden.Borrador, EstadoCumplimientoOrden.Aceptada,
                         $"Orden aceptada con {cantidadReservada:N2} piezas reservadas.");
 
-                    return await CambiarEstado(
-                        ordenId,
-                        EstadoCumplimientoOrden.Aceptada,
-                        TipoEventoOrden.OrdenAceptada,
-                        $"Orden aceptada con {cantidadReservada:N2} piezas reservadas.");
+                    return Ok();
                 },
                 verificarExterno: true);
 
@@ -411,6 +402,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 {
                     var orden = await context.Ordenes
                         .Include(x => x.Cliente!)
+                        .Include(x => x.Items).ThenInclude(i => i.Combinacion)
                         .Include(x => x.Reservas).ThenInclude(r => r.Reserva!)
                         .FirstOrDefaultAsync(x => x.OrdenId == ordenId
                             && x.InquilinoId == inquilinoId
@@ -881,6 +873,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
 
             orden.EstadoCumplimiento = estadoNuevo;
             AgregarEvento(orden, usuarioId, tipoEvento, estadoAnterior, estadoNuevo, comentario);
+            await context.SaveChangesAsync();
 
             return Ok();
         }
