@@ -517,7 +517,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                     // Linked path: the metadata supplies every invoice field and the link id marks
                     // the row as linked.
                     fila.OrdenId = primero.OrdenId;
-                    fila.FacturaOrdenId = grupo.Key;
+                    fila.FacturaOrdenId = primero.FacturaOrdenId;
                     fila.FacturaId = cfdiMetadata.FacturaId;
                     fila.SerieFolio = ObtenerSerieFolioAuditoria(cfdiMetadata, grupo);
                     fila.UUID = cfdiMetadata.UUID;
