@@ -104,7 +104,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 if (orden is null || orden.InquilinoId != inquilinoId || orden.Cancelada || !orden.Aceptada)
                     return BadRequest("Uno de los documentos seleccionados no es válido para pago");
 
-                if (orden.ClienteId != dto.ClienteId)
+                if (orden.ClienteId != pago.ClienteId)
                     return BadRequest("Todos los documentos del pago deben pertenecer al mismo cliente");
 
                 if (!facturasPorOrden.TryGetValue(orden.OrdenId, out var facturas))
