@@ -118,19 +118,18 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 orden.FacturaFolio = ObtenerFolioXml(xmlFactura);
             }
 
-            // Saving first lets SincronizarOrdenContabilidad read the new link from the database.
-            await context.SaveChangesAsync();
-
-            await SincronizarOrdenContabilidad(contextoEmpresa.InquilinoId, orden.OrdenId);
             // The new invoice passed the type check, so the income count grows by one. For
             // example, two earlier income links give 3.
             var documento = CrearDocumentoPendiente(orden, relacion, relacionesIngreso.Count + 1, xmlFactura);
-            // The link and the order changes are already saved when this check runs, and the 400
-            // reports only that nothing is left to collect.
             if (documento.Pendiente <= 0)
             {
                 return BadRequest("La orden seleccionada no tiene saldo pendiente");
             }
+
+            // Saving first lets SincronizarOrdenContabilidad read the new link from the database.
+            await context.SaveChangesAsync();
+
+            await SincronizarOrdenContabilidad(contextoEmpresa.InquilinoId, orden.OrdenId);
             return documento;
         }
         [HttpGet("{id:guid}")]
