@@ -68,9 +68,12 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 // The error text goes into a response header for the client to show as a warning;
                 // if both sync helpers fail in one request, the later message overwrites the
                 // earlier one.
-                HttpContext.Response.Headers["X-Contabilidad-Warning"] = ex.Message;
+                HttpContext.Response.Headers["X-Contabilidad-Warning"] = ValorEncabezado(ex.Message);
             }
         }
+
+        private static string ValorEncabezado(string texto)
+            => new string((texto ?? string.Empty).Select(c => char.IsControl(c) ? ' ' : c).ToArray());
 
         private async Task SincronizarOrdenContabilidad(Guid inquilinoId, Guid ordenId)
         {
@@ -80,7 +83,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             }
             catch (Exception ex)
             {
-                HttpContext.Response.Headers["X-Contabilidad-Warning"] = ex.Message;
+                HttpContext.Response.Headers["X-Contabilidad-Warning"] = ValorEncabezado(ex.Message);
             }
         }
 
