@@ -77,7 +77,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             poliza.NumeroPoliza = folioPoliza.Value;
 
             // Guardas los movimientos temporalmente y desacoplas para primero generar la cabecera SQL
-            var movimientos = poliza.Movimientos;
+            var movimientos = poliza.Movimientos ?? new List<PolizaconMovimiento>();
             poliza.Movimientos = null;
 
             context.Add(poliza);
@@ -92,6 +92,10 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 x.MovimientoPoliza = null;
                 x.PolizaContable = null;
             }
+
+            var idsUsados = movimientos.Select(x => x.MovimientoPolizaId).ToList();
+            await context.MovimientoPoliza.Where(x => idsUsados.Contains(x.MovimientoPolizaId))
+                .ForEachAsync(x => x.MovimientoYaUsado = true);
 
             var tarea = await context.PolizaContable.FirstOrDefaultAsync(x => x.PolizaContableId == poliza.PolizaContableId);
             if (tarea == null)
