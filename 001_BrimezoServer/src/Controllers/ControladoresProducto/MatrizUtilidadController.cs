@@ -65,7 +65,13 @@ namespace Brimezo.Server.Controllers.ControladoresProducto
 
         public async Task<ActionResult<List<MatrizdeUtilidades>>> Get()
         {
+            var user = await _userManager.GetUserAsync(HttpContext.User);
+            var usuario = await context.Users
+               .Include(x => x.Inquilino)
+               .Where(x => x.Id == user.Id).FirstOrDefaultAsync();
+            var inquilinoId = usuario.Inquilino.InquilinoId;
             var item = await context.MatrizdeUtilidades.Include(x => x.TipoEspecialidad).Include(x => x.TipoPrecio)
+                .Where(x => x.InquilinoId == inquilinoId)
                 .ToListAsync();
             return item;
         }
@@ -74,7 +80,12 @@ namespace Brimezo.Server.Controllers.ControladoresProducto
 
         public async Task<ActionResult<MatrizdeUtilidades>> Get(Guid id)
         {
-            var item = await context.MatrizdeUtilidades.FirstOrDefaultAsync(x => x.MatrizdeUtilidadesId == id);
+            var user = await _userManager.GetUserAsync(HttpContext.User);
+            var usuario = await context.Users
+               .Include(x => x.Inquilino)
+               .Where(x => x.Id == user.Id).FirstOrDefaultAsync();
+            var inquilinoId = usuario.Inquilino.InquilinoId;
+            var item = await context.MatrizdeUtilidades.FirstOrDefaultAsync(x => x.MatrizdeUtilidadesId == id && x.InquilinoId == inquilinoId);
             return item;
         }
 
