@@ -164,7 +164,7 @@ namespace Brimezo.Server.Controllers.ControladoresProducto
             // The taxes and price rows are held aside here. They are taken off the product for the
             // first save and attached afterwards with foreign keys that point at the saved
             // ProductoId.
-            var impuestos = producto.Impuestos;
+            var impuestos = producto.Impuestos ?? new List<ImpuestoProducto>();
             var listaPrecios = producto.ListaPrecios ?? new List<PrecioProducto>();
             // Validation runs before anything is written. An error returns 400 and no row is
             // saved.
@@ -188,7 +188,7 @@ namespace Brimezo.Server.Controllers.ControladoresProducto
             // navigations are cleared so the tax definitions are not inserted again.
             foreach (var i in impuestos)
             {
-                i.ImpuestoId = i.Impuesto.ImpuestoId;
+                i.ImpuestoId = i.Impuesto?.ImpuestoId ?? i.ImpuestoId;
                 i.ProductoId = producto.ProductoId;
                 i.Impuesto = null;
                 i.Producto = null;
@@ -527,9 +527,13 @@ namespace Brimezo.Server.Controllers.ControladoresProducto
             productoDB.InquilinoId = inquilinoId.Value;
 
 
-            // These raw deletes run at once, outside the SaveChangesAsync below. The interpolated
-            // id is sent as a SQL parameter. The category links and price rows are then fully
-            // replaced by the request's collections.
+            // These raw deletes run at once, inside the transaction opened here and committed
+            // after the SaveChangesAsync below; under the retrying strategy that transaction lives
+            // inside ExecuteAsync. The interpolated id is sent as a SQL parameter. The category
+            // links and price rows are then fully replaced by the request's collections.
+            await context.Database.CreateExecutionStrategy().ExecuteAsync(async () =>
+            {
+            await using var transaccion = await context.Database.BeginTransactionAsync();
             await context.Database.ExecuteSqlInterpolatedAsync($"DELETE FROM CategoriaProductos WHERE ProductoId = {producto.ProductoId};");
             await context.Database.ExecuteSqlInterpolatedAsync($"DELETE FROM PrecioProductos WHERE ProductoId = {producto.ProductoId};");
 
@@ -549,6 +553,8 @@ namespace Brimezo.Server.Controllers.ControladoresProducto
             }
 
             await context.SaveChangesAsync();
+            await transaccion.CommitAsync();
+            });
 
             return NoContent();
         }
