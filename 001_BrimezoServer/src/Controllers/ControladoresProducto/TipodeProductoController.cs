@@ -28,6 +28,12 @@ namespace Brimezo.Server.Controllers.ControladoresProducto
             this.userManager = userManager;
             this.mapper = mapper;
         }
+        private async Task<ApplicationUser> ObtenerUsuario()
+        {
+            var user = await userManager.GetUserAsync(HttpContext.User);
+            return await context.Users.Where(x => x.Id == user.Id)
+            .Include(x => x.Inquilino).FirstOrDefaultAsync();
+        }
         [HttpPost]
         public async Task<ActionResult<Guid>> Post(TipodeProducto tipodeproducto)
         {
@@ -45,7 +51,8 @@ namespace Brimezo.Server.Controllers.ControladoresProducto
         [HttpGet]
         public async Task<ActionResult<List<TipodeProducto>>> Get()
         {
-            var list = await context.TipodeProducto.ToListAsync();
+            var usuario = await ObtenerUsuario();
+            var list = await context.TipodeProducto.Where(x => x.InquilinoId == usuario.Inquilino.InquilinoId).ToListAsync();
             return list;
         }
         [Route("Categoria/{id}")]
@@ -106,6 +113,8 @@ namespace Brimezo.Server.Controllers.ControladoresProducto
         {
             var tipodeproductoDB = await context.TipodeProducto.FirstOrDefaultAsync(x => x.TipodeProductoId == tipodeproducto.TipodeProductoId);
             if (tipodeproductoDB is null) { return NotFound(); }
+            var usuario = await ObtenerUsuario();
+            if (tipodeproductoDB.InquilinoId != usuario.Inquilino.InquilinoId) { return NotFound(); }
             tipodeproductoDB = mapper.Map(tipodeproducto, tipodeproductoDB);
             await context.Database.ExecuteSqlInterpolatedAsync($"DELETE FROM CategoriaTipodeProductos WHERE TipodeProductoId = {tipodeproducto.TipodeProductoId};");
             tipodeproductoDB.CategoriaTipodeProducto = tipodeproducto.CategoriaTipodeProducto;
@@ -117,7 +126,8 @@ namespace Brimezo.Server.Controllers.ControladoresProducto
         [HttpDelete("{id}")]
         public async Task<ActionResult> Delete(Guid id)
         {
-           var existe = await context.TipodeProducto.AnyAsync(x=> x.TipodeProductoId == id);
+           var usuario = await ObtenerUsuario();
+           var existe = await context.TipodeProducto.AnyAsync(x=> x.TipodeProductoId == id && x.InquilinoId == usuario.Inquilino.InquilinoId);
             if (!existe)
             {
                 return NotFound();
