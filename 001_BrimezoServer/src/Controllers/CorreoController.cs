@@ -90,9 +90,9 @@ public class CorreoController : ControllerBase
         request.AddParameter("to", correo.Destinatario);
         request.AddParameter("subject", correo.Asunto);
         request.AddParameter("text", correo.Mensaje);
-        request.AddFile("attachment", pdf, nombreArchivo);
-        request.AddFile("attachment", xml, zip);
-        request.AddFile("attachment", archivo, nombreimagen);
+        if (nombreArchivo != "") request.AddFile("attachment", pdf, nombreArchivo);
+        if (zip != "") request.AddFile("attachment", xml, zip);
+        if (nombreimagen != "") request.AddFile("attachment", archivo, nombreimagen);
 
         request.Method = Method.POST;
         IRestResponse response = client.Execute(request);
@@ -112,6 +112,10 @@ public class CorreoController : ControllerBase
         {
             context.Add(correo);
             await context.SaveChangesAsync();
+        }
+        else
+        {
+            return StatusCode((int)HttpStatusCode.BadGateway, "No se pudo enviar el correo");
         }
         return correo.CorreoId;
     }
@@ -134,7 +138,7 @@ public class CorreoController : ControllerBase
 
         foreach (var item in listado)
         {
-            if (item.Estado_Mensajes == "OK" &&
+            if ((item.Estado_Mensajes == "OK" || item.Estado_Mensajes == "delivered") &&
                 item.Estado_Mensajes != "failed" &&
                 item.Estado_Mensajes != "opened")
             {
