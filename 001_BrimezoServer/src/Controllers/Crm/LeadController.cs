@@ -282,7 +282,19 @@ namespace Brimezo.Server.Controllers.Crm
 
             lead.FechaModificacion = DateTime.Now;
 
-            await context.SaveChangesAsync();
+            var filasActualizadas = await context.Leads
+                .Where(x => x.LeadId == lead.LeadId && x.Estado != EstadoLead.Convertido)
+                .ExecuteUpdateAsync(s => s
+                    .SetProperty(l => l.Estado, lead.Estado)
+                    .SetProperty(l => l.MotivoDescarte, lead.MotivoDescarte)
+                    .SetProperty(l => l.FechaUltimoContacto, lead.FechaUltimoContacto)
+                    .SetProperty(l => l.FechaModificacion, lead.FechaModificacion));
+
+            if (filasActualizadas == 0)
+            {
+                return BadRequest("Un lead convertido ya no puede cambiar de estado");
+            }
+
             return NoContent();
         }
 
