@@ -152,7 +152,7 @@ namespace Brimezo.Server.Controllers
             var inquilinoId = usercontodo.Inquilino.InquilinoId;
             // Branches are selected only when the route id equals the caller's tenant id, because
             // both conditions compare the same InquilinoId column.
-            List<Sucursal> SucursalesConDireccion = context.Sucursales.Where(x => x.InquilinoId == id && x.InquilinoId == inquilinoId).ToList();
+            List<Sucursal> SucursalesConDireccion = context.Sucursales.Where(x => x.InquilinoId == id && x.InquilinoId == inquilinoId).Include(x => x.Direccion).ToList();
 
 
             List<Guid> SucUtiles = new List<Guid>();
