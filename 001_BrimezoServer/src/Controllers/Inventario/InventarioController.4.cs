@@ -55,7 +55,7 @@ public partial class InventarioController : ControllerBase
         var unit = this.unitService.GetUnit(almacenId);
         // A missing unit or a unit without a product raises BusinessException rather than
         // returning 404.
-        if (unit == null || unit.Producto == null)
+        if (unit == null || unit.Producto == null || unit.Producto.ProductoId != productoId)
             throw new BusinessException("Almacén o producto no encontrado.");
 
         // Products without lot or serial tracking have no lot balances, so the endpoint answers
@@ -428,6 +428,7 @@ public partial class InventarioController : ControllerBase
             .Select(t => new
             {
                 t.TransaccionId,
+                OrigenId = t.RecepcionMetadata!.RecepcionOrigenTransaccionId,
                 Numero = t.NumeroTransaccion,
                 t.Fecha,
                 t.Cliente_ProveedorId,
@@ -440,10 +441,10 @@ public partial class InventarioController : ControllerBase
 
         var resultado = recepciones.Select(t =>
         {
-            // A document is matched by comparing its TransaccionId with the reception's
-            // RecepcionOrigenTransaccionId. DocumentoOrigen is null when none matches.
+            // A document is matched by comparing its RecepcionOrigenTransaccionId with the
+            // reception's TransaccionId. DocumentoOrigen is null when none matches.
             var origenLineas = documentosContables
-                .FirstOrDefault(c => c.TransaccionId == t.RecepcionMetadata!.RecepcionOrigenTransaccionId)?.Numero;
+                .FirstOrDefault(c => c.OrigenId == t.TransaccionId)?.Numero;
 
             // ProveedorId is Guid.Empty without metadata, and a missing cost counts as 0. Example:
             // lines of 2 at 10.5 and 3 without cost give TotalLineas 2, TotalItems 5 and
@@ -492,10 +493,10 @@ public partial class InventarioController : ControllerBase
         if (transaccion == null)
             throw new BusinessException("Recepción no encontrada.");
 
-        // Only a closed, unposted, uncancelled RecepcionPendiente qualifies. Anything else is
-        // rejected before a transaction opens.
+        // Only a closed, uncancelled RecepcionPendiente flagged Contabilizado (as the pending
+        // list returns it) qualifies. Anything else is rejected before a transaction opens.
         var esPendiente = transaccion.Cerrado
-            && !transaccion.Contabilizado
+            && transaccion.Contabilizado
             && transaccion.Accion == Accion.RecepcionPendiente
             && !transaccion.Cancelado;
         if (!esPendiente)
