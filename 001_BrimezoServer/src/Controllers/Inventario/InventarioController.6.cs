@@ -321,7 +321,8 @@ public partial class InventarioController : ControllerBase
                 {
                     LineaIndex = linea.LineaIndex,
                     ProductoId = linea.ProductoId,
-                    ContenedorId = dto.ContenedorId
+                    ContenedorId = dto.ContenedorId,
+                    Cantidad = cantidadBase
                 });
             }
 
