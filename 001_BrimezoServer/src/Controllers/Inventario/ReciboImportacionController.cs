@@ -277,7 +277,8 @@ public class ReciboImportacionController : ControllerBase
             return BadRequest("Estado de recibo inválido");
         }
 
-        var errorRef = await ValidarReferenciasPaquetes(dto.Paquetes, ctxt.inquilinoId);
+        var errorRef = await ValidarReferenciasPaquetes(dto.Paquetes?.Where(p => !recibo.Paquetes.Any(e =>
+            e.ReciboImportacionPaqueteId == p.ReciboImportacionPaqueteId && e.TransaccionArticulosId is not null)), ctxt.inquilinoId);
         if (errorRef is not null) return BadRequest(errorRef);
 
         // Header fields are copied as sent, except that a default FechaRecepcion keeps the stored
