@@ -209,7 +209,14 @@ namespace Brimezo.Server.Controllers.Pendientes
                         EmpleadoId = pendiente.EmpleadoId,
                         ServicioRecurrenteId = pendiente.ServicioRecurrenteId
                     };
-                    context.Pendientes.Add(siguiente);
+                    var yaExiste = await context.Pendientes.AnyAsync(x => x.InquilinoId == inquilinoId
+                        && x.PendienteId != pendiente.PendienteId
+                        && x.Titulo == pendiente.Titulo
+                        && x.Recurrencia == pendiente.Recurrencia
+                        && x.FechaVencimiento == siguienteFecha
+                        && x.ServicioRecurrenteId == pendiente.ServicioRecurrenteId);
+                    if (!yaExiste)
+                        context.Pendientes.Add(siguiente);
                 }
             }
             else if (dto.Estado != EstadoPendiente.Hecha)
