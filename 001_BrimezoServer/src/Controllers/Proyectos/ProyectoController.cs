@@ -556,6 +556,18 @@ namespace Brimezo.Server.Controllers.Proyectos
                 return BadRequest("Alguna de las etapas seleccionadas no es válida");
             }
 
+            if (plantilla.PlantillaEtapas != null)
+            {
+                foreach (var item in plantilla.PlantillaEtapas)
+                {
+                    if (item.Etapa != null)
+                    {
+                        item.EtapaId = item.Etapa.EtapaId;
+                        item.Etapa = null;
+                    }
+                }
+            }
+
             context.Add(plantilla);
             await context.SaveChangesAsync();
             return plantilla.PlantillaProyectoId;
