@@ -58,7 +58,7 @@ namespace Brimezo.Server.Controllers.Sua
 
             // Solo recibos del tramo actual, para no anclar la secuencia a
             // recibos antiguos con periodos distintos a la periodicidad actual.
-            var recibosTramo = recibos.Where(x => x.FechaFinalPago.Date >= fechaCorte).ToList();
+            var recibosTramo = recibos.Where(x => x.FechaFinalPago.Date >= (desde ?? fechaCorte.AddDays(-diasPeriodo * 8)).Date).ToList();
 
             var resultado = new NominaFaltantesConsultaDTO
             {
