@@ -80,7 +80,7 @@ namespace Brimezo.Server.Controllers
 			DtNow = DtNow.AddMonths(-1);
 			fechaI = new DateTime(DtNow.Year, DtNow.Month, 1);
 			fechaF = fechaI.AddMonths(1);
-			var Comprobantes = db.XMLs.Find(x => x.Emisor.Rfc == rfc).ToList().Where(x => x.Fecha >= fechaI && x.Fecha <= fechaF.AddDays(1));
+			var Comprobantes = db.XMLs.Find(x => x.Emisor.Rfc == rfc).ToList().Where(x => x.Fecha >= fechaI && x.Fecha < fechaF);
 			var guid = new Guid();
 			byte[] dataToPrint = new byte[] { };
 			dataToPrint = Reportes.GenerarTickets.repMes(Comprobantes.ToList(), titulo);
