@@ -199,14 +199,14 @@ namespace Brimezo.Server.Controllers.UploadArchivos
                 }
                 else if (tipo_orden.ToLower() == "asc")
                 {
-                    archivos2 = archivos2.OrderBy(x => x.NombreArchivo).ToList();
+                    archivos2 = archivos2.OrderBy(x => x.FechaDeSubida).ToList();
                 }
             }
             else
             {
                 if (tipo_orden.ToLower() == "desc")
                 {
-                    archivos2 = archivos2.OrderByDescending(x => x.FechaDeSubida).ToList();
+                    archivos2 = archivos2.OrderByDescending(x => x.NombreArchivo).ToList();
                 }
                 else if (tipo_orden.ToLower() == "asc")
                 {
@@ -296,7 +296,7 @@ namespace Brimezo.Server.Controllers.UploadArchivos
 
                 foreach (string item in buscarSeparado)
                 {
-                    archivos2 = archivos2.Where(x => x.NombreArchivo.Contains(item)).ToList();
+                    archivos2 = archivos2.Where(x => x.NombreArchivo.ToLower().Contains(item)).ToList();
                 }
 
             }
@@ -316,6 +316,28 @@ namespace Brimezo.Server.Controllers.UploadArchivos
         [HttpDelete("{idImagen}")]
         public async Task<ActionResult> Delete(Guid idImagen)
         {
+            var user = await userManager.GetUserAsync(HttpContext.User);
+            if (user == null)
+            {
+                return NotFound("Usuario no encontrado, favor de iniciar sesión");
+            }
+
+            var usercontodo = context.Users
+                .Where(x => x.Id == user.Id)
+                 .Include(x => x.Inquilino)
+                .FirstOrDefault();
+            if (usercontodo?.Inquilino == null)
+            {
+                return StatusCode(403);
+            }
+
+            var inquilinoId = usercontodo.Inquilino.InquilinoId;
+            var existe = await db.Archivos.CountDocumentsAsync(x => x.ArchivoId == idImagen && x.InquilinoId == inquilinoId);
+            if (existe == 0)
+            {
+                return NotFound();
+            }
+
             Contexts.ArchivosRepositorio.EliminarArchivoPorId(idImagen);
 
             return NoContent();
