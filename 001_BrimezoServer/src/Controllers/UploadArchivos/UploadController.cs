@@ -37,7 +37,7 @@ public class UploadController : ControllerBase
 		if (user is null) return NotFound("Usuario no encontrado, favor de iniciar sesión");
 		var userDbResult = context.Users.Where(x => x.Id == user.Id).Include(x => x.Cliente).Include(x => x.Inquilino).FirstOrDefault();
 
-		var ext = archivo.NombreArchivo.ToString().Split('.').Last();
+		var ext = archivo.NombreArchivo.ToString().Split('.').Last().ToLowerInvariant();
 
 		if (ext == "jpg" || ext == "jpeg" || ext == "png")
 			{
