@@ -69,7 +69,7 @@ namespace Brimezo.Server.Controllers.UploadArchivos
             var xmldata = await db.XML4
           .Find(filter)
           .FirstOrDefaultAsync();
-            if (xmldata == null)
+            if (xmldata == null || !await ComprobanteDelUsuario(xmldata))
             {
                 return NotFound();
             }
@@ -94,7 +94,7 @@ namespace Brimezo.Server.Controllers.UploadArchivos
             // Validar que la factura sea de serie PRUEBA
             var xmlFilter = new BsonDocument("Complemento.TimbreFiscalDigital.UUID", uuidStr);
             var factura = await db.XML4.Find(xmlFilter).FirstOrDefaultAsync();
-            if (factura == null)
+            if (factura == null || !await ComprobanteDelUsuario(factura))
             {
                 return NotFound();
             }
@@ -373,7 +373,7 @@ namespace Brimezo.Server.Controllers.UploadArchivos
                 for (int i = 0; i < array.Length; i++)
                 {
                     string item = array[i];
-                    xmldata = xmldata.Where(x => (x.Folio.Contains(item) || x.Complemento.FirstOrDefault().TimbreFiscalDigital.UUID.Contains(item))).ToList();
+                    xmldata = xmldata.Where(x => ((x.Folio?.Contains(item) ?? false) || (x.Complemento?.FirstOrDefault()?.TimbreFiscalDigital?.UUID?.Contains(item) ?? false))).ToList();
                 }
             }
             else
@@ -450,6 +450,7 @@ namespace Brimezo.Server.Controllers.UploadArchivos
                 context.Clientes.Add(cliente);
 
             }
+            var articulocarritoeslista = new List<ArticuloCarrito>();
             foreach (ComprobanteConcepto item in Comp.Conceptos)
             {
                 var unidadmedida = context.Claveunidad.Where(x => x.ClaveUnidad == item.ClaveUnidad).FirstOrDefault();
@@ -484,22 +485,21 @@ namespace Brimezo.Server.Controllers.UploadArchivos
                             clave = Convert.ToString(4);
                         }
                         impuesto= context.Impuesto.Where(x => x.ClaveImpuesto == clave).FirstOrDefault();
+                        if (impuesto != null)
+                        {
+                            var impuestositos = new ImpuestoProducto
+                            {
+                                ImpuestoId = impuesto.ImpuestoId,
+                                ProductoId = productoid,
+                                Impuesto = impuesto
+                            };
+                            listaimpuestos.Add(impuestositos);
+                            context.ImpuestoProducto.Add(impuestositos);
+                        }
 
                     }
                 }
             
-                    if (impuesto != null)
-                    {
-                        var impuestositos = new ImpuestoProducto
-                        {
-                            ImpuestoId = impuesto.ImpuestoId,
-                            ProductoId = productoid,
-                            Impuesto = impuesto
-                        };
-                        listaimpuestos.Add(impuestositos);
-                        context.ImpuestoProducto.Add(impuestositos);
-                    }
-
                     var producto = new Producto
                     {
                         ProductoId = productoid,
@@ -550,7 +550,6 @@ namespace Brimezo.Server.Controllers.UploadArchivos
                         ajustessolobools = AjustesBool;
                     }
 
-                    var articulocarritoeslista = new List<ArticuloCarrito>();
                     var articuloCarrito = new ArticuloCarrito
                     {
                         ArticuloCarritoId = Guid.NewGuid(),
@@ -564,18 +563,19 @@ namespace Brimezo.Server.Controllers.UploadArchivos
                     articulocarritoeslista.Add(articuloCarrito);
 
                     context.ArticuloCarritos.Add(articuloCarrito);
-                    carrito.CarritoId = Guid.NewGuid();
-                    carrito.Articulos = articulocarritoeslista;
-                    carrito.UltimoAcceso = DateTime.Now;
-                    carrito.TiempoDeVidaEnSegundos = 100;
-
-                    context.Carritos.Add(carrito);
 
 
 
 
                 
             }
+
+            carrito.CarritoId = Guid.NewGuid();
+            carrito.Articulos = articulocarritoeslista;
+            carrito.UltimoAcceso = DateTime.Now;
+            carrito.TiempoDeVidaEnSegundos = 100;
+
+            context.Carritos.Add(carrito);
 
             var metododepago = context.MetodosdePago.Where(x => x.ClaveMetodoPago == Comp.MetodoPago).FirstOrDefault();
             orden.OrdenId = Guid.NewGuid();
@@ -788,6 +788,40 @@ namespace Brimezo.Server.Controllers.UploadArchivos
 
             var resultado = builder.ToString().Trim('_');
             return string.IsNullOrWhiteSpace(resultado) ? "factura" : resultado;
+        }
+
+        private async Task<bool> ComprobanteDelUsuario(Comprobante comprobante)
+        {
+            var user = await userManager.GetUserAsync(HttpContext.User);
+            if (user == null)
+            {
+                return false;
+            }
+
+            var usercontodo = context.Users.Where(x => x.Id == user.Id)
+                .Include(x => x.Cliente)
+                .Include(x => x.Inquilino)
+                .FirstOrDefault();
+            if (usercontodo?.Inquilino == null)
+            {
+                return false;
+            }
+
+            var inquilinoId = usercontodo.Inquilino.InquilinoId;
+            var rfcs = context.Conceptos
+                .Where(x => x.InquilinoId == inquilinoId && x.Tipo == TipoDeConcepto.RFC_EMISOR)
+                .Select(x => x.Valor)
+                .ToList();
+            rfcs.Add(usercontodo.Cliente?.Rfc);
+            if (rfcs.Any(rfc => !string.IsNullOrWhiteSpace(rfc)
+                && (rfc.Trim() == comprobante.Emisor?.Rfc || rfc.Trim() == comprobante.Receptor?.Rfc)))
+            {
+                return true;
+            }
+
+            return Guid.TryParse(comprobante.Complemento?.FirstOrDefault()?.TimbreFiscalDigital?.UUID, out var uuid)
+                && context.FacturaOrden.Any(x => x.FacturaId == uuid
+                    && context.Ordenes.Any(o => o.OrdenId == x.OrdenId && o.InquilinoId == inquilinoId));
         }
 
         public class StringWriterUtf8 : StringWriter
