@@ -188,7 +188,7 @@ public class WaapiWebhookController : ControllerBase
                 && x.Instancia == cuenta.InstanceId
                 && x.ChatId == from);
             // A conversation whose order can no longer be found is treated like a new chat, so a
-            // fresh order and conversation row are created.
+            // fresh order is created and the existing conversation row is pointed at it.
             OrdenTrabajo? orden = conversacion is null
                 ? null
                 : await context.OrdenesTrabajo.FindAsync(conversacion.OrdenTrabajoId);
@@ -215,14 +215,17 @@ public class WaapiWebhookController : ControllerBase
                 // The order and conversation are only tracked at this point; they are written
                 // together with the interaction by the single SaveChangesAsync below.
                 context.OrdenesTrabajo.Add(orden);
-                context.WhatsAppConversaciones.Add(new WhatsAppConversacion
-                {
-                    Id = Guid.NewGuid(),
-                    InquilinoId = destino,
-                    Instancia = cuenta.InstanceId,
-                    ChatId = from,
-                    OrdenTrabajoId = orden.OrdenTrabajoId
-                });
+                if (conversacion is not null)
+                    conversacion.OrdenTrabajoId = orden.OrdenTrabajoId;
+                else
+                    context.WhatsAppConversaciones.Add(new WhatsAppConversacion
+                    {
+                        Id = Guid.NewGuid(),
+                        InquilinoId = destino,
+                        Instancia = cuenta.InstanceId,
+                        ChatId = from,
+                        OrdenTrabajoId = orden.OrdenTrabajoId
+                    });
             }
 
             WaapiMedia? media = null;
