@@ -25,9 +25,12 @@ namespace Brimezo.Server.Hubs
         {
             var connectionId = this.Context.ConnectionId;
 
-            if (!userLookup.ContainsKey(connectionId))
+            bool added;
+            lock (userLookup)
+                added = userLookup.TryAdd(connectionId, username);
+
+            if (added)
             {
-                userLookup.Add(connectionId, username);
                 await this.Clients.AllExcept(connectionId).SendAsync(Messages.RECEIVE, username, "[Aviso] " + username + " Se unio al chat");
             }
         }
@@ -47,10 +50,13 @@ namespace Brimezo.Server.Hubs
 
             var connectionId = this.Context.ConnectionId;
 
-            if (!userLookup.TryGetValue(connectionId, out var username))
-                username = "[unknow]";
+            string? username;
+            lock (userLookup)
+            {
+                if (!userLookup.Remove(connectionId, out username))
+                    username = "[unknow]";
+            }
 
-            userLookup.Remove(connectionId);
             await this.Clients.AllExcept(Context.ConnectionId).SendAsync(Messages.RECEIVE, username, "[Aviso] " + username + " ha dejado el chat");
             await base.OnDisconnectedAsync(e);
         }
