@@ -7,8 +7,6 @@ namespace Brimezo.Server.Migrations
     using Microsoft.EntityFrameworkCore;
     using Microsoft.EntityFrameworkCore.Infrastructure;
     using Microsoft.EntityFrameworkCore.Migrations;
-    [DbContext(typeof(ApplicationDbContext))]
-    [Migration("20240629152915_Orden.Factura.Folio")]
     public partial class OrdenFacturaFolio : Migration { 
     
     }
