@@ -110,7 +110,7 @@ namespace Brimezo.Server.Migrations
                 table: "CFDImetadata",
                 type: "uniqueidentifier",
                 nullable: false,
-                defaultValue: new Guid("00000000-0000-0000-0000-000000000000"));
+                defaultValueSql: "NEWID()");
 
             migrationBuilder.AddColumn<bool>(
                 name: "OrigendelArchivo",
