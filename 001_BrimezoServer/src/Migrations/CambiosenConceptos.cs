@@ -2,7 +2,7 @@
  * Removes the Conceptos table from the schema. Up drops the three foreign keys that point at it
  * from ConfiguracionAjustes and MatrizdeUtilidades, then the table, then the indexes behind those
  * keys, and rewrites one role's concurrency stamp. Down rebuilds the table and primary key, then
- * recreates the indexes and cascading keys. The attributes tie the migration to
+ * recreates the indexes and foreign keys. The attributes tie the migration to
  * ApplicationDbContext and give the identifier Entity Framework Core records once Up has run.
  */
 using System;
@@ -118,7 +118,7 @@ namespace Brimezo.Server.Migrations
                 onDelete: ReferentialAction.Cascade);
 
             // With Cascade, deleting a Conceptos row also deletes every MatrizdeUtilidades row
-            // that points at it through either TipoEspecialidadId or TipoPrecioId.
+            // that points at it through TipoEspecialidadId, while TipoPrecioId uses Restrict.
             migrationBuilder.AddForeignKey(
                 name: "FK_MatrizdeUtilidades_Conceptos_TipoEspecialidadId",
                 table: "MatrizdeUtilidades",
@@ -133,7 +133,7 @@ namespace Brimezo.Server.Migrations
                 column: "TipoPrecioId",
                 principalTable: "Conceptos",
                 principalColumn: "ConceptoId",
-                onDelete: ReferentialAction.Cascade);
+                onDelete: ReferentialAction.Restrict);
         }
     }
 }
