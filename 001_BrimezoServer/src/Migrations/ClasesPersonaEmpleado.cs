@@ -78,6 +78,8 @@ public partial class ClasesPersonaEmpleado : Migration
             nullable: false,
             defaultValue: new Guid("00000000-0000-0000-0000-000000000000"));
 
+        migrationBuilder.Sql("UPDATE [Personas] SET [PersonaId] = [EmpleadoId]");
+
         // From here on, the person and employee fields are added as nullable. Existing rows stay
         // valid without defaults, and rows of any Discriminator value can leave fields unset that
         // their type does not map.
@@ -164,6 +166,8 @@ public partial class ClasesPersonaEmpleado : Migration
             type: "nvarchar(max)",
             nullable: false,
             defaultValue: "");
+
+        migrationBuilder.Sql("UPDATE [Personas] SET [Discriminator] = N'Empleado'");
 
         migrationBuilder.AddColumn<string>(
             name: "Email",
