@@ -7,8 +7,6 @@ using Brimezo.Server.Contexts;
 namespace Brimezo.Server.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(ApplicationDbContext))]
-    [Migration("20260708061931_InbursaYReglasClasificacion")]
     public partial class InbursaYReglasClasificacion : Migration
     {
     }
