@@ -1,9 +1,10 @@
 /*
  * Schema change that adds a contract cart with a lifetime, plus cart lines that tie an instalment
  * contract to a quantity and amounts with and without tax. Up creates the cart table before the
- * line table, because the line table's foreign key points at the cart. It also indexes the
- * foreign-key columns and rewrites one role's concurrency stamp. Down drops a foreign key on
- * Contratos first, then both tables, then the Contratos index, and puts the old stamp back.
+ * line table, because the line table's foreign key points at the cart. It also adds the cart link
+ * column and its foreign key on Contratos, indexes the foreign-key columns and rewrites one role's
+ * concurrency stamp. Down drops the foreign key on Contratos first, then both tables, then the
+ * Contratos index and column, and puts the old stamp back.
  */
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
@@ -80,11 +81,25 @@ namespace Brimezo.Server.Migrations
                 column: "ConcurrencyStamp",
                 value: "3ad110f4-01a5-46dd-a1a8-b49052331d32");
 
+            migrationBuilder.AddColumn<Guid>(
+                name: "CarritoContratoParcialidadId",
+                table: "Contratos",
+                type: "uniqueidentifier",
+                nullable: true);
+
             // Indexes the cart link column on the Contratos table.
             migrationBuilder.CreateIndex(
                 name: "IX_Contratos_CarritoContratoParcialidadId",
                 table: "Contratos",
                 column: "CarritoContratoParcialidadId");
+
+            migrationBuilder.AddForeignKey(
+                name: "FK_Contratos_CarritoContratoParcialidad_CarritoContratoParcialidadId",
+                table: "Contratos",
+                column: "CarritoContratoParcialidadId",
+                principalTable: "CarritoContratoParcialidad",
+                principalColumn: "CarritoContratoParcialidadId",
+                onDelete: ReferentialAction.Restrict);
 
             // Indexes the nullable cart link so lookups of a cart's lines avoid a table scan.
             migrationBuilder.CreateIndex(
@@ -118,6 +133,10 @@ namespace Brimezo.Server.Migrations
 
             migrationBuilder.DropIndex(
                 name: "IX_Contratos_CarritoContratoParcialidadId",
+                table: "Contratos");
+
+            migrationBuilder.DropColumn(
+                name: "CarritoContratoParcialidadId",
                 table: "Contratos");
 
             // Puts back the role's previous concurrency stamp.
