@@ -1,5 +1,5 @@
 /*
- * Adds an EF Core schema step whose Up method creates the PolizaMovaimiento link table, pairing
+ * Adds an EF Core schema step whose Up method creates the PolizaconMovimiento link table, pairing
  * PolizaContable rows with MovimientoPoliza rows through two required int columns.
  */
 #pragma warning disable SA1600 // Elements should be documented
@@ -18,7 +18,7 @@ namespace Brimezo.Server.Migrations
         protected override void Up(MigrationBuilder migrationBuilder)
         {
             migrationBuilder.CreateTable(
-                name: "PolizaMovaimiento",
+                name: "PolizaconMovimiento",
                 columns: table => new
                 {
                     PolizaContableId = table.Column<int>(type: "int", nullable: false),
