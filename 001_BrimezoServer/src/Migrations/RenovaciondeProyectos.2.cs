@@ -91,7 +91,7 @@ namespace Brimezo.Server.Migrations
         // division cascades to its channels, and from there to their ProyectosCanalesVentas rows.
         migrationBuilder.CreateTable(name: "CanalesVentas",columns: x =>new{ Codigo = x.Column<string>(type: "nvarchar(15)", maxLength: 15, nullable: false),Descripcion = x.Column<string>(type: "nvarchar(250)", maxLength: 250, nullable: false), DivisionesEmpresarialesId = x.Column<int>(type: "int", nullable: false), GrupoEmpresarialId = x.Column<int>(type: "int", nullable: false),Id = x.Column<int>(type: "int", nullable: false).Annotation("SqlServer:Identity", "1, 1") }, constraints: table =>{ table.PrimaryKey("PK_CanalesVentas", x => x.Id);
                     table.ForeignKey(name: "FK_CanalesVentas_CatalogoDivisionesEmpresariales_DivisionesEmpresarialesId",column: x => x.DivisionesEmpresarialesId,principalTable: "CatalogoDivisionesEmpresariales",principalColumn: "Id",onDelete: ReferentialAction.Cascade);
-                    table.ForeignKey(name: "FK_CanalesVentas_GrupoEmpresarial_GrupoEmpresarialId",column: x => x.GrupoEmpresarialId,principalTable: "GrupoEmpresarial",principalColumn: "Id",onDelete: ReferentialAction.Cascade); });
+                    table.ForeignKey(name: "FK_CanalesVentas_GrupoEmpresarial_GrupoEmpresarialId",column: x => x.GrupoEmpresarialId,principalTable: "GrupoEmpresarial",principalColumn: "Id",onDelete: ReferentialAction.NoAction); });
 
         // Mirrors CompraProductoPerDirVentasUsuario, with projects in place of purchases. It uses
         // the same nullable, check-only-when-complete composite key and no cascading.
