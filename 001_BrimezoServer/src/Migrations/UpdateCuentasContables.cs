@@ -209,6 +209,9 @@ public partial class UpdateCuentasContables : Migration
             -- Paso 3: backup de tabla anterior
             EXEC sp_rename N'LibrosContables', N'LibrosContables_Backup';
 
+            IF OBJECT_ID(N'[dbo].[PK_LibrosContables]', N'PK') IS NOT NULL
+                EXEC sp_rename N'PK_LibrosContables', N'PK_LibrosContables_Backup';
+
             -- Paso 4: promover tabla nueva
             EXEC sp_rename N'LibrosContables_New', N'LibrosContables';
 
@@ -336,6 +339,9 @@ public partial class UpdateCuentasContables : Migration
 
             -- Paso 3: backup de tabla anterior
             EXEC sp_rename N'PlanDeCuentasContable', N'PlanDeCuentasContable_Backup';
+
+            IF OBJECT_ID(N'[dbo].[PK_PlanDeCuentasContable]', N'PK') IS NOT NULL
+                EXEC sp_rename N'PK_PlanDeCuentasContable', N'PK_PlanDeCuentasContable_Backup';
 
             -- Paso 4: promover tabla nueva
             EXEC sp_rename N'PlanDeCuentasContable_New', N'PlanDeCuentasContable';
