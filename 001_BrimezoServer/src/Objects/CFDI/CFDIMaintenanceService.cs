@@ -86,6 +86,7 @@ public class CFDIMaintenanceService : ICFDIMaintenanceService
         ExecuteJob(runId, CFDIMaintenanceKind.RebuildMetadata, async (db, mongo, ct) =>
         {
             int scanned = 0, added = 0, skipped = 0;
+            var vistos = new HashSet<Guid>();
             // Scans only the version 4 collection, so version 3.3 documents never get index rows
             // from this job.
             var cursor = await mongo.XML4.FindAsync(FilterDefinition<Comprobante4>.Empty, cancellationToken: ct);
@@ -103,10 +104,10 @@ public class CFDIMaintenanceService : ICFDIMaintenanceService
                         continue;
                     }
 
-                    // This checks the database, so a row that is already indexed is passed over
-                    // without being counted as added or skipped. Any such document is still
-                    // counted in scanned.
-                    if (await db.CFDImetadata.AnyAsync(x => x.ComprobanteId == uuid, ct))
+                    // This checks the UUIDs already seen in this run and the database, so a row
+                    // that is already indexed is passed over without being counted as added or
+                    // skipped. Any such document is still counted in scanned.
+                    if (!vistos.Add(uuid) || await db.CFDImetadata.AnyAsync(x => x.ComprobanteId == uuid, ct))
                         continue;
 
                     db.CFDImetadata.Add(new CFDImetadata
@@ -341,6 +342,8 @@ public class CFDIMaintenanceService : ICFDIMaintenanceService
             // The exception is logged and recorded on the run instead of being rethrown, so the
             // returned task completes normally even when the job fails.
             _logger.LogError(ex, "CFDI maintenance job {Kind} failed", kind);
+            foreach (var entry in db.ChangeTracker.Entries().Where(e => !ReferenceEquals(e.Entity, run)).ToList())
+                entry.State = EntityState.Detached;
             run.State   = CFDIMaintenanceState.Failed;
             run.Summary = JsonSerializer.Serialize(new { error = ex.Message });
         }
