@@ -111,7 +111,7 @@ namespace Brimezo.Server.Objects.CFDI
             }
 
             // The search term is ignored unless filtro is true.
-            if (filtro)
+            if (filtro && buscar != null)
             {
                 // A row matches when buscar appears as a substring of any listed column, combined
                 // with OR; DimNumPlazos is converted to text first. For the exchange rate column
