@@ -476,7 +476,9 @@ namespace Brimezo.Server.Reportes
 
                     // The barcode image is added at 85 percent of its size, centred, in the
                     // borderless image cell from ImageToCell.
-                    table.AddCell(ImageToCell(85f, Element.ALIGN_CENTER, pdfImage));
+                    PdfPCell celdaCodigo = ImageToCell(85f, Element.ALIGN_CENTER, pdfImage);
+                    celdaCodigo.Colspan = 5;
+                    table.AddCell(celdaCodigo);
 
 
                     Detalle(ref table, Color, "\n", PdfPCell.ALIGN_LEFT, 9, 0, 5);
@@ -818,7 +820,9 @@ namespace Brimezo.Server.Reportes
 
                     // The barcode is added centred at 85 percent size, like the label barcode in
                     // Etiqueta.
-                    table.AddCell(ImageToCell(85f, Element.ALIGN_CENTER, pdfImage));
+                    PdfPCell celdaCodigo = ImageToCell(85f, Element.ALIGN_CENTER, pdfImage);
+                    celdaCodigo.Colspan = 5;
+                    table.AddCell(celdaCodigo);
 
                     Detalle(ref table, Color, "\n\n", PdfPCell.ALIGN_LEFT, 9, 0, 5);
                     // The leading "\n" in these values adds a blank line inside each cell before
