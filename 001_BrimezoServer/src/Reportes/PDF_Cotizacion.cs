@@ -122,7 +122,7 @@ namespace Brimezo.Server.Reportes
                 }
                 else
                 {
-                    var logoEmptyCell = new PdfPCell(new Phrase(string.Empty)) { Border = 0 };
+                    var logoEmptyCell = new PdfPCell(new Phrase(string.Empty)) { Border = 0, Rowspan = 4 };
                     tableH.AddCell(logoEmptyCell);
                 }
 
