@@ -296,7 +296,7 @@ public class ConciliacionMatcher : IConciliacionMatcher
                 var clienteFolio = documentosDetectados[0].ClienteId;
                 var sugerenciaFolio = CrearSugerenciaPago(mov, clienteFolio,
                     nombrePorCliente.TryGetValue(clienteFolio, out var nombreFolio) ? nombreFolio : documentosDetectados[0].ClienteNombre,
-                    documentosDetectados, monto);
+                    documentosDetectados.Where(d => d.ClienteId == clienteFolio).ToList(), monto);
 
                 // The folio explanation is prefixed to whatever reason CrearSugerenciaPago
                 // produced.
