@@ -7,6 +7,7 @@
  * changed.
  */
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Hangfire;
@@ -66,6 +67,7 @@ namespace Brimezo.Server.Services.Ocr
             var movidos = 0;
             var rescatados = 0;
             var fallidos = 0;
+            var reencolados = new List<ShippingLabelOcrJob>();
 
             // Pendientes asignados a otra cola distinta de la preferida: se mueven.
             var pendingTrabados = await _db.ShippingLabelOcrJobs
@@ -74,6 +76,7 @@ namespace Brimezo.Server.Services.Ocr
             foreach (var job in pendingTrabados)
             {
                 Reencolar(job, colaPreferida);
+                reencolados.Add(job);
                 movidos++;
             }
 
@@ -113,15 +116,27 @@ namespace Brimezo.Server.Services.Ocr
                     // The status fields are reset first, and the entity is saved with them at the
                     // end of the sweep.
                     Reencolar(job, colaPreferida);
+                    reencolados.Add(job);
                     rescatados++;
                 }
             }
 
             if (movidos + rescatados + fallidos > 0)
             {
-                // A single save covers every row changed by both loops. The Hangfire jobs were
-                // already created by Reencolar before this point.
-                await _db.SaveChangesAsync();
+                // A single save covers every row changed by both loops. The Hangfire jobs created
+                // by Reencolar stay parked until this save succeeds, and are enqueued after it.
+                try
+                {
+                    await _db.SaveChangesAsync();
+                }
+                catch
+                {
+                    foreach (var job in reencolados)
+                        _backgroundJobs.Delete(job.HangfireJobId);
+                    throw;
+                }
+                foreach (var job in reencolados)
+                    _backgroundJobs.ChangeState(job.HangfireJobId, new EnqueuedState(colaPreferida), ScheduledState.StateName);
                 _logger.LogInformation("OcrQueueSweeper: {Movidos} movidos a {Cola}, {Rescatados} rescatados, {Fallidos} marcados con error",
                     movidos, colaPreferida, rescatados, fallidos);
             }
@@ -137,11 +152,12 @@ namespace Brimezo.Server.Services.Ocr
                 catch (Exception ex) { _logger.LogWarning(ex, "OcrQueueSweeper: no se pudo borrar el job Hangfire {Id}", job.HangfireJobId); }
             }
 
-            // The new job calls ProcessAsync with the job id and null in the target queue. Its id
-            // and the queue are written to the entity, which the caller saves.
+            // The new job calls ProcessAsync with the job id and null. It is created parked and the
+            // caller moves it to the target queue after saving. Its id and the queue are written to
+            // the entity, which the caller saves.
             job.HangfireJobId = _backgroundJobs.Create<IShippingLabelOcrJobProcessor>(
                 p => p.ProcessAsync(job.Id, null),
-                new EnqueuedState(cola));
+                new ScheduledState(DateTime.MaxValue));
             job.AssignedQueue = cola;
         }
     }
