@@ -475,7 +475,7 @@ namespace Brimezo.Server.Services.WhatsApp
             {
                 Contenido = content,
                 MimeType = WaapiMediaFetcher.VerificarMime(content),
-                NombreArchivo = response.Content.Headers.ContentDisposition?.FileNameStar ?? response.Content.Headers.ContentDisposition?.FileName,
+                NombreArchivo = response.Content.Headers.ContentDisposition?.FileNameStar ?? response.Content.Headers.ContentDisposition?.FileName?.Trim('"'),
             };
         }
     }
