@@ -347,6 +347,12 @@ namespace Brimezo.Server
             };
             forwardedHeaders.KnownNetworks.Clear();
             forwardedHeaders.KnownProxies.Clear();
+            forwardedHeaders.KnownProxies.Add(System.Net.IPAddress.Loopback);
+            forwardedHeaders.KnownProxies.Add(System.Net.IPAddress.IPv6Loopback);
+            foreach (var proxy in Configuration.GetSection("ForwardedHeaders:KnownProxies").Get<string[]>() ?? Array.Empty<string>())
+            {
+                forwardedHeaders.KnownProxies.Add(System.Net.IPAddress.Parse(proxy));
+            }
             app.UseForwardedHeaders(forwardedHeaders);
 
             if (DeploymentPolicy.Initialize(Configuration))
