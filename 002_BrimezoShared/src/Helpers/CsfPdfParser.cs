@@ -141,7 +141,7 @@ public static class CsfPdfParser
             Localidad = ExtractInlineValue(text, "Nombre de la Localidad", "Nombre del Municipio o Demarcacion Territorial"),
             Municipio = ExtractInlineValue(text, "Nombre del Municipio o Demarcacion Territorial", "Nombre de la Entidad Federativa"),
             Estado = ExtractInlineValue(text, "Nombre de la Entidad Federativa", "Entre Calle"),
-            EntreCalle = ExtractInlineValue(text, "Entre Calle", "Pagina"),
+            EntreCalle = ExtractInlineValue(text, "Entre Calle", "Y Calle", "Pagina"),
             YCalle = ExtractInlineValue(text, "Y Calle", "Actividades Economicas")
         };
 
