@@ -18,6 +18,7 @@ public class Carrito
     public int TiempoDeVidaEnSegundos { get; set; } = 1800; // 30 minutos
     public void AgregarArticulo(ArticuloCarrito articulo)
     {
+        Articulos ??= new List<ArticuloCarrito>();
         var ultimoNumeroDeLinea = Articulos.Any() ? Articulos.Max(x => x.NumeroDeLinea) : 0;
         articulo.NumeroDeLinea = ultimoNumeroDeLinea + 1;
         Articulos.Add(articulo);
