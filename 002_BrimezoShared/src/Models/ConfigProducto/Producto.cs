@@ -31,11 +31,11 @@ public class Producto
     public string? CodigoBarras { get; set; }
 
     /// <summary>
-    /// Checks in a fixed order and returns the first match: Vencido when the expiry date equals
-    /// today, Nuevo when the publish date equals today, PorVencer when today is exactly fifteen
+    /// Checks in a fixed order and returns the first match: Vencido when the expiry date is today
+    /// or earlier, Nuevo when the publish date equals today, PorVencer when today is exactly fifteen
     /// days before expiry, else EnVenta. Example: with expiry on the 30th and today the 15th, and
-    /// no publication today, it returns PorVencer. Each test is exact equality with DateTime.Today
-    /// at midnight, so a date that carries a time of day never matches.
+    /// no publication today, it returns PorVencer. The other tests are exact equality with
+    /// DateTime.Today at midnight, so a date that carries a time of day never matches them.
     /// </summary>
     public StatusdelProducto StatusdelProducto
     {
@@ -50,7 +50,7 @@ public class Producto
                 a15dias = Fecha_de_Caudocidad.Value.AddDays(-15);
             }
 
-                if (Fecha_de_Caudocidad != null && Fecha_de_Caudocidad == hoyDiaDeHoy)
+                if (Fecha_de_Caudocidad != null && Fecha_de_Caudocidad <= hoyDiaDeHoy)
                 return StatusdelProducto.Vencido;
 
             if (Fecha_publicacion != null && Fecha_publicacion == hoyDiaDeHoy)
