@@ -6,6 +6,6 @@ public enum AttendanceState
 {
    Entrada,
    InicioDescanso,
-   TerminoDescanso = 1,
-   Salida = 1
+   TerminoDescanso,
+   Salida
 }
