@@ -4,7 +4,7 @@
  * ordinary and seventh-day pay, and two bonuses of seven tenths of a daily salary are added. ISR
  * and the worker's IMSS share are deducted, then the employment subsidy and five UMA of grocery
  * support are added for the net. Trace with SalarioDiario 400 in a 30-day month: Percepciones
- * 3360, Deducciones ≈ 528.65, SalarioNeto ≈ 3279.45.
+ * 3360, Deducciones ≈ 407.48, SalarioNeto ≈ 3400.62.
  */
 using System;
 
@@ -225,8 +225,8 @@ namespace Brimezo.Shared.Models.Nomina
         }
 
         /// <summary>
-        /// Charges 0.4 % per day of the month only on the part of SalarioIMSS above three UMA:
-        /// (418.08 − 268.86) × 0.004 × 30 ≈ 17.91.
+        /// Charges 0.4 % per day only on the part of SalarioIMSS above three UMA:
+        /// (418.08 − 268.86) × 0.004 ≈ 0.60.
         /// </summary>
         public decimal ExcedenteSBCTrabajador
         {
@@ -234,7 +234,7 @@ namespace Brimezo.Shared.Models.Nomina
             {
                 if (SalarioIMSS > UMA * 3)
                 {
-                    return (SalarioIMSS - (UMA * 3)) * 0.0040M * DiasDelMes;
+                    return (SalarioIMSS - (UMA * 3)) * 0.0040M;
                 }
 
                 return 0;
@@ -250,7 +250,7 @@ namespace Brimezo.Shared.Models.Nomina
         }
 
         /// <summary>
-        /// Adds the two worker shares and multiplies by 7: (17.91 + 5.23) × 7 ≈ 161.93.
+        /// Adds the two worker shares and multiplies by 7: (0.60 + 5.23) × 7 ≈ 40.76.
         /// </summary>
         public decimal ImssTrabajador
         {
@@ -281,14 +281,14 @@ namespace Brimezo.Shared.Models.Nomina
         }
 
         /// <summary>
-        /// Looks up the subsidy using SalarioAntesSubsidio and multiplies by 7; 2831.35 is above
-        /// the top limit, so the subsidy is 0.
+        /// Looks up the subsidy using the daily share of SalarioAntesSubsidio and multiplies by 7;
+        /// 2952.52 / 7 ≈ 421.79 is above the top limit, so the subsidy is 0.
         /// </summary>
         public decimal SubsidioEmpleo
         {
             get
             {
-                return GetSubsidio(SalarioAntesSubsidio) * 7;
+                return GetSubsidio(SalarioAntesSubsidio / 7) * 7;
             }
         }
 
@@ -365,7 +365,7 @@ namespace Brimezo.Shared.Models.Nomina
         }
 
         /// <summary>
-        /// 3360 + 0 + 448.10 − 528.65 = 3279.45.
+        /// 3360 + 0 + 448.10 − 407.48 = 3400.62.
         /// </summary>
         public decimal SalarioNeto
         {
