@@ -22,6 +22,8 @@ public class AutoCompletar<T> : ComponentBase
     [Parameter]
     public T? ElementoSeleccionado { get; set; }
     [Parameter]
+    public EventCallback<T?> ElementoSeleccionadoChanged { get; set; }
+    [Parameter]
     public Func<string, Task<IEnumerable<T>>>? SearchMethod { get; set; }
     [Parameter]
     public RenderFragment<T>? MyResultTemplate { get; set; }
@@ -37,7 +39,11 @@ public class AutoCompletar<T> : ComponentBase
             // calls whatever delegate is current at that moment.
             builder.AddComponentParameter(1, "SearchMethod", new Func<string, Task<IEnumerable<T>>>(value => SearchMethod!(value)));
             builder.AddComponentParameter(2, "Value", sampleItem);
-            builder.AddComponentParameter(3, "ValueChanged", EventCallback.Factory.Create<T>(this, Seleccionado));
+            builder.AddComponentParameter(3, "ValueChanged", EventCallback.Factory.Create<T>(this, async item =>
+            {
+                Seleccionado(item);
+                await ElementoSeleccionadoChanged.InvokeAsync(item);
+            }));
             builder.AddComponentParameter(4, "Placeholder", "Seleccionar");
             builder.AddComponentParameter(5, "ResultTemplate", (RenderFragment<T>)(context => resultBuilder =>
             {
@@ -60,9 +66,13 @@ public class AutoCompletar<T> : ComponentBase
         builder.AddContent(13, MyTemplate!(ElementoSeleccionado));
         builder.AddMarkupContent(14, "\n        ");
         builder.OpenElement(15, "span");
-        // Clears only the local value; the re-render that follows the click shows the search box
-        // again.
-        builder.AddAttribute(16, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { ElementoSeleccionado = default; }));
+        // Clears the value and reports it to the parent; the re-render that follows the click shows
+        // the search box again.
+        builder.AddAttribute(16, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, async () =>
+        {
+            ElementoSeleccionado = default;
+            await ElementoSeleccionadoChanged.InvokeAsync(default);
+        }));
         builder.AddAttribute(17, "class", "close");
         builder.AddAttribute(18, "style", "cursor: pointer");
         builder.AddContent(19, "×");
