@@ -72,6 +72,7 @@ public class Calendario : ComponentBase
         foreach (var monthName in monthNames)
         {
             __builder.OpenElement(12, "option");
+            __builder.AddAttribute(13, "selected", monthNames.IndexOf(monthName) + 1 == startDate.Month);
             __builder.AddContent(13, monthName);
             __builder.CloseElement();
         }
