@@ -25,7 +25,7 @@ namespace Brimezo.Client.BrimezoBlazor.Componentes.Input
             {
                 // Each end is compared with its own Equals, so Range<int>(1, 5) equals another
                 // Range<int>(1, 5) but not Range<int>(1, 6).
-                if (temp.Start!.Equals(this.Start) && temp.End!.Equals(this.End))
+                if (object.Equals(temp.Start, this.Start) && object.Equals(temp.End, this.End))
                 {
                     return true;
                 }
@@ -35,7 +35,7 @@ namespace Brimezo.Client.BrimezoBlazor.Componentes.Input
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return HashCode.Combine(Start, End);
         }
     }
 }
