@@ -125,6 +125,11 @@ namespace Brimezo.Client.Helpers
 
             // PathAndQuery drops the scheme, host and fragment and starts with "/". The example
             // above becomes "/app/pedidos?id=3", a root path rather than one relative to the base.
+            if (candidata.PathAndQuery.StartsWith("//"))
+            {
+                return false;
+            }
+
             destinoSeguro = candidata.PathAndQuery;
             return true;
         }
