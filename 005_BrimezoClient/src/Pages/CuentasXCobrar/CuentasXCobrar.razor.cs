@@ -209,6 +209,7 @@ public partial class CuentasXCobrar
         if (this.TextoBusqueda != null)
         {
             var resultado = await repositorio.Get<PaginadorGenerico<Comprobante>>($"api/Xml?buscar={Uri.EscapeDataString(this.TextoBusqueda)}&filtro={checkbox_emisor}&pagina=1");
+            if (resultado.Error || resultado.Response == null) return;
             var comprobantes = resultado.Response.Resultado;
             this.paginaActual = resultado.Response.PaginaActual;
             this.paginasTotales = resultado.Response.TotalPaginas;
@@ -232,6 +233,7 @@ public partial class CuentasXCobrar
         this.checkbox_emisor = (bool)ev.Value;
         this.Filtro = this.checkbox_emisor;
         var resultado = await repositorio.Get<PaginadorGenerico<Comprobante>>($"api/Xml?pagina={pagina}&filtro={checkbox_emisor}&buscar={Uri.EscapeDataString(TextoBusqueda ?? string.Empty)}");
+        if (resultado.Error || resultado.Response == null) return;
         var comprobantes = resultado.Response.Resultado;
         this.paginaActual = resultado.Response.PaginaActual;
         this.paginasTotales = resultado.Response.TotalPaginas;
@@ -336,7 +338,9 @@ public partial class CuentasXCobrar
     private async Task EnviarMail()
     {
         // Takes the UUID from the TimbreFiscalDigital of the first complement on com.
-        navigationManager.NavigateTo("crearCorreoFactura/" + com.Complemento.FirstOrDefault().TimbreFiscalDigital.UUID, false);
+        var uuid = com.Complemento?.FirstOrDefault()?.TimbreFiscalDigital?.UUID;
+        if (uuid == null) return;
+        navigationManager.NavigateTo("crearCorreoFactura/" + uuid, false);
     }
 
     private async Task RegistrarPago()
