@@ -180,6 +180,13 @@ namespace Brimezo.Client.Pages.archivos;
                 // the query string.
                 var httpResponse = await repositorio.Get<PaginadorGenerico<ArchivoMongoDTO>>("api/Archivos?buscar=" + Uri.EscapeDataString(TextoBusqueda) + "&pagina=1");
 
+                if (httpResponse.Error)
+                {
+                    var mensajeError = await httpResponse.GetBody();
+                    await mostrarMensaje.MostrarMensajeError(mensajeError);
+                    return;
+                }
+
                 var listadoArchivos = httpResponse.Response.Resultado;
 
                 paginaActual = httpResponse.Response.PaginaActual;
