@@ -435,9 +435,16 @@ namespace Brimezo.Client.Pages.bancos
             CargandoMovimientos = true;
             StateHasChanged();
 
-            Movimientos = await _depositosPendientes.ObtenerMovimientosAsync(importacionId);
-            Complementos = await _depositosPendientes.ObtenerComplementosAsync(importacionId);
-            CargandoMovimientos = false;
+            try
+            {
+                Movimientos = await _depositosPendientes.ObtenerMovimientosAsync(importacionId);
+                Complementos = await _depositosPendientes.ObtenerComplementosAsync(importacionId);
+            }
+            finally
+            {
+                CargandoMovimientos = false;
+                StateHasChanged();
+            }
         }
 #endif
 
@@ -1388,11 +1395,14 @@ namespace Brimezo.Client.Pages.bancos
         /// </summary>
         private async Task GuardarAsignacion()
         {
-            if (MovimientoAsignar is null || ClienteAsignar is null
+            if (GuardandoAsignacion || MovimientoAsignar is null || ClienteAsignar is null
                 || !Guid.TryParse(ClienteAsignar.ClienteId, out var clienteId))
             {
                 return;
             }
+
+            GuardandoAsignacion = true;
+            StateHasChanged();
 
             MovimientoConDocumentosDTO resultado;
             try
@@ -1417,6 +1427,7 @@ namespace Brimezo.Client.Pages.bancos
                 {
                     var motivo = await respuesta.Content.ReadFromJsonAsync<ApiError>() ?? new ApiError();
                     AlertPersonalizado.Warning("No se pudo asignar", motivo.message);
+                    GuardandoAsignacion = false;
                     return;
                 }
 
@@ -1426,6 +1437,7 @@ namespace Brimezo.Client.Pages.bancos
             catch (Exception ex)
             {
                 AlertPersonalizado.Error("No se pudo asignar", ex.Message);
+                GuardandoAsignacion = false;
                 return;
             }
 
@@ -1453,6 +1465,7 @@ namespace Brimezo.Client.Pages.bancos
         private void CerrarAsignacion()
         {
             ModalAsignarVisible = false;
+            GuardandoAsignacion = false;
             MovimientoAsignar = null;
             DocumentosAsignar.Clear();
             StateHasChanged();
