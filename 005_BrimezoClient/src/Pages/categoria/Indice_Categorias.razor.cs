@@ -201,6 +201,13 @@ namespace Brimezo.Client.Pages.categoria
             paginaActual = pagina;
             var responsedatos = await repositorio.Get<List<Categoria>>($"api/Categoria/Subcategoria/{item.CategoriaId}?pagina={pagina}");
 
+            if (responsedatos.Error)
+            {
+                var mensaje = await responsedatos.GetBody();
+                await mostrarMensajes.MostrarMensajeError(mensaje);
+                return;
+            }
+
             // The response must carry a totalPaginas header with an integer value. For example, a
             // header of "4" makes the paginator show four pages.
             paginasTotales = int.Parse(responsedatos.HttpResponseMessage.Headers.GetValues("totalPaginas").FirstOrDefault());
