@@ -24,7 +24,7 @@ namespace Brimezo.Client.Pages.cfdi
     {
         private const string EstiloJson = "min-height:18rem; max-height:32rem; overflow:auto; white-space:pre-wrap; font-size:.75rem;";
 
-        private string uuidTexto = "0B62BA22-7A2D-4D9C-A54F-539CEBB451A2";
+        private string uuidTexto = string.Empty;
         private int motivo;
         private string folioSustitucionTexto = string.Empty;
         private bool confirmada;
