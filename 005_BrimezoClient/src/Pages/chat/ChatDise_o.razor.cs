@@ -21,7 +21,7 @@ namespace Brimezo.Client.Pages.chat
     /// The page is served at the relative path /chatdiseño, including the non-ASCII letter.
     /// </summary>
     [Route("/chatdiseño")]
-    public class ChatDiseño : ComponentBase
+    public class ChatDiseño : ComponentBase, IDisposable
     {
         /// <summary>
         /// The logger is handed to each ChatClient and also records failures to start the chat.
@@ -480,6 +480,19 @@ namespace Brimezo.Client.Pages.chat
                 // The box is cleared only after the send completes, and the re-render after the
                 // callback empties the textarea through its value attribute.
                 newMessage = "";
+            }
+        }
+
+        /// <summary>
+        /// Runs when the page is removed. Detaches the handler and stops the client if one exists.
+        /// </summary>
+        public void Dispose()
+        {
+            if (client != null)
+            {
+                client.MessageReceived -= MessageReceived;
+                _ = client.StopAsync();
+                client = null;
             }
         }
 
