@@ -508,14 +508,14 @@ namespace Brimezo.Client.Pages.cliente
 
         /// <summary>
         /// Right card. For each billing concept setting it shows a label with the concept type,
-        /// then a DropDownConceptos for that type and this record. Configuraciones is read
-        /// directly; it is loaded during initialization together with the record.
+        /// then a DropDownConceptos for that type and this record. Configuraciones is loaded during
+        /// initialization together with the record; while it is null the card shows no settings.
         /// </summary>
         private void AgregarFacturacion(RenderTreeBuilder builder, ClientesDetallesDTO detalles)
         {
             AgregarCard(builder, 0, "card h-100", Titulo("Datos de Facturación"), "bg-light card-body", contenido =>
             {
-                foreach (var cadaTipoDeConcepto in Configuraciones)
+                foreach (var cadaTipoDeConcepto in Configuraciones ?? new List<ConfiguracionAjustes>())
                 {
                     AgregarTexto(contenido, 0, Typo.body2, "text-primary", texto =>
                         texto.AddContent(0, cadaTipoDeConcepto.Concepto.Tipo));
