@@ -2,8 +2,8 @@
  * Shows accounting concepts in a paged table on the left and filter controls on the right, with
  * all markup built by hand in BuildRenderTree. Three loaders read the api/Concepto endpoint and
  * each replaces ListadeConceptos: Cargar for plain paging, OnSelected for a type filter, and
- * CheckChanged for the active-only switch. Only Cargar updates the page counters that the
- * paginator reads, so the other two leave those counters as they were. Deleting a row asks for
+ * CheckChanged for the active-only switch. Cargar and OnSelected update the page counters that the
+ * paginator reads, while CheckChanged leaves those counters as they were. Deleting a row asks for
  * confirmation through JS interop, calls the delete endpoint and then reloads page one.
  */
 using Microsoft.AspNetCore.Authorization;
@@ -65,6 +65,7 @@ namespace Brimezo.Client.Pages.concepto
         /// filtro query argument as True or False.
         /// </summary>
         private bool Activos;
+        private string tipoSeleccionado;
 
         /// <summary>
         /// Each sequence number marks one call site for Blazor's render diff and must not change
@@ -130,8 +131,8 @@ namespace Brimezo.Client.Pages.concepto
                 card.AddAttribute(71, "ChildContent", (RenderFragment)(acciones =>
                 {
                     acciones.OpenComponent<Paginacion>(72);
-                    // PaginaActual and PaginasTotales come from fields that only Cargar updates. A
-                    // page click goes to paginaSeleccionada.
+                    // PaginaActual and PaginasTotales come from fields that Cargar and OnSelected
+                    // update. A page click goes to paginaSeleccionada.
                     acciones.AddComponentParameter(73, "PaginaActual", paginaActual);
                     acciones.AddComponentParameter(74, "PaginaSeleccionada", EventCallback.Factory.Create<int>(this, paginaSeleccionada));
                     acciones.AddComponentParameter(75, "PaginasTotales", paginasTotales);
@@ -290,13 +291,24 @@ namespace Brimezo.Client.Pages.concepto
         }
 
         /// <summary>
-        /// paginaActual is set first, and Cargar then overwrites it with the page number the server
-        /// reports.
+        /// paginaActual is set first, and the loader then overwrites it with the page number the
+        /// server reports. A type chosen earlier is kept while paging.
         /// </summary>
         private async Task paginaSeleccionada(int pagina)
         {
             paginaActual = pagina;
-            await Cargar(pagina);
+            if (string.IsNullOrEmpty(tipoSeleccionado))
+                await Cargar(pagina);
+            else
+                await CargarPorTipo(pagina);
+        }
+
+        private async Task CargarPorTipo(int pagina)
+        {
+            var respuestaHTTP = await repositorio.Get<PaginadorGenerico<Concepto>>($"api/Concepto?buscar={tipoSeleccionado}&filtro={Activos}&pagina={pagina}");
+            paginaActual = respuestaHTTP.Response.PaginaActual;
+            paginasTotales = respuestaHTTP.Response.TotalPaginas;
+            ListadeConceptos = (List<Concepto>)respuestaHTTP.Response.Resultado;
         }
 
         /// <summary>
@@ -318,6 +330,7 @@ namespace Brimezo.Client.Pages.concepto
         /// </summary>
         private async Task Cargar(int pagina = 1)
         {
+            tipoSeleccionado = null;
             var respuestaHTTP = await repositorio.Get<PaginadorGenerico<Concepto>>($"api/Concepto?pagina={pagina}");
             var lista = respuestaHTTP.Response.Resultado;
             paginaActual = respuestaHTTP.Response.PaginaActual;
@@ -328,10 +341,13 @@ namespace Brimezo.Client.Pages.concepto
         private async Task OnSelected(string selection)
         {
             // Sends the type name together with the current switch state; if the switch is on, the
-            // request carries filtro=True. No page number is sent, and the page counters keep
-            // their previous values.
-            var respuestaHTTP = await repositorio.Get<PaginadorGenerico<Concepto>>($"api/Concepto?buscar={selection}&filtro={Activos}");
+            // request carries filtro=True. Page 1 is requested, and the page counters are taken
+            // from the answer.
+            tipoSeleccionado = selection;
+            var respuestaHTTP = await repositorio.Get<PaginadorGenerico<Concepto>>($"api/Concepto?buscar={selection}&filtro={Activos}&pagina=1");
             var lista = respuestaHTTP.Response.Resultado;
+            paginaActual = respuestaHTTP.Response.PaginaActual;
+            paginasTotales = respuestaHTTP.Response.TotalPaginas;
             ListadeConceptos = (List<Concepto>)lista;
         }
 
@@ -340,6 +356,7 @@ namespace Brimezo.Client.Pages.concepto
             // The switch state is stored first so that later type selections include it. This
             // request sends only filtro, so any type chosen earlier is not applied to the result.
             Activos = (bool)ev.Value;
+            tipoSeleccionado = null;
             var respuestaHTTP = await repositorio.Get<PaginadorGenerico<Concepto>>($"api/Concepto?filtro={Activos}");
             var lista = respuestaHTTP.Response.Resultado;
             ListadeConceptos = (List<Concepto>)lista;
