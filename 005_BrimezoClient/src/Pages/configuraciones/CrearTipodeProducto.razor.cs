@@ -56,7 +56,13 @@ public class CrearTipodeProducto : ComponentBase
     protected override async Task OnInitializedAsync()
     {
         var responseHttpCategoria = await repositorio.Get<List<Categoria>>("api/Categoria");
-        CategoriaNoSeleccionados = responseHttpCategoria.Response!;
+        if (responseHttpCategoria.Error)
+        {
+            var mensajeError = await responseHttpCategoria.GetBody();
+            await mostrarMensajes.MostrarMensajeError(mensajeError!);
+            return;
+        }
+        CategoriaNoSeleccionados = responseHttpCategoria.Response ?? new List<Categoria>();
         // Set after the request returns, which makes the next render swap the loading text for the
         // form.
         MostrarFormulario = true;
