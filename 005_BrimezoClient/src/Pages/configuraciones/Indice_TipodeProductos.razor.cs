@@ -40,7 +40,7 @@ namespace Brimezo.Client.Pages.configuraciones
     public class Indice_TipodeProductos : ComponentBase
     {
         /// <summary>
-        /// Starts at 1 and is passed to the paginator. Only paginaSeleccionada changes it.
+        /// Starts at 1 and is passed to the paginator. paginaSeleccionada and CargarCategorias change it.
         /// </summary>
         private int paginaActual = 1;
         /// <summary>
@@ -260,6 +260,7 @@ namespace Brimezo.Client.Pages.configuraciones
         private async Task CargarCategorias(TipodeProducto item, int pagina = 1)
         {
             TipodeProductoSeleccionado = item;
+            paginaActual = pagina;
             if (item is null)
             {
                 return;
@@ -287,8 +288,10 @@ namespace Brimezo.Client.Pages.configuraciones
                 }
                 else
                 {
-                    // Only the type list is reloaded on success. The selection and the category
-                    // list are left as they were.
+                    // The type list is reloaded on success. The selection and the category
+                    // list are cleared.
+                    TipodeProductoSeleccionado = null;
+                    ListaCategorias = null;
                     await Cargar();
                 }
             }
