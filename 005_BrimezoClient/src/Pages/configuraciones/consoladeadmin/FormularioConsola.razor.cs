@@ -153,12 +153,12 @@ namespace Brimezo.Client.Pages.configuraciones.consoladeadmin
         }
         /// <summary>
         /// Records the selection before the null check. Clearing the picker therefore clears
-        /// ClienteSeleccionado but leaves the previous customer's settings list on screen.
+        /// ClienteSeleccionado and also hides the previous customer's settings list.
         /// </summary>
         private async Task CargarAjustesporCliente(Cliente item)
         {
             ClienteSeleccionado = item;
-            if (item is null) return;
+            if (item is null) { ListadeConfiguracionAjustes = null; return; }
             var response = await repositorio.Get<List<ConfiguracionAjustes>>($"api/Consola/{ClienteSeleccionado.ClienteId}");
             ListadeConfiguracionAjustes = response.Response;
         }
