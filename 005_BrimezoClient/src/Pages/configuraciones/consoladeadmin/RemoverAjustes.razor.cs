@@ -47,9 +47,10 @@ namespace Brimezo.Client.Pages.configuraciones.consoladeadmin
         private async Task CargarAjustesporCliente(Cliente item)
         {
             ClienteSeleccionado = item;
-            // A null selection stops before any request and leaves the current list unchanged.
+            // A null selection stops before any request and clears the current list.
             if (item == null)
             {
+                ListadeConfiguracionAjustes = null;
                 return;
             }
             var responseHTTP = await repositorio.Get<List<ConfiguracionAjustes>>($"api/Consola/{ClienteSeleccionado.ClienteId}");
