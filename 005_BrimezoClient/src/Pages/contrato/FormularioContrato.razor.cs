@@ -521,8 +521,12 @@ namespace Brimezo.Client.Pages.contrato
         /// </summary>
         private async Task OnSelected(string itemseleccionado)
         {
-            // Every case reads PrimerDia_de_Corte.Value, so the first cut-off date must be set
-            // before a recurrence is picked, or Value throws on null.
+            // Every case reads PrimerDia_de_Corte.Value, so nothing is worked out until the first
+            // cut-off date is set.
+            if (!Contrato.PrimerDia_de_Corte.HasValue)
+            {
+                return;
+            }
             if (Enum.Parse(typeof(Recurrencia), itemseleccionado) is Recurrencia recurrencia)
             {
                 switch (recurrencia)
@@ -545,18 +549,18 @@ namespace Brimezo.Client.Pages.contrato
                     case Recurrencia.Mensual: Contrato.UltimoDia_de_Corte = Contrato.PrimerDia_de_Corte.Value.AddDays(1).AddMonths(1).AddDays(-1);
                         Mostrar_Tiempoendias = false;
                         break;
-                    // The same shift by the month count: 28 February, in a year that is not a leap
-                    // year, becomes 2 March, then 2 May, then 30 April.
-                    case Recurrencia.Bimestral: Contrato.UltimoDia_de_Corte = Contrato.PrimerDia_de_Corte.Value.AddDays(2).AddMonths(2).AddDays(-2);
+                    // The same one-day shift: 28 February, in a year that is not a leap
+                    // year, becomes 1 March, then 1 May, then 30 April.
+                    case Recurrencia.Bimestral: Contrato.UltimoDia_de_Corte = Contrato.PrimerDia_de_Corte.Value.AddDays(1).AddMonths(2).AddDays(-1);
                         Mostrar_Tiempoendias = false;
                         break;
-                    case Recurrencia.Trimestral: Contrato.UltimoDia_de_Corte = Contrato.PrimerDia_de_Corte.Value.AddDays(3).AddMonths(3).AddDays(-3);
+                    case Recurrencia.Trimestral: Contrato.UltimoDia_de_Corte = Contrato.PrimerDia_de_Corte.Value.AddDays(1).AddMonths(3).AddDays(-1);
                         Mostrar_Tiempoendias = false;
                         break;
-                    case Recurrencia.Cuatrimestral: Contrato.UltimoDia_de_Corte = Contrato.PrimerDia_de_Corte.Value.AddDays(4).AddMonths(4).AddDays(-4);
+                    case Recurrencia.Cuatrimestral: Contrato.UltimoDia_de_Corte = Contrato.PrimerDia_de_Corte.Value.AddDays(1).AddMonths(4).AddDays(-1);
                         Mostrar_Tiempoendias = false;
                         break;
-                    case Recurrencia.Semestral: Contrato.UltimoDia_de_Corte = Contrato.PrimerDia_de_Corte.Value.AddDays(6).AddMonths(6).AddDays(-6); 
+                    case Recurrencia.Semestral: Contrato.UltimoDia_de_Corte = Contrato.PrimerDia_de_Corte.Value.AddDays(1).AddMonths(6).AddDays(-1); 
                         Mostrar_Tiempoendias = false;
                         break;
                     // A year is counted as 365 days rather than a calendar year, so a span
@@ -658,12 +662,15 @@ namespace Brimezo.Client.Pages.contrato
 
         /// <summary>
         /// Runs on either check or uncheck: it writes the new active state, stamps the end date
-        /// with the local current time and saves the whole contract with a PUT.
+        /// with the local current time when deactivating and saves the whole contract with a PUT.
         /// </summary>
         private async Task CheckChanged(ChangeEventArgs ev)
         {
             Contrato.Activo = (bool)ev.Value;
-            Contrato.Fin_del_Contrato = DateTime.Now;
+            if (!Contrato.Activo)
+            {
+                Contrato.Fin_del_Contrato = DateTime.Now;
+            }
             var httpResponse = await repositorio.Put("api/Contrato", Contrato);
 
             // On failure the response body is shown as the error text and the user stays on the
@@ -676,7 +683,7 @@ namespace Brimezo.Client.Pages.contrato
             }
             else
             {
-                await mostrarMensajes.MostrarMensajeExitoso("Contrato dado de baja");
+                await mostrarMensajes.MostrarMensajeExitoso(Contrato.Activo ? "Contrato reactivado" : "Contrato dado de baja");
                 // On success the user leaves the form for the contract index, so any unsaved edits
                 // to other fields are dropped.
                 navigationManager.NavigateTo("/indice-contratos", false, false);
