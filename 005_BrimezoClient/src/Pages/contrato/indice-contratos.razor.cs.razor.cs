@@ -96,8 +96,8 @@ namespace Brimezo.Client.Pages.contrato
                 {
                     acciones.OpenComponent<Paginacion>(0);
                     acciones.AddComponentParameter(1, "PaginaActual", paginaActual);
-                    // The pager's selection is routed to paginaSeleccionada, which always loads
-                    // through the unfiltered Cargar.
+                    // The pager's selection is routed to paginaSeleccionada, which loads through
+                    // the customer filter when one is selected and through Cargar otherwise.
                     acciones.AddComponentParameter(2, "PaginaSeleccionada", EventCallback.Factory.Create<int>(this, new Func<int, Task>(paginaSeleccionada)));
                     acciones.AddComponentParameter(3, "PaginasTotales", paginasTotales);
                     acciones.CloseComponent();
@@ -559,6 +559,11 @@ namespace Brimezo.Client.Pages.contrato
         private async Task paginaSeleccionada(int pagina)
         {
             paginaActual = pagina;
+            if (ClienteSeleccionado != null)
+            {
+                await FiltroporCliente(ClienteSeleccionado, pagina);
+                return;
+            }
             await Cargar(pagina);
         }
         private async Task BorrarContrato(Contrato contrato)
@@ -604,8 +609,8 @@ namespace Brimezo.Client.Pages.contrato
                 DetalleContrato = responseHttp.Response;
             }
             // The flag is set after either branch, so the modal opens even when the request
-            // failed, showing whatever DetalleContrato already held.
-            VerDetalleContrato = true;
+            // failed, showing whatever DetalleContrato already held, if it holds anything.
+            VerDetalleContrato = DetalleContrato != null;
         }
         private async Task CerrarModalDetalleContrato()
         {
@@ -641,6 +646,10 @@ namespace Brimezo.Client.Pages.contrato
             // The customer id goes in the path and the page in the query string; paginaActual is
             // left as it was.
             var responseHTTP = await repositorio.Get<List<Contrato>>($"api/Contrato/FiltroContrato/{item.ClienteId}?pagina={pagina}");
+            if (responseHTTP.Error)
+            {
+                return;
+            }
             paginasTotales = Convert.ToInt32(responseHTTP.HttpResponseMessage.Headers.GetValues("totalPaginas").FirstOrDefault());
             ListaContrato = responseHTTP.Response;
         }
