@@ -661,11 +661,16 @@ namespace Brimezo.Client.Pages.contrato.ordenparacontrato
                 // of the cart.
                 return;
             }
+            if (!int.TryParse(Quantity, out var cantidadValida))
+            {
+                await mostrarMensajes.MostrarMensajeError("Debes escribir una cantidad válida");
+                return;
+            }
             /*Creamos la parcialidad*/
             ParcialidadesCarrito parcialidades = new ParcialidadesCarrito
             {
                 ParcialidadesCarritoId = Guid.NewGuid(),
-                Cantidad = Convert.ToInt32(Quantity),
+                Cantidad = cantidadValida,
                 ContratoenParcialidades = ContratoenParcialidadesSeleccionado,               
                 ImporteSinImpuestos = ContratoenParcialidadesSeleccionado.Subtotal_ajustado,
                 ImporteConImpuestos = ContratoenParcialidadesSeleccionado.PagoEsperadoRedondeado,
