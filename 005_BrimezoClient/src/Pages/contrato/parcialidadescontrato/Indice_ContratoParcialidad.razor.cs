@@ -76,6 +76,7 @@ namespace Brimezo.Client.Pages.contrato.parcialidadescontrato
                 else
                 {
                     // Reloads the first page so the list reflects the removal.
+                    paginaActual = 1;
                     await Cargar();
                 }
             }
