@@ -129,8 +129,15 @@ namespace Brimezo.Client.Pages.cotizar2
         {
             presenceClient.CotizacionActividadCambio += AlCambiarActividad;
             await presenceClient.SuscribirCotizacionesAsync();
+            if (Dispuesto)
+            {
+                await presenceClient.DesuscribirCotizacionesAsync();
+                return;
+            }
             await CargarPipeline();
             await CargarActividad();
+            if (Dispuesto)
+                return;
             // The InvokeAsync task is discarded on purpose because a timer callback cannot await.
             // For example, at 15, 30 and 45 seconds the page only redraws, which refreshes the
             // "actualizada hace" texts and the 90-second cutoff. At 60 seconds it also reloads
