@@ -353,8 +353,8 @@ namespace Brimezo.Client.Pages.crm
             };
             // Looks up the client and owner in the loaded catalogs. If the client is not in the
             // loaded pages, the lookup yields null: the search box appears and saving is blocked
-            // until a client is picked. If the owner is not in the user list, the save sends a
-            // null PropietarioUserId.
+            // until a client is picked. If the owner is not in the user list, the save keeps the
+            // copied PropietarioUserId unless another owner is picked.
             ClienteSeleccionado = ListaClientes.FirstOrDefault(x => x.ClienteId == op.ClienteId);
             PropietarioSeleccionado = ListaUsuarios.FirstOrDefault(u => u.UserId == op.PropietarioUserId);
             FiltroCliente = "";
@@ -395,9 +395,10 @@ namespace Brimezo.Client.Pages.crm
                 return;
             }
 
-            // The owner comes only from the picker, so with no owner selected the request sends
-            // null.
-            FormOportunidad.PropietarioUserId = PropietarioSeleccionado?.UserId;
+            // The owner comes from the picker when one is selected or the copied owner is in the
+            // list; otherwise the copied owner is kept.
+            if (PropietarioSeleccionado != null || ListaUsuarios.Any(u => u.UserId == FormOportunidad.PropietarioUserId))
+                FormOportunidad.PropietarioUserId = PropietarioSeleccionado?.UserId;
 
             // Guardando disables the Guardar button and changes its label. The finally block
             // resets it on every exit, including the early returns after a failed request.
@@ -937,8 +938,8 @@ namespace Brimezo.Client.Pages.crm
                 cuerpo.AddAttribute(71, "class", "form-group");
                 AgregarEtiqueta(cuerpo, 72, "Propietario");
                 // The owner picker is rendered only after users have loaded. With an empty list
-                // the Propietario label stands alone, and the save sends PropietarioSeleccionado
-                // as it is, which is null for a new deal.
+                // the Propietario label stands alone, and the save keeps the copied owner, which
+                // is null for a new deal.
                 if (ListaUsuarios.Count > 0)
                 {
                     cuerpo.OpenComponent<Select2<UsuarioDTO>>(73);
