@@ -44,7 +44,7 @@ namespace Brimezo.Client.Pages.facturas
 
     /// <summary>
     /// The first route leaves Filtro at its default of false; the second takes it from a boolean
-    /// URL segment, so a segment such as true starts the page on issued invoices after the first
+    /// URL segment, so a segment such as true starts the page on issued invoices from the first
     /// load.
     /// </summary>
     [Route("/indice-facturas")]
@@ -119,13 +119,13 @@ namespace Brimezo.Client.Pages.facturas
         private bool checkbox_emisor = true;
 
         /// <summary>
-        /// The first page is always requested with the switch off, and only after it arrives is the
-        /// route's Filtro copied in, so later paging, searches and exports use the route value.
+        /// The route's Filtro is copied in before the first page is requested, so the first page,
+        /// later paging, searches and exports all use the route value.
         /// </summary>
         protected override async Task OnInitializedAsync()
         {
 
-            checkbox_emisor = false;
+            checkbox_emisor = Filtro;
             // Forces a render before the first await, so the spinner shows while the list request
             // is pending.
             StateHasChanged();
@@ -721,7 +721,7 @@ namespace Brimezo.Client.Pages.facturas
             {
                 contenido.OpenComponent<IFrame>(365);
                 contenido.AddComponentParameter(366, "Id", "pdfdoc");
-                contenido.AddComponentParameter(367, "Src", "https://localhost:44317/api/PDF/" + com.UUID.ToString());
+                contenido.AddComponentParameter(367, "Src", new Uri(http.BaseAddress, "api/PDF/" + com.UUID.ToString()).ToString());
                 contenido.AddComponentParameter(368, "Style", "width:100%; height:500px;");
                 contenido.CloseComponent();
             }));
