@@ -95,7 +95,7 @@ public partial class GastosMensuales : ComponentBase, IAsyncDisposable
     private IEnumerable<GastoFacturaDTO> FacturasFiltradas
         => Datos.Facturas.Where(f => f.Moneda == MonedaFiltro && TipoCoincide(f.Tipo)
             && Coincide(f.Folio, f.ProveedorNombre, f.ServicioNombre, f.Contrato, f.Notas)
-            && f.Distribuciones.Any(Dimensiones));
+            && ((!SucursalFiltro.HasValue && !CentroFiltro.HasValue) || f.Distribuciones.Any(Dimensiones)));
     /// <summary>
     /// Any status other than the three named values shows every filtered invoice. Ordering puts
     /// non-voided before voided, unpaid before paid, then the earliest due date first.
