@@ -514,7 +514,17 @@ public class DocumentIntakeInbox : ComponentBase, IDisposable
         // The timer's first tick comes four seconds after the initial Refresh has finished, then
         // every four seconds. InvokeAsync runs each Refresh on the renderer's context so state
         // changes and StateHasChanged happen there.
-        _timer = new System.Threading.Timer(async _ => await InvokeAsync(Refresh), null,
+        _timer = new System.Threading.Timer(async _ =>
+        {
+            try
+            {
+                await InvokeAsync(Refresh);
+            }
+            catch (Exception ex)
+            {
+                Logger.LogWarning(ex, "No se pudo actualizar la bandeja de documentos");
+            }
+        }, null,
             TimeSpan.FromSeconds(4), TimeSpan.FromSeconds(4));
     }
 
