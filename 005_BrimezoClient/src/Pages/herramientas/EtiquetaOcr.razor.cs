@@ -318,6 +318,7 @@ namespace Brimezo.Client.Pages.herramientas
             }
 
             Enviando = true;
+            StateHasChanged();
             try
             {
                 // MediaType is always "image/jpeg", whatever the cropper produced.
