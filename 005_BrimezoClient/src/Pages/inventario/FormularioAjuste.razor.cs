@@ -552,7 +552,7 @@ namespace Brimezo.Client.Pages.inventario
         private async Task CambiarContenedor(Contenedor c)
         {
             ContenedorSeleccionado = c;
-            foreach (var linea in Lineas)
+            foreach (var linea in Lineas.ToList())
                 await ActualizarSugerencias(linea);
         }
 
@@ -589,9 +589,11 @@ namespace Brimezo.Client.Pages.inventario
             // with 0 still gets suggestions. It is formatted with the invariant culture so 2.5
             // goes out as "2.5" whatever the browser culture.
             decimal cantidadParaSugerir = linea.Cantidad > 0 ? linea.Cantidad : 1;
+            var productoSolicitado = linea.Producto;
             var url = $"api/Inventario/lotes?productoId={linea.Producto.ProductoId}" +
                       $"&cantidad={cantidadParaSugerir.ToString(CultureInfo.InvariantCulture)}&contenedorId={ContenedorSeleccionado.ContenedorId}";
             var respuesta = await repositorio.Get<List<SugerenciaLoteSerial>>(url);
+            if (!ReferenceEquals(linea.Producto, productoSolicitado)) return;
             // On an error the list stays empty, which the table shows as no lots available.
             if (!respuesta.Error && respuesta.Response is not null)
             {
