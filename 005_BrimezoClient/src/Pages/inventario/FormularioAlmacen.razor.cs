@@ -524,7 +524,7 @@ namespace Brimezo.Client.Pages.inventario
 
         /// <summary>
         /// This runs on every parameter set, including when navigation changes AlmacenId. With no
-        /// id it does nothing, and the defaults from the field initializers stay in place.
+        /// id it starts the form again from the same defaults as the field initializers.
         /// </summary>
         protected override async Task OnParametersSetAsync()
         {
@@ -548,6 +548,15 @@ namespace Brimezo.Client.Pages.inventario
                     .OrderBy(x => x.Numero)
                     .ThenBy(x => x.Nombre)
                     .ToList();
+            }
+            else
+            {
+                Almacen = new Almacen
+                {
+                    ZonaAlmacenaje = ZonaAlmacenaje.ConfirmarRecibo,
+                    IncluirEnExistencias = true
+                };
+                Contenedores = new();
             }
         }
 
