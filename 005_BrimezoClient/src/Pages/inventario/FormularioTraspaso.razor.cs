@@ -429,7 +429,10 @@ namespace Brimezo.Client.Pages.inventario
         {
             ContenedorOrigen = c;
             foreach (var linea in Lineas)
+            {
+                linea.LoteSerialId = null;
                 await ActualizarSugerencias(linea);
+            }
         }
 
         /// <summary>
@@ -465,7 +468,7 @@ namespace Brimezo.Client.Pages.inventario
             // A new line's quantity is 0, so the request sends 1. A line whose quantity is 5
             // before the product is picked sends 5.
             decimal cant = linea.Cantidad > 0 ? linea.Cantidad : 1m;
-            var url = $"api/Inventario/lotes?productoId={linea.Producto.ProductoId}&cantidad={cant}&contenedorId={ContenedorOrigen.ContenedorId}";
+            var url = $"api/Inventario/lotes?productoId={linea.Producto.ProductoId}&cantidad={cant.ToString(CultureInfo.InvariantCulture)}&contenedorId={ContenedorOrigen.ContenedorId}";
 
             var response = await repositorio.Get<List<SugerenciaLoteSerial>>(url);
             if (!response.Error && response.Response != null)
