@@ -843,6 +843,10 @@ public class MonitorUsuarios : ComponentBase, IAsyncDisposable
             InvokeAsync(StateHasChanged);
         });
 
+        // A reconnect opens a new connection on the server, so the monitor subscription is sent
+        // again to keep receiving the list of connected users.
+        hubConnection.Reconnected += _ => hubConnection!.SendAsync("SuscribirMonitor");
+
         try
         {
             await hubConnection.StartAsync();
