@@ -443,6 +443,11 @@ namespace Brimezo.Client.Pages.ordenes
                 // server copy that all the later steps read. Those steps expect that copy to be
                 // present.
                 await recargarOrden();
+                if (ProveedorEstado.Orden == null)
+                {
+                    StateHasChanged();
+                    return;
+                }
                 await CargarOrden();
                 // OrdenID is taken after the reload and used in the contracts request just below.
                 OrdenID=ProveedorEstado.Orden.OrdenId;
@@ -486,6 +491,10 @@ namespace Brimezo.Client.Pages.ordenes
                 // A single re-render after all the loads, because awaits inside OnAfterRenderAsync
                 // do not trigger one by themselves.
                 StateHasChanged();
+            }
+            if (ProveedorEstado.Orden == null)
+            {
+                return;
             }
             // Only on the first render: for an order already flagged Eliminada, it raises VerError
             // with a message saying the order cannot be cancelled again.
@@ -635,8 +644,8 @@ namespace Brimezo.Client.Pages.ordenes
         // Payments built in DetallesOrden.3.razor.cs (DetallesParaPago, FacturarPagos).
 #if false
         /// <summary>
-        /// Calls actualizarprovedor, then sets VerError with a message chosen by OrdenPagada and
-        /// re-renders. Facturar reads VerError straight after this call to decide whether to go on
+        /// Calls actualizarprovedor, then sets VerError from OrdenPagada, with a message for each
+        /// case, and re-renders. Facturar reads VerError straight after this call to decide whether to go on
         /// generating.
         /// </summary>
         async Task ordenPagada()
@@ -649,7 +658,7 @@ namespace Brimezo.Client.Pages.ordenes
             }
             else
             {
-                VerError = true;
+                VerError = false;
                 MensajeError = "La orden ya fue pagada, no se puede modificar";
             }
 
