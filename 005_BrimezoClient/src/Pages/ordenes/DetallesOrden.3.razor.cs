@@ -636,6 +636,11 @@ namespace Brimezo.Client.Pages.ordenes
         public async Task DescargarArchivo(Guid id, string ext)
         {
             var archivo = await repositorio.Get<ArchivoMongo>($"api/Archivos/{id.ToString() + "." + ext}");
+            if (archivo.Error)
+            {
+                await mostrarMensajes.MostrarMensajeError(await archivo.GetBody());
+                return;
+            }
 
             var archivoMongo = archivo.Response;
             await JS.InvokeAsync<object>("saveAsFile", archivoMongo.NombreArchivo, Convert.ToBase64String(archivo.Response.ArchivoEnBytes));
@@ -650,6 +655,11 @@ namespace Brimezo.Client.Pages.ordenes
         {
 
             var archivo = await repositorio.Get<ArchivoMongo>($"api/Imagenes/DercargarArchivoMongo/{id}");
+            if (archivo.Error)
+            {
+                await mostrarMensajes.MostrarMensajeError(await archivo.GetBody());
+                return;
+            }
 
 
             var archivoMongo = archivo.Response;
