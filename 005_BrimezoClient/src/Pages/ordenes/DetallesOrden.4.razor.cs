@@ -107,7 +107,7 @@ namespace Brimezo.Client.Pages.ordenes
 
 		public async Task ObtenerContratosConciliados(int pagina = 1)
 		{
-			var Respuestaprueba = await repositorio.Get<PaginadorGenerico<Contrato>>($"api/Contrato/ContratoOrden/{ProveedorEstado.Orden.OrdenId}");
+			var Respuestaprueba = await repositorio.Get<PaginadorGenerico<Contrato>>($"api/Contrato/ContratoOrden/{ProveedorEstado.Orden.OrdenId}?pagina={pagina}");
 
 			// The null-conditional lets this read run before the error check without throwing when
 			// there is no response.
