@@ -356,18 +356,22 @@ public class ConciliacionCompra : ComponentBase
 
     private async Task RegistrarDevolucion()
     {
-        // The filter replaces Devolucion.Lines itself rather than a copy, so lines left at zero
-        // stop rendering in the form.
-        Devolucion.Lineas = Devolucion.Lineas.Where(x => x.Cantidad > 0).ToList();
+        // Only lines with a quantity above zero are sent; the full list is put back afterwards,
+        // so lines left at zero keep rendering in the form.
+        var lineas = Devolucion.Lineas;
+        var seleccionadas = lineas.Where(x => x.Cantidad > 0).ToList();
         // Guid.Empty is the value of the "Seleccione..." placeholder option, so this test means no
         // container was chosen.
-        if (Devolucion.ContenedorId == Guid.Empty || Devolucion.Lineas.Count == 0)
+        if (Devolucion.ContenedorId == Guid.Empty || seleccionadas.Count == 0)
         {
             await mostrarMensajes.MostrarMensajeError("Seleccione contenedor y capture al menos una cantidad.");
             return;
         }
+        var devolucion = Devolucion;
+        devolucion.Lineas = seleccionadas;
         await EjecutarYRecargar(() => repositorio.Post<RegistrarDevolucionProveedorDTO, Guid>(
-            $"api/compras/conciliacion/orden/{OrdenId}/devoluciones", Devolucion), "Devolución registrada.");
+            $"api/compras/conciliacion/orden/{OrdenId}/devoluciones", devolucion), "Devolución registrada.");
+        devolucion.Lineas = lineas;
     }
 
     /// <summary>
