@@ -866,7 +866,7 @@ namespace Brimezo.Client.Pages.ordentrabajo
                 Conversaciones = respuesta.Response ?? new();
                 UltimaActualizacion = DateTime.Now;
 
-                if (idSeleccionado.HasValue)
+                if (idSeleccionado.HasValue && Seleccionada?.OrdenTrabajoId == idSeleccionado)
                 {
                     Seleccionada = Conversaciones.FirstOrDefault(x => x.OrdenTrabajoId == idSeleccionado.Value);
                     // Skipped while the shipment dialog is open so the messages behind it don't
@@ -909,6 +909,7 @@ namespace Brimezo.Client.Pages.ordentrabajo
             try
             {
                 var respuesta = await repositorio.Get<OrdenTrabajo>($"api/OrdenTrabajo/{item.OrdenTrabajoId}");
+                if (Seleccionada?.OrdenTrabajoId != item.OrdenTrabajoId) return;
                 if (respuesta.Error)
                 {
                     await mostrarMensajes.MostrarMensajeError(await respuesta.GetBody());
@@ -923,6 +924,7 @@ namespace Brimezo.Client.Pages.ordentrabajo
                 if (cargarCuentas || CuentasWhatsApp.Count == 0)
                 {
                     var cuentas = await repositorio.Get<List<WhatsAppCuentaDTO>>($"api/OrdenTrabajo/whatsapp/cuentas/{item.OrdenTrabajoId}");
+                    if (Seleccionada?.OrdenTrabajoId != item.OrdenTrabajoId) return;
                     // A failed account request leaves an empty list, which makes the composer show
                     // its no-account warning.
                     CuentasWhatsApp = cuentas.Error ? new() : cuentas.Response ?? new();
