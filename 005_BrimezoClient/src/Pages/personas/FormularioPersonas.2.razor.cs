@@ -200,9 +200,12 @@ namespace Brimezo.Client.Pages.personas
                 var ObtenerUsuarios = await repositorio.Get<List<UsuarioDTO>>("api/Usuarios/Sinpaginacion");
                 ListaUsuarios = ObtenerUsuarios.Response ?? new List<UsuarioDTO>();
                 StateHasChanged();
-                // The receipt is reset to the minimum daily wage, and the blank employee gets an
+                // In create mode the receipt is reset to the minimum daily wage, and the blank employee gets an
                 // Imss object so that the IMSS fields and ValidarEmpleado have DatosImss to read.
-                RecibodeNomina = Calcular(141.70m);
+                if (EmpleadoEditar == null)
+                {
+                    RecibodeNomina = Calcular(141.70m);
+                }
                 Empleado.DatosImss = new Imss();
             }
         }
