@@ -307,7 +307,8 @@ namespace Brimezo.Client.Pages.personas
                     if (Entrada == DateTime.MinValue)
                         return TimeSpan.MinValue;
 
-                    return (Salida - Entrada) - (FinDescanso - InicioDescanso);
+                    TimeSpan descanso = (InicioDescanso == DateTime.MinValue || FinDescanso == DateTime.MinValue) ? TimeSpan.Zero : FinDescanso - InicioDescanso;
+                    return (Salida - Entrada) - descanso;
                 }
 
             }
