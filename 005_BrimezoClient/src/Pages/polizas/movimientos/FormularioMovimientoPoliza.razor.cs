@@ -349,6 +349,8 @@ namespace Brimezo.Client.Pages.polizas.movimientos
 
             if (firstRender)
             {
+                try
+                {
                 // Fetches all orders; the list is read from the response's Response property.
                 var response = await repositorio.Get<List<Orden>>("api/Orden");
 
@@ -364,6 +366,11 @@ namespace Brimezo.Client.Pages.polizas.movimientos
 
                 // Second re-render, this time to show the loaded accounts.
                 StateHasChanged();
+                }
+                catch (Exception)
+                {
+                    // A failed request leaves the pickers with whatever lists were already loaded.
+                }
             }
 
         }
