@@ -211,6 +211,10 @@ namespace Brimezo.Client.Pages.producto
         private async Task CargarGrupos(Claveprodserv item)
         {
             this.DivisionSeleccionada = item;
+            if (item is null)
+            {
+                return;
+            }
             var respuesta = await repositorio.Get<List<Claveprodserv>>($"api/Sat/claveprodserv/{DivisionSeleccionada.Division}");
             ListaGrupos = respuesta.Response!;
         }
