@@ -124,6 +124,7 @@ namespace Brimezo.Client.Pages.producto
         {
                         if (e.Key == "Enter")
             {
+                paginaActual = 1;
                 await CargarNuevosProductos();
             }
         }
