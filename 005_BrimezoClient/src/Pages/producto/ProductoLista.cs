@@ -344,22 +344,22 @@ namespace Brimezo.Client.Pages.producto
             {
                 categoriaseleccionada = queryStringsDict["subid"];
             }
-            if (queryStringsDict.ContainsKey("Nombre"))
+            if (queryStringsDict.ContainsKey("nombre"))
             {
-                nombre = queryStringsDict["Nombre"];
+                nombre = queryStringsDict["nombre"];
             }
-            if (queryStringsDict.ContainsKey("Activo"))
+            if (queryStringsDict.ContainsKey("activo"))
             {
-                // TryParse writes its default on bad text, so "Activo=yes" leaves activo false.
-                bool.TryParse(queryStringsDict["Activo"], out activo);
+                // TryParse writes its default on bad text, so "activo=yes" leaves activo false.
+                bool.TryParse(queryStringsDict["activo"], out activo);
             }
-            if (queryStringsDict.ContainsKey("productosnuevos"))
+            if (queryStringsDict.ContainsKey("proximosproductos"))
             {
-                bool.TryParse(queryStringsDict["productosnuevos"], out productosNuevos);
+                bool.TryParse(queryStringsDict["proximosproductos"], out productosNuevos);
             }
-            if (queryStringsDict.ContainsKey("productosmassolicitados"))
+            if (queryStringsDict.ContainsKey("masvotados"))
             {
-                bool.TryParse(queryStringsDict["productosmassolicitados"], out productosMasSolicitados);
+                bool.TryParse(queryStringsDict["masvotados"], out productosMasSolicitados);
             }
             if (queryStringsDict.ContainsKey("pagina"))
             {
