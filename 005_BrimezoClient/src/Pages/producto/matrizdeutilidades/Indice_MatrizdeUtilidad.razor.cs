@@ -147,7 +147,7 @@ namespace Brimezo.Client.Pages.producto.matrizdeutilidades
                                         // grows as rows times columns times entries: for example,
                                         // 3 levels, 4 specialties and 12 entries give 12 cells ×
                                         // 12 comparisons = 144 comparisons per render.
-                                        var elemento = ElementodeMatriz
+                                        var elemento = ElementodeMatriz?
                                             .Where(x => x.TipoPrecioId == precio.ConceptoId && x.TipoEspecialidadId == especialidad.ConceptoId)
                                             .FirstOrDefault();
                                         // No entry exists for this pair, so the cell shows a fixed
