@@ -178,7 +178,7 @@ namespace Brimezo.Client.Pages.proyecto
 
             AbrirGrupo(contenido, 96);
             Etiqueta(contenido, 100, "fechainicio", "Fecha de Inicio");
-            // Its initial value comes from OnInitializedAsync, which sets it to today.
+            // When empty, OnInitializedAsync sets its initial value to today.
             Fecha(contenido, 105, Proyecto.FechaInicio, valor => Proyecto.FechaInicio = valor);
             CerrarGrupo(contenido);
 
@@ -341,9 +341,10 @@ namespace Brimezo.Client.Pages.proyecto
         //de inicializar
         protected override async Task OnInitializedAsync()
         {
-            // Runs on every initialization, whether or not ProyectoEditar is set, so the start
-            // date shown first is always today.
-            Proyecto.FechaInicio = DateTime.Today;
+            // Runs on every initialization, whether or not ProyectoEditar is set, so a project
+            // without a start date shows today first.
+            if (Proyecto.FechaInicio == null)
+                Proyecto.FechaInicio = DateTime.Today;
            
         }
 
