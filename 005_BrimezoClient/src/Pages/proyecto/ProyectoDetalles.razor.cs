@@ -214,8 +214,9 @@ public class ProyectoDetalles : ComponentBase
                 return;
             }
             // After a successful delete, Cargar runs again and refetches the project and the
-            // material summary.
+            // material summary, and the stage list for the same template is reloaded from page 1.
             await Cargar();
+            await ObtenerEtapaporProyecto(PlantillaSeleccionada, 1);
         }
     }
     #endregion
