@@ -1,7 +1,7 @@
 /*
  * Loads one project and its site visits, and lets staff build and save a new visit with an
  * installer, an optional site, material lines and loaned tools. Initialization fetches the project
- * and then the visits. After the first render the page loads the employee, storable product and
+ * and its client's sites, and then the visits. After the first render the page loads the employee, storable product and
  * available tool catalogs, plus the sites of the project's client. Form selections pile up in
  * fields until GuardarVisita posts the visit, posts the tool loan against the returned id, resets
  * the form and reloads the data. Separate actions deduct a visit's material after confirmation and
@@ -106,6 +106,11 @@ namespace Brimezo.Client.Pages.proyecto.entregas
             if (!proyectoResponse.Error)
             {
                 Proyecto = proyectoResponse.Response;
+                var sitiosInicio = await repositorio.Get<List<Direccion>>($"api/Direccion/PorCliente/{Proyecto.ClienteId}");
+                if (!sitiosInicio.Error && sitiosInicio.Response != null)
+                {
+                    Sitios = sitiosInicio.Response.Where(d => d != null).ToList();
+                }
             }
             await CargarVisitas();
         }
@@ -140,7 +145,7 @@ namespace Brimezo.Client.Pages.proyecto.entregas
                 // Sitios registrados del cliente del proyecto
                 if (Proyecto != null)
                 {
-                    // Sites load only if Proyecto is already set when the first render runs.
+                    // Sites reload here if Proyecto is already set when the first render runs.
                     var sitiosResponse = await repositorio.Get<List<Direccion>>($"api/Direccion/PorCliente/{Proyecto.ClienteId}");
                     if (!sitiosResponse.Error && sitiosResponse.Response != null)
                     {
@@ -269,7 +274,16 @@ namespace Brimezo.Client.Pages.proyecto.entregas
                 };
                 // The loan is sent only after the visit is created, because it addresses the visit
                 // by its id, with the installer as the borrower.
-                await repositorio.Post($"api/Entrega/{entregaId}/sacar-herramientas", dto);
+                var prestamoResponse = await repositorio.Post($"api/Entrega/{entregaId}/sacar-herramientas", dto);
+                if (prestamoResponse.Error)
+                {
+                    // The visit is already saved, so the form is cleared as after a success.
+                    await mostrarMensajes.MostrarMensajeError(await prestamoResponse.GetBody());
+                    LimpiarForm();
+                    MostrarForm = false;
+                    await CargarVisitas();
+                    return;
+                }
             }
 
             await mostrarMensajes.MostrarMensajeExitoso("Visita registrada");
