@@ -160,7 +160,7 @@ namespace Brimezo.Client.Pages.reportes
             // /api/ticket/RepMes/ABC/ReporteMensual/Enero. ClienteSeleccionado.Rfc is read when this
             // fragment is rendered.
             builder.AddAttribute(12, "ChildContent", (RenderFragment)(modal =>
-                RenderIFrame(modal, "/api/ticket/RepMes/" + ClienteSeleccionado.Rfc + "/" + TipoDeReporte.ToString() + "/" + titulo)));
+                RenderIFrame(modal, "/api/ticket/RepMes/" + ClienteSeleccionado?.Rfc + "/" + TipoDeReporte.ToString() + "/" + titulo)));
             builder.CloseComponent();
 
             // The form card is emitted after both modals and only while VerFormulario is true.
