@@ -52,6 +52,7 @@ namespace Brimezo.Client.Pages.reportes
         /// spinner instead of an empty report.
         /// </summary>
         private bool isLoading = true;
+        private int loadVersion;
         /// <summary>
         /// Busy flag for the CSV export only. The PDF has its own flag, so one button's spinner
         /// never blocks the other.
@@ -521,6 +522,7 @@ namespace Brimezo.Client.Pages.reportes
         /// </summary>
         private async Task LoadReport()
         {
+            int version = ++loadVersion;
             isLoading = true;
             report = null;
 
@@ -533,8 +535,17 @@ namespace Brimezo.Client.Pages.reportes
             }
             catch (Exception ex)
             {
+                if (version != loadVersion)
+                {
+                    return;
+                }
                 isLoading = false;
                 await mostrarMensajes.MostrarMensajeError($"No fue posible obtener el reporte mensual. Detalle: {ex.Message}");
+                return;
+            }
+
+            if (version != loadVersion)
+            {
                 return;
             }
 
