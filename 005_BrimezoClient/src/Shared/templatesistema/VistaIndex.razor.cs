@@ -100,6 +100,7 @@ public class VistaIndex : ComponentBase, IDisposable
     // el TTL escalado según la edad del cache servido (mínimo 5s) para no
     // duplicar la próxima refrescada inmediata.
     private System.Threading.Timer? _autoRefreshTimer;
+    private bool _disposed;
     /// <summary>
     /// Starts at the component's construction time, so after a server load, or a failed one, the
     /// age is close to zero and the first timer tick is about one hour away. A cache hit replaces
@@ -532,6 +533,7 @@ public class VistaIndex : ComponentBase, IDisposable
         // An entry saved 59 min 58 s ago would give 2 s. It is raised to 5 s so the refresh does
         // not fire right after mounting.
         if (proximo < TimeSpan.FromSeconds(5)) proximo = TimeSpan.FromSeconds(5);
+        if (_disposed) return;
 
         // The callback runs outside the renderer's context, so InvokeAsync moves RefrescarGrafica
         // onto the component's dispatcher. After the first tick the timer repeats every CacheTTL.
@@ -549,6 +551,7 @@ public class VistaIndex : ComponentBase, IDisposable
     {
         // Stops further ticks after the component is removed. It is null-safe in case
         // initialization never reached the timer.
+        _disposed = true;
         _autoRefreshTimer?.Dispose();
     }
 
@@ -556,8 +559,7 @@ public class VistaIndex : ComponentBase, IDisposable
     {
         try
         {
-            // A failure here sets no error flag and shows no alert, and only HttpRequestException
-            // is caught.
+            // A failure here sets no error flag and shows no alert.
             var res = await repositorio.Get<OnboardingStatusDTO>("api/Onboarding/status");
             if (!res.Error && res.Response is not null)
             {
@@ -565,7 +567,7 @@ public class VistaIndex : ComponentBase, IDisposable
                 OnboardingResumen = res.Response;
             }
         }
-        catch (HttpRequestException) { }
+        catch (Exception e) when (e is HttpRequestException or System.Text.Json.JsonException or TaskCanceledException) { }
     }
 
     private async Task CargarOrdenesRecientes()
