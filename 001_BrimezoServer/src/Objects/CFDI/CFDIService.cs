@@ -44,7 +44,7 @@ namespace Brimezo.Server.Objects.CFDI
             if (!Exists(FacturaId))
             {
                 var uuid = FacturaId.ToString();
-                var c = db.XMLs.Find(x => x.Complemento.TimbreFiscalDigital.UUID.Contains(uuid)).FirstOrDefault();
+                var c = db.XMLs.Find(x => x.Complemento.TimbreFiscalDigital.UUID.ToLower().Contains(uuid)).FirstOrDefault();
                 if (c == null) return Guid.Empty;
                 this.context.CFDImetadata.Add(new CFDImetadata
                 {
