@@ -102,6 +102,28 @@ public class ReportesCorreoArchivosRestauranteTests(ServidorFixture servidor)
         Assert.Equal(HttpStatusCode.BadRequest, (await http.GetAsync("api/MonthlyReport?month=13")).StatusCode);
     }
 
+    [Fact]
+    public async Task Una_factura_xml_subida_devuelve_el_id_de_su_archivo_en_la_biblioteca()
+    {
+        var (_, http) = await ClienteAsync();
+        var uuid = Guid.NewGuid();
+        string rfc = "XYZ261110" + Guid.NewGuid().ToString("N")[..3].ToUpperInvariant();
+        string xml = $"""
+            <?xml version="1.0" encoding="utf-8"?>
+            <cfdi:Comprobante xmlns:cfdi="http://www.sat.gob.mx/cfd/4" xmlns:tfd="http://www.sat.gob.mx/TimbreFiscalDigital" Version="4.0" Serie="A" Folio="8" Fecha="2026-11-10T10:00:00" FormaPago="01" SubTotal="100.00" Moneda="MXN" Total="116.00" TipoDeComprobante="I" Exportacion="01" MetodoPago="PUE" LugarExpedicion="20000" NoCertificado="30001000000500003416" Sello="x" Certificado="x">
+              <cfdi:Emisor Rfc="{rfc}" Nombre="EMPRESA DE PRUEBAS" RegimenFiscal="601"/>
+              <cfdi:Receptor Rfc="XAXX010101000" Nombre="PUBLICO EN GENERAL" DomicilioFiscalReceptor="20000" RegimenFiscalReceptor="616" UsoCFDI="S01"/>
+              <cfdi:Conceptos><cfdi:Concepto ClaveProdServ="01010101" Cantidad="1" ClaveUnidad="H87" Descripcion="Servicio" ValorUnitario="100.00" Importe="100.00" ObjetoImp="01"/></cfdi:Conceptos>
+              <cfdi:Complemento><tfd:TimbreFiscalDigital Version="1.1" UUID="{uuid.ToString().ToUpperInvariant()}" FechaTimbrado="2026-11-10T10:01:00" RfcProvCertif="SAT970701NN3" SelloCFD="x" NoCertificadoSAT="30001000000500003456" SelloSAT="x"/></cfdi:Complemento>
+            </cfdi:Comprobante>
+            """;
+        var subida = await http.PostAsJsonAsync("api/Upload", new ArchivoMongo { NombreArchivo = "factura.xml", ArchivoEnBytes = Encoding.UTF8.GetBytes(xml) });
+        var id = await subida.Content.ReadFromJsonAsync<Guid>();
+
+        var biblioteca = await http.GetFromJsonAsync<PaginadorGenerico<ArchivoMongoDTO>>($"api/Archivos?pagina=1&buscar={uuid}");
+        Assert.Equal($"{uuid}.xml", Assert.Single(biblioteca!.Resultado, x => x.ArchivoId == id).NombreArchivo);
+    }
+
     /// <summary>A company member with the admin role, a dish the restaurant sells, and what a charge needs (a customer,
     /// an MXN cash account, cash payment, PUE, quote, order and payment folios).</summary>
     private async Task<(HttpClient Http, Guid Producto, Guid Cliente, Guid Caja, Guid Efectivo)> RestauranteAsync()
