@@ -58,7 +58,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             }
             catch (Exception ex)
             {
-                HttpContext.Response.Headers["X-Contabilidad-Warning"] = ex.Message;
+                HttpContext.Response.Headers["X-Contabilidad-Warning"] = new string(ex.Message.Select(c => char.IsControl(c) ? ' ' : c).ToArray());
             }
         }
 
