@@ -390,7 +390,8 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
         {
             var user = await _userManager.GetUserAsync(HttpContext.User);
             var usercontodo = context.Users.Where(x => x.Id == user.Id).Include(x => x.Inquilino).FirstOrDefault();
-            var existe = await context.ContratoenParcialidades.AnyAsync(x => x.ContratoenParcialidadesId == contrato.ContratoenParcialidadesId && x.InquilinoId == usercontodo.Inquilino.InquilinoId);
+            var existe = await context.ContratoenParcialidades.AnyAsync(x => x.ContratoenParcialidadesId == contrato.ContratoenParcialidadesId && x.InquilinoId == usercontodo.Inquilino.InquilinoId)
+                && await context.Contratos.AnyAsync(x => x.ContratoId == contrato.ContratoId && x.InquilinoId == usercontodo.Inquilino.InquilinoId);
             if (!existe)
             {
                 return NotFound();
