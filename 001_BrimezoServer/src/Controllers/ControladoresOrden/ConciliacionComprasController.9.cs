@@ -12,6 +12,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Brimezo.Shared.DTOs;
 using Brimezo.Shared.Models.CFDI;
+using Brimezo.Shared.Models.Configuraciones;
 using Brimezo.Shared.Models.Ordenes;
 
 namespace Brimezo.Server.Controllers.ControladoresOrden;
@@ -43,10 +44,11 @@ public partial class ConciliacionComprasController : ControllerBase
         if (dto.CfdiComprobanteId.HasValue)
         {
             var cfdi = await context.CFDImetadata.AsNoTracking().FirstOrDefaultAsync(x => x.ComprobanteId == dto.CfdiComprobanteId.Value);
+            var rfcEmpresa = await context.Conceptos.AsNoTracking().Where(x => x.InquilinoId == sesion.Item1 && x.Tipo == TipoDeConcepto.RFC_EMISOR).Select(x => x.Valor).FirstOrDefaultAsync();
             // && binds tighter than ||, so a match needs either a non-empty purchase order id on
             // the CFDI that is among the selected orders, or a non-blank supplier RFC that equals
-            // the issuer RFC after both are normalized.
-            var coincide = cfdi is not null && (ordenIds.Contains(cfdi.OrdenCompraId ?? Guid.Empty) || !string.IsNullOrWhiteSpace(proveedor.Rfc) && NormalizarRfc(cfdi.RFCEmisor) == NormalizarRfc(proveedor.Rfc));
+            // the issuer RFC and a receiver RFC that equals the company's RFC, all normalized.
+            var coincide = cfdi is not null && (ordenIds.Contains(cfdi.OrdenCompraId ?? Guid.Empty) || !string.IsNullOrWhiteSpace(proveedor.Rfc) && NormalizarRfc(cfdi.RFCEmisor) == NormalizarRfc(proveedor.Rfc) && NormalizarRfc(cfdi.RFCReceptor) == NormalizarRfc(rfcEmpresa));
             if (cfdi is null || cfdi.Cancelada || cfdi.TipoDeComprobante != "I" || cfdi.OrdenVentaId.GetValueOrDefault() != Guid.Empty || !coincide) return BadRequest("El CFDI no es un comprobante de ingreso vigente asociado a estas compras.");
             var cfdiUuid = cfdi.ComprobanteId.ToString().ToUpperInvariant();
             // A UUID given by the caller must equal the CFDI's id in upper case. When a CFDI is
