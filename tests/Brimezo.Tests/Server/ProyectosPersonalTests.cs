@@ -7,7 +7,9 @@ using System.Text.Json.Nodes;
 using Brimezo.Server.Contexts;
 using Brimezo.Server.Services.Assets;
 using Brimezo.Shared.Models.ClienteModel;
+using Brimezo.Shared.DTOs;
 using Brimezo.Shared.Models.Configuraciones;
+using Brimezo.Shared.Models.Sua;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -207,6 +209,24 @@ public class ProyectosPersonalTests(ServidorFixture servidor)
         Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(pdf, 0, 4));
         var reporte = await http.GetAsync($"api/Sua/nomina-timbrado/reporte?registroPatronalId={registro}&desde=2026-03-01&hasta=2026-03-31&incluirPruebas=true");
         Assert.Equal("application/pdf", reporte.Content.Headers.ContentType!.MediaType);
+    }
+
+    [Fact]
+    public async Task LaNominaFaltanteCuentaComoTimbradoElReciboDeUnaSemanaAntesDelCorte()
+    {
+        var (http, empresa) = await ClienteAsync();
+        var empleado = await EmpleadoAsync(http);
+        var registro = await RegistroPatronalAsync(http, empleado);
+        using (var alcance = servidor.Services.CreateScope())
+        {
+            var db = alcance.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+            db.RecibosNominaTimbrados.Add(new ReciboNominaTimbrado { ReciboNominaTimbradoId = Guid.NewGuid(), InquilinoId = empresa, RegistroPatronalId = registro, EmpleadoId = empleado,
+                FechaInicialPago = new DateTime(2026, 3, 2), FechaFinalPago = new DateTime(2026, 3, 8), FechaPago = new DateTime(2026, 3, 9), FechaImportacion = DateTime.Now });
+            await db.SaveChangesAsync();
+        }
+
+        var consulta = (await http.GetFromJsonAsync<NominaFaltantesConsultaDTO>($"api/Sua/nomina-faltantes?registroPatronalId={registro}&periodicidad=02&corte=2026-03-15"))!;
+        Assert.Equal("Timbrado", Assert.Single(Assert.Single(consulta.Empleados).Periodos, x => x.Inicio == new DateTime(2026, 3, 2)).Estatus);
     }
 
     private async Task<(HttpClient Http, Guid Empresa)> ClienteAsync()
