@@ -191,6 +191,30 @@ public class FacturacionPagosTests(ServidorFixture servidor)
         Assert.Equal(HttpStatusCode.Conflict, repetida.StatusCode);
     }
 
+    [Fact]
+    public async Task UnaFacturaConTresConceptosGeneraUnaOrdenConSusTresArticulos()
+    {
+        var (http, empresa) = await EmpresaAsync();
+        using var alcance = servidor.Services.CreateScope();
+        var db = alcance.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+        db.Clientes.Add(new Cliente { ClienteId = Guid.NewGuid(), InquilinoId = empresa, Nombre = "Proveedor Uno", Rfc = Rfc, ClienteProveedor = ClienteProveedor.Proveedor, Activo = true });
+        foreach (var tipo in new[] { TipoDeConcepto.FolioCotizaciones, TipoDeConcepto.FolioOrdenes })
+            db.Conceptos.Add(new Concepto { ConceptoId = Guid.NewGuid(), InquilinoId = empresa, Tipo = tipo, Valor = "1", Descripcion = tipo.ToString(), Activo = true });
+        await db.SaveChangesAsync();
+
+        Brimezo.Shared.Models.CFDI4.ComprobanteConcepto Concepto(string descripcion) => new() { ClaveProdServ = "43232408", ClaveUnidad = "E48", Cantidad = 1, Descripcion = descripcion, ValorUnitario = 100m, Importe = 100m };
+        var respuesta = await http.PostAsJsonAsync("api/Xml/GenerarOrden", new Brimezo.Shared.Models.CFDI4.Comprobante
+        {
+            Fecha = DateTime.Today, TipoDeComprobante = "I", MetodoPago = "PUE", Emisor = new() { Rfc = Rfc, Nombre = "ESCUELA KEMPER URGATE" }, Receptor = new() { Rfc = "XIA190128J61" },
+            Conceptos = [Concepto("Primero"), Concepto("Segundo"), Concepto("Tercero")],
+            Complemento = [new() { TimbreFiscalDigital = new() { UUID = Guid.NewGuid().ToString() } }],
+        });
+        Assert.True(respuesta.IsSuccessStatusCode, await respuesta.Content.ReadAsStringAsync());
+        var orden = (await respuesta.Content.ReadFromJsonAsync<Orden>())!.OrdenId;
+        var articulos = await db.Ordenes.AsNoTracking().Where(x => x.OrdenId == orden).SelectMany(x => x.Carrito.Articulos).Select(x => x.Producto.Nombre).ToListAsync();
+        Assert.Equal(["Primero", "Segundo", "Tercero"], articulos.Order());
+    }
+
     /// <summary>
     /// Requests the invoice and runs the job Hangfire would run (the tests start no background workers). In test
     /// mode the job leaves the order without FacturaId; comoProduccion sets it as a live stamp does, so that a
