@@ -62,6 +62,14 @@ public class ReportesCorreoArchivosRestauranteTests(ServidorFixture servidor)
     }
 
     [Fact]
+    public async Task Una_foto_con_extension_en_mayusculas_se_sube()
+    {
+        var (_, http) = await ClienteAsync();
+        var subida = await http.PostAsJsonAsync("api/Upload", new ArchivoMongo { NombreArchivo = "FOTO.PNG", ArchivoEnBytes = Png });
+        Assert.Equal(HttpStatusCode.OK, subida.StatusCode);
+    }
+
+    [Fact]
     public async Task Un_correo_enviado_se_lista_con_su_entrega()
     {
         var (_, http) = await ClienteAsync();
