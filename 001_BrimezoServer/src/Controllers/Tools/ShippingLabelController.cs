@@ -338,7 +338,8 @@ public class ShippingLabelController : ControllerBase
         }
 
         // Clears every result and timing field from the failed run so the dashboard does not mix
-        // old output with the new attempt. Attempts is left unchanged.
+        // old output with the new attempt, and its Hangfire id so the processor does not take the
+        // new job for a stale one before the id is saved. Attempts is left unchanged.
         job.Status = ShippingLabelOcrJobStatus.Queued;
         job.Progress = 5;
         job.Stage = "En cola";
@@ -349,6 +350,7 @@ public class ShippingLabelController : ControllerBase
         job.ProcessedBy = null;
         job.InferenceSeconds = null;
         job.TokensPerSecond = null;
+        job.HangfireJobId = null;
 
         // Saved as Queued before enqueueing so the processor never sees the old Failed state for
         // this run.
