@@ -4,6 +4,7 @@ using System.Net.Http.Json;
 using System.Security.Claims;
 using System.Text;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using System.Web;
 using Brimezo.Client.Helpers;
 using Brimezo.Client.Pages.carrito;
@@ -72,6 +73,21 @@ public class VentasTests(ServidorFixture servidor)
 
         Assert.True((await http.PutAsJsonAsync("api/Orden/CancelarOrden", new CancelarOrdenDTO { OrdenId = id, MotivoCancelacion = "Sin presupuesto" })).IsSuccessStatusCode);
         Assert.True((await http.GetFromJsonAsync<Orden>($"api/Orden/{id}"))!.Cancelada);
+    }
+
+    [Fact]
+    public async Task ElPdfDeUnaCotizacionSinLogoPoneLasEtiquetasDelEncabezadoEnSuPrimeraColumna()
+    {
+        var (empresa, http) = await AdministradorAsync();
+        var (cliente, producto, metodo) = await CatalogosAsync(empresa, folioCotizaciones: true);
+        var id = Guid.Parse((await (await http.PostAsJsonAsync("api/Orden", NuevaCotizacion(cliente, producto, metodo))).Content.ReadAsStringAsync()).Trim('"'));
+
+        var pdf = new iTextSharp.text.pdf.PdfReader(await http.GetByteArrayAsync($"api/PDF/Cotizacion/{id}"));
+        var contenido = Encoding.Latin1.GetString(pdf.GetPageContent(1));
+        // Each label is drawn at its cell's left edge, so the three labels share one x.
+        var columnas = new[] { "Contácto:", "Fecha:", "Vigencia:" }
+            .Select(etiqueta => Regex.Match(contenido, $@"1 0 0 1 ([\d.]+) [\d.]+ Tm[^()]*\({etiqueta}\)Tj").Groups[1].Value);
+        Assert.Equal(["12", "12", "12"], columnas);
     }
 
     [Fact]
