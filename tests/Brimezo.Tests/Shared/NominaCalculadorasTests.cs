@@ -1,4 +1,5 @@
 using Brimezo.Shared.DTOs;
+using Brimezo.Shared.Models.Nomina;
 using Brimezo.Shared.Models.Sua;
 
 namespace Brimezo.Tests.Shared;
@@ -154,6 +155,15 @@ public class NominaCalculadorasTests
         p.Deducciones.Clear();
         p.Faltantes.Add("RFC del receptor");
         Assert.False(p.PuedeTimbrar);
+    }
+
+    [Fact]
+    public void Recibo_semanal_cobra_el_imss_por_dia_y_da_subsidio_al_salario_minimo()
+    {
+        // (418.08 − 268.86) × 0.004 + 418.08 × 0.0125, por 7 días.
+        Assert.Equal(40.76m, decimal.Round(new RecibodeNomina { SalarioDiario = 400m }.ImssTrabajador, 2));
+        // 1113.51 a la semana son 159.07 diarios: 10.69 de subsidio por 7 días.
+        Assert.Equal(74.83m, new RecibodeNomina { SalarioDiario = 141.70m }.SubsidioEmpleo);
     }
 
     [Fact]
