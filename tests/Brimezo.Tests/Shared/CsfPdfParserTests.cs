@@ -59,6 +59,15 @@ public class CsfPdfParserTests
     }
 
     [Fact]
+    public void Entre_calle_y_y_calle_del_mismo_renglon_se_separan()
+    {
+        var datos = CsfPdfParser.ParseText("Entre Calle: INSURGENTES SUR Y Calle: AV REFORMA");
+
+        Assert.Equal("INSURGENTES SUR", datos.Direccion!.EntreCalle);
+        Assert.Equal("AV REFORMA", datos.Direccion.YCalle);
+    }
+
+    [Fact]
     public void Sin_contenido_lanza_excepcion()
     {
         Assert.Throws<ArgumentException>(() => CsfPdfParser.Parse(Array.Empty<byte>()));
