@@ -580,9 +580,9 @@ namespace Brimezo.Client.Pages.contrato
                     await mostrarMensajes.MostrarMensajeError(await responseHTTP.GetBody());
                     return;
                 }
-                // After a successful delete the list reloads page 1, while paginaActual keeps its
-                // earlier value.
-                await Cargar(1);
+                // After a successful delete the list reloads page 1, through the customer filter
+                // when one is selected.
+                await paginaSeleccionada(1);
             }
         }
         /// <summary>
