@@ -113,7 +113,8 @@ namespace Brimezo.Client.Pages.ordenes
         [Microsoft.AspNetCore.Components.Inject]
         private Microsoft.AspNetCore.Components.NavigationManager navigationManager { get; set; }
         /// <summary>
-        /// Shows the error message when GuardarCotizacion is asked to save a cart with no lines.
+        /// Shows the error message when GuardarCotizacion is asked to save a cart with no lines,
+        /// and when AddToCart gets a quantity that is not a whole number.
         /// </summary>
         [Microsoft.AspNetCore.Components.Inject]
         private IMostrarMensaje mostrarMensajes { get; set; }
@@ -274,11 +275,14 @@ namespace Brimezo.Client.Pages.ordenes
 
             var precioSinImp = PrecioSeleccionado?.PrecioSinImpuestos ?? ProductoSeleccionado.Precio_de_Venta_SinImpuesto;
             var precioConImp = PrecioSeleccionado?.PrecioConImpuestos ?? ProductoSeleccionado.Precio_de_Venta;
-            // Convert.ToInt32 on the quantity text: null gives 0, while an empty box or text such
-            // as "1.5" or "dos" throws FormatException before any line is built. Negative numbers
-            // pass through here unchanged; RecalcularLinea clamps them only when the line is
-            // edited later.
-            var Cantidad = Convert.ToInt32(Quantity);
+            // The quantity text must be a whole number: an empty box or text such as "1.5" or
+            // "dos" shows an error before any line is built. Negative numbers pass through here
+            // unchanged; RecalcularLinea clamps them only when the line is edited later.
+            if (!int.TryParse(Quantity, out var Cantidad))
+            {
+                await mostrarMensajes.MostrarMensajeError("Debes escribir una cantidad válida");
+                return;
+            }
 
             // Se congela en la línea la lista de impuestos del producto al
             // crear la cotización.
