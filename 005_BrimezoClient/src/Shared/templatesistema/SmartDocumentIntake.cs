@@ -73,6 +73,7 @@ public class SmartDocumentIntake : ComponentBase, IDisposable
         "    }\n" +
         "</style>";
 
+    [Inject] private ILogger<SmartDocumentIntake> Logger { get; set; } = null!;
     [Inject] private IMostrarMensaje mostrarMensajes { get; set; } = null!;
     [Inject] private IRepositorio repositorio { get; set; } = null!;
     /// <summary>
@@ -294,7 +295,14 @@ public class SmartDocumentIntake : ComponentBase, IDisposable
         // and StateHasChanged happen in the render context.
         _timer = new Timer(async _ =>
         {
-            await InvokeAsync(Refresh);
+            try
+            {
+                await InvokeAsync(Refresh);
+            }
+            catch (Exception ex)
+            {
+                Logger.LogWarning(ex, "No se pudo actualizar la bandeja de documentos");
+            }
         }, null, TimeSpan.FromSeconds(4), TimeSpan.FromSeconds(4));
     }
 
