@@ -546,14 +546,17 @@ namespace Brimezo.Client.Pages.inventario
         }
 
         /// <summary>
-        /// Suggestions depend on the container, so every line is requested again one at a time, in
-        /// row order.
+        /// Lots and suggestions depend on the container, so every line's lot is cleared and its
+        /// suggestions are requested again one at a time, in row order.
         /// </summary>
         private async Task CambiarContenedor(Contenedor c)
         {
             ContenedorSeleccionado = c;
             foreach (var linea in Lineas.ToList())
+            {
+                linea.LoteSerialId = null;
                 await ActualizarSugerencias(linea);
+            }
         }
 
         private void AgregarLinea() => Lineas.Add(new LineaForm());
