@@ -428,7 +428,7 @@ namespace Brimezo.Client.Pages.inventario
         private async Task CambiarOrigen(Contenedor c)
         {
             ContenedorOrigen = c;
-            foreach (var linea in Lineas)
+            foreach (var linea in Lineas.ToList())
             {
                 linea.LoteSerialId = null;
                 await ActualizarSugerencias(linea);
@@ -468,9 +468,11 @@ namespace Brimezo.Client.Pages.inventario
             // A new line's quantity is 0, so the request sends 1. A line whose quantity is 5
             // before the product is picked sends 5.
             decimal cant = linea.Cantidad > 0 ? linea.Cantidad : 1m;
+            var productoSolicitado = linea.Producto;
             var url = $"api/Inventario/lotes?productoId={linea.Producto.ProductoId}&cantidad={cant.ToString(CultureInfo.InvariantCulture)}&contenedorId={ContenedorOrigen.ContenedorId}";
 
             var response = await repositorio.Get<List<SugerenciaLoteSerial>>(url);
+            if (!ReferenceEquals(linea.Producto, productoSolicitado)) return;
             if (!response.Error && response.Response != null)
             {
                 linea.Sugerencias = response.Response;
