@@ -23,6 +23,7 @@ namespace Brimezo.Client.Services.Presencia
         private readonly IJSRuntime js;
         private readonly SemaphoreSlim conectando = new SemaphoreSlim(1, 1);
         private HubConnection hubConnection;
+        private bool suscritoCotizaciones;
 
         public event Action<CotizacionActividadCambioDTO> CotizacionActividadCambio;
 
@@ -49,10 +50,12 @@ namespace Brimezo.Client.Services.Presencia
         {
             await ConectarAsync();
             await hubConnection.InvokeAsync("SuscribirCotizaciones");
+            suscritoCotizaciones = true;
         }
 
         public async Task DesuscribirCotizacionesAsync()
         {
+            suscritoCotizaciones = false;
             if (hubConnection?.State == HubConnectionState.Connected)
                 await hubConnection.InvokeAsync("DesuscribirCotizaciones");
         }
@@ -80,6 +83,9 @@ namespace Brimezo.Client.Services.Presencia
                         .WithAutomaticReconnect()
                         .Build();
                     hubConnection.On<CotizacionActividadCambioDTO>("CotizacionActividadCambio", cambio => CotizacionActividadCambio?.Invoke(cambio));
+                    // A reconnect opens a new connection on the server, so the quote-activity group is
+                    // joined again while a page is subscribed.
+                    hubConnection.Reconnected += _ => suscritoCotizaciones ? hubConnection.InvokeAsync("SuscribirCotizaciones") : Task.CompletedTask;
                 }
                 if (hubConnection.State == HubConnectionState.Disconnected)
                     await hubConnection.StartAsync();
