@@ -1,5 +1,6 @@
 using Brimezo.Client.BrimezoBlazor.Componentes.Modal;
 using Brimezo.Client.Helpers;
+using Brimezo.Client.Pages.contrato;
 using Brimezo.Client.Pages.email;
 using Brimezo.Client.Pages.polizas;
 using Brimezo.Client.Repositorios;
@@ -71,5 +72,26 @@ public class FormulariosTests(ServidorFixture servidor)
 
         Assert.Equal(1, enviados);
         Assert.Equal("Hola desde el editor", correo.Mensaje);
+    }
+
+    /// <summary>The contract form: a recurrence picked before the first cut-off works nothing out, and a quarterly one
+    /// from 28 January ends on 28 April.</summary>
+    [Fact]
+    public async Task ElContratoTrimestralSinPrimerCorteEsperaYDesdeElVeintiochoDeEneroTerminaElVeintiochoDeAbril()
+    {
+        var (_, token) = await servidor.AdministradorAsync();
+        var http = servidor.CreateClient();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", token);
+        using var ctx = ServidorFixture.Paginas(http);
+        ctx.Services.AddScoped<IModalService, ModalService>();
+        var contrato = new Contrato();
+
+        var formulario = ctx.Render<FormularioContrato>(p => p.Add(x => x.Contrato, contrato));
+        await formulario.FindAll("a.dropdown-item").Single(x => x.TextContent == "Trimestral").ClickAsync(new());
+        Assert.Null(contrato.UltimoDia_de_Corte);
+
+        contrato.PrimerDia_de_Corte = new DateTime(2025, 1, 28);
+        await formulario.FindAll("a.dropdown-item").Single(x => x.TextContent == "Trimestral").ClickAsync(new());
+        Assert.Equal(new DateTime(2025, 4, 28), contrato.UltimoDia_de_Corte);
     }
 }
