@@ -400,6 +400,7 @@ namespace Brimezo.Client.Pages.producto
         {
             if (e.Key == "Enter")
             {
+                paginaActual = 1;
                 await CargarNuevosProductos();
             }
         }
