@@ -59,7 +59,7 @@ public class CorreoController : ControllerBase
         byte[] xml = new byte[10];
         if (lista != null)
         {
-            extension = lista.NombreArchivo.ToString().Split('.').Last();
+            extension = lista.NombreArchivo.ToString().Split('.').Last().ToLowerInvariant();
             if (extension == "jpg" || extension == "jpeg" || extension == "png")
             {
                 nombreimagen = lista.NombreArchivo;
