@@ -634,11 +634,11 @@ namespace Brimezo.Server.Controllers.UploadArchivos
                 {
                     var mov = await _inventario.RegistrarVentaDesdeOrden(orden.OrdenId, usercontodo?.Id);
                     if (!mov.Exito)
-                        Response.Headers["X-Inventario-Warning"] = mov.Mensaje;
+                        Response.Headers["X-Inventario-Warning"] = new string(mov.Mensaje.Select(c => char.IsControl(c) ? ' ' : c).ToArray());
                 }
                 catch (Exception e)
                 {
-                    Response.Headers["X-Inventario-Warning"] = e.Message;
+                    Response.Headers["X-Inventario-Warning"] = new string(e.Message.Select(c => char.IsControl(c) ? ' ' : c).ToArray());
                 }
             }
 
