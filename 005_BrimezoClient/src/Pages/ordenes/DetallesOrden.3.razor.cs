@@ -623,6 +623,8 @@ namespace Brimezo.Client.Pages.ordenes
             // registers this request id on the server.
             await _facturacionHub.StartAsync();
             await _facturacionHub.SendAsync("SuscribirSolicitud", solicitudId.ToString());
+            // A reconnect opens a new connection on the server, so the request id is registered again.
+            _facturacionHub.Reconnected += _ => _facturacionHub.SendAsync("SuscribirSolicitud", solicitudId.ToString());
         }
         /// <summary>
         /// Closes the invoicing hub connection when the page is disposed, if one was ever opened.
