@@ -623,6 +623,8 @@ namespace Brimezo.Client.Pages.ordenes
             // registers this request id on the server.
             await _facturacionHub.StartAsync();
             await _facturacionHub.SendAsync("SuscribirSolicitud", solicitudId.ToString());
+            // A reconnect opens a new connection on the server, so the request id is registered again.
+            _facturacionHub.Reconnected += _ => _facturacionHub.SendAsync("SuscribirSolicitud", solicitudId.ToString());
         }
         /// <summary>
         /// Closes the invoicing hub connection when the page is disposed, if one was ever opened.
@@ -636,6 +638,11 @@ namespace Brimezo.Client.Pages.ordenes
         public async Task DescargarArchivo(Guid id, string ext)
         {
             var archivo = await repositorio.Get<ArchivoMongo>($"api/Archivos/{id.ToString() + "." + ext}");
+            if (archivo.Error)
+            {
+                await mostrarMensajes.MostrarMensajeError(await archivo.GetBody());
+                return;
+            }
 
             var archivoMongo = archivo.Response;
             await JS.InvokeAsync<object>("saveAsFile", archivoMongo.NombreArchivo, Convert.ToBase64String(archivo.Response.ArchivoEnBytes));
@@ -650,6 +657,11 @@ namespace Brimezo.Client.Pages.ordenes
         {
 
             var archivo = await repositorio.Get<ArchivoMongo>($"api/Imagenes/DercargarArchivoMongo/{id}");
+            if (archivo.Error)
+            {
+                await mostrarMensajes.MostrarMensajeError(await archivo.GetBody());
+                return;
+            }
 
 
             var archivoMongo = archivo.Response;
