@@ -18,5 +18,9 @@ namespace Brimezo.Server.Helpers
             context.Response.Headers.Add("conteo", conteo.ToString());
             context.Response.Headers.Add("totalPaginas", totalPaginas.ToString());
         }
+
+        /// <summary>A message fit for a response header: Kestrel sends accents as UTF-8 but throws on control characters.</summary>
+        public static string ValorEncabezado(string texto)
+            => new string((texto ?? string.Empty).Select(c => char.IsControl(c) ? ' ' : c).ToArray());
     }
 }

@@ -8,6 +8,7 @@
  * order–invoice rows and order references are cleared in one save, and accounting entries are then
  * resynced for each affected order.
  */
+using Brimezo.Server.Helpers;
 using AutoMapper;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
@@ -495,7 +496,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 catch (Exception ex)
                 {
                     // La cancelación ya quedó guardada.
-                    HttpContext.Response.Headers["X-Contabilidad-Warning"] = new string(ex.Message.Select(c => char.IsControl(c) ? ' ' : c).ToArray());
+                    HttpContext.Response.Headers["X-Contabilidad-Warning"] = HttpContextExtensions.ValorEncabezado(ex.Message);
                 }
             }
 

@@ -58,7 +58,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             }
             catch (Exception ex)
             {
-                HttpContext.Response.Headers["X-Contabilidad-Warning"] = new string(ex.Message.Select(c => char.IsControl(c) ? ' ' : c).ToArray());
+                HttpContext.Response.Headers["X-Contabilidad-Warning"] = HttpContextExtensions.ValorEncabezado(ex.Message);
             }
         }
 

@@ -6,6 +6,7 @@
  * paid amount is summed from the order's payment details. Accounting sync runs last, and its
  * failures become a response header instead of failing the request.
  */
+using Brimezo.Server.Helpers;
 using AutoMapper;
 using Hangfire;
 using iTextSharp.text;
@@ -68,12 +69,9 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 // The error text goes into a response header for the client to show as a warning;
                 // if both sync helpers fail in one request, the later message overwrites the
                 // earlier one.
-                HttpContext.Response.Headers["X-Contabilidad-Warning"] = ValorEncabezado(ex.Message);
+                HttpContext.Response.Headers["X-Contabilidad-Warning"] = HttpContextExtensions.ValorEncabezado(ex.Message);
             }
         }
-
-        private static string ValorEncabezado(string texto)
-            => new string((texto ?? string.Empty).Select(c => char.IsControl(c) ? ' ' : c).ToArray());
 
         private async Task SincronizarOrdenContabilidad(Guid inquilinoId, Guid ordenId)
         {
@@ -83,7 +81,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             }
             catch (Exception ex)
             {
-                HttpContext.Response.Headers["X-Contabilidad-Warning"] = ValorEncabezado(ex.Message);
+                HttpContext.Response.Headers["X-Contabilidad-Warning"] = HttpContextExtensions.ValorEncabezado(ex.Message);
             }
         }
 

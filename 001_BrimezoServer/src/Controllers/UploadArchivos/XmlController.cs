@@ -1,3 +1,4 @@
+using Brimezo.Server.Helpers;
 using Microsoft.AspNetCore.Http;
 using System;
 using System.Collections.Generic;
@@ -634,11 +635,11 @@ namespace Brimezo.Server.Controllers.UploadArchivos
                 {
                     var mov = await _inventario.RegistrarVentaDesdeOrden(orden.OrdenId, usercontodo?.Id);
                     if (!mov.Exito)
-                        Response.Headers["X-Inventario-Warning"] = new string(mov.Mensaje.Select(c => char.IsControl(c) ? ' ' : c).ToArray());
+                        Response.Headers["X-Inventario-Warning"] = HttpContextExtensions.ValorEncabezado(mov.Mensaje);
                 }
                 catch (Exception e)
                 {
-                    Response.Headers["X-Inventario-Warning"] = new string(e.Message.Select(c => char.IsControl(c) ? ' ' : c).ToArray());
+                    Response.Headers["X-Inventario-Warning"] = HttpContextExtensions.ValorEncabezado(e.Message);
                 }
             }
 
