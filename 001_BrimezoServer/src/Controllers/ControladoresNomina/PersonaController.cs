@@ -63,20 +63,11 @@ namespace Brimezo.Server.Controllers.ControladoresNomina
 
             empleado.InquilinoId = usercontodo.Inquilino.InquilinoId;
 
-            NormalizarApplicationUserId(empleado);
+            var errorUsuario = await ErrorApplicationUser(empleado, Guid.Empty);
 
-            var applicationUserValido = await ApplicationUserPerteneceAInquilino(empleado.ApplicationUserId, empleado.InquilinoId);
-
-            if (!applicationUserValido)
+            if (errorUsuario != null)
             {
-                return BadRequest("El usuario seleccionado no pertenece a la empresa actual");
-            }
-
-            var applicationUserAsignado = await ApplicationUserAsignadoAOtroEmpleado(empleado.ApplicationUserId, empleado.InquilinoId, Guid.Empty);
-
-            if (applicationUserAsignado)
-            {
-                return BadRequest("El usuario seleccionado ya está vinculado a otro empleado");
+                return BadRequest(errorUsuario);
             }
 
             var num_empleado = context.Conceptos.Where(x => x.InquilinoId == empleado.InquilinoId && x.Tipo == TipoDeConcepto.NumeracionEmpleado).FirstOrDefault();
@@ -268,20 +259,11 @@ namespace Brimezo.Server.Controllers.ControladoresNomina
 
             empleado.InquilinoId = empleadoDB.InquilinoId;
 
-            NormalizarApplicationUserId(empleado);
+            var errorUsuario = await ErrorApplicationUser(empleado, empleado.EmpleadoId);
 
-            var applicationUserValido = await ApplicationUserPerteneceAInquilino(empleado.ApplicationUserId, empleado.InquilinoId);
-
-            if (!applicationUserValido)
+            if (errorUsuario != null)
             {
-                return BadRequest("El usuario seleccionado no pertenece a la empresa actual");
-            }
-
-            var applicationUserAsignado = await ApplicationUserAsignadoAOtroEmpleado(empleado.ApplicationUserId, empleado.InquilinoId, empleado.EmpleadoId);
-
-            if (applicationUserAsignado)
-            {
-                return BadRequest("El usuario seleccionado ya está vinculado a otro empleado");
+                return BadRequest(errorUsuario);
             }
 
             if (empleado.DatosImss != null)
@@ -388,20 +370,11 @@ namespace Brimezo.Server.Controllers.ControladoresNomina
 
             empleado.InquilinoId = inquilinoId;
 
-            NormalizarApplicationUserId(empleado);
+            var errorUsuario = await ErrorApplicationUser(empleado, empleado.EmpleadoId);
 
-            var applicationUserValido = await ApplicationUserPerteneceAInquilino(empleado.ApplicationUserId, empleado.InquilinoId);
-
-            if (!applicationUserValido)
+            if (errorUsuario != null)
             {
-                return BadRequest("El usuario seleccionado no pertenece a la empresa actual");
-            }
-
-            var applicationUserAsignado = await ApplicationUserAsignadoAOtroEmpleado(empleado.ApplicationUserId, empleado.InquilinoId, empleado.EmpleadoId);
-
-            if (applicationUserAsignado)
-            {
-                return BadRequest("El usuario seleccionado ya está vinculado a otro empleado");
+                return BadRequest(errorUsuario);
             }
 
             var imssIdActual = await context.Empleados.Where(x => x.EmpleadoId == empleado.EmpleadoId).Select(x => x.ImssId).FirstOrDefaultAsync();
@@ -539,6 +512,27 @@ namespace Brimezo.Server.Controllers.ControladoresNomina
             var direccionesIds = empleado.Direccion.Select(x => x.DireccionId).ToList();
 
             return !await context.Direcciones.AnyAsync(x => direccionesIds.Contains(x.DireccionId) && x.Empleado.EmpleadoId != empleado.EmpleadoId);
+        }
+
+        /// <summary>
+        /// Normalizes the employee's linked user id and returns why that user can't be linked to the
+        /// employee (another company's user, or one already linked to another employee), or null.
+        /// </summary>
+        private async Task<string> ErrorApplicationUser(Empleado empleado, Guid empleadoId)
+        {
+            NormalizarApplicationUserId(empleado);
+
+            if (!await ApplicationUserPerteneceAInquilino(empleado.ApplicationUserId, empleado.InquilinoId))
+            {
+                return "El usuario seleccionado no pertenece a la empresa actual";
+            }
+
+            if (await ApplicationUserAsignadoAOtroEmpleado(empleado.ApplicationUserId, empleado.InquilinoId, empleadoId))
+            {
+                return "El usuario seleccionado ya está vinculado a otro empleado";
+            }
+
+            return null;
         }
 
         private static void NormalizarApplicationUserId(Empleado empleado)
