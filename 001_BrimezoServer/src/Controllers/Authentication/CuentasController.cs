@@ -217,7 +217,7 @@ namespace Brimezo.Server.Controllers.Authentication
         {
             var userIdentity = await _userManager.FindByNameAsync(user.UserName!);
             var emailToken = await _userManager.GenerateEmailConfirmationTokenAsync(user);
-            var urlDeConfirmacion = $"https://{Request.Host.Value}/api/Cuentas/VerifyEmailAsync?userId={HttpUtility.UrlEncode(userIdentity!.Id)}&emailToken={HttpUtility.UrlEncode(emailToken)}";
+            var urlDeConfirmacion = $"https://{_configuration["Cuentas:Host"] ?? "app.example"}/api/Cuentas/VerifyEmailAsync?userId={HttpUtility.UrlEncode(userIdentity!.Id)}&emailToken={HttpUtility.UrlEncode(emailToken)}";
 
             var client = new RestClient(_configuration["Mailgun:BaseUrl"] ?? "https://api.mailgun.net/v3");
             client.Authenticator = new HttpBasicAuthenticator("api", MailgunConfiguration.ApiKey(_configuration));
@@ -269,7 +269,7 @@ namespace Brimezo.Server.Controllers.Authentication
             if (usuario != null && await _userManager.IsEmailConfirmedAsync(usuario))
             {
                 var token = await _userManager.GeneratePasswordResetTokenAsync(usuario);
-                var urlDeConfirmacion = $"https://{Request.Host.Value}/api/Cuentas/VerifyResetPassAsync?email={HttpUtility.UrlEncode(usuario.Email)}&token={HttpUtility.UrlEncode(token)}";
+                var urlDeConfirmacion = $"https://{_configuration["Cuentas:Host"] ?? "app.example"}/api/Cuentas/VerifyResetPassAsync?email={HttpUtility.UrlEncode(usuario.Email)}&token={HttpUtility.UrlEncode(token)}";
 
                 var client = new RestClient(_configuration["Mailgun:BaseUrl"] ?? "https://api.mailgun.net/v3");
                 client.Authenticator = new HttpBasicAuthenticator("api", MailgunConfiguration.ApiKey(_configuration));
