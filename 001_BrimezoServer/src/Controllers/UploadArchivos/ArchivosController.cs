@@ -97,7 +97,20 @@ namespace Brimezo.Server.Controllers.UploadArchivos
         [HttpGet("{ext}/{inquilino}")]
         public async Task<ActionResult<ArchivoMongo>> Get(string ext, Guid inquilino)
         {
+            var user = await userManager.GetUserAsync(HttpContext.User);
+            if (user == null)
+            {
+                return NotFound("Usuario no encontrado, favor de iniciar sesión");
+            }
 
+            var usercontodo = context.Users
+                .Where(x => x.Id == user.Id)
+                 .Include(x => x.Inquilino)
+                .FirstOrDefault();
+            if (usercontodo?.Inquilino?.InquilinoId != inquilino)
+            {
+                return StatusCode(403);
+            }
 
             List<ArchivoMongo> archivos = Contexts.ArchivosRepositorio.GenerarZIP(inquilino);
 
