@@ -70,6 +70,15 @@ public class ReportesCorreoArchivosRestauranteTests(ServidorFixture servidor)
     }
 
     [Fact]
+    public async Task Un_usuario_sin_empresa_recibe_un_aviso_al_ver_la_biblioteca()
+    {
+        var (empresa, http) = await ClienteAsync();
+        await EnBaseAsync(async db => (await db.Users.Include(x => x.Inquilino).SingleAsync(x => x.Inquilino.InquilinoId == empresa)).Inquilino = null);
+        foreach (var ruta in new[] { "api/Imagenes/List", "api/Archivos?pagina=1", "api/Archivos/buscar/foto" })
+            Assert.Equal(HttpStatusCode.BadRequest, (await http.GetAsync(ruta)).StatusCode);
+    }
+
+    [Fact]
     public async Task Un_correo_enviado_se_lista_con_su_entrega()
     {
         var (_, http) = await ClienteAsync();

@@ -165,6 +165,10 @@ namespace Brimezo.Server.Controllers.UploadArchivos
                 .Where(x => x.Id == user.Id)
                  .Include(x => x.Inquilino)
                 .FirstOrDefault();
+            if (usercontodo?.Inquilino == null)
+            {
+                return BadRequest("Este usuario no pertenece a ninguna Empresa");
+            }
 
             var proyeccion = MongoDB.Driver.Builders<ArchivoMongo>.Projection.
                   Exclude(d => d.ArchivoEnBytes).
@@ -277,6 +281,10 @@ namespace Brimezo.Server.Controllers.UploadArchivos
                 .Where(x => x.Id == user.Id)
                  .Include(x => x.Inquilino)
                 .FirstOrDefault();
+            if (usercontodo?.Inquilino == null)
+            {
+                return BadRequest("Este usuario no pertenece a ninguna Empresa");
+            }
 
             textoBusqueda = textoBusqueda.ToLower();
             var proyeccion = MongoDB.Driver.Builders<ArchivoMongo>.Projection.

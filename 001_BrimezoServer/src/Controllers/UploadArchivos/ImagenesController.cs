@@ -94,7 +94,10 @@ namespace Brimezo.Server.Controllers.UploadArchivos
                 .Where(x => x.Id == user.Id)
                  .Include(x => x.Inquilino)
                 .FirstOrDefault();
-
+            if (usercontodo?.Inquilino == null)
+            {
+                return BadRequest("Este usuario no pertenece a ninguna Empresa");
+            }
 
             var archivos = await db.Archivos.Find(x => x.InquilinoId == usercontodo.Inquilino.InquilinoId).ToListAsync();
 
