@@ -110,6 +110,8 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 ot.OrdenId = ot.Orden.OrdenId;
                 ot.Orden = null!;
             }
+            if (ot.ClienteId != null && !await context.Clientes.AnyAsync(x => x.ClienteId == ot.ClienteId && x.InquilinoId == ot.InquilinoId)) return Forbid();
+            if (ot.OrdenId != null && !await context.Ordenes.AnyAsync(x => x.OrdenId == ot.OrdenId && x.InquilinoId == ot.InquilinoId)) return Forbid();
             ot.Interacciones = null!;
             context.Add(ot);
             await context.SaveChangesAsync();
@@ -137,6 +139,8 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 ot.OrdenId = ot.Orden.OrdenId;
                 ot.Orden = null!;
             }
+            if (ot.ClienteId != null && !await context.Clientes.AnyAsync(x => x.ClienteId == ot.ClienteId && x.InquilinoId == ot.InquilinoId)) return Forbid();
+            if (ot.OrdenId != null && !await context.Ordenes.AnyAsync(x => x.OrdenId == ot.OrdenId && x.InquilinoId == ot.InquilinoId)) return Forbid();
             ot.Interacciones = null!;
             context.Update(ot);
             await context.SaveChangesAsync();
