@@ -217,6 +217,14 @@ namespace Brimezo.Server.Controllers.ConfiguracionSistema
         [HttpPost]
         public async Task<ActionResult> Post(ConfiguracionAjustes ajuste)
         {
+            var user = await _userManager.GetUserAsync(HttpContext.User!);
+
+            var usercontodo = context.Users.Where(x => x.Id == user!.Id).Include(x => x.Inquilino).FirstOrDefault();
+
+            var configuracionPropia = await context.ConfiguraciondelSistema
+                .AnyAsync(x => x.ConfiguraciondelSistemaId == ajuste.ConfiguraciondelSistemaId && x.InquilinoId == usercontodo.Inquilino.InquilinoId);
+            if (!configuracionPropia) return NotFound();
+
             ConfiguracionAjustes ajustenuevo = new ConfiguracionAjustes();
             var resultado = context.ConfiguracionAjustes.Include(x => x.Concepto)
                     .Where(x => x.ConfiguraciondelSistemaId == ajuste.ConfiguraciondelSistemaId && x.TipoConcepto == ajuste.TipoConcepto).FirstOrDefault();
