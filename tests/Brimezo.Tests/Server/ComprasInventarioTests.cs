@@ -112,6 +112,30 @@ public class ComprasInventarioTests(ServidorFixture servidor)
     }
 
     [Fact]
+    public async Task UnaDevolucionDeUnPedidoParcialLoDejaParcialYAdmiteElResto()
+    {
+        var (http, empresa) = await ClienteAsync();
+        var (proveedor, productos) = await CatalogosAsync(empresa);
+        var (a, _) = await ContenedoresAsync(http);
+        var orden = await OrdenCompraAsync(empresa, proveedor, productos);
+        Assert.True((await http.PostAsync($"api/Orden/{orden}/compra-workflow/aceptar", null)).IsSuccessStatusCode);
+        CrearRecepcionDTO Recepcion(decimal cantidad) => new()
+        {
+            ContenedorId = a, OrdenCompraId = orden, Lineas = [new CrearRecepcionLineaDTO { ProductoId = productos[0], Cantidad = cantidad, CostoUnitario = 10 }],
+        };
+        Assert.True((await http.PostAsJsonAsync("api/Inventario/recepciones", Recepcion(6))).IsSuccessStatusCode);
+
+        var devolucion = await http.PostAsJsonAsync($"api/compras/conciliacion/orden/{orden}/devoluciones", new RegistrarDevolucionProveedorDTO
+        {
+            IdempotencyKey = Guid.NewGuid(), ContenedorId = a, Motivo = "Dañado", Lineas = [new RegistrarDevolucionProveedorLineaDTO { ProductoId = productos[0], Cantidad = 1, CostoUnitario = 10 }],
+        });
+        Assert.True(devolucion.IsSuccessStatusCode, await devolucion.Content.ReadAsStringAsync());
+        Assert.Equal(EstadoCompraOrden.ParcialmenteRecibida, (await http.GetFromJsonAsync<List<OrdenCompraPipelineDTO>>("api/ordenes-compra/pipeline"))!.Single().EstadoCompra);
+        var resto = await http.PostAsJsonAsync("api/Inventario/recepciones", Recepcion(4));
+        Assert.True(resto.IsSuccessStatusCode, await resto.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
     public async Task LaFacturaDelProveedorSeConciliaSeApruebaYSuCuentaPorPagarSePaga()
     {
         var (http, empresa) = await ClienteAsync();

@@ -164,13 +164,15 @@ public partial class ConciliacionComprasController : ControllerBase
         foreach (var aplicada in solicitadas)
             devueltas[aplicada.Key] = devueltas.GetValueOrDefault(aplicada.Key) + aplicada.Value;
         // The same validation runs again with zero requested and zero container stock, so only
-        // each product's received and returned totals feed the margin test.
+        // each product's received and returned totals feed the margin test; what was received must
+        // also cover the ordered quantity. For example, ordered 10, received 6 and returned 1 fails.
         var todasEnOrden = pedidas.Count == 0 || pedidas.All(x => MotorConciliacionCompra.ValidarDevolucion(
-            recibidas.GetValueOrDefault(x.Key), devueltas.GetValueOrDefault(x.Key), 0m, 0m).DevolucionDentroDelMargen());
+            recibidas.GetValueOrDefault(x.Key), devueltas.GetValueOrDefault(x.Key), 0m, 0m).DevolucionDentroDelMargen()
+            && recibidas.GetValueOrDefault(x.Key) >= x.Value);
         var anterior = orden.EstadoCompra;
-        // The status becomes Recibida; when some ordered product fails, the full-receipt date is
-        // also cleared.
-        var estadoNuevo = EstadoCompraOrden.Recibida;
+        // The status becomes Recibida when every ordered product passes; otherwise it becomes
+        // ParcialmenteRecibida and the full-receipt date is cleared.
+        var estadoNuevo = todasEnOrden ? EstadoCompraOrden.Recibida : EstadoCompraOrden.ParcialmenteRecibida;
         orden.EstadoCompra = estadoNuevo;
         if (!todasEnOrden) orden.FechaRecepcionCompleta = null;
         // The financial status is set to DevolucionSinAjuste on every return, whichever purchase
