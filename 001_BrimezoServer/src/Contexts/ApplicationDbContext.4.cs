@@ -12,7 +12,9 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Identity.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Metadata;
+using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.Extensions.Logging;
 using Brimezo.Server.Models.MercadoLibre;
 using Brimezo.Shared.Models.Auditoria;
@@ -175,6 +177,14 @@ public partial class ApplicationDbContext : IdentityDbContext<ApplicationUser>
 
         try
         {
+            if (!acceptAllChangesOnSuccess)
+            {
+                using var auditoria = ContextoAuditoria();
+                auditoria.AgregarRegistros(pendientes);
+                auditoria.SaveChanges();
+                return;
+            }
+
             // This calls base, not the override, so the audit rows are not themselves captured and
             // audited.
             AgregarRegistros(pendientes);
@@ -197,6 +207,14 @@ public partial class ApplicationDbContext : IdentityDbContext<ApplicationUser>
 
         try
         {
+            if (!acceptAllChangesOnSuccess)
+            {
+                await using var auditoria = ContextoAuditoria();
+                auditoria.AgregarRegistros(pendientes);
+                await auditoria.SaveChangesAsync(cancellationToken);
+                return;
+            }
+
             AgregarRegistros(pendientes);
             await base.SaveChangesAsync(acceptAllChangesOnSuccess, cancellationToken);
         }
@@ -205,6 +223,17 @@ public partial class ApplicationDbContext : IdentityDbContext<ApplicationUser>
             _logger?.LogError(ex, "No se pudo guardar el historial de auditoria");
             DescartarAuditoriaPendiente();
         }
+    }
+
+    // A save with acceptAllChangesOnSuccess false (a caller that accepts after its own commit) leaves
+    // the real entries pending in this tracker, and a second save here would send them again. Its
+    // audit rows go through another context on the same connection and transaction, holding only them.
+    private ApplicationDbContext ContextoAuditoria()
+    {
+        var contexto = new ApplicationDbContext((DbContextOptions<ApplicationDbContext>)this.GetService<IDbContextOptions>(), _httpContextAccessor, null, _logger);
+        contexto.Database.SetDbConnection(Database.GetDbConnection());
+        contexto.Database.UseTransaction(Database.CurrentTransaction?.GetDbTransaction());
+        return contexto;
     }
 
     // Construye los registros de auditoría y los agrega al ChangeTracker.

@@ -229,6 +229,25 @@ public class AdministracionTests(ServidorFixture servidor)
     }
 
     [Fact]
+    public async Task LaAuditoriaRegistraUnGuardadoSinAceptarCambiosDentroDeUnaTransaccion()
+    {
+        var (empresa, _) = await servidor.AdministradorAsync();
+        using var alcance = servidor.Services.CreateScope();
+        var db = alcance.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+        var concepto = new Concepto { ConceptoId = Guid.NewGuid(), InquilinoId = empresa, Tipo = TipoDeConcepto.FolioPoliza, Valor = "1", Descripcion = "Folio", Activo = true };
+        await db.Database.CreateExecutionStrategy().ExecuteAsync(async () =>
+        {
+            await using var tx = await db.Database.BeginTransactionAsync();
+            db.Conceptos.Add(concepto);
+            await db.SaveChangesAsync(false);
+            await tx.CommitAsync();
+        });
+        db.ChangeTracker.AcceptAllChanges();
+
+        Assert.Equal("Crear", (await db.RegistrosAuditoria.SingleAsync(x => x.ClaveRegistro == concepto.ConceptoId.ToString())).Accion);
+    }
+
+    [Fact]
     public async Task ElChatAvisaQuienSeUneYReparteLosMensajesATodos()
     {
         await using var ana = Hub("ChatHub");
