@@ -2,10 +2,10 @@
  * Changes the database schema through Entity Framework Core. Up removes the two cart tables and
  * the Contratos column that pointed at them, and renames three amount columns on
  * ContratoenParcialidades. It then adds installment numbering, expected-payment, running-subtotal
- * and adjustment columns, and ties each installment row to its contract with a cascading foreign
- * key. Down applies the same steps in reverse. In both directions the order matters: a foreign key
- * or index must be dropped before the table or column it depends on, and created only after its
- * columns exist.
+ * and adjustment columns, and ties each installment row to its contract, the one whose cart held
+ * it, with a cascading foreign key. Down applies the same steps in reverse. In both directions the
+ * order matters: a foreign key or index must be dropped before the table or column it depends on,
+ * and created only after its columns exist.
  */
 using System;
 using Microsoft.EntityFrameworkCore.Infrastructure;
@@ -35,6 +35,16 @@ BEGIN
     ALTER TABLE [dbo].[Contratos]
         DROP CONSTRAINT [FK_Contratos_CarritoContratoParcialidad_CarritoContratoParcialidadId];
 END", suppressTransaction: false);
+
+            // Until now an installment row reaches its contract only through a cart line and the
+            // contract's cart; that pairing is kept in a session temp table, before the drops below
+            // remove it, to fill ContratoId once that column exists.
+            migrationBuilder.Sql(@"
+SELECT DISTINCT cc.ContratoenParcialidadesId, c.ContratoId
+INTO #ParcialidadesContrato
+FROM ContratoCarritos cc
+INNER JOIN Contratos c ON c.CarritoContratoParcialidadId = cc.CarritoContratoParcialidadId;
+");
 
             // ContratoCarritos goes before CarritoContratoParcialidad because its own foreign key
             // references that table.
@@ -121,14 +131,23 @@ END", suppressTransaction: false);
                 type: "nvarchar(max)",
                 nullable: true);
 
-            // The column is non-nullable, so rows already present receive the supplied default. It
-            // must exist before the index and foreign key at the end of Up can be created on it.
+            // The column is non-nullable, so rows already present receive the supplied default, which
+            // the statement after it replaces with the contract whose cart held each row. It must
+            // exist before the index and foreign key at the end of Up can be created on it.
             migrationBuilder.AddColumn<Guid>(
                 name: "ContratoId",
                 table: "ContratoenParcialidades",
                 type: "uniqueidentifier",
                 nullable: false,
                 defaultValue: new Guid("00000000-0000-0000-0000-000000000000"));
+
+            migrationBuilder.Sql(@"
+UPDATE p
+SET ContratoId = pc.ContratoId
+FROM ContratoenParcialidades p
+INNER JOIN #ParcialidadesContrato pc ON pc.ContratoenParcialidadesId = p.ContratoenParcialidadesId;
+DROP TABLE #ParcialidadesContrato;
+");
 
             migrationBuilder.AddColumn<int>(
                 name: "Numero_Parcialidad",
