@@ -1,6 +1,6 @@
 /*
- * Rolls back the print-agent schema change by dropping its three tables in a fixed order, with
- * AgentesImpresion last.
+ * Rolls back the print-agent schema change by dropping TrabajosImpresion, the one table its Up
+ * creates; AgentesImpresion and SolicitudesVinculacionAgente are not its own and stay.
  */
 using Microsoft.EntityFrameworkCore.Migrations;
 
@@ -17,13 +17,7 @@ namespace Brimezo.Server.Migrations
             // Dropping a table also deletes every row stored in it, so rolling back loses that
             // data.
             migrationBuilder.DropTable(
-                name: "SolicitudesVinculacionAgente");
-
-            migrationBuilder.DropTable(
                 name: "TrabajosImpresion");
-
-            migrationBuilder.DropTable(
-                name: "AgentesImpresion");
         }
     }
 }
