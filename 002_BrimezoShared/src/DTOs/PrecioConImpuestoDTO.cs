@@ -28,13 +28,14 @@ namespace Brimezo.Shared.DTOs
         private List<ImpuestoProducto> impuestos { get; set; } = new List<ImpuestoProducto>();
         /// <summary>
         /// Rebuilds the base as Costo minus the discount, ignoring the margin, then adds taxes:
-        /// Costo 100, discount 10 and one 0.16 rate give base 90 and with-tax 104.40.
+        /// Costo 100, discount 10 and one 0.16 rate give base 90 and with-tax 104.40. A zero
+        /// discount gives back the margin's base, Costo × (1 + margin/100).
         /// </summary>
         public decimal Descuento { 
             get { return descuento; } 
             set {
                 descuento = value;
-                if (descuento == 0) { precio_de_venta_sin_impuestos = Costo; }
+                if (descuento == 0) { precio_de_venta_sin_impuestos = Costo * (1 + (margen / 100)); }
                 else {
                     precio_de_venta_sin_impuestos = Costo - descuento;
                 }
@@ -44,9 +45,9 @@ namespace Brimezo.Shared.DTOs
         }
 
         /// <summary>
-        /// After this setter the base equals Costo minus descuento, or Costo when descuento is
-        /// zero, because the discount step assigns it last; the with-tax price follows from that
-        /// base.
+        /// After this setter the base equals Costo minus descuento when there is a discount, as the
+        /// Descuento setter gives it, and otherwise Costo × (1 + margin/100); the with-tax price
+        /// follows from that base.
         /// </summary>
         public decimal Costo { 
             get { return costo; } 
@@ -59,8 +60,7 @@ namespace Brimezo.Shared.DTOs
                         precio_de_venta_sin_impuestos = Costo * (1 + (margen / 100));
                     }
 
-                    if (descuento == 0) { precio_de_venta_sin_impuestos = Costo; }
-                    else
+                    if (descuento != 0)
                     {
                         precio_de_venta_sin_impuestos = Costo - descuento;
                     }

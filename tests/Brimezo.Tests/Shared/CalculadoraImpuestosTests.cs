@@ -1,3 +1,4 @@
+using Brimezo.Shared.DTOs;
 using Brimezo.Shared.Impuestos;
 using Brimezo.Shared.Models.ConfigProducto;
 
@@ -63,5 +64,18 @@ public class CalculadoraImpuestosTests
         var config = new[] { Config("002", 0.10m, Factor.Tasa), Config("001", 1.10m, Factor.Tasa, retencion: true) };
 
         Assert.Equal(50m, CalculadoraImpuestos.PrecioBaseDesdeConImpuestos(50m, config, Hoy));
+    }
+
+    [Fact]
+    public void Cambiar_el_costo_conserva_el_margen_mientras_no_hay_descuento()
+    {
+        var precio = new PrecioConImpuestoDTO { Costo = 80m, Margen_de_Ganancia = 25m };
+
+        precio.Costo = 100m;
+        Assert.Equal(125m, precio.Precio_de_Venta_SinImpuestos);
+        precio.Descuento = 5m;
+        Assert.Equal(95m, precio.Precio_de_Venta_SinImpuestos);
+        precio.Descuento = 0m;
+        Assert.Equal(125m, precio.Precio_de_Venta_SinImpuestos);
     }
 }
