@@ -20,7 +20,7 @@ public class Cliente360DTO
     public string Rfc { get; set; }
     public string Email { get; set; }
     public string Celular { get; set; }
-    public int Telefono { get; set; }
+    public long Telefono { get; set; }
     public bool Activo { get; set; }
     public bool TieneCredito { get; set; }
     /// <summary>

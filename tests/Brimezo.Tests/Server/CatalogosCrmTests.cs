@@ -76,9 +76,11 @@ public class CatalogosCrmTests(ServidorFixture servidor)
 
         var edicion = await LeerAsync<ClienteActualizacionDTO>(await http.GetAsync($"api/Cliente/Actualizar/{id}"));
         edicion.Cliente.Celular = "5598765432";
+        edicion.Cliente.Telefono = 5512345678;
         Assert.True((await http.PutAsJsonAsync("api/Cliente", edicion.Cliente)).IsSuccessStatusCode);
         var lista = await LeerAsync<List<Cliente>>(await http.GetAsync("api/Cliente"));
         Assert.Equal("5598765432", Assert.Single(lista, x => x.ClienteId == id).Celular);
+        Assert.Equal(5512345678, Assert.Single(lista, x => x.ClienteId == id).Telefono);
 
         // The certificate is stored in Mongo and comes back byte for byte.
         var documento = await LeerAsync<ClienteDocumentoDTO>(await http.PostAsJsonAsync($"api/Cliente/{id}/Documentos/CSF", csf));

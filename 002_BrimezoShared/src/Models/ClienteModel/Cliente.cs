@@ -31,7 +31,7 @@ namespace Brimezo.Shared.Models.ClienteModel
 
         public string? Email { get; set; }
 
-        public int Telefono { get; set; }
+        public long Telefono { get; set; }
 
         /// <summary>
         /// The pattern demands exactly ten digits. A null or empty value still passes, because

@@ -255,7 +255,7 @@ namespace Brimezo.Client.Pages.cliente
                 CrearCampoTexto("email", "Email", InputType.Email, () => Cliente!.Email, Cliente!.Email, value => Cliente!.Email = value));
             // Teléfono is numeric and, unlike the text fields, gets no ValueExpression.
             RenderColumna(builder, 7, "col-sm-3", "telefono", "Teléfono", false,
-                CrearCampoNumero<int>("telefono", "Teléfono", null, Cliente!.Telefono, value => Cliente!.Telefono = value));
+                CrearCampoNumero<long>("telefono", "Teléfono", null, Cliente!.Telefono, value => Cliente!.Telefono = value));
             // A null InputType makes CrearCampoTexto skip that parameter, so CampoTexto keeps its
             // own default type.
             RenderColumna(builder, 8, "col-sm-3", "registropatronal", "Registro Patronal", false,
