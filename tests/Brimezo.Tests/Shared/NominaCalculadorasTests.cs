@@ -96,6 +96,24 @@ public class NominaCalculadorasTests
     }
 
     [Fact]
+    public void Horas_dobles_de_dias_distintos_de_una_semana_comparten_el_tope_de_5_uma()
+    {
+        var p = new ParametrosIncidencias { SalarioDiario = 2000m, ValorUma = 100m, DiasPeriodo = 7 };
+        var extras = new[] { 3, 5 }.Select(dia => new IncidenciaNomina
+        {
+            Tipo = TipoIncidenciaNomina.HorasExtra, Horas = 3, TipoHoras = TipoHorasExtra.Dobles,
+            FechaInicio = new DateTime(2025, 6, dia), FechaFin = new DateTime(2025, 6, dia)
+        }).ToArray();
+
+        var r = CalculadoraIncidencias.Calcular(extras, p);
+
+        // Cada día paga 3 h × 250 × 2 = 1500; la semana exenta la mitad hasta 5 UMA = 500, una sola vez.
+        var linea = Assert.Single(r.Percepciones);
+        Assert.Equal(500m, linea.ImporteExento);
+        Assert.Equal(2500m, linea.ImporteGravado);
+    }
+
+    [Fact]
     public void Faltas_se_descuentan_y_restan_dias_cotizados()
     {
         var falta = new IncidenciaNomina { Tipo = TipoIncidenciaNomina.Falta, FechaInicio = new DateTime(2025, 6, 3), FechaFin = new DateTime(2025, 6, 4) };

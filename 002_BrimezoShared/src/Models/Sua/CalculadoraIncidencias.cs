@@ -18,7 +18,8 @@ namespace Brimezo.Shared.Models.Sua;
 public static class CalculadoraIncidencias
 {
     /// <summary>
-    /// These two caps together limit how many double hours of one incident can be exempt.
+    /// These two caps together limit how many double hours can be exempt; the weekly one is
+    /// shared by the incidents of the same week.
     /// </summary>
     public const int HorasExtraLimiteSemanal = 9;
     public const int HorasExtraLimiteDiario = 3;
@@ -73,6 +74,9 @@ public static class CalculadoraIncidencias
         if (extras.Count > 0)
         {
             decimal gravado = 0m, exento = 0m;
+            // Double hours and exempt amount already used in each week (keyed by its Monday), so
+            // that several incidents of one week share the weekly 9-hour and 5-UMA caps.
+            var usadoPorSemana = new Dictionary<DateTime, (int Horas, decimal Exento)>();
             foreach (var x in extras)
             {
                 // The week count always comes from the calendar interval, while dias prefers the
@@ -88,11 +92,13 @@ public static class CalculadoraIncidencias
                 decimal parteExenta = 0m;
                 if (x.TipoHoras == TipoHorasExtra.Dobles)
                 {
-                    // The eligible hours are the smaller of 9 per week and 3 per day, with at
-                    // least one day. For 1 week and 7 days that is min(9, 21) = 9 hours, so
-                    // doblesCap = 9 × 50 × 2 = 900.
-                    int horasDobles = Math.Min(HorasExtraLimiteSemanal * semanas,
-                                               HorasExtraLimiteDiario * Math.Max(dias, 1));
+                    // The eligible hours are the smaller of 9 per week, less those earlier incidents
+                    // of the same week used, and 3 per day, with at least one day. For 1 week and
+                    // 7 days that is min(9, 21) = 9 hours, so doblesCap = 9 × 50 × 2 = 900.
+                    var semana = x.FechaInicio.Date.AddDays(-(((int)x.FechaInicio.DayOfWeek + 6) % 7));
+                    usadoPorSemana.TryGetValue(semana, out var usado);
+                    int horasDobles = Math.Max(0, Math.Min(HorasExtraLimiteSemanal * semanas - usado.Horas,
+                                               HorasExtraLimiteDiario * Math.Max(dias, 1)));
                     decimal doblesCap = R(Math.Min(x.Horas, horasDobles) * salarioHora * factor);
 
                     // The full exemption needs a positive minimum wage configured. With
@@ -107,9 +113,10 @@ public static class CalculadoraIncidencias
                         // Above the minimum wage, half of the capped amount is exempt, up to 5 UMA
                         // per week. Continuing the example with UMA 100: min(450, 500) = 450 is
                         // exempt and 550 is taxable.
-                        decimal tope = R(UmasExencionHorasExtra * p.ValorUma * semanas);
-                        parteExenta = R(Math.Min(doblesCap * 0.5m, tope));
+                        decimal tope = R(UmasExencionHorasExtra * p.ValorUma * semanas) - usado.Exento;
+                        parteExenta = R(Math.Max(0m, Math.Min(doblesCap * 0.5m, tope)));
                     }
+                    usadoPorSemana[semana] = (usado.Horas + Math.Min(x.Horas, horasDobles), usado.Exento + parteExenta);
 
                     // Hours beyond the cap stay in the paid amount and are fully taxable. Only a
                     // warning is added; the amount is not recomputed.
