@@ -31,7 +31,8 @@ public class CancelarCFDIResultadoDTO
     public string? EstadoCancelacion { get; set; }
     public string? Mensaje { get; set; }
     /// <summary>
-    /// The two Json properties carry raw request and response text as strings.
+    /// The two Json properties carry the request (its passwords and private key masked) and the
+    /// raw response text as strings.
     /// </summary>
     public string? JsonEnviadoMultifacturas { get; set; }
     public string? JsonRecibidoMultifacturas { get; set; }

@@ -117,7 +117,10 @@ public class FacturacionPagosTests(ServidorFixture servidor)
 
         Assert.Equal([factura], await ListaAsync("vigente"));
         var cancelacion = await http.PostAsJsonAsync("api/Factura/cancelar-cfdi", new CancelarCFDIDTO { ComprobanteId = factura, Motivo = 2 });
-        Assert.True((await cancelacion.Content.ReadFromJsonAsync<CancelarCFDIResultadoDTO>())!.Cancelada);
+        var resultado = (await cancelacion.Content.ReadFromJsonAsync<CancelarCFDIResultadoDTO>())!;
+        Assert.True(resultado.Cancelada);
+        // The request echoed back for the cancel page keeps the CSD key password out.
+        Assert.DoesNotContain("12345678a", resultado.JsonEnviadoMultifacturas);
         Assert.Equal([factura], await ListaAsync("cancelada"));
         Assert.Empty(await ListaAsync("vigente"));
     }

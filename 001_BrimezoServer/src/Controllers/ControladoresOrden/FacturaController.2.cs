@@ -236,8 +236,14 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 json["folioSustitucion"] = dto.FolioSustitucion!.Value.ToString().ToUpperInvariant();
 
             // The serialized copy is taken before sending so that every later error or success
-            // response can echo what was sent.
-            var solicitudCancelacion = SerializarCancelacionParaDepuracion(json);
+            // response can echo what was sent, with the PAC password, the key password and the
+            // private key masked.
+            var solicitudCancelacion = SerializarCancelacionParaDepuracion(new Dictionary<string, object>(json)
+            {
+                ["PAC"] = new Dictionary<string, object>((Dictionary<string, object>)json["PAC"]) { ["pass"] = "********" },
+                ["password"] = "********",
+                ["conf"] = new Dictionary<string, object> { ["cer"] = b64Cer, ["key"] = "********" }
+            });
 
             TimbradoResult resultado;
             try

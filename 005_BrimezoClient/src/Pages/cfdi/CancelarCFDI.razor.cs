@@ -308,12 +308,12 @@ namespace Brimezo.Client.Pages.cfdi
             builder.AddMarkupContent(157, "<div class=\"text-muted fs--1\">Muestra la solicitud construida por el servidor y la respuesta del PAC.</div>");
             builder.CloseElement();
             builder.AddMarkupContent(158, "\n                ");
-            builder.AddMarkupContent(159, "<span class=\"badge badge-soft-danger mt-2 mt-sm-0\"><span class=\"fas fa-exclamation-triangle mr-1\"></span>Datos sensibles visibles\n                </span>");
+            builder.AddMarkupContent(159, "<span class=\"badge badge-soft-danger mt-2 mt-sm-0\"><span class=\"fas fa-exclamation-triangle mr-1\"></span>Datos sensibles enmascarados\n                </span>");
         }
 
         private void ContenidoDepuracion(RenderTreeBuilder builder)
         {
-            builder.AddMarkupContent(164, "<div class=\"alert alert-danger py-2 fs--1\">\n                    Depuración temporal sin enmascaramiento. El JSON muestra credenciales del PAC,\n                    contraseña CSD, certificado y llave privada completos. No comparta capturas de esta sección.\n                </div>\n                ");
+            builder.AddMarkupContent(164, "<div class=\"alert alert-danger py-2 fs--1\">\n                    Depuración temporal. El JSON enviado enmascara la contraseña del PAC, la contraseña CSD\n                    y la llave privada. No comparta capturas de esta sección.\n                </div>\n                ");
             builder.OpenElement(165, "div");
             builder.AddAttribute(166, "class", "row");
 
