@@ -220,11 +220,13 @@ namespace Brimezo.Client.Pages.ordenes
 
         /// <summary>
         /// Bound to the × on the chosen-product label. Setting ProductoSeleccionado to null makes
-        /// AgregarFilaNuevoArticulo draw the search box again on the next render.
+        /// AgregarFilaNuevoArticulo draw the search box again on the next render. The alternate
+        /// price belongs to the cleared product's list, so it is dropped too.
         /// </summary>
         private async Task LimpiarInputProducto()
         {
             ProductoSeleccionado = null;
+            PrecioSeleccionado = null;
         }
 
         /// <summary>
