@@ -1,5 +1,6 @@
 using Brimezo.Client.BrimezoBlazor.Componentes.Modal;
 using Brimezo.Client.Helpers;
+using Brimezo.Client.Pages.carrito;
 using Brimezo.Client.Pages.contrato;
 using Brimezo.Client.Pages.email;
 using Brimezo.Client.Pages.polizas;
@@ -93,5 +94,19 @@ public class FormulariosTests(ServidorFixture servidor)
         contrato.PrimerDia_de_Corte = new DateTime(2025, 1, 28);
         await formulario.FindAll("a.dropdown-item").Single(x => x.TextContent == "Trimestral").ClickAsync(new());
         Assert.Equal(new DateTime(2025, 4, 28), contrato.UltimoDia_de_Corte);
+    }
+
+    /// <summary>The shared cart keeps its id when the app above it renders again.</summary>
+    [Fact]
+    public void ElCarritoConservaSuIdentificadorCuandoLaAppSeVuelveAPintar()
+    {
+        using var ctx = ServidorFixture.Paginas(servidor.CreateClient());
+        var proveedor = ctx.Render<ProveedorEstado>(p => p.AddChildContent("Tienda"));
+        var (carrito, contrato) = (proveedor.Instance.Carrito.CarritoId, proveedor.Instance.CarritoContrato.CarritoContratoId);
+
+        proveedor.Render(p => p.AddChildContent("Tienda"));
+
+        Assert.Equal(carrito, proveedor.Instance.Carrito.CarritoId);
+        Assert.Equal(contrato, proveedor.Instance.CarritoContrato.CarritoContratoId);
     }
 }

@@ -1,10 +1,10 @@
 /*
  * Holds the client-side shopping cart, contract-installment cart, current quote order and contract
  * order, and shares itself with all child content through a cascading value. OnParametersSetAsync
- * creates either cart when it is missing and gives each a new Guid. The save methods post the
- * shared objects to the API and report an error or success through IMostrarMensaje. On success
- * they fetch the stored record by the Guid in the response and open its detail page. Quote methods
- * work on Orden and contract methods on OrdenParaContrato, so callers must fill those first.
+ * creates either cart when it is missing and gives only that new cart a new Guid. The save methods
+ * post the shared objects to the API and report an error or success through IMostrarMensaje. On
+ * success they fetch the stored record by the Guid in the response and open its detail page. Quote
+ * methods work on Orden and contract methods on OrdenParaContrato, so callers must fill those first.
  */
 using Brimezo.Shared.Models.ConfigProducto;
 using Microsoft.AspNetCore.Components;
@@ -93,11 +93,9 @@ namespace Brimezo.Client.Pages.carrito
                     TiempoDeVidaEnSegundos = 100,
                     UltimoAcceso = DateTime.Now,
                 };
+                // Only a new cart gets an id, so a re-render of the parent keeps the cart's identity.
+                Carrito.CarritoId = Guid.NewGuid();
             }
-
-            // This runs on every parameter update, not only when the cart is new. An existing cart
-            // therefore gets a fresh CarritoId each time the parent re-renders this component.
-            Carrito.CarritoId = Guid.NewGuid();
 
             hasLoaded = true;
 
@@ -114,9 +112,8 @@ namespace Brimezo.Client.Pages.carrito
                     Ajuste_CuadrarCantidades = false
                         ,
                 };
+                CarritoContrato.CarritoContratoId = Guid.NewGuid();
             }
-
-            CarritoContrato.CarritoContratoId = Guid.NewGuid();
 
             hasLoaded = true;
         }
