@@ -1,11 +1,14 @@
 using Brimezo.Client.BrimezoBlazor.Componentes.Modal;
 using Brimezo.Client.Helpers;
 using Brimezo.Client.Pages.carrito;
+using Brimezo.Client.Pages.cliente;
 using Brimezo.Client.Pages.contrato;
 using Brimezo.Client.Pages.email;
 using Brimezo.Client.Pages.polizas;
 using Brimezo.Client.Repositorios;
 using Brimezo.Server.Contexts;
+using Brimezo.Shared.Models;
+using Brimezo.Shared.Models.ClienteModel;
 using Brimezo.Shared.Models.Correos;
 using Brimezo.Shared.Models.CuentasparaBancos;
 using Brimezo.Shared.Models.Ordenes;
@@ -94,6 +97,20 @@ public class FormulariosTests(ServidorFixture servidor)
         contrato.PrimerDia_de_Corte = new DateTime(2025, 1, 28);
         await formulario.FindAll("a.dropdown-item").Single(x => x.TextContent == "Trimestral").ClickAsync(new());
         Assert.Equal(new DateTime(2025, 4, 28), contrato.UltimoDia_de_Corte);
+    }
+
+    /// <summary>The client form: each address and contact card puts its fields in the card's form-row.</summary>
+    [Fact]
+    public async Task LasTarjetasDeDireccionYContactoLlevanSusCamposEnSuFila()
+    {
+        var (_, token) = await servidor.AdministradorAsync();
+        var http = servidor.CreateClient();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", token);
+        using var ctx = ServidorFixture.Paginas(http);
+
+        var formulario = ctx.Render<FormularioCliente>(p => p.Add(x => x.Cliente, new Cliente { Direccion = [new Direccion()], Contacto = [new Contacto()] }));
+
+        Assert.All(new[] { "#calle", "#emailcontacto" }, campo => Assert.Equal(10, formulario.Find(campo).Closest(".form-row")?.ChildElementCount));
     }
 
     /// <summary>The shared cart keeps its id when the app above it renders again.</summary>

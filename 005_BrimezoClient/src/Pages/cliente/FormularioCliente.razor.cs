@@ -591,9 +591,10 @@ namespace Brimezo.Client.Pages.cliente
 
         /// <summary>
         /// Opens a region and, inside it, the card, the header with the title and number, the
-        /// card-body and a form-row. The card, card-body and form-row divs are left open so the
-        /// caller's columns land in the form-row. Every call must be followed by
-        /// RenderCerrarTarjeta, whose three CloseElement calls close those divs.
+        /// card-body and a form-row. The region and the card, card-body and form-row divs are left
+        /// open so the caller's columns land in the form-row. Every call must be followed by
+        /// RenderCerrarTarjeta, whose three CloseElement calls close those divs before it closes
+        /// the region.
         /// </summary>
         private static void RenderAbrirTarjeta(RenderTreeBuilder builder, int sequence, string titulo, int numero)
         {
@@ -618,7 +619,6 @@ namespace Brimezo.Client.Pages.cliente
             builder.AddAttribute(13, "class", "card-body bg-light border-top");
             builder.OpenElement(14, "div");
             builder.AddAttribute(15, "class", "form-row");
-            builder.CloseRegion();
         }
 
         private static void RenderCerrarTarjeta(RenderTreeBuilder builder)
@@ -626,6 +626,7 @@ namespace Brimezo.Client.Pages.cliente
             builder.CloseElement();
             builder.CloseElement();
             builder.CloseElement();
+            builder.CloseRegion();
         }
 
         /// <summary>
