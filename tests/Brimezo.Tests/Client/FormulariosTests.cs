@@ -1,14 +1,17 @@
+using Brimezo.Client.BrimezoBlazor.Componentes.AutoCompletar;
 using Brimezo.Client.BrimezoBlazor.Componentes.Modal;
 using Brimezo.Client.Helpers;
 using Brimezo.Client.Pages.carrito;
 using Brimezo.Client.Pages.cliente;
 using Brimezo.Client.Pages.contrato;
 using Brimezo.Client.Pages.email;
+using Brimezo.Client.Pages.ordenes;
 using Brimezo.Client.Pages.polizas;
 using Brimezo.Client.Repositorios;
 using Brimezo.Server.Contexts;
 using Brimezo.Shared.Models;
 using Brimezo.Shared.Models.ClienteModel;
+using Brimezo.Shared.Models.ConfigProducto;
 using Brimezo.Shared.Models.Correos;
 using Brimezo.Shared.Models.CuentasparaBancos;
 using Brimezo.Shared.Models.Ordenes;
@@ -125,5 +128,29 @@ public class FormulariosTests(ServidorFixture servidor)
 
         Assert.Equal(carrito, proveedor.Instance.Carrito.CarritoId);
         Assert.Equal(contrato, proveedor.Instance.CarritoContrato.CarritoContratoId);
+    }
+
+    /// <summary>The order form: a product picked after clearing one with an alternate price is added at its own price.</summary>
+    [Fact]
+    public async Task ElProductoElegidoTrasQuitarOtroConPrecioAlternoLlevaSuPropioPrecio()
+    {
+        var (_, token) = await servidor.AdministradorAsync();
+        var http = servidor.CreateClient();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", token);
+        using var ctx = ServidorFixture.Paginas(http);
+        var mayoreo = new PrecioProducto { PrecioProductoId = Guid.NewGuid(), Nombre = "Mayoreo", PrecioSinImpuestos = 999m, PrecioConImpuestos = 999m };
+        var cafe = new Producto { ProductoId = Guid.NewGuid(), Nombre = "Café", Precio_de_Venta_SinImpuesto = 35m, Precio_de_Venta = 35m, ListaPrecios = [mayoreo] };
+        var jugo = new Producto { ProductoId = Guid.NewGuid(), Nombre = "Jugo", Precio_de_Venta_SinImpuesto = 40m, Precio_de_Venta = 40m };
+        var app = ctx.Render<ProveedorEstado>(p => p.AddChildContent<FormularioOrdenes>());
+        var formulario = app.FindComponent<FormularioOrdenes>();
+        Task Elegir(Producto producto) => formulario.InvokeAsync(() => formulario.FindComponent<AutoCompletarTemplate<Producto>>().Instance.ValueChanged.InvokeAsync(producto));
+
+        await Elegir(cafe);
+        await formulario.Find("tr select").ChangeAsync(new() { Value = mayoreo.PrecioProductoId.ToString() });
+        await formulario.Find("span.close").ClickAsync(new());
+        await Elegir(jugo);
+        await formulario.FindAll("button").Single(x => x.TextContent.Contains("Añadir")).ClickAsync(new());
+
+        Assert.Equal(40m, Assert.Single(app.Instance.Orden.Carrito.Articulos).PrecioSinImpuestos);
     }
 }
