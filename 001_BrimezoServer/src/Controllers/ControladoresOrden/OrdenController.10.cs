@@ -820,8 +820,8 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
 					context.RemoveRange(tareas);
 				}
 
-				await context.Database.ExecuteSqlRawAsync("UPDATE ProductoSucursales SET InvActual = a.InvActual FROM ProductoSucursales p INNER JOIN Articulos a ON a.ArticuloId = p.ArticuloId;");
 				await context.SaveChangesAsync();
+				await context.Database.ExecuteSqlRawAsync("UPDATE ProductoSucursales SET InvActual = a.InvActual FROM ProductoSucursales p INNER JOIN Articulos a ON a.ArticuloId = p.ArticuloId WHERE a.InquilinoId = {0};", orden.InquilinoId);
 				var operacionjob = "";
 				if (anticipoAjuste)
 				{
