@@ -31,20 +31,21 @@ namespace Brimezo.Server.Migrations
             // scope. Details are copied with a set-based insert-select, so an empty detail table
             // inserts no detail rows.
             migrationBuilder.Sql(@"CREATE PROCEDURE guardar_gasto
-concepto_base concepto_tipo readonly,
-concepto_detalle concepto_detalle_tipo readonly,
-pid_concepto int output,
-pidentificacion varchar(12),
-pid_proyecto long,
-pfecha datetime,
-pmoneda varchar(10),
-pcambio decimal,
-pmonto_concepto decimal,
-pconcepto varchar(MAX),
-ptipo varchar(2),
-pretencion bit,
-pporcentaje_retencion,
-pretencion_venta bit
+@concepto_base concepto_tipo readonly,
+@concepto_detalle concepto_detalle_tipo readonly,
+@id_concepto int output,
+@identificacion varchar(12),
+@id_proyecto bigint,
+@fecha datetime,
+@moneda varchar(10),
+@cambio decimal,
+@monto_concepto decimal,
+@concepto varchar(MAX),
+@tipo varchar(2),
+@retencion bit,
+@porcentaje_retencion numeric,
+@retencion_venta bit
+AS
 BEGIN
 declare @modificado datetime
 set @modificado = getdate()
