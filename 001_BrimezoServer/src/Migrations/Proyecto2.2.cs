@@ -51,11 +51,11 @@ declare @modificado datetime
 set @modificado = getdate()
 declare @metodo_pago varchar(35)
 set @metodo_pago = 'pendiente'
-declare @estado = 'pendiente'
-insert into Referencia (fecha, idusr, tipo, moneda, cambio, monto, concepto, pid, observacion)
-values (@fecha, @identificacion,@tipo, @moneda, @cambio, @monto, @concepto @id_proyecto, '')
+declare @estado varchar(25) = 'pendiente'
+insert into Referencia (fecha, idusr, tipo, moneda, cambio, monto, concepto, id_proyecto, observacion)
+values (@fecha, @identificacion,@tipo, @moneda, @cambio, @monto_concepto, @concepto, @id_proyecto, '')
 
-set @pid_refencia = scope_identity()
+declare @pid_refencia int = scope_identity()
 
 insert into concepto(id_concepto, fecha, moneda, cambio, monto_concepto, concepto, tipo, identificacion, retencion, porcentaje_retencion, retencion_venta, modificado, metodo_pago, estado, pid_refencia, pid_proyecto)
 values(@id_concepto, @fecha, @moneda, @cambio, @monto_concepto, @cambio, @tipo, @identificacion, @retencion, @porcentaje_retencion, @retencion_venta, @modificado, @metodo_pago, @estado, @pid_refencia, @id_proyecto)
