@@ -58,7 +58,7 @@ values (@fecha, @identificacion,@tipo, @moneda, @cambio, @monto_concepto, @conce
 declare @pid_refencia int = scope_identity()
 
 insert into concepto(id_concepto, fecha, moneda, cambio, monto_concepto, concepto, tipo, identificacion, retencion, porcentaje_retencion, retencion_venta, modificado, metodo_pago, estado, pid_refencia, pid_proyecto)
-values(@id_concepto, @fecha, @moneda, @cambio, @monto_concepto, @cambio, @tipo, @identificacion, @retencion, @porcentaje_retencion, @retencion_venta, @modificado, @metodo_pago, @estado, @pid_refencia, @id_proyecto)
+values(@id_concepto, @fecha, @moneda, @cambio, @monto_concepto, @concepto, @tipo, @identificacion, @retencion, @porcentaje_retencion, @retencion_venta, @modificado, @metodo_pago, @estado, @pid_refencia, @id_proyecto)
 
 insert into concepto_detalle(id_concepto, detalle_concepto, fecha, monto) select id_concepto, detalle_concepto, fecha, monto from @concepto_detalle
 END");
