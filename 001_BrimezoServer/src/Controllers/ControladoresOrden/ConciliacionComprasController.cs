@@ -1280,7 +1280,8 @@ public partial class ConciliacionComprasController : ControllerBase
 
                 // The return is stored as an already-accepted difference holding the total
                 // returned quantity. Its payload records each line along with the original net
-                // weight and the consumed merma weight of its origin detail.
+                // weight and the consumed merma weight of its origin detail (null when the
+                // reservation has no live invoice line).
                 var diferencia = new DiferenciaConciliacionCompra
                 {
                     DiferenciaConciliacionCompraId = Guid.NewGuid(),
@@ -1302,8 +1303,8 @@ public partial class ConciliacionComprasController : ControllerBase
                             x.ProductoId,
                             x.OrdenCompraReservaInventarioId,
                             x.OrdenCompraDetalleId,
-                            pesoNetoOriginal = detalles[facturas.First(f => f.OrdenCompraReservaInventarioId == reservas.First(r => r.OrdenCompraReservaInventarioId == x.OrdenCompraReservaInventarioId).OrdenCompraReservaInventarioId).EntradaInventarioDetalleId.Value].PesoNeto,
-                            pesoMermaConsumido = detalles[facturas.First(f => f.OrdenCompraReservaInventarioId == reservas.First(r => r.OrdenCompraReservaInventarioId == x.OrdenCompraReservaInventarioId).OrdenCompraReservaInventarioId).EntradaInventarioDetalleId.Value].Mermas.Where(m => m.Peso > 0).Sum(m => m.Peso),
+                            pesoNetoOriginal = detalles.GetValueOrDefault(facturas.FirstOrDefault(f => f.OrdenCompraReservaInventarioId == reservas.First(r => r.OrdenCompraReservaInventarioId == x.OrdenCompraReservaInventarioId).OrdenCompraReservaInventarioId)?.EntradaInventarioDetalleId ?? Guid.Empty)?.PesoNeto,
+                            pesoMermaConsumido = detalles.GetValueOrDefault(facturas.FirstOrDefault(f => f.OrdenCompraReservaInventarioId == reservas.First(r => r.OrdenCompraReservaInventarioId == x.OrdenCompraReservaInventarioId).OrdenCompraReservaInventarioId)?.EntradaInventarioDetalleId ?? Guid.Empty)?.Mermas.Where(m => m.Peso > 0).Sum(m => m.Peso),
                             x.EntradaInventarioDetalleId,
                             x.Cantidad,
                             x.UnidadCompra, x.UnidadInventario, x.ConversionAplicada, x.CantidadBase,
@@ -1314,7 +1315,8 @@ public partial class ConciliacionComprasController : ControllerBase
                 };
                 // Each line adds to the reservation's returned quantity: Cantidad when its unit is
                 // "Kilo", otherwise CantidadBase. Each item carries a negative effect of invoice
-                // unit price × quantity, so 3 × 25.00 gives −75.00.
+                // unit price × quantity, so 3 × 25.00 gives −75.00, or 0 when the reservation has
+                // no live invoice line.
                 foreach (var linea in dto.Lineas)
                 {
                     var reserva = reservas.First(x => x.OrdenCompraReservaInventarioId ==
@@ -1327,7 +1329,7 @@ public partial class ConciliacionComprasController : ControllerBase
                         DiferenciaConciliacionCompraItemId = Guid.NewGuid(),
                         ProductoId = linea.ProductoId,
                         Cantidad = linea.Cantidad,
-                        MontoEfecto = -(facturas.First(x => x.OrdenCompraReservaInventarioId == reserva.OrdenCompraReservaInventarioId).PrecioUnitario * linea.Cantidad),
+                        MontoEfecto = -((facturas.FirstOrDefault(x => x.OrdenCompraReservaInventarioId == reserva.OrdenCompraReservaInventarioId)?.PrecioUnitario ?? 0) * linea.Cantidad),
                         OrdenCompraReservaInventarioId = reserva.OrdenCompraReservaInventarioId
                     });
                 }
