@@ -65,35 +65,41 @@ END");
             // The referencia update changes a row only when pid and idusr both match and anulo is
             // not 2, so rows for other users are left unchanged. The concepto update is filtered
             // only by pid_refencia and refreshes modificado to the current time.
-            migrationBuilder.Sql(@"CREATE PROCEDURE editar_gasto modificar_referencia tipo_concepto_tipo readonly,
-pidentificacion varchar(12),
-pid_refencia int,
-pmoneda varchar(10),
-pcambio decimal,
-pmonto_concepto decimal,
-pconcepto varchar(MAX),
-pretencion bit,
-pretencion_ventas bit,
-pretencion_porcentaje numeric
-
+            migrationBuilder.Sql(@"CREATE PROCEDURE editar_gasto @modificar_referencia concepto_tipo readonly,
+@identificacion varchar(12),
+@pid_refencia int,
+@moneda varchar(10),
+@cambio decimal,
+@monto_concepto decimal,
+@concepto varchar(MAX),
+@retencion bit,
+@retencion_ventas bit,
+@retencion_porcentaje numeric,
+@tipo varchar(2),
+@id_proyecto bigint,
+@metodo_pago varchar(35),
+@fecha_pago datetime,
+@detalle varchar(MAX),
+@fecha_proveeduria datetime
+AS
 BEGIN
 declare @modificado datetime
  set @modificado = getdate()
  update referencia set
-        idusr = @idusr, 
+        idusr = @identificacion, 
         tipo = @tipo, 
         moneda = @moneda,
         cambio = @cambio, 
-        monto = @monto, 
+        monto = @monto_concepto, 
         concepto = @concepto, 
         id_proyecto = @id_proyecto
-        where pid = @pidreferencia and idusr = @idusr and anulo <> 2
+        where pid = @pid_refencia and idusr = @identificacion and anulo <> 2
 
 
             update concepto set
         cambio = @cambio, 
-        monto  = @monto, 
-        concepto = @concept, 
+        monto  = @monto_concepto, 
+        concepto = @concepto, 
         tipo = @tipo, 
         identificacion = @identificacion, 
         modificado = @modificado, 
@@ -102,7 +108,8 @@ declare @modificado datetime
         detalle = @detalle,
         fecha_proveeduria = @fecha_proveeduria,
         id_proyecto = @id_proyecto 
-        where pid_refencia = @pid_refencia");
+        where pid_refencia = @pid_refencia
+END");
         }
         /// <summary>
         /// Leaves the two procedures in place and re-issues the type definitions with the same
