@@ -44,16 +44,16 @@ namespace Brimezo.Server.Migrations
                 table: "Actividades");
 
             // Only the name changes, so each row keeps its values. Whatever was in Inicio is read
-            // as FechadeTermino afterwards, and whatever was in Final is read as FechaInicio.
+            // as FechaInicio afterwards, and whatever was in Final is read as FechadeTermino.
             migrationBuilder.RenameColumn(
                 name: "Inicio",
                 table: "Entregas",
-                newName: "FechadeTermino");
+                newName: "FechaInicio");
 
             migrationBuilder.RenameColumn(
                 name: "Final",
                 table: "Entregas",
-                newName: "FechaInicio");
+                newName: "FechadeTermino");
 
             // Because the column is nullable, existing rows get NULL and no default value is
             // needed.
@@ -122,16 +122,16 @@ namespace Brimezo.Server.Migrations
                 table: "Actividades");
 
             // The Entregas FechadeTermino column is not dropped above because it is the renamed
-            // Inicio column; renaming it back keeps its data.
+            // Final column; renaming it back keeps its data.
             migrationBuilder.RenameColumn(
                 name: "FechadeTermino",
                 table: "Entregas",
-                newName: "Inicio");
+                newName: "Final");
 
             migrationBuilder.RenameColumn(
                 name: "FechaInicio",
                 table: "Entregas",
-                newName: "Final");
+                newName: "Inicio");
 
             // A non-nullable int needs a default for existing rows, so every row receives 0.
             migrationBuilder.AddColumn<int>(
