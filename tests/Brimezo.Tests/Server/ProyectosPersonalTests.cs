@@ -123,6 +123,7 @@ public class ProyectosPersonalTests(ServidorFixture servidor)
         var turno = await IdAsync(http.PostAsJsonAsync("api/Turnos", new { nombre = "Matutino", horadeEntrada = "2026-01-01T08:00:00", horadeSalida = "2026-01-01T17:00:00", tolerancia = "2026-01-01T00:10:00" }));
         var empleado = await EmpleadoAsync(http, turno);
         var numero = (int)(await http.GetFromJsonAsync<JsonNode>($"api/Persona/{empleado}"))!["empleado"]!["num_Empleado"]!;
+        Assert.Equal(5512345678, (long)(await http.GetFromJsonAsync<JsonNode>($"api/Persona/{empleado}"))!["empleado"]!["telefono"]!);
         Assert.Equal(numero + 1, (int)(await http.GetFromJsonAsync<JsonNode>($"api/Persona/{await EmpleadoAsync(http)}"))!["empleado"]!["num_Empleado"]!);
 
         var acta = await http.PostAsJsonAsync($"api/Empleados/{empleado}/Documentos/0", new { fileName = "acta.pdf", contentType = "application/pdf", content = "%PDF-1.4 acta"u8.ToArray() });
@@ -253,7 +254,7 @@ public class ProyectosPersonalTests(ServidorFixture servidor)
 
     private static Task<Guid> EmpleadoAsync(HttpClient http, Guid? turno = null) => IdAsync(http.PostAsJsonAsync("api/Persona", new
     {
-        nombre = "Juan", ap_Paterno = "Pérez", email = "juan@pruebas.test", celular = "5512345678", turnosId = turno,
+        nombre = "Juan", ap_Paterno = "Pérez", email = "juan@pruebas.test", celular = "5512345678", telefono = 5512345678, turnosId = turno,
         datosImss = new { salario_Diario = 300m, salario_Deseado = 4000m, curp = "PEPJ800101HDFRRN09", rfc = "PEPJ800101AB1", num_Seguro = "12345678901" },
         empleadoPuestos = new[] { new { tipoDePuesto = 1 } },
     }));

@@ -20,7 +20,7 @@ namespace Brimezo.Shared.Models.Nomina
         public string? ApplicationUserId { get; set; }
         public int Num_Empleado { get; set; }
         public string Email { get; set; }
-        public int Telefono { get; set; }
+        public long Telefono { get; set; }
         /// <summary>
         /// Celular must be exactly ten digits with no spaces or prefix; "0123456789" passes and
         /// "012 345 6789" fails.
