@@ -250,6 +250,13 @@ namespace Brimezo.Server.Migrations
                     table.PrimaryKey("PK_PlantillasProyectos", x => x.PlantillaProyectoId);
                 });
 
+            // Existing projects hold the empty id from the default above. Each one gets a template
+            // of its own, with the project's tenant and name, so the foreign key added at the end
+            // finds the template its project points to.
+            migrationBuilder.Sql(@"UPDATE dbo.Proyectos SET PlantillaProyectoId = NEWID();
+                INSERT INTO dbo.PlantillasProyectos (PlantillaProyectoId, InquilinoId, Nombre)
+                SELECT PlantillaProyectoId, InquilinoId, Nombre FROM dbo.Proyectos;");
+
             // The table is created with no primary key or unique constraint. The same TareaId and
             // EmpleadoId pair can therefore be inserted more than once. EtapaId may be NULL.
             migrationBuilder.CreateTable(
