@@ -3,8 +3,8 @@
  * expenses. The table types come first because both procedures declare readonly parameters of
  * those types. guardar_gasto inserts a Referencia row and reads its new identity. It then writes
  * the concepto row linked to that reference and copies the detail lines from a table parameter.
- * editar_gasto updates the matching referencia and concepto rows. Down issues ALTER TYPE
- * statements with the same column lists as Up.
+ * editar_gasto updates the matching referencia and concepto rows. Down drops the two procedures
+ * and then the two types they use.
  */
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
@@ -112,13 +112,15 @@ declare @modificado datetime
 END");
         }
         /// <summary>
-        /// Leaves the two procedures in place and re-issues the type definitions with the same
-        /// column lists as Up.
+        /// Drops the two procedures first, because a type cannot be dropped while a procedure
+        /// parameter still uses it, and then the two types.
         /// </summary>
         protected override void Down(MigrationBuilder migrationBuilder)
         {
-            migrationBuilder.Sql("ALTER TYPE concepto_detalle_tipo AS Table(id_concepto int, id_detalle_concepto int, detalle_concepto varchar(255), fecha date, monto decimal )");
-            migrationBuilder.Sql("ALTER TYPE concepto_tipo AS table(id_concepto int normal not null, id_proyecto bigint normal, fecha datetime normal, moneda varchar(10) normal not null, cambio numeric normal, monto_concepto numeric normal, concepto varchar(MAX) normal, tipo varchar(2) normal not null, identificacion varchar(12) normal not null, retencion bit normal not null, porcentaje_retencion numeric normal, retencion_venta bit normal not null, modificado datetime normal, metodo_pago varchar(35) normal not null, fecha_pago datetime normal, detalle varchar(MAX) normal, fecha_proveeduria datetime normal, estado varchar(25) normal not null");
+            migrationBuilder.Sql("DROP PROCEDURE editar_gasto");
+            migrationBuilder.Sql("DROP PROCEDURE guardar_gasto");
+            migrationBuilder.Sql("DROP TYPE concepto_tipo");
+            migrationBuilder.Sql("DROP TYPE concepto_detalle_tipo");
         }
     }
 }
