@@ -4,11 +4,13 @@ using Brimezo.Client.Helpers;
 using Brimezo.Client.Pages.carrito;
 using Brimezo.Client.Pages.cliente;
 using Brimezo.Client.Pages.contrato;
+using Brimezo.Client.Pages.CuentasXCobrar;
 using Brimezo.Client.Pages.email;
 using Brimezo.Client.Pages.ordenes;
 using Brimezo.Client.Pages.polizas;
 using Brimezo.Client.Repositorios;
 using Brimezo.Server.Contexts;
+using Brimezo.Shared.DTOs;
 using Brimezo.Shared.Models;
 using Brimezo.Shared.Models.ClienteModel;
 using Brimezo.Shared.Models.ConfigProducto;
@@ -18,7 +20,10 @@ using Brimezo.Shared.Models.Ordenes;
 using Brimezo.Tests.Server;
 using Bunit;
 using Microsoft.AspNetCore.Components;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using System.Net.Http.Json;
+using System.Text;
 
 namespace Brimezo.Tests.Client;
 
@@ -152,5 +157,59 @@ public class FormulariosTests(ServidorFixture servidor)
         await formulario.FindAll("button").Single(x => x.TextContent.Contains("Añadir")).ClickAsync(new());
 
         Assert.Equal(40m, Assert.Single(app.Instance.Orden.Carrito.Articulos).PrecioSinImpuestos);
+    }
+
+    /// <summary>The receivables page's file download: an invoice whose stored pdf is gone still downloads its xml.</summary>
+    [Fact]
+    public async Task LaDescargaDeUnaFacturaSinPdfBajaSuXml()
+    {
+        var (http, rfc) = await EmpresaConRfcAsync();
+        var uuid = await SubirFacturaAsync(http, "EMI", rfc, "XAXX010101000");
+        var pdf = (await http.GetFromJsonAsync<PaginadorGenerico<ArchivoMongoDTO>>($"api/Archivos?pagina=1&buscar={uuid}"))!.Resultado.Single(x => x.NombreArchivo == $"{uuid}.pdf");
+        Assert.True((await http.DeleteAsync($"api/Archivos/{pdf.ArchivoId}")).IsSuccessStatusCode);
+        using var ctx = ServidorFixture.Paginas(http);
+        ctx.Services.AddScoped<IModalService, ModalService>();
+        var pagina = ctx.Render<CuentasXCobrar>();
+        pagina.WaitForElement("#customSwitch1", TimeSpan.FromSeconds(30)).Change(true);
+
+        await pagina.WaitForElement("#facturas a:has(img[src='/Img/xml.png'])", TimeSpan.FromSeconds(30)).ClickAsync(new());
+
+        Assert.Equal($"{uuid}.xml", ctx.JSInterop.VerifyInvoke("saveAsFile").Arguments[0]);
+    }
+
+    /// <summary>A company whose user stands for a client with an RFC of this test's own (the MongoDB stand-in keeps earlier
+    /// runs' invoices), and an HTTP client signed in as that user.</summary>
+    private async Task<(HttpClient Http, string Rfc)> EmpresaConRfcAsync()
+    {
+        var (empresa, token) = await servidor.AdministradorAsync();
+        string rfc = "EMP" + Random.Shared.Next(100000, 999999) + Guid.NewGuid().ToString("N")[..3].ToUpperInvariant();
+        using (var alcance = servidor.Services.CreateScope())
+        {
+            var db = alcance.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+            (await db.Users.SingleAsync(x => x.Inquilino.InquilinoId == empresa)).Cliente = db.Clientes.Add(new Cliente { ClienteId = Guid.NewGuid(), InquilinoId = empresa, Nombre = "Empresa", Rfc = rfc }).Entity;
+            await db.SaveChangesAsync();
+        }
+        var http = servidor.CreateClient();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", token);
+        return (http, rfc);
+    }
+
+    /// <summary>Uploads a stamped CFDI 4.0 of the given series between the two RFCs (which stores its xml and pdf) and
+    /// returns its UUID.</summary>
+    private static async Task<Guid> SubirFacturaAsync(HttpClient http, string serie, string emisor, string receptor)
+    {
+        var uuid = Guid.NewGuid();
+        string xml = $"""
+            <?xml version="1.0" encoding="utf-8"?>
+            <cfdi:Comprobante xmlns:cfdi="http://www.sat.gob.mx/cfd/4" xmlns:tfd="http://www.sat.gob.mx/TimbreFiscalDigital" Version="4.0" Serie="{serie}" Folio="7" Fecha="2026-11-10T10:00:00" FormaPago="01" SubTotal="100.00" Moneda="MXN" Total="116.00" TipoDeComprobante="I" Exportacion="01" MetodoPago="PUE" LugarExpedicion="20000" NoCertificado="30001000000500003416" Sello="x" Certificado="x">
+              <cfdi:Emisor Rfc="{emisor}" Nombre="EMISOR" RegimenFiscal="601"/>
+              <cfdi:Receptor Rfc="{receptor}" Nombre="RECEPTOR" DomicilioFiscalReceptor="20000" RegimenFiscalReceptor="616" UsoCFDI="S01"/>
+              <cfdi:Conceptos><cfdi:Concepto ClaveProdServ="01010101" Cantidad="1" ClaveUnidad="H87" Descripcion="Servicio" ValorUnitario="100.00" Importe="100.00" ObjetoImp="01"/></cfdi:Conceptos>
+              <cfdi:Complemento><tfd:TimbreFiscalDigital Version="1.1" UUID="{uuid.ToString().ToUpperInvariant()}" FechaTimbrado="2026-11-10T10:01:00" RfcProvCertif="SAT970701NN3" SelloCFD="x" NoCertificadoSAT="30001000000500003456" SelloSAT="x"/></cfdi:Complemento>
+            </cfdi:Comprobante>
+            """;
+        var subida = await http.PostAsJsonAsync("api/Upload", new ArchivoMongo { NombreArchivo = "factura.xml", ArchivoEnBytes = Encoding.UTF8.GetBytes(xml) });
+        Assert.True(subida.IsSuccessStatusCode, await subida.Content.ReadAsStringAsync());
+        return uuid;
     }
 }

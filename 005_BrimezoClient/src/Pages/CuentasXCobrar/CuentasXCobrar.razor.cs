@@ -127,20 +127,23 @@ public partial class CuentasXCobrar
     }
     /// <summary>
     /// Fetches the stored .pdf and then the .xml for the id, handing each to the JS saveAsFile
-    /// function as base64 under its stored file name, which gives two downloads in that order.
+    /// function as base64 under its stored file name, which gives two downloads in that order. A
+    /// file that is missing or fails to load is skipped, so the other one still downloads.
     /// </summary>
     public async Task DescargarArchivo(Guid id, string ext)
     {
         var ruta = $"api/Archivos/{id}.pdf";
         var response = await repositorio.Get<ArchivoMongo>(ruta);
         var archivoMongo = response.Response;
-        await JS.InvokeAsync<object>("saveAsFile", archivoMongo.NombreArchivo,
-            Convert.ToBase64String(response.Response.ArchivoEnBytes));
+        if (archivoMongo != null)
+            await JS.InvokeAsync<object>("saveAsFile", archivoMongo.NombreArchivo,
+                Convert.ToBase64String(response.Response.ArchivoEnBytes));
         ruta = $"api/Archivos/{id}.xml";
         response = await repositorio.Get<ArchivoMongo>(ruta);
         archivoMongo = response.Response;
-        await JS.InvokeAsync<object>("saveAsFile", archivoMongo.NombreArchivo,
-            Convert.ToBase64String(response.Response.ArchivoEnBytes));
+        if (archivoMongo != null)
+            await JS.InvokeAsync<object>("saveAsFile", archivoMongo.NombreArchivo,
+                Convert.ToBase64String(response.Response.ArchivoEnBytes));
     }
     /// <summary>
     /// An empty search is sent as an empty buscar value instead of being left out. On an error or a

@@ -259,7 +259,8 @@ namespace Brimezo.Client.Pages.facturas
         /// <summary>
         /// Fetches two stored files for the same id, first the .pdf and then the .xml, and passes
         /// each file's name and base64 bytes to the saveAsFile JavaScript function. This produces
-        /// two browser downloads, one after the other.
+        /// two browser downloads, one after the other; a file that is missing or fails to load is
+        /// skipped, so the other one still downloads.
         /// </summary>
         public async Task DescargarArchivo(Guid id, string ext)
         {
@@ -267,13 +268,15 @@ namespace Brimezo.Client.Pages.facturas
 
             ArchivoMongo A = responseHttp.Response;
 
-            await JS.InvokeAsync<object>("saveAsFile", A.NombreArchivo, Convert.ToBase64String(responseHttp.Response.ArchivoEnBytes));
+            if (A != null)
+                await JS.InvokeAsync<object>("saveAsFile", A.NombreArchivo, Convert.ToBase64String(responseHttp.Response.ArchivoEnBytes));
 
             responseHttp = await repositorio.Get<ArchivoMongo>("api/Archivos/" + id.ToString() + ".xml");
 
             A = responseHttp.Response;
 
-            await JS.InvokeAsync<object>("saveAsFile", A.NombreArchivo, Convert.ToBase64String(responseHttp.Response.ArchivoEnBytes));
+            if (A != null)
+                await JS.InvokeAsync<object>("saveAsFile", A.NombreArchivo, Convert.ToBase64String(responseHttp.Response.ArchivoEnBytes));
         }
 
         /// <summary>
