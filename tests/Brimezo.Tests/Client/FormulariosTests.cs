@@ -16,7 +16,9 @@ using Brimezo.Shared.Models.ClienteModel;
 using Brimezo.Shared.Models.ConfigProducto;
 using Brimezo.Shared.Models.Correos;
 using Brimezo.Shared.Models.CuentasparaBancos;
+using Brimezo.Shared.Models.Nomina;
 using Brimezo.Shared.Models.Ordenes;
+using Brimezo.Shared.Models.Sat;
 using Brimezo.Tests.Server;
 using Bunit;
 using Microsoft.AspNetCore.Components;
@@ -175,6 +177,37 @@ public class FormulariosTests(ServidorFixture servidor)
         await pagina.WaitForElement("#facturas a:has(img[src='/Img/xml.png'])", TimeSpan.FromSeconds(30)).ClickAsync(new());
 
         Assert.Equal($"{uuid}.xml", ctx.JSInterop.VerifyInvoke("saveAsFile").Arguments[0]);
+    }
+
+    /// <summary>The order's detail page shows the order's own delivery address (here a branch's, as the order form
+    /// offers them), whatever addresses its client has.</summary>
+    [Fact]
+    public async Task ElDetalleDeLaOrdenMuestraSuDireccionDeEntrega()
+    {
+        var (empresa, token) = await servidor.AdministradorAsync();
+        var orden = new Orden
+        {
+            OrdenId = Guid.NewGuid(), InquilinoId = empresa, Aceptada = true, FolioOrden = 1, FechaOrden = DateTime.Now,
+            Carrito = new Carrito { CarritoId = Guid.NewGuid(), UltimoAcceso = DateTime.Now, Articulos = [] },
+            MetododePago = new MetododePago { MetododePagoId = Guid.NewGuid(), ClaveMetodoPago = "PUE", Descripcion = "Pago en una sola exhibición" },
+            Cliente = new Cliente { ClienteId = Guid.NewGuid(), InquilinoId = empresa, Nombre = "Cliente", Rfc = "XAXX010101000", Direccion =
+                [new Direccion { DireccionId = Guid.NewGuid(), InquilinoId = empresa, Calle = "Calle Uno", Num_ext = "1", Codigo_postal = "20000" }, new Direccion { DireccionId = Guid.NewGuid(), InquilinoId = empresa, Calle = "Calle Dos", Num_ext = "2", Codigo_postal = "20010" }] },
+            Direccion = new Direccion { DireccionId = Guid.NewGuid(), InquilinoId = empresa, Calle = "Avenida Bodega", Num_ext = "300", Colonia = "Industrial", Codigo_postal = "20300", Ciudad = "Jesús María", Estado = "Aguascalientes",
+                Sucursal = new Sucursal { SucursalId = Guid.NewGuid(), InquilinoId = empresa, Nombre = "Bodega" } },
+        };
+        using (var alcance = servidor.Services.CreateScope())
+        {
+            var db = alcance.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+            db.Add(orden);
+            await db.SaveChangesAsync();
+        }
+        var http = servidor.CreateClient();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", token);
+        using var ctx = ServidorFixture.Paginas(http);
+
+        var pagina = ctx.Render<CascadingValue<ProveedorEstado>>(p => p.Add(x => x.Value, new ProveedorEstado()).AddChildContent<DetallesOrden>(d => d.Add(x => x.OrdenId, orden.OrdenId)));
+
+        pagina.WaitForAssertion(() => Assert.Contains("Avenida Bodega,#300,Industrial", pagina.Markup), TimeSpan.FromSeconds(30));
     }
 
     /// <summary>A company whose user stands for a client with an RFC of this test's own (the MongoDB stand-in keeps earlier

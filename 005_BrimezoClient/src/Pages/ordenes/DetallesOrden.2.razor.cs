@@ -2821,9 +2821,8 @@ namespace Brimezo.Client.Pages.ordenes
         }
 
         /// <summary>
-        /// Checks the order's Direccion to decide whether an address exists, but builds the text
-        /// from the client's Direccion list. With several entries the last one is shown, and an
-        /// empty list leaves the text from the previous render.
+        /// Builds the text from the order's own Direccion, the delivery address chosen for it; an
+        /// order without one shows sinDireccion.
         /// </summary>
         private void AgregarDireccion(RenderTreeBuilder builder, int secuencia, string sinDireccion)
         {
@@ -2831,11 +2830,9 @@ namespace Brimezo.Client.Pages.ordenes
             {
                 if (ProveedorEstado.Orden.Direccion != null)
                 {
-                    foreach (Brimezo.Shared.Models.Direccion direccion in ProveedorEstado.Orden.Cliente.Direccion)
-                    {
-                        DireccionParte1 = direccion.Calle + ",#" + direccion.Num_ext.ToString() + "," + direccion.Colonia;
-                        DireccionParte2 = direccion.Codigo_postal.ToString() + "," + direccion.Ciudad + "," + direccion.Estado;
-                    }
+                    Brimezo.Shared.Models.Direccion direccion = ProveedorEstado.Orden.Direccion;
+                    DireccionParte1 = direccion.Calle + ",#" + direccion.Num_ext.ToString() + "," + direccion.Colonia;
+                    DireccionParte2 = direccion.Codigo_postal.ToString() + "," + direccion.Ciudad + "," + direccion.Estado;
                     b.AddContent(0, DireccionParte1);
                     b.AddMarkupContent(1, "<br>");
                     b.AddContent(2, DireccionParte2);
