@@ -161,6 +161,22 @@ public class FormulariosTests(ServidorFixture servidor)
         Assert.Equal(40m, Assert.Single(app.Instance.Orden.Carrito.Articulos).PrecioSinImpuestos);
     }
 
+    /// <summary>The receivables page opens on the invoices its switch stands for: off, the received ones (which later
+    /// pages and searches under that switch list too).</summary>
+    [Fact]
+    public async Task LasCuentasPorCobrarAbrenConLasFacturasQueMarcaSuInterruptor()
+    {
+        var (http, rfc) = await EmpresaConRfcAsync();
+        await SubirFacturaAsync(http, "EMI", rfc, "XAXX010101000");
+        await SubirFacturaAsync(http, "REC", "XEXX010101000", rfc);
+        using var ctx = ServidorFixture.Paginas(http);
+        ctx.Services.AddScoped<IModalService, ModalService>();
+
+        var pagina = ctx.Render<CuentasXCobrar>();
+
+        pagina.WaitForAssertion(() => Assert.Equal(["REC"], pagina.FindAll("#facturas tr td:nth-child(7)").Select(x => x.TextContent)), TimeSpan.FromSeconds(30));
+    }
+
     /// <summary>The receivables page's file download: an invoice whose stored pdf is gone still downloads its xml.</summary>
     [Fact]
     public async Task LaDescargaDeUnaFacturaSinPdfBajaSuXml()

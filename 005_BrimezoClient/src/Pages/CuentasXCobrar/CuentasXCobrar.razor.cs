@@ -32,7 +32,7 @@ namespace Brimezo.Client.Pages.CuentasXCobrar;
 public partial class CuentasXCobrar
 {
     /// <summary>
-    /// Copied into checkbox_emisor after the first invoice load, and written back by CheckChanged
+    /// Copied into checkbox_emisor before the first invoice load, and written back by CheckChanged
     /// when the switch moves.
     /// </summary>
     [Parameter]
@@ -90,13 +90,13 @@ public partial class CuentasXCobrar
     private string TextoBusqueda;
 
     /// <summary>
-    /// Order matters here: GetXml runs while checkbox_emisor is still forced to true, so the first
-    /// page always requests filtro=True, and only afterwards is Filtro copied in. The summary loads
-    /// before the customers, so it is never scoped to a customer at this point.
+    /// Filtro is copied in before GetXml, so the first page, later paging and searches all use the
+    /// same switch value. The summary loads before the customers, so it is never scoped to a
+    /// customer at this point.
     /// </summary>
     protected override async Task OnInitializedAsync()
     {
-        checkbox_emisor = true;
+        checkbox_emisor = Filtro;
         StateHasChanged();
         await GetXml();
         await CargarPagosMensuales();
