@@ -196,9 +196,11 @@ public class FormulariosTests(ServidorFixture servidor)
     }
 
     /// <summary>The order's detail page shows the order's own delivery address (here a branch's, as the order form
-    /// offers them), whatever addresses its client has.</summary>
-    [Fact]
-    public async Task ElDetalleDeLaOrdenMuestraSuDireccionDeEntrega()
+    /// offers them), whatever addresses its client has, with or without an exterior number and postal code.</summary>
+    [Theory]
+    [InlineData("300", "20300", "Avenida Bodega,#300,Industrial")]
+    [InlineData(null, null, "Avenida Bodega,#,Industrial")]
+    public async Task ElDetalleDeLaOrdenMuestraSuDireccionDeEntrega(string? numero, string? codigoPostal, string muestra)
     {
         var (empresa, token) = await servidor.AdministradorAsync();
         var orden = new Orden
@@ -208,7 +210,7 @@ public class FormulariosTests(ServidorFixture servidor)
             MetododePago = new MetododePago { MetododePagoId = Guid.NewGuid(), ClaveMetodoPago = "PUE", Descripcion = "Pago en una sola exhibición" },
             Cliente = new Cliente { ClienteId = Guid.NewGuid(), InquilinoId = empresa, Nombre = "Cliente", Rfc = "XAXX010101000", Direccion =
                 [new Direccion { DireccionId = Guid.NewGuid(), InquilinoId = empresa, Calle = "Calle Uno", Num_ext = "1", Codigo_postal = "20000" }, new Direccion { DireccionId = Guid.NewGuid(), InquilinoId = empresa, Calle = "Calle Dos", Num_ext = "2", Codigo_postal = "20010" }] },
-            Direccion = new Direccion { DireccionId = Guid.NewGuid(), InquilinoId = empresa, Calle = "Avenida Bodega", Num_ext = "300", Colonia = "Industrial", Codigo_postal = "20300", Ciudad = "Jesús María", Estado = "Aguascalientes",
+            Direccion = new Direccion { DireccionId = Guid.NewGuid(), InquilinoId = empresa, Calle = "Avenida Bodega", Num_ext = numero, Colonia = "Industrial", Codigo_postal = codigoPostal, Ciudad = "Jesús María", Estado = "Aguascalientes",
                 Sucursal = new Sucursal { SucursalId = Guid.NewGuid(), InquilinoId = empresa, Nombre = "Bodega" } },
         };
         using (var alcance = servidor.Services.CreateScope())
@@ -223,7 +225,7 @@ public class FormulariosTests(ServidorFixture servidor)
 
         var pagina = ctx.Render<CascadingValue<ProveedorEstado>>(p => p.Add(x => x.Value, new ProveedorEstado()).AddChildContent<DetallesOrden>(d => d.Add(x => x.OrdenId, orden.OrdenId)));
 
-        pagina.WaitForAssertion(() => Assert.Contains("Avenida Bodega,#300,Industrial", pagina.Markup), TimeSpan.FromSeconds(30));
+        pagina.WaitForAssertion(() => Assert.Contains(muestra, pagina.Markup), TimeSpan.FromSeconds(30));
     }
 
     /// <summary>A company whose user stands for a client with an RFC of this test's own (the MongoDB stand-in keeps earlier

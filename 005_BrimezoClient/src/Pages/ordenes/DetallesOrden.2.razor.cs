@@ -2831,8 +2831,8 @@ namespace Brimezo.Client.Pages.ordenes
                 if (ProveedorEstado.Orden.Direccion != null)
                 {
                     Brimezo.Shared.Models.Direccion direccion = ProveedorEstado.Orden.Direccion;
-                    DireccionParte1 = direccion.Calle + ",#" + direccion.Num_ext.ToString() + "," + direccion.Colonia;
-                    DireccionParte2 = direccion.Codigo_postal.ToString() + "," + direccion.Ciudad + "," + direccion.Estado;
+                    DireccionParte1 = direccion.Calle + ",#" + direccion.Num_ext + "," + direccion.Colonia;
+                    DireccionParte2 = direccion.Codigo_postal + "," + direccion.Ciudad + "," + direccion.Estado;
                     b.AddContent(0, DireccionParte1);
                     b.AddMarkupContent(1, "<br>");
                     b.AddContent(2, DireccionParte2);
