@@ -1,4 +1,5 @@
 using Brimezo.Client.BrimezoBlazor.Componentes.AutoCompletar;
+using Brimezo.Client.BrimezoBlazor.Componentes.Input;
 using Brimezo.Client.BrimezoBlazor.Componentes.Modal;
 using Brimezo.Client.Helpers;
 using Brimezo.Client.Pages.carrito;
@@ -159,6 +160,27 @@ public class FormulariosTests(ServidorFixture servidor)
         await formulario.FindAll("button").Single(x => x.TextContent.Contains("Añadir")).ClickAsync(new());
 
         Assert.Equal(40m, Assert.Single(app.Instance.Orden.Carrito.Articulos).PrecioSinImpuestos);
+    }
+
+    /// <summary>The order form: a quantity that is not a whole number is refused when Añadir is pressed, and no line is
+    /// added.</summary>
+    [Fact]
+    public async Task UnaCantidadConDecimalesNoSeAgregaAlCarrito()
+    {
+        var (_, token) = await servidor.AdministradorAsync();
+        var http = servidor.CreateClient();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", token);
+        using var ctx = ServidorFixture.Paginas(http);
+        var cafe = new Producto { ProductoId = Guid.NewGuid(), Nombre = "Café", Precio_de_Venta_SinImpuesto = 35m, Precio_de_Venta = 35m };
+        var app = ctx.Render<ProveedorEstado>(p => p.AddChildContent<FormularioOrdenes>());
+        var formulario = app.FindComponent<FormularioOrdenes>();
+        await formulario.InvokeAsync(() => formulario.FindComponent<AutoCompletarTemplate<Producto>>().Instance.ValueChanged.InvokeAsync(cafe));
+
+        var cantidad = formulario.FindComponents<CampoTexto<string>>().Single(x => x.Instance.Value == "1");
+        await formulario.InvokeAsync(() => cantidad.Instance.ValueChanged.InvokeAsync("1.5"));
+        await formulario.FindAll("button").Single(x => x.TextContent.Contains("Añadir")).ClickAsync(new());
+
+        Assert.Empty(app.Instance.Orden.Carrito.Articulos);
     }
 
     /// <summary>The receivables page opens on the invoices its switch stands for: off, the received ones (which later
