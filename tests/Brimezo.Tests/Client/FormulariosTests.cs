@@ -26,7 +26,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using System.Net.Http.Json;
-using System.Text;
 
 namespace Brimezo.Tests.Client;
 
@@ -272,16 +271,7 @@ public class FormulariosTests(ServidorFixture servidor)
     private static async Task<Guid> SubirFacturaAsync(HttpClient http, string serie, string emisor, string receptor)
     {
         var uuid = Guid.NewGuid();
-        string xml = $"""
-            <?xml version="1.0" encoding="utf-8"?>
-            <cfdi:Comprobante xmlns:cfdi="http://www.sat.gob.mx/cfd/4" xmlns:tfd="http://www.sat.gob.mx/TimbreFiscalDigital" Version="4.0" Serie="{serie}" Folio="7" Fecha="2026-11-10T10:00:00" FormaPago="01" SubTotal="100.00" Moneda="MXN" Total="116.00" TipoDeComprobante="I" Exportacion="01" MetodoPago="PUE" LugarExpedicion="20000" NoCertificado="30001000000500003416" Sello="x" Certificado="x">
-              <cfdi:Emisor Rfc="{emisor}" Nombre="EMISOR" RegimenFiscal="601"/>
-              <cfdi:Receptor Rfc="{receptor}" Nombre="RECEPTOR" DomicilioFiscalReceptor="20000" RegimenFiscalReceptor="616" UsoCFDI="S01"/>
-              <cfdi:Conceptos><cfdi:Concepto ClaveProdServ="01010101" Cantidad="1" ClaveUnidad="H87" Descripcion="Servicio" ValorUnitario="100.00" Importe="100.00" ObjetoImp="01"/></cfdi:Conceptos>
-              <cfdi:Complemento><tfd:TimbreFiscalDigital Version="1.1" UUID="{uuid.ToString().ToUpperInvariant()}" FechaTimbrado="2026-11-10T10:01:00" RfcProvCertif="SAT970701NN3" SelloCFD="x" NoCertificadoSAT="30001000000500003456" SelloSAT="x"/></cfdi:Complemento>
-            </cfdi:Comprobante>
-            """;
-        var subida = await http.PostAsJsonAsync("api/Upload", new ArchivoMongo { NombreArchivo = "factura.xml", ArchivoEnBytes = Encoding.UTF8.GetBytes(xml) });
+        var subida = await http.PostAsJsonAsync("api/Upload", ServidorFixture.FacturaXml(serie, emisor, receptor, uuid.ToString().ToUpperInvariant()));
         Assert.True(subida.IsSuccessStatusCode, await subida.Content.ReadAsStringAsync());
         return uuid;
     }

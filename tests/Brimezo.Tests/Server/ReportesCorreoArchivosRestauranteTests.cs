@@ -99,16 +99,7 @@ public class ReportesCorreoArchivosRestauranteTests(ServidorFixture servidor)
         string rfc = string.Concat(Enumerable.Range(0, 3).Select(_ => (char)Random.Shared.Next('A', 'Z' + 1))) + "261110" + Guid.NewGuid().ToString("N")[..3].ToUpperInvariant();
         string uuid = Guid.NewGuid().ToString().ToUpperInvariant();
         await EnBaseAsync(db => { db.Conceptos.Add(new Concepto { ConceptoId = Guid.NewGuid(), InquilinoId = empresa, Tipo = TipoDeConcepto.RFC_EMISOR, Valor = rfc, Descripcion = "RFC", Activo = true }); return Task.CompletedTask; });
-        string xml = $"""
-            <?xml version="1.0" encoding="utf-8"?>
-            <cfdi:Comprobante xmlns:cfdi="http://www.sat.gob.mx/cfd/4" xmlns:tfd="http://www.sat.gob.mx/TimbreFiscalDigital" Version="4.0" Serie="A" Folio="7" Fecha="2026-11-10T10:00:00" FormaPago="01" SubTotal="100.00" Moneda="MXN" Total="116.00" TipoDeComprobante="I" Exportacion="01" MetodoPago="PUE" LugarExpedicion="20000" NoCertificado="30001000000500003416" Sello="x" Certificado="x">
-              <cfdi:Emisor Rfc="{rfc}" Nombre="EMPRESA DE PRUEBAS" RegimenFiscal="601"/>
-              <cfdi:Receptor Rfc="XAXX010101000" Nombre="PUBLICO EN GENERAL" DomicilioFiscalReceptor="20000" RegimenFiscalReceptor="616" UsoCFDI="S01"/>
-              <cfdi:Conceptos><cfdi:Concepto ClaveProdServ="01010101" Cantidad="1" ClaveUnidad="H87" Descripcion="Servicio" ValorUnitario="100.00" Importe="100.00" ObjetoImp="01"/></cfdi:Conceptos>
-              <cfdi:Complemento><tfd:TimbreFiscalDigital Version="1.1" UUID="{uuid}" FechaTimbrado="2026-11-10T10:01:00" RfcProvCertif="SAT970701NN3" SelloCFD="x" NoCertificadoSAT="30001000000500003456" SelloSAT="x"/></cfdi:Complemento>
-            </cfdi:Comprobante>
-            """;
-        Assert.True((await http.PostAsJsonAsync("api/Upload", new ArchivoMongo { NombreArchivo = "factura.xml", ArchivoEnBytes = Encoding.UTF8.GetBytes(xml) })).IsSuccessStatusCode);
+        Assert.True((await http.PostAsJsonAsync("api/Upload", ServidorFixture.FacturaXml("A", rfc, "XAXX010101000", uuid))).IsSuccessStatusCode);
 
         var reporte = await http.GetFromJsonAsync<MonthlyReportDTO>("api/MonthlyReport?month=11&year=2026");
         var factura = Assert.Single(reporte!.Invoices);
@@ -125,16 +116,7 @@ public class ReportesCorreoArchivosRestauranteTests(ServidorFixture servidor)
         var (_, http) = await ClienteAsync();
         var uuid = Guid.NewGuid();
         string rfc = "XYZ261110" + Guid.NewGuid().ToString("N")[..3].ToUpperInvariant();
-        string xml = $"""
-            <?xml version="1.0" encoding="utf-8"?>
-            <cfdi:Comprobante xmlns:cfdi="http://www.sat.gob.mx/cfd/4" xmlns:tfd="http://www.sat.gob.mx/TimbreFiscalDigital" Version="4.0" Serie="A" Folio="8" Fecha="2026-11-10T10:00:00" FormaPago="01" SubTotal="100.00" Moneda="MXN" Total="116.00" TipoDeComprobante="I" Exportacion="01" MetodoPago="PUE" LugarExpedicion="20000" NoCertificado="30001000000500003416" Sello="x" Certificado="x">
-              <cfdi:Emisor Rfc="{rfc}" Nombre="EMPRESA DE PRUEBAS" RegimenFiscal="601"/>
-              <cfdi:Receptor Rfc="XAXX010101000" Nombre="PUBLICO EN GENERAL" DomicilioFiscalReceptor="20000" RegimenFiscalReceptor="616" UsoCFDI="S01"/>
-              <cfdi:Conceptos><cfdi:Concepto ClaveProdServ="01010101" Cantidad="1" ClaveUnidad="H87" Descripcion="Servicio" ValorUnitario="100.00" Importe="100.00" ObjetoImp="01"/></cfdi:Conceptos>
-              <cfdi:Complemento><tfd:TimbreFiscalDigital Version="1.1" UUID="{uuid.ToString().ToUpperInvariant()}" FechaTimbrado="2026-11-10T10:01:00" RfcProvCertif="SAT970701NN3" SelloCFD="x" NoCertificadoSAT="30001000000500003456" SelloSAT="x"/></cfdi:Complemento>
-            </cfdi:Comprobante>
-            """;
-        var subida = await http.PostAsJsonAsync("api/Upload", new ArchivoMongo { NombreArchivo = "factura.xml", ArchivoEnBytes = Encoding.UTF8.GetBytes(xml) });
+        var subida = await http.PostAsJsonAsync("api/Upload", ServidorFixture.FacturaXml("A", rfc, "XAXX010101000", uuid.ToString().ToUpperInvariant()));
         var id = await subida.Content.ReadFromJsonAsync<Guid>();
 
         var biblioteca = await http.GetFromJsonAsync<PaginadorGenerico<ArchivoMongoDTO>>($"api/Archivos?pagina=1&buscar={uuid}");

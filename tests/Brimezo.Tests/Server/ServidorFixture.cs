@@ -5,6 +5,7 @@ using Brimezo.Client.Helpers;
 using Brimezo.Client.Repositorios;
 using Brimezo.Server;
 using Brimezo.Server.Contexts;
+using Brimezo.Shared.Models;
 using Brimezo.Shared.Models.Configuraciones;
 using Bunit;
 using Microsoft.AspNetCore.Mvc.Testing;
@@ -52,6 +53,21 @@ public sealed class ServidorFixture : WebApplicationFactory<Startup>
         ctx.Services.AddScoped<IMostrarMensaje, MostrarMensajes>();
         return ctx;
     }
+
+    /// <summary>The upload body (api/Upload) of a stamped CFDI 4.0 of 116.00 with the given series, RFCs and UUID.</summary>
+    public static ArchivoMongo FacturaXml(string serie, string emisor, string receptor, string uuid) => new()
+    {
+        NombreArchivo = "factura.xml",
+        ArchivoEnBytes = Encoding.UTF8.GetBytes($"""
+            <?xml version="1.0" encoding="utf-8"?>
+            <cfdi:Comprobante xmlns:cfdi="http://www.sat.gob.mx/cfd/4" xmlns:tfd="http://www.sat.gob.mx/TimbreFiscalDigital" Version="4.0" Serie="{serie}" Folio="7" Fecha="2026-11-10T10:00:00" FormaPago="01" SubTotal="100.00" Moneda="MXN" Total="116.00" TipoDeComprobante="I" Exportacion="01" MetodoPago="PUE" LugarExpedicion="20000" NoCertificado="30001000000500003416" Sello="x" Certificado="x">
+              <cfdi:Emisor Rfc="{emisor}" Nombre="EMISOR" RegimenFiscal="601"/>
+              <cfdi:Receptor Rfc="{receptor}" Nombre="RECEPTOR" DomicilioFiscalReceptor="20000" RegimenFiscalReceptor="616" UsoCFDI="S01"/>
+              <cfdi:Conceptos><cfdi:Concepto ClaveProdServ="01010101" Cantidad="1" ClaveUnidad="H87" Descripcion="Servicio" ValorUnitario="100.00" Importe="100.00" ObjetoImp="01"/></cfdi:Conceptos>
+              <cfdi:Complemento><tfd:TimbreFiscalDigital Version="1.1" UUID="{uuid}" FechaTimbrado="2026-11-10T10:01:00" RfcProvCertif="SAT970701NN3" SelloCFD="x" NoCertificadoSAT="30001000000500003456" SelloSAT="x"/></cfdi:Complemento>
+            </cfdi:Comprobante>
+            """),
+    };
 
     /// <summary>A company with an active user, and a bearer token for that user with the admin role in that company (as sign-in gives it).</summary>
     public async Task<(Guid Empresa, string Token)> AdministradorAsync()
