@@ -100,7 +100,6 @@ public partial class CuentasXCobrar
         StateHasChanged();
         await GetXml();
         await CargarPagosMensuales();
-        this.checkbox_emisor = Filtro;
         await CargarClientes();
         StateHasChanged();
     }
