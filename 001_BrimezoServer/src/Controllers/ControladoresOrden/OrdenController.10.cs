@@ -766,7 +766,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
 					context.Update(ordenesContraluz);
 				}
 				if (!teniaContratos)
-					context.Remove(new Poliza(GenerarPolizasDifeConCliente.GenerarPolizaOrdenCancelada(
+					context.Add(new Poliza(GenerarPolizasDifeConCliente.GenerarPolizaOrdenCancelada(
 						tpoliza: config.TipoPoliza,
 						cuenta: config.TipoPoliza == "Globales" ? config.Globales_CuentaContableIngresosPorProdyServ! : config.Netos_CuentaContableVentasServicios!,
 						ordencompra: orden.OrdenComprarFinal??string.Empty,
