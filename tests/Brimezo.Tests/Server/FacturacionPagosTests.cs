@@ -205,17 +205,21 @@ public class FacturacionPagosTests(ServidorFixture servidor)
             db.Conceptos.Add(new Concepto { ConceptoId = Guid.NewGuid(), InquilinoId = empresa, Tipo = tipo, Valor = "1", Descripcion = tipo.ToString(), Activo = true });
         await db.SaveChangesAsync();
 
-        Brimezo.Shared.Models.CFDI4.ComprobanteConcepto Concepto(string descripcion) => new() { ClaveProdServ = "43232408", ClaveUnidad = "E48", Cantidad = 1, Descripcion = descripcion, ValorUnitario = 100m, Importe = 100m };
-        var respuesta = await http.PostAsJsonAsync("api/Xml/GenerarOrden", new Brimezo.Shared.Models.CFDI4.Comprobante
+        Brimezo.Shared.Models.CFDI4.ComprobanteConcepto Concepto(string descripcion, decimal cantidad = 1) => new() { ClaveProdServ = "43232408", ClaveUnidad = "E48", Cantidad = cantidad, Descripcion = descripcion, ValorUnitario = 100m, Importe = 100m * cantidad };
+        Task<HttpResponseMessage> GenerarAsync(params Brimezo.Shared.Models.CFDI4.ComprobanteConcepto[] conceptos) => http.PostAsJsonAsync("api/Xml/GenerarOrden", new Brimezo.Shared.Models.CFDI4.Comprobante
         {
             Fecha = DateTime.Today, TipoDeComprobante = "I", MetodoPago = "PUE", Emisor = new() { Rfc = Rfc, Nombre = "ESCUELA KEMPER URGATE" }, Receptor = new() { Rfc = "XIA190128J61" },
-            Conceptos = [Concepto("Primero"), Concepto("Segundo"), Concepto("Tercero")],
+            Conceptos = conceptos,
             Complemento = [new() { TimbreFiscalDigital = new() { UUID = Guid.NewGuid().ToString() } }],
         });
+        var respuesta = await GenerarAsync(Concepto("Primero"), Concepto("Segundo"), Concepto("Tercero"));
         Assert.True(respuesta.IsSuccessStatusCode, await respuesta.Content.ReadAsStringAsync());
         var orden = (await respuesta.Content.ReadFromJsonAsync<Orden>())!.OrdenId;
         var articulos = await db.Ordenes.AsNoTracking().Where(x => x.OrdenId == orden).SelectMany(x => x.Carrito.Articulos).Select(x => x.Producto.Nombre).ToListAsync();
         Assert.Equal(["Primero", "Segundo", "Tercero"], articulos.Order());
+
+        // A line's quantity is a whole number: 2.5 kg is refused rather than saved as 2.
+        Assert.Equal(HttpStatusCode.BadRequest, (await GenerarAsync(Concepto("Harina", 2.5m))).StatusCode);
     }
 
     /// <summary>

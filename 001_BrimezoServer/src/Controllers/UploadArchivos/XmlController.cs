@@ -401,6 +401,9 @@ namespace Brimezo.Server.Controllers.UploadArchivos
             var clienteEmisor = new Cliente();
             var carrito = new Carrito();
 
+            if (Comp.Conceptos.Any(x => x.Cantidad != decimal.Truncate(x.Cantidad)))
+                return BadRequest("La orden solo admite cantidades enteras; la factura tiene conceptos con cantidad fraccionaria.");
+
             var idmetadataexitente = context.CFDImetadata.FirstOrDefault(x => x.ComprobanteId == Guid.Parse(Comp.Complemento.FirstOrDefault().TimbreFiscalDigital.UUID));
 
             if (idmetadataexitente != null)
