@@ -51,8 +51,8 @@ case "${1:-}" in
   servicios) servicios ;;
   servidor)
     servicios
-    dotnet build 001_BrimezoServer -v q -nologo -clp:ErrorsOnly
+    dotnet build Brimezo.Server -v q -nologo -clp:ErrorsOnly
     # The server was written for Mexican Spanish machines (dates such as 31/1/2021 are parsed in that culture).
-    cd 001_BrimezoServer && LANG=es_MX.UTF-8 ASPNETCORE_ENVIRONMENT="${ASPNETCORE_ENVIRONMENT:-Development}" exec dotnet bin/Debug/net10.0/Brimezo.Server.dll ;;
+    cd Brimezo.Server && LANG=es_MX.UTF-8 ASPNETCORE_ENVIRONMENT="${ASPNETCORE_ENVIRONMENT:-Development}" exec dotnet bin/Debug/net10.0/Brimezo.Server.dll ;;
   *) echo "usage: $0 servicios|servidor" >&2; exit 2 ;;
 esac

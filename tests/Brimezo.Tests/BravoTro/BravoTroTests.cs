@@ -79,9 +79,9 @@ public class BravoTroTests
     [Fact]
     public async Task PaquetesDelCompiladoSeInstalanYSeVerifican()
     {
-        // The Development bundle that 007's build writes beside BravoTro.exe, and the key BravoTro embeds.
+        // The Development bundle that BravoTro.Windows's build writes beside BravoTro.exe, and the key BravoTro embeds.
         var salida = new DirectoryInfo(AppContext.BaseDirectory);
-        var bravoTro = Path.Combine(salida.Parent.Parent.Parent.Parent.Parent.FullName, "007_BravoTroWindows");
+        var bravoTro = Path.Combine(salida.Parent.Parent.Parent.Parent.Parent.FullName, "BravoTro.Windows");
         var releases = Path.Combine(bravoTro, "bin", salida.Parent.Name, "net48", "releases");
         using var clave = RSA.Create(); clave.ImportFromPem(File.ReadAllText(Path.Combine(bravoTro, "Trust", "catalog-public.pem")));
         var catalogo = ReleaseCatalogVerifier.Verify(JsonSerializer.Deserialize<SignedCatalog>(File.ReadAllText(Path.Combine(releases, "catalog.json")), PolicyCodec.CreateOptions()),

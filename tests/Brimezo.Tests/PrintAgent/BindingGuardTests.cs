@@ -1,4 +1,4 @@
-// BindingGuard is linked from 004_Brimezo/src/PrintAgent/BindingGuard.cs: the print agent is a net48
+// BindingGuard is linked from Brimezo.PrintAgent/src/PrintAgent/BindingGuard.cs: the print agent is a net48
 // WinExe that xunit (net10.0) can't load.
 using Brimezo.PrintAgent;
 
