@@ -22,7 +22,7 @@ public partial class ConciliacionBancaria : ComponentBase
     private List<ComplementoPendienteDTO> Complementos = [];
     private bool CargandoComplementos = false;
     private string? CuentaSeleccionadaId;
-    // Repeat of the copy built in ConciliacionBancaria.2.razor.cs.
+    // Repeat of the copy built in ConciliacionBancaria.Render.razor.cs.
 #if false
     private List<Cliente> Clientes = [];
 #endif
@@ -46,7 +46,7 @@ public partial class ConciliacionBancaria : ComponentBase
     private string MotivoIgnorar = "";
     private bool ModalReglasVisible;
     private CuentasContables? CuentaContableForm;
-    // Repeat of the copy built in ConciliacionBancaria.2.razor.cs.
+    // Repeat of the copy built in ConciliacionBancaria.Render.razor.cs.
 #if false
     private List<CuentasContables> ListaCuentasContables = [];
 #endif

@@ -44,7 +44,7 @@ namespace Brimezo.Client.Pages.bancos
     {
         #region Estado
 
-        // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
+        // Repeat of the copy built in ConciliacionBancaria.ReglasYAsignacion.razor.cs.
 #if false
         /// <summary>
         /// Busy flags. Each one is raised before a request and lowered when it ends, and the render
@@ -113,7 +113,7 @@ namespace Brimezo.Client.Pages.bancos
 #if false
         private bool ModalReglasVisible = false;
 #endif
-        // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
+        // Repeat of the copy built in ConciliacionBancaria.ImportarYConciliar.razor.cs.
 #if false
         /// <summary>
         /// While true, the Depositos list and the deposit tab count leave out every deposit whose
@@ -121,7 +121,7 @@ namespace Brimezo.Client.Pages.bancos
         /// </summary>
         private bool SoloPendientes = true;
 #endif
-        // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
+        // Repeat of the copy built in ConciliacionBancaria.ReglasYAsignacion.razor.cs.
 #if false
         /// <summary>
         /// Active tab key. BuildRenderTree and CambiarTab compare it with the literals depositos,
@@ -138,7 +138,7 @@ namespace Brimezo.Client.Pages.bancos
         private EventCallback<bool> CambiarBotonGuardar;
         private EventCallback<EventCallback<object>> GuardarClick;
 
-        // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
+        // Repeat of the copy built in ConciliacionBancaria.ReglasYAsignacion.razor.cs.
 #if false
         private List<CuentasBancarias> Cuentas = [];
 #endif
@@ -151,7 +151,7 @@ namespace Brimezo.Client.Pages.bancos
         private string CuentaSeleccionadaId = string.Empty;
 #endif
 
-        // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
+        // Repeat of the copy built in ConciliacionBancaria.ImportarYConciliar.razor.cs.
 #if false
         private List<ImportacionResumenDTO> Importaciones = [];
 #endif
@@ -163,7 +163,7 @@ namespace Brimezo.Client.Pages.bancos
         /// </summary>
         private string ImportacionSeleccionadaId = string.Empty;
 #endif
-        // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
+        // Repeat of the copy built in ConciliacionBancaria.ImportarYConciliar.razor.cs.
 #if false
         /// <summary>
         /// Looked up again on every access, but it returns the very object stored in Importaciones.
@@ -188,7 +188,7 @@ namespace Brimezo.Client.Pages.bancos
         private string ArchivoNombre = string.Empty;
 #endif
 
-        // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
+        // Repeat of the copy built in ConciliacionBancaria.ReglasYAsignacion.razor.cs.
 #if false
         /// <summary>
         /// All movements of the selected import, deposits and withdrawals together. Depositos,
@@ -197,7 +197,7 @@ namespace Brimezo.Client.Pages.bancos
         /// </summary>
         private List<MovimientoBancarioDTO> Movimientos = [];
 #endif
-        // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
+        // Repeat of the copy built in ConciliacionBancaria.ImportarYConciliar.razor.cs.
 #if false
         /// <summary>
         /// Builds a fresh list on every access, so each render and each Count call filters
@@ -210,7 +210,7 @@ namespace Brimezo.Client.Pages.bancos
             .Where(x => !SoloPendientes || x.Estado == EstadoMovimientoBancario.Pendiente)
             .ToList();
 #endif
-        // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
+        // Repeat of the copy built in ConciliacionBancaria.ImportarYConciliar.razor.cs.
 #if false
         /// <summary>
         /// Withdrawals ignore SoloPendientes, so ignored and classified ones stay listed and can be
@@ -234,20 +234,20 @@ namespace Brimezo.Client.Pages.bancos
 #endif
 
         // Ids de pagos/movimientos que se están tocando en este momento (evita dobles clics).
-        // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
+        // Repeat of the copy built in ConciliacionBancaria.ReglasYAsignacion.razor.cs.
 #if false
         private readonly HashSet<long> Procesando = [];
 #endif
 
         // Sugerencias automáticas
-        // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
+        // Repeat of the copy built in ConciliacionBancaria.ImportarYConciliar.razor.cs.
 #if false
         private IEnumerable<MovimientoBancarioDTO> DepositosPendientes => Movimientos
             .Where(x => x.TipoMovimiento == TipoMovimientoBancario.Deposito
                      && x.Estado == EstadoMovimientoBancario.Pendiente);
 #endif
 
-        // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
+        // Repeat of the copy built in ConciliacionBancaria.ImportarYConciliar.razor.cs.
 #if false
         /// <summary>
         /// A movement counts as an automatic suggestion when it has a suggested payment id and its
@@ -273,7 +273,7 @@ namespace Brimezo.Client.Pages.bancos
 #if false
         private Cliente? ClienteAsignar;
 #endif
-        // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
+        // Repeat of the copy built in ConciliacionBancaria.ReglasYAsignacion.razor.cs.
 #if false
         /// <summary>
         /// Rows shown in the assign modal. The list instance is readonly and is cleared and
@@ -281,7 +281,7 @@ namespace Brimezo.Client.Pages.bancos
         /// </summary>
         private readonly List<DocumentoAsignable> DocumentosAsignar = [];
 #endif
-        // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
+        // Repeat of the copy built in ConciliacionBancaria.ImportarYConciliar.razor.cs.
 #if false
         /// <summary>
         /// Only checked rows count toward the total, so an unchecked row adds nothing whatever its
@@ -289,7 +289,7 @@ namespace Brimezo.Client.Pages.bancos
         /// </summary>
         private decimal TotalAsignado => DocumentosAsignar.Where(x => x.Incluir).Sum(x => x.Importe);
 #endif
-        // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
+        // Repeat of the copy built in ConciliacionBancaria.ImportarYConciliar.razor.cs.
 #if false
         /// <summary>
         /// Deposit amount minus the assigned total, with a missing deposit read as zero. Example: a
@@ -315,11 +315,11 @@ namespace Brimezo.Client.Pages.bancos
 #endif
 
         // Reglas de clasificación automática.
-        // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
+        // Repeat of the copy built in ConciliacionBancaria.ReglasYAsignacion.razor.cs.
 #if false
         private List<ReglaClasificacionDTO>? Reglas;
 #endif
-        // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
+        // Repeat of the copy built in ConciliacionBancaria.ImportarYConciliar.razor.cs.
 #if false
         /// <summary>
         /// A single form object serves for both create and edit. NuevaRegla and EditarRegla
@@ -327,7 +327,7 @@ namespace Brimezo.Client.Pages.bancos
         /// </summary>
         private readonly ReglaClasificacionDTO ReglaForm = new ReglaClasificacionDTO();
 #endif
-        // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
+        // Repeat of the copy built in ConciliacionBancaria.ImportarYConciliar.razor.cs.
 #if false
         /// <summary>
         /// Rule scope kept as an int so the select can bind to it. GuardarRegla casts it to
@@ -353,7 +353,7 @@ namespace Brimezo.Client.Pages.bancos
 
         #region Ciclo de vida
 
-        // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
+        // Repeat of the copy built in ConciliacionBancaria.ImportarYConciliar.razor.cs.
 #if false
         /// <summary>
         /// Loads the accounts, preselects the first one, clears the global loading flag and then
@@ -384,7 +384,7 @@ namespace Brimezo.Client.Pages.bancos
         }
 #endif
 
-        // Loading built in ConciliacionBancaria.3.razor.cs (CargarImportaciones).
+        // Loading built in ConciliacionBancaria.ImportarYConciliar.razor.cs (CargarImportaciones).
 #if false
         /// <summary>
         /// Replaces the import list for an account, selects its first entry and drops any pending
@@ -418,7 +418,7 @@ namespace Brimezo.Client.Pages.bancos
         }
 #endif
 
-        // Loading built in ConciliacionBancaria.3.razor.cs (CargarMovimientos).
+        // Loading built in ConciliacionBancaria.ImportarYConciliar.razor.cs (CargarMovimientos).
 #if false
         /// <summary>
         /// Loads the movements and then the complements of the selected import, one after the
@@ -452,7 +452,7 @@ namespace Brimezo.Client.Pages.bancos
 
         #region Importación de archivo
 
-        // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
+        // Repeat of the copy built in ConciliacionBancaria.ImportarYConciliar.razor.cs.
 #if false
         /// <summary>
         /// Handler of the account select. An empty or invalid option value leaves the previous
@@ -468,7 +468,7 @@ namespace Brimezo.Client.Pages.bancos
         }
 #endif
 
-        // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
+        // Repeat of the copy built in ConciliacionBancaria.ImportarYConciliar.razor.cs.
 #if false
         /// <summary>
         /// Handler of the import select. It clears the preview and the old summary, starts the
@@ -485,7 +485,7 @@ namespace Brimezo.Client.Pages.bancos
         }
 #endif
 
-        // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
+        // Repeat of the copy built in ConciliacionBancaria.ImportarYConciliar.razor.cs.
 #if false
         /// <summary>
         /// Carga de archivo en DOS PASOS (como en otros módulos): primero muestra una vista previa
@@ -569,7 +569,7 @@ namespace Brimezo.Client.Pages.bancos
         }
 #endif
 
-        // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
+        // Repeat of the copy built in ConciliacionBancaria.ImportarYConciliar.razor.cs.
 #if false
         /// <summary>
         /// Second step of the upload. It posts the preview object held in memory to the confirm
@@ -623,7 +623,7 @@ namespace Brimezo.Client.Pages.bancos
         }
 #endif
 
-        // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
+        // Repeat of the copy built in ConciliacionBancaria.ImportarYConciliar.razor.cs.
 #if false
         private void CancelarPreview()
         {
@@ -632,7 +632,7 @@ namespace Brimezo.Client.Pages.bancos
         }
 #endif
 
-        // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
+        // Repeat of the copy built in ConciliacionBancaria.ReglasYAsignacion.razor.cs.
 #if false
         /// <summary>
         /// Creates the accounting entries for the import's pending policies. The count comes from
@@ -688,7 +688,7 @@ namespace Brimezo.Client.Pages.bancos
         }
 #endif
 
-        // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
+        // Repeat of the copy built in ConciliacionBancaria.ReglasYAsignacion.razor.cs.
 #if false
         /// <summary>
         /// Runs the classification rules on the selected import. With a reglaId the URL carries
@@ -737,7 +737,7 @@ namespace Brimezo.Client.Pages.bancos
         }
 #endif
 
-        // Conciliation built in ConciliacionBancaria.3.razor.cs (ConciliarConPago).
+        // Conciliation built in ConciliacionBancaria.ImportarYConciliar.razor.cs (ConciliarConPago).
 #if false
         /// <summary>
         /// Confirms a single row that has a suggested payment; a movement without one is skipped.
@@ -753,7 +753,7 @@ namespace Brimezo.Client.Pages.bancos
         }
 #endif
 
-        // Conciliation built in ConciliacionBancaria.3.razor.cs (ConciliarConPago).
+        // Conciliation built in ConciliacionBancaria.ImportarYConciliar.razor.cs (ConciliarConPago).
 #if false
         /// <summary>comitea una conciliación (desde el botón directo o desde el diálogo de asignar).</summary>
         private async Task<bool> Conciliar(MovimientoBancarioDTO movimiento, long pagoId)
@@ -803,7 +803,7 @@ namespace Brimezo.Client.Pages.bancos
         }
 #endif
 
-        // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
+        // Repeat of the copy built in ConciliacionBancaria.ReglasYAsignacion.razor.cs.
 #if false
         /// <summary>
         /// Sends the ignore request for the movement chosen in the modal. A blank reason becomes
@@ -849,7 +849,7 @@ namespace Brimezo.Client.Pages.bancos
         }
 #endif
 
-        // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
+        // Repeat of the copy built in ConciliacionBancaria.ImportarYConciliar.razor.cs.
 #if false
         /// <summary>
         /// Returns a movement to Pendiente. The counters move out of its current state before
@@ -883,7 +883,7 @@ namespace Brimezo.Client.Pages.bancos
         }
 #endif
 
-        // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
+        // Repeat of the copy built in ConciliacionBancaria.ImportarYConciliar.razor.cs.
 #if false
         /// <summary>
         /// Deletes the selected import after a confirmation that names its file and movement count.
@@ -933,7 +933,7 @@ namespace Brimezo.Client.Pages.bancos
 
         #region Reglas de clasificación automática
 
-        // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
+        // Repeat of the copy built in ConciliacionBancaria.ImportarYConciliar.razor.cs.
 #if false
         /// <summary>
         /// Opens the rule modal with a blank form. Rules and the chart of accounts are fetched only
@@ -959,7 +959,7 @@ namespace Brimezo.Client.Pages.bancos
         }
 #endif
 
-        // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
+        // Repeat of the copy built in ConciliacionBancaria.ImportarYConciliar.razor.cs.
 #if false
         /// <summary>
         /// Resets the shared form to a new rule: no id (so GuardarRegla will POST), empty pattern,
@@ -979,7 +979,7 @@ namespace Brimezo.Client.Pages.bancos
         }
 #endif
 
-        // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
+        // Repeat of the copy built in ConciliacionBancaria.ReglasYAsignacion.razor.cs.
 #if false
         /// <summary>
         /// Copies a listed rule into the form instead of binding to it, so edits reach the list
@@ -1003,7 +1003,7 @@ namespace Brimezo.Client.Pages.bancos
         }
 #endif
 
-        // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
+        // Repeat of the copy built in ConciliacionBancaria.ReglasYAsignacion.razor.cs.
 #if false
         /// <summary>
         /// Checks the pattern and, for account rules, the chosen account. It then POSTs a new rule
@@ -1061,7 +1061,7 @@ namespace Brimezo.Client.Pages.bancos
         }
 #endif
 
-        // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
+        // Repeat of the copy built in ConciliacionBancaria.ReglasYAsignacion.razor.cs.
 #if false
         /// <summary>
         /// Asks first, then deletes by id and reloads the rule list. A non-success status is
@@ -1091,7 +1091,7 @@ namespace Brimezo.Client.Pages.bancos
         }
 #endif
 
-        // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
+        // Repeat of the copy built in ConciliacionBancaria.ImportarYConciliar.razor.cs.
 #if false
         /// <summary>
         /// Only hides the modal. The form, the rules and the chart stay loaded for the next
@@ -1108,7 +1108,7 @@ namespace Brimezo.Client.Pages.bancos
 
         #region Resumen de conciliación
 
-        // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
+        // Repeat of the copy built in ConciliacionBancaria.ImportarYConciliar.razor.cs.
 #if false
         /// <summary>
         /// Switches tab. The summary reload is not awaited, while complements are awaited, so the
@@ -1130,7 +1130,7 @@ namespace Brimezo.Client.Pages.bancos
         }
 #endif
 
-        // Loading built in ConciliacionBancaria.3.razor.cs (CargarComplementos).
+        // Loading built in ConciliacionBancaria.ImportarYConciliar.razor.cs (CargarComplementos).
 #if false
         /// <summary>
         /// Reloads the complements of the selected import. The finally lowers the flag even when
@@ -1157,7 +1157,7 @@ namespace Brimezo.Client.Pages.bancos
         }
 #endif
 
-        // Loading built in ConciliacionBancaria.3.razor.cs (CargarResumenDetalle).
+        // Loading built in ConciliacionBancaria.ImportarYConciliar.razor.cs (CargarResumenDetalle).
 #if false
         /// <summary>
         /// Loads the summary of the selected import, or passes null when no import id parses.
@@ -1187,7 +1187,7 @@ namespace Brimezo.Client.Pages.bancos
         }
 #endif
 
-        // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
+        // Repeat of the copy built in ConciliacionBancaria.ImportarYConciliar.razor.cs.
 #if false
         /// <summary>
         /// Selecciona una importación desde la vista de resumen y regresa al tab de depósitos.
@@ -1208,7 +1208,7 @@ namespace Brimezo.Client.Pages.bancos
 
         #region Acciones masivas
 
-        // Repeat of the copy built in ConciliacionBancaria.3.razor.cs.
+        // Repeat of the copy built in ConciliacionBancaria.ImportarYConciliar.razor.cs.
 #if false
         /// <summary>
         /// Concilia en lote todas las sugerencias de confianza alta que sigan pendientes.
@@ -1250,7 +1250,7 @@ namespace Brimezo.Client.Pages.bancos
         }
 #endif
 
-        // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
+        // Repeat of the copy built in ConciliacionBancaria.ReglasYAsignacion.razor.cs.
 #if false
         /// <summary>Marca como ignorados todos los retiros todavía pendientes (uno por uno, cada item
         /// usa su propio ignorar/log para quedar trazado).</summary>
@@ -1304,7 +1304,7 @@ namespace Brimezo.Client.Pages.bancos
 
         #region Diálogo de asignar
 
-        // Assignment dialog built in ConciliacionBancaria.6.razor.cs (modalAsignarOpenClick).
+        // Assignment dialog built in ConciliacionBancaria.AbrirAsignar.razor.cs (modalAsignarOpenClick).
 #if false
         /// <summary>
         /// Prepares the assign modal for one deposit. It sets the movement, clears any earlier
@@ -1322,7 +1322,7 @@ namespace Brimezo.Client.Pages.bancos
         }
 #endif
 
-        // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
+        // Repeat of the copy built in ConciliacionBancaria.ReglasYAsignacion.razor.cs.
 #if false
         /// <summary>Al elegir un cliente se precarga la lista de facturas/órdenes con saldo a la mano.</summary>
         private async Task ClienteAsignarCambiado(Cliente? cliente)
@@ -1363,7 +1363,7 @@ namespace Brimezo.Client.Pages.bancos
         }
 #endif
 
-        // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
+        // Repeat of the copy built in ConciliacionBancaria.ReglasYAsignacion.razor.cs.
 #if false
         /// <summary>
         /// Unchecking zeroes the amount. Checking a row whose amount is zero fills in its whole
@@ -1386,7 +1386,7 @@ namespace Brimezo.Client.Pages.bancos
         }
 #endif
 
-        // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
+        // Repeat of the copy built in ConciliacionBancaria.ReglasYAsignacion.razor.cs.
 #if false
         /// <summary>
         /// Creates a payment from the checked rows that have a positive amount and conciliates the
@@ -1456,7 +1456,7 @@ namespace Brimezo.Client.Pages.bancos
         }
 #endif
 
-        // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
+        // Repeat of the copy built in ConciliacionBancaria.ReglasYAsignacion.razor.cs.
 #if false
         /// <summary>
         /// Hides the assign modal and drops its movement and rows. The chosen customer and the
@@ -1472,7 +1472,7 @@ namespace Brimezo.Client.Pages.bancos
         }
 #endif
 
-        // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
+        // Repeat of the copy built in ConciliacionBancaria.ReglasYAsignacion.razor.cs.
 #if false
         /// <summary>
         /// Opens the ignore modal with an empty reason. No request is made until ConfirmarIgnorar
@@ -1486,7 +1486,7 @@ namespace Brimezo.Client.Pages.bancos
         }
 #endif
 
-        // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
+        // Repeat of the copy built in ConciliacionBancaria.ReglasYAsignacion.razor.cs.
 #if false
         private void CerrarIgnorar()
         {
@@ -1500,7 +1500,7 @@ namespace Brimezo.Client.Pages.bancos
 
         #region Helpers
 
-        // In-memory update of the excluded Conciliar; ConciliacionBancaria.3.razor.cs reloads instead (RefrescarTodo).
+        // In-memory update of the excluded Conciliar; ConciliacionBancaria.ImportarYConciliar.razor.cs reloads instead (RefrescarTodo).
 #if false
         /// <summary>Reemplaza el movimiento de la lista por el que devolvió el servidor.</summary>
         private void ReemplazarEnMemoria(MovimientoBancarioDTO? actualizado)
@@ -1519,7 +1519,7 @@ namespace Brimezo.Client.Pages.bancos
         }
 #endif
 
-        // In-memory update of the excluded Conciliar; ConciliacionBancaria.3.razor.cs reloads instead (RefrescarTodo).
+        // In-memory update of the excluded Conciliar; ConciliacionBancaria.ImportarYConciliar.razor.cs reloads instead (RefrescarTodo).
 #if false
         /// <summary>
         /// Keeps the selected import's counters in step with one state change without asking the
@@ -1582,7 +1582,7 @@ namespace Brimezo.Client.Pages.bancos
         }
 #endif
 
-        // In-memory update of the excluded Conciliar; ConciliacionBancaria.3.razor.cs reloads instead (RefrescarTodo).
+        // In-memory update of the excluded Conciliar; ConciliacionBancaria.ImportarYConciliar.razor.cs reloads instead (RefrescarTodo).
 #if false
         /// <summary>
         /// Copies only these fields. Everything else on the row, such as the suggested payment and
@@ -1604,7 +1604,7 @@ namespace Brimezo.Client.Pages.bancos
         }
 #endif
 
-        // Confidence badge built in ConciliacionBancaria.4.razor.cs (ConfianzaBadge).
+        // Confidence badge built in ConciliacionBancaria.ReglasYAsignacion.razor.cs (ConfianzaBadge).
 #if false
         /// <summary>
         /// Marca de confianza de la sugerencia automática: bolita de color con el detalle del motivo
@@ -1647,7 +1647,7 @@ namespace Brimezo.Client.Pages.bancos
         }
 #endif
 
-        // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
+        // Repeat of the copy built in ConciliacionBancaria.ReglasYAsignacion.razor.cs.
 #if false
         /// <summary>Chips con las señales detectadas: RFC, cuenta y folio encontrado en el concepto.</summary>
         private static MarkupString SenalesChips(MovimientoBancarioDTO mov)
@@ -1679,7 +1679,7 @@ namespace Brimezo.Client.Pages.bancos
         }
 #endif
 
-        // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
+        // Repeat of the copy built in ConciliacionBancaria.ReglasYAsignacion.razor.cs.
 #if false
         /// <summary>
         /// Joins the document type label, its number (empty when null) and the date with an
@@ -1692,7 +1692,7 @@ namespace Brimezo.Client.Pages.bancos
         }
 #endif
 
-        // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
+        // Repeat of the copy built in ConciliacionBancaria.ReglasYAsignacion.razor.cs.
 #if false
         /// <summary>
         /// Any value other than SoloDepositos and SoloRetiros reads as deposits and withdrawals.
@@ -1705,7 +1705,7 @@ namespace Brimezo.Client.Pages.bancos
         };
 #endif
 
-        // Repeat of the copy built in ConciliacionBancaria.4.razor.cs.
+        // Repeat of the copy built in ConciliacionBancaria.ReglasYAsignacion.razor.cs.
 #if false
         /// <summary>
         /// Example: a 75-character concept with max 70 returns its first 70 characters plus an
@@ -1715,7 +1715,7 @@ namespace Brimezo.Client.Pages.bancos
             valor.Length <= max ? valor : valor[..max] + "…";
 #endif
 
-        // Repeat of the copy built in ConciliacionBancaria.5.razor.cs.
+        // Repeat of the copy built in ConciliacionBancaria.TablaDepositos.razor.cs.
 #if false
         /// <summary>
         /// Documento que se puede asignar a un depósito: pago pendiente o factura/orden con saldo.
