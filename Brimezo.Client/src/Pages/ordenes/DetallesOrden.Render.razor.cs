@@ -71,7 +71,7 @@ namespace Brimezo.Client.Pages.ordenes
         /// </summary>
         bool Ver_Contratos = false;
 #endif
-        // Repeat of the copy built in DetallesOrden.3.razor.cs.
+        // Repeat of the copy built in DetallesOrden.Acciones.razor.cs.
 #if false
         /// <summary>
         /// Close handler passed to the conciliation modal. It only hides the modal, so
@@ -95,7 +95,7 @@ namespace Brimezo.Client.Pages.ordenes
         /// Facturar lets the call through. Facturar clears it again once it is past that check.
         /// </summary>
         bool confirmarUsoCfdi = false;
-        // Repeat of the copy built in DetallesOrden.4.razor.cs.
+        // Repeat of the copy built in DetallesOrden.ContratosYCancelacion.razor.cs.
 #if false
         /// <summary>
         /// Bound to the select in the CFDI-use modal, whose only options are G03 and G01. G03 is
@@ -124,7 +124,7 @@ namespace Brimezo.Client.Pages.ordenes
             StateHasChanged();
         }
 
-        // Repeat of the copy built in DetallesOrden.3.razor.cs.
+        // Repeat of the copy built in DetallesOrden.Acciones.razor.cs.
 #if false
         /// <summary>
         /// Close callback for the CFDI-use modal. The bool coming from ModalContent is ignored, and
@@ -138,7 +138,7 @@ namespace Brimezo.Client.Pages.ordenes
         }
 #endif
 
-        // Repeat of the copy built in DetallesOrden.3.razor.cs.
+        // Repeat of the copy built in DetallesOrden.Acciones.razor.cs.
 #if false
         /// <summary>
         /// OK handler of the CFDI-use modal. The confirmation flag is raised first so Facturar
@@ -157,7 +157,7 @@ namespace Brimezo.Client.Pages.ordenes
         }
 #endif
 
-        // Menu handler built in DetallesOrden.3.razor.cs (Facturar).
+        // Menu handler built in DetallesOrden.Acciones.razor.cs (Facturar).
 #if false
         /// <summary>
         /// Handler of the Facturar menu option. It invoices with whatever usage is currently
@@ -178,7 +178,7 @@ namespace Brimezo.Client.Pages.ordenes
         /// </summary>
         bool Vermodalconciliacion = false;
 #endif
-        // Repeat of the copy built in DetallesOrden.4.razor.cs.
+        // Repeat of the copy built in DetallesOrden.ContratosYCancelacion.razor.cs.
 #if false
         /// <summary>
         /// Whole contract catalogue, loaded on the first render from api/contratos/List and passed
@@ -186,7 +186,7 @@ namespace Brimezo.Client.Pages.ordenes
         /// </summary>
         List<Contrato> ListaContratos = new List<Contrato>();
 #endif
-        // Repeat of the copy built in DetallesOrden.4.razor.cs.
+        // Repeat of the copy built in DetallesOrden.ContratosYCancelacion.razor.cs.
 #if false
         /// <summary>
         /// Contracts picked in the conciliation modal, each wrapped as a ContratoOrden tied to the
@@ -195,7 +195,7 @@ namespace Brimezo.Client.Pages.ordenes
         /// </summary>
         List<ContratoOrden>ContratosSeleccionados= new List<ContratoOrden>();
 #endif
-        // Repeat of the copy built in DetallesOrden.3.razor.cs.
+        // Repeat of the copy built in DetallesOrden.Acciones.razor.cs.
 #if false
         /// <summary>
         /// Current value of the Select2 picker. AgregarContratos copies it into the selection and
@@ -203,7 +203,7 @@ namespace Brimezo.Client.Pages.ordenes
         /// </summary>
         Contrato ContratoSeleccionado=new Contrato();
 #endif
-        // Repeat of the copy built in DetallesOrden.3.razor.cs.
+        // Repeat of the copy built in DetallesOrden.Acciones.razor.cs.
 #if false
         /// <summary>
         /// Calls actualizarprovedor, then opens the conciliation modal on every device type except
@@ -220,7 +220,7 @@ namespace Brimezo.Client.Pages.ordenes
 #endif
 
 
-        // Repeat of the copy built in DetallesOrden.4.razor.cs.
+        // Repeat of the copy built in DetallesOrden.ContratosYCancelacion.razor.cs.
 #if false
         private async Task CrearConciliacion()
         {
@@ -235,7 +235,7 @@ namespace Brimezo.Client.Pages.ordenes
         }
 #endif
 
-        // Repeat of the copy built in DetallesOrden.3.razor.cs.
+        // Repeat of the copy built in DetallesOrden.Acciones.razor.cs.
 #if false
         /// <summary>
         /// Appends the picked contract to the selection, recomputes the totals and then clears the
@@ -257,7 +257,7 @@ namespace Brimezo.Client.Pages.ordenes
         }
 #endif
 
-        // Repeat of the copy built in DetallesOrden.4.razor.cs.
+        // Repeat of the copy built in DetallesOrden.ContratosYCancelacion.razor.cs.
 #if false
         /// <summary>
         /// Removes the exact ContratoOrden instance drawn in the table row, matched by reference,
@@ -270,7 +270,7 @@ namespace Brimezo.Client.Pages.ordenes
         }
 #endif
 
-        // Contract selection is saved by the copy built in DetallesOrden.4.razor.cs (CrearConciliacion).
+        // Contract selection is saved by the copy built in DetallesOrden.ContratosYCancelacion.razor.cs (CrearConciliacion).
 #if false
         /// <summary>
         /// Sets SubTotal to the sum of each selected contract's Importe and Total to SubTotal plus
@@ -296,7 +296,7 @@ namespace Brimezo.Client.Pages.ordenes
             Total =SubTotal + (SubTotal * IvaActual);
         }
 #endif
-        // Contract selection is saved by the copy built in DetallesOrden.4.razor.cs (CrearConciliacion).
+        // Contract selection is saved by the copy built in DetallesOrden.ContratosYCancelacion.razor.cs (CrearConciliacion).
 #if false
         /// <summary>
         /// Fetches the order's cart again from the API and adds one printable DatosAdicionales
@@ -364,7 +364,7 @@ namespace Brimezo.Client.Pages.ordenes
         private Brimezo.Shared.DTOs.RecongelarImpuestosResultadoDTO RetasarPreview;
 #endif
 
-        // Repeat of the copy built in DetallesOrden.3.razor.cs.
+        // Repeat of the copy built in DetallesOrden.Acciones.razor.cs.
 #if false
         /// <summary>
         /// Shows the modal before the request so the loading text appears at once. It then asks for
@@ -381,7 +381,7 @@ namespace Brimezo.Client.Pages.ordenes
         }
 #endif
 
-        // Repeat of the copy built in DetallesOrden.3.razor.cs.
+        // Repeat of the copy built in DetallesOrden.Acciones.razor.cs.
 #if false
         /// <summary>
         /// The preview is cleared as well, so the next opening shows the loading text until new
@@ -395,7 +395,7 @@ namespace Brimezo.Client.Pages.ordenes
         }
 #endif
 
-        // Repeat of the copy built in DetallesOrden.3.razor.cs.
+        // Repeat of the copy built in DetallesOrden.Acciones.razor.cs.
 #if false
         /// <summary>
         /// Calls the same endpoint with aplicar=true and then reloads the order, so its totals and
@@ -423,11 +423,11 @@ namespace Brimezo.Client.Pages.ordenes
         }
 #endif
 
-        // Repeat of the copy built in DetallesOrden.4.razor.cs.
+        // Repeat of the copy built in DetallesOrden.ContratosYCancelacion.razor.cs.
 #if false
         List<Contrato> ListaContratosdelaOrden= new List<Contrato>();
 #endif
-        // Loading built in DetallesOrden.3.razor.cs (OnParametersSetAsync, CargarDetalleOrden).
+        // Loading built in DetallesOrden.Acciones.razor.cs (OnParametersSetAsync, CargarDetalleOrden).
 #if false
         /// <summary>
         /// Loading happens here rather than in an initialisation method, so the page first renders
@@ -512,7 +512,7 @@ namespace Brimezo.Client.Pages.ordenes
 #endif
 
 
-        // Repeat of the copy built in DetallesOrden.3.razor.cs.
+        // Repeat of the copy built in DetallesOrden.Acciones.razor.cs.
 #if false
         /// <summary>
         /// True only for a non-null order in the Compra modality. It chooses between the
@@ -532,7 +532,7 @@ namespace Brimezo.Client.Pages.ordenes
         double temp;
 #endif
 
-        // Reload built in DetallesOrden.3.razor.cs (CargarDetalleOrden).
+        // Reload built in DetallesOrden.Acciones.razor.cs (CargarDetalleOrden).
 #if false
         /// <summary>
         /// Reloads the order into ProveedorEstado.Orden, derives CostoPorDiaEntrega, and loads the
@@ -641,7 +641,7 @@ namespace Brimezo.Client.Pages.ordenes
 #endif
 
 
-        // Payments built in DetallesOrden.3.razor.cs (DetallesParaPago, FacturarPagos).
+        // Payments built in DetallesOrden.Acciones.razor.cs (DetallesParaPago, FacturarPagos).
 #if false
         /// <summary>
         /// Calls actualizarprovedor, then sets VerError from OrdenPagada, with a message for each
@@ -686,7 +686,7 @@ namespace Brimezo.Client.Pages.ordenes
         }
 #endif
 
-        // Invoicing built in DetallesOrden.3.razor.cs (Facturar, IniciarFacturacion).
+        // Invoicing built in DetallesOrden.Acciones.razor.cs (Facturar, IniciarFacturacion).
 #if false
         /// <summary>
         /// Checks the prerequisites and hands off to one of four CFDI generators chosen by client
@@ -860,7 +860,7 @@ namespace Brimezo.Client.Pages.ordenes
 
 
 
-        // Repeat of the copy built in DetallesOrden.3.razor.cs.
+        // Repeat of the copy built in DetallesOrden.Acciones.razor.cs.
 #if false
         /// <summary>
         /// Shows the loading state and moves to the payment page for the given order. The page is
@@ -876,7 +876,7 @@ namespace Brimezo.Client.Pages.ordenes
         }
 #endif
 
-        // Repeat of the copy built in DetallesOrden.3.razor.cs.
+        // Repeat of the copy built in DetallesOrden.Acciones.razor.cs.
 #if false
         /// <summary>
         /// Asks for confirmation in a question dialog. BindSweetAlertAction hands the dialog result
@@ -897,7 +897,7 @@ namespace Brimezo.Client.Pages.ordenes
         }
 #endif
 
-        // Copy flow built in DetallesOrden.3.razor.cs (ConfirmarCopiarOrdenACotizacion, through ProveedorEstado).
+        // Copy flow built in DetallesOrden.Acciones.razor.cs (ConfirmarCopiarOrdenACotizacion, through ProveedorEstado).
 #if false
         /// <summary>
         /// Posts the order id to api/Ordenes/copiarCotizacion and reads back the new quote. A
@@ -966,7 +966,7 @@ namespace Brimezo.Client.Pages.ordenes
             return Task.CompletedTask;
         }
 #endif
-        // Cancellation built in DetallesOrden.4.razor.cs (CancelarOrden).
+        // Cancellation built in DetallesOrden.ContratosYCancelacion.razor.cs (CancelarOrden).
 #if false
         /// <summary>
         /// Raises cancelarautorizado and reloads the order, so the cancelled state and reason shown
@@ -989,7 +989,7 @@ namespace Brimezo.Client.Pages.ordenes
 #if false
         private bool VerModalCancelarOrden;
 #endif
-        // Repeat of the copy built in DetallesOrden.4.razor.cs.
+        // Repeat of the copy built in DetallesOrden.ContratosYCancelacion.razor.cs.
 #if false
         /// <summary>
         /// Reason text bound to the cancel modal's textarea. It is filled from the order's existing
@@ -999,7 +999,7 @@ namespace Brimezo.Client.Pages.ordenes
         private string MotivoCancelacion = string.Empty;
 #endif
 
-        // Repeat of the copy built in DetallesOrden.4.razor.cs.
+        // Repeat of the copy built in DetallesOrden.ContratosYCancelacion.razor.cs.
 #if false
         private void AbrirModalCancelarOrden()
         {
@@ -1011,7 +1011,7 @@ namespace Brimezo.Client.Pages.ordenes
         }
 #endif
 
-        // Repeat of the copy built in DetallesOrden.4.razor.cs.
+        // Repeat of the copy built in DetallesOrden.ContratosYCancelacion.razor.cs.
 #if false
         private void CerrarModalCancelarOrden()
         {
@@ -1021,7 +1021,7 @@ namespace Brimezo.Client.Pages.ordenes
         }
 #endif
 
-        // Repeat of the copy built in DetallesOrden.4.razor.cs.
+        // Repeat of the copy built in DetallesOrden.ContratosYCancelacion.razor.cs.
 #if false
         /// <summary>
         /// OK handler of the cancel modal. It hands off directly to SeguirCancelandoConGateAsync.
@@ -1032,7 +1032,7 @@ namespace Brimezo.Client.Pages.ordenes
         }
 #endif
 
-        // Cancellation built in DetallesOrden.4.razor.cs (CancelarOrden).
+        // Cancellation built in DetallesOrden.ContratosYCancelacion.razor.cs (CancelarOrden).
 #if false
         /// <summary>
         /// Posts the cancellation to api/codigo/cancelarOrden, with the order id in the query and
