@@ -38,7 +38,7 @@ namespace Brimezo.Client.Pages.impuesto
             // Passing Impuesto as Model makes EditForm build its EditContext around this object.
             // The validator and the field expressions further down all refer to this same
             // instance.
-            __builder.AddComponentParameter(1, "Model", ((object)(Impuesto)));
+            __builder.AddComponentParameter(1, "Model", Impuesto);
             // Wraps the parameterless OnValidSubmit in an EventCallback<EditContext>, so the
             // EditContext is not forwarded to the parent. Because the receiver is this, the
             // component re-renders after the callback completes. If the parent never set

@@ -37,11 +37,11 @@ namespace Brimezo.Client.Pages.sucursal
             // The model is the parent's Sucursal reference itself. The EditContext therefore
             // tracks the same object that every binding below writes to, and the EditForm gets a
             // new model when the parent passes a different instance.
-            __builder.AddComponentParameter(1, "Model", (object)(Sucursal));
+            __builder.AddComponentParameter(1, "Model", Sucursal);
             // Wraps the parent's parameterless EventCallback as a callback that takes an
             // EditContext. The EditContext argument is dropped, so the parent only learns that a
             // valid submit happened and must read the data from its own Sucursal object.
-            __builder.AddComponentParameter(2, "OnValidSubmit", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.AspNetCore.Components.EventCallback<global::Microsoft.AspNetCore.Components.Forms.EditContext>>(global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Forms.EditContext>(this, OnValidSubmit)));
+            __builder.AddComponentParameter(2, "OnValidSubmit", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.AspNetCore.Components.EventCallback<global::Microsoft.AspNetCore.Components.Forms.EditContext>>(global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Forms.EditContext>(this, OnValidSubmit)));
             // The form's content is a template over the EditContext. Everything from here to the
             // end of the method renders inside the form, including both loops, so the address and
             // contact inputs take part in the same submit and validation as the branch fields.

@@ -68,7 +68,7 @@ public class Calendario : ComponentBase
         __builder.AddAttribute(10, "class", "form-control form-control-sm");
         // A change of the select calls LoadCalendar; because the options carry no value attribute,
         // the browser sends the option text, which is the month name LoadCalendar parses.
-        __builder.AddAttribute<ChangeEventArgs>(11, "onchange", EventCallback.Factory.Create<ChangeEventArgs>((object)this, LoadCalendar));
+        __builder.AddAttribute<ChangeEventArgs>(11, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, LoadCalendar));
         foreach (var monthName in monthNames)
         {
             __builder.OpenElement(12, "option");
@@ -116,7 +116,7 @@ public class Calendario : ComponentBase
                 int dIndex = wday;
                 __builder.OpenElement(29, "td");
                 // Every cell opens the same dialog and hands its row and column to OpenModal.
-                __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(30, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, () => OpenModal(wIndex, dIndex)));
+                __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(30, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => OpenModal(wIndex, dIndex)));
                 __builder.OpenElement(31, "p");
                 __builder.AddAttribute(32, "class", "text-primary text-center");
                 __builder.AddContent(33, weeks[week].Dates[wday].DateValue);
@@ -170,7 +170,7 @@ public class Calendario : ComponentBase
             __builder.AddAttribute(63, "aria-label", "Close");
             // Both the header cross and the Cerrar button call CloseModal, which clears the flag;
             // the callback then re-renders the component without the dialog.
-            __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(64, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, new System.Action(CloseModal)));
+            __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(64, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new System.Action(CloseModal)));
             __builder.AddMarkupContent(65, "<span class=\"font-weight-light\" aria-hidden=\"true\">&times;</span>");
             __builder.CloseElement();
             __builder.CloseElement();
@@ -181,7 +181,7 @@ public class Calendario : ComponentBase
             __builder.OpenElement(70, "button");
             __builder.AddAttribute(71, "type", "button");
             __builder.AddAttribute(72, "class", "btn btn-sm btn-secondary");
-            __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(73, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, new System.Action(CloseModal)));
+            __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(73, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new System.Action(CloseModal)));
             __builder.AddContent(74, "Cerrar");
             __builder.CloseElement();
             __builder.AddMarkupContent(75, "\n                    ");

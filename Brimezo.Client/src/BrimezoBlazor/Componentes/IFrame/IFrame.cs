@@ -36,7 +36,7 @@ namespace Brimezo.Client.BrimezoBlazor.Componentes.IFrame
             __builder.OpenElement(0, "div");
             // Extra attributes are added before the iframe opens, so they apply to the wrapper and
             // not to the embedded frame.
-            __builder.AddMultipleAttributes(1, RuntimeHelpers.TypeCheck<IEnumerable<KeyValuePair<string, object>>>((IEnumerable<KeyValuePair<string, object>>)(object)this.UserAttributes));
+            __builder.AddMultipleAttributes(1, RuntimeHelpers.TypeCheck<IEnumerable<KeyValuePair<string, object>>>(this.UserAttributes));
             __builder.OpenElement(2, "iframe");
             __builder.AddAttribute(3, "id", this.Id);
             // A null Src leaves the attribute out, giving an empty frame.

@@ -83,10 +83,10 @@ namespace Brimezo.Client.BrimezoBlazor.Componentes.Imagen
             __builder.AddAttribute(2, "class", this.Classname);
             __builder.AddAttribute(3, "style", this.Style);
             __builder.AddAttribute(4, "alt", this.Alt);
-            __builder.AddAttribute<ErrorEventArgs>(5, "onerror", EventCallback.Factory.Create<ErrorEventArgs>((object)this, (Action)(() => this.OnImageError())));
+            __builder.AddAttribute<ErrorEventArgs>(5, "onerror", EventCallback.Factory.Create<ErrorEventArgs>(this, (Action)(() => this.OnImageError())));
             // Added after the explicit attributes, so a matching key in UserAttributes replaces
             // src, class, style or alt.
-            __builder.AddMultipleAttributes(6, RuntimeHelpers.TypeCheck<IEnumerable<KeyValuePair<string, object>>>((IEnumerable<KeyValuePair<string, object>>)(object)this.UserAttributes));
+            __builder.AddMultipleAttributes(6, RuntimeHelpers.TypeCheck<IEnumerable<KeyValuePair<string, object>>>(this.UserAttributes));
             __builder.CloseElement();
         }
     }

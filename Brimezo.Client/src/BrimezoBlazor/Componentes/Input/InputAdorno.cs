@@ -26,7 +26,7 @@ namespace Brimezo.Client.BrimezoBlazor.Componentes.Input
             if (!string.IsNullOrEmpty(this.Text))
             {
                 __builder.OpenComponent<Texto>(2);
-                __builder.AddComponentParameter(3, "Color", (object)this.Color);
+                __builder.AddComponentParameter(3, "Color", this.Color);
                 __builder.AddAttribute(4, "ChildContent", (RenderFragment)(__builder2 =>
                 {
                     __builder2.AddContent(5, this.Text);
@@ -40,24 +40,24 @@ namespace Brimezo.Client.BrimezoBlazor.Componentes.Input
                 if (this.AdornmentClick.HasDelegate)
                 {
                     __builder.OpenComponent<BotonIcono>(6);
-                    __builder.AddComponentParameter(7, "Icon", (object)this.Icon);
-                    __builder.AddComponentParameter(8, "OnClick", (object)EventCallback.Factory.Create<MouseEventArgs>((object)this, this.AdornmentClick));
+                    __builder.AddComponentParameter(7, "Icon", this.Icon);
+                    __builder.AddComponentParameter(8, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, this.AdornmentClick));
                     // Edge reaches only the button form; the plain icon never receives it.
-                    __builder.AddComponentParameter(9, "Edge", (object)this.Edge);
+                    __builder.AddComponentParameter(9, "Edge", this.Edge);
                     // The button always uses medium size and a fixed set of classes, so the Size
                     // and Class parameters do not reach it.
-                    __builder.AddComponentParameter(10, "Size", (object)Size.Medium);
-                    __builder.AddComponentParameter(11, "Color", (object)this.Color);
-                    __builder.AddComponentParameter(12, "Class", (object)"btn btn-sm btn-info");
+                    __builder.AddComponentParameter(10, "Size", Size.Medium);
+                    __builder.AddComponentParameter(11, "Color", this.Color);
+                    __builder.AddComponentParameter(12, "Class", "btn btn-sm btn-info");
                     __builder.CloseComponent();
                 }
                 else
                 {
                     __builder.OpenComponent<Icono.Icono>(13);
-                    __builder.AddComponentParameter(14, "Icon", (object)this.Icon);
+                    __builder.AddComponentParameter(14, "Icon", this.Icon);
                     // Only the plain icon honours the Size parameter.
-                    __builder.AddComponentParameter(15, "Size", (object)this.Size);
-                    __builder.AddComponentParameter(16, "Color", (object)this.Color);
+                    __builder.AddComponentParameter(15, "Size", this.Size);
+                    __builder.AddComponentParameter(16, "Color", this.Color);
                     __builder.CloseComponent();
                 }
             }

@@ -64,7 +64,7 @@ namespace Brimezo.Client.BrimezoBlazor.Componentes.Input
             __builder.AddAttribute(1, "type", "date");
             __builder.AddAttribute(2, "class", Classname);
             __builder.AddAttribute(3, "value", this.FormatValueAsString(this.Value));
-            __builder.AddAttribute(4, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.ChangeEventArgs>((object)this, new System.Action<Microsoft.AspNetCore.Components.ChangeEventArgs>(this.OnChange)));
+            __builder.AddAttribute(4, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.ChangeEventArgs>(this, new System.Action<Microsoft.AspNetCore.Components.ChangeEventArgs>(this.OnChange)));
             __builder.CloseElement();
         }
     }
