@@ -185,7 +185,7 @@ namespace Brimezo.Client.Pages.cotizar2
         /// conflict check filters again. Times are converted to UTC before subtracting from UtcNow.
         /// </summary>
         private List<CotizacionActividadDTO> ActividadesVigentes => Actividades
-            .Where(x => DateTime.UtcNow - x.UltimaActividadUtc.ToUniversalTime() <= TimeSpan.FromSeconds(90))
+            .Where(x => DateTime.UtcNow - x.UltimaActividadUtc.ToUniversalTime() <= TimeSpan.FromSeconds(CotizacionActividadTiempos.VIGENCIA_SEGUNDOS))
             .OrderByDescending(x => x.EsPropia)
             .ThenByDescending(x => x.UltimaActividadUtc)
             .ToList();

@@ -1441,7 +1441,7 @@ namespace Brimezo.Client.Pages.cotizar2
                 {
                     await VerificarDuplicados();
                 }
-            }), null, TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(30));
+            }), null, TimeSpan.FromSeconds(CotizacionActividadTiempos.LATIDO_SEGUNDOS), TimeSpan.FromSeconds(CotizacionActividadTiempos.LATIDO_SEGUNDOS));
         }
 
         /// <summary>
