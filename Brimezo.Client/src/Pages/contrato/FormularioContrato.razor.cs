@@ -313,9 +313,9 @@ namespace Brimezo.Client.Pages.contrato
                 campo => AgregarCampoNumero(campo, "importesinimpuesto", "Importe Sin Impuesto", ImporteConImpuesto.Importe_sin_Impuestos, valor => ImporteConImpuesto.Importe_sin_Impuestos = valor));
 
             AgregarColumnaSinEtiqueta(builder, 4, "col-sm-4",
-                Casilla("ajusteimporte", Contrato.Ajuste_CuadrarCantidades, CheckChanged2, "Ajuste de importe"));
+                Casilla("ajusteimporte", Contrato.Ajuste_CuadrarCantidades, AjusteCambiado, "Ajuste de importe"));
 
-            // The comments box appears only while the adjustment flag is on; CheckChanged2 clears
+            // The comments box appears only while the adjustment flag is on; AjusteCambiado clears
             // its text on every toggle.
             if (Contrato.Ajuste_CuadrarCantidades)
             {
@@ -694,7 +694,7 @@ namespace Brimezo.Client.Pages.contrato
         /// Clears the adjustment comments on every toggle, so switching the adjustment off and on
         /// again starts with empty text.
         /// </summary>
-        private async Task CheckChanged2(ChangeEventArgs ev)
+        private async Task AjusteCambiado(ChangeEventArgs ev)
         {
             Contrato.Ajuste_CuadrarCantidades = (bool)ev.Value;
             Contrato.ComentariosdeAjuste = "";

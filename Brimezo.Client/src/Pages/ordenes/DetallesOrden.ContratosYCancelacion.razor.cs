@@ -107,21 +107,21 @@ namespace Brimezo.Client.Pages.ordenes
 
 		public async Task ObtenerContratosConciliados(int pagina = 1)
 		{
-			var Respuestaprueba = await repositorio.Get<PaginadorGenerico<Contrato>>($"api/Contrato/ContratoOrden/{ProveedorEstado.Orden.OrdenId}?pagina={pagina}");
+			var respuestaContratos = await repositorio.Get<PaginadorGenerico<Contrato>>($"api/Contrato/ContratoOrden/{ProveedorEstado.Orden.OrdenId}?pagina={pagina}");
 
 			// The null-conditional lets this read run before the error check without throwing when
 			// there is no response.
-			var ListaPrueba = Respuestaprueba.Response?.Resultado;
+			var contratosConciliados = respuestaContratos.Response?.Resultado;
 
-			if (Respuestaprueba.Error)
+			if (respuestaContratos.Error)
 			{
-				if(Respuestaprueba.HttpResponseMessage.StatusCode == HttpStatusCode.NotFound)
+				if(respuestaContratos.HttpResponseMessage.StatusCode == HttpStatusCode.NotFound)
 				{
 					navigationManager.NavigateTo("detalles-xml");
 				}
 				else
 				{
-					var mensajeDeError = await Respuestaprueba.GetBody();
+					var mensajeDeError = await respuestaContratos.GetBody();
 					await mostrarMensajes.MostrarMensajeError(mensajeDeError);
 				}
 
@@ -131,11 +131,11 @@ namespace Brimezo.Client.Pages.ordenes
 
 			// The current page is taken from the server's reply, which replaces the value set by
 			// paginaSeleccionada.
-			paginaActual = Respuestaprueba.Response.PaginaActual;
-			paginasTotales = Respuestaprueba.Response.TotalPaginas;
+			paginaActual = respuestaContratos.Response.PaginaActual;
+			paginasTotales = respuestaContratos.Response.TotalPaginas;
 			// The cast expects Resultado to be a List<Contrato>; any other collection type would
 			// throw here.
-			ListaContratosdelaOrden = (List<Contrato>)ListaPrueba!;
+			ListaContratosdelaOrden = (List<Contrato>)contratosConciliados!;
 
 		}
 

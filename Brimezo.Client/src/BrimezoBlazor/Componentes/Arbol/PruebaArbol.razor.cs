@@ -22,9 +22,9 @@ namespace Brimezo.Client.BrimezoBlazor.Componentes.Arbol
         {
             // Index is read before Add, so siblings are numbered 0, 1, 2… in insertion order;
             // "Maquinado" gets 1 as the root's second child.
-            var tmp = new Team() { Nombre = nombre, Habilitar = habilitar, Index = Hijos.Count, Padre = this };
-            Hijos.Add(tmp);
-            return tmp;
+            var hijo = new Team() { Nombre = nombre, Habilitar = habilitar, Index = Hijos.Count, Padre = this };
+            Hijos.Add(hijo);
+            return hijo;
         }
     }
 
@@ -39,14 +39,14 @@ namespace Brimezo.Client.BrimezoBlazor.Componentes.Arbol
 
         protected override void OnInitialized()
         {
-            var tmp1 = new Team() { Nombre = "Nuevo Gage" };
+            var raiz = new Team() { Nombre = "Nuevo Gage" };
 
-            var a = tmp1.AgregarHijo("Diseño", false);
+            var a = raiz.AgregarHijo("Diseño", false);
 
             a.AgregarHijo("Tarea1", false);
             a.AgregarHijo("Tarea2", true);
 
-            var b = tmp1.AgregarHijo("Maquinado", false);
+            var b = raiz.AgregarHijo("Maquinado", false);
             b.AgregarHijo("Tarea1", false);
             b.AgregarHijo("Tarea2", false);
             b.AgregarHijo("Tarea3", false);
@@ -55,8 +55,8 @@ namespace Brimezo.Client.BrimezoBlazor.Componentes.Arbol
             var c = b.AgregarHijo("Tarea 5", false);
             c.AgregarHijo("Actividad 1", false);
 
-            Teams.Add(tmp1);
-            NodosExpandidos.Add(tmp1);
+            Teams.Add(raiz);
+            NodosExpandidos.Add(raiz);
             NodosExpandidos.Add(b);
             NodosExpandidos.Add(c);
 

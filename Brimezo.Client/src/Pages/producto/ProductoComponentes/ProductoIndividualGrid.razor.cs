@@ -69,10 +69,10 @@ namespace Brimezo.Client.Pages.producto.ProductoComponentes
         {
             // Falls back to the pre-tax price when the sale price is zero or less: a sale price of
             // 0 with a pre-tax price of 50 stores 50 as the taxed price.
-            decimal PrecioCompa1 = producto.Precio_de_Venta;
-            if(PrecioCompa1 <= 0 && producto.Precio_de_Venta_SinImpuesto > 0)
+            decimal precioConImpuestos = producto.Precio_de_Venta;
+            if(precioConImpuestos <= 0 && producto.Precio_de_Venta_SinImpuesto > 0)
             {
-                PrecioCompa1 = producto.Precio_de_Venta_SinImpuesto;
+                precioConImpuestos = producto.Precio_de_Venta_SinImpuesto;
             }
 
             var articulo = new ArticuloCarrito()
@@ -80,7 +80,7 @@ namespace Brimezo.Client.Pages.producto.ProductoComponentes
                 Cantidad = Convert.ToInt32(cantidad),
                 Producto = producto,
                 PrecioSinImpuestos = producto.Precio_de_Venta_SinImpuesto,
-                PrecioConImpuestos = PrecioCompa1,
+                PrecioConImpuestos = precioConImpuestos,
                 VerPrecioConImpuestos = ajuste.ObtenerAjustesGlobalesBoolPrecioConImpuestos(Ajustes)
                 
             };
