@@ -41,7 +41,7 @@ namespace Brimezo.Shared.DTOs;
                 // This assignment must come before the next line, because SumatoriaImpuestos reads
                 // importe_sin_impuestos. With Importe = 100, that gives 100 + 16 = 116 with tax.
                 this.importe_sin_impuestos = this.Importe;
-                this.importe_con_impuestos = (decimal)(this.importe_sin_impuestos + this.SumatoriaImpuestos);
+                this.importe_con_impuestos = this.importe_sin_impuestos + this.SumatoriaImpuestos;
             }
         }
 
@@ -65,7 +65,7 @@ namespace Brimezo.Shared.DTOs;
             set
             {
                 this.importe_sin_impuestos = value;
-                this.importe_con_impuestos = (decimal)(this.importe_sin_impuestos + this.SumatoriaImpuestos);
+                this.importe_con_impuestos = this.importe_sin_impuestos + this.SumatoriaImpuestos;
             }
         }
 
