@@ -191,14 +191,14 @@ public class InventarioService : IInventarioService
             if (existencia == null)
             {
                 // No tenant is passed in, so a new row takes the tenant of the product itself.
-                var box = await context.Productos
+                var inquilinoId = await context.Productos
                     .Where(p => p.ProductoId == productoId)
                     .Select(p => p.InquilinoId)
                     .FirstOrDefaultAsync();
                 existencia = new StockProducto
                 {
                     StockProductoId = Guid.NewGuid(),
-                    InquilinoId = box,
+                    InquilinoId = inquilinoId,
                     ProductoId = productoId,
                     ContenedorId = contenedorId
                 };
