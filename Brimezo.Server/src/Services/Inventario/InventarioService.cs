@@ -231,8 +231,7 @@ public class InventarioService : IInventarioService
             .Where(x => x.ProductoId == productoId);
         if (almacenId.HasValue)
             q = q.Where(x => x.Contenedor.AlmacenId == almacenId.Value);
-        var lista = await q.ToListAsync();
-        return lista;
+        return await q.ToListAsync();
     }
 
     // ---- Reservas para órdenes ----
