@@ -82,7 +82,7 @@ namespace Brimezo.Server.Services.Ocr
 
             // Processing que empezó hace más de 15 min: si su nodo ya no late, se reencola o, agotados
             // los reintentos, se marca con error.
-            var limite = ahora.AddMinutes(-15);
+            var limite = ahora.AddMinutes(-OcrCola.ProcesandoHuerfanoMinutos);
             var processingColgados = await _db.ShippingLabelOcrJobs
                 .Where(x => x.Status == ShippingLabelOcrJobStatus.Processing && x.StartedAtUtc < limite)
                 .ToListAsync();
@@ -96,7 +96,7 @@ namespace Brimezo.Server.Services.Ocr
 
                 // Attempts is only read here, never incremented. At 3 or more the job fails; below
                 // that it goes back to Pending.
-                if (job.Attempts >= 3)
+                if (job.Attempts >= OcrCola.MaxIntentos)
                 {
                     job.Status = ShippingLabelOcrJobStatus.Failed;
                     job.Progress = 100;
