@@ -39,8 +39,8 @@ namespace Brimezo.Server.Services.Ocr
             if (string.IsNullOrWhiteSpace(_options.BaseUrl) || string.IsNullOrWhiteSpace(_options.Model))
                 throw new InvalidOperationException("Ollama no está configurado.");
 
-            var image2 = ReduceForModel(image);
-            var body = DocumentIntakeVision.BuildRequestBody(_options.Model, Convert.ToBase64String(image2),
+            var payload = ReduceForModel(image);
+            var body = DocumentIntakeVision.BuildRequestBody(_options.Model, Convert.ToBase64String(payload),
                 _options.NumCtx, _options.MaxTokens, _options.KeepAlive);
             // Failures of the post itself sit outside the try and reach the caller unwrapped. Only
             // parsing and normalizing errors are wrapped with the response content.

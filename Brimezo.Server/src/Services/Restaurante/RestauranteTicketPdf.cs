@@ -107,14 +107,14 @@ public static class RestauranteTicketPdf
 
         if (payment)
         {
-            var payment0 = ticket.Cobro!;
+            var cobro = ticket.Cobro!;
             // The total, received amount and change come from the recorded payment, not from the
             // lines; matching them is left to the caller.
-            Add("TOTAL MXN " + payment0.Total.ToString("C", Mx), title, Element.ALIGN_RIGHT, 3);
-            Add("Forma: " + payment0.FormaPago, null, Element.ALIGN_LEFT, 3);
-            Add("Recibido: " + payment0.Recibido.ToString("C", Mx), null, Element.ALIGN_LEFT, 3);
-            Add("Cambio: " + payment0.Cambio.ToString("C", Mx), null, Element.ALIGN_LEFT, 3);
-            if (!string.IsNullOrWhiteSpace(payment0.Referencia)) Add("Referencia: " + payment0.Referencia, null, Element.ALIGN_LEFT, 3);
+            Add("TOTAL MXN " + cobro.Total.ToString("C", Mx), title, Element.ALIGN_RIGHT, 3);
+            Add("Forma: " + cobro.FormaPago, null, Element.ALIGN_LEFT, 3);
+            Add("Recibido: " + cobro.Recibido.ToString("C", Mx), null, Element.ALIGN_LEFT, 3);
+            Add("Cambio: " + cobro.Cambio.ToString("C", Mx), null, Element.ALIGN_LEFT, 3);
+            if (!string.IsNullOrWhiteSpace(cobro.Referencia)) Add("Referencia: " + cobro.Referencia, null, Element.ALIGN_LEFT, 3);
             Add("Importes con impuestos incluidos.", small, Element.ALIGN_LEFT, 3);
             Add("Gracias por tu visita.", normal, Element.ALIGN_CENTER, 3);
             Add("Comprobante de pago. No es CFDI.", small, Element.ALIGN_CENTER, 3);

@@ -68,7 +68,7 @@ public class WhatsAppMediaJobProcessor : IWhatsAppMediaJobProcessor
             var account = options.ObtenerCuentas().SingleOrDefault(x => x.Key == interaccion.WhatsAppCuentaKey);
             // The account must still exist, still use the same instance and still target the same
             // tenant.
-            if (account == null || account.InstanceId != interaccion.WhatsAppInstancia || !Guid.TryParse(account.InquilinoIdDestino, out var tenantActual2) || tenantActual2 != tenant)
+            if (account == null || account.InstanceId != interaccion.WhatsAppInstancia || !Guid.TryParse(account.InquilinoIdDestino, out var tenantCuenta) || tenantCuenta != tenant)
                 throw new WaapiMediaException("La cuenta configurada cambió de instancia o empresa. Revisa el origen antes de reintentar.", false);
             var media = await fetcher.DescargarAsync(interaccion.WhatsAppCuentaKey!, messageId);
             // A null result is treated as a temporary failure, so the job is retried later.
