@@ -82,7 +82,7 @@ namespace Brimezo.Server.Reportes
             // ScalePercent changes the image instance in place, so calling this twice on one image
             // keeps only the last scale.
             image.ScalePercent(scale);
-            PdfPCell cell = new PdfPCell(image)
+            return new PdfPCell(image)
             {
                 BorderColor = BaseColor.White,
                 VerticalAlignment = Element.ALIGN_MIDDLE,
@@ -90,7 +90,6 @@ namespace Brimezo.Server.Reportes
                 PaddingBottom = 0f,
                 PaddingTop = 0f
             };
-            return cell;
         }
 
         /// <summary>
@@ -99,7 +98,7 @@ namespace Brimezo.Server.Reportes
         /// </summary>
         private static PdfPCell PhraseCell(Phrase phrase, int align)
         {
-            PdfPCell cell = new PdfPCell(phrase)
+            return new PdfPCell(phrase)
             {
                 BorderColor = iTextSharp.text.BaseColor.White,
                 VerticalAlignment = PdfPCell.ALIGN_TOP,
@@ -107,7 +106,6 @@ namespace Brimezo.Server.Reportes
                 PaddingBottom = 2f,
                 PaddingTop = 0f
             };
-            return cell;
         }
 
         /// <summary>
@@ -968,7 +966,7 @@ namespace Brimezo.Server.Reportes
             /// </summary>
             private PdfPCell PhraseCell(Phrase phrase, int align)
             {
-                PdfPCell cell = new PdfPCell(phrase)
+                return new PdfPCell(phrase)
                 {
                     BorderColor = iTextSharp.text.BaseColor.White,
                     VerticalAlignment = PdfPCell.ALIGN_TOP,
@@ -976,7 +974,6 @@ namespace Brimezo.Server.Reportes
                     PaddingBottom = 2f,
                     PaddingTop = 0f
                 };
-                return cell;
             }
 
             /// <summary>
@@ -1115,7 +1112,7 @@ namespace Brimezo.Server.Reportes
             /// </summary>
             private PdfPCell PhraseCell(Phrase phrase, int align)
             {
-                PdfPCell cell = new PdfPCell(phrase)
+                return new PdfPCell(phrase)
                 {
                     BorderColor = iTextSharp.text.BaseColor.White,
                     VerticalAlignment = PdfPCell.ALIGN_TOP,
@@ -1123,7 +1120,6 @@ namespace Brimezo.Server.Reportes
                     PaddingBottom = 2f,
                     PaddingTop = 0f
                 };
-                return cell;
             }
 
             /// <summary>
@@ -1235,7 +1231,7 @@ namespace Brimezo.Server.Reportes
             /// </summary>
             private PdfPCell PhraseCell(Phrase phrase, int align)
             {
-                PdfPCell cell = new PdfPCell(phrase)
+                return new PdfPCell(phrase)
                 {
                     BorderColor = iTextSharp.text.BaseColor.White,
                     VerticalAlignment = PdfPCell.ALIGN_TOP,
@@ -1243,7 +1239,6 @@ namespace Brimezo.Server.Reportes
                     PaddingBottom = 2f,
                     PaddingTop = 0f
                 };
-                return cell;
             }
 
             /// <summary>
@@ -1376,7 +1371,7 @@ namespace Brimezo.Server.Reportes
             /// </summary>
             private PdfPCell PhraseCell(Phrase phrase, int align)
             {
-                PdfPCell cell = new PdfPCell(phrase)
+                return new PdfPCell(phrase)
                 {
                     BorderColor = iTextSharp.text.BaseColor.White,
                     VerticalAlignment = PdfPCell.ALIGN_TOP,
@@ -1384,7 +1379,6 @@ namespace Brimezo.Server.Reportes
                     PaddingBottom = 2f,
                     PaddingTop = 0f
                 };
-                return cell;
             }
 
             /// <summary>
