@@ -558,7 +558,7 @@ namespace Brimezo.Server.Services.Contabilidad
 
             // A null detail list becomes an empty one. A detail is marked as a contract when
             // OrdenParaContratoId is set, and SincronizarPagoAsync skips those lines.
-            var snapshot = new PagoSnapshot
+            return new PagoSnapshot
             {
                 PagoId = pago.PagoId,
                 ClienteId = pago.ClienteId,
@@ -576,8 +576,6 @@ namespace Brimezo.Server.Services.Contabilidad
                     })
                     .ToList()
             };
-
-            return snapshot;
         }
     }
 }
