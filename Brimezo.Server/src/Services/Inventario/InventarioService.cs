@@ -863,14 +863,13 @@ public class InventarioService : IInventarioService
     /// </summary>
     private async Task<Guid?> ContenedorPredeterminadoAsync(Guid inquilinoId)
     {
-        var contenedor = await context.Contenedores.AsNoTracking()
+        return await context.Contenedores.AsNoTracking()
             .Include(c => c.Almacen)
             .Where(c => c.Almacen.InquilinoId == inquilinoId && c.Almacen.IncluirEnExistencias)
             .OrderBy(c => c.Almacen.Nombre)
             .ThenBy(c => c.Numero)
             .Select(c => (Guid?)c.ContenedorId)
             .FirstOrDefaultAsync();
-        return contenedor;
     }
     /// <summary>
     /// Checks the containers each operation type needs. Types not listed pass without checks and
