@@ -1127,7 +1127,7 @@ public class InventarioService : IInventarioService
                 if (pedidosOrden.TryGetValue(a.ProductoId, out var acumulado))
                     pedidosOrden[a.ProductoId] = (acumulado.Nombre, acumulado.Cantidad + a.Cantidad);
                 else
-                    pedidosOrden[a.ProductoId] = (a.Producto.Nombre, (decimal)a.Cantidad);
+                    pedidosOrden[a.ProductoId] = (a.Producto.Nombre, a.Cantidad);
             }
         }
 
