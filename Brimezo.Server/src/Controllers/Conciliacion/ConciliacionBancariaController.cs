@@ -283,7 +283,7 @@ namespace Brimezo.Server.Controllers.Conciliacion
             return resultado;
         }
 
-        // Copia repetida: se compila ObtenerUltimasImportaciones de ConciliacionBancariaController.6.cs
+        // Copia repetida: se compila ObtenerUltimasImportaciones de ConciliacionBancariaController.UltimasImportaciones.cs
 #if false
         /// <summary>
         /// Lista las importaciones (estados de cuenta) de la empresa en sesión,

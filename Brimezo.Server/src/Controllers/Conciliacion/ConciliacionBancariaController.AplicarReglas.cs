@@ -122,7 +122,7 @@ public partial class ConciliacionBancariaController : ControllerBase
         return resultado;
     }
 
-    // Copia repetida: se compila GenerarPolizas de ConciliacionBancariaController.4.cs
+    // Copia repetida: se compila GenerarPolizas de ConciliacionBancariaController.GenerarPolizas.cs
 #if false
     // ==========================================================
     // Centro de trabajo — Generar pólizas
