@@ -142,7 +142,7 @@ public partial class ConciliacionComprasController : ControllerBase
         return detalle;
     }
 
-// Built copy: Registrar in ConciliacionComprasController.9.cs (written against the model's FacturasProveedor and CFDImetadata).
+// Built copy: Registrar in ConciliacionComprasController.RegistrarFactura.cs (written against the model's FacturasProveedor and CFDImetadata).
 #if false
     /// <summary>
     /// Registers one supplier invoice against one or more orders. Cheap header checks run first.
@@ -856,7 +856,7 @@ public partial class ConciliacionComprasController : ControllerBase
         return respuesta;
     }
 
-// Built copy: Aprobar in ConciliacionComprasController.4.cs (written against the model's FacturasProveedor and CuentasPorPagar).
+// Built copy: Aprobar in ConciliacionComprasController.AprobarCompra.cs (written against the model's FacturasProveedor and CuentasPorPagar).
 #if false
     /// <summary>
     /// Approves the conciliation chosen by its latest snapshot after checking invoice lines,
@@ -1127,7 +1127,7 @@ public partial class ConciliacionComprasController : ControllerBase
     }
 #endif
 
-// Built copy: RegistrarDevolucion in ConciliacionComprasController.8.cs (written against the model's inventory entities).
+// Built copy: RegistrarDevolucion in ConciliacionComprasController.Devoluciones.cs (written against the model's inventory entities).
 #if false
     /// <summary>
     /// Records a return to the supplier of received material. When live invoice lines exist, the
