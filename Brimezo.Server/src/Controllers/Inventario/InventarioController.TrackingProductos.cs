@@ -21,7 +21,7 @@ using SkiaSharp;
 namespace Brimezo.Server.Controllers.Inventario;
 public partial class InventarioController : ControllerBase
 {
-    // Copia repetida: se compila GetRecepciones de InventarioController.2.cs
+    // Copia repetida: se compila GetRecepciones de InventarioController.Transacciones.cs
 #if false
     [HttpGet("recepciones")]
     public async Task<ActionResult<List<RecepcionResumenDTO>>> ObtenerRecepciones([FromQuery] int top = 100)

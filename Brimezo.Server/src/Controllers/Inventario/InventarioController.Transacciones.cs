@@ -410,7 +410,7 @@ public partial class InventarioController : ControllerBase
             var trackingPorProducto = tracking.ToDictionary(p => p.ProductoId, p => p.TrackingMode);
 
             // El movimiento, su metadata, la orden de compra y el paquete de importación los
-            // registra CrearRecepcionEnTransaccion (InventarioController.5.cs); lo siguiente lo repite.
+            // registra CrearRecepcionEnTransaccion (InventarioController.CrearRecepcionEnTransaccion.cs); lo siguiente lo repite.
             return await CrearRecepcionEnTransaccion(tx, dto, (inquilinoId, usuarioId, error, mensaje), contenedor, trackingPorProducto);
 #if false
 
@@ -535,7 +535,7 @@ public partial class InventarioController : ControllerBase
     /// Filtering on both id and tenant means another tenant's transaction answers 404 exactly like
     /// a missing one.
     /// </summary>
-    // Copia repetida: se compila ObtenerRecepcion de InventarioController.7.cs
+    // Copia repetida: se compila ObtenerRecepcion de InventarioController.ObtenerRecepcion.cs
 #if false
     [HttpGet("recepciones/{id:guid}")]
     public async Task<ActionResult<RecepcionDetalleDTO>> GetRecepcion(Guid id)
