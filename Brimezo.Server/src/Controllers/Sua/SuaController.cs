@@ -205,7 +205,7 @@ namespace Brimezo.Server.Controllers.Sua {
 				.ToListAsync();
 		}
 
-		// Copia repetida: se compila AsignarRegistroPatronal de SuaController.3.cs (misma ruta).
+		// Copia repetida: se compila AsignarRegistroPatronal de SuaController.AsignarRegistroPatronal.cs (misma ruta).
 #if false
 		[HttpPost("empleados/asignar")]
 		public async Task<ActionResult> AsignarRegistro(AsignarRegistroPatronalDTO dto) {
@@ -316,7 +316,7 @@ namespace Brimezo.Server.Controllers.Sua {
 			return periodo.PeriodoSuaId;
 		}
 
-		// Copia repetida: se compila Calcular de SuaController.4.cs (misma ruta).
+		// Copia repetida: se compila Calcular de SuaController.CalcularPeriodo.cs (misma ruta).
 #if false
 		[HttpPost("periodos/{id}/calcular")]
 		public async Task<ActionResult<PeriodoSuaDetalleDTO>> CalcularPeriodo(Guid id) {
@@ -502,7 +502,7 @@ namespace Brimezo.Server.Controllers.Sua {
 
 	#region Nómina — auditoría y faltantes
 
-		// Copia repetida: se compila ConsultarFaltantesNomina de SuaController.6.cs (misma ruta).
+		// Copia repetida: se compila ConsultarFaltantesNomina de SuaController.NominaFaltantes.cs (misma ruta).
 #if false
 		[HttpGet("nomina-faltantes")]
 		public async Task<ActionResult<NominaFaltantesConsultaDTO>> GetNominaFaltantes(

@@ -49,7 +49,7 @@ public partial class SuaController : ControllerBase
     
     #region Incidencias de nómina
 
-    // Copia repetida: se compila ObtenerIncidencias de SuaController.5.cs (misma ruta).
+    // Copia repetida: se compila ObtenerIncidencias de SuaController.ObtenerIncidencias.cs (misma ruta).
 #if false
     /// <summary>Lista las incidencias del inquilino; filtra por registro patronal/empleado/rango de fechas.</summary>
     [HttpGet("incidencias")]
