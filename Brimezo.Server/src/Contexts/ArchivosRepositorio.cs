@@ -284,8 +284,7 @@ public class ArchivosRepositorio
     public static ArchivoMongo ObtenerArchivo(Guid id)
     {
         MongoDbContext mongo = new MongoDbContext();
-        var Archivo = mongo.Archivos.Find(x => x.ArchivoId == id).FirstOrDefault();
-        return Archivo;
+        return mongo.Archivos.Find(x => x.ArchivoId == id).FirstOrDefault();
     }
     /// <summary>
     /// Matches by file name alone, across all tenants, and deletes only the first matching record.
@@ -329,8 +328,7 @@ public class ArchivosRepositorio
     public static ArchivoMongo ObtenerArchivoPorNombre(string nombre)
     {
         MongoDbContext mongo = new MongoDbContext();
-        var Archivo = mongo.Archivos.Find(x => x.NombreArchivo == nombre).FirstOrDefault();
-        return Archivo;
+        return mongo.Archivos.Find(x => x.NombreArchivo == nombre).FirstOrDefault();
     }
 
     /// <summary>
@@ -340,8 +338,7 @@ public class ArchivosRepositorio
     {
         MongoDbContext mongo = new MongoDbContext();
         var Archivo = mongo.Archivos.Find(x => x.ArchivoId == id).FirstOrDefault();
-        MemoryStream archivoGenerado = new MemoryStream(Archivo.ArchivoEnBytes);
-        return archivoGenerado;
+        return new MemoryStream(Archivo.ArchivoEnBytes);
     }
 
     /// <summary>
@@ -350,8 +347,7 @@ public class ArchivosRepositorio
     public static List<ArchivoMongo> GenerarZIP(Guid inquilino)
     {
         MongoDbContext mongo = new MongoDbContext();
-        var archivos = mongo.Archivos.Find(x => x.InquilinoId == inquilino).ToList();
-        return archivos;
+        return mongo.Archivos.Find(x => x.InquilinoId == inquilino).ToList();
     }
 
     public static Guid GuardarCFDI33(string xml)
