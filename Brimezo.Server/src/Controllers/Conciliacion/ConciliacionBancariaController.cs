@@ -340,7 +340,7 @@ namespace Brimezo.Server.Controllers.Conciliacion
             // by movement number. PagoTimbrado is true only when a linked payment has a
             // FolioFiscal, and the linked payment, account and journal-entry fields stay null when
             // nothing is linked.
-            var lista = await context.MovimientosBancarios
+            return await context.MovimientosBancarios
                 .AsNoTracking()
                 .Where(x => x.InquilinoId == inquilinoId && x.ImportacionEstadoCuentaId == importacionId)
                 .OrderBy(x => x.Fecha)
@@ -375,8 +375,6 @@ namespace Brimezo.Server.Controllers.Conciliacion
                     PolizaNumero = x.PolizaContable != null ? (int?)x.PolizaContable.NumeroPoliza : null
                 })
                 .ToListAsync();
-
-            return lista;
         }
 
         /// <summary>
@@ -394,8 +392,7 @@ namespace Brimezo.Server.Controllers.Conciliacion
 
             // The tenant from the session is passed along with the import id, and the matcher's
             // list is returned unchanged.
-            var lista = await matcher.GenerarSugerenciasAsync(inquilinoId, importacionId);
-            return lista;
+            return await matcher.GenerarSugerenciasAsync(inquilinoId, importacionId);
         }
     }
 }
