@@ -172,8 +172,7 @@ public partial class ConciliacionComprasController : ControllerBase
         // transaction.
         context.ChangeTracker.Clear();
         var ordenDetalle = await CargarOrdenCompra(ordenId, sesion.InquilinoId, tracking: false);
-        var detalleFinal = await ConstruirDetalle(ordenDetalle, sesion.InquilinoId);
-        return detalleFinal;
+        return await ConstruirDetalle(ordenDetalle, sesion.InquilinoId);
     }
 
     /// <summary>

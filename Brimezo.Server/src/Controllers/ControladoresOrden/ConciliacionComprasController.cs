@@ -138,8 +138,7 @@ public partial class ConciliacionComprasController : ControllerBase
 
         var orden = await CargarOrdenCompra(ordenId, sesion.inquilinoId);
         if (orden == null) return NotFound();
-        var detalle = await ConstruirDetalle(orden, sesion.inquilinoId);
-        return detalle;
+        return await ConstruirDetalle(orden, sesion.inquilinoId);
     }
 
 // Built copy: Registrar in ConciliacionComprasController.RegistrarFactura.cs (written against the model's FacturasProveedor and CFDImetadata).
@@ -598,8 +597,7 @@ public partial class ConciliacionComprasController : ControllerBase
     {
         var sesion = await ObtenerSesion();
         if (sesion.error != null) return BadRequest(sesion.error);
-        var resultado = await RecalcularInterno(ordenId, sesion, devolverDetalle: true);
-        return resultado;
+        return await RecalcularInterno(ordenId, sesion, devolverDetalle: true);
     }
 
     /// <summary>
@@ -621,7 +619,7 @@ public partial class ConciliacionComprasController : ControllerBase
             return BadRequest("Seleccione aceptar o rechazar.");
         }
 
-        var respuesta = await TransaccionResiliente.EjecutarAsync<ActionResult>(context, IsolationLevel.Serializable,
+        return await TransaccionResiliente.EjecutarAsync<ActionResult>(context, IsolationLevel.Serializable,
             async tx =>
             {
                 // The conciliation and its order are loaded with the difference so that both state
@@ -657,7 +655,6 @@ public partial class ConciliacionComprasController : ControllerBase
                 await tx.CommitAsync();
                 return NoContent();
             }, true);
-        return respuesta;
     }
 
 // Left out: needs IncidenciaConciliacionCompra, MotivoIncidenciaCompra and unit conversions, which the model lacks.
@@ -831,7 +828,7 @@ public partial class ConciliacionComprasController : ControllerBase
             return BadRequest("El comentario de rechazo es requerido.");
         }
 
-        var respuesta = await TransaccionResiliente.EjecutarAsync<ActionResult>(context, IsolationLevel.Serializable,
+        return await TransaccionResiliente.EjecutarAsync<ActionResult>(context, IsolationLevel.Serializable,
             async tx =>
             {
                 var orden = await CargarOrdenCompra(ordenId, sesion.inquilinoId, tracking: true);
@@ -853,7 +850,6 @@ public partial class ConciliacionComprasController : ControllerBase
                 await tx.CommitAsync();
                 return NoContent();
             }, true);
-        return respuesta;
     }
 
 // Built copy: Aprobar in ConciliacionComprasController.AprobarCompra.cs (written against the model's FacturasProveedor and CuentasPorPagar).
