@@ -28,15 +28,13 @@ namespace Brimezo.Server.Controllers.Inventario
             // The filter goes through the Almacen navigation because a container reaches its
             // company only via its warehouse. The Include also returns that warehouse in the
             // response, and the list is sorted by warehouse name, then container name.
-            var contenedores = await context.Contenedores
+            return await context.Contenedores
                 .AsNoTracking()
                 .Include(c => c.Almacen)
                 .Where(c => c.Almacen.InquilinoId == ctx.InquilinoId)
                 .OrderBy(c => c.Almacen.Nombre)
                 .ThenBy(c => c.Nombre)
                 .ToListAsync();
-
-            return contenedores;
         }
 
         #endregion
@@ -51,14 +49,12 @@ namespace Brimezo.Server.Controllers.Inventario
 
             // Each warehouse comes back with its Contenedores loaded. The query is read-only and
             // untracked, like the other GET queries.
-            var almacenes = await context.Almacenes
+            return await context.Almacenes
                 .AsNoTracking()
                 .Include(x => x.Contenedores)
                 .Where(x => x.InquilinoId == ctx.InquilinoId)
                 .OrderBy(x => x.Nombre)
                 .ToListAsync();
-
-            return almacenes;
         }
 
         [HttpGet("almacenes/{id:guid}")]
@@ -306,8 +302,7 @@ namespace Brimezo.Server.Controllers.Inventario
 
             // The service computes the shortages for the resolved company, and the result is
             // returned unchanged.
-            var faltantes = await inventario.ObtenerFaltantesAlmacen(ctx.InquilinoId);
-            return faltantes;
+            return await inventario.ObtenerFaltantesAlmacen(ctx.InquilinoId);
         }
 
         [HttpGet("ordenes-pendientes")]
@@ -318,8 +313,7 @@ namespace Brimezo.Server.Controllers.Inventario
 
             // Pending orders are only listed here, and stock is not changed.
             // AplicarOrdenesPendientes is the endpoint that applies them.
-            var pendientes = await inventario.ObtenerOrdenesPendientesDeAplicar(ctx.InquilinoId);
-            return pendientes;
+            return await inventario.ObtenerOrdenesPendientesDeAplicar(ctx.InquilinoId);
         }
 
         [HttpPost("aplicar-ordenes-pendientes")]
@@ -332,8 +326,7 @@ namespace Brimezo.Server.Controllers.Inventario
             {
                 // Besides the company id, the caller's Email from the resolved context is also
                 // passed to the service.
-                var r = await inventario.AplicarOrdenesPendientes(ctx.InquilinoId, ctx.usuarioId);
-                return r;
+                return await inventario.AplicarOrdenesPendientes(ctx.InquilinoId, ctx.usuarioId);
             }
             catch (Exception ex)
             {

@@ -73,7 +73,7 @@ public partial class InventarioController : ControllerBase
             return error ? Unauthorized(mensaje) : BadRequest(mensaje);
         }
 
-        var resultado = await TransaccionResiliente.EjecutarAsync<ActionResult<Guid>>(context, async tx =>
+        return await TransaccionResiliente.EjecutarAsync<ActionResult<Guid>>(context, async tx =>
         {
             // The container is loaded with its warehouse because tenant ownership is read from
             // Almacen, not from the container; a missing container and a foreign one get the same
@@ -184,8 +184,6 @@ public partial class InventarioController : ControllerBase
             // The Guid converts implicitly to ActionResult<Guid>, giving a 200 with the id.
             return transaccion.TransaccionArticulosId;
         }, true);
-
-        return resultado;
     }
 
     /// <summary>

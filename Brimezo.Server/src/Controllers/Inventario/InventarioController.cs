@@ -80,7 +80,7 @@ public partial class InventarioController : ControllerBase
 
         // When almacenId is null the second Where matches every row. Otherwise it keeps only
         // containers in that warehouse, still limited to the current company's stock rows.
-        var existencias = await context.StockProductos.AsNoTracking()
+        return await context.StockProductos.AsNoTracking()
             .Include(x => x.Contenedor).ThenInclude(c => c.Almacen)
             .Where(x => x.ProductoId == productoId && x.InquilinoId == ctxt.InquilinoId)
             .Where(x => !almacenId.HasValue || x.Contenedor.AlmacenId == almacenId.Value)
@@ -95,8 +95,6 @@ public partial class InventarioController : ControllerBase
                 CostoPromedio = x.CostoPromedio,
                 UltimaActualizacion = x.UltimaActualizacion
             }).ToListAsync();
-
-        return existencias;
     }
 
     /// <summary>
@@ -113,8 +111,7 @@ public partial class InventarioController : ControllerBase
 
         // The result is returned unchanged, and cantidad is not checked here, so zero or negative
         // values reach the service as sent.
-        var sugerencias = await inventario.SugerirLotesFIFO(productoId, cantidad, contenedorId);
-        return sugerencias;
+        return await inventario.SugerirLotesFIFO(productoId, cantidad, contenedorId);
     }
 
     /// <summary>
@@ -271,7 +268,7 @@ public partial class InventarioController : ControllerBase
 
         // The callback gets the transaction as tx. Every early BadRequest returns without calling
         // CommitAsync, and only the success path commits.
-        var result = await TransaccionResiliente.EjecutarAsync<ActionResult<Guid>>(context, async tx =>
+        return await TransaccionResiliente.EjecutarAsync<ActionResult<Guid>>(context, async tx =>
         {
             // Both containers are loaded in one query. Since origin and destination differ,
             // exactly two rows are expected: fewer means an unknown id, and Any rejects a
@@ -337,7 +334,5 @@ public partial class InventarioController : ControllerBase
             // 200 with the new transaction id.
             return transaccion.TransaccionArticulosId;
         }, true);
-
-        return result;
     }
 }

@@ -99,7 +99,7 @@ public class ReciboImportacionController : ControllerBase
         var errorRef = await ValidarReferenciasPaquetes(recibo.Paquetes, ctxt.inquilinoId);
         if (errorRef is not null) return BadRequest(errorRef);
 
-        var resultado = await TransaccionResiliente.EjecutarAsync(context, async tx =>
+        return await TransaccionResiliente.EjecutarAsync(context, async tx =>
         {
             // The server always sets the ids, tenant, receiving user and state, overwriting
             // whatever the client sent. A new receipt therefore always starts Pendiente with no
@@ -151,8 +151,6 @@ public class ReciboImportacionController : ControllerBase
             await tx.CommitAsync();
             return recibo.ReciboImportacionId;
         }, true);
-
-        return resultado;
     }
 
     [HttpGet]
@@ -190,7 +188,7 @@ public class ReciboImportacionController : ControllerBase
                 (x.Descripcion != null && x.Descripcion.ToLower().Contains(filtro)));
         }
 
-        var recibos = await consulta
+        return await consulta
             .OrderByDescending(x => x.Folio)
             .Take(Math.Clamp(top, 1, 500))
             .Select(x => new ReciboImportacionResumenDTO
@@ -207,8 +205,6 @@ public class ReciboImportacionController : ControllerBase
                 Descripcion = x.Descripcion
             })
             .ToListAsync();
-
-        return recibos;
     }
 
     [HttpGet("{id:guid}")]
@@ -508,7 +504,7 @@ public class ReciboImportacionController : ControllerBase
             consulta = consulta.Where(x => x.ClienteId == proveedorId.Value);
         }
 
-        var pedidos = await consulta
+        return await consulta
             .OrderByDescending(x => x.FechaOrden)
             .Select(x => new PedidoTransitoDTO
             {
@@ -520,8 +516,6 @@ public class ReciboImportacionController : ControllerBase
                 Total = x.Carrito.Articulos.Sum(a => (decimal?)(a.PrecioSinImpuestos * a.Cantidad) + (a.ImporteImpuestos ?? ((a.PrecioConImpuestos - a.PrecioSinImpuestos) * a.Cantidad))) ?? 0m
             })
             .ToListAsync();
-
-        return pedidos;
     }
 
     [HttpPost("proveedor")]
