@@ -56,7 +56,7 @@ public partial class SuaController : ControllerBase
         if (!incluirAplicadas)
             query = query.Where(x => !x.Aplicada);
 
-        var incidencias = await query
+        return await query
             .OrderByDescending(x => x.FechaInicio)
             .Select(x => new IncidenciaNominaDTO
             {
@@ -83,7 +83,5 @@ public partial class SuaController : ControllerBase
                 ExencionAplicada = x.ExencionAplicada
             })
             .ToListAsync();
-
-        return incidencias;
     }
 }
