@@ -95,7 +95,7 @@ namespace Brimezo.Server.Services.Gastos
                      (x.Factura.FechaEmision >= inicio && x.Factura.FechaEmision < fin) ||
                      (!x.Anulada &&
                       x.Factura.FechaEmision < fin &&
-                      x.Factura.CuentaPorPagar.Saldo_Proveedor > (decimal) 0) ||
+                      x.Factura.CuentaPorPagar.Saldo_Proveedor > 0m) ||
                      db.GastosPagos.Any(p => p.InquilinoId == tenant &&
                                              p.FacturaProveedorId == x.FacturaProveedorId &&
                                              p.Pago.Fecha >= inicio && p.Pago.Fecha < fin)))
