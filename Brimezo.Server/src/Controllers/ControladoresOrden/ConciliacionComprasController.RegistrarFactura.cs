@@ -13,6 +13,7 @@ using Microsoft.EntityFrameworkCore;
 using Brimezo.Shared.DTOs;
 using Brimezo.Shared.Models.CFDI;
 using Brimezo.Shared.Models.Configuraciones;
+using Brimezo.Shared.Models.Inventario;
 using Brimezo.Shared.Models.Ordenes;
 
 namespace Brimezo.Server.Controllers.ControladoresOrden;
@@ -65,9 +66,9 @@ public partial class ConciliacionComprasController : ControllerBase
         if (recepcionIds.Count > 0)
         {
             // A receipt qualifies only if it belongs to the tenant, is not cancelled, has
-            // TipoDeOperacion 0 and is linked to one of the selected orders. The dictionary maps
-            // each receipt to its order for the per-line check below.
-            recepciones = await context.TransaccionArticulos.Where(x => recepcionIds.Contains(x.TransaccionArticulosId) && x.InquilinoId == sesion.Item1 && x.OrdenId.HasValue && ordenIds.Contains(x.OrdenId.Value) && x.TipoDeOperacion == 0 && !x.Cancelada).ToDictionaryAsync(x => x.TransaccionArticulosId, x => x.OrdenId!.Value);
+            // TipoDeOperacion RecepcionPorFactura and is linked to one of the selected orders. The
+            // dictionary maps each receipt to its order for the per-line check below.
+            recepciones = await context.TransaccionArticulos.Where(x => recepcionIds.Contains(x.TransaccionArticulosId) && x.InquilinoId == sesion.Item1 && x.OrdenId.HasValue && ordenIds.Contains(x.OrdenId.Value) && x.TipoDeOperacion == TipoDeOperacion.RecepcionPorFactura && !x.Cancelada).ToDictionaryAsync(x => x.TransaccionArticulosId, x => x.OrdenId!.Value);
             if (recepciones.Count != recepcionIds.Count) return BadRequest("Una o más recepciones no pertenecen a las órdenes seleccionadas.");
         }
         var productos = dto.Lineas.Where(x => x.ProductoId.HasValue).Select(x => x.ProductoId!.Value).Distinct().ToList();
