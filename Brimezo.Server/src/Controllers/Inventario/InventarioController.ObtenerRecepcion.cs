@@ -29,13 +29,13 @@ namespace Brimezo.Server.Controllers.Inventario
             // when the admin flag is set, and BadRequest otherwise.
             if (!string.IsNullOrWhiteSpace(errorGet)) return esAdminGet ? Unauthorized(errorGet) : BadRequest(errorGet);
 
-            // The id, the tenant and operation type 0 must all match, so a transaction from
-            // another tenant or of another type gives not-found. The detail lines are included
-            // twice so that each can load its product and its lot or serial. The query is
-            // read-only and untracked.
+            // The id, the tenant and operation type RecepcionPorFactura must all match, so a
+            // transaction from another tenant or of another type gives not-found. The detail lines
+            // are included twice so that each can load its product and its lot or serial. The
+            // query is read-only and untracked.
             var recepcion = await context.TransaccionArticulos
                 .AsNoTracking()
-                .Where(x => x.TransaccionArticulosId == id && x.InquilinoId == inquilinoGuidGet && x.TipoDeOperacion == 0)
+                .Where(x => x.TransaccionArticulosId == id && x.InquilinoId == inquilinoGuidGet && x.TipoDeOperacion == TipoDeOperacion.RecepcionPorFactura)
                 .Include(x => x.RecepcionMetadata)
                 .Include(x => x.Contenedor)
                     .ThenInclude(c => c.Almacen)
