@@ -289,7 +289,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             return ordenes;
         }
 
-        // Copia repetida: se compila PopularFoliosFacturasAsync de OrdenController.8.cs
+        // Copia repetida: se compila PopularFoliosFacturasAsync de OrdenController.FoliosFacturas.cs
 #if false
         private async Task CargarFoliosFacturas(List<Orden> ordenes)
         {

@@ -117,7 +117,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
 
 
 
-        // Copia repetida: se compila Put de OrdenController.9.cs
+        // Copia repetida: se compila Put de OrdenController.ActualizarOrden.cs
 #if false
         /// <summary>
         /// Actualiza únicamente cotizaciones sin ningún pago, conservando el mismo OrdenId.
@@ -802,7 +802,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             return orden.OrdenId.ToString();
         }
 
-        // Copia repetida: se compila CancelarOrden de OrdenController.6.cs (PUT, la ruta que llama el cliente)
+        // Copia repetida: se compila CancelarOrden de OrdenController.CancelarOrden.cs (PUT, la ruta que llama el cliente)
 #if false
         /// <summary>
         /// Marca la orden como cancelada para revisión administrativa.

@@ -34,7 +34,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
         #region CancelarOrden
 
         // The copy built for PUT api/Orden/CancelarOrden (the route the client calls); PutCancelarOrden in
-        // OrdenController.3.cs repeats it without releasing reservations or returning stock.
+        // OrdenController.CotizacionesYResumenes.cs repeats it without releasing reservations or returning stock.
 
         // Cancela una orden y registra el estado previo para poder revertir el inventario.
         [HttpPut("CancelarOrden")]
@@ -189,7 +189,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
 
         #region RegresarACotizacion
 
-        // Copia repetida: se compila PutRegresarACotizacion de OrdenController.3.cs (la ruta que llama el cliente)
+        // Copia repetida: se compila PutRegresarACotizacion de OrdenController.CotizacionesYResumenes.cs (la ruta que llama el cliente)
 #if false
         // Regresa una venta Confirmada o Pickeando a Cotización: libera lo reservado y revierte
         // el despacho que ya se aplicó sobre transaccionarticulos. Solo ventas.

@@ -21,7 +21,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
 {
     public partial class OrdenController : Controller
     {
-		// Copia repetida de la ruta GET api/Orden/{id}: se compila Get de OrdenController.2.cs
+		// Copia repetida de la ruta GET api/Orden/{id}: se compila Get de OrdenController.Consulta.cs
 #if false
 		[HttpGet("{ClienteId}")]
 		public async Task<ActionResult<List<Orden>>> ObtenerOrdenesPorCarrito(Guid ClienteId)
