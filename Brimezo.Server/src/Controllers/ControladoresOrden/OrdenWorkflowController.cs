@@ -74,7 +74,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             }
         }
 
-        // Copia repetida: se compila Aceptar de OrdenWorkflowController.4.cs
+        // Copia repetida: se compila Aceptar de OrdenWorkflowController.AceptarYReservar.cs
 #if false
         /// <summary>
         /// Moves a draft order to Aceptada inside one Serializable transaction. It checks items and
@@ -205,7 +205,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
         }
 
 #endif
-        // Copia repetida: se compila Aceptar de OrdenWorkflowController.4.cs (Reservar repite sus reglas y su estado final)
+        // Copia repetida: se compila Aceptar de OrdenWorkflowController.AceptarYReservar.cs (Reservar repite sus reglas y su estado final)
 #if false
         /// <summary>
         /// Follows the same checks and changes as Aceptar and also ends in Aceptada with an
@@ -327,7 +327,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             AplicarCambioEstado(ordenId, EstadoCumplimientoOrden.Empacada, TipoEventoOrden.Empacada,
                 "Empaque y control de calidad terminados.");
 
-        // Copia repetida: se compila ObtenerPreparacionEnvio de OrdenWorkflowController.6.cs
+        // Copia repetida: se compila ObtenerPreparacionEnvio de OrdenWorkflowController.PreparacionEnvio.cs
 #if false
         /// <summary>
         /// Lists the order's reservations that are still Reservado. The ReservaOrdenId values
@@ -371,7 +371,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
         }
 
 #endif
-        // Copia repetida: se compila Embarcar de OrdenWorkflowController.2.cs
+        // Copia repetida: se compila Embarcar de OrdenWorkflowController.Embarcar.cs
 #if false
         /// <summary>
         /// Creates one shipment from the selected reservations. Each chosen reservation is marked
@@ -714,7 +714,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             return resultado;
         }
 
-        // Copia repetida: se compila ReportarIncidencia de OrdenWorkflowController.5.cs
+        // Copia repetida: se compila ReportarIncidencia de OrdenWorkflowController.CambioEstadoEIncidencia.cs
 #if false
         /// <summary>
         /// Marks one shipment as Incidencia and optionally releases the listed reservations that
@@ -829,7 +829,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             return eventos;
         }
 
-        // Copia repetida: se compila AplicarCambioEstado de OrdenWorkflowController.5.cs
+        // Copia repetida: se compila AplicarCambioEstado de OrdenWorkflowController.CambioEstadoEIncidencia.cs
 #if false
         /// <summary>
         /// Single-step transition shared by the workflow actions. It resolves the session, loads
