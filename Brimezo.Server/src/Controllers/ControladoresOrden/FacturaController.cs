@@ -121,7 +121,7 @@ public partial class FacturaController : ControllerBase
         };
     }
 
-    // Copia repetida: se compila Facturacion de FacturaController.5.cs
+    // Copia repetida: se compila Facturacion de FacturaController.SolicitarFacturacion.cs
 #if false
     [HttpPost("SolicitarFacturacion")]
     [Authorize(AuthenticationSchemes = "Bearer", Roles = "admin")]
@@ -166,7 +166,7 @@ public partial class FacturaController : ControllerBase
     }
 #endif
 
-    // Copia repetida: se compila SolicitudReemisionCFDI de FacturaController.6.cs
+    // Copia repetida: se compila SolicitudReemisionCFDI de FacturaController.ReemisionCFDI.cs
 #if false
     [HttpPost("SolicitarReemision")]
     [Authorize(AuthenticationSchemes = "Bearer", Roles = "admin")]
@@ -222,7 +222,7 @@ public partial class FacturaController : ControllerBase
         return BadRequest("Endpoint legacy de facturacion directa deshabilitado; use api/Factura/SolicitarFacturacion.");
     }
 
-    // Copia repetida: se compila CrearFacturaComplementoPago de FacturaController.3.cs
+    // Copia repetida: se compila CrearFacturaComplementoPago de FacturaController.ComplementoPago.cs
 #if false
     [HttpPost]
     [Route("FacturarPago/")]
@@ -380,7 +380,7 @@ public partial class FacturaController : ControllerBase
         return BadRequest("Endpoint legacy de nomina pendiente de migrar a APIREST.");
     }
 
-    // Copia repetida: se compila CancelarCFDI de FacturaController.2.cs
+    // Copia repetida: se compila CancelarCFDI de FacturaController.CancelarCFDI.cs
 #if false
     [Authorize(AuthenticationSchemes = "Bearer", Roles = "admin")]
     [HttpPut("CancelarCFDI")]
@@ -930,7 +930,7 @@ public partial class FacturaController : ControllerBase
             && !string.Equals(metadata.EstadoCancelacion, "Vigente", StringComparison.OrdinalIgnoreCase);
     }
 
-    // Copia repetida: se compila ObtenerPagosIdDeFacturaUUID de FacturaController.4.cs
+    // Copia repetida: se compila ObtenerPagosIdDeFacturaUUID de FacturaController.PagosDeFactura.cs
 #if false
     private async Task<List<Guid>> ObtenerComplementosPagoVigentes(Guid facturaId)
     {
