@@ -245,7 +245,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             return NoContent();
         }
 
-        // Copia repetida: se compila GetPagosMensuales de PagosController.11.cs
+        // Copia repetida: se compila GetPagosMensuales de PagosController.PagosMensuales.cs
 #if false
         [HttpGet("resumen-mensual")]
         public async Task<ActionResult<List<PagosMensualesDTO>>> GetResumenMensual(
@@ -319,7 +319,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
         }
 #endif
 
-        // Copia repetida: se compila ObtenerAuditoriaPagos de PagosController.9.cs, con sus ayudantes
+        // Copia repetida: se compila ObtenerAuditoriaPagos de PagosController.AuditoriaPagos.cs, con sus ayudantes
 #if false
         [HttpGet("auditoria-facturas")]
         public async Task<ActionResult<AuditoriaPagosRespuestaDTO>> GetAuditoriaFacturas(
