@@ -74,8 +74,8 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 textocontrato = "Mensualidades del contrato:";
                 var diavenciemiento = 25;
                 //calcular la cantidad de parcialidades
-                var Diases = (decimal)diavenciemiento - (int)contrato.PrimerDia_de_Corte.Value.Month;
-                contrato.Cantidad_Parcialidades = (int)Diases;
+                var cantidadParcialidades = (decimal)diavenciemiento - (int)contrato.PrimerDia_de_Corte.Value.Month;
+                contrato.Cantidad_Parcialidades = (int)cantidadParcialidades;
 
                 //calcular el monto con inmpuestos
                 var montoConIVA = contrato.Importe_con_Impuesto * contrato.Cantidad_Parcialidades;
@@ -223,12 +223,12 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
 
         [Route("Contratosparaconciliar/{id}")]
         [HttpGet]
-        public async Task<ActionResult<List<Contrato>>> GetImpuestoparaProducto(Guid id)
+        public async Task<ActionResult<List<Contrato>>> GetContratosparaConciliar(Guid id)
         {
-            var test = context.ContratoOrden.Include(x => x.Contrato).Include(x => x.Orden).Where(x => x.OrdenId == id).ToList();
+            var contratosOrden = context.ContratoOrden.Include(x => x.Contrato).Include(x => x.Orden).Where(x => x.OrdenId == id).ToList();
 
             var ListaContratosConciliadosalaOrden = new List<Contrato>();
-            foreach (var item in test)
+            foreach (var item in contratosOrden)
             {
 
                 var contratos = context.Contratos.Where(x => x.ContratoId == item.ContratoId).FirstOrDefault();
@@ -255,10 +255,10 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
         {
             var user = await _userManager.GetUserAsync(HttpContext.User);
             var usercontodo = context.Users.Where(x => x.Id == user.Id).Include(x => x.Inquilino).FirstOrDefault();
-            var test = context.ContratoOrden.Include(x => x.Contrato).Include(x => x.Orden).Where(x => x.OrdenId == id && x.Contrato.InquilinoId == usercontodo.Inquilino.InquilinoId).ToList();
+            var contratosOrden = context.ContratoOrden.Include(x => x.Contrato).Include(x => x.Orden).Where(x => x.OrdenId == id && x.Contrato.InquilinoId == usercontodo.Inquilino.InquilinoId).ToList();
 
             var ListaContratos = new List<Contrato>();
-            foreach (var item in test)
+            foreach (var item in contratosOrden)
             {
                
                 var contratos = context.Contratos.Where(x => x.ContratoId == item.ContratoId).FirstOrDefault();
@@ -447,12 +447,12 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             var usercontodo = userconinquilino;
             contrato.InquilinoId = usercontodo.Inquilino.InquilinoId;
 
-            var TieneFolio = await folios.SiguienteDesdeConceptoAsync(contrato.InquilinoId, TipoDeConcepto.FolioContrato);
-            if (TieneFolio == null)
+            var folio = await folios.SiguienteDesdeConceptoAsync(contrato.InquilinoId, TipoDeConcepto.FolioContrato);
+            if (folio == null)
             {
                 return BadRequest("No está configurado el folio de contratos (Conceptos)");
             }
-            contrato.FolioOrdenParaContrato = TieneFolio.Value;
+            contrato.FolioOrdenParaContrato = folio.Value;
 
             contrato.ClienteId = contrato.Cliente.ClienteId;
             contrato.Cliente=null;
@@ -488,9 +488,9 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
         {
             var user = await _userManager.GetUserAsync(HttpContext.User);
             var usercontodo = context.Users.Where(x => x.Id == user.Id).Include(x => x.Inquilino).FirstOrDefault();
-            var Folio= context.OrdenParaContrato.Where(x => x.OrdenParaContratoId == id && x.InquilinoId == usercontodo.Inquilino.InquilinoId).FirstOrDefault(); ;
+            var ordenContrato= context.OrdenParaContrato.Where(x => x.OrdenParaContratoId == id && x.InquilinoId == usercontodo.Inquilino.InquilinoId).FirstOrDefault(); ;
 
-            return Folio.FolioOrdenParaContrato;
+            return ordenContrato.FolioOrdenParaContrato;
 
         }
 
@@ -520,7 +520,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
         {
             var user = await _userManager.GetUserAsync(HttpContext.User);
             var usercontodo = context.Users.Where(x => x.Id == user.Id).Include(x => x.Inquilino).FirstOrDefault();
-            var productos = await context.OrdenParaContrato
+            var ordenContrato = await context.OrdenParaContrato
                 .Where(x => x.OrdenParaContratoId == id && x.InquilinoId == usercontodo.Inquilino.InquilinoId)
                 .Include(x => x.Cliente)
                 .Include(x => x.MetododePago)
@@ -535,13 +535,13 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 .ThenInclude(x => x.ContratoenParcialidades)
                 .FirstOrDefaultAsync();
 
-            if (productos == null)
+            if (ordenContrato == null)
             {
                 return NotFound();
             }
-            productos.CarritoContrato.Parcialidades = productos.CarritoContrato.Parcialidades.OrderBy(x => x.ParcialidadesCarritoId).ToList();
+            ordenContrato.CarritoContrato.Parcialidades = ordenContrato.CarritoContrato.Parcialidades.OrderBy(x => x.ParcialidadesCarritoId).ToList();
 
-            return productos;
+            return ordenContrato;
         }
 
         [Route("OrdenesSinPago/{ClienteId}")]
@@ -550,7 +550,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
         {
             var user = await _userManager.GetUserAsync(HttpContext.User);
             var usercontodo = context.Users.Where(x => x.Id == user.Id).Include(x => x.Inquilino).FirstOrDefault();
-            var productos = context.OrdenParaContrato
+            var ordenes = context.OrdenParaContrato
                 .Where(x => x.ClienteId == ClienteId && x.InquilinoId == usercontodo.Inquilino.InquilinoId)
                 .Include(x => x.Cliente)
                 .Include(x => x.ListaDePagos)
@@ -562,12 +562,12 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 .Where(x=>x.OrdenPagada==false)
                 .ToList();
 
-            if (productos == null)
+            if (ordenes == null)
             {
                 return NotFound();
             }
 
-            return productos;
+            return ordenes;
         }
 
     }
