@@ -176,8 +176,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             var usercontodo = context.Users.Where(x => x.Id == user.Id).Include(x => x.Inquilino).FirstOrDefault();
             var queryable = context.Contratos.Where(x => x.InquilinoId == usercontodo.Inquilino.InquilinoId).Include(x => x.Cliente).AsQueryable();
             await HttpContext.InsertarParametrosPaginacionEnRespuesta(queryable, paginacion.CantidadRegistros);
-            var sabores = await queryable.Paginar(paginacion).ToListAsync();
-            return sabores;
+            return await queryable.Paginar(paginacion).ToListAsync();
         }
 
 
@@ -186,8 +185,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
         {
             var user = await _userManager.GetUserAsync(HttpContext.User);
             var usercontodo = context.Users.Where(x => x.Id == user.Id).Include(x => x.Inquilino).FirstOrDefault();
-            var oC = await context.Contratos.Include(x => x.Cliente).Include(x => x.ContratoenParcialidades).FirstOrDefaultAsync(x => x.ContratoId == id && x.InquilinoId == usercontodo.Inquilino.InquilinoId);
-            return oC;
+            return await context.Contratos.Include(x => x.Cliente).Include(x => x.ContratoenParcialidades).FirstOrDefaultAsync(x => x.ContratoId == id && x.InquilinoId == usercontodo.Inquilino.InquilinoId);
         }
 
         [HttpPut]
@@ -241,12 +239,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             var usercontodo = context.Users.Where(x => x.Id == user.Id).Include(x => x.Inquilino).FirstOrDefault();
             var ListaContratos = context.Contratos.Where(x => x.InquilinoId == usercontodo.Inquilino.InquilinoId).ToList();
 
-            var ListaContratosvalida = new List<Contrato>();
-
-
-            ListaContratosvalida = ListaContratos.Where(p => ListaContratosConciliadosalaOrden.Any(p2 => p2.ContratoId == p.ContratoId) == false).ToList();
-
-            return ListaContratosvalida;
+            return ListaContratos.Where(p => ListaContratosConciliadosalaOrden.Any(p2 => p2.ContratoId == p.ContratoId) == false).ToList();
         }
 
         [Route("ContratoOrden/{id}")]
@@ -279,7 +272,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
 
             totalPaginas = (int)Math.Ceiling((double)totalRegistros / registros_por_pagina);
 
-            PaginadorGenerico<Contrato> resultado = new PaginadorGenerico<Contrato>
+            return new PaginadorGenerico<Contrato>
             {
                 RegistrosPorPagina = registros_por_pagina,
                 TotalRegistros = totalRegistros,
@@ -287,8 +280,6 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 PaginaActual = pagina,
                 Resultado = ListaContratos
             };
-
-            return resultado;
         }
 
         [Route("FiltroContrato/{id}")]
@@ -299,8 +290,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             var usercontodo = context.Users.Where(x => x.Id == user.Id).Include(x => x.Inquilino).FirstOrDefault();
             var queryable = context.Contratos.Where(x => x.InquilinoId == usercontodo.Inquilino.InquilinoId && x.ClienteId == id).Include(x => x.Cliente).AsQueryable();
             await HttpContext.InsertarParametrosPaginacionEnRespuesta(queryable, paginacion.CantidadRegistros);
-            var sabores = await queryable.Paginar(paginacion).ToListAsync();
-            return sabores;
+            return await queryable.Paginar(paginacion).ToListAsync();
         }
 
         [Route("Parcialidad")]
@@ -334,12 +324,10 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
 
             textoBusqueda = textoBusqueda.ToLower();
 
-            var productos = await context.ContratoenParcialidades
+            return await context.ContratoenParcialidades
                 .Where(x => x.InquilinoId == usercontodo.Inquilino.InquilinoId)
                 .Where(x => x.Nombre.ToLower().Contains(textoBusqueda))
                 .ToListAsync();
-
-            return productos;
         }
 
         [Route("ContratoParcialidadRemove/{id}")]
@@ -366,8 +354,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             var usercontodo = context.Users.Where(x => x.Id == user.Id).Include(x => x.Inquilino).FirstOrDefault();
             var queryable = context.ContratoenParcialidades.Where(x => x.InquilinoId == usercontodo.Inquilino.InquilinoId ).Include(x=>x.Contrato).OrderBy(x =>x.Numero_Parcialidad).AsQueryable();
             await HttpContext.InsertarParametrosPaginacionEnRespuesta(queryable, paginacion.CantidadRegistros);
-            var sabores = await queryable.Paginar(paginacion).ToListAsync();
-            return sabores;
+            return await queryable.Paginar(paginacion).ToListAsync();
         }
 
         [Route("ObtenerunaParcialidad/{id}")]
@@ -378,9 +365,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
 
             var user = await _userManager.GetUserAsync(HttpContext.User);
             var usercontodo = context.Users.Where(x => x.Id == user.Id).Include(x => x.Inquilino).FirstOrDefault();
-            var productos = await context.ContratoenParcialidades.FirstOrDefaultAsync(x => x.ContratoenParcialidadesId == id && x.InquilinoId == usercontodo.Inquilino.InquilinoId);
-
-            return productos;
+            return await context.ContratoenParcialidades.FirstOrDefaultAsync(x => x.ContratoenParcialidadesId == id && x.InquilinoId == usercontodo.Inquilino.InquilinoId);
 
         }
 
@@ -419,9 +404,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 listaGuidcontratos.Add(item.ContratoId);
 
 
-                var test = context.ContratoenParcialidades.Include(x => x.Contrato).Where(x => listaGuidcontratos.Contains(x.ContratoId)).OrderBy(x => x.Numero_Parcialidad).ToList();
-
-                listaParcialidad= test;
+                listaParcialidad= context.ContratoenParcialidades.Include(x => x.Contrato).Where(x => listaGuidcontratos.Contains(x.ContratoId)).OrderBy(x => x.Numero_Parcialidad).ToList();
             }
 
             return listaParcialidad;
@@ -434,18 +417,15 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             var user = await _userManager.GetUserAsync(HttpContext.User);
             if (user == null)
             {
-                var erropassword = "Sesión inválida, favor de iniciar sesión de nuevo";
-                return BadRequest(erropassword);
+                return BadRequest("Sesión inválida, favor de iniciar sesión de nuevo");
             }
 
             var userconinquilino = context.Users.Where(x => x.Id == user.Id).Include(x => x.Inquilino).FirstOrDefault();
             if (userconinquilino.Inquilino == null)
             {
-                var erropassword = "Este usuario no pertenece a ninguna Empresa";
-                return BadRequest(erropassword);
+                return BadRequest("Este usuario no pertenece a ninguna Empresa");
             }
-            var usercontodo = userconinquilino;
-            contrato.InquilinoId = usercontodo.Inquilino.InquilinoId;
+            contrato.InquilinoId = userconinquilino.Inquilino.InquilinoId;
 
             var folio = await folios.SiguienteDesdeConceptoAsync(contrato.InquilinoId, TipoDeConcepto.FolioContrato);
             if (folio == null)
@@ -464,8 +444,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             }
             else
             {
-                var erropassword = "El metódo de pago es requerido";
-                return BadRequest(erropassword);
+                return BadRequest("El metódo de pago es requerido");
             }
 
             foreach(var item in contrato.CarritoContrato.Parcialidades)
@@ -510,8 +489,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 .AsQueryable();
 
             await HttpContext.InsertarParametrosPaginacionEnRespuesta(queryable, paginacion.CantidadRegistros);
-            var sabores = await queryable.OrderByDescending(x => x.FolioOrdenParaContrato).Paginar(paginacion).ToListAsync();
-            return sabores;
+            return await queryable.OrderByDescending(x => x.FolioOrdenParaContrato).Paginar(paginacion).ToListAsync();
         }
 
         [Route("OrdenContratoDetalle/{id}")]
