@@ -74,30 +74,30 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 textocontrato = "Mensualidades del contrato:";
                 var diavenciemiento = 25;
                 //calcular la cantidad de parcialidades
-                var cantidadParcialidades = (decimal)diavenciemiento - (int)contrato.PrimerDia_de_Corte.Value.Month;
+                var cantidadParcialidades = (decimal)diavenciemiento - contrato.PrimerDia_de_Corte.Value.Month;
                 contrato.Cantidad_Parcialidades = (int)cantidadParcialidades;
 
                 //calcular el monto con inmpuestos
                 var montoConIVA = contrato.Importe_con_Impuesto * contrato.Cantidad_Parcialidades;
                 contrato.Importe_con_Impuesto = montoConIVA;
-                dividirPago = (decimal)contrato.Importe_con_Impuesto / contrato.Cantidad_Parcialidades;
+                dividirPago = contrato.Importe_con_Impuesto / contrato.Cantidad_Parcialidades;
                 montoRedondeado = Math.Round(dividirPago, 2);
 
                 //calcular el monto sin impuestos
                 var montosinIVA = contrato.Importe * contrato.Cantidad_Parcialidades;
                 contrato.Importe = montosinIVA;
                 contrato.Importe_SinImpuesto = montosinIVA;
-                dividir = (decimal)contrato.Importe / contrato.Cantidad_Parcialidades;
+                dividir = contrato.Importe / contrato.Cantidad_Parcialidades;
                 cantidadcontratoaProgramar = Math.Round(dividir, 2);
             }
             else
             {
                 //calcular el monto con inmpuestos
-                dividirPago = (decimal)contrato.Importe_con_Impuesto / contrato.Cantidad_Parcialidades;
+                dividirPago = contrato.Importe_con_Impuesto / contrato.Cantidad_Parcialidades;
                 montoRedondeado = Math.Round(dividirPago, 2);
 
                 //calcular el monto sin impuestos
-                dividir = (decimal)contrato.Importe / contrato.Cantidad_Parcialidades;
+                dividir = contrato.Importe / contrato.Cantidad_Parcialidades;
                 cantidadcontratoaProgramar = Math.Round(dividir, 2);
             }
              
