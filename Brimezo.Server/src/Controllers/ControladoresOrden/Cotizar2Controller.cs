@@ -457,7 +457,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             // A missing key returns 503 before any request is sent.
             var apiKey = _configuration["Mailgun:ApiKey"];
             if (string.IsNullOrWhiteSpace(apiKey))
-                return StatusCode(503, "El envío de correo no está configurado.");
+                return StatusCode(StatusCodes.Status503ServiceUnavailable, "El envío de correo no está configurado.");
 
             // Basic authentication uses the fixed user name "api" with the key as the password.
             client.Authenticator = new HttpBasicAuthenticator("api", apiKey);
