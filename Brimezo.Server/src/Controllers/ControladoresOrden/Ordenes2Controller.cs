@@ -74,7 +74,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             // ?? turns into 0. An order counts as invoiced if FacturaId is set or a FacturaOrden
             // row links it. Carrier and tracking number come from the newest Envios row and are
             // null when there is none.
-            var sql = await context.Ordenes
+            var ordenes = await context.Ordenes
                 .AsNoTracking()
 
                 // FILTROS: Solo Ventas Activas
@@ -121,7 +121,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
 
             // The list converts implicitly to a 200 OK result, and it is empty when no orders
             // match.
-            return sql;
+            return ordenes;
         }
         #endregion
     }
