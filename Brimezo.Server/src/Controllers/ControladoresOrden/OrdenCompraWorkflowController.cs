@@ -94,12 +94,12 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 // True when at least one cart line has a product that is not a service, that is,
                 // goods that must be received. Lines without a loaded product are skipped, and a
                 // null cart or article list gives false.
-                var tieneServicios = (orden.Carrito?.Articulos ?? new List<ArticuloCarrito>())
+                var requiereRecepcion = (orden.Carrito?.Articulos ?? new List<ArticuloCarrito>())
                     .Any(x => x.Producto is not null && !x.Producto.Es_Servicio);
                 var estadoAnterior = orden.EstadoCompra;
                 // Orders with goods enter Aceptada and wait for receipt. Orders with only
                 // services, or with no lines at all, go straight to NoAplica.
-                var nuevoEstado = tieneServicios ? EstadoCompraOrden.Emitida : EstadoCompraOrden.NoRequiereRecepcion;
+                var nuevoEstado = requiereRecepcion ? EstadoCompraOrden.Emitida : EstadoCompraOrden.NoRequiereRecepcion;
                 // Runs before any field is assigned, so a rejected transition leaves the tracked
                 // order unchanged.
                 FlujoCompraOrden.ValidarTransicion(estadoAnterior, nuevoEstado);
@@ -113,9 +113,9 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 orden.EstadoCompra = nuevoEstado;
                 // Follows the same split: orders with goods stay PorFacturar, while service-only
                 // orders are marked FacturaConciliada immediately.
-                orden.EstadoFinancieroCompra = tieneServicios ? EstadoFinancieroCompra.PendienteFactura : EstadoFinancieroCompra.ListaParaPagar;
+                orden.EstadoFinancieroCompra = requiereRecepcion ? EstadoFinancieroCompra.PendienteFactura : EstadoFinancieroCompra.ListaParaPagar;
                 AgregarEvento(orden, sesion.UsuarioId, TipoEventoCompraOrden.OrdenEmitida, estadoAnterior, nuevoEstado,
-                    tieneServicios ? "Orden de compra emitida al proveedor." : "Orden de compra emitida; no requiere recepción de inventario.");
+                    requiereRecepcion ? "Orden de compra emitida al proveedor." : "Orden de compra emitida; no requiere recepción de inventario.");
                 // The queued event is saved by this same call, and then the transaction is
                 // committed explicitly.
                 await context.SaveChangesAsync();
@@ -154,9 +154,9 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 // the order is treated as already sent and moved to EnTransito.
                 if (nuevoEstado == EstadoCompraOrden.NoIniciada)
                 {
-                    var tieneServicios = (orden.Carrito?.Articulos ?? new List<ArticuloCarrito>())
+                    var requiereRecepcion = (orden.Carrito?.Articulos ?? new List<ArticuloCarrito>())
                         .Any(x => x.Producto is not null && !x.Producto.Es_Servicio);
-                    nuevoEstado = tieneServicios ? EstadoCompraOrden.EnTransito : EstadoCompraOrden.NoRequiereRecepcion;
+                    nuevoEstado = requiereRecepcion ? EstadoCompraOrden.EnTransito : EstadoCompraOrden.NoRequiereRecepcion;
                 }
                 FlujoCompraOrden.ValidarTransicion(orden.EstadoCompra, nuevoEstado);
                 var estadoHistorico = orden.EstadoCompra;
