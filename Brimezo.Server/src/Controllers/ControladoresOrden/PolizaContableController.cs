@@ -97,12 +97,12 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             await context.MovimientoPoliza.Where(x => idsUsados.Contains(x.MovimientoPolizaId))
                 .ForEachAsync(x => x.MovimientoYaUsado = true);
 
-            var tarea = await context.PolizaContable.FirstOrDefaultAsync(x => x.PolizaContableId == poliza.PolizaContableId);
-            if (tarea == null)
+            var polizaDB = await context.PolizaContable.FirstOrDefaultAsync(x => x.PolizaContableId == poliza.PolizaContableId);
+            if (polizaDB == null)
                 return NotFound();
 
-            tarea = mapper.Map(poliza, tarea);
-            tarea.Movimientos = movimientos; // Restauras para el objeto en memoria (y el retornado)
+            polizaDB = mapper.Map(poliza, polizaDB);
+            polizaDB.Movimientos = movimientos; // Restauras para el objeto en memoria (y el retornado)
             await context.SaveChangesAsync();
             return poliza;
         }
