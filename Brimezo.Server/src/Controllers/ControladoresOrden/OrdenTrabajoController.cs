@@ -203,12 +203,12 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
         {
             var ctx = await ContextoUsuarioAsync();
             if (ctx == null) return Forbid();
-            var m = await context.OrdenTrabajoInteracciones.AsNoTracking()
+            var interaccion = await context.OrdenTrabajoInteracciones.AsNoTracking()
                 .Include(x => x.OrdenTrabajo)
                 .SingleOrDefaultAsync(x => x.OrdenTrabajoInteraccionId == interaccionId);
-            if (m == null) return NotFound();
-            if (!ctx.Value.InquilinoIds.Contains(m.OrdenTrabajo!.InquilinoId)) return Forbid();
-            if (m.MensajeExternoId == null || m.OrigenInquilinoId != m.OrdenTrabajo!.InquilinoId)
+            if (interaccion == null) return NotFound();
+            if (!ctx.Value.InquilinoIds.Contains(interaccion.OrdenTrabajo!.InquilinoId)) return Forbid();
+            if (interaccion.MensajeExternoId == null || interaccion.OrigenInquilinoId != interaccion.OrdenTrabajo!.InquilinoId)
                 return Conflict("Origen pendiente de conciliación.");
             var filas = await context.OrdenTrabajoInteracciones
                 .Where(x => x.OrdenTrabajoInteraccionId == interaccionId && x.ArchivoId == null
