@@ -686,16 +686,16 @@ public partial class FacturaController : ControllerBase
     {
         try
         {
-            var context = new Contexts.MongoDbContext();
+            var ctx = new Contexts.MongoDbContext();
             const string field = "Complemento.TimbreFiscalDigital.UUID";
             var uuidValues = new[] { uuid.ToString().ToUpperInvariant(), uuid.ToString().ToLowerInvariant() };
 
             var f40 = MongoDB.Driver.Builders<Brimezo.Shared.Models.CFDI4.Comprobante>.Filter.In(field, uuidValues);
-            var d40 = context.XML4.Find(f40).FirstOrDefault();
+            var d40 = ctx.XML4.Find(f40).FirstOrDefault();
             if (d40 != null) return d40.Total;
 
             var f33 = MongoDB.Driver.Builders<Brimezo.Shared.Models.CFDI33.Comprobante>.Filter.In(field, uuidValues);
-            var d33 = context.XMLs.Find(f33).FirstOrDefault();
+            var d33 = ctx.XMLs.Find(f33).FirstOrDefault();
             return d33?.Total;
         }
         catch
