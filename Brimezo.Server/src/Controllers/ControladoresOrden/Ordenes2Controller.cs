@@ -13,6 +13,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Brimezo.Server.Contexts;
 using Brimezo.Shared.DTOs;
+using Brimezo.Shared.Models.ClienteModel;
 using Brimezo.Shared.Models.Ordenes;
 using System.Collections.Generic;
 using System.Linq;
@@ -80,7 +81,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                 // FILTROS: Solo Ventas Activas
                 .Where(x => x.InquilinoId == inquilinoId)
                 .Where(x => x.Aceptada == true)
-                .Where(x => (int)x.Cliente.ClienteProveedor == 0) // Venta
+                .Where(x => x.Cliente.ClienteProveedor == ClienteProveedor.Cliente) // Venta
                 .OrderByDescending(x => x.FechaOrden ?? x.FechaCotizacion ?? x.FechaCreacion)
                 .Take(300) // Limitamos a los últimos 300 por velocidad
 
