@@ -37,8 +37,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             var usercontodo = context.Users.Where(x => x.Id == user.Id).Include(x => x.Inquilino).FirstOrDefault();
             var queryable = context.PolizaContable.Where(x => x.InquilinoId == usercontodo.Inquilino.InquilinoId).AsQueryable();
             await HttpContext.InsertarParametrosPaginacionEnRespuesta(queryable, paginacion.CantidadRegistros);
-            var tareas = await queryable.Paginar(paginacion).ToListAsync();
-            return tareas;
+            return await queryable.Paginar(paginacion).ToListAsync();
         }
 
         [HttpPost]
@@ -278,8 +277,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             
             var queryable = context.MovimientoPoliza.Where(x => x.InquilinoId == usercontodo.Inquilino.InquilinoId && x.MovimientoYaUsado == false).AsQueryable();
             await HttpContext.InsertarParametrosPaginacionEnRespuesta(queryable, paginacion.CantidadRegistros);
-            var movimientos = await queryable.OrderByDescending(x => x.NumeroMoviemiento).Paginar(paginacion).ToListAsync();
-            return movimientos;
+            return await queryable.OrderByDescending(x => x.NumeroMoviemiento).Paginar(paginacion).ToListAsync();
         }
     }
 }
