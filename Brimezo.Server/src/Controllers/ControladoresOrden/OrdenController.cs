@@ -123,8 +123,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             }
             else
             {
-                string mensaje = "El metódo de pago es requerido"; 
-                return BadRequest(mensaje);
+                return BadRequest("El metódo de pago es requerido");
             }
             await CongelarImpuestosDeLineas(orden.Carrito.Articulos);
 
