@@ -602,7 +602,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             if (errorSesion != null)
                 return BadRequest(errorSesion);
 
-            var resultado = await TransaccionResiliente.EjecutarAsync<ActionResult>(
+            return await TransaccionResiliente.EjecutarAsync<ActionResult>(
                 context,
                 System.Data.IsolationLevel.Serializable,
                 async tx =>
@@ -652,8 +652,6 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                     await tx.CommitAsync();
                     return Ok();
                 });
-
-            return resultado;
         }
 
         /// <summary>
@@ -667,7 +665,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             if (errorSesion != null)
                 return BadRequest(errorSesion);
 
-            var resultado = await TransaccionResiliente.EjecutarAsync<ActionResult>(
+            return await TransaccionResiliente.EjecutarAsync<ActionResult>(
                 context,
                 System.Data.IsolationLevel.Serializable,
                 async tx =>
@@ -710,8 +708,6 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                     await tx.CommitAsync();
                     return Ok();
                 });
-
-            return resultado;
         }
 
         // Copia repetida: se compila ReportarIncidencia de OrdenWorkflowController.CambioEstadoEIncidencia.cs
@@ -812,7 +808,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             if (!existeOrden)
                 return NotFound();
 
-            var eventos = await context.EventosOrden
+            return await context.EventosOrden
                 .AsNoTracking()
                 .Where(x => x.OrdenId == ordenId && x.InquilinoId == inquilinoId)
                 .OrderByDescending(x => x.Fecha)
@@ -825,8 +821,6 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
                     UsuarioId = x.UsuarioId,
                     Comentario = x.Comentario
                 }).ToListAsync();
-
-            return eventos;
         }
 
         // Copia repetida: se compila AplicarCambioEstado de OrdenWorkflowController.CambioEstadoEIncidencia.cs
