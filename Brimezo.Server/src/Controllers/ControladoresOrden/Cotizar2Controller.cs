@@ -149,7 +149,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             // Sessions idle for more than 60 minutes are deleted here, as a side effect of the
             // listing request.
             var obsoletas = await context.CotizacionActividades
-                .Where(x => x.InquilinoId == inquilinoId && x.UltimaActividad < ahora.AddMinutes(-60))
+                .Where(x => x.InquilinoId == inquilinoId && x.UltimaActividad < ahora.AddMinutes(-CotizacionActividadTiempos.LIMPIEZA_MINUTOS))
                 .ToListAsync();
             if (obsoletas.Count > 0)
             {
@@ -161,7 +161,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             // seconds and 60 minutes stays stored but hidden until it is refreshed or purged, so a
             // client must call PutActividad more often than every 90 seconds to stay listed.
             var actividades = await context.CotizacionActividades.AsNoTracking()
-                .Where(x => x.InquilinoId == inquilinoId && x.UltimaActividad >= ahora.AddSeconds(-90))
+                .Where(x => x.InquilinoId == inquilinoId && x.UltimaActividad >= ahora.AddSeconds(-CotizacionActividadTiempos.VIGENCIA_SEGUNDOS))
                 .OrderBy(x => x.IniciadaEn)
                 .ToListAsync();
 
