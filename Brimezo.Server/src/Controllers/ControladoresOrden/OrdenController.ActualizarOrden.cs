@@ -89,9 +89,9 @@ public partial class OrdenController : Controller
         orden.ClienteId = orden.Cliente.ClienteId;
         orden.Cliente = null;
 
-        string? documentoVigente = await ValidarOportunidadAsync(orden);
-        if (documentoVigente != null)
-            return BadRequest(documentoVigente);
+        string? erroroportunidad = await ValidarOportunidadAsync(orden);
+        if (erroroportunidad != null)
+            return BadRequest(erroroportunidad);
 
         if (orden.Direccion != null)
         {

@@ -30,14 +30,12 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             var user = await _userManager.GetUserAsync(HttpContext.User);
             if(user == null)
             {
-                string N = "Sesión inválida, favor de iniciar sesión de nuevo"; ;
-                return BadRequest(N);
+                return BadRequest("Sesión inválida, favor de iniciar sesión de nuevo");
             }
             ApplicationUser? userContodo = context.Users.Where(x => x.Id == user.Id).Include(x => x.Inquilino).FirstOrDefault();
             if (userContodo.Inquilino == null)
             {
-                string N = "Este usuario no pertenece a ninguna Empresa"; ;
-                return BadRequest(N);
+                return BadRequest("Este usuario no pertenece a ninguna Empresa");
             }
             orden.InquilinoId = userContodo.Inquilino.InquilinoId;
 

@@ -180,7 +180,7 @@ namespace Brimezo.Server.Controllers.ControladoresOrden
             if (fechaFin.HasValue)
                 query = query.Where(f => f.FechaPago.Value.Date <= fechaFin.Value.Date);
 
-            // InsertPaginationParams gets the fully filtered query before Paginar cuts out the
+            // InsertarParametrosPaginacionEnRespuesta gets the fully filtered query before Paginar cuts out the
             // page, so both work on the same filters.
             await HttpContext.InsertarParametrosPaginacionEnRespuesta(query, paginacion.CantidadRegistros);
             return await query.Paginar(paginacion).ToListAsync();
