@@ -143,8 +143,7 @@ internal sealed class Configuracion
         if (!url.Contains("://")) url = "https://" + url;
         if (!Uri.TryCreate(url, UriKind.Absolute, out var uri)) return null;
         if (uri.UserInfo != "" || uri.Query != "" || uri.Fragment != "" || uri.AbsolutePath != "/") return null;
-        var loopback = uri.IsLoopback;
-        if (uri.Scheme != Uri.UriSchemeHttps && !(loopback && uri.Scheme == Uri.UriSchemeHttp)) return null;
+        if (uri.Scheme != Uri.UriSchemeHttps && !(uri.IsLoopback && uri.Scheme == Uri.UriSchemeHttp)) return null;
         return uri.GetLeftPart(UriPartial.Authority);
     }
 }
