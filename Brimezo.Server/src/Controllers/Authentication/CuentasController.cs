@@ -39,9 +39,9 @@ namespace Brimezo.Server.Controllers.Authentication
         {
             //Todos los nuevos usuarios caen al inquilino default
             var inquilinoDB = context.Inquilinos.Where(x => x.InquilinoId == Guid.Parse(_configuration["InquilinoDefault:ID"]!.ToString())).FirstOrDefault()!;
-            var concepto1 = context.Conceptos.Where(x => x.InquilinoId == inquilinoDB.InquilinoId && x.Tipo == TipoDeConcepto.Ingreso).FirstOrDefault();
-            var concepto2 = context.Conceptos.Where(x => x.InquilinoId == inquilinoDB.InquilinoId && x.Tipo == TipoDeConcepto.Costo).FirstOrDefault();
-            var concepto3 = context.Conceptos.Where(x => x.InquilinoId == inquilinoDB.InquilinoId && x.Tipo == TipoDeConcepto.IngresoaGastoFijo).FirstOrDefault();
+            var conceptoIngreso = context.Conceptos.Where(x => x.InquilinoId == inquilinoDB.InquilinoId && x.Tipo == TipoDeConcepto.Ingreso).FirstOrDefault();
+            var conceptoCosto = context.Conceptos.Where(x => x.InquilinoId == inquilinoDB.InquilinoId && x.Tipo == TipoDeConcepto.Costo).FirstOrDefault();
+            var conceptoIngresoaGastoFijo = context.Conceptos.Where(x => x.InquilinoId == inquilinoDB.InquilinoId && x.Tipo == TipoDeConcepto.IngresoaGastoFijo).FirstOrDefault();
 
 
 
@@ -78,23 +78,23 @@ namespace Brimezo.Server.Controllers.Authentication
             configuraciondelSistema.Cliente = null;
             context.ConfiguraciondelSistema.Add(configuraciondelSistema);
 
-            var configAjustes = new ConfiguracionAjustes();
-            configAjustes.ConfiguraciondelSistemaId = configuraciondelSistema.ConfiguraciondelSistemaId;
-            configAjustes.ConceptoId = concepto1.ConceptoId;
-            configAjustes.TipoConcepto = concepto1.Tipo;
-            context.ConfiguracionAjustes.Add(configAjustes);
+            var configAjustesIngreso = new ConfiguracionAjustes();
+            configAjustesIngreso.ConfiguraciondelSistemaId = configuraciondelSistema.ConfiguraciondelSistemaId;
+            configAjustesIngreso.ConceptoId = conceptoIngreso.ConceptoId;
+            configAjustesIngreso.TipoConcepto = conceptoIngreso.Tipo;
+            context.ConfiguracionAjustes.Add(configAjustesIngreso);
 
-            var configAjustes2 = new ConfiguracionAjustes();
-            configAjustes2.ConfiguraciondelSistemaId = configuraciondelSistema.ConfiguraciondelSistemaId;
-            configAjustes2.ConceptoId = concepto2.ConceptoId;
-            configAjustes2.TipoConcepto = concepto2.Tipo;
-            context.ConfiguracionAjustes.Add(configAjustes2);
+            var configAjustesCosto = new ConfiguracionAjustes();
+            configAjustesCosto.ConfiguraciondelSistemaId = configuraciondelSistema.ConfiguraciondelSistemaId;
+            configAjustesCosto.ConceptoId = conceptoCosto.ConceptoId;
+            configAjustesCosto.TipoConcepto = conceptoCosto.Tipo;
+            context.ConfiguracionAjustes.Add(configAjustesCosto);
 
-            var configAjustes3 = new ConfiguracionAjustes();
-            configAjustes3.ConfiguraciondelSistemaId = configuraciondelSistema.ConfiguraciondelSistemaId;
-            configAjustes3.ConceptoId = concepto3.ConceptoId;
-            configAjustes3.TipoConcepto = concepto3.Tipo;
-            context.ConfiguracionAjustes.Add(configAjustes3);
+            var configAjustesIngresoaGastoFijo = new ConfiguracionAjustes();
+            configAjustesIngresoaGastoFijo.ConfiguraciondelSistemaId = configuraciondelSistema.ConfiguraciondelSistemaId;
+            configAjustesIngresoaGastoFijo.ConceptoId = conceptoIngresoaGastoFijo.ConceptoId;
+            configAjustesIngresoaGastoFijo.TipoConcepto = conceptoIngresoaGastoFijo.Tipo;
+            context.ConfiguracionAjustes.Add(configAjustesIngresoaGastoFijo);
 
             var user = new ApplicationUser
             {
