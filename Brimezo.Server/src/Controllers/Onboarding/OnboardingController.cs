@@ -67,19 +67,19 @@ namespace Brimezo.Server.Controllers.Onboarding
 
             // The user is queried again with Include so that the Inquilino navigation is loaded;
             // the company id comes from that navigation.
-            var user1 = await context.Users
+            var usercontodo = await context.Users
                 .Where(x => x.Id == user.Id)
                 .Include(x => x.Inquilino)
                 .FirstOrDefaultAsync();
 
             // The null-conditional covers both a missing row and a user with no company; the
             // session itself is valid here, so this returns 400 rather than 401.
-            if (user1?.Inquilino == null)
+            if (usercontodo?.Inquilino == null)
                 return BadRequest("Este usuario no pertenece a ninguna empresa");
 
             // This id scopes every company-owned query below; the bank, payment-form and currency
             // counts are not filtered by it.
-            var inquilinoId = user1.Inquilino.InquilinoId;
+            var inquilinoId = usercontodo.Inquilino.InquilinoId;
             // The order of the Add calls is the order the client receives.
             var items = new List<OnboardingItemDTO>();
 
