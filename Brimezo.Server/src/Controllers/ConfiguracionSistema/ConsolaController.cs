@@ -30,9 +30,9 @@ namespace Brimezo.Server.Controllers.ConfiguracionSistema
         {
             var user = await _userManager.GetUserAsync(HttpContext.User);
             
-            var y = context.Users.Where(x=>x.Id==user.Id).Include(x=>x.Inquilino).FirstOrDefault();
+            var usercontodo = context.Users.Where(x=>x.Id==user.Id).Include(x=>x.Inquilino).FirstOrDefault();
 
-            ajustes.InquilinoId = y.Inquilino.InquilinoId;
+            ajustes.InquilinoId = usercontodo.Inquilino.InquilinoId;
 
             if (ajustes.Cliente != null)
             {
@@ -44,9 +44,9 @@ namespace Brimezo.Server.Controllers.ConfiguracionSistema
             {
                 var conceptoencontrado = context.Conceptos.Where(x => x.ConceptoId == item.ConceptoId).ToList();
 
-                foreach(var us in conceptoencontrado)
+                foreach(var concepto in conceptoencontrado)
                 {
-                    item.TipoConcepto = us.Tipo;
+                    item.TipoConcepto = concepto.Tipo;
                 }
             }
             
