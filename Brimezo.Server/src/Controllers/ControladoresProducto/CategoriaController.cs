@@ -49,9 +49,9 @@ namespace Brimezo.Server.Controllers.ControladoresProducto
                 return NotFound("Usuario no encontrado, favor de iniciar sesión");
             }
 
-            var useri = context.Users.Where(x => x.Id == user.Id).Include(x=>x.Cliente).Include(x=>x.Inquilino).FirstOrDefault();
+            var usercontodo = context.Users.Where(x => x.Id == user.Id).Include(x=>x.Cliente).Include(x=>x.Inquilino).FirstOrDefault();
 
-            categoria.InquilinoId = useri.Inquilino.InquilinoId;
+            categoria.InquilinoId = usercontodo.Inquilino.InquilinoId;
             categoria.Activo = true;
             context.Add(categoria);
             await context.SaveChangesAsync();
