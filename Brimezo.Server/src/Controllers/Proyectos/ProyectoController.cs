@@ -534,9 +534,9 @@ namespace Brimezo.Server.Controllers.Proyectos
 
                                 .ToList();
 
-                foreach (var item1 in info)
+                foreach (var empleado in info)
                 {
-                    infoEmpleado.Add(item1); //agregamos cada empleado a la lista infoEmpleado
+                    infoEmpleado.Add(empleado); //agregamos cada empleado a la lista infoEmpleado
                 }
 
             }
