@@ -544,7 +544,7 @@ namespace Brimezo.Server.Controllers.UploadArchivos
 
                     var ajustessolobools = new List<ConfiguracionAjustes>();
 
-                    foreach (var item2 in listaajustes)
+                    foreach (var configuracion in listaajustes)
                     {
                         var AjustesBool = context.ConfiguracionAjustes
                        .Include(x => x.Concepto)
