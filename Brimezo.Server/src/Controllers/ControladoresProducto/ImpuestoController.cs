@@ -58,12 +58,12 @@ namespace Brimezo.Server.Controllers.ControladoresProducto
                    context.Tasaocuota.Where(x => x.ClaveImpuesto == impuesto.ClaveImpuesto && x.RangoOfijo == impuesto.RangoOFijo.ToString())
                   .ToList().Max(x => x.ValorMaximo)
                     );
-                decimal Valor2 = Convert.ToDecimal(valor);
-                if (Valor2 > 0.000m)
+                decimal valorMaximo = Convert.ToDecimal(valor);
+                if (valorMaximo > 0.000m)
                 {
-                    if (impuesto.Tasa > Valor2)
+                    if (impuesto.Tasa > valorMaximo)
                     {
-                        var mensaje = "La tasa no puede ser mayor al valor máximo del rango: " + Valor2.ToString();
+                        var mensaje = "La tasa no puede ser mayor al valor máximo del rango: " + valorMaximo.ToString();
                         return BadRequest(mensaje);
                     }
                     if (impuesto.RangoOFijo == RangoOFijo.Rango)
