@@ -25,9 +25,7 @@ namespace Brimezo.Server.Controllers
             long filterEndMilliseconds = ((DateTimeOffset)filter.End).ToUnixTimeMilliseconds();
             recordsQueryable = recordsQueryable.Where(x => x.AttendanceDateTime >= filterStartMilliseconds && x.AttendanceDateTime <= filterEndMilliseconds);
 
-            var records = await recordsQueryable.ToListAsync();
-
-            return records;
+            return await recordsQueryable.ToListAsync();
         }
     }
 }

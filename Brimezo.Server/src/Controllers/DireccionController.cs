@@ -61,11 +61,9 @@ namespace Brimezo.Server.Controllers
             // An address matches only when both its tenant and its linked Cliente agree, so
             // addresses with no Cliente are left out; an unknown customer yields an empty list
             // rather than NotFound.
-            var direcciones = await context.Direcciones
+            return await context.Direcciones
                 .Where(x => x.InquilinoId == inquilinoId && x.Cliente.ClienteId == clienteId)
                 .ToListAsync();
-
-            return direcciones;
         }
 
         // -------------------------------------------------------

@@ -210,11 +210,9 @@ public class ImpresionController : ControllerBase
         try { contenido = Convert.FromBase64String(input.ContenidoBase64); }
         catch (FormatException) { return BadRequest("El contenido no es base64 válido."); }
 
-        ActionResult<Guid> resultado = await EncolarAsync(
+        return await EncolarAsync(
             empresa.Value, input.AgenteId, input.Impresora,
             input.Formato, input.Documento, contenido, input.Copias);
-
-        return resultado;
     }
 
     [HttpPost("prueba")]
@@ -243,11 +241,9 @@ public class ImpresionController : ControllerBase
             empresaNombre, agente.Nombre, agente.Equipo,
             input.Impresora, operador, DateTime.UtcNow);
 
-        ActionResult<Guid> resultado = await EncolarAsync(
+        return await EncolarAsync(
             empresa.Value, agente.Id, input.Impresora, FormatoImpresion.Pdf,
             "Página de prueba", pdf, 1);
-
-        return resultado;
     }
 
     [HttpGet("trabajos")]

@@ -107,8 +107,7 @@ namespace Brimezo.Server.Controllers
 		public async Task<ActionResult<TicketVenta>> Get()
 		{
 			var guid = new Guid();
-			var ticket = await context.TicketVenta.FirstOrDefaultAsync(x => x.TicketId == guid);
-			return ticket;
+			return await context.TicketVenta.FirstOrDefaultAsync(x => x.TicketId == guid);
 		}
 
 		// Put: api/Ticket

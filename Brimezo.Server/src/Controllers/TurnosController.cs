@@ -49,8 +49,7 @@ namespace Brimezo.Server.Controllers
             .FirstOrDefault();
             var queryable = context.Turnos.Where(x => x.InquilinoId == usercontodo.Inquilino.InquilinoId).AsQueryable();
             await HttpContext.InsertarParametrosPaginacionEnRespuesta(queryable, paginacion.CantidadRegistros);
-            var vendedor = await queryable.Paginar(paginacion).ToListAsync();
-            return vendedor;
+            return await queryable.Paginar(paginacion).ToListAsync();
         }
 
         [HttpGet("{id}")]

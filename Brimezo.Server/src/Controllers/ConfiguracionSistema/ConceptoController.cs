@@ -101,10 +101,8 @@ namespace Brimezo.Server.Controllers.ConfiguracionSistema
 
             var inquilinoId = usercontodo.Inquilino.InquilinoId;
 
-            var consulta = await context.Conceptos
+            return await context.Conceptos
           .FirstOrDefaultAsync(x => x.ConceptoId == id && x.InquilinoId == inquilinoId);
-
-            return consulta;
         }
 
         [HttpPut]
@@ -175,10 +173,7 @@ namespace Brimezo.Server.Controllers.ConfiguracionSistema
 
             var inquilinoId = usercontodo.Inquilino.InquilinoId;
 
-            var consulta = await context.Conceptos.Where(x => x.InquilinoId == inquilinoId).ToListAsync();
-
-
-            return consulta;
+            return await context.Conceptos.Where(x => x.InquilinoId == inquilinoId).ToListAsync();
         }
 
 

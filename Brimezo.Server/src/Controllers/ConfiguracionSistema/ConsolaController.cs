@@ -112,11 +112,7 @@ namespace Brimezo.Server.Controllers.ConfiguracionSistema
                 ListaAjustes.AddRange(Ajustes);
             }
 
-            var ListaAjustes2 = new List<Brimezo.Shared.Models.Configuraciones.ConfiguracionAjustes>();
-
-            ListaAjustes2 = ListaAjustes.Where(x => (int)x.TipoConcepto == 0 || x.TipoConcepto == Brimezo.Shared.Models.Configuraciones.TipoDeConcepto.FormaPago || x.TipoConcepto == Brimezo.Shared.Models.Configuraciones.TipoDeConcepto.UsoCFDI || x.TipoConcepto== Brimezo.Shared.Models.Configuraciones.TipoDeConcepto.RegimenFiscal).OrderBy(x=>x.TipoConcepto).ToList();
-                
-            return ListaAjustes2;
+            return ListaAjustes.Where(x => (int)x.TipoConcepto == 0 || x.TipoConcepto == Brimezo.Shared.Models.Configuraciones.TipoDeConcepto.FormaPago || x.TipoConcepto == Brimezo.Shared.Models.Configuraciones.TipoDeConcepto.UsoCFDI || x.TipoConcepto== Brimezo.Shared.Models.Configuraciones.TipoDeConcepto.RegimenFiscal).OrderBy(x=>x.TipoConcepto).ToList();
         }
 
         [Route("AjustesConceptos")]

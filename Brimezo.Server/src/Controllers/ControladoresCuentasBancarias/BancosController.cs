@@ -29,9 +29,7 @@ public class BancosController : ControllerBase
     public async Task<ActionResult<List<Bancos>>> Get()
     {
         // Reads every row in one unpaged query, with no related data loaded.
-        var bancos = await context.Bancos.ToListAsync();
-
-        return bancos;
+        return await context.Bancos.ToListAsync();
     }
     
 }   

@@ -728,7 +728,7 @@ namespace Brimezo.Server.Controllers.ControladoresCuentasBancarias
             if (inquilinoId == null)
                 return new List<CuentasBancarias>();
 
-            var cuentas = await context.CuentasBancarias
+            return await context.CuentasBancarias
                 .AsNoTracking()
                 .Include(x => x.Bancos)
                 .Include(x => x.Moneda)
@@ -736,8 +736,6 @@ namespace Brimezo.Server.Controllers.ControladoresCuentasBancarias
                     x.InquilinoId == inquilinoId &&
                     (int)x.Estado == (int)EstadoCuentaBancaria.Activa)
                 .ToListAsync();
-
-            return cuentas;
         }
 
         /// <summary>
@@ -834,11 +832,9 @@ namespace Brimezo.Server.Controllers.ControladoresCuentasBancarias
                 queryable,
                 paginacion.CantidadRegistros);
 
-            var cuentas = await queryable
+            return await queryable
                 .Paginar(paginacion)
                 .ToListAsync();
-
-            return cuentas;
         }
 
         /// <summary>

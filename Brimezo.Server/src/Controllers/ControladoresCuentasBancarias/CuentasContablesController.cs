@@ -59,10 +59,9 @@ namespace Brimezo.Server.Controllers.ControladoresCuentasBancarias
             if (inquilinoId is null) return new List<CuentasContables>();
 
             // Returns only switched-on accounts at levels 2 and 3.
-            List<CuentasContables> CuentasBancarias = await context.CuentasContables
+            return await context.CuentasContables
                 .Where(x => x.InquilinoId == inquilinoId && x.Es_requerido == true && (x.Nivel == 2 || x.Nivel == 3))
                 .OrderBy(x => x.Numero).ToListAsync();
-            return CuentasBancarias;
         }
 
         [Route("catalogo")]
@@ -72,11 +71,9 @@ namespace Brimezo.Server.Controllers.ControladoresCuentasBancarias
             Guid? inquilinoId = await InquilinoActualAsync();
             if (inquilinoId is null) return new List<CuentasContables>();
 
-            List<CuentasContables> cuentas = await context.CuentasContables
+            return await context.CuentasContables
                 .Where(x => x.InquilinoId == inquilinoId)
                 .OrderBy(x => x.Numero).ToListAsync();
-
-            return cuentas;
         }
 
         [Route("activacion")]
@@ -249,8 +246,7 @@ namespace Brimezo.Server.Controllers.ControladoresCuentasBancarias
             Guid? inquilinoId = await InquilinoActualAsync();
             if (inquilinoId is null) return NotFound();
 
-            CuentasContables? cuentasContable = await context.CuentasContables.FirstOrDefaultAsync(x => x.CuentasContablesId == id && x.Nivel == nivel && x.InquilinoId == inquilinoId);
-            return cuentasContable;
+            return await context.CuentasContables.FirstOrDefaultAsync(x => x.CuentasContablesId == id && x.Nivel == nivel && x.InquilinoId == inquilinoId);
         }
     }
 }

@@ -51,8 +51,7 @@ namespace Brimezo.Server.Controllers.ControladoresNomina
                                                 .AsQueryable();
 
             await HttpContext.InsertarParametrosPaginacionEnRespuesta(queryable, paginacion.CantidadRegistros);
-            var listEmp = await queryable.Paginar(paginacion).ToListAsync();
-            return listEmp;
+            return await queryable.Paginar(paginacion).ToListAsync();
         }
 
         [HttpPost]
@@ -471,9 +470,7 @@ namespace Brimezo.Server.Controllers.ControladoresNomina
             var user = await _userManager.GetUserAsync(HttpContext.User);
             var usercontodo = context.Users.Where(x => x.Id == user.Id).Include(x => x.Inquilino).FirstOrDefault();
 
-            var queryable = await context.Empleados.Where(x=>x.Activo == true).Where(x=>x.InquilinoId== usercontodo.Inquilino.InquilinoId).ToListAsync();
-
-            return queryable;
+            return await context.Empleados.Where(x=>x.Activo == true).Where(x=>x.InquilinoId== usercontodo.Inquilino.InquilinoId).ToListAsync();
         }
 
         [HttpGet("Details/{id}")]

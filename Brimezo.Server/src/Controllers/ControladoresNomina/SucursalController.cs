@@ -70,8 +70,7 @@ public class SucursalController : ControllerBase
         // The helper receives the full tenant-filtered query and the page size before Paginar
         // narrows it to one page.
         await HttpContext.InsertarParametrosPaginacionEnRespuesta(queryable,paginacion.CantidadRegistros);
-        var personas = await queryable.Paginar(paginacion).ToListAsync();
-        return personas;
+        return await queryable.Paginar(paginacion).ToListAsync();
     }
 
     [HttpGet("{id}")]

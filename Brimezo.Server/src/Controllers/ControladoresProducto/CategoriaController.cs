@@ -29,15 +29,13 @@ namespace Brimezo.Server.Controllers.ControladoresProducto
         [AllowAnonymous]
         public async Task<ActionResult<List<Categoria>>> Get()
         {
-            var categorias = await context.Categorias.Where(x=>x.Nivel == 0).ToListAsync();
-            return categorias;
+            return await context.Categorias.Where(x=>x.Nivel == 0).ToListAsync();
         }
 
         [HttpGet("{id}")]
         public async Task<ActionResult<Categoria>> Get(Guid id)
         {
-            var categoria = await context.Categorias.FirstOrDefaultAsync(x => x.CategoriaId == id);
-            return categoria;
+            return await context.Categorias.FirstOrDefaultAsync(x => x.CategoriaId == id);
         }
 
         [HttpPost]
@@ -85,8 +83,7 @@ namespace Brimezo.Server.Controllers.ControladoresProducto
         [Route("Sub/{id}/{nivel}")]
         public async Task<ActionResult<Categoria>> GetSub(Guid id, int nivel)
         {
-            var categoria = await context.Categorias.FirstOrDefaultAsync(x => x.CategoriaId == id && x.Nivel == nivel); 
-            return categoria;
+            return await context.Categorias.FirstOrDefaultAsync(x => x.CategoriaId == id && x.Nivel == nivel); 
         }
 
         [HttpGet]
@@ -95,8 +92,7 @@ namespace Brimezo.Server.Controllers.ControladoresProducto
         {
             var queryable = context.Categorias.AsQueryable().Where(x => x.Nivel == 1 && x.SubId == id);
             await HttpContext.InsertarParametrosPaginacionEnRespuesta(queryable, paginacion.CantidadRegistros);
-            var categoria = await queryable.Paginar(paginacion).ToListAsync();
-            return categoria;
+            return await queryable.Paginar(paginacion).ToListAsync();
         }
 
         [HttpPost]

@@ -70,10 +70,9 @@ namespace Brimezo.Server.Controllers.ControladoresProducto
                .Include(x => x.Inquilino)
                .Where(x => x.Id == user.Id).FirstOrDefaultAsync();
             var inquilinoId = usuario.Inquilino.InquilinoId;
-            var item = await context.MatrizdeUtilidades.Include(x => x.TipoEspecialidad).Include(x => x.TipoPrecio)
+            return await context.MatrizdeUtilidades.Include(x => x.TipoEspecialidad).Include(x => x.TipoPrecio)
                 .Where(x => x.InquilinoId == inquilinoId)
                 .ToListAsync();
-            return item;
         }
 
         [HttpGet("{id}")]
@@ -85,8 +84,7 @@ namespace Brimezo.Server.Controllers.ControladoresProducto
                .Include(x => x.Inquilino)
                .Where(x => x.Id == user.Id).FirstOrDefaultAsync();
             var inquilinoId = usuario.Inquilino.InquilinoId;
-            var item = await context.MatrizdeUtilidades.FirstOrDefaultAsync(x => x.MatrizdeUtilidadesId == id && x.InquilinoId == inquilinoId);
-            return item;
+            return await context.MatrizdeUtilidades.FirstOrDefaultAsync(x => x.MatrizdeUtilidadesId == id && x.InquilinoId == inquilinoId);
         }
 
         [HttpPut]

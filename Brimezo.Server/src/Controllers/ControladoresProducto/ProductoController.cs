@@ -125,9 +125,7 @@ namespace Brimezo.Server.Controllers.ControladoresProducto
             }
             else
             {
-                    string? msg1 = "Se requiere una Clave de Producto o Servicio";
-             
-                    return BadRequest(msg1);
+                    return BadRequest("Se requiere una Clave de Producto o Servicio");
               
             }
 
@@ -141,9 +139,7 @@ namespace Brimezo.Server.Controllers.ControladoresProducto
             else
             
             {
-                    string? msg2 = "Se requiere una Clave de Unidad";
-
-                return BadRequest(msg2);
+                return BadRequest("Se requiere una Clave de Unidad");
             }
 
             // The warehouse is optional. With one, its ClavedeAlmacenaje and AlmacenId are copied.
@@ -460,11 +456,7 @@ namespace Brimezo.Server.Controllers.ControladoresProducto
             await HttpContext.InsertarParametrosPaginacionEnRespuesta(productosQueryable, parametrosBusqueda.CantidadRegistros);
             // Paginacion is rebuilt from Pagina and CantidadRegistros, which default to page 1 and
             // 10 rows.
-            var productos = await productosQueryable.Paginar(parametrosBusqueda.Paginacion).ToListAsync();
-
-
-
-            return productos;
+            return await productosQueryable.Paginar(parametrosBusqueda.Paginacion).ToListAsync();
         }
 
         [HttpGet("Actualizar/{id}")]

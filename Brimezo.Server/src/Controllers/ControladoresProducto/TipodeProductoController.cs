@@ -52,8 +52,7 @@ namespace Brimezo.Server.Controllers.ControladoresProducto
         public async Task<ActionResult<List<TipodeProducto>>> Get()
         {
             var usuario = await ObtenerUsuario();
-            var list = await context.TipodeProducto.Where(x => x.InquilinoId == usuario.Inquilino.InquilinoId).ToListAsync();
-            return list;
+            return await context.TipodeProducto.Where(x => x.InquilinoId == usuario.Inquilino.InquilinoId).ToListAsync();
         }
         [Route("Categoria/{id}")]
         [HttpGet]
@@ -65,8 +64,7 @@ namespace Brimezo.Server.Controllers.ControladoresProducto
             .OrderBy(x=> x.Categoria.Nombre);
 
             await HttpContext.InsertarParametrosPaginacionEnRespuesta(queryable, paginacion.CantidadRegistros);
-            var categorias = await queryable.Paginar(paginacion).ToListAsync();
-            return categorias;
+            return await queryable.Paginar(paginacion).ToListAsync();
         }
         [HttpGet("{id}")]
         public async Task<ActionResult<TipodeProductoDTO>> Get(Guid id)

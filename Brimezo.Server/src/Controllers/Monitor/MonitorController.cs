@@ -86,8 +86,7 @@ namespace Brimezo.Server.Controllers.Monitor
             // The helper is given the full filtered query, not just one page, along with the page
             // size.
             await HttpContext.InsertarParametrosPaginacionEnRespuesta(queryable, paginacion.CantidadRegistros);
-            var registros = await queryable.Paginar(paginacion).ToListAsync();
-            return registros;
+            return await queryable.Paginar(paginacion).ToListAsync();
         }
 
         [HttpGet("excepciones")]
@@ -106,8 +105,7 @@ namespace Brimezo.Server.Controllers.Monitor
             queryable = queryable.OrderByDescending(x => x.TimeStamp);
 
             await HttpContext.InsertarParametrosPaginacionEnRespuesta(queryable, paginacion.CantidadRegistros);
-            var logs = await queryable.Paginar(paginacion).ToListAsync();
-            return logs;
+            return await queryable.Paginar(paginacion).ToListAsync();
         }
     }
 }

@@ -112,8 +112,7 @@ public class ServicioRecurrenteController : ControllerBase
             var dto = ServicioDto(servicio);
             // Any id sent by the client is discarded before saving.
             dto.ServicioRecurrenteId = Guid.Empty;
-            var id = await new GastosService(context, null).GuardarServicio(inquilinoId, dto);
-            return id;
+            return await new GastosService(context, null).GuardarServicio(inquilinoId, dto);
         }
         catch (InvalidOperationException ex)
         {

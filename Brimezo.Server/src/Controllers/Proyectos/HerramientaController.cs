@@ -53,8 +53,7 @@ namespace Brimezo.Server.Controllers.Proyectos
                 query = query.Where(x => x.Estado == EstadoHerramienta.Disponible);
             }
 
-            var items = await query.OrderBy(x => x.Nombre).ToListAsync();
-            return items;
+            return await query.OrderBy(x => x.Nombre).ToListAsync();
         }        
 
         [HttpGet("{id}")]

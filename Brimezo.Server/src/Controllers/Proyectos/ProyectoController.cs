@@ -125,8 +125,7 @@ namespace Brimezo.Server.Controllers.Proyectos
             Guid inquilinoId = await InquilinoActualAsync();
             var queryable = context.Etapas.Where(x => x.InquilinoId == inquilinoId).Include(x => x.Empleado).AsQueryable();
             await HttpContext.InsertarParametrosPaginacionEnRespuesta(queryable, paginacion.CantidadRegistros);
-            var etapas = await queryable.Paginar(paginacion).ToListAsync();
-            return etapas;
+            return await queryable.Paginar(paginacion).ToListAsync();
         }
 
         [Route("EditarEtapa/{id}")]
@@ -200,10 +199,7 @@ namespace Brimezo.Server.Controllers.Proyectos
         {
             Guid inquilinoId = await InquilinoActualAsync();
 
-            var empleados = context.Empleados.Where(x => x.Activo == true).Where(x => x.InquilinoId == inquilinoId).ToList();
-
-
-            return empleados;
+            return context.Empleados.Where(x => x.Activo == true).Where(x => x.InquilinoId == inquilinoId).ToList();
         }
 
 
@@ -584,8 +580,7 @@ namespace Brimezo.Server.Controllers.Proyectos
                                                                                         
                                                                                         
             await HttpContext.InsertarParametrosPaginacionEnRespuesta(queryable, paginacion.CantidadRegistros);
-            var plantillaProyecto = await queryable.Paginar(paginacion).ToListAsync();
-            return plantillaProyecto;
+            return await queryable.Paginar(paginacion).ToListAsync();
         }
 
         [Route("EditarPlantilla/{id}")]
@@ -763,9 +758,7 @@ namespace Brimezo.Server.Controllers.Proyectos
                 .AsQueryable();
 
             await HttpContext.InsertarParametrosPaginacionEnRespuesta(queryable, paginacion.CantidadRegistros);
-            var proyecto = await queryable.Paginar(paginacion).ToListAsync();
-
-            return proyecto;
+            return await queryable.Paginar(paginacion).ToListAsync();
         }
 
         [Route("Dashboard")]

@@ -52,48 +52,35 @@ namespace Brimezo.Server.Controllers.Sat
         public async Task<ActionResult<List<MetododePago>>> Get()
         {
 
-            var consultaclienterecuperadas = await context.MetodosdePago.ToListAsync();
-            return consultaclienterecuperadas;
+            return await context.MetodosdePago.ToListAsync();
         }
 
         [HttpGet]
         [Route("Formadepago")]
         public async Task<ActionResult<List<FormadePago>>> GetForma()
         {
-            var consultaclienterecuperadas = await context.FormasdePago.ToListAsync();
-
-
-            return consultaclienterecuperadas;
+            return await context.FormasdePago.ToListAsync();
         }
 
         [HttpGet]
         [Route("RegimenFiscal")]
         public async Task<ActionResult<List<RegimenFiscal>>> GetRegimen()
         {
-            var consultaclienterecuperadas = await context.RegimenFiscal.ToListAsync();
-
-
-            return consultaclienterecuperadas;
+            return await context.RegimenFiscal.ToListAsync();
         }
 
         [HttpGet]
         [Route("FrecuenciaPago")]
         public async Task<ActionResult<List<FrecuenciaPago>>> GetFrecuencia()
         {
-            var consultaclienterecuperadas = await context.FrecuenciaPagos.ToListAsync();
-
-
-            return consultaclienterecuperadas;
+            return await context.FrecuenciaPagos.ToListAsync();
         }
 
         [HttpGet]
         [Route("usodecfdi")]
         public async Task<ActionResult<List<UsodeCfdi>>> GetCfdi()
         {
-            var consultaclienterecuperadas = await context.UsodeCfdis.ToListAsync();
-
-
-            return consultaclienterecuperadas;
+            return await context.UsodeCfdis.ToListAsync();
         }
 
         [HttpGet]
@@ -102,10 +89,7 @@ namespace Brimezo.Server.Controllers.Sat
         {
             // Keeps only the use code G02, so the list has at most the rows with that exact key
             // and is empty if there are none.
-            var consultaclienterecuperadas = await context.UsodeCfdis.Where(x=>x.ClaveUsoCfdi=="G02").ToListAsync();
-
-
-            return consultaclienterecuperadas;
+            return await context.UsodeCfdis.Where(x=>x.ClaveUsoCfdi=="G02").ToListAsync();
         }
 
 		[HttpGet]
@@ -114,10 +98,7 @@ namespace Brimezo.Server.Controllers.Sat
 		{
 			// Restricts currencies to the two names MXN and USD by exact match, so any other
 			// currency in the table is never returned.
-			var consultaclienterecuperadas = await context.Moneda.Where(x=>x.NombreMoneda=="MXN" ||x.NombreMoneda=="USD").ToListAsync();
-
-
-			return consultaclienterecuperadas;
+			return await context.Moneda.Where(x=>x.NombreMoneda=="MXN" ||x.NombreMoneda=="USD").ToListAsync();
 		}
 
 		[HttpGet]
@@ -126,14 +107,12 @@ namespace Brimezo.Server.Controllers.Sat
         {
             // Builds one object per division with only Division set; for example, rows in
             // divisions 10, 10 and 20 give two objects, 10 and 20, in that order.
-            var divisiones = context.Claveprodserv
+            return context.Claveprodserv
         .GroupBy(x => new { Division = x.Division })   // Agrupa por la división
         .Select(x => new Claveprodserv { Division = x.Key.Division })  // Crea un objeto por cada división
         .Distinct()                    // Asegura que no haya duplicados
         .OrderBy(x => x.Division)      // Ordena por la propiedad Division
         .ToList();
-
-            return divisiones;
         }
         [HttpGet]
         [Route("claveprodserv/{division}")]
@@ -141,13 +120,11 @@ namespace Brimezo.Server.Controllers.Sat
         {
             // Lists the groups of one exact division as objects with only Grupo set. No ordering
             // is applied, so the database decides the order.
-            var divisiones = context.Claveprodserv.Where(x=>x.Division==division)
+            return context.Claveprodserv.Where(x=>x.Division==division)
         .GroupBy(x => new { Grupo = x.Grupo })   // Agrupa por el grupo
         .Select(x => new Claveprodserv { Grupo = x.Key.Grupo })  // Crea un objeto por cada grupo
         .Distinct()                    // Asegura que no haya duplicados
         .ToList();
-
-            return divisiones;
         }
 
 		[HttpGet]
@@ -179,13 +156,10 @@ namespace Brimezo.Server.Controllers.Sat
 				// rows.
 				textoBusqueda = textoBusqueda.ToLower();
 
-				var consultaclienterecuperadas = await context.Claveprodserv
+				return await context.Claveprodserv
 						.Where(x => x.Descripcion.ToLower().Contains(textoBusqueda) || x.PalabrasSimilares.ToLower().Contains(textoBusqueda) || x.ClaveProdServ.ToLower().Contains(textoBusqueda))
 						.OrderBy(x => x.Descripcion)
 						.ToListAsync();
-
-
-				return consultaclienterecuperadas;
 			}
 			else { 
 			
@@ -196,13 +170,11 @@ namespace Brimezo.Server.Controllers.Sat
 
 				textoBusqueda = textoBusqueda.ToLower();
 
-				var consultaclienterecuperadas = await context.Claveprodserv
+				return await context.Claveprodserv
 						.Where(x => x.Descripcion.ToLower().Contains(textoBusqueda) || x.PalabrasSimilares.ToLower().Contains(textoBusqueda) || x.ClaveProdServ.ToLower().Contains(textoBusqueda))
 						.OrderBy(x => x.Descripcion)
 						.Take(5)  // Limita los resultados cuando hay menos de 4 letras
 						.ToListAsync();
-
-				return consultaclienterecuperadas;
 
 			}
 
@@ -226,13 +198,10 @@ namespace Brimezo.Server.Controllers.Sat
 
 				textoBusqueda = textoBusqueda.ToLower();
 
-				var consultaclienterecuperadas = await context.Claveunidad
+				return await context.Claveunidad
 						.Where(x => x.Nombre.ToLower().Contains(textoBusqueda) || x.ClaveUnidad.ToLower().Contains(textoBusqueda))
 						.OrderBy(x => x.Nombre)
 						.ToListAsync();
-
-
-				return consultaclienterecuperadas;
 			}
 			else
 			{
@@ -244,13 +213,11 @@ namespace Brimezo.Server.Controllers.Sat
 
 				textoBusqueda = textoBusqueda.ToLower();
 
-				var consultaclienterecuperadas = await context.Claveunidad
+				return await context.Claveunidad
 						.Where(x => x.Nombre.ToLower().Contains(textoBusqueda) || x.ClaveUnidad.ToLower().Contains(textoBusqueda))
 						.OrderBy(x => x.Nombre)
 						.Take(5)  // Limita los resultados cuando hay menos de 4 letras
 						.ToListAsync();
-
-				return consultaclienterecuperadas;
 
 			}
 
