@@ -675,7 +675,7 @@ namespace Brimezo.Server.Controllers.ControladoresCuentasBancarias
                     x.InquilinoId == cuenta.InquilinoId &&
                     x.CuentasBancariasId == cuenta.CuentasBancariasId &&
                     x.Fecha < fechaCorteSiguiente &&
-                    (int)x.Estado == (int)EstadoMovimientoBancario.Pendiente);
+                    x.Estado == EstadoMovimientoBancario.Pendiente);
 
             if (hayPendientes)
             {
@@ -734,7 +734,7 @@ namespace Brimezo.Server.Controllers.ControladoresCuentasBancarias
                 .Include(x => x.Moneda)
                 .Where(x =>
                     x.InquilinoId == inquilinoId &&
-                    (int)x.Estado == (int)EstadoCuentaBancaria.Activa)
+                    x.Estado == EstadoCuentaBancaria.Activa)
                 .ToListAsync();
         }
 

@@ -169,7 +169,7 @@ namespace Brimezo.Server.Controllers.ControladoresCuentasBancarias
             {
                 var cuentaPadre = context.CuentasContables.Where(x => x.CuentasContablesId == cuentasContables.SubId && x.InquilinoId == inquilinoId).FirstOrDefault();
                 var ultimoPadreHijo2 = context.CuentasContables.Where(x => x.SubId == cuentasContables.SubId && x.InquilinoId == inquilinoId).OrderBy(x => x.Numero).LastOrDefault();
-                var numeroNuevo = (ultimoPadreHijo2?.Numero ?? cuentaPadre.Numero) + (decimal)0.01;
+                var numeroNuevo = (ultimoPadreHijo2?.Numero ?? cuentaPadre.Numero) + 0.01m;
                 cuentasContables.Numero = numeroNuevo;
                 cuentasContables.TipodeCuenta = cuentaPadre.TipodeCuenta;
                 cuentasContables.Naturaleza = cuentaPadre.Naturaleza;
@@ -181,7 +181,7 @@ namespace Brimezo.Server.Controllers.ControladoresCuentasBancarias
             if (cuentasContables.Nivel == 3)
             {
                 var cuentaPadre = context.CuentasContables.Where(x => x.CuentasContablesId == cuentasContables.SubId && x.InquilinoId == inquilinoId).FirstOrDefault();
-                var numeroNuevo = cuentaPadre.Numero + (decimal)0.001;
+                var numeroNuevo = cuentaPadre.Numero + 0.001m;
                 cuentasContables.Numero = numeroNuevo;
 
                 cuentasContables.TipodeCuenta = cuentaPadre.TipodeCuenta;
@@ -192,7 +192,7 @@ namespace Brimezo.Server.Controllers.ControladoresCuentasBancarias
                 {
                     var cuentaPadreDeTres = context.CuentasContables.Where(x => x.CuentasContablesId == cuentasContables.SubId && x.InquilinoId == inquilinoId).FirstOrDefault();
                     var ultimoHijoCuentaTres = context.CuentasContables.Where(x => x.SubId == cuentasContables.SubId && x.InquilinoId == inquilinoId).OrderBy(x => x.Numero).LastOrDefault();
-                    var numeroNuevo1 = ultimoHijoCuentaTres.Numero + (decimal)0.001;
+                    var numeroNuevo1 = ultimoHijoCuentaTres.Numero + 0.001m;
                     cuentasContables.Numero = numeroNuevo1;
 
                     cuentasContables.TipodeCuenta = cuentaPadre.TipodeCuenta;

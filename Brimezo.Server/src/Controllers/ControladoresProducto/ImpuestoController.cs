@@ -52,7 +52,7 @@ namespace Brimezo.Server.Controllers.ControladoresProducto
 
         public async Task<ActionResult<Guid>> Post(Impuesto impuesto)
         {
-            if (impuesto.LocalOFederal != LocalOFederal.Local || impuesto.ClaveImpuesto == Convert.ToString(1) || impuesto.ClaveImpuesto == Convert.ToString(2) || impuesto.ClaveImpuesto == Convert.ToString(3))
+            if (impuesto.LocalOFederal != LocalOFederal.Local || impuesto.ClaveImpuesto == "1" || impuesto.ClaveImpuesto == "2" || impuesto.ClaveImpuesto == "3")
             {
                 var valor = Convert.ToString(
                    context.Tasaocuota.Where(x => x.ClaveImpuesto == impuesto.ClaveImpuesto && x.RangoOfijo == impuesto.RangoOFijo.ToString())
@@ -84,7 +84,7 @@ namespace Brimezo.Server.Controllers.ControladoresProducto
            
 
 
-            if (impuesto.ClaveImpuesto == Convert.ToString(1) || impuesto.ClaveImpuesto == Convert.ToString(2) || impuesto.ClaveImpuesto == Convert.ToString(3))
+            if (impuesto.ClaveImpuesto == "1" || impuesto.ClaveImpuesto == "2" || impuesto.ClaveImpuesto == "3")
             {
                 impuesto.LocalOFederal = LocalOFederal.Federal;
             }

@@ -171,7 +171,7 @@ namespace Brimezo.Server.Controllers.Crm
 
             // Ordenes de trabajo (ultimas 10)
             dto.OrdenesTrabajo = await context.OrdenesTrabajo.AsNoTracking()
-                .Where(x => x.InquilinoId == inquilinoId && x.ClienteId == (Guid?)clienteId)
+                .Where(x => x.InquilinoId == inquilinoId && x.ClienteId == clienteId)
                 .OrderByDescending(x => x.FechaCreacion)
                 .Take(10)
                 .Select(x => new Cliente360OrdenTrabajoDTO

@@ -473,20 +473,20 @@ namespace Brimezo.Server.Controllers.UploadArchivos
                         string clave = " ";
                         if (impuestoesita.ToString() == "Item002")
                         {
-                            clave = Convert.ToString(2);
+                            clave = "2";
 
                         }
                         else if (impuestoesita.ToString() == "Item001")
                         {
-                            clave = Convert.ToString(1);
+                            clave = "1";
                         }
                         else if (impuestoesita.ToString() == "Item003")
                         {
-                            clave = Convert.ToString(3);
+                            clave = "3";
                         }
                         else
                         {
-                            clave = Convert.ToString(4);
+                            clave = "4";
                         }
                         impuesto= context.Impuesto.Where(x => x.ClaveImpuesto == clave).FirstOrDefault();
                         if (impuesto != null)
