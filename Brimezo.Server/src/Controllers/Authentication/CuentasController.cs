@@ -46,7 +46,7 @@ namespace Brimezo.Server.Controllers.Authentication
 
 
             var numeroClientes = context.Clientes.Count();
-            var ClienteId = Guid.Parse("00000000-0000-0000-0000-000000000000");
+            var ClienteId = Guid.Empty;
             if (numeroClientes > 0)
             {
                 ClienteId = Guid.NewGuid();

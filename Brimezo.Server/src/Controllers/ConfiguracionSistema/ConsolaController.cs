@@ -112,7 +112,7 @@ namespace Brimezo.Server.Controllers.ConfiguracionSistema
                 ListaAjustes.AddRange(Ajustes);
             }
 
-            return ListaAjustes.Where(x => (int)x.TipoConcepto == 0 || x.TipoConcepto == Brimezo.Shared.Models.Configuraciones.TipoDeConcepto.FormaPago || x.TipoConcepto == Brimezo.Shared.Models.Configuraciones.TipoDeConcepto.UsoCFDI || x.TipoConcepto== Brimezo.Shared.Models.Configuraciones.TipoDeConcepto.RegimenFiscal).OrderBy(x=>x.TipoConcepto).ToList();
+            return ListaAjustes.Where(x => x.TipoConcepto == Brimezo.Shared.Models.Configuraciones.TipoDeConcepto.MetodoPago || x.TipoConcepto == Brimezo.Shared.Models.Configuraciones.TipoDeConcepto.FormaPago || x.TipoConcepto == Brimezo.Shared.Models.Configuraciones.TipoDeConcepto.UsoCFDI || x.TipoConcepto== Brimezo.Shared.Models.Configuraciones.TipoDeConcepto.RegimenFiscal).OrderBy(x=>x.TipoConcepto).ToList();
         }
 
         [Route("AjustesConceptos")]

@@ -267,7 +267,7 @@ namespace Brimezo.Server.Controllers.ControladoresNomina
 
             if (empleado.DatosImss != null)
             {
-                if (empleado.DatosImss.ImssId == Guid.Parse("00000000-0000-0000-0000-000000000000"))
+                if (empleado.DatosImss.ImssId == Guid.Empty)
                 {
                     context.Entry(empleado.DatosImss).State = EntityState.Added;
                 }
@@ -384,7 +384,7 @@ namespace Brimezo.Server.Controllers.ControladoresNomina
 
             if (empleado.DatosImss != null)
             {
-                if (empleado.DatosImss.ImssId == Guid.Parse("00000000-0000-0000-0000-000000000000"))
+                if (empleado.DatosImss.ImssId == Guid.Empty)
                 {
                     context.Entry(empleado.DatosImss).State = EntityState.Added;
                 }

@@ -431,12 +431,12 @@ namespace Brimezo.Server.Controllers.ControladoresProducto
                 productosQueryable = productosQueryable.Where(x => x.Fecha_publicacion >= hoy);
             }
 
-            if (parametrosBusqueda.CategoriaId != Guid.Parse("00000000-0000-0000-0000-000000000000"))
+            if (parametrosBusqueda.CategoriaId != Guid.Empty)
             {
                 // The first branch matches products linked directly to CategoriaId. The second
                 // matches products linked to any category whose SubId equals CategoriaId. SubId
                 // itself only chooses the branch and is never used as a filter value.
-                if (parametrosBusqueda.SubId == Guid.Parse("00000000-0000-0000-0000-000000000000"))
+                if (parametrosBusqueda.SubId == Guid.Empty)
                     productosQueryable = productosQueryable.Where(x => x.CategoriaProducto.Select(y => y.CategoriaId).Contains(parametrosBusqueda.CategoriaId));
                 else
                 {

@@ -16,6 +16,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Brimezo.Server.Contexts;
 using Brimezo.Shared.DTOs;
+using Brimezo.Shared.Models.ClienteModel;
 using Brimezo.Shared.Models.Configuraciones;
 using Brimezo.Shared.Models.CuentasparaBancos;
 using Brimezo.Shared.Models.Inventario;
@@ -86,7 +87,7 @@ namespace Brimezo.Server.Controllers.Onboarding
             // ──────────────────────────────────────────────
             // 1. DATOS BASE — clientes, proveedores, productos
             // ──────────────────────────────────────────────
-            var clientesCount = await context.Clientes.CountAsync(c => c.InquilinoId == inquilinoId && c.ClienteProveedor == 0);
+            var clientesCount = await context.Clientes.CountAsync(c => c.InquilinoId == inquilinoId && c.ClienteProveedor == ClienteProveedor.Cliente);
             // Customers and suppliers share the Clientes table: ClienteProveedor 0 counts as a
             // customer here. With 3 such rows the step is Done with "3 cliente(s)"; with none it
             // stays Pending.
@@ -99,7 +100,7 @@ namespace Brimezo.Server.Controllers.Onboarding
 
             // The same table filtered on ClienteProveedor 1; rows with any other value count
             // toward neither step.
-            var proveedoresCount = await context.Clientes.CountAsync(c => c.InquilinoId == inquilinoId && (int)c.ClienteProveedor == 1);
+            var proveedoresCount = await context.Clientes.CountAsync(c => c.InquilinoId == inquilinoId && c.ClienteProveedor == ClienteProveedor.Proveedor);
             items.Add(NewItem("base.proveedor", "Datos base", "Al menos un proveedor",
                 "Necesario para recibir mercancía con factura.",
                 "fas fa-truck",
