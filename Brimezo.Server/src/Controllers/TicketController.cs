@@ -133,8 +133,7 @@ namespace Brimezo.Server.Controllers
 		public async Task<ActionResult<Cliente>> GetCliente()
 		{
 			var usuarioActual = await _userManager.GetUserAsync(HttpContext.User);
-			var User = usuarioActual;
-			ApplicationUser? usercontodo = context.Users.Where(x => x.Id == User.Id).Include(x => x.Cliente).Include(x => x.Inquilino).FirstOrDefault();
+			ApplicationUser? usercontodo = context.Users.Where(x => x.Id == usuarioActual.Id).Include(x => x.Cliente).Include(x => x.Inquilino).FirstOrDefault();
 			return context.Clientes.Where(x => x.ClienteId == usercontodo.Cliente.ClienteId).FirstOrDefault();
 		}
 	}

@@ -543,9 +543,8 @@ namespace Brimezo.Server.Controllers.Proyectos
         [HttpPost]
         public async Task<ActionResult<Guid>> Post(PlantillaProyecto plantilla)
         {
-            var add = plantilla;
             Guid inquilinoId = await InquilinoActualAsync();
-            add.InquilinoId = inquilinoId;
+            plantilla.InquilinoId = inquilinoId;
 
             if (!await EtapasDelInquilinoAsync(plantilla, inquilinoId))
             {
@@ -682,9 +681,8 @@ namespace Brimezo.Server.Controllers.Proyectos
         [HttpPost]
         public async Task<ActionResult<Guid>> Post(Proyecto proyecto)
         {
-            var add = proyecto;
             Guid inquilinoId = await InquilinoActualAsync();
-            add.InquilinoId = inquilinoId;
+            proyecto.InquilinoId = inquilinoId;
 
             //Asignacion de empleado
             if (proyecto.Empleado != null)

@@ -175,10 +175,9 @@ namespace Brimezo.Server.Controllers.UploadArchivos
                   Exclude(d => d.Thumbnail);
 
             var listaarchivos = (await db.Archivos.Find(x => x.InquilinoId == usercontodo.Inquilino.InquilinoId).Project<ArchivoMongo>(proyeccion).ToListAsync());
-            var busquedaMongo = listaarchivos;
             var archivos = new List<ArchivoMongoDTO>();
 
-            foreach (var ar in busquedaMongo)
+            foreach (var ar in listaarchivos)
             {
                 var arch = new ArchivoMongoDTO();
 
@@ -292,10 +291,9 @@ namespace Brimezo.Server.Controllers.UploadArchivos
                  Exclude(d => d.Thumbnail);
 
             var listaarchivos = (await db.Archivos.Find(x => x.InquilinoId == usercontodo.Inquilino.InquilinoId).Project<ArchivoMongo>(proyeccion).ToListAsync());
-            var busquedaMongo = listaarchivos;
             var archivos = new List<ArchivoMongoDTO>();
 
-            foreach (var ar in busquedaMongo)
+            foreach (var ar in listaarchivos)
             {
                 var arch = new ArchivoMongoDTO();
 
